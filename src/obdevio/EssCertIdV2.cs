@@ -1,0 +1,89 @@
+using System;
+using System.Security.Cryptography;
+using Rebex.Security.Certificates;
+using Rebex.Security.Cryptography;
+using Rebex.Security.Cryptography.Pkcs;
+
+namespace obdevio
+{
+	/// <summary>
+	/// Represents encoding and decoding of <c>ESSCertIDv2</c>.
+	/// </summary>
+	internal class EssCertIdV2 : IDerSerializable
+	{
+		private AlgorithmIdentifier hashAlgorithm;
+		private DerOctetString certHash;
+		private IssuerSerial issuerSerial;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="EssCertIdV2"/> class using the specified signer and issuer certificates.
+		/// </summary>
+		/// <param name="signerAndIssuer">The signer and issuer certificates.</param>
+		/// <param name="hashingAlgorithmId">The hashing algorithm to use.</param>
+		public EssCertIdV2(CertificateChain signerAndIssuer, HashingAlgorithmId hashingAlgorithmId)
+		{
+			// The leaf is the signer. The issuer is the second certificate, or the leaf itself
+			// when the chain holds one certificate, since Math.Min keeps the index at 0.
+			Certificate signer = signerAndIssuer.LeafCertificate;
+			Certificate issuer = signerAndIssuer[Math.Min(1, signerAndIssuer.Count - 1)];
+
+			this.hashAlgorithm = AlgorithmIdentifier.Create(hashingAlgorithmId, true);
+			this.certHash = new DerOctetString(signer.GetHash(hashingAlgorithmId));
+			// The issuer name comes from the issuer certificate's subject, but the serial number
+			// is the signer's.
+			this.issuerSerial = new IssuerSerial(issuer.GetSubject(), signer.GetSerialNumber());
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="EssCertIdV2"/> class.
+		/// </summary>
+		public EssCertIdV2() { }
+
+		void IDerSerializable.OnAddComponent(GeneralTag tag, bool constructed, int index)
+		{
+			DerDecoder.UpdateTag(GeneralTag.Sequence, tag, constructed);
+		}
+
+		/// <summary>
+		/// The order hash algorithm, hash, issuer serial must match the array order in Encode.
+		/// </summary>
+		IDerSerializable IDerSerializable.CreateInnerComponent(GeneralTag tag, bool constructed, int index)
+		{
+			switch (index)
+			{
+				case 0: // HashAlgorithm
+					hashAlgorithm = new AlgorithmIdentifier();
+					return hashAlgorithm;
+				case 1: // CertHash
+					certHash = new DerOctetString();
+					return certHash;
+				case 2: // IssuerSerial
+					issuerSerial = new IssuerSerial();
+					return issuerSerial;
+			}
+
+			// Components after the third are ignored.
+			return null;
+		}
+
+		void IDerSerializable.OnComponentValue(byte[] data, int start, int length)
+		{
+		}
+
+		void IDerSerializable.OnComponentsRead()
+		{
+			// All three components are required; a decoded value missing any of them is rejected.
+			if (hashAlgorithm == null)
+				throw new System.Security.Cryptography.CryptographicException("ESSCertIDv2 does not contain a hash algorithm.");
+			if (certHash == null)
+				throw new System.Security.Cryptography.CryptographicException("ESSCertIDv2 does not contain a hash.");
+			if (issuerSerial == null)
+				throw new System.Security.Cryptography.CryptographicException("ESSCertIDv2 does not contain an issuer serial.");
+		}
+
+		void IDerSerializable.Encode(DerSerializer serializer)
+		{
+			serializer.WriteSequenceOf(GeneralTag.Sequence, new IDerSerializable[] { hashAlgorithm, certHash, issuerSerial });
+		}
+	}
+}

@@ -1,0 +1,1154 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
+using Rebex;
+using Rebex.Net.Servers.Ftp;
+using Rebex.Net.Servers;
+
+namespace obdevio
+{
+    internal partial class gsoqf : hjjmp, IDisposable, hetrp, Rebex.Net.Protocols.Ssh.IOutgoingChannel
+	{
+        private struct tdxjs
+        {
+            public static implicit operator gsoqf.tdxjs(drofv channel)
+            {
+                return new gsoqf.tdxjs
+                {
+                    ttjkd = channel
+                };
+            }
+            public static implicit operator gsoqf.tdxjs(cvrzp error)
+            {
+                return new gsoqf.tdxjs
+                {
+                    djgmr = error
+                };
+            }
+            public drofv ttjkd;
+            public cvrzp djgmr;
+        }
+        private readonly cvrzp asldu = new cvrzp();
+        [lwlxo(typeof(gsoqf.it))]
+        private Task<gsoqf.tdxjs> cbrob(Socket socket, bool secure, CancellationToken cancellationToken)
+        {
+            gsoqf.it stateMachine = default(gsoqf.it);
+            stateMachine.skjfn = zdtqd<gsoqf.tdxjs>.tuskc();
+            stateMachine.zunmm = this;
+            stateMachine.uoayd = socket;
+            stateMachine.qqigd = secure;
+            stateMachine.pvgau = cancellationToken;
+            stateMachine.qghmf = -1;
+            stateMachine.skjfn.lltmb<gsoqf.it>(ref stateMachine);
+            return stateMachine.skjfn.vtwdr;
+        }
+        private bool cemya(Exception exception)
+        {
+            // Decides whether an exception counts as an expected connection-level failure: gzrvt,
+            // xydla, TLS, socket and timeout exceptions, plus anything ubglb.tmiqs accepts. Any
+            // other exception type returns false.
+            return exception is gzrvt || exception is xydla || exception is Rebex.Net.TlsException || exception is SocketException || exception is TimeoutException || ubglb.tmiqs(exception);
+        }
+        /// <summary>
+        /// Returns a token for the next data-connection attempt. A cancelled phhwx cannot be reset,
+        /// so it is disposed and replaced by a fresh source linked to ojagk. Session-wide
+        /// cancellation still flows through, but an earlier per-transfer cancel does not poison the
+        /// next attempt.
+        /// </summary>
+        private CancellationToken ltrjm()
+        {
+            // Only a source that was already cancelled is replaced. While it is live, the same
+            // token is shared by every caller until someone cancels it.
+            if (this.phhwx.IsCancellationRequested)
+            {
+                this.phhwx.Dispose();
+                this.phhwx = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[1]
+                {
+                    this.ojagk.Token
+                });
+            }
+            return this.phhwx.Token;
+        }
+        /// <summary>
+        /// Zeroes the dyrdy counter and calls bhztn on the timeout tracker gbbae; both are reset
+        /// together.
+        /// </summary>
+        private void sebux()
+        {
+            this.dyrdy = 0L;
+            this.gbbae.bhztn();
+        }
+        private static gzrvt jlzhr(string message)
+        {
+            return new gzrvt(message, false);
+        }
+        private static gzrvt ghnbg(string format, params object[] args)
+        {
+            return gsoqf.jlzhr(zwsqb.joqrh(format, args));
+        }
+        private static void hjqla(Action action)
+        {
+            gsoqf.honrg(action, gsoqf.tuvoz);
+        }
+        private static void honrg(Action action, Action<System.Exception> errorHandler)
+        {
+            try
+            {
+                action.Invoke();
+            }
+            catch (System.Exception obj)
+            {
+                errorHandler.Invoke(obj);
+            }
+        }
+        public gsoqf(bcigm host, int sessionId, System.Net.Sockets.Socket socket, Rebex.Net.SslMode mode, Rebex.Security.Certificates.CertificateChain[] certificates, string welcomeMessage)
+        {
+            this.zdwzh = host;
+            this.jiscm = sessionId;
+            this.vxhmu = mode;
+            this.oyoqg = certificates;
+            this.klmnw = host.afdhe;
+            this.qkrdq = welcomeMessage;
+            this.cpihj = new elzuf();
+            this.neskm = new ajcby(qsjor.uugzd, new int?(sessionId));
+            this.chdvd = DateTime.UtcNow;
+            this.mxyeg = this.klmnw.FtpExplicitMode;
+            this.qnqjn = "/";
+            this.pgvdr = uenck.lzgnf;
+            this.qghzr = hmlex.funot;
+            // The cancellation chain is ecovo → ojagk → phhwx. Cancelling ecovo when the session
+            // closes reaches both children. Cancelling phhwx for one transfer leaves ojagk and the
+            // control connection untouched.
+            this.ecovo = new CancellationTokenSource();
+            this.ojagk = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[1]
+            {
+                this.ecovo.Token
+            });
+            this.phhwx = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[1]
+            {
+                this.ojagk.Token
+            });
+            // Control and data timeouts are passed in whole milliseconds; the cast drops any
+            // fraction of a millisecond, so 1.9 ms becomes 1. Timeout events go to lqplv, and
+            // errors raised by the tracker are logged through mjkza.
+            this.gbbae = new slavr(new Action<xrrbk>(this.lqplv), (long)this.klmnw.FtpControlConnectionTimeout.TotalMilliseconds, (long)this.klmnw.FtpDataConnectionTimeout.TotalMilliseconds, new Action<string, System.Exception>(this.mjkza));
+            // With implicit TLS the control socket closes itself automatically. Otherwise it does
+            // so only when jbedo is false.
+            bool autoclose = this.vxhmu == Rebex.Net.SslMode.Implicit || !this.jbedo;
+            // The control connection gets ojagk's token rather than phhwx's, so cancelling a
+            // single data transfer never tears down the control channel.
+            this.fbufr = new drofv(socket, autoclose, this.klmnw, false, this.gbbae, this.neskm, this.ojagk.Token);
+            this.esjcu = new kpmfo(this.fbufr, this.klmnw.FtpEncoding, this.klmnw.hotde);
+            this.cwwrh = new zpfsw(this.fbufr, this.klmnw.FtpEncoding);
+            this.RemoteSoftwareIdentifier = zwsqb.ilcsh("FTP({0})", this.fbufr.ioavq);
+        }
+        /// <summary>
+        /// The same session object is stored both as taeic and as the public dpvts property.
+        /// </summary>
+        internal void ecudv(Rebex.Net.Servers.ServerSession session)
+        {
+            this.taeic = session;
+            this.dpvts = session;
+        }
+        [lwlxo(typeof(gsoqf.ja))]
+        private Task vqkml(TaskCompletionSource<object> completion)
+        {
+            gsoqf.ja stateMachine = default(gsoqf.ja);
+            stateMachine.pylfl = kvihs.llpnj();
+            stateMachine.yezhg = this;
+            stateMachine.psxgr = completion;
+            stateMachine.oaien = -1;
+            stateMachine.pylfl.wqiax<gsoqf.ja>(ref stateMachine);
+            return stateMachine.pylfl.obgmu;
+        }
+        [lwlxo(typeof(gsoqf.iw))]
+        private Task<bool> sskco()
+        {
+            gsoqf.iw stateMachine = default(gsoqf.iw);
+            stateMachine.vppkq = zdtqd<bool>.tuskc();
+            stateMachine.czxnf = this;
+            stateMachine.bsnbr = -1;
+            stateMachine.vppkq.lltmb<gsoqf.iw>(ref stateMachine);
+            return stateMachine.vppkq.vtwdr;
+        }
+        [lwlxo(typeof(gsoqf.jb))]
+        private Task grebh()
+        {
+            gsoqf.jb stateMachine = default(gsoqf.jb);
+            stateMachine.rezxj = kvihs.llpnj();
+            stateMachine.fedvw = this;
+            stateMachine.amjfz = -1;
+            stateMachine.rezxj.wqiax<gsoqf.jb>(ref stateMachine);
+            return stateMachine.rezxj.obgmu;
+        }
+        [lwlxo(typeof(gsoqf.jc))]
+        private Task<string> uaoqv()
+        {
+            gsoqf.jc stateMachine = default(gsoqf.jc);
+            stateMachine.ttvvl = zdtqd<string>.tuskc();
+            stateMachine.ilyog = this;
+            stateMachine.xovsd = -1;
+            stateMachine.ttvvl.lltmb<gsoqf.jc>(ref stateMachine);
+            return stateMachine.ttvvl.vtwdr;
+        }
+        /// <summary>
+        /// Starts the session exactly once. The state change to Starting is the guard, and a failed
+        /// change is reported as either already-closed or already-started.
+        /// </summary>
+        public void jtehe()
+        {
+            // If the state change fails because the session has already closed, that message wins
+            // over "already started".
+            if (!this.aylbt(Rebex.Net.Servers.Ftp.FtpState.Starting))
+            {
+                if (this.cpihj.cllcu)
+                {
+                    throw new InvalidOperationException("Session was already closed.");
+                }
+                throw new InvalidOperationException("Session was already started.");
+            }
+            this.lipzf("Starting session.");
+            // The completion source's task is kept in putar so that closing can wait for the main
+            // session task to finish.
+            TaskCompletionSource<object> taskCompletionSource = new TaskCompletionSource<object>();
+            this.putar = taskCompletionSource.Task;
+            // vqkml runs without being awaited. A fault is only logged through rfhsw, so jtehe
+            // returns before the session loop ends.
+            xheww.wrsif(this.vqkml(taskCompletionSource), new Action<Task>(this.rfhsw));
+            // klakd on gbbae is called only after the main task has been launched.
+            this.gbbae.klakd();
+            this.lipzf("Session started.");
+        }
+        /// <summary>
+        /// Dispose also runs without being awaited; faults in the close sequence are only logged
+        /// through nxdde. A second call finds the state change to Closing refused and does nothing.
+        /// </summary>
+        public void Dispose()
+        {
+            xheww.wrsif(this.wvkbg(), new Action<Task>(this.nxdde));
+        }
+        [lwlxo(typeof(gsoqf.ha))]
+        private Task wvkbg()
+        {
+            gsoqf.ha stateMachine = default(gsoqf.ha);
+            stateMachine.qclev = kvihs.llpnj();
+            stateMachine.bwoyj = this;
+            stateMachine.tebzz = -1;
+            stateMachine.qclev.wqiax<gsoqf.ha>(ref stateMachine);
+            return stateMachine.qclev.obgmu;
+        }
+        private bool aylbt(Rebex.Net.Servers.Ftp.FtpState state)
+        {
+            return this.cpihj.ttluy(state);
+        }
+        public int vekfz => this.jiscm;
+        public object dpvts
+        {
+            get
+            {
+                return this.cvuvb;
+            }
+            set
+            {
+                this.cvuvb = value;
+            }
+        }
+        object hjjmp.dxulb => this.mlvvl;
+        public EndPoint unmbt => this.fbufr.buwbq;
+        public EndPoint fdlfy => this.fbufr.ioavq;
+        public string RemoteSoftwareIdentifier
+        {
+            get
+            {
+                return this.oketi;
+            }
+            set
+            {
+                this.oketi = value;
+            }
+        }
+        public ILogWriter vvqgu
+        {
+            get
+            {
+                return this.neskm.fslwa;
+            }
+            set
+            {
+                this.neskm.fslwa = value;
+            }
+        }
+        xitfa hjjmp.bvzci => ubglb.pznnv(this.cpihj);
+        DateTime hjjmp.tchdv => this.chdvd;
+        hetrp[] hjjmp.pskbx()
+        {
+            return new gsoqf[1]
+            {
+                this
+            };
+        }
+        void hjjmp.vflbe()
+        {
+            this.Dispose();
+        }
+        /// <summary>
+        /// The add and remove accessors use a lock-free compare-and-swap loop. They retry until no
+        /// other thread has changed cjjny between the read and the swap.
+        /// </summary>
+        public event EventHandler<vplae<Exception>> wcznm
+        {
+            add
+            {
+                EventHandler<vplae<System.Exception>> value2 = this.cjjny;
+                while (true)
+                {
+                    var value3 = value2;
+                    var value4 = (EventHandler<vplae<System.Exception>>)Delegate.Combine(value3, value);
+                    value2 = Interlocked.CompareExchange(ref this.cjjny, value4, value3);
+                    if (object.ReferenceEquals(value2, value3))
+                    {
+                        break;
+                    }
+                }
+            }
+            remove
+            {
+                EventHandler<vplae<System.Exception>> value2 = this.cjjny;
+                while (true)
+                {
+                    var value3 = value2;
+                    var value4 = (EventHandler<vplae<System.Exception>>)Delegate.Remove(value3, value);
+                    value2 = Interlocked.CompareExchange(ref this.cjjny, value4, value3);
+                    if (object.ReferenceEquals(value2, value3))
+                    {
+                        break;
+                    }
+                }
+            }
+        }
+        /// <summary>
+        /// The handler is read into a local first, so a concurrent unsubscribe cannot null it
+        /// between the check and the call.
+        /// </summary>
+        private void tbwxc(System.Exception exception)
+        {
+            var eventHandler = this.cjjny;
+            if (eventHandler != null)
+            {
+                eventHandler.Invoke(this, new vplae<System.Exception>(exception));
+            }
+        }
+        string hetrp.bsyqb => gsoqf.poxcr;
+        DateTime hetrp.pwmdz => this.chdvd;
+        long hetrp.thbji => this.fbufr.qxbkt;
+        long hetrp.xydyz => this.fbufr.ysypr;
+        /// <summary>
+        /// This session serves only FTP; the SSH channel members exist to satisfy the interface and
+        /// all throw NotSupportedException.
+        /// </summary>
+        Rebex.Net.Protocols.Ssh.ISubsystem hetrp.gdzzb => throw new NotSupportedException();
+        bool Rebex.Net.Protocols.Ssh.IOutgoingChannel.Closing => this.cpihj.pqugc == Rebex.Net.Servers.Ftp.FtpState.Closing;
+        int Rebex.Net.Protocols.Ssh.IOutgoingChannel.Id => this.jiscm;
+        int Rebex.Net.Protocols.Ssh.IOutgoingChannel.Send(byte[] buffer, int offset, int count)
+        {
+            throw new NotSupportedException();
+        }
+        int Rebex.Net.Protocols.Ssh.IOutgoingChannel.Send(int dataType, byte[] buffer, int offset, int count)
+        {
+            throw new NotSupportedException();
+        }
+        void Rebex.Net.Protocols.Ssh.IOutgoingChannel.AdjustWindow()
+        {
+            throw new NotSupportedException();
+        }
+        void Rebex.Net.Protocols.Ssh.IOutgoingChannel.Close(int? exitCode)
+        {
+            throw new NotSupportedException();
+        }
+        void Rebex.Net.Protocols.Ssh.IOutgoingChannel.EndOfFile()
+        {
+            throw new NotSupportedException();
+        }
+        internal void jrklz(string message)
+        {
+            ubglb.wgiup(this.neskm, message);
+        }
+        internal void mdjhe(string format, object arg)
+        {
+            ubglb.qtdqf(this.neskm, format, arg);
+        }
+        internal void lipzf(string message)
+        {
+            ubglb.oepjz(this.neskm, message);
+        }
+        internal void rmhro(string format, object arg)
+        {
+            ubglb.kjgcm(this.neskm, format, arg);
+        }
+        internal void hyxkm(string format, object arg0, object arg1)
+        {
+            ubglb.tcpha(this.neskm, format, arg0, arg1);
+        }
+        internal void roggq(string message)
+        {
+            ubglb.hvkqc(this.neskm, message);
+        }
+        internal void ybkcp(string format, object arg)
+        {
+            ubglb.qkyii(this.neskm, format, arg);
+        }
+        internal void lsble(string format, object arg0, object arg1)
+        {
+            ubglb.lvyhh(this.neskm, format, arg0, arg1);
+        }
+        internal void kampy(string format, System.Exception exception, bool details = true)
+        {
+            this.ynjox(Rebex.LogLevel.Info, format, exception, details);
+        }
+        internal void hpdvt(string message)
+        {
+            ubglb.ssamu(this.neskm, message);
+        }
+        internal void wyhxe(string format, object arg)
+        {
+            ubglb.qdkur(this.neskm, format, arg);
+        }
+        internal void ynjox(Rebex.LogLevel level, string format, System.Exception exception, bool details = true)
+        {
+            ubglb.crefr(this.neskm, level, format, exception, details);
+        }
+        /// <summary>
+        /// These are the fixed replies for data-connection failures. The abort reply sends 426
+        /// first, then 226, in that order.
+        /// </summary>
+        static gsoqf()
+        {
+            cvrzp cvrzp = new cvrzp();
+            cvrzp.qxbak("425 Cannot open data connection.");
+            gsoqf.inwce = cvrzp;
+            cvrzp cvrzp2 = new cvrzp();
+            cvrzp2.qxbak("425 Attempt to open data connection timed out.");
+            gsoqf.cjaud = cvrzp2;
+            cvrzp cvrzp3 = new cvrzp();
+            cvrzp3.qxbak("425 Attempt to secure data connection timed out.");
+            gsoqf.vmcpb = cvrzp3;
+            cvrzp cvrzp4 = new cvrzp();
+            cvrzp4.qxbak("425 Cannot secure data connection.");
+            gsoqf.wwvcr = cvrzp4;
+            cvrzp cvrzp5 = new cvrzp();
+            cvrzp5.qxbak("425 Cannot secure data connection - TLS session resumption required.");
+            gsoqf.xntaz = cvrzp5;
+            cvrzp cvrzp6 = new cvrzp();
+            cvrzp6.qxbak("425 Cannot secure data connection - TLS session resumption failed.");
+            gsoqf.yqpii = cvrzp6;
+            cvrzp cvrzp7 = new cvrzp();
+            cvrzp7.qxbak("426 Transfer aborted.");
+            cvrzp7.qxbak("226 'ABOR' OK.");
+            gsoqf.hmeza = cvrzp7;
+            // tuvoz is a handler that ignores errors. hjqla runs an action and discards any
+            // exception it throws.
+            gsoqf.tuvoz = new Action<System.Exception>(gsoqf.rxwvp.dvyno.rzfor);
+        }
+        /// <summary>
+        /// Cancellation and timeout are logged as plain messages at lower levels. Any other
+        /// exception is logged with its details.
+        /// </summary>
+        private void skvup(System.Exception exception)
+        {
+            if (ubglb.apjwu(exception))
+            {
+                this.lipzf("Data transfer was canceled.");
+                return;
+            }
+            if (ubglb.amtyr(exception))
+            {
+                this.roggq("Data transfer timed out.");
+                return;
+            }
+            this.kampy("Data transfer failed: {0}", exception, true);
+        }
+        private void prvyq(System.Exception exception)
+        {
+            this.kampy("An error occurred while closing control connection: {0}", exception, true);
+        }
+        private void okxnq(System.Exception exception)
+        {
+            this.kampy("An error occurred while closing data connection: {0}", exception, true);
+        }
+        /// <summary>
+        /// Logs the same text as okxnq.
+        /// </summary>
+        private void hwahw(System.Exception exception)
+        {
+            this.kampy("An error occurred while closing data connection: {0}", exception, true);
+        }
+        private void mjkza(string format, System.Exception exception)
+        {
+            this.kampy(format, exception, true);
+        }
+        private void rfhsw(Task task)
+        {
+            if (task.IsFaulted)
+            {
+                this.ybkcp("An error occurred while starting session: {0}", task.Exception);
+            }
+        }
+        private void nxdde(Task task)
+        {
+            if (task.IsFaulted)
+            {
+                this.ybkcp("An error occurred while closing session: {0}", task.Exception);
+            }
+        }
+        /// <summary>
+        /// A timeout while waiting for the main task is logged as an ordinary message, not as an
+        /// error.
+        /// </summary>
+        private void zhbwv(System.Exception exception)
+        {
+            if (exception is TimeoutException)
+            {
+                this.lipzf("Waiting for main session task timed out.");
+            }
+            else
+            {
+                this.kampy("An error occurred while waiting for main session task completion: {0}", exception, true);
+            }
+        }
+        private sealed class iagej
+        {
+            public edmfs tvswj;
+            public bool hooju;
+            public gsoqf ioxpq;
+            internal void bfhbp()
+            {
+                this.tvswj.olqvx(this.hooju);
+            }
+            internal void kncmm(System.Exception exception)
+            {
+                this.ioxpq.kampy("An error occurred while closing directory: {0}", exception, true);
+            }
+        }
+        private sealed class zkdaw
+        {
+            public zgwxm addgu;
+            public bool eewqy;
+            public gsoqf gjkzt;
+            internal void kkdga()
+            {
+                this.addgu.olqvx(this.eewqy);
+            }
+            internal void pdkwr(System.Exception exception)
+            {
+                this.gjkzt.kampy("An error occurred while closing file: {0}", exception, true);
+            }
+        }
+        [Serializable]
+        private sealed class rxwvp
+        {
+            public static readonly gsoqf.rxwvp dvyno = new gsoqf.rxwvp();
+            internal void rzfor(System.Exception exception)
+            {
+            }
+        }
+        private sealed class fjidg
+        {
+            public System.Net.Sockets.Socket ndpro;
+            internal void fhvvp()
+            {
+                this.ndpro.Close();
+            }
+        }
+        private sealed class nxqka
+        {
+            public System.Net.Sockets.Socket hjpmn;
+            public IPEndPoint cnymo;
+            internal void ixdtf(AsyncCallback callback)
+            {
+                this.hjpmn.BeginConnect(this.cnymo, callback, null);
+            }
+            internal qnfwx vnovu(IAsyncResult asyncResult)
+            {
+                this.hjpmn.EndConnect(asyncResult);
+                return qnfwx.wignj;
+            }
+            internal void sytro()
+            {
+                this.hjpmn.Close();
+            }
+        }
+        private sealed class cnyco
+        {
+            public System.Net.Sockets.Socket ijipj;
+            internal void plbzj()
+            {
+                this.ijipj.Close();
+            }
+        }
+        /// <summary>
+        /// This state machine cancels and waits for a pending transfer held in mmuyo. When cvkuj is
+        /// false it first clears the field so no one else picks up the task. Waiting is capped by
+        /// klmnw.aekkl, and failures are logged through skvup and not rethrown.
+        /// </summary>
+        [StructLayout(LayoutKind.Auto)]
+        private struct gx : njeeu
+        {
+            public int hkeia;
+            public kvihs zenoi;
+            public gsoqf qfdhc;
+            public bool cvkuj;
+            private egtua mgqfn;
+            void njeeu.xzibe()
+            {
+                int state = this.hkeia;
+                gsoqf session = this.qfdhc;
+                try
+                {
+                    egtua awaiter;
+                    if (state != 0)
+                    {
+                        Task<ebaga> task = session.mmuyo;
+                        if (task != null)
+                        {
+                            if (!this.cvkuj)
+                            {
+                                session.mmuyo = null;
+                            }
+                            // Cancelling phhwx stops only the current transfer; the session
+                            // remains open.
+                            session.phhwx.Cancel();
+                            awaiter = xheww.dgvyf(ubglb.ygjuc(ukqfe.xvdsu<ebaga>(task, session.klmnw.aekkl), new Action<Exception>(session.skvup)), false).digmv();
+                            if (!awaiter.zleao)
+                            {
+                                this.hkeia = 0;
+                                this.mgqfn = awaiter;
+                                this.zenoi.bjqro<egtua, gsoqf.gx>(ref awaiter, ref this);
+                                return;
+                            }
+                            awaiter.mflqe();
+                        }
+                    }
+                    else
+                    {
+                        awaiter = this.mgqfn;
+                        this.mgqfn = default(egtua);
+                        this.hkeia = -1;
+                        awaiter.mflqe();
+                    }
+                }
+                catch (System.Exception exception)
+                {
+                    this.hkeia = -2;
+                    this.zenoi.ecaro(exception);
+                    return;
+                }
+                this.hkeia = -2;
+                this.zenoi.cikrj();
+            }
+            [DebuggerHidden]
+            void njeeu.udsqy(njeeu stateMachine)
+            {
+                this.zenoi.lfbka(stateMachine);
+            }
+        }
+        /// <summary>
+        /// This state machine waits for an incoming data connection on the snliw listener, bounded
+        /// by the token fcelj. Whatever the outcome, igokn(false) runs once the attempt finishes.
+        /// </summary>
+        [StructLayout(LayoutKind.Auto)]
+        private struct gy : njeeu
+        {
+            public int mufqo;
+            public zdtqd<System.Net.Sockets.Socket> xstbg;
+            public gsoqf xkqpf;
+            public CancellationToken fcelj;
+            private Task<System.Net.Sockets.Socket> cemcw;
+            private System.Net.Sockets.Socket nvhvm;
+            private blnua<System.Net.Sockets.Socket> whcyq;
+            void njeeu.xzibe()
+            {
+                int state = this.mufqo;
+                gsoqf session = this.xkqpf;
+                System.Net.Sockets.Socket result;
+                try
+                {
+                    try
+                    {
+                        if (state != 0)
+                        {
+                            this.cemcw = udsnu.dgntk(session.snliw);
+                            this.nvhvm = null;
+                        }
+                        try
+                        {
+                            blnua<System.Net.Sockets.Socket> awaiter;
+                            if (state != 0)
+                            {
+                                awaiter = xheww.jfhgr<System.Net.Sockets.Socket>(ukqfe.mojpf<System.Net.Sockets.Socket>(this.cemcw, this.fcelj), false).dgasj();
+                                if (!awaiter.izdip)
+                                {
+                                    state = 0;
+                                    this.mufqo = 0;
+                                    this.whcyq = awaiter;
+                                    this.xstbg.qbskn<blnua<System.Net.Sockets.Socket>, gsoqf.gy>(ref awaiter, ref this);
+                                    return;
+                                }
+                            }
+                            else
+                            {
+                                awaiter = this.whcyq;
+                                this.whcyq = default(blnua<System.Net.Sockets.Socket>);
+                                state = -1;
+                                this.mufqo = -1;
+                            }
+                            this.nvhvm = awaiter.nocsi();
+                        }
+                        finally
+                        {
+                            // If no socket was obtained, a continuation attached to the accept
+                            // task handles a socket that arrives late, via jdccp, so it does not
+                            // leak.
+                            if (state < 0)
+                            {
+                                session.igokn(false);
+                                if (this.nvhvm == null)
+                                {
+                                    xheww.gzfui(xheww.pacie<System.Net.Sockets.Socket, object>(this.cemcw, new Func<Task<System.Net.Sockets.Socket>, object>(gsoqf.jdccp)));
+                                }
+                            }
+                        }
+                        // Nagle's algorithm is turned off on the data socket.
+                        this.nvhvm.NoDelay = true;
+                        result = this.nvhvm;
+                    }
+                    catch (System.Exception ex)
+                    {
+                        if (ex is TaskCanceledException)
+                        {
+                            session.lipzf("Attempt to establish data connection was canceled.");
+                        }
+                        else
+                        {
+                            session.kampy("Cannot accept data connection due to: {0}", ex, true);
+                        }
+                        result = null;
+                    }
+                }
+                catch (System.Exception exception)
+                {
+                    this.mufqo = -2;
+                    this.xstbg.gtxnv(exception);
+                    return;
+                }
+                this.mufqo = -2;
+                this.xstbg.pysru(result);
+            }
+            [DebuggerHidden]
+            void njeeu.udsqy(njeeu stateMachine)
+            {
+                this.xstbg.ocyib(stateMachine);
+            }
+        }
+        /// <summary>
+        /// This state machine discards the data connection in bzrza. If establishing it is still
+        /// under way, it cancels phhwx; if a connection was already made, it closes it. Errors are
+        /// swallowed, and igokn(fqbai) always runs at the end.
+        /// </summary>
+        [StructLayout(LayoutKind.Auto)]
+        private struct gz : njeeu
+        {
+            public int vzajl;
+            public kvihs axzmj;
+            public gsoqf frdiu;
+            public bool fqbai;
+            private blnua<gsoqf.tdxjs> xwqgs;
+            private egtua qlcnx;
+            void njeeu.xzibe()
+            {
+                int state = this.vzajl;
+                gsoqf session = this.frdiu;
+                try
+                {
+                    try
+                    {
+                        Task<gsoqf.tdxjs> task = null;
+                        bool pending = true;
+                        if (state != 0 && state != 1)
+                        {
+                            task = session.bzrza;
+                            if (task == null)
+                            {
+                                pending = false;
+                            }
+                            else
+                            {
+                                // The field is cleared only when fqbai is false.
+                                if (!this.fqbai)
+                                {
+                                    session.bzrza = null;
+                                }
+                                try
+                                {
+                                    if (task.IsCompleted)
+                                    {
+                                        session.lipzf("Discarding data connection.");
+                                    }
+                                    else
+                                    {
+                                        session.lipzf("Cancelling attempt to establish data connection.");
+                                        session.phhwx.Cancel();
+                                    }
+                                }
+                                catch (System.Exception)
+                                {
+                                }
+                            }
+                        }
+                        if (pending)
+                        {
+                            try
+                            {
+                                egtua closeAwaiter;
+                                if (state != 1)
+                                {
+                                    blnua<gsoqf.tdxjs> awaiter;
+                                    if (state == 0)
+                                    {
+                                        awaiter = this.xwqgs;
+                                        this.xwqgs = default(blnua<gsoqf.tdxjs>);
+                                        state = -1;
+                                        this.vzajl = -1;
+                                    }
+                                    else
+                                    {
+                                        awaiter = xheww.jfhgr<gsoqf.tdxjs>(task, false).dgasj();
+                                        if (!awaiter.izdip)
+                                        {
+                                            state = 0;
+                                            this.vzajl = 0;
+                                            this.xwqgs = awaiter;
+                                            this.axzmj.bjqro<blnua<gsoqf.tdxjs>, gsoqf.gz>(ref awaiter, ref this);
+                                            return;
+                                        }
+                                    }
+                                    gsoqf.tdxjs result = awaiter.nocsi();
+                                    // The result may carry an error reply in place of a channel;
+                                    // only a real channel is closed.
+                                    if (result.ttjkd != null)
+                                    {
+                                        closeAwaiter = xheww.dgvyf(ubglb.ygjuc(result.ttjkd.ssmiv(), new Action<Exception>(session.hwahw)), false).digmv();
+                                        if (!closeAwaiter.zleao)
+                                        {
+                                            state = 1;
+                                            this.vzajl = 1;
+                                            this.qlcnx = closeAwaiter;
+                                            this.axzmj.bjqro<egtua, gsoqf.gz>(ref closeAwaiter, ref this);
+                                            return;
+                                        }
+                                        closeAwaiter.mflqe();
+                                    }
+                                }
+                                else
+                                {
+                                    closeAwaiter = this.qlcnx;
+                                    this.qlcnx = default(egtua);
+                                    state = -1;
+                                    this.vzajl = -1;
+                                    closeAwaiter.mflqe();
+                                }
+                            }
+                            catch (System.Exception)
+                            {
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        if (state < 0)
+                        {
+                            session.igokn(this.fqbai);
+                        }
+                    }
+                }
+                catch (System.Exception exception)
+                {
+                    this.vzajl = -2;
+                    this.axzmj.ecaro(exception);
+                    return;
+                }
+                this.vzajl = -2;
+                this.axzmj.cikrj();
+            }
+            [DebuggerHidden]
+            void njeeu.udsqy(njeeu stateMachine)
+            {
+                this.axzmj.lfbka(stateMachine);
+            }
+        }
+        /// <summary>
+        /// This is the close sequence. It runs only if the state change to Closing succeeds, which
+        /// makes it take effect once. The steps are: cancel everything, wait for the main task up
+        /// to wbosq, dispose the timeout tracker, run myfrl(true), run brlfk, discard any data
+        /// connection, then abort any transfer.
+        /// </summary>
+        [StructLayout(LayoutKind.Auto)]
+        private struct ha : njeeu
+        {
+            public int tebzz;
+            public kvihs qclev;
+            public gsoqf bwoyj;
+            private egtua fkqgk;
+            void njeeu.xzibe()
+            {
+                int state = this.tebzz;
+                gsoqf session = this.bwoyj;
+                try
+                {
+                    if ((state >= 0 && state <= 4) || session.aylbt(Rebex.Net.Servers.Ftp.FtpState.Closing))
+                    {
+                        int resumePoint = (state >= 0 && state <= 4) ? state : -1;
+                        try
+                        {
+                            egtua awaiter;
+                            if (resumePoint <= 0)
+                            {
+                                if (resumePoint < 0)
+                                {
+                                    session.lipzf("Closing session.");
+                                    // Cancelling the root source first unblocks the main task, so
+                                    // the wait that follows can finish before its timeout.
+                                    session.ecovo.Cancel();
+                                    if (session.putar != null)
+                                    {
+                                        awaiter = xheww.dgvyf(ubglb.ygjuc(ukqfe.pnztg(session.putar, session.klmnw.wbosq), new Action<Exception>(session.zhbwv)), false).digmv();
+                                        if (!awaiter.zleao)
+                                        {
+                                            state = 0;
+                                            this.tebzz = 0;
+                                            this.fkqgk = awaiter;
+                                            this.qclev.bjqro<egtua, gsoqf.ha>(ref awaiter, ref this);
+                                            return;
+                                        }
+                                        awaiter.mflqe();
+                                    }
+                                }
+                                else
+                                {
+                                    awaiter = this.fkqgk;
+                                    this.fkqgk = default(egtua);
+                                    state = -1;
+                                    this.tebzz = -1;
+                                    awaiter.mflqe();
+                                }
+                            }
+                            if (resumePoint <= 1)
+                            {
+                                if (resumePoint <= 0)
+                                {
+                                    // The timeout tracker is disposed before the connections
+                                    // close, so a timeout cannot fire against a session that is
+                                    // half torn down.
+                                    session.gbbae.Dispose();
+                                    awaiter = xheww.dgvyf(session.myfrl(true), false).digmv();
+                                    if (!awaiter.zleao)
+                                    {
+                                        state = 1;
+                                        this.tebzz = 1;
+                                        this.fkqgk = awaiter;
+                                        this.qclev.bjqro<egtua, gsoqf.ha>(ref awaiter, ref this);
+                                        return;
+                                    }
+                                }
+                                else
+                                {
+                                    awaiter = this.fkqgk;
+                                    this.fkqgk = default(egtua);
+                                    state = -1;
+                                    this.tebzz = -1;
+                                }
+                                awaiter.mflqe();
+                            }
+                            if (resumePoint <= 2)
+                            {
+                                if (resumePoint <= 1)
+                                {
+                                    awaiter = xheww.dgvyf(session.brlfk(), false).digmv();
+                                    if (!awaiter.zleao)
+                                    {
+                                        state = 2;
+                                        this.tebzz = 2;
+                                        this.fkqgk = awaiter;
+                                        this.qclev.bjqro<egtua, gsoqf.ha>(ref awaiter, ref this);
+                                        return;
+                                    }
+                                }
+                                else
+                                {
+                                    awaiter = this.fkqgk;
+                                    this.fkqgk = default(egtua);
+                                    state = -1;
+                                    this.tebzz = -1;
+                                }
+                                awaiter.mflqe();
+                            }
+                            if (resumePoint <= 3)
+                            {
+                                if (resumePoint <= 2)
+                                {
+                                    if (session.bzrza != null)
+                                    {
+                                        awaiter = xheww.dgvyf(session.yngoa(true), false).digmv();
+                                        if (!awaiter.zleao)
+                                        {
+                                            state = 3;
+                                            this.tebzz = 3;
+                                            this.fkqgk = awaiter;
+                                            this.qclev.bjqro<egtua, gsoqf.ha>(ref awaiter, ref this);
+                                            return;
+                                        }
+                                        awaiter.mflqe();
+                                    }
+                                }
+                                else
+                                {
+                                    awaiter = this.fkqgk;
+                                    this.fkqgk = default(egtua);
+                                    state = -1;
+                                    this.tebzz = -1;
+                                    awaiter.mflqe();
+                                }
+                            }
+                            if (resumePoint <= 3)
+                            {
+                                if (session.mmuyo != null)
+                                {
+                                    awaiter = xheww.dgvyf(session.uysfj(true), false).digmv();
+                                    if (!awaiter.zleao)
+                                    {
+                                        state = 4;
+                                        this.tebzz = 4;
+                                        this.fkqgk = awaiter;
+                                        this.qclev.bjqro<egtua, gsoqf.ha>(ref awaiter, ref this);
+                                        return;
+                                    }
+                                    awaiter.mflqe();
+                                }
+                            }
+                            else
+                            {
+                                awaiter = this.fkqgk;
+                                this.fkqgk = default(egtua);
+                                state = -1;
+                                this.tebzz = -1;
+                                awaiter.mflqe();
+                            }
+                            // The token sources are disposed only after every step that might
+                            // cancel them has finished, child sources included.
+                            session.ecovo.Dispose();
+                            session.ojagk.Dispose();
+                            session.phhwx.Dispose();
+                        }
+                        finally
+                        {
+                            // Even if an earlier step threw, the session is marked Closed and the
+                            // txsfz exception is reported to listeners.
+                            if (state < 0)
+                            {
+                                session.aylbt(Rebex.Net.Servers.Ftp.FtpState.Closed);
+                                session.lipzf("Session closed.");
+                                session.tbwxc(session.txsfz);
+                            }
+                        }
+                    }
+                }
+                catch (System.Exception exception)
+                {
+                    this.tebzz = -2;
+                    this.qclev.ecaro(exception);
+                    return;
+                }
+                this.tebzz = -2;
+                this.qclev.cikrj();
+            }
+            [DebuggerHidden]
+            void njeeu.udsqy(njeeu stateMachine)
+            {
+                this.qclev.lfbka(stateMachine);
+            }
+        }
+        /// <summary>
+        /// Closes the control connection; a failure is logged through prvyq and not rethrown.
+        /// </summary>
+        [StructLayout(LayoutKind.Auto)]
+        private struct hb : njeeu
+        {
+            public int lrurw;
+            public kvihs xatvg;
+            public gsoqf pkhkd;
+            private egtua qgjym;
+            void njeeu.xzibe()
+            {
+                int num = this.lrurw;
+                gsoqf _this2 = this.pkhkd;
+                try
+                {
+                    egtua egtua;
+                    egtua awaiter;
+                    if (num != 0)
+                    {
+                        _this2.lipzf("Closing control connection.");
+                        egtua = xheww.dgvyf(ubglb.ygjuc(_this2.fbufr.ssmiv(), new Action<Exception>(_this2.prvyq)), false).digmv();
+                        if (!egtua.zleao)
+                        {
+                            awaiter = egtua;
+                            int num2 = num = 0;
+                            this.lrurw = num2;
+                            this.qgjym = awaiter;
+                            this.xatvg.bjqro<egtua, gsoqf.hb>(ref awaiter, ref this);
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        egtua = this.qgjym;
+                        this.qgjym = default(egtua);
+                        int num3;
+                        int num2 = num3 = -1;
+                        num = num3;
+                        this.lrurw = num3;
+                    }
+                    egtua.mflqe();
+                }
+                catch (System.Exception exception)
+                {
+                    this.lrurw = -2;
+                    this.xatvg.ecaro(exception);
+                    return;
+                }
+                this.lrurw = -2;
+                this.xatvg.cikrj();
+            }
+            [DebuggerHidden]
+            void njeeu.udsqy(njeeu stateMachine)
+            {
+                this.xatvg.lfbka(stateMachine);
+            }
+        }
+        [StructLayout(LayoutKind.Auto)]
+        private partial struct hc : njeeu
+        {
+            public int iebtc;
+            public kvihs skond;
+            public gsoqf ufebo;
+            public bool infov;
+            private egtua wztgt;
+        }
+    }
+}

@@ -1,0 +1,791 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using Rebex.Net;
+using Rebex.Net.Protocols.Ssh;
+using Rebex.Net.Servers;
+
+namespace obdevio
+{
+	internal partial class gsoqf : hjjmp, IDisposable, hetrp, IOutgoingChannel
+	{
+		private partial struct ht : njeeu
+		{
+			void njeeu.xzibe()
+			{
+				int state = this.qsrax;
+				gsoqf owner = this.qldhx;
+				try
+				{
+					egtua reply = default(egtua);
+					egtua awaiter;
+					bool announce = false;
+					// States 2 and 3 resume after a reply was sent. State 3 still has to announce
+					// the listening port; state 2 has nothing more to send.
+					if (state == 2 || state == 3)
+					{
+						awaiter = this.kgrot;
+						this.kgrot = default(egtua);
+						this.qsrax = -1;
+						awaiter.mflqe();
+						announce = state == 3;
+					}
+					else if (state != 4)
+					{
+						blnua<bool> check;
+						if (state != 1)
+						{
+							if (state != 0)
+							{
+								reply = xheww.dgvyf(owner.yngoa(false), false);
+								awaiter = reply.digmv();
+								if (!awaiter.zleao)
+								{
+									this.qsrax = 0;
+									this.kgrot = awaiter;
+									this.npxpr.bjqro<egtua, gsoqf.ht>(ref awaiter, ref this);
+									return;
+								}
+							}
+							else
+							{
+								awaiter = this.kgrot;
+								this.kgrot = default(egtua);
+								this.qsrax = -1;
+							}
+							awaiter.mflqe();
+							blnua<bool> pending = xheww.jfhgr<bool>(owner.hopgz(), false);
+							check = pending.dgasj();
+							if (!check.izdip)
+							{
+								this.qsrax = 1;
+								this.ypfyj = check;
+								this.npxpr.bjqro<blnua<bool>, gsoqf.ht>(ref check, ref this);
+								return;
+							}
+						}
+						else
+						{
+							check = this.ypfyj;
+							this.ypfyj = default(blnua<bool>);
+							this.qsrax = -1;
+						}
+						if (check.nocsi())
+						{
+							bool listen = false;
+							// A positive dyrdy is reset to zero and the command is refused with
+							// xobco, so the next data request is judged on its own.
+							if (owner.dyrdy > 0L)
+							{
+								owner.dyrdy = 0L;
+								reply = xheww.dgvyf(owner.bunrx(xobco, this.ymwrn), false);
+							}
+							else if (owner.usyhc && !this.djoug)
+							{
+								reply = xheww.dgvyf(owner.btvqs(ggupf), false);
+							}
+							else
+							{
+								string text = this.xpsim.Trim();
+								// When djoug is false, any argument at all is refused with pazkc;
+								// only the extended form reads the protocol argument.
+								if (!this.djoug && text.Length > 0)
+								{
+									reply = xheww.dgvyf(owner.btvqs(pazkc), false);
+								}
+								else
+								{
+									// The protocol argument picks the address family: empty takes
+									// the control connection's family, "1" needs IPv4, "2" needs
+									// IPv6, and "ALL" only records the choice and answers 200
+									// without opening a socket.
+									switch (text)
+									{
+									case "":
+										listen = true;
+										break;
+									case "1":
+										if (owner.fbufr.buwbq.AddressFamily == AddressFamily.InterNetwork)
+										{
+											listen = true;
+										}
+										else
+										{
+											reply = xheww.dgvyf(owner.btvqs("522 Network protocol not supported. Use (2)"), false);
+										}
+										break;
+									case "2":
+										if (owner.fbufr.buwbq.AddressFamily == AddressFamily.InterNetworkV6)
+										{
+											listen = true;
+										}
+										else
+										{
+											reply = xheww.dgvyf(owner.btvqs("522 Network protocol not supported. Use (1)"), false);
+										}
+										break;
+									case "ALL":
+										// Once usyhc is set, later passive requests without the
+										// extended flag and all active-mode requests are refused
+										// with ggupf, as the earlier branches show.
+										owner.usyhc = true;
+										reply = xheww.dgvyf(owner.btvqs("200 'EPSV' OK."), false);
+										break;
+									default:
+										reply = xheww.dgvyf(owner.btvqs("522 Network protocol not supported. Use one of (1,2)"), false);
+										break;
+									}
+								}
+							}
+							if (listen)
+							{
+								owner.snliw = new Socket(owner.fbufr.buwbq.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+								owner.rmhro("{0}::binding.", this.ymwrn);
+								// The listening socket is bound inside the configured data port
+								// range, or any port when none is set, on the address the control
+								// connection arrived on.
+								if ((owner.klmnw.FtpDataPortRange ?? PortRange.Any).hpecj(owner.snliw, owner.fbufr.buwbq.Address))
+								{
+									owner.hyxkm("{0}::listening({1}).", this.ymwrn, owner.snliw.LocalEndPoint);
+									// A backlog of one is enough, since a single data connection
+									// is expected per passive request.
+									owner.snliw.Listen(1);
+									announce = true;
+									// When ntpep is set, the reply from afsxh is sent before the
+									// passive-mode reply, and the announce flag keeps the
+									// single-reply path at line 162 from also sending a reply.
+									if (owner.fbufr.ntpep)
+									{
+										reply = xheww.dgvyf(owner.fbufr.afsxh(), false);
+										awaiter = reply.digmv();
+										if (!awaiter.zleao)
+										{
+											this.qsrax = 3;
+											this.kgrot = awaiter;
+											this.npxpr.bjqro<egtua, gsoqf.ht>(ref awaiter, ref this);
+											return;
+										}
+										awaiter.mflqe();
+									}
+								}
+								else
+								{
+									// When binding fails, igokn runs before the 550 reply is sent,
+									// and no data channel is created.
+									owner.igokn(false);
+									reply = xheww.dgvyf(owner.btvqs("550 No free port available."), false);
+								}
+							}
+							if (!announce)
+							{
+								awaiter = reply.digmv();
+								if (!awaiter.zleao)
+								{
+									this.qsrax = 2;
+									this.kgrot = awaiter;
+									this.npxpr.bjqro<egtua, gsoqf.ht>(ref awaiter, ref this);
+									return;
+								}
+								awaiter.mflqe();
+							}
+						}
+					}
+					if (announce || state == 4)
+					{
+						if (state != 4)
+						{
+							// Only the local port goes into the reply; it is taken after the bind
+							// so a port range picked by hpecj is what the client sees.
+							int port = ((IPEndPoint)owner.snliw.LocalEndPoint).Port;
+							if (this.djoug)
+							{
+								reply = xheww.dgvyf(owner.bunrx("229 Entering Extended Passive Mode (|||{0}|)", port), false);
+							}
+							else
+							{
+								// A configured public address replaces the control connection's
+								// local address in the 227 reply, so a server behind address
+								// translation can hand out a reachable address.
+								IPAddress ipaddress = owner.klmnw.FtpServerPublicIP ?? owner.fbufr.buwbq.Address;
+								// The 227 form carries the port as two bytes, high then low, so
+								// port 50000 is sent as 195,80 (195*256 + 80). The address dots
+								// become commas, which only reads right for an IPv4 address.
+								reply = xheww.dgvyf(owner.ipfwz("227 Entering Passive Mode ({0},{1},{2})", ipaddress.ToString().Replace('.', ','), port / 256, port % 256), false);
+							}
+							awaiter = reply.digmv();
+							if (!awaiter.zleao)
+							{
+								this.qsrax = 4;
+								this.kgrot = awaiter;
+								this.npxpr.bjqro<egtua, gsoqf.ht>(ref awaiter, ref this);
+								return;
+							}
+						}
+						else
+						{
+							awaiter = this.kgrot;
+							this.kgrot = default(egtua);
+							this.qsrax = -1;
+						}
+						awaiter.mflqe();
+						// The data channel is set up only after the passive reply has gone out,
+						// using the protection flag quige chosen by PROT.
+						owner.bzrza = owner.gfdhw(coqri.mnoxa, owner.quige, null);
+					}
+				}
+				catch (Exception exception)
+				{
+					// Setting state -2 marks the machine finished before the exception goes to the
+					// builder, so it cannot be resumed again.
+					this.qsrax = -2;
+					this.npxpr.ecaro(exception);
+					return;
+				}
+				this.qsrax = -2;
+				this.npxpr.cikrj();
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu p0)
+			{
+				this.npxpr.lfbka(p0);
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct hu : njeeu
+		{
+			void njeeu.xzibe()
+			{
+				int state = this.uhrba;
+				gsoqf owner = this.gnqud;
+				try
+				{
+					egtua awaiter;
+					if (state != 0)
+					{
+						egtua reply;
+						// Before the control channel is secured, grdfq is false, and the command
+						// is refused: with 502 when jbedo is set, otherwise with sxffm.
+						if (!owner.fbufr.grdfq)
+						{
+							if (owner.jbedo)
+							{
+								reply = xheww.dgvyf(owner.btvqs("502 'PBSZ' command disabled."), false);
+							}
+							else
+							{
+								reply = xheww.dgvyf(owner.btvqs(sxffm), false);
+							}
+						}
+						else if (this.hkirn == "0")
+						{
+							reply = xheww.dgvyf(owner.btvqs("200 'PBSZ' OK."), false);
+						}
+						else
+						{
+							reply = xheww.dgvyf(owner.btvqs("501 Invalid buffer size."), false);
+						}
+						awaiter = reply.digmv();
+						if (!awaiter.zleao)
+						{
+							this.uhrba = 0;
+							this.pendingReply = awaiter;
+							this.kmefe.bjqro<egtua, gsoqf.hu>(ref awaiter, ref this);
+							return;
+						}
+					}
+					else
+					{
+						awaiter = this.pendingReply;
+						this.pendingReply = default(egtua);
+						this.uhrba = -1;
+					}
+					awaiter.mflqe();
+				}
+				catch (Exception exception)
+				{
+					this.uhrba = -2;
+					this.kmefe.ecaro(exception);
+					return;
+				}
+				this.uhrba = -2;
+				this.kmefe.cikrj();
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu p0)
+			{
+				this.kmefe.lfbka(p0);
+			}
+
+			public int uhrba;
+
+			public kvihs kmefe;
+
+			public gsoqf gnqud;
+
+			public string hkirn;
+
+			private egtua pendingReply;
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct hv : njeeu
+		{
+			void njeeu.xzibe()
+			{
+				int state = this.syucl;
+				gsoqf owner = this.ihrgp;
+				try
+				{
+					egtua reply = default(egtua);
+					egtua awaiter;
+					bool connect = false;
+					if (state == 2 || state == 3)
+					{
+						awaiter = this.pendingReply;
+						this.pendingReply = default(egtua);
+						this.syucl = -1;
+						awaiter.mflqe();
+						connect = state == 3;
+					}
+					else if (state != 4)
+					{
+						blnua<bool> check;
+						if (state != 1)
+						{
+							if (state != 0)
+							{
+								reply = xheww.dgvyf(owner.yngoa(false), false);
+								awaiter = reply.digmv();
+								if (!awaiter.zleao)
+								{
+									this.syucl = 0;
+									this.pendingReply = awaiter;
+									this.cxyyc.bjqro<egtua, gsoqf.hv>(ref awaiter, ref this);
+									return;
+								}
+							}
+							else
+							{
+								awaiter = this.pendingReply;
+								this.pendingReply = default(egtua);
+								this.syucl = -1;
+							}
+							awaiter.mflqe();
+							blnua<bool> pending = xheww.jfhgr<bool>(owner.hopgz(), false);
+							check = pending.dgasj();
+							if (!check.izdip)
+							{
+								this.syucl = 1;
+								this.pendingCheck = check;
+								this.cxyyc.bjqro<blnua<bool>, gsoqf.hv>(ref check, ref this);
+								return;
+							}
+						}
+						else
+						{
+							check = this.pendingCheck;
+							this.pendingCheck = default(blnua<bool>);
+							this.syucl = -1;
+						}
+						if (check.nocsi())
+						{
+							if (owner.dyrdy > 0L)
+							{
+								owner.dyrdy = 0L;
+								reply = xheww.dgvyf(owner.bunrx(xobco, this.bvebu), false);
+							}
+							else if (owner.usyhc)
+							{
+								reply = xheww.dgvyf(owner.btvqs(ggupf), false);
+							}
+							else
+							{
+								bool parsed;
+								// tyfkl picks which parser reads the host and port argument;
+								// either one fills the target address and port that line 445 later
+								// connects to.
+								if (this.tyfkl)
+								{
+									parsed = otmgf.ihfnd(this.ydfjy, out this.targetAddress, out this.targetPort);
+								}
+								else
+								{
+									parsed = otmgf.edjpe(this.ydfjy, out this.targetAddress, out this.targetPort);
+								}
+								if (!parsed)
+								{
+									reply = xheww.dgvyf(owner.btvqs(pazkc), false);
+								}
+								else if (!owner.klmnw.gibzx && !this.targetAddress.Equals(owner.fbufr.ioavq.Address))
+								{
+									reply = xheww.dgvyf(owner.btvqs("425 Connections to other hosts not allowed."), false);
+								}
+								else
+								{
+									connect = true;
+									if (owner.fbufr.ntpep)
+									{
+										reply = xheww.dgvyf(owner.fbufr.afsxh(), false);
+										awaiter = reply.digmv();
+										if (!awaiter.zleao)
+										{
+											this.syucl = 3;
+											this.pendingReply = awaiter;
+											this.cxyyc.bjqro<egtua, gsoqf.hv>(ref awaiter, ref this);
+											return;
+										}
+										awaiter.mflqe();
+									}
+								}
+							}
+							if (!connect)
+							{
+								awaiter = reply.digmv();
+								if (!awaiter.zleao)
+								{
+									this.syucl = 2;
+									this.pendingReply = awaiter;
+									this.cxyyc.bjqro<egtua, gsoqf.hv>(ref awaiter, ref this);
+									return;
+								}
+								awaiter.mflqe();
+							}
+						}
+					}
+					if (connect || state == 4)
+					{
+						if (state != 4)
+						{
+							reply = xheww.dgvyf(owner.bunrx("200 '{0}' OK.", this.bvebu), false);
+							awaiter = reply.digmv();
+							if (!awaiter.zleao)
+							{
+								this.syucl = 4;
+								this.pendingReply = awaiter;
+								this.cxyyc.bjqro<egtua, gsoqf.hv>(ref awaiter, ref this);
+								return;
+							}
+						}
+						else
+						{
+							awaiter = this.pendingReply;
+							this.pendingReply = default(egtua);
+							this.syucl = -1;
+						}
+						awaiter.mflqe();
+						// The active data channel targets the address and port parsed from the
+						// command, and is set up only after the 200 reply.
+						owner.bzrza = owner.gfdhw(coqri.aypps, owner.quige, new IPEndPoint(this.targetAddress, this.targetPort));
+					}
+				}
+				catch (Exception exception)
+				{
+					this.syucl = -2;
+					// The parsed address is cleared on both completion and failure, so the struct
+					// never keeps a reference to it.
+					this.targetAddress = null;
+					this.cxyyc.ecaro(exception);
+					return;
+				}
+				this.syucl = -2;
+				this.targetAddress = null;
+				this.cxyyc.cikrj();
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu p0)
+			{
+				this.cxyyc.lfbka(p0);
+			}
+
+			public int syucl;
+
+			public kvihs cxyyc;
+
+			public gsoqf ihrgp;
+
+			public string bvebu;
+
+			public bool tyfkl;
+
+			public string ydfjy;
+
+			private IPAddress targetAddress;
+
+			private int targetPort;
+
+			private egtua pendingReply;
+
+			private blnua<bool> pendingCheck;
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct hw : njeeu
+		{
+			void njeeu.xzibe()
+			{
+				int state = this.pkoiq;
+				gsoqf owner = this.swuqw;
+				try
+				{
+					egtua awaiter;
+					if (state != 0)
+					{
+						egtua reply;
+						if (!owner.fbufr.grdfq)
+						{
+							if (owner.jbedo)
+							{
+								reply = xheww.dgvyf(owner.btvqs("502 'PROT' command disabled."), false);
+							}
+							else
+							{
+								reply = xheww.dgvyf(owner.btvqs(sxffm), false);
+							}
+						}
+						else
+						{
+							// The level letter is matched without regard to case. "C" clears quige
+							// and "P" sets it, unless the configured TLS mode forbids that choice.
+							switch (this.jlcwz.ToUpperInvariant())
+							{
+							case "C":
+								// Clear data transfers are refused only when the TLS mode still
+								// has its default value; Disallow refuses only "P".
+								if (owner.klmnw.FtpDataTransferTlsMode == default(FtpTlsMode))
+								{
+									reply = xheww.dgvyf(owner.oooes("534 '{0} {1}' not allowed.", this.gdsbx, this.jlcwz), false);
+								}
+								else
+								{
+									owner.quige = false;
+									reply = xheww.dgvyf(owner.btvqs("200 'PROT' OK."), false);
+								}
+								break;
+							case "P":
+								if (owner.klmnw.FtpDataTransferTlsMode == FtpTlsMode.Disallow)
+								{
+									reply = xheww.dgvyf(owner.oooes("534 '{0} {1}' not allowed.", this.gdsbx, this.jlcwz), false);
+								}
+								else
+								{
+									owner.quige = true;
+									reply = xheww.dgvyf(owner.btvqs("200 'PROT' OK."), false);
+								}
+								break;
+							default:
+								reply = xheww.dgvyf(owner.bunrx("504 Protection level '{0}' not supported.", this.jlcwz), false);
+								break;
+							}
+						}
+						awaiter = reply.digmv();
+						if (!awaiter.zleao)
+						{
+							this.pkoiq = 0;
+							this.pendingReply = awaiter;
+							this.zzizw.bjqro<egtua, gsoqf.hw>(ref awaiter, ref this);
+							return;
+						}
+					}
+					else
+					{
+						awaiter = this.pendingReply;
+						this.pendingReply = default(egtua);
+						this.pkoiq = -1;
+					}
+					awaiter.mflqe();
+				}
+				catch (Exception exception)
+				{
+					this.pkoiq = -2;
+					this.zzizw.ecaro(exception);
+					return;
+				}
+				this.pkoiq = -2;
+				this.zzizw.cikrj();
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu p0)
+			{
+				this.zzizw.lfbka(p0);
+			}
+
+			public int pkoiq;
+
+			public kvihs zzizw;
+
+			public gsoqf swuqw;
+
+			public string jlcwz;
+
+			public string gdsbx;
+
+			private egtua pendingReply;
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct hx : njeeu
+		{
+			void njeeu.xzibe()
+			{
+				int state = this.rupkg;
+				gsoqf owner = this.psmyp;
+				try
+				{
+					egtua awaiter;
+					if (state != 0)
+					{
+						// The current directory is formatted by ubglb.qyyvz before it is placed
+						// between the double quotes of the 257 reply.
+						awaiter = xheww.dgvyf(owner.bunrx("257 \"{0}\" is current directory.", ubglb.qyyvz(owner.qnqjn)), false);
+						awaiter = awaiter.digmv();
+						if (!awaiter.zleao)
+						{
+							this.rupkg = 0;
+							this.pendingReply = awaiter;
+							this.olcua.bjqro<egtua, gsoqf.hx>(ref awaiter, ref this);
+							return;
+						}
+					}
+					else
+					{
+						awaiter = this.pendingReply;
+						this.pendingReply = default(egtua);
+						this.rupkg = -1;
+					}
+					awaiter.mflqe();
+				}
+				catch (Exception exception)
+				{
+					this.rupkg = -2;
+					this.olcua.ecaro(exception);
+					return;
+				}
+				this.rupkg = -2;
+				this.olcua.cikrj();
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu p0)
+			{
+				this.olcua.lfbka(p0);
+			}
+
+			public int rupkg;
+
+			public kvihs olcua;
+
+			public gsoqf psmyp;
+
+			private egtua pendingReply;
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct hy : njeeu
+		{
+			void njeeu.xzibe()
+			{
+				int state = this.ncpqb;
+				gsoqf owner = this.dsmwg;
+				try
+				{
+					bool close = true;
+					// The gxipz check runs only when mmuyo is set. Without it the session closes
+					// at once with 221. When the check returns false, no 221 is sent.
+					if (state != 1 && (state == 0 || owner.mmuyo != null))
+					{
+						blnua<bool> check;
+						if (state != 0)
+						{
+							blnua<bool> pending = xheww.jfhgr<bool>(owner.gxipz(false), false);
+							check = pending.dgasj();
+							if (!check.izdip)
+							{
+								this.ncpqb = 0;
+								this.pendingCheck = check;
+								this.cvbiv.bjqro<blnua<bool>, gsoqf.hy>(ref check, ref this);
+								return;
+							}
+						}
+						else
+						{
+							check = this.pendingCheck;
+							this.pendingCheck = default(blnua<bool>);
+							this.ncpqb = -1;
+						}
+						close = check.nocsi();
+					}
+					if (close)
+					{
+						egtua awaiter;
+						// State 1 means the 221 reply is already pending, so resuming skips the
+						// check and only waits for the send to finish.
+						if (state != 1)
+						{
+							egtua reply = xheww.dgvyf(owner.btvqs("221 Closing session."), false);
+							awaiter = reply.digmv();
+							if (!awaiter.zleao)
+							{
+								this.ncpqb = 1;
+								this.pendingReply = awaiter;
+								this.cvbiv.bjqro<egtua, gsoqf.hy>(ref awaiter, ref this);
+								return;
+							}
+						}
+						else
+						{
+							awaiter = this.pendingReply;
+							this.pendingReply = default(egtua);
+							this.ncpqb = -1;
+						}
+						awaiter.mflqe();
+					}
+				}
+				catch (Exception exception)
+				{
+					this.ncpqb = -2;
+					this.cvbiv.ecaro(exception);
+					return;
+				}
+				this.ncpqb = -2;
+				this.cvbiv.cikrj();
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu p0)
+			{
+				this.cvbiv.lfbka(p0);
+			}
+
+			public int ncpqb;
+
+			public kvihs cvbiv;
+
+			public gsoqf dsmwg;
+
+			private blnua<bool> pendingCheck;
+
+			private egtua pendingReply;
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private partial struct hz : njeeu
+		{
+			public int suueq;
+
+			public kvihs vxgdb;
+
+			public string hwujy;
+
+			public gsoqf huzdj;
+
+			private egtua seovp;
+		}
+	}
+}

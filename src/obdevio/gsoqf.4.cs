@@ -1,0 +1,1073 @@
+using Rebex;
+using Rebex.Net;
+using Rebex.Net.Protocols.Ssh;
+using Rebex.Net.Servers;
+using Rebex.Net.Servers.Ftp;
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace obdevio
+{
+	internal partial class gsoqf : hjjmp, IDisposable, hetrp, IOutgoingChannel
+	{
+		/// <summary>
+		/// Each nested struct is a resumable state machine. -1 means running or not yet started, -2
+		/// means finished, and any value from 0 up marks the await point to resume at. Set the
+		/// state field before handing the awaiter over, or a resume would land in the wrong branch.
+		/// </summary>
+		[StructLayout(LayoutKind.Auto)]
+		private struct ik : njeeu
+		{
+			public int pjpts;
+
+			public kvihs hhjqx;
+
+			public gsoqf murmt;
+
+			private egtua qohjw;
+
+			void njeeu.xzibe()
+			{
+				int state = pjpts;
+				gsoqf session = murmt;
+				try
+				{
+					egtua awaitable;
+					egtua awaiter;
+					if (state != 0)
+					{
+						// Replies to the system-type command with the runtime platform enum name,
+						// formatted into a 215 reply.
+						awaitable = xheww.dgvyf(session.bunrx("215 {0}", Environment.OSVersion.Platform), false);
+						awaiter = awaitable.digmv();
+						if (!awaiter.zleao)
+						{
+							state = (pjpts = 0);
+							qohjw = awaiter;
+							hhjqx.bjqro(ref awaiter, ref this);
+							return;
+						}
+					}
+					else
+					{
+						awaiter = qohjw;
+						qohjw = default(egtua);
+						state = (pjpts = -1);
+					}
+					awaiter.mflqe();
+				}
+				catch (Exception exception)
+				{
+					pjpts = -2;
+					hhjqx.ecaro(exception);
+					return;
+				}
+				pjpts = -2;
+				hhjqx.cikrj();
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu njjcxy)
+			{
+				hhjqx.lfbka(njjcxy);
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct il : njeeu
+		{
+			public int vgcsg;
+
+			public kvihs idbpa;
+
+			public string quify;
+
+			public gsoqf lsqvm;
+
+			private egtua azmvg;
+
+			void njeeu.xzibe()
+			{
+				int state = vgcsg;
+				gsoqf session = lsqvm;
+				try
+				{
+					egtua awaitable;
+					egtua awaiter;
+					if (state == 0 || state == 1)
+					{
+						awaiter = azmvg;
+						azmvg = default(egtua);
+						state = (vgcsg = -1);
+					}
+					else
+					{
+						// Any type other than "A", "A N" or "I" (case-insensitive) leaves this 500
+						// reply and the current transfer type unchanged.
+						string reply = "500 Unknown 'REPRESENTATION TYPE' requested. Only 'A' and 'I' are supported.";
+						int awaitState = 0;
+						switch (quify.ToUpperInvariant())
+						{
+						case "A":
+						case "A N":
+							session.pgvdr = uenck.lbiuz;
+							reply = "200 'TYPE' OK.";
+							awaitState = 1;
+							break;
+						case "I":
+							session.pgvdr = uenck.lzgnf;
+							reply = "200 'TYPE' OK.";
+							awaitState = 1;
+							break;
+						}
+						awaitable = xheww.dgvyf(session.btvqs(reply), false);
+						awaiter = awaitable.digmv();
+						if (!awaiter.zleao)
+						{
+							state = (vgcsg = awaitState);
+							azmvg = awaiter;
+							idbpa.bjqro(ref awaiter, ref this);
+							return;
+						}
+					}
+					awaiter.mflqe();
+				}
+				catch (Exception exception)
+				{
+					vgcsg = -2;
+					idbpa.ecaro(exception);
+					return;
+				}
+				vgcsg = -2;
+				idbpa.cikrj();
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu njjcxy)
+			{
+				idbpa.lfbka(njjcxy);
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct im : njeeu
+		{
+			public int zmgms;
+
+			public kvihs xrvxu;
+
+			public gsoqf ukzwv;
+
+			public string mkzyt;
+
+			private egtua kkoct;
+
+			void njeeu.xzibe()
+			{
+				int state = zmgms;
+				gsoqf session = ukzwv;
+				try
+				{
+					egtua awaitable;
+					egtua awaiter;
+					if (state != 0)
+					{
+						// The unknown command text is echoed back inside the 500 reply.
+						awaitable = xheww.dgvyf(session.bunrx("500 '{0}' command not understood.", mkzyt), false);
+						awaiter = awaitable.digmv();
+						if (!awaiter.zleao)
+						{
+							state = (zmgms = 0);
+							kkoct = awaiter;
+							xrvxu.bjqro(ref awaiter, ref this);
+							return;
+						}
+					}
+					else
+					{
+						awaiter = kkoct;
+						kkoct = default(egtua);
+						state = (zmgms = -1);
+					}
+					awaiter.mflqe();
+				}
+				catch (Exception exception)
+				{
+					zmgms = -2;
+					xrvxu.ecaro(exception);
+					return;
+				}
+				zmgms = -2;
+				xrvxu.cikrj();
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu njjcxy)
+			{
+				xrvxu.lfbka(njjcxy);
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct io : njeeu
+		{
+			public int dszyh;
+
+			public kvihs affxg;
+
+			public gsoqf buneu;
+
+			public string emsoe;
+
+			private egtua fvyqy;
+
+			void njeeu.xzibe()
+			{
+				int state = dszyh;
+				gsoqf session = buneu;
+				try
+				{
+					egtua awaitable;
+					egtua awaiter;
+					int awaitState;
+					if (state >= 0 && state <= 5)
+					{
+						awaitState = state;
+						awaiter = fvyqy;
+						fvyqy = default(egtua);
+						state = (dszyh = -1);
+					}
+					else
+					{
+						// The checks run in order: already logged in, then the kytnw/gmbny
+						// condition with reply sxffm, then a missing name, then authentication.
+						if (session.zlnke)
+						{
+							awaitState = 0;
+							awaitable = xheww.dgvyf(session.btvqs("501 Disconnect first to re-login."), false);
+						}
+						else if (session.kytnw && !session.gmbny)
+						{
+							awaitState = 1;
+							awaitable = xheww.dgvyf(session.btvqs(sxffm), false);
+						}
+						else if (string.IsNullOrEmpty(emsoe))
+						{
+							awaitState = 2;
+							awaitable = xheww.dgvyf(session.btvqs("501 User name not specified."), false);
+						}
+						else
+						{
+							ServerUser user;
+							string message;
+							// A successful check with a null user means a password is still
+							// needed. A non-null user logs in at once, with no password step.
+							if (session.zdwzh.ajzei(session.taeic, emsoe, out user, out message))
+							{
+								if (user != null)
+								{
+									session.mlvvl = user;
+									session.hnrqb = session.zdwzh.chbmt(session.taeic, session.mlvvl);
+									session.zsmsb = session.zdwzh.atvxs(session.taeic, session.mlvvl, session.hnrqb);
+									session.hycwy = session.zsmsb.zdbgs();
+									// A message supplied by the authentication check takes
+									// precedence over the default text.
+									message = message ?? zwsqb.ilcsh("User '{0}' logged in.", emsoe);
+									awaitState = 3;
+									awaitable = xheww.dgvyf(session.qoliu("230", message), false);
+								}
+								else
+								{
+									session.notrt = emsoe;
+									message = message ?? zwsqb.ilcsh("Password required for '{0}'.", emsoe);
+									awaitState = 4;
+									awaitable = xheww.dgvyf(session.qoliu("331", message), false);
+								}
+							}
+							else
+							{
+								message = message ?? "Authentication rejected";
+								awaitState = 5;
+								awaitable = xheww.dgvyf(session.qoliu("501", message), false);
+							}
+						}
+						awaiter = awaitable.digmv();
+						if (!awaiter.zleao)
+						{
+							state = (dszyh = awaitState);
+							fvyqy = awaiter;
+							affxg.bjqro(ref awaiter, ref this);
+							return;
+						}
+					}
+					awaiter.mflqe();
+					// The state changes to waiting-for-password only after the 331 reply has been
+					// sent.
+					if (awaitState == 4)
+					{
+						session.aylbt(FtpState.WaitingForPassword);
+					}
+				}
+				catch (Exception exception)
+				{
+					dszyh = -2;
+					affxg.ecaro(exception);
+					return;
+				}
+				dszyh = -2;
+				affxg.cikrj();
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu njjcxy)
+			{
+				affxg.lfbka(njjcxy);
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct ip : njeeu
+		{
+			public int xxzix;
+
+			public zdtqd<drofv> rhxtt;
+
+			public gsoqf hglgi;
+
+			private tdxjs lwsrf;
+
+			private blnua<tdxjs> tsaxi;
+
+			private egtua taxsd;
+
+			void njeeu.xzibe()
+			{
+				int state = xxzix;
+				gsoqf session = hglgi;
+				drofv result;
+				try
+				{
+					try
+					{
+						blnua<tdxjs> connectAwaitable;
+						blnua<tdxjs> connectAwaiter;
+						egtua awaitable;
+						egtua awaiter;
+						if (state != 1)
+						{
+							if (state == 0)
+							{
+								connectAwaiter = tsaxi;
+								tsaxi = default(blnua<tdxjs>);
+								state = (xxzix = -1);
+							}
+							else
+							{
+								// A pending connection can be consumed only once. The field is
+								// cleared before awaiting, so a second call without a new pending
+								// connection throws.
+								Task<tdxjs> pending = session.bzrza;
+								if (pending == null)
+								{
+									throw new gzrvt("No pending data connection to establish.", true);
+								}
+								session.bzrza = null;
+								session.iayzn = false;
+								session.gbbae.ekkui();
+								connectAwaitable = xheww.jfhgr(pending, false);
+								connectAwaiter = connectAwaitable.dgasj();
+								if (!connectAwaiter.izdip)
+								{
+									state = (xxzix = 0);
+									tsaxi = connectAwaiter;
+									rhxtt.qbskn(ref connectAwaiter, ref this);
+									return;
+								}
+							}
+							lwsrf = connectAwaiter.nocsi();
+							// If the connection step produced a failure reply, that reply is sent
+							// to the client before the result is returned.
+							if (lwsrf.djgmr != null)
+							{
+								awaitable = xheww.dgvyf(session.jkxbz(lwsrf.djgmr, false), false);
+								awaiter = awaitable.digmv();
+								if (!awaiter.zleao)
+								{
+									state = (xxzix = 1);
+									taxsd = awaiter;
+									rhxtt.qbskn(ref awaiter, ref this);
+									return;
+								}
+								awaiter.mflqe();
+							}
+						}
+						else
+						{
+							awaiter = taxsd;
+							taxsd = default(egtua);
+							state = (xxzix = -1);
+							awaiter.mflqe();
+						}
+						result = lwsrf.ttjkd;
+					}
+					finally
+					{
+						// The cleanup runs only when the method really finishes (state below 0),
+						// not when it suspends at an await.
+						if (state < 0)
+						{
+							session.igokn(false);
+						}
+					}
+				}
+				catch (Exception exception)
+				{
+					xxzix = -2;
+					rhxtt.gtxnv(exception);
+					return;
+				}
+				xxzix = -2;
+				rhxtt.pysru(result);
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu njjcxy)
+			{
+				rhxtt.ocyib(njjcxy);
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct iq : njeeu
+		{
+			public int ruqtv;
+
+			public zdtqd<bool> vovdy;
+
+			public gsoqf bbdjw;
+
+			public bool mhcpp;
+
+			private ebaga ytxvs;
+
+			private Exception etrrz;
+
+			private object ugnet;
+
+			private int lhaqi;
+
+			private blnua<ebaga> lqapb;
+
+			private egtua ioeij;
+
+			void njeeu.xzibe()
+			{
+				Task<ebaga> task = null;
+				int state = ruqtv;
+				gsoqf session = bbdjw;
+				bool result;
+				try
+				{
+					bool hasTransfer = true;
+					if (state < 0)
+					{
+						task = session.mmuyo;
+						if (task == null)
+						{
+							hasTransfer = false;
+						}
+						else
+						{
+							// When mhcpp is set, the finished transfer task stays stored on the
+							// session. Otherwise it is taken and cleared.
+							if (!mhcpp)
+							{
+								session.mmuyo = null;
+							}
+							ytxvs = ebaga.tqmoy;
+							etrrz = null;
+							ugnet = null;
+							lhaqi = 0;
+						}
+					}
+					// With no transfer task there is nothing to report, and the method returns
+					// true.
+					if (!hasTransfer)
+					{
+						result = true;
+					}
+					else
+					{
+						egtua awaitable;
+						egtua awaiter;
+						if (state <= 1)
+						{
+							if (state != 1)
+							{
+								try
+								{
+									try
+									{
+										blnua<ebaga> statusAwaitable;
+										blnua<ebaga> statusAwaiter;
+										if (state != 0)
+										{
+											statusAwaitable = xheww.jfhgr(task, false);
+											statusAwaiter = statusAwaitable.dgasj();
+											if (!statusAwaiter.izdip)
+											{
+												state = (ruqtv = 0);
+												lqapb = statusAwaiter;
+												vovdy.qbskn(ref statusAwaiter, ref this);
+												return;
+											}
+										}
+										else
+										{
+											statusAwaiter = lqapb;
+											lqapb = default(blnua<ebaga>);
+											state = (ruqtv = -1);
+										}
+										ytxvs = statusAwaiter.nocsi();
+									}
+									catch (Exception ex)
+									{
+										etrrz = ex;
+									}
+								}
+								catch (Exception ex2)
+								{
+									ugnet = ex2;
+								}
+								// tthlq() is always awaited after the transfer, whether it
+								// succeeded or not, before any reply is sent. Exceptions captured
+								// before this await are rethrown only afterwards.
+								awaitable = xheww.dgvyf(session.tthlq(), false);
+								awaiter = awaitable.digmv();
+								if (!awaiter.zleao)
+								{
+									state = (ruqtv = 1);
+									ioeij = awaiter;
+									vovdy.qbskn(ref awaiter, ref this);
+									return;
+								}
+							}
+							else
+							{
+								awaiter = ioeij;
+								ioeij = default(egtua);
+								state = (ruqtv = -1);
+							}
+							awaiter.mflqe();
+							Exception captured = ugnet as Exception;
+							if (captured != null)
+							{
+								throw captured;
+							}
+							ugnet = null;
+						}
+						try
+						{
+							if (state < 2)
+							{
+								int awaitState;
+								if (etrrz != null)
+								{
+									// Cancellation-type failures give "timed out" or "canceled"
+									// depending on ccvdh(). Any other failure is logged and
+									// reported as failed.
+									if (ubglb.apjwu(etrrz))
+									{
+										if (session.ccvdh())
+										{
+											awaitState = 5;
+											awaitable = xheww.dgvyf(session.btvqs("426 Transfer timed out."), false);
+										}
+										else
+										{
+											awaitState = 6;
+											awaitable = xheww.dgvyf(session.btvqs("426 Transfer canceled."), false);
+										}
+									}
+									else
+									{
+										session.kampy("Data transfer failed: {0}", etrrz, true);
+										awaitState = 7;
+										awaitable = xheww.dgvyf(session.btvqs("426 Transfer failed."), false);
+									}
+								}
+								else
+								{
+									// A transfer that succeeded but had trouble shutting down the
+									// data connection is still reported with 226. Only the text
+									// differs.
+									switch (ytxvs)
+									{
+									case ebaga.ccogm:
+										awaitState = 3;
+										awaitable = xheww.dgvyf(session.btvqs("226 Transfer complete (shut-down on data connection failed)."), false);
+										break;
+									case ebaga.yhduv:
+										awaitState = 2;
+										awaitable = xheww.dgvyf(session.btvqs("226 Transfer complete (shut-down on data connection timed out)."), false);
+										break;
+									default:
+										awaitState = 4;
+										awaitable = xheww.dgvyf(session.btvqs("226 Transfer complete."), false);
+										break;
+									}
+								}
+								awaiter = awaitable.digmv();
+								if (!awaiter.zleao)
+								{
+									state = (ruqtv = awaitState);
+									ioeij = awaiter;
+									vovdy.qbskn(ref awaiter, ref this);
+									return;
+								}
+							}
+							else
+							{
+								awaiter = ioeij;
+								ioeij = default(egtua);
+								state = (ruqtv = -1);
+							}
+							awaiter.mflqe();
+							result = true;
+						}
+						catch (Exception failure)
+						{
+							session.kampy("Failed to send final data transfer response: {0}", failure, true);
+							result = false;
+						}
+						finally
+						{
+							// iayzn is reset only on completion, never while suspended.
+							if (state < 0)
+							{
+								session.iayzn = false;
+							}
+						}
+					}
+				}
+				catch (Exception exception)
+				{
+					ruqtv = -2;
+					etrrz = null;
+					vovdy.gtxnv(exception);
+					return;
+				}
+				ruqtv = -2;
+				etrrz = null;
+				vovdy.pysru(result);
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu njjcxy)
+			{
+				vovdy.ocyib(njjcxy);
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct ir : njeeu
+		{
+			public int eocar;
+
+			public zdtqd<Socket> cwngz;
+
+			public IPEndPoint zqoop;
+
+			public gsoqf rpxvk;
+
+			public CancellationToken juhbp;
+
+			private nxqka jwspv;
+
+			private bool otalf;
+
+			private blnua<qnfwx> kucpt;
+
+			void njeeu.xzibe()
+			{
+				int state = eocar;
+				gsoqf session = rpxvk;
+				Socket result;
+				try
+				{
+					if (state != 0)
+					{
+						jwspv = new nxqka();
+						jwspv.cnymo = zqoop;
+						otalf = false;
+						jwspv.hjpmn = new Socket(jwspv.cnymo.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+					}
+					try
+					{
+						blnua<qnfwx> connectAwaitable;
+						blnua<qnfwx> connectAwaiter;
+						if (state != 0)
+						{
+							// For a control endpoint below 1024, the data socket is bound to the
+							// control address with port one lower before connecting. For example,
+							// control port 21 gives local data port 20. Ports of 1024 and above
+							// leave binding to the OS.
+							if (session.fbufr.buwbq.Port < 1024)
+							{
+								// ReuseAddress is set because several data connections in a row
+								// bind the same low local port. Without it, a second bind could
+								// fail while the previous connection still holds that port.
+								jwspv.hjpmn.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+								jwspv.hjpmn.Bind(new IPEndPoint(session.fbufr.buwbq.Address, session.fbufr.buwbq.Port - 1));
+							}
+							// This is set only after a successful bind, so the failure log below
+							// can tell a bind error from a connect error.
+							otalf = true;
+							// The connect is cancellable through juhbp. Cancellation surfaces as
+							// an exception and is handled in the catch below.
+							connectAwaitable = xheww.jfhgr(ukqfe.mojpf(pcbzm.fhchz(new Action<AsyncCallback>(jwspv.ixdtf), new Func<IAsyncResult, qnfwx>(jwspv.vnovu)), juhbp), false);
+							connectAwaiter = connectAwaitable.dgasj();
+							if (!connectAwaiter.izdip)
+							{
+								state = (eocar = 0);
+								kucpt = connectAwaiter;
+								cwngz.qbskn(ref connectAwaiter, ref this);
+								return;
+							}
+						}
+						else
+						{
+							connectAwaiter = kucpt;
+							kucpt = default(blnua<qnfwx>);
+							state = (eocar = -1);
+						}
+						connectAwaiter.nocsi();
+						// Nagle is turned off on the connected data socket.
+						jwspv.hjpmn.NoDelay = true;
+						result = jwspv.hjpmn;
+					}
+					catch (Exception ex)
+					{
+						// Every failure closes the socket and yields a null result instead of
+						// throwing. Callers must therefore check for null, not catch.
+						gsoqf.hjqla(new Action(jwspv.sytro));
+						if (ubglb.tmiqs(ex))
+						{
+							session.lipzf("Attempt to establish data connection was canceled.");
+						}
+						else if (pixba.jgahj(session.neskm, LogLevel.Info))
+						{
+							if (otalf)
+							{
+								session.lsble("Cannot open data connection to {0} due to: {1}", jwspv.cnymo, ubglb.qknlb(ex));
+							}
+							else
+							{
+								session.lsble("Cannot bind socket for data connection to {0} due to: {1}", jwspv.cnymo, ubglb.qknlb(ex));
+							}
+						}
+						result = null;
+					}
+				}
+				catch (Exception exception)
+				{
+					eocar = -2;
+					jwspv = null;
+					cwngz.gtxnv(exception);
+					return;
+				}
+				eocar = -2;
+				jwspv = null;
+				cwngz.pysru(result);
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu njjcxy)
+			{
+				cwngz.ocyib(njjcxy);
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct it : njeeu
+		{
+			public int qghmf;
+
+			public zdtqd<tdxjs> skjfn;
+
+			public gsoqf zunmm;
+
+			public Socket uoayd;
+
+			public bool qqigd;
+
+			public CancellationToken pvgau;
+
+			private bool dqrze;
+
+			private object vdlji;
+
+			private int shxhy;
+
+			private tdxjs ihvzb;
+
+			private egtua qfsfp;
+
+			void njeeu.xzibe()
+			{
+				int state = qghmf;
+				gsoqf session = zunmm;
+				egtua awaitable;
+				egtua awaiter;
+				tdxjs result;
+				try
+				{
+					if (state < 0)
+					{
+						session.jvgec = new drofv(uoayd, qqigd, session.klmnw, true, session.gbbae, session.neskm, pvgau);
+					}
+					// Without qqigd the wrapped connection is returned as is, with no TLS
+					// handshake.
+					if (!qqigd)
+					{
+						result = session.jvgec;
+					}
+					else
+					{
+						if (state < 0)
+						{
+							dqrze = false;
+							vdlji = null;
+							shxhy = 0;
+						}
+						if (state != 1)
+						{
+							try
+							{
+								try
+								{
+									if (state != 0)
+									{
+										awaitable = xheww.dgvyf(session.jvgec.ibdlj(session.oyoqg), false);
+										awaiter = awaitable.digmv();
+										if (!awaiter.zleao)
+										{
+											state = (qghmf = 0);
+											qfsfp = awaiter;
+											skjfn.qbskn(ref awaiter, ref this);
+											return;
+										}
+									}
+									else
+									{
+										awaiter = qfsfp;
+										qfsfp = default(egtua);
+										state = (qghmf = -1);
+									}
+									awaiter.mflqe();
+									bool accepted = true;
+									// When resumption is required, a data connection without a
+									// resumed session is refused.
+									if (session.klmnw.FtpDataRequireResumedSession)
+									{
+										TlsSession tlsSession = session.jvgec.fvzjt;
+										if (tlsSession == null)
+										{
+											session.roggq("Closing data connection (TLS session resumption required - either invalid or none resumption data received).");
+											ihvzb = xntaz;
+											accepted = false;
+										}
+										else if (session.fbufr.xesyg?.Protocol == TlsProtocol.TLS13)
+										{
+											if (tlsSession.iwwqn.rvedq(null)?.liroy?.myktu != session.fbufr.juiby)
+											{
+												session.roggq("Closing data connection (TLS session resumed with unexpected PSK session ticket).");
+												ihvzb = yqpii;
+												accepted = false;
+											}
+										}
+										else if (tlsSession.kqgce != null && session.fbufr.fvzjt?.kqgce != null && !tlsSession.kqgce.Equals(session.fbufr.fvzjt.kqgce, StringComparison.Ordinal))
+										{
+											session.roggq("Closing data connection (TLS session resumption required - either invalid or none resumption data received).");
+											ihvzb = xntaz;
+											accepted = false;
+										}
+									}
+									if (accepted)
+									{
+										dqrze = true;
+									}
+									else
+									{
+										shxhy = 1;
+									}
+								}
+								catch (Exception ex)
+								{
+									if (ex is TaskCanceledException)
+									{
+										session.lipzf("Attempt to secure data connection was canceled.");
+									}
+									else
+									{
+										session.kampy("Cannot secure data connection due to: {0}", ex, true);
+									}
+									// The failure reply chosen depends on ccvdh(), which separates
+									// the timed-out case from other failures.
+									cvrzp failure = (session.ccvdh() ? vmcpb : wwvcr);
+									ihvzb = failure;
+									shxhy = 1;
+								}
+							}
+							catch (Exception ex2)
+							{
+								vdlji = ex2;
+							}
+							// A refused or failed handshake closes the data connection before the
+							// result is returned. An exception caught in the outer handler is held
+							// in vdlji and rethrown only after this close finishes.
+							if (!dqrze)
+							{
+								awaitable = xheww.dgvyf(session.myfrl(false), false);
+								awaiter = awaitable.digmv();
+								if (!awaiter.zleao)
+								{
+									state = (qghmf = 1);
+									qfsfp = awaiter;
+									skjfn.qbskn(ref awaiter, ref this);
+									return;
+								}
+								awaiter.mflqe();
+							}
+						}
+						else
+						{
+							awaiter = qfsfp;
+							qfsfp = default(egtua);
+							state = (qghmf = -1);
+							awaiter.mflqe();
+						}
+						Exception captured = vdlji as Exception;
+						if (captured != null)
+						{
+							throw captured;
+						}
+						// shxhy is 1 when the connection was refused or securing failed. In that
+						// case the prepared failure reply is returned instead of the connection.
+						if (shxhy == 1)
+						{
+							result = ihvzb;
+						}
+						else
+						{
+							vdlji = null;
+							ihvzb = default(tdxjs);
+							result = session.jvgec;
+						}
+					}
+				}
+				catch (Exception exception)
+				{
+					qghmf = -2;
+					skjfn.gtxnv(exception);
+					return;
+				}
+				qghmf = -2;
+				skjfn.pysru(result);
+			}
+
+			[DebuggerHidden]
+			void njeeu.udsqy(njeeu njjcxy)
+			{
+				skjfn.ocyib(njjcxy);
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private partial struct iu : njeeu
+		{
+			public int mrfai;
+
+			public kvihs yrbzr;
+
+			public gsoqf wshqk;
+
+			private egtua smkkc;
+
+			void njeeu.xzibe()
+			{
+				int state = mrfai;
+				gsoqf session = wshqk;
+				try
+				{
+					try
+					{
+						egtua awaitable;
+						egtua awaiter;
+						if (state != 1)
+						{
+							if (state != 0)
+							{
+								// yngoa(false) is awaited before myfrl(false), in that order.
+								// sebux() runs once both are done, or after a failure, but never
+								// while suspended.
+								awaitable = xheww.dgvyf(session.yngoa(false), false);
+								awaiter = awaitable.digmv();
+								if (!awaiter.zleao)
+								{
+									state = (mrfai = 0);
+									smkkc = awaiter;
+									yrbzr.bjqro(ref awaiter, ref this);
+									return;
+								}
+							}
+							else
+							{
+								awaiter = smkkc;
+								smkkc = default(egtua);
+								state = (mrfai = -1);
+							}
+							awaiter.mflqe();
+							awaitable = xheww.dgvyf(session.myfrl(false), false);
+							awaiter = awaitable.digmv();
+							if (!awaiter.zleao)
+							{
+								state = (mrfai = 1);
+								smkkc = awaiter;
+								yrbzr.bjqro(ref awaiter, ref this);
+								return;
+							}
+						}
+						else
+						{
+							awaiter = smkkc;
+							smkkc = default(egtua);
+							state = (mrfai = -1);
+						}
+						awaiter.mflqe();
+					}
+					finally
+					{
+						if (state < 0)
+						{
+							session.sebux();
+						}
+					}
+				}
+				catch (Exception exception)
+				{
+					mrfai = -2;
+					yrbzr.ecaro(exception);
+					return;
+				}
+				mrfai = -2;
+				yrbzr.cikrj();
+			}
+		}
+	}
+}

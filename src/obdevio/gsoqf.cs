@@ -1,0 +1,447 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Rebex.Net;
+using Rebex.Net.Protocols.Ssh;
+using Rebex.Net.Servers;
+using Rebex.Security.Certificates;
+
+namespace obdevio
+{
+	internal partial class gsoqf : hjjmp, IDisposable, hetrp, IOutgoingChannel
+	{
+		public bool zlnke
+		{
+			get
+			{
+				return this.user != null;
+			}
+		}
+
+		public bool gmbny
+		{
+			get
+			{
+				return this.controlConnection.ntpep;
+			}
+		}
+
+		private bool TlsRequired
+		{
+			get
+			{
+				// Require only takes effect under explicit SSL; with implicit or no SSL mode the
+				// "require TLS" setting is ignored.
+				return this.sslMode == SslMode.Explicit && this.tlsMode == FtpTlsMode.Require;
+			}
+		}
+
+		private bool TlsUnavailable
+		{
+			get
+			{
+				// Without explicit SSL there is no AUTH negotiation on the control channel, so TLS
+				// counts as unavailable regardless of the configured TLS mode.
+				return this.sslMode != SslMode.Explicit || this.tlsMode == FtpTlsMode.Disallow;
+			}
+		}
+
+		/// <summary>
+		/// True as soon as one entry other than "." or ".." is found; any failure while listing is
+		/// reported as false, meaning empty.
+		/// </summary>
+		private bool HasDirectoryEntries(string path)
+		{
+			edmfs listing = null;
+			bool result;
+			try
+			{
+				listing = this.fileSystem.mvllg(path, null);
+				kbagv entry = listing.emufk();
+				while (entry != null)
+				{
+					// Listings may include the self and parent pseudo-entries, which must not make
+					// a directory count as non-empty.
+					bool flag = entry.azmtj != "." && entry.azmtj != "..";
+					if (flag)
+					{
+						// The early return still runs the finally block, so the listing is
+						// disposed on this path too.
+						return true;
+					}
+					entry = listing.emufk();
+				}
+				result = false;
+			}
+			catch
+			{
+				result = false;
+			}
+			finally
+			{
+				bool flag = listing != null;
+				if (flag)
+				{
+					try
+					{
+						// Errors while disposing the listing are swallowed so they cannot replace
+						// the result or an exception already in flight.
+						listing.olqvx(true);
+					}
+					catch
+					{
+					}
+				}
+			}
+			return result;
+		}
+
+		internal CertificateChain RemoteCertificate
+		{
+			get
+			{
+				return this.controlConnection.ujwpm;
+			}
+		}
+
+		/// <summary>
+		/// The buffer only ever grows: a request for 4096 after 65536 returns the existing
+		/// 65536-byte segment, so callers must not assume Count equals size.
+		/// </summary>
+		private ArraySegment<byte> GetBuffer(int size)
+		{
+			bool flag = this.buffer.Count < size;
+			if (flag)
+			{
+				this.buffer = new ArraySegment<byte>(new byte[size]);
+			}
+			return this.buffer;
+		}
+
+		/// <summary>
+		/// A single builder is reused per session; it is reset before being handed out again, so a
+		/// previously returned builder must not still be in use.
+		/// </summary>
+		private cvrzp GetReplyBuilder()
+		{
+			bool flag = this.replyBuilder == null;
+			if (flag)
+			{
+				this.replyBuilder = new cvrzp();
+			}
+			else
+			{
+				this.replyBuilder.odrft();
+			}
+			return this.replyBuilder;
+		}
+
+		private void OnTimeout(xrrbk kind)
+		{
+			// Timeouts arriving once the status flag is set are ignored, so neither flag is raised
+			// and no token is cancelled.
+			bool cllcu = this.status.cllcu;
+			if (!cllcu)
+			{
+				bool flag = kind == xrrbk.vaufu;
+				if (flag)
+				{
+					// The flag is set before cancelling so code reacting to the cancellation can
+					// tell a timeout apart from other cancellation.
+					this.dataTimedOut = true;
+					this.roggq("Data connection timed out.");
+					this.dataCancellation.Cancel();
+				}
+				else
+				{
+					this.controlTimedOut = true;
+					this.roggq("Control connection timed out.");
+					this.controlCancellation.Cancel();
+				}
+			}
+		}
+
+		private bool IsDataTimeout()
+		{
+			// A timeout is reported only while the whole session has not been cancelled; a session
+			// shutdown takes precedence over the timeout reply.
+			return this.dataTimedOut && !this.sessionCancellation.IsCancellationRequested;
+		}
+
+		private bool IsControlTimeout()
+		{
+			return this.controlTimedOut && !this.sessionCancellation.IsCancellationRequested;
+		}
+
+		private void DisposeListing(edmfs listing, bool option)
+		{
+			gsoqf.iagej closure = new gsoqf.iagej();
+			closure.tvswj = listing;
+			closure.hooju = option;
+			closure.ioxpq = this;
+			// A null listing or handle is a no-op.
+			bool flag = closure.tvswj == null;
+			if (!flag)
+			{
+				this.honrg(new Action(closure.bfhbp), new Action<Exception>(closure.kncmm));
+			}
+		}
+
+		private void DisposeHandle(zgwxm handle, bool option)
+		{
+			gsoqf.zkdaw closure = new gsoqf.zkdaw();
+			closure.addgu = handle;
+			closure.eewqy = option;
+			closure.gjkzt = this;
+			bool flag = closure.addgu == null;
+			if (!flag)
+			{
+				this.honrg(new Action(closure.kkdga), new Action<Exception>(closure.pdkwr));
+			}
+		}
+
+		private void CloseListener(bool keepReference = false)
+		{
+			gsoqf.fjidg closure = new gsoqf.fjidg();
+			closure.ndpro = this.listenerSocket;
+			bool flag = closure.ndpro == null;
+			if (!flag)
+			{
+				// With keepReference the field still points to the socket after closing, so later
+				// code can tell a listener had been set up.
+				bool flag2 = !keepReference;
+				if (flag2)
+				{
+					this.listenerSocket = null;
+				}
+				this.hjqla(new Action(closure.fhvvp));
+			}
+		}
+
+		private Task SendReplyFormat(string format, object arg0)
+		{
+			return this.btvqs(zwsqb.ilcsh(format, arg0));
+		}
+
+		private Task SendReplyFormat(string format, object arg0, object arg1)
+		{
+			return this.btvqs(zwsqb.ptruf(format, arg0, arg1));
+		}
+
+		private Task SendReplyFormat(string format, object arg0, object arg1, object arg2)
+		{
+			return this.btvqs(zwsqb.ajsfp(format, arg0, arg1, arg2));
+		}
+
+		private Task<bool> TrySendReplyFormat(string format, object arg0)
+		{
+			return this.kitxe(zwsqb.ilcsh(format, arg0));
+		}
+
+		private Task<bool> SendOpeningDataReply()
+		{
+			Task<gsoqf.tdxjs> task = this.dataConnectTask;
+			// Reply 125 is used only when the connect task has finished and produced a connection;
+			// otherwise reply 150 announces that the connection is being opened.
+			bool flag = ubglb.dtprr(task) && this.dataConnectTask.Result.ttjkd != null;
+			Task<bool> reply;
+			if (flag)
+			{
+				reply = this.TrySendReplyFormat("125 Data connection already open; starting '{0}' transfer.", ubglb.kxflj(this.transferType));
+			}
+			else
+			{
+				reply = this.TrySendReplyFormat("150 Opening '{0}' data connection.", ubglb.kxflj(this.transferType));
+			}
+			return reply;
+		}
+
+		private static object CloseSocket(Task<Socket> socketTask)
+		{
+			// A faulted or cancelled connect task has no socket to close; reading Result then
+			// would throw.
+			bool flag = !socketTask.IsFaulted && !socketTask.IsCanceled;
+			if (flag)
+			{
+				socketTask.Result.Close();
+			}
+			return null;
+		}
+
+		private Task<gsoqf.tdxjs> ConnectDataAsync(coqri connectType, bool option, IPEndPoint endPoint = null)
+		{
+			CancellationToken token = this.ltrjm();
+			Task<gsoqf.tdxjs> result;
+			// Only two connect types are accepted; any other value throws.
+			if (connectType != coqri.mnoxa)
+			{
+				if (connectType != coqri.aypps)
+				{
+					throw this.jlzhr("Unexpected connect type.");
+				}
+				result = this.cybvq(endPoint, option, token);
+			}
+			else
+			{
+				result = this.qfwnb(option, token);
+			}
+			return result;
+		}
+
+		private cvrzp replyBuilder;
+
+		internal const string ProtocolName = "FTP";
+
+		private const int DefaultPort = 21;
+
+		private const int DefaultImplicitTlsPort = 990;
+
+		/// <summary>
+		/// Transfer block sizes in bytes: 4 KiB and 64 KiB.
+		/// </summary>
+		private const int SmallBlockSize = 4096;
+
+		private const int LargeBlockSize = 65536;
+
+		private static readonly cvrzp presetReply1;
+
+		private static readonly cvrzp presetReply2;
+
+		private static readonly cvrzp presetReply3;
+
+		private static readonly cvrzp presetReply4;
+
+		private static readonly cvrzp presetReply5;
+
+		private static readonly cvrzp presetReply6;
+
+		private static readonly cvrzp presetReply7;
+
+		private const string WelcomeResponse = "220 Rebex FTP Server ready.";
+
+		private const string CannotOpenDataConnectionResponse = "425 Cannot open data connection.";
+
+		private const string DataConnectionOpenTimedOutResponse = "425 Attempt to open data connection timed out.";
+
+		private const string DataConnectionSecureTimedOutResponse = "425 Attempt to secure data connection timed out.";
+
+		private const string CannotSecureDataConnectionResponse = "425 Cannot secure data connection.";
+
+		private const string TlsResumptionRequiredResponse = "425 Cannot secure data connection - TLS session resumption required.";
+
+		private const string TlsResumptionFailedResponse = "425 Cannot secure data connection - TLS session resumption failed.";
+
+		private const string CommandTooLongResponse = "500 Command too long.";
+
+		private const string InvalidArgumentResponse = "501 Invalid argument.";
+
+		private const string SendEpsvInsteadResponse = "501 Command not allowed in the current state. Send 'EPSV' instead.";
+
+		private const string RntoExpectedResponse = "503 'RNTO' command expected.";
+
+		private const string RnfrRequiredResponse = "503 Must be preceded with successful 'RNFR' first.";
+
+		private const string AuthRequiredResponse = "503 Send 'AUTH' first.";
+
+		private const string CommandAfterRestResponse = "503 Cannot process '{0}' command after 'REST'. Canceling 'REST' settings. Send '{0}' again now.";
+
+		private const string NotLoggedInResponse = "530 Not logged in.";
+
+		private const string InternalErrorResponse = "550 Internal server error.";
+
+		private const string OperationTimedOutResponse = "550 Operation timed out.";
+
+		private static Action<Exception> ignoreErrorHandler;
+
+		private readonly bcigm owner;
+
+		private readonly FileServerSettings settings;
+
+		private readonly int sessionNumber;
+
+		private readonly drofv controlConnection;
+
+		private readonly kpmfo serverContext;
+
+		private readonly zpfsw endpointInfo;
+
+		private readonly SslMode sslMode;
+
+		private readonly FtpTlsMode tlsMode;
+
+		private readonly CertificateChain[] certificates;
+
+		private readonly ajcby context;
+
+		private readonly string sessionName;
+
+		private readonly DateTime startTime;
+
+		private readonly slavr monitor;
+
+		private readonly CancellationTokenSource sessionCancellation;
+
+		private CancellationTokenSource controlCancellation;
+
+		private CancellationTokenSource dataCancellation;
+
+		private Task processingTask;
+
+		private ServerSession serverSession;
+
+		private elzuf status;
+
+		private string pendingText;
+
+		private Exception lastError;
+
+		private bool controlTimedOut;
+
+		private bool dataTimedOut;
+
+		private Socket listenerSocket;
+
+		private drofv dataConnection;
+
+		private Task<ebaga> transferTask;
+
+		private Task<gsoqf.tdxjs> dataConnectTask;
+
+		private ArraySegment<byte> buffer;
+
+		private string pendingPath;
+
+		private ServerUser user;
+
+		private aowlt account;
+
+		private uxsfh fileSystem;
+
+		private bsiec directoryHandler;
+
+		private string currentDirectory;
+
+		private bool featureEnabled;
+
+		private uenck transferType;
+
+		private ffaei transferSettings;
+
+		/// <summary>
+		/// Restart offset set by REST; 0 means the transfer starts at the beginning of the file.
+		/// </summary>
+		private long restartOffset = 0L;
+
+		private bool modeFlag;
+
+		private jrjmf[] features;
+
+		private object syncRoot;
+
+		private string tag;
+
+		private EventHandler<vplae<Exception>> errorOccurred;
+	}
+}

@@ -1,0 +1,287 @@
+using System;
+using System.Threading.Tasks;
+
+namespace obdevio
+{
+    internal partial class gsoqf : hjjmp, IDisposable, hetrp, Rebex.Net.Protocols.Ssh.IOutgoingChannel
+	{
+		private async Task ProcessRest(string argument)
+		{
+			// The parsed offset stays set for the next transfer command. A value that fails to
+			// parse sends the error reply instead of 350.
+			if (long.TryParse(argument.Trim(), out dyrdy))
+			{
+				await xheww.dgvyf(btvqs("350 Continue with data transfer."), false);
+			}
+			else
+			{
+				await xheww.dgvyf(btvqs(pazkc), false);
+			}
+		}
+
+		private async Task ProcessRetrieve(string path)
+		{
+			zgwxm stream = null;
+			bool started = false;
+			try
+			{
+				if (!(await xheww.jfhgr<bool>(zmlfy(false), false)))
+				{
+					return;
+				}
+				string text = hycwy.qrlfp(qnqjn, path);
+				kbagv item = zsmsb.kpldq(text);
+				if (item == null || item.svhxq != Rebex.IO.ItemType.File)
+				{
+					await xheww.dgvyf(btvqs("550 No such file."), false);
+					return;
+				}
+				stream = zsmsb.seach(text, voiix.xwedo, bvybj.usefu);
+				// Resume the download from the offset set by REST. With no offset or zero, the
+				// file is read from the start.
+				if (dyrdy > 0L)
+				{
+					stream.mwrdg(ptvum.lsikd, dyrdy);
+				}
+				if (!(await xheww.jfhgr<bool>(ggqox(), false)))
+				{
+					return;
+				}
+				drofv channel = await xheww.jfhgr<drofv>(lgohj(), false);
+				if (channel != null)
+				{
+					// Once the transfer is handed off, the stream is no longer released here.
+					mmuyo = brdad(channel, stream);
+					started = true;
+				}
+			}
+			finally
+			{
+				// Failure cleanup runs only when no transfer was handed off; once started, the
+				// transfer owns the stream. Early returns after the first check also reach this
+				// reply, so one is always sent.
+				if (!started)
+				{
+					wuklv(stream, started);
+					await xheww.dgvyf(tthlq(), false);
+				}
+			}
+		}
+
+		private async Task ProcessRemoveDirectory(string path)
+		{
+			string fullPath = hycwy.qrlfp(qnqjn, path);
+			kbagv item = zsmsb.kpldq(fullPath);
+			if (item == null || item.svhxq != Rebex.IO.ItemType.Directory)
+			{
+				await xheww.dgvyf(btvqs("550 No such directory."), false);
+				return;
+			}
+			// The root is refused even when it exists as a directory.
+			if (fullPath == "/")
+			{
+				await xheww.dgvyf(btvqs("550 Cannot delete root."), false);
+				return;
+			}
+			try
+			{
+				zsmsb.qejwt(fullPath);
+				cvrzp response = new cvrzp();
+				response.pqpau("250-\"{0}\" is current directory.", new object[1]
+				{
+					ubglb.qyyvz(qnqjn)
+				});
+				response.pqpau("250 \"{0}\" removed.", new object[1]
+				{
+					ubglb.qyyvz(fullPath)
+				});
+				await xheww.dgvyf(jkxbz(response, false), false);
+			}
+			catch (xydla ex)
+			{
+				cvrzp response = new cvrzp();
+				response.pqpau("550-\"{0}\" is current directory.", new object[1]
+				{
+					ubglb.qyyvz(qnqjn)
+				});
+				// A directory that is not empty gets its own message; any other failure reports
+				// the exception text.
+				string value = lhogf(fullPath) ? "550 Directory is not empty." : ("550 " + ex.Message);
+				response.qxbak(value);
+				await xheww.dgvyf(jkxbz(response, false), false);
+			}
+		}
+
+		private async Task ProcessRenameFrom(string path)
+		{
+			// RNFR is accepted only in the Running state, so a second RNFR while waiting for RNTO
+			// fails here.
+			if (cpihj.pqugc != Rebex.Net.Servers.Ftp.FtpState.Running)
+			{
+				throw new gzrvt(zwsqb.ilcsh("Unexpected session state '{0}'.", cpihj), true);
+			}
+			string fullPath = hycwy.qrlfp(qnqjn, path);
+			kbagv item = zsmsb.kpldq(fullPath);
+			if (item != null && item.svhxq == Rebex.IO.ItemType.File)
+			{
+				iwrtz = fullPath;
+				await xheww.dgvyf(btvqs("350 Continue with 'RNTO'."), false);
+				aylbt(Rebex.Net.Servers.Ftp.FtpState.WaitingForRNTO);
+			}
+			else
+			{
+				await xheww.dgvyf(btvqs("550 No such file."), false);
+			}
+		}
+
+		private async Task ProcessRenameTo(string path)
+		{
+			if (iwrtz == null)
+			{
+				await xheww.dgvyf(btvqs(gnxcr), false);
+			}
+			else
+			{
+				// A filename is held but the session is not waiting for RNTO; the held name is
+				// cleared before the error so a later RNTO cannot reuse it.
+				if (cpihj.pqugc != Rebex.Net.Servers.Ftp.FtpState.WaitingForRNTO)
+				{
+					iwrtz = null;
+					throw new gzrvt(zwsqb.ilcsh("Unexpected session state '{0}'.", cpihj), true);
+				}
+				try
+				{
+					string text = hycwy.qrlfp(qnqjn, path);
+					// Renaming never overwrites; an existing target gets 553.
+					if (zsmsb.kpldq(text) == null)
+					{
+						zsmsb.ipwdt(iwrtz, text);
+						await xheww.dgvyf(btvqs("250 Item renamed successfully."), false);
+					}
+					else
+					{
+						await xheww.dgvyf(btvqs("553 Target file already exists."), false);
+					}
+				}
+				finally
+				{
+					iwrtz = null;
+					aylbt(Rebex.Net.Servers.Ftp.FtpState.Running);
+				}
+			}
+		}
+
+		private async Task ProcessSite(string argument)
+		{
+			string text = argument?.Trim();
+			if (zwsqb.yutwd(argument) || ubglb.dvhul(argument, "HELP"))
+			{
+				asldu.odrft();
+				asldu.qxbak("214-Supported SITE commands:");
+				asldu.qxbak(" HELP");
+				asldu.qxbak("214 End.");
+				await xheww.dgvyf(jkxbz(asldu, false), false);
+			}
+			else
+			{
+				// The name is echoed in upper case, so "site foo" is reported as 'FOO'.
+				await xheww.dgvyf(bunrx("502 '{0}' command not implemented.", text.ToUpperInvariant()), false);
+			}
+		}
+
+		private async Task ProcessSize(string path)
+		{
+			string text = hycwy.qrlfp(qnqjn, path);
+			kbagv item = zsmsb.kpldq(text);
+			if (item != null && item.svhxq == Rebex.IO.ItemType.File)
+			{
+				await xheww.dgvyf(bunrx("213 {0}", new object[1]
+				{
+					item.sjxeh
+				}), false);
+			}
+			else
+			{
+				await xheww.dgvyf(btvqs("550 No such file."), false);
+			}
+		}
+
+		private async Task ProcessStore(bool append, string command, string path)
+		{
+			zgwxm stream = null;
+			bool started = false;
+			try
+			{
+				if (!(await xheww.jfhgr<bool>(zmlfy(false), false)))
+				{
+					return;
+				}
+				// Append always writes at the end, so a pending REST offset conflicts with it and
+				// is refused before any file is opened.
+				if (dyrdy > 0L && append)
+				{
+					await xheww.dgvyf(bunrx("501 Command '{0}' not allowed with 'REST'.", command), false);
+					return;
+				}
+				string text = hycwy.qrlfp(qnqjn, path);
+				kbagv item = zsmsb.kpldq(text);
+				if (item != null && item.svhxq == Rebex.IO.ItemType.Directory)
+				{
+					cvrzp response = new cvrzp();
+					response.pqpau("550-Cannot store \"{0}\" file.", new object[1]
+					{
+						ubglb.qyyvz(path)
+					});
+					response.pqpau("550 Directory \"{0}\" already exists.", new object[1]
+					{
+						ubglb.qyyvz(item.azmtj)
+					});
+					await xheww.dgvyf(jkxbz(response, false), false);
+					return;
+				}
+				// Append and resumed stores open the existing file; a plain store uses the other
+				// open mode. A nonzero REST offset decides between them.
+				stream = (append ? zsmsb.seach(text, voiix.frcnv, bvybj.ajhks) : ((dyrdy > 0L) ? zsmsb.seach(text, voiix.frcnv, bvybj.ajhks) : zsmsb.seach(text, voiix.gnsis, bvybj.ajhks)));
+				if (append)
+				{
+					stream.mwrdg(ptvum.duqtt, 0L);
+				}
+				else if (dyrdy > 0L)
+				{
+					stream.mwrdg(ptvum.lsikd, dyrdy);
+				}
+				if (!(await xheww.jfhgr<bool>(ggqox(), false)))
+				{
+					return;
+				}
+				drofv channel = await xheww.jfhgr<drofv>(lgohj(), false);
+				if (channel != null)
+				{
+					mmuyo = ymogd(channel, stream);
+					started = true;
+				}
+			}
+			finally
+			{
+				if (!started)
+				{
+					wuklv(stream, started);
+					await xheww.dgvyf(tthlq(), false);
+				}
+			}
+		}
+
+		private async Task ProcessStructure(string argument)
+		{
+			// Only file structure is supported, as the 500 reply states.
+			if (!ubglb.dvhul(argument, "F"))
+			{
+				await xheww.dgvyf(btvqs("500 Unknown 'FILE STRUCTURE' requested. Only 'F' is supported."), false);
+			}
+			else
+			{
+				await xheww.dgvyf(btvqs("200 'STRU' OK."), false);
+			}
+		}
+	}
+}

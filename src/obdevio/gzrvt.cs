@@ -1,0 +1,76 @@
+using System;
+
+namespace obdevio {
+/// <summary>
+/// Exception carrying a status code and whether the session can continue after it.
+/// </summary>
+internal class gzrvt : Exception {
+	private mzmtr status;
+
+	private bool sessionUsable;
+
+	private bool flag;
+
+	public mzmtr rvead {
+		get {
+			return status;
+		}
+		private set {
+			status = value;
+		}
+	}
+
+	public bool utoql {
+		get {
+			return sessionUsable;
+		}
+		private set {
+			sessionUsable = value;
+		}
+	}
+
+	public bool ckaza {
+		get {
+			return flag;
+		}
+		set {
+			flag = value;
+		}
+	}
+
+	/// <summary>
+	/// Copies status, message, usability and flag from an existing instance and keeps it as the
+	/// inner exception.
+	/// </summary>
+	public gzrvt(gzrvt inner)
+		: this(inner.rvead, inner.Message, inner, inner.utoql) {
+		ckaza = inner.ckaza;
+	}
+
+	public gzrvt(string message, bool sessionUsable = false)
+		: this(mzmtr.sibwl, message, null, sessionUsable) {
+	}
+
+	public gzrvt(string message, Exception inner, bool sessionUsable = false)
+		: this(mzmtr.sibwl, message, inner, sessionUsable) {
+	}
+
+	public gzrvt(mzmtr status, bool sessionUsable = false)
+		: this(status, aiuuh.bqxgl(status), null, sessionUsable) {
+	}
+
+	public gzrvt(mzmtr status, string message, bool sessionUsable = false)
+		: this(status, message, null, sessionUsable) {
+	}
+
+	public gzrvt(mzmtr status, Exception inner, bool sessionUsable = false)
+		: this(status, aiuuh.bqxgl(status), inner, sessionUsable) {
+	}
+
+	public gzrvt(mzmtr status, string message, Exception inner, bool sessionUsable = false)
+		: base(message, inner) {
+		rvead = status;
+		utoql = sessionUsable;
+	}
+}
+}

@@ -1,0 +1,45 @@
+using Rebex.Security.Certificates;
+
+
+namespace obdevio
+{
+	internal class jaclf
+	{
+		private eqgne byName;
+		private zwxdv byKey;
+
+		internal jaclf()
+		{
+		}
+
+		public jaclf(DistinguishedName name)
+		{
+			byName = new eqgne(name);
+		}
+
+		public jaclf(byte[] keyHashSha1)
+		{
+			byKey = new zwxdv(keyHashSha1);
+		}
+
+
+		/// <summary>
+		/// 0x10001 yields the name type and 0x10002 the key-hash type, the same types the two
+		/// constructors create. Other tags give null.
+		/// </summary>
+		public static isgga cvhyv(gemlk expectedTag, bool constructed, int tagNumber)
+		{
+			switch (tagNumber)
+			{
+				case 0x10001:
+					return new eqgne();
+
+				case 0x10002:
+					return new zwxdv();
+
+				default:
+					return null;
+			}
+		}
+	}
+}

@@ -1,0 +1,207 @@
+using System;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace obdevio {
+/// <summary>
+/// Reads CRLF-terminated command lines from the control connection through a fixed 2048-byte
+/// buffer.
+/// </summary>
+internal class kpmfo {
+	private const int BufferSize = 2048;
+
+	private readonly drofv controlChannel;
+
+	private readonly ArraySegment<byte> buffer;
+
+	private readonly bool maskPassword;
+
+	private int bufferedLength;
+
+	private Encoding encoding;
+
+	public Encoding qtjan {
+		get {
+			return encoding;
+		}
+		set {
+			encoding = value;
+		}
+	}
+
+	public zzmsh tngof => controlChannel.vzunw;
+
+	public kpmfo(drofv channel, Encoding encoding, bool maskPassword) {
+		controlChannel = channel;
+		qtjan = encoding;
+		buffer = new ArraySegment<byte>(new byte[BufferSize]);
+		this.maskPassword = maskPassword;
+	}
+
+	private void LogCommand(string line) {
+		if (pixba.jgahj(tngof, Rebex.LogLevel.Debug)) {
+			// Password lines are logged with a fixed mask so that the password text never reaches
+			// the log.
+			if (maskPassword && line.StartsWith("PASS ", StringComparison.OrdinalIgnoreCase)) {
+				ubglb.zwbmn(tngof, "Command", "PASS **********");
+			} else {
+				ubglb.zwbmn(tngof, "Command", line);
+			}
+		}
+	}
+
+	[lwlxo(typeof(ReadLineStateMachine))]
+	public Task<hpwtd> hraql() {
+		ReadLineStateMachine stateMachine = default(ReadLineStateMachine);
+		stateMachine.builder = zdtqd<hpwtd>.tuskc();
+		stateMachine.owner = this;
+		stateMachine.state = -1;
+		stateMachine.builder.lltmb(ref stateMachine);
+		return stateMachine.builder.vtwdr;
+	}
+
+	/// <summary>
+	/// Returns null until a full line ending in CR LF is buffered; a bare LF does not end a line.
+	/// </summary>
+	private string TryExtractLine(int start, int count) {
+		int lineEnd = Array.IndexOf(buffer.Array, (byte)10, start, count);
+		if (lineEnd <= 0 || buffer.Array[lineEnd - 1] != 13) {
+			return null;
+		}
+		// The line is always decoded from offset 0, since any earlier line has already been
+		// shifted out.
+		string text = qtjan.GetString(buffer.Array, 0, lineEnd - 1).Replace("\r\0", "\r");
+		int nextStart;
+		// Leftover bytes after the line move to the front of the buffer for the next call.
+		if ((nextStart = lineEnd + 1) < bufferedLength) {
+			bufferedLength -= nextStart;
+			Array.Copy(buffer.Array, nextStart, buffer.Array, 0, bufferedLength);
+		} else {
+			bufferedLength = 0;
+		}
+		return text;
+	}
+
+	/// <summary>
+	/// Cancellation, timeout and failure all log and return 0, which the reader treats like end of
+	/// stream.
+	/// </summary>
+	private int ReadCompleted(Task<int> task) {
+		if (ubglb.wbskk(task)) {
+			ubglb.oepjz(tngof, "Reading from control connection canceled.");
+		} else if (ubglb.yokxs(task)) {
+			ubglb.hvkqc(tngof, "Reading from control connection timed out.");
+		} else if (task.IsFaulted) {
+			if (pixba.jgahj(tngof, Rebex.LogLevel.Info)) {
+				SocketException socketError = ubglb.fllrk<SocketException>(task.Exception);
+				// Code 10054 is a connection reset, logged as a client disconnect and not as an
+				// error.
+				if (socketError != null && tgwdc.xyekw(socketError) == 10054) {
+					ubglb.hvkqc(tngof, "Control connection was forcibly closed by the client.");
+				} else {
+					ubglb.crefr(tngof, Rebex.LogLevel.Info, "Reading from control connection failed: {0}", task.Exception, true);
+				}
+			}
+		} else {
+			return task.Result;
+		}
+		return 0;
+	}
+
+	public struct hpwtd {
+		public wfqvn kwzqp;
+
+		public string mqgcd;
+
+		public hpwtd(string command) {
+			kwzqp = wfqvn.tcjtn;
+			mqgcd = command;
+		}
+
+		public static hpwtd ukusj(wfqvn status) {
+			return new hpwtd { kwzqp = status };
+		}
+	}
+
+	private struct ReadLineStateMachine : njeeu {
+		public int state;
+
+		public zdtqd<hpwtd> builder;
+
+		public kpmfo owner;
+
+		private int readOffset;
+
+		private blnua<int> pendingAwaiter;
+
+		void njeeu.xzibe() {
+			bool resuming = state == 0;
+			kpmfo channel = owner;
+			hpwtd result;
+			try {
+				string line = null;
+				// A line already held from an earlier read is returned before any new read is
+				// started.
+				if (!resuming && channel.bufferedLength > 0) {
+					line = channel.TryExtractLine(0, channel.bufferedLength);
+				}
+				while (true) {
+					blnua<int> awaiter;
+					if (resuming) {
+						resuming = false;
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(blnua<int>);
+						state = -1;
+					} else {
+						if (line != null) {
+							channel.LogCommand(line);
+							result = new hpwtd(line);
+							break;
+						}
+						// A full buffer with no line ending gives a distinct status and does not
+						// wait forever.
+						if (channel.bufferedLength >= BufferSize) {
+							result = hpwtd.ukusj(wfqvn.igjum);
+							break;
+						}
+						readOffset = channel.bufferedLength;
+						awaiter = xheww.jfhgr<int>(xheww.pacie<int, int>(channel.controlChannel.vnlql(ubglb.gjygp(channel.buffer, readOffset)), new Func<Task<int>, int>(channel.ReadCompleted)), false).dgasj();
+						if (!awaiter.izdip) {
+							state = 0;
+							pendingAwaiter = awaiter;
+							builder.qbskn(ref awaiter, ref this);
+							return;
+						}
+					}
+					int read = awaiter.nocsi();
+					if (read == 0) {
+						result = hpwtd.ukusj(wfqvn.yvjbx);
+						break;
+					}
+					channel.bufferedLength += read;
+					// Only the newly read bytes are searched, because earlier bytes held no line
+					// ending.
+					line = channel.TryExtractLine(readOffset, read);
+				}
+			} catch (Exception ex) {
+				state = -2;
+				builder.gtxnv(ex);
+				return;
+			}
+			state = -2;
+			builder.pysru(result);
+		}
+
+		void njeeu.udsqy(njeeu stateMachine) {
+			builder.ocyib(stateMachine);
+		}
+	}
+
+	public enum wfqvn {
+		tcjtn = 0,
+		yvjbx = 1,
+		igjum = 2
+	}
+}
+}

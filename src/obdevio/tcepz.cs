@@ -1,0 +1,132 @@
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using Rebex.Security.Certificates.Ocsp;
+
+
+namespace obdevio
+{
+	/// <summary>
+	/// Request body: an optional version, an optional requestor name, the required list of single
+	/// requests, and optional extensions.
+	/// </summary>
+	internal class tcepz : isgga
+	{
+		private const int DefaultVersion = 0;
+
+		private rdinh version;
+		private migds requestor;
+		private OcspSingleRequestCollection requestList;
+		private OcspExtensionCollection requestExtensions;
+
+		public OcspSingleRequestCollection xxyhr
+		{
+			get { return requestList; }
+		}
+
+		public OcspExtensionCollection jqmlq
+		{
+			get
+			{
+				if (requestExtensions != null) return requestExtensions;
+				// Created on first access so callers can add extensions. gaubp leaves out an empty
+				// collection, so reading this alone does not change the encoding.
+				return requestExtensions = OcspExtensionCollection.agmaw();
+			}
+		}
+
+
+		internal tcepz()
+		{
+		}
+
+		public tcepz(migds requestorName, OcspCertId[] certIds, params OcspExtension[] extensions)
+		{
+			requestor = requestorName;
+			requestList = new OcspSingleRequestCollection();
+			// A null certIds throws here. Each ID becomes one single request, kept in the given
+			// order.
+			var items = certIds;
+			foreach (var item in items)
+			{
+				requestList.Add(new OcspSingleRequest(item));
+			}
+			// Extensions are stored only when at least one is given. Otherwise the field stays
+			// null until jqmlq is read.
+			if (extensions != null && extensions.Length != 0)
+			{
+				requestExtensions = OcspExtensionCollection.agmaw(extensions);
+			}
+		}
+
+
+		void isgga.esyhp(gemlk expectedTag, bool constructed, int tagNumber)
+		{
+			chbrz.gquip(gemlk.tjvym, expectedTag, constructed);
+		}
+
+		isgga isgga.aollj(gemlk expectedTag, bool constructed, int tagNumber)
+		{
+			switch (tagNumber)
+			{
+				case 0x10000:
+					version = new rdinh();
+					return new ftrmn(version, 0);
+
+				case 0x10001:
+					requestor = new migds();
+					return new ftrmn(requestor, 1);
+
+				case 0:
+					requestList = new OcspSingleRequestCollection();
+					return requestList;
+
+				case 0x10002:
+					requestExtensions = new OcspExtensionCollection();
+					return new ftrmn(requestExtensions, 2);
+			}
+			return null;
+		}
+
+		void isgga.mlhej()
+		{
+			if (requestList == null)
+			{
+				// The request list is the only required part. Version, requestor and extensions
+				// may be absent.
+				throw new CryptographicException("RequestList not found in OcspRequest.");
+			}
+			if (requestExtensions != null)
+			{
+				requestExtensions.zfgjh();
+			}
+		}
+
+		void isgga.tqmhm(byte[] buffer, int offset, int count)
+		{
+		}
+
+		void isgga.gaubp(wxngg writer)
+		{
+			var list = new List<isgga>();
+			// The version is written only when it is non-zero, so a version 0 request encodes
+			// without it.
+			if (version != null && version.cbufq() != 0)
+			{
+				list.Add(new ftrmn(version, 0));
+			}
+			if (requestor != null)
+			{
+				list.Add(new ftrmn(requestor, 1));
+			}
+			// The list is written even when it holds no requests. The order of this list is the
+			// order of the encoding.
+			list.Add(requestList);
+			// An empty extension collection, such as one created lazily by jqmlq, is omitted.
+			if (requestExtensions != null && requestExtensions.Count > 0)
+			{
+				list.Add(new ftrmn(requestExtensions, 2));
+			}
+			writer.ijdpx(list);
+		}
+	}
+}

@@ -1,0 +1,224 @@
+using System;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace wstin
+{
+	/// <summary>
+	/// Reads CRLF-terminated commands from the control channel into a fixed 2048-byte buffer and
+	/// keeps any surplus bytes for the next call.
+	/// </summary>
+	internal class CommandReader
+	{
+		public enum ReadStatus
+		{
+			Success = 0,
+			LineTooLong = 1,
+			EndOfStream = 2,
+			Error = 3,
+			Aborted = 4
+		}
+
+		public struct ReadResult
+		{
+			public CommandReader.ReadStatus Status;
+
+			public string Command;
+
+			public ReadResult(string command)
+				: this()
+			{
+				this.Status = ReadStatus.Success;
+				this.Command = command;
+			}
+
+			public static ReadResult FromStatus(CommandReader.ReadStatus status)
+			{
+				return new CommandReader.ReadResult
+				{
+					Status = status
+				};
+			}
+		}
+
+		private const int BufferSize = 2048;
+
+		private readonly mqacr channel;
+
+		private readonly System.ArraySegment<byte> buffer;
+
+		private readonly bool hidePassword;
+
+		private int bufferedCount;
+
+		private Encoding encoding;
+
+		private bool isClosed;
+
+		public Encoding Encoding
+		{
+			get
+			{
+				return this.encoding;
+			}
+			set
+			{
+				this.encoding = value;
+			}
+		}
+
+		public mcjpu Log
+		{
+			get
+			{
+				return this.channel.isqki;
+			}
+		}
+
+		public bool IsClosed
+		{
+			get
+			{
+				return this.isClosed;
+			}
+			private set
+			{
+				this.isClosed = value;
+			}
+		}
+
+		public CommandReader(mqacr channel, Encoding encoding, bool hidePassword)
+		{
+			this.channel = channel;
+			this.Encoding = encoding;
+			this.buffer = new System.ArraySegment<byte>(new byte[BufferSize]);
+			this.hidePassword = hidePassword;
+		}
+
+		private void LogCommand(string command)
+		{
+			if (oewzz.uhhti(this.Log, Rebex.LogLevel.Debug))
+			{
+				// With password hiding on, a PASS command is logged with a masked argument instead
+				// of the real password.
+				if (this.hidePassword && command.StartsWith("PASS ", StringComparison.OrdinalIgnoreCase))
+				{
+					jlqah.qfbwt(this.Log, "Command", "PASS **********");
+					return;
+				}
+				jlqah.qfbwt(this.Log, "Command", command);
+			}
+		}
+
+		public async Task<ReadResult> ReadCommandAsync()
+		{
+			string line = null;
+			// Bytes left over from an earlier read may already hold a complete line, so they are
+			// checked before reading again.
+			if (this.bufferedCount > 0)
+			{
+				line = this.ExtractLine(0, this.bufferedCount);
+			}
+
+			while (line == null)
+			{
+				// If the buffer is full and still holds no CRLF, the line can never complete, so
+				// reading stops here.
+				if (this.bufferedCount >= BufferSize)
+				{
+					return ReadResult.FromStatus(ReadStatus.LineTooLong);
+				}
+
+				// New data is appended after the bytes already buffered.
+				int offset = this.bufferedCount;
+				int received;
+				try
+				{
+					received = await this.channel.boypw(twdxk.kstvp<byte>(this.buffer, offset)).ConfigureAwait(false);
+				}
+				catch (Exception ex)
+				{
+					if (jlqah.obdxm(ex))
+					{
+						jlqah.ypgek(this.Log, "Reading from control connection was canceled.");
+						return ReadResult.FromStatus(ReadStatus.Aborted);
+					}
+					if (jlqah.flbkp(ex))
+					{
+						jlqah.mbeac(this.Log, "Reading from control connection timed out.");
+						return ReadResult.FromStatus(ReadStatus.Aborted);
+					}
+					if (oewzz.uhhti(this.Log, Rebex.LogLevel.Info))
+					{
+						SocketException socketError = jlqah.eympo<SocketException>(ex);
+						// 10054 is the Windows socket code for a connection reset by the peer, and
+						// it is logged as a client-side close.
+						if (socketError != null && yyfbt.levah(socketError) == 10054)
+						{
+							jlqah.mbeac(this.Log, "Control connection was forcibly closed by the client.");
+						}
+						else
+						{
+							jlqah.bybny(this.Log, Rebex.LogLevel.Info, "Reading from control connection failed: {0}", ex, true);
+						}
+					}
+					this.IsClosed = true;
+					return ReadResult.FromStatus(ReadStatus.Error);
+				}
+
+				// A zero-byte read means the peer closed the connection.
+				if (received == 0)
+				{
+					this.IsClosed = true;
+					return ReadResult.FromStatus(ReadStatus.EndOfStream);
+				}
+
+				this.bufferedCount += received;
+				// Only the newly received bytes are searched, since the older ones were already
+				// checked and held no LF.
+				line = this.ExtractLine(offset, received);
+			}
+
+			this.LogCommand(line);
+			return new ReadResult(line);
+		}
+
+		private string ExtractLine(int offset, int count)
+		{
+			ArraySegment<byte> arraySegment = this.buffer;
+			int lineFeed = Array.IndexOf<byte>(arraySegment.Array, 10, offset, count);
+			// An LF at index 0 has no preceding CR, so it is treated as no line at all.
+			if (lineFeed <= 0)
+			{
+				return null;
+			}
+			arraySegment = this.buffer;
+			// A bare LF that is not preceded by CR does not end a line, and scanning continues.
+			if (arraySegment.Array[lineFeed - 1] != 13)
+			{
+				return null;
+			}
+			Encoding lineEncoding = this.Encoding;
+			arraySegment = this.buffer;
+			// The CR is excluded from the decoded text. Telnet "CR NUL" pairs are turned back into
+			// a plain CR.
+			string line = lineEncoding.GetString(arraySegment.Array, 0, lineFeed - 1).Replace("\r\0", "\r");
+			int consumed = lineFeed + 1;
+			// Example: with 20 bytes buffered and an LF at index 9, 10 bytes are consumed and the
+			// remaining 10 move to the front of the buffer.
+			if (consumed < this.bufferedCount)
+			{
+				this.bufferedCount -= consumed;
+				arraySegment = this.buffer;
+				byte[] data = arraySegment.Array;
+				Buffer.BlockCopy(data, consumed, data, 0, this.bufferedCount);
+			}
+			else
+			{
+				this.bufferedCount = 0;
+			}
+			return line;
+		}
+	}
+}

@@ -1,0 +1,56 @@
+using Rebex.Net.Servers.Ftp;
+
+namespace wstin
+{
+    /// <summary>
+    /// Holds the session state behind a lock. Closed is terminal, Closing may only move to Closed,
+    /// and Starting is accepted only from Initializing.
+    /// </summary>
+    class btdmz
+    {
+        private readonly object _syncRoot;
+        private FtpState _state;
+
+        public FtpState lgwgj => _state;
+
+        /// <summary>
+        /// States with a numeric value of 100 or more count as a group. The code treats this as an
+        /// ordering of the enum values.
+        /// </summary>
+        public bool tazyn => (int)_state >= 100;
+
+        public btdmz()
+        {
+            _syncRoot = new object();
+            _state = Rebex.Net.Servers.Ftp.FtpState.Initializing;
+        }
+
+        /// <summary>
+        /// Returns false when the transition is refused, in which case the state is left unchanged.
+        /// </summary>
+        public bool htdij(FtpState newState)
+        {
+            lock (_syncRoot)
+            {
+                if (_state == Rebex.Net.Servers.Ftp.FtpState.Closed)
+                {
+                    return false;
+                }
+
+                if (_state == Rebex.Net.Servers.Ftp.FtpState.Closing && newState != Rebex.Net.Servers.Ftp.FtpState.Closed)
+                {
+                    return false;
+                }
+
+                if (newState == Rebex.Net.Servers.Ftp.FtpState.Starting && _state != Rebex.Net.Servers.Ftp.FtpState.Initializing)
+                {
+                    return false;
+                }
+
+                _state = newState;
+            }
+
+            return true;
+        }
+    }
+}

@@ -1,0 +1,340 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace wstin
+{
+    /// <summary>
+    /// Hosts a single FTP module. It screens accepted sockets, gathers the certificate chains for
+    /// TLS, and keeps a map of live sessions by id that is guarded by syncRoot.
+    /// </summary>
+    internal class eibil : Rebex.Net.Servers.Core.ServerModuleHost
+    {
+        private static int lastSessionId;
+        private readonly Rebex.Net.Servers.Core.Server server;
+        private readonly Type serverType;
+
+        private readonly Rebex.Net.Servers.Ftp.FtpModule ftpModule;
+        private readonly Rebex.Net.SslMode sslMode;
+
+        private readonly object syncRoot;
+        private readonly Dictionary<int, Rebex.Net.Servers.ServerSession> sessions;
+        private bool moduleBound;
+
+        private Rebex.Net.Servers.FileServerSettings settings;
+        public Rebex.Net.Servers.FileServerSettings ahvhw { get => settings; private set => settings = value; }
+        public eibil(Rebex.Net.Servers.Core.Server server, Rebex.Net.Servers.Ftp.FtpModule ftpModule,
+                    Rebex.Net.SslMode sslMode)
+            : base(server)
+        {
+            syncRoot = new object();
+            this.server = server;
+            this.ftpModule = ftpModule;
+            this.sslMode = sslMode;
+            serverType = server.GetType();
+            sessions = new Dictionary<int, Rebex.Net.Servers.ServerSession>();
+            ahvhw = (Rebex.Net.Servers.FileServerSettings) server.Settings;
+        }
+
+        /// <summary>
+        /// True when a connection cannot proceed without a server certificate. Implicit TLS always
+        /// needs one and plain FTP never does. With explicit TLS one is needed when control
+        /// protection is left at the enum's default value, or when control protection is optional
+        /// but data protection is required.
+        /// </summary>
+        public bool rmwgy
+        {
+            get
+            {
+                if (sslMode == Rebex.Net.SslMode.Implicit)
+                {
+                    // ftps mode
+                    return true;
+                }
+                else if (sslMode == Rebex.Net.SslMode.None)
+                {
+                    // plain-ftp mode
+                    return false;
+                }
+                else
+                {
+                    // explicit TLS (AUTH TLS)
+                    return (ahvhw.FtpControlProtection == default(Rebex.Net.Servers.FtpProtection))
+                           || (ahvhw.FtpControlProtection == Rebex.Net.Servers.FtpProtection.Optional
+                               && ahvhw.FtpDataProtection == Rebex.Net.Servers.FtpProtection.Required);
+                }
+            }
+        }
+
+
+        /// <summary>
+        /// Only an FtpModule may be added, and only once per host. A second Add throws even when it
+        /// is an FTP module.
+        /// </summary>
+        protected internal override void Add(Rebex.Net.Servers.Core.ServerModule module)
+        {
+            var fmod = module as Rebex.Net.Servers.Ftp.FtpModule;
+            if (fmod == null)
+            {
+                throw new NotSupportedException("The "+module.Name+" module cannot be hosted as an FTP subsystem.");
+            }
+            if (moduleBound)
+            {
+                throw new NotSupportedException("Module of same kind is already bound.");
+            }
+            moduleBound = true;
+            base.Add(module);
+        }
+
+        protected internal override void OnAccepted(Socket socket)
+        {
+            // -1 means no session has been registered yet. Ids are handed out by incrementing from
+            // zero, so removing -1 in the catch below normally finds nothing.
+            int sessionId = -1;
+            // Tracks who must close the socket. It stays true on every early return, so the
+            // finally closes rejected sockets. It is cleared once another party takes over
+            // closing.
+            var closeSocket = true;
+            try
+            {
+                var remoteEndPoint = socket.RemoteEndPoint;
+                server.uesye(Rebex.LogLevel.Debug, "Accepted FTP connection from {0}.", remoteEndPoint);
+
+                if (!(remoteEndPoint is IPEndPoint))
+                {
+                    server.uesye(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0} (no IP endpoint).", remoteEndPoint);
+                    return;
+                }
+
+                object context;
+                string message;
+                if (!server.ufmhw(remoteEndPoint, socket.LocalEndPoint, out context, out message))
+                {
+                    // Without a message the client is dropped with no reply. With one, the client
+                    // gets a 421 reply carrying that message.
+                    if (String.IsNullOrEmpty(message))
+                    {
+                        server.uesye(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0}.", remoteEndPoint);
+                    }
+                    else
+                    {
+                        // Checked first so line breaks are only replaced when the debug line will
+                        // be written. Flattening them keeps the log entry on one line.
+                        if (server.ohxph(Rebex.LogLevel.Debug))
+                        {
+                            server.pdgml(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0} ({1}).", remoteEndPoint,
+                                message.Replace("\r\n", " ").Replace("\n", " "));
+                        }
+
+                        // send error and close
+                        var response = qpvnf.cwrmq("421", message, ahvhw.FtpEncoding);
+                        // The continuation closes the socket after the reply is sent, so the
+                        // finally must not close it under the pending write.
+                        closeSocket = false;
+                        brumx.flurz(brumx.nmotj(yyfbt.tdxqp(socket, response), delegate(Task task) { socket.Close(); }));
+                    }
+                    return;
+                }
+
+                var chains = new List<Rebex.Security.Certificates.CertificateChain>();
+                foreach (var chain in server.Certificates)
+                {
+                    chains.Add(chain);
+                }
+                // Keys add their own chains, except those whose certificate thumbprint tzvkl
+                // reports. Keys without a certificate or a chain are skipped.
+                foreach (var key in server.Keys)
+                {
+                    var certificate = key.Certificate;
+                    if (certificate != null && !server.tzvkl(certificate.Thumbprint))
+                    {
+                        var keyChain = key.GetCertificateChain();
+                        if (keyChain != null)
+                        {
+                            chains.Add(keyChain);
+                        }
+                    }
+                }
+                // No reply is sent here, and the finally closes the socket.
+                if (rmwgy && chains.Count == 0)
+                {
+                    server.pdgml(Rebex.LogLevel.Error,
+                        "Rejecting FTP connection from {0} " + "(no server certificate, TLS_mode={1}, control_protection={2}, data_protection={3}).",
+                        remoteEndPoint, sslMode, ahvhw.FtpControlProtection, ahvhw.FtpDataProtection);
+                    return;
+                }
+
+                // Interlocked keeps ids unique across connections accepted at the same time.
+                sessionId = Interlocked.Increment(ref lastSessionId);
+
+                var connection = new ztlmo(this, sessionId, socket, sslMode, chains.ToArray(), message);
+                var session = new Rebex.Net.Servers.ServerSession(connection);
+                session.Context = context;
+                connection.vngoc(session);
+                lock (syncRoot)
+                {
+                    sessions.Add(sessionId, session);
+                }
+                // From here the connection owns the socket.
+                closeSocket = false;
+
+                try
+                {
+                    server.uszal(Rebex.LogLevel.Info, serverType, sessionId,
+                        "Started on connection from {0}.", remoteEndPoint);
+                    connection.viqrc = server.LogWriter;
+                    // Attached before qgyhl so that a close raised while starting still removes
+                    // the session.
+                    connection.uzwip += OnSessionClosed;
+                    connection.qgyhl();
+                }
+                catch (Exception error)
+                {
+                    // A failed start is reported through xijfl here. Dropping the session means
+                    // OnSessionClosed, if it runs later, finds nothing and does not report it
+                    // again.
+                    lock (syncRoot)
+                    {
+                        sessions.Remove(sessionId);
+                    }
+                    server.xijfl(session, serverType, error);
+                }
+            }
+            catch (Exception error)
+            {
+                lock (syncRoot)
+                {
+                    sessions.Remove(sessionId);
+                }
+                server.uesye(Rebex.LogLevel.Info, "Error while initializing session: {0}", error);
+            }
+            finally
+            {
+                if (closeSocket) socket.Close();
+            }
+        }
+
+        private void OnSessionClosed(object sender, ztthi<Exception> e)
+        {
+            var connection = (ztlmo) sender;
+            lock (syncRoot)
+            {
+                // Remove fails when the session was already dropped, for example after a failed
+                // start. Returning then keeps the close from being logged and passed to ybgil
+                // twice.
+                if (!sessions.Remove(connection.iuvrk))
+                    return;
+            }
+            var session = (Rebex.Net.Servers.ServerSession) connection.ydwdp;
+            if (e.lndek != null)
+            {
+                server.xijfl(session, serverType, e.lndek);
+            }
+            server.uszal(Rebex.LogLevel.Info, serverType, connection.iuvrk,
+                "Closed connection from {0}.", session.ClientEndPoint);
+            server.ybgil(session);
+        }
+
+        internal bool xyjli(Rebex.Net.Servers.ServerSession session, string userName,
+                           out Rebex.Net.Servers.ServerUser user, out string message)
+        {
+            Rebex.Net.SshAuthenticationMethod sshMethod;
+            var methods = server.deojr(session, userName,
+                out user, out sshMethod, out message);
+            // True lets the login go on: either a user was resolved, or password authentication is
+            // allowed for this name.
+            return ((user != null) || ((methods & Rebex.Net.Servers.AuthenticationMethods.Password) != 0));
+        }
+
+        internal Rebex.Net.Servers.ServerUser vwcma(Rebex.Net.Servers.ServerSession session, string userName,
+                                                  string password, out string message)
+        {
+            var partial = false;
+            var user = server.gkrin(session, userName, password, null, IntPtr.Zero, ref partial, out message);
+            // Partial success counts as failure because FTP offers no further authentication step
+            // here.
+            if (user != null & partial)
+            {
+                server.uszal(Rebex.LogLevel.Info, serverType, session.Id,
+                    "Partial authentication not supported for FTP.", userName);
+                user = null;
+            }
+            if (user != null)
+            {
+                server.uszal(Rebex.LogLevel.Info, serverType, session.Id,
+                    "Authentication for '{0}' succeeded.", userName);
+            }
+            else
+            {
+                server.uszal(Rebex.LogLevel.Info, serverType, session.Id,
+                    "Authentication for '{0}' failed.", userName);
+            }
+            return user;
+        }
+
+        internal bool oavhg(Rebex.Net.Servers.ServerSession session, string userName,
+                 string oldPassword, string newPassword, out string message)
+        {
+            return server.zgvye(session, userName, oldPassword, newPassword, out message);
+        }
+
+        internal bgest oolzj(Rebex.Net.Servers.ServerSession session, Rebex.Net.Servers.ServerUser user)
+        {
+            return new ssarr(server, ftpModule, this, session, user);
+        }
+
+        internal hcvwl ffftd(Rebex.Net.Servers.ServerSession session,
+                           Rebex.Net.Servers.ServerUser user,
+                           bgest context)
+        {
+            // when configured with users, try to find the customized
+            // file system for the user
+
+            var fsu = user as Rebex.Net.Servers.FileServerUser;
+            var fs = server as Rebex.Net.Servers.FileServer;
+            // A FileServerUser on a FileServer gets its own file system, which must exist and
+            // resolve "/". Either failure ends the session with FtpSessionException. All other
+            // users get a new cchfu.
+            if (fsu != null && fs != null)
+            {
+                var fse = fsu.zrghz(fs, session, context);
+                if (fse == null)
+                {
+                    throw new Rebex.Net.Servers.Ftp.FtpSessionException("File system not available.", false);
+                }
+                if (fse.ilkhh("/") == null)
+                {
+                    throw new Rebex.Net.Servers.Ftp.FtpSessionException("Virtual root directory does not exist.", false);
+                }
+                return fse;
+            }
+
+            return new cchfu();
+        }
+
+        internal override IEnumerable<Rebex.Net.Servers.ServerSession> isltm()
+        {
+            lock (syncRoot)
+            {
+                // Returns a copy taken under the lock, so callers can iterate or close sessions
+                // without holding it.
+                var result = new Rebex.Net.Servers.ServerSession[sessions.Count];
+                sessions.Values.CopyTo(result, 0);
+                return result;
+            }
+        }
+
+        internal override void bnfxs()
+        {
+            // Iterating the snapshot means sessions removed by OnSessionClosed during Close cannot
+            // disturb the loop.
+            foreach (var session in isltm())
+            {
+                session.Close();
+            }
+        }
+    }
+}

@@ -1,0 +1,493 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
+using Rebex;
+using Rebex.Net;
+using Rebex.Net.Servers;
+using Rebex.Net.Servers.Ftp;
+using Rebex.Security.Certificates;
+
+namespace wstin
+{
+    /// <summary>
+    /// Wraps one accepted command or data connection, optionally upgrading it to TLS, and reports
+    /// every completed operation to the owner until the shared state says otherwise.
+    /// </summary>
+    internal class mqacr
+    {
+        /// <summary>
+        /// Shared by every instance during shutdown; the bytes read into it are thrown away, so
+        /// concurrent writes by several channels do no harm.
+        /// </summary>
+        private static readonly ArraySegment<byte> discardBuffer = new ArraySegment<byte>(new byte[1024]);
+        /// <summary>
+        /// Static and advanced only through Interlocked, so concurrently created data channels each
+        /// draw their own number.
+        /// </summary>
+        private static long lastIdentifier;
+        private readonly uluxv transport;
+        private readonly TlsSocket tlsSocket;
+        private readonly bool isDataChannel;
+        private readonly IPEndPoint localEndPoint;
+        private readonly IPEndPoint remoteEndPoint;
+        private readonly Rebex.Net.Servers.FileServerSettings settings;
+        private readonly ezwhk owner;
+
+        private readonly jtseo state;
+        private mcjpu logWriter;
+        private long bytesSent;
+        private long bytesReceived;
+        private bool negotiating;
+        private bool secured;
+        private TlsCipher cipher;
+        private TlsSession session;
+        private CertificateChain clientCertificate;
+        private CancellationToken cancellation;
+
+        /// <summary>
+        /// Gets local endpoint of the connected client.
+        /// </summary>
+        public IPEndPoint vlydo
+        {
+            get { return localEndPoint; }
+        }
+
+        /// <summary>
+        /// Gets remote endpoint of the connected client.
+        /// </summary>
+        public IPEndPoint hoxab
+        {
+            get { return remoteEndPoint; }
+        }
+
+        /// <summary>
+        /// Gets or sets cancellation token linked to this instance's lifecycle.
+        /// </summary>
+        public CancellationToken ozjnt
+        {
+            get { return cancellation; }
+            set { cancellation = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets log writer.
+        /// </summary>
+        public mcjpu isqki
+        {
+            get { return logWriter; }
+            private set { logWriter = value; }
+        }
+
+        /// <summary>
+        /// Gets count of total bytes sent to the other side.
+        /// </summary>
+        public long xrokt
+        {
+            get { return bytesSent; }
+            private set { bytesSent = value; }
+        }
+
+        /// <summary>
+        /// Gets count of total bytes received from the other side.
+        /// </summary>
+        public long uctyr
+        {
+            get { return bytesReceived; }
+            private set { bytesReceived = value; }
+        }
+
+        /// <summary>
+        /// Gets whether this session has been upgraded to TLS but the negotiation did not complete yet.
+        /// </summary>
+        public bool slzsg
+        {
+            get { return negotiating; }
+            private set { negotiating = value; }
+        }
+
+        /// <summary>
+        /// Gets whether this session has been upgraded to TLS.
+        /// </summary>
+        public bool zoxok
+        {
+            get { return secured; }
+            private set { secured = value; }
+        }
+
+        /// <summary>
+        /// Gets whether TLS cipher is available.
+        /// </summary>
+        public bool xsvow
+        {
+            get { return rvzfj != null; }
+        }
+
+        /// <summary>
+        /// Gets TLS cipher used by this session.
+        /// </summary>
+        public TlsCipher rvzfj
+        {
+            get { return cipher; }
+            private set { cipher = value; }
+        }
+
+        /// <summary>
+        /// Gets TLS session used by this connection.
+        /// </summary>
+        public TlsSession voxla
+        {
+            get { return session; }
+            private set { session = value; }
+        }
+
+        /// <summary>
+        /// Gets TLS session identifier used by this connection.
+        /// </summary>
+        public int qpaav
+        {
+            get { return tlsSocket.yfybz; }
+        }
+
+        /// <summary>
+        /// Gets client certificate. Only available after negotiating TLS session.
+        /// </summary>
+        public CertificateChain ajvsh
+        {
+            get { return clientCertificate; }
+            private set { clientCertificate = value; }
+        }
+
+        /// <summary>
+        /// Initializes new instance of the <see cref="mqacr" /> class.
+        /// </summary>
+        /// <param name="socket">The socket accepted as a new connection.</param>
+        /// <param name="useTls">Specifies whether to initialize a TLS connection.</param>
+        /// <param name="dataChannel">Specifies whether to use this as a data or a command channel.</param>
+        /// <param name="serverSettings">The file server settings.</param>
+        /// <param name="tlsParameters">The optional TLS parameters.</param>
+        /// <param name="channelOwner">The owner notified about channel activity.</param>
+        /// <param name="log">The log writer to use for this connection.</param>
+        /// <param name="token">The connection lifecycle cancellation token.</param>
+        public mqacr(Socket socket, bool useTls, bool dataChannel, Rebex.Net.Servers.FileServerSettings serverSettings, TlsParameters tlsParameters, ezwhk channelOwner, mcjpu log, CancellationToken token)
+        {
+            localEndPoint = (IPEndPoint)socket.LocalEndPoint;
+            remoteEndPoint = (IPEndPoint)socket.RemoteEndPoint;
+            isDataChannel = dataChannel;
+            owner = channelOwner;
+            settings = serverSettings;
+            state = new jtseo();
+            ozjnt = token;
+
+            // Only data channels get a tag, so their log lines can be told apart from the command
+            // channel's; the command channel logs through the writer it was given.
+            string identifier = dataChannel ? string.Format("Data({0})", NextIdentifier()) : null;
+            isqki = dataChannel ? jlqah.akhqd(log, identifier, 0) : log;
+
+            // Zero timeouts on the raw socket mean "no limit"; time limits are applied per
+            // operation through the cancellation token and the shutdown timeout instead.
+            socket.ReceiveTimeout = 0;
+            socket.SendTimeout = 0;
+
+            if (useTls)
+            {
+                // The socket is wrapped here, before any I/O, but the handshake waits for ghmnh,
+                // so the channel can carry plain traffic first.
+                tlsSocket = new TlsSocket(socket, true);
+                if (tlsParameters != null)
+                    tlsSocket.Parameters = tlsParameters.Clone();
+                else if (tlsSocket.Parameters == null)
+                    tlsSocket.Parameters = new TlsParameters();
+                // This flag is the inverse of dataChannel, so the command and data channels of one
+                // session are configured differently.
+                tlsSocket.Parameters.uyibi = !dataChannel;
+                tlsSocket.LogWriter = jlqah.akhqd(log, dataChannel ? identifier : "TLS", 10);
+                tlsSocket.bbvid = 0;
+                tlsSocket.qafnj = 0;
+                tlsSocket.Timeout = 0;
+
+                transport = tlsSocket;
+            }
+            else
+            {
+                transport = new zkttg(socket);
+            }
+
+        }
+
+        /// <summary>
+        /// Generates new unique identifier.
+        /// </summary>
+        /// <returns>Unique number.</returns>
+        private long NextIdentifier()
+        {
+            // Numbers wrap modulo 10000 to keep log tags short; zero is skipped. For example, a
+            // counter of 19999 gives 9999, then 20000 gives 0, so it is drawn again as 20001,
+            // which gives 1.
+            long result = Interlocked.Increment(ref lastIdentifier) % 10000;
+            if (result == 0)
+                result = Interlocked.Increment(ref lastIdentifier) % 10000;
+            return result;
+        }
+
+        /// <summary>
+        /// Enables client certificate and upgrades the accepted connection to TLS.
+        /// </summary>
+        /// <param name="certificates">The certificates to select client certificate from.</param>
+        /// <returns>An awaitable operation.</returns>
+        /// <exception cref="Rebex.Net.Servers.Ftp.FtpSessionException">Channel is not configured for TLS. -or- Channel was already secured. -or- No certificate was specified.</exception>
+        public async Task ghmnh(CertificateChain[] certificates)
+        {
+            if (tlsSocket == null)
+                throw new Rebex.Net.Servers.Ftp.FtpSessionException("Channel was not configured for TLS.", isDataChannel);
+
+            if (zoxok)
+                throw new Rebex.Net.Servers.Ftp.FtpSessionException("Channel is already secured with TLS.", isDataChannel);
+
+            // A null array throws NullReferenceException here, not FtpSessionException.
+            if (certificates.Length == 0)
+                throw new Rebex.Net.Servers.Ftp.FtpSessionException("No certificate specified.", isDataChannel);
+
+            tlsSocket.Parameters.gsspx = certificates;
+            // Set before the handshake starts; if negotiation throws or is cancelled, it stays
+            // true and zoxok stays false.
+            slzsg = true;
+
+            // The handshake is raced against ozjnt so that cancelling the connection also abandons
+            // a negotiation that hangs.
+            await dgjrp.txeja(tlsSocket.NegotiateAsync(), ozjnt).ConfigureAwait(false);
+
+            slzsg = false;
+            zoxok = true;
+            // Cipher, session and client certificate are copied only after a successful handshake,
+            // so they stay null while zoxok is false.
+            rvzfj = tlsSocket.Cipher;
+            voxla = tlsSocket.Session;
+            ajvsh = tlsSocket.ClientCertificate;
+            PrepareNextOperation();
+        }
+
+        /// <summary>
+        /// Shuts down the client connection.
+        /// </summary>
+        /// <exception cref="Rebex.Net.Servers.Ftp.FtpSessionException">Called on data channel. -or- Channel is not configured for TLS. -or- Channel is not secured yet.</exception>
+        public async Task lhysj()
+        {
+            if (isDataChannel) {
+            throw new Rebex.Net.Servers.Ftp.FtpSessionException("Method call not intended for data channel.", true);
+        }
+
+        if (tlsSocket == null) {
+            throw new Rebex.Net.Servers.Ftp.FtpSessionException("Channel was not configured for TLS.", isDataChannel);
+        }
+        if (!zoxok) {
+                throw new Rebex.Net.Servers.Ftp.FtpSessionException("Channel is not secured with TLS yet.", isDataChannel);
+            }
+
+            // Only TLS 1.3 channels do anything here; on older protocols the call passes every
+            // check and then returns without I/O or owner notification.
+            if (rvzfj.Protocol == TlsProtocol.TLS13)
+            {
+                await dgjrp.txeja(tlsSocket.zojes(), ozjnt).ConfigureAwait(false);
+
+                PrepareNextOperation();
+            }
+        }
+
+        /// <summary>
+        /// Receives data from client async.
+        /// </summary>
+        /// <param name="buffer">Data buffer.</param>
+        /// <returns>
+        /// An awaitable task with result of the operation. If the connection is closed by the remote end, it returns zero
+        /// when awaited.
+        /// </returns>
+        public async Task<int> boypw(ArraySegment<byte> buffer)
+        {
+            int received = await pvgzy.lajxe(transport, buffer, ozjnt).ConfigureAwait(false);
+
+            // Payloads are logged only before TLS is in place, and only at Verbose level, so
+            // decrypted secure traffic never reaches the log.
+            if (!zoxok && received > 0 && oewzz.uhhti(isqki, LogLevel.Verbose))
+                jlqah.kauen(isqki, "Received data:", twdxk.xrgvu<byte>(buffer, 0, received));
+
+            // A zero result (remote end closed) still counts as an operation and notifies the
+            // owner.
+            uctyr = uctyr + received;
+            PrepareNextOperation();
+            return received;
+        }
+
+        /// <summary>
+        /// Sends data to client async.
+        /// </summary>
+        /// <param name="buffer">Data buffer.</param>
+        /// <returns>
+        /// An awaitable task with result of the operation. The task has no result - it only tracks the send.
+        /// There is no guarantee that all data was sent - please use the <see cref="xrokt"/> statistics to verify correct
+        /// send.
+        /// </returns>
+        public async Task zorci(ArraySegment<byte> buffer)
+        {
+            // A single send may accept only part of the segment, so the loop advances past the
+            // accepted bytes and tries again.
+            while (buffer.Count > 0)
+            {
+                int sent = await pvgzy.besds(transport, buffer, ozjnt).ConfigureAwait(false);
+                // A send that accepts nothing ends the loop quietly; callers compare xrokt with
+                // the length they meant to send to spot a short write.
+                if (sent == 0)
+                    break;
+
+                if (!zoxok && sent > 0 && oewzz.uhhti(isqki, LogLevel.Verbose))
+                    jlqah.kauen(isqki, "Sent data:", twdxk.xrgvu<byte>(buffer, 0, sent));
+
+                xrokt = xrokt + sent;
+                buffer = twdxk.kstvp<byte>(buffer, sent);
+                PrepareNextOperation();
+            }
+        }
+
+        /// <summary>
+        /// Cleans for next command.
+        /// </summary>
+        private void PrepareNextOperation()
+        {
+            // Once the shared state has set this flag, owner notifications stop, so a closing
+            // channel does not report activity.
+            if (state.hasmq)
+                return;
+
+            owner.egkwz(isDataChannel ? lxmwi.uzlgw : lxmwi.qsoeo);
+        }
+
+        /// <summary>
+        /// Returns whether the error is to be treated as a timeout.
+        /// </summary>
+        /// <param name="error">Error to check.</param>
+        /// <returns><see langword="true"/> if the error is a timeout.</returns>
+        private bool IsTimeout(Exception error)
+        {
+            // A cancellation counts as a timeout only when the owner's flag for this channel type
+            // is set; other errors are judged by flbkp alone.
+            return ((isDataChannel ? owner.vgwzt : owner.qtzzd) && jlqah.obdxm(error)) || jlqah.flbkp(error);
+        }
+
+        /// <summary>
+        /// Shuts down the client connection.
+        /// </summary>
+        /// <param name="waitForConfirmation">
+        /// If <see langword="true" />, wait for confirmation with timeout.
+        /// If <see langword="false" />, exit as soon as possible.
+        /// </param>
+        /// <param name="cancellationToken">The cancellation token.</param>
+        /// <returns>The result of the shutdown.</returns>
+        public async Task<bqvha> wnybp(bool waitForConfirmation = true, CancellationToken? cancellationToken = null)
+        {
+            jlqah.yieek(isqki, "Shutting down {0} connection.", isDataChannel ? "data" : "control");
+
+            // An explicit token overrides the lifecycle token, so shutdown can still run under a
+            // fresh token after ozjnt has been cancelled.
+            CancellationToken token = cancellationToken ?? ozjnt;
+            TimeSpan timeout = isDataChannel ? settings.gedsu : settings.bvwfe;
+            bool confirm = isDataChannel ? settings.jsezi : settings.qlhku;
+            TimeSpan remaining = timeout;
+
+            try
+            {
+                await dgjrp.hhldv(transport.ShutdownAsync(), remaining, token).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                if (IsTimeout(ex))
+                    jlqah.ypgek(isqki, "Unable to shutdown connection. Timed out.");
+                else if (jlqah.obdxm(ex))
+                    jlqah.ypgek(isqki, "Unable to shutdown connection. Canceled.");
+                else
+                    jlqah.bybny(isqki, LogLevel.Info, "Unable to shutdown connection. Failed: {0}", ex, true);
+                // If our side of the shutdown fails, the remote end is never waited for.
+                return bqvha.dwogk;
+            }
+
+            // Confirmation is awaited only when both the caller and the settings for this channel
+            // type ask for it; otherwise a sent shutdown counts as success.
+            if (!(waitForConfirmation && confirm))
+                return bqvha.ayfgz;
+
+            jlqah.ypgek(isqki, "Awaiting shutdown confirmation from remote end.");
+            try
+            {
+                // wait for client to confirm the shutdown
+                long start = xsyjy.vphkw;
+
+                // Capped at 64 reads so a command-channel peer that keeps sending cannot hold the
+                // shutdown open forever, even within the time limit.
+                for (int attempt = 0; attempt < 64; attempt++)
+                {
+                    var received = await pvgzy.wbstd(transport, discardBuffer, remaining, token).ConfigureAwait(false);
+                    // A read of zero or less means the peer closed its side, which is the
+                    // confirmation being waited for.
+                    if (received <= 0)
+                    {
+                        jlqah.ypgek(isqki, "Shutdown confirmed by remote end.");
+                        return bqvha.ayfgz;
+                    }
+                    // A data channel should be silent by now, so any bytes are reported as a
+                    // distinct result; command-channel bytes are drained and discarded.
+                    if (isDataChannel)
+                    {
+                        jlqah.ypgek(isqki, "Received unexpected data while waiting for shutdown confirmation.");
+                        return bqvha.xrexx;
+                    }
+
+                    var elapsed = xsyjy.vphkw - start;
+                    // The budget is measured from the first read, not refreshed per read. For
+                    // example, with a 5000 ms timeout and 4200 ms gone, the next read gets 800 ms.
+                    var remainingMs = timeout.TotalMilliseconds - elapsed;
+                    // Anything at or under one millisecond is treated as used up.
+                    if (remainingMs <= 1)
+                    {
+                        jlqah.ypgek(isqki, "Shutdown not confirmed. Timed out.");
+                        return bqvha.dwogk;
+                    }
+                    remaining = TimeSpan.FromMilliseconds(remainingMs);
+                }
+                jlqah.ypgek(isqki, "Shutdown not confirmed. Received too much data. Giving up.");
+                return bqvha.dwogk;
+            }
+            catch (Exception ex)
+            {
+                if (IsTimeout(ex))
+                    jlqah.ypgek(isqki, "Shutdown not confirmed. Timed out.");
+                else if (jlqah.obdxm(ex))
+                    jlqah.ypgek(isqki, "Shutdown not confirmed. Canceled.");
+                else
+                {
+                    jlqah.bybny(isqki, LogLevel.Info, "Shutdown not confirmed. Failed: {0}", ex, true);
+                    SocketException socketError = jlqah.eympo<SocketException>(ex);
+                    if (socketError != null)
+                        jlqah.ldlaq(isqki, LogLevel.Info, "Shutdown confirmation socket error code: 0x{0:X8} ({0}).", yyfbt.levah(socketError));
+                }
+                return bqvha.dwogk;
+            }
+        }
+
+        /// <summary>
+        /// Cleans up TLS and other resources of this instance when it is not going to be reused.
+        /// </summary>
+        /// <returns>An awaitable operation.</returns>
+        public async Task xlqgv()
+        {
+            // xhhsm gates disposal, and returning without work when it is false makes repeat calls
+            // harmless.
+            if (!state.xhhsm())
+                return;
+
+            // Close TLS tunnel
+            await dgjrp.jsosg(brumx.gjjgc(transport.DisposeAsync()), settings.zugxm).ConfigureAwait(false);
+        }
+    }
+}

@@ -1,0 +1,119 @@
+using System;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace wstin
+{
+    /// <summary>
+    /// Encodes reply lines with CRLF into one reused byte buffer and sends them through the
+    /// channel. Every write uses the same buffer, so a send should finish before the next one
+    /// starts.
+    /// </summary>
+    internal class odlru
+    {
+        private const int DefaultBufferSize = 2048;
+        private readonly mqacr channel;
+
+        private ArraySegment<byte> buffer;
+
+        private Encoding encoding;
+        public Encoding kprch { get => encoding; set => encoding = value; }
+        public odlru(mqacr channel, Encoding encoding)
+        {
+            this.channel = channel;
+            buffer = new ArraySegment<byte>(new byte[DefaultBufferSize]);
+            kprch = encoding;
+        }
+
+        private void LogResponse(string line)
+        {
+            jlqah.qfbwt(channel.isqki, "Response", line);
+        }
+
+        public async Task svxvv(string line)
+        {
+            LogResponse(line);
+            await brumx.hcsrp(WriteLineAsync(line), false);
+        }
+
+        private async Task WriteLineAsync(string line)
+        {
+            // Upper bound for the line plus CRLF. For UTF-8, a 10-character line gives
+            // GetMaxByteCount(12) = 39 bytes.
+            var maxSize = kprch.GetMaxByteCount(line.Length + 2);
+            EnsureBufferSize(maxSize);
+
+            var length = WriteLineToBuffer(line);
+
+            await brumx.hcsrp(channel.zorci(twdxk.xptwg(buffer, length)), false);
+        }
+
+        public async Task sumru(string code, string text)
+        {
+            // Lines are split out for logging only when debug logging is on.
+            var logEnabled = oewzz.uhhti(channel.isqki, Rebex.LogLevel.Debug);
+            var data = qpvnf.wptdv(
+                code, text, kprch, buffer, logEnabled, out var lines);
+            if (logEnabled)
+            {
+                for (var index = 0; index < lines.Length; index++)
+                {
+                    LogResponse(kprch.GetString(lines[index].Array, lines[index].Offset, lines[index].Count));
+                }
+            }
+
+            await brumx.hcsrp(channel.zorci(data), false);
+        }
+
+        public async Task uleul(fyuzi lines, bool isListing = false)
+        {
+            // A listing logs one placeholder instead of every entry.
+            if (isListing) LogResponse("...directory listing...");
+
+            int used = 0, maxSize;
+            for (int i = 0; i < lines.fymbi; i++)
+            {
+                maxSize = kprch.GetMaxByteCount(lines[i].Length + 2);
+                // A line that does not fit flushes the buffered lines first. With nothing buffered
+                // there is nothing to flush, so the buffer grows for the oversized line instead.
+                if (used + maxSize > buffer.Count && used > 0)
+                {
+                    // flush what has been buffered so far
+                    await brumx.hcsrp(channel.zorci(twdxk.xptwg(buffer, used)), false);
+                    used = 0;
+                }
+
+                // Growth only happens while used is 0, because otherwise maxSize fits in the
+                // buffer. Growing discards the old contents, so the flush must come before this
+                // call.
+                EnsureBufferSize(maxSize);
+
+                used += WriteLineToBuffer(lines[i], used);
+                if (!isListing) LogResponse(lines[i]);
+            }
+
+            if (used > 0)
+            {
+                await brumx.hcsrp(channel.zorci(twdxk.xptwg(buffer, used)), false);
+            }
+        }
+
+        private int WriteLineToBuffer(string line, int offset = 0)
+        {
+            var length = kprch.GetBytes(line, 0, line.Length, buffer.Array, offset);
+            // The caller must have sized the buffer for the line plus these two bytes.
+            buffer.Array[offset+length] = 13;
+            buffer.Array[offset+length+1] = 10;
+            return length + 2;
+        }
+
+        private void EnsureBufferSize(int size)
+        {
+            if (buffer.Count >= size) return;
+            // Grows to at least double the current size, so a 2048-byte buffer asked for 3000
+            // becomes 4096. Old bytes are not copied.
+            size = Math.Max(size, buffer.Count * 2);
+            buffer = new ArraySegment<byte>(new byte[size]);
+        }
+    }
+}

@@ -1,0 +1,337 @@
+using System;
+using System.Net.Sockets;
+using Rebex;
+using Rebex.Net;
+using Rebex.Net.Protocols.Ssh;
+using Rebex.Net.Servers.Core;
+
+namespace wstin
+{
+	/// <summary>
+	/// Represents a tunnel for port forwarding over a socket.
+	/// </summary>
+	internal class ydvuk : xwrwn
+	{
+		/// <summary>
+		/// Depth of back-to-back synchronously completed receives before the next receive goes to
+		/// the thread pool. This keeps the stack from growing without bound.
+		/// </summary>
+		private const int maxNestedCalls = 100;  // HACK: how deep can be nested synchronous calls
+
+		private System.Threading.WaitCallback receiveCallback;
+
+		private readonly string id;
+		private readonly int sessionId;
+		private readonly ILogWriter debugLog;
+		private readonly object syncRoot;
+
+		private readonly Socket socket;
+		private vdacx channel;
+
+		private byte[] receiveBuffer;
+		private volatile bool isClosed;
+
+		private int nestingLevel;
+
+		private EventHandler<ztthi<Exception>> closedHandler;
+
+		/// <summary>
+		/// Occurs when tunnel is shut down.
+		/// </summary>
+		public event EventHandler<ztthi<Exception>> kobuc
+		{
+			add
+			{
+				// Lock-free add: retry the combine until no other thread has replaced the delegate
+				// in between.
+				EventHandler<ztthi<Exception>> current = closedHandler, previous;
+				do
+				{
+					previous = current;
+					EventHandler<ztthi<Exception>> combined = (EventHandler<ztthi<Exception>>)System.Delegate.Combine(previous, value);
+					current = System.Threading.Interlocked.CompareExchange(ref closedHandler, combined, previous);
+				}
+				while(current != previous);
+			}
+			remove
+			{
+				// Same compare-and-swap loop as add, so a concurrent add or remove is never lost.
+				EventHandler<ztthi<Exception>> current = closedHandler, previous;
+				do
+				{
+					previous = current;
+					EventHandler<ztthi<Exception>> combined = (EventHandler<ztthi<Exception>>)System.Delegate.Remove(previous, value);
+					current = System.Threading.Interlocked.CompareExchange(ref closedHandler, combined, previous);
+				}
+				while(current != previous);
+			}
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="ydvuk"/> class using the specified parameters.
+		/// </summary>
+		/// <param name="id">Tunnel ID.</param>
+		/// <param name="socket">Socket that will be tunneled.</param>
+		/// <param name="sessionID">SSH session ID.</param>
+		/// <param name="debugLog">Debug log.</param>
+		public ydvuk(string id, Socket socket, int sessionID, ILogWriter debugLog)
+		{
+			this.id = id;
+			this.sessionId = sessionID;
+			this.syncRoot = new object();
+			this.socket = socket;
+			this.debugLog = debugLog;
+			this.nestingLevel = 0;
+		}
+
+		private void Log(LogLevel level, string message, params object[] args)
+		{
+			if(this.debugLog != null && this.debugLog.Level <= level)
+			{
+				this.debugLog.Write(level, typeof(TunnelingModule), this.sessionId, "Tunnel", iynlj.viaen(message, args));
+			}
+		}
+
+		#region Tunnel implementation
+
+		int xwrwn.vuvpo
+		{
+			get { return 64 * 1024; }
+		}
+
+		string xwrwn.lveak
+		{
+			get { return this.id; }
+		}
+
+		void xwrwn.lukvp()
+		{
+			try
+			{
+				// Only our send side is shut down when the channel reports end of data, so data
+				// still coming from the socket keeps flowing.
+				this.socket.Shutdown(SocketShutdown.Send);
+				this.Log(LogLevel.Debug, "Tunnel closed by the other side.");
+			}
+			catch(Exception e)
+			{
+				this.xdrct(e);
+			}
+		}
+
+		void xwrwn.umneh(vdacx channel, string info)
+		{
+			if(this.channel != null) throw new InvalidOperationException("Already initialized.");
+
+			this.channel = channel;
+
+			// Same size as the 64 KB window that vuvpo reports.
+			this.receiveBuffer = new byte[64 * 1024];
+			this.Log(LogLevel.Debug, "Tunnel initialized.");
+		}
+
+		void xwrwn.achza(byte[] buffer, int offset, int count)
+		{
+			if(this.isClosed) return;
+
+			if(!this.socket.Connected)
+			{
+				this.xdrct(null);
+				return;
+			}
+
+			if(count > 0) this.Log(LogLevel.Debug, "Passing {0} bytes of data received via SSH channel to a socket.", count);
+
+			try
+			{
+				// Send may accept fewer bytes than asked, so loop until the whole slice has been
+				// written or the tunnel closes.
+				while(count > 0)
+				{
+					if(this.isClosed) return;
+
+					int size = this.socket.Send(buffer, offset, count, SocketFlags.None);
+
+					offset += size;
+					count -= size;
+
+					this.Log(LogLevel.Verbose, "Passed {0} bytes of data received via SSH channel to a socket.", size);
+				}
+			}
+			catch(Exception e)
+			{
+				this.xdrct(e);
+			}
+		}
+
+		void xwrwn.kpqjf(string name, int code, int value)
+		{
+			// ignored
+		}
+
+		void xwrwn.zagmk()
+		{
+			this.xdrct(null);
+		}
+
+		public void xdrct(Exception error)
+		{
+			// Only the first caller gets past this check. Later calls return at once, so the
+			// socket, channel and event are each handled once.
+			lock(this.syncRoot)
+			{
+				if(this.isClosed) return;
+				this.isClosed = true;
+			}
+
+			try { this.socket.Close(); }
+			catch { }
+
+			// Called after close has started, so channel errors are only logged and never stop the
+			// event from being raised.
+			try { this.channel.fzobu(null); }
+			catch(Exception e) { this.Log(LogLevel.Error, "Error when closing channel: {0}", e); }
+
+			// An ObjectDisposedException caused by accessing an already closed socket
+			// while the tunnel is closing is not reported as an error.
+			if (error is ObjectDisposedException)
+				error = null;
+
+			// The handler is copied to a local first, so an unsubscribe on another thread cannot
+			// null it between the check and the call.
+			var closed = this.closedHandler;
+			if(closed != null)
+			{
+				closed(this, new ztthi<Exception>(error));
+			}
+
+			this.Log(LogLevel.Debug, "Shutting down tunnel.");
+		}
+
+		void xwrwn.csikt()
+		{
+			if(this.channel == null) throw new InvalidOperationException("Not initialized.");
+
+			this.Log(LogLevel.Debug, "Starting tunnel.");
+
+			// Receiving starts only after umneh has set the channel and buffer. Calling this
+			// before that throws.
+			this.StartReceive();
+		}
+
+		#endregion Tunnel implementation
+
+		private void StartReceive()
+		{
+			if(this.isClosed) return;
+
+			if(!this.socket.Connected)
+			{
+				this.xdrct(null);
+				return;
+			}
+
+			try
+			{
+				this.socket.BeginReceive(this.receiveBuffer, 0, this.receiveBuffer.Length, SocketFlags.None, this.OnReceived, null);
+			}
+			catch(Exception e)
+			{
+				this.xdrct(e);
+			}
+		}
+
+		private void OnReceived(IAsyncResult result)
+		{
+			// increase or reset nested synchronous calls counter
+			if(result.CompletedSynchronously)
+				this.nestingLevel++;
+			else
+				this.nestingLevel = 0;
+
+			int size;
+			try { size = this.socket.EndReceive(result); }
+			catch(Exception e)
+			{
+				this.xdrct(e);
+				return;
+			}
+
+			// A zero-byte read means the peer closed its side, so the tunnel shuts down without an
+			// error.
+			if(size == 0)
+			{
+				this.xdrct(null);
+				return;
+			}
+
+			this.Log(LogLevel.Debug, "Passing {0} bytes of data received via socket to an SSH channel.", size);
+
+			try
+			{
+				bool inRow = false;
+				int soc = 0;
+				int offset = 0;
+				while(size > 0)
+				{
+					if(this.isClosed) return;
+
+					int passed = this.channel.ncpam(this.receiveBuffer, offset, size);
+
+					offset += passed;
+					size -= passed;
+
+					// some data was not written - wait a while and try it again
+					if(passed == 0)
+					{
+						if(inRow)
+						{
+							if(Environment.TickCount - soc > 180000)
+							{
+								throw new lnwys("Timed out while sending data.");
+							}
+						}
+						else
+						{
+							// The timer starts at the first stall. It is not reset when a later
+							// write succeeds, so it measures time from that first stall.
+							soc = Environment.TickCount;
+							inRow = true;
+						}
+
+						System.Threading.Thread.Sleep(1);
+					}
+					else
+					{
+						this.Log(LogLevel.Verbose, "Passed {0} bytes of data received via socket to an SSH channel.", passed);
+					}
+				}
+			}
+			catch(Exception e)
+			{
+				this.xdrct(e);
+				return;
+			}
+
+			// ask for the next receive operation only if max nesting level is not reached
+			if(this.nestingLevel < maxNestedCalls)
+			{
+				this.StartReceive();
+			}
+			else
+			{
+				this.Log(LogLevel.Debug, "Max limit of nested receive operations has been reached. The next receive operation will be posted to the ThreadPool.");
+
+				// The counter resets because the pooled callback starts on a fresh stack.
+				this.nestingLevel = 0;
+				this.receiveCallback = this.receiveCallback ?? new System.Threading.WaitCallback(this.ContinueReceive);
+				vhzej.nwzcx(this.receiveCallback);
+			}
+		}
+
+		private void ContinueReceive(object state)
+		{
+			this.StartReceive();
+		}
+	}
+}

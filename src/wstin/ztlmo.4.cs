@@ -1,0 +1,249 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Rebex;
+using Rebex.Net;
+using Rebex.Net.Servers;
+
+namespace wstin
+{
+  // Handles connections and commands from the client session
+  internal partial class ztlmo : bphfd, IDisposable, fffhi, vdacx
+  {
+    // AUTH
+    private async Task AuthAsync(string mechanism)
+    {
+      if (sakrm == FtpProtection.Disabled) {
+        await brumx.hcsrp(jtmhu(deqpk), false);
+        return;
+      }
+
+      if (iynlj.ergyh(mechanism, "TLS") || iynlj.ergyh(mechanism, "SSL")) {
+        // In implicit mode the channel is already secure from the start, so AUTH gets the same
+        // reply as when protection is disabled.
+        if (fffyi == SslMode.Implicit) {
+          await brumx.hcsrp(jtmhu(deqpk), false);
+        }
+        else if (bcvdd.zoxok) {
+          await brumx.hcsrp(jtmhu("534 TLS already negotiated."), false);
+        }
+        else if (vlqht.mzrtm) {
+          await brumx.hcsrp(jtmhu("503 Unable to negotiate TLS when already authenticated."), false);
+        }
+        else if (qymfb.Length == 0) {
+          xwuax("Unable to negotiate FTP over TLS (no server certificate).");
+          await brumx.hcsrp(jtmhu("550 Unable to negotiate secure channel."), false);
+        }
+        else {
+          // The 234 reply must go out before the handshake starts, because the client waits for it
+          // before switching.
+          await brumx.hcsrp(jtmhu("234 Switching to TLS."), false);
+          await brumx.qkqeb(voyct(), false);
+        }
+      }
+      else {
+        await brumx.hcsrp(jtmhu("504 Authentication mechanism not supported."), false);
+      }
+    }
+
+    // REST
+    private async Task RestAsync(string argument)
+    {
+      // The offset is parsed straight into the session state; anything that isn't a number gets
+      // the syntax-error reply.
+      if (!long.TryParse (argument, out wxhze.oxxju)) {
+        await brumx.hcsrp(jtmhu(bdruf), false);
+        return;
+      }
+
+      await brumx.hcsrp(xzksm("350 Restarting at {0}.", wxhze.oxxju), false);
+    }
+
+    // PORT / EPRT
+    private async Task PortAsync(string command, bool extended, string argument)
+    {
+      await brumx.hcsrp(jsxml(false), false);
+
+      if (await brumx.qkqeb(lajul(), false))
+      {
+        // A pending REST offset is reset here rather than applied to the new data connection.
+        if (wxhze.oxxju > 0L) {
+          // restarting out of blue is not allowed
+          wxhze.oxxju = 0L;
+
+          await brumx.hcsrp(xzksm(yjkpk, command), false);
+        }
+        else
+        {
+          if (dmbya) {
+            await brumx.hcsrp(jtmhu(bjrgc), false);
+          }
+          else
+          {
+            IPAddress address;
+            int port;
+            bool parsed = extended
+              ? qpvnf.wyezh (argument, out address, out port)
+              : qpvnf.dfbms (argument, out address, out port);
+
+            if (!parsed) {
+              await brumx.hcsrp(jtmhu(bdruf), false);
+            }
+            else
+            {
+              // Unless the setting at zymyp.qttfb allows it, the data connection may only go back
+              // to the same address the control connection came from.
+              if (!zymyp.qttfb && !address.Equals (bcvdd.hoxab.Address)) {
+                await brumx.hcsrp(jtmhu("425 Connections to other hosts not allowed."), false);
+              }
+              else
+              {
+                if (bcvdd.zoxok) await brumx.hcsrp(bcvdd.lhysj(), false);
+                await brumx.hcsrp(xzksm("200 {0} OK.", command), false);
+
+                wxhze.eqvqm = eglfn(fbgdd.lhzrk, wxhze.qhotw, new IPEndPoint (address, port));
+              }
+            }
+          }
+        }
+      }
+    }
+
+    // PASV / EPSV
+    private async Task PasvAsync(string command, bool extended, string argument)
+    {
+      await brumx.hcsrp(jsxml(false), false);
+
+      if (await brumx.qkqeb(lajul(), false))
+      {
+        // A REST offset can't carry over to a new data connection setup, so it is cleared and the
+        // command is refused.
+        if (wxhze.oxxju > 0L) {
+          // restarting out of blue is not allowed
+          wxhze.oxxju = 0L;
+
+          await brumx.hcsrp(xzksm(yjkpk, command), false);
+          return;
+        }
+
+        // Once EPSV ALL is in effect, only extended passive requests are accepted.
+        if (dmbya && !extended) {
+          await brumx.hcsrp(jtmhu(bjrgc), false);
+          return;
+        }
+
+        if (extended)
+        {
+          switch (argument)
+          {
+            case "1":
+              if (bcvdd.vlydo.AddressFamily != AddressFamily.InterNetwork) {
+                await brumx.hcsrp(jtmhu("522 Network protocol not supported. Use (2)."), false);
+                return;
+              }
+              break;
+            case "2":
+              if (bcvdd.vlydo.AddressFamily != AddressFamily.InterNetworkV6) {
+                await brumx.hcsrp(jtmhu("522 Network protocol not supported. Use (1)."), false);
+                return;
+              }
+              break;
+            case "ALL":
+              // After EPSV ALL, later PORT, EPRT and plain PASV requests are refused, but EPSV
+              // still works.
+              dmbya = true;
+              await brumx.hcsrp(jtmhu("200 EPSV OK."), false);
+              return;
+            case "":
+              break;
+            default:
+              await brumx.hcsrp(jtmhu("522 Network protocol not supported. Use one of (1,2)."), false);
+              return;
+          }
+        }
+        else
+        {
+          if (argument.Length > 0) {
+            await brumx.hcsrp(jtmhu(bdruf), false);
+            return;
+          }
+          // The 227 reply can only carry an IPv4 address, so plain PASV is refused on an IPv6
+          // control connection.
+          if (bcvdd.vlydo.AddressFamily == AddressFamily.InterNetworkV6) {
+            await brumx.hcsrp(jtmhu(fscvh), false);
+            return;
+          }
+        }
+
+        zhyoz = new System.Net.Sockets.Socket (bcvdd.vlydo.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+        jbnzt("{0}::binding.", command);
+
+        PortRange prng = zymyp.FtpDataPortRange ?? PortRange.Any;
+        int port = prng.sdgxj (zhyoz, bcvdd.vlydo.Address);
+
+        // A port of zero or less means no port in the range could be bound; the socket is released
+        // before replying.
+        if (port <= 0) {
+          tyrtt(false);
+          await brumx.hcsrp(jtmhu("550 No free port available."), false);
+          return;
+        }
+
+        qfyvc("{0}::listening({1}).", command, zhyoz.LocalEndPoint);
+        // A backlog of one is enough because a single data connection is expected.
+        zhyoz.Listen (1);
+
+        if (bcvdd.zoxok) await brumx.hcsrp(bcvdd.lhysj(), false);
+        if (extended) {
+          await brumx.hcsrp(xzksm("229 Entering Extended Passive Mode (|||{0}|)", port), false);
+        } else {
+          IPAddress address = zymyp.FtpServerAddress ?? bcvdd.vlydo.Address;
+
+          var resolver = zymyp.FtpGetServerEndPoint;
+          // A custom lookup may change the advertised address and port; if it returns null, the
+          // address and port found above are kept.
+          if (resolver != null) {
+            bool failed = false;
+
+            try {
+              var resolveTask = resolver (dyydj, new IPEndPoint (address, port));
+              if (resolveTask != null) {
+                var endPoint = await brumx.qkqeb (resolveTask, false);
+                if (endPoint != null) {
+                  // A non-IPv4 endpoint can't be expressed in a 227 reply, so it counts as a
+                  // failure.
+                  if (endPoint.AddressFamily != AddressFamily.InterNetwork) {
+                    failed = true;
+
+                    ieknr("IPv4 address is required (got {0}).", endPoint.Address);
+                  } else {
+                    address = endPoint.Address;
+                    port = endPoint.Port;
+                  }
+                }
+              }
+            }
+            catch (Exception ex) {
+              // Exceptions from the custom lookup are logged and turned into a 550 reply instead
+              // of ending the session.
+              failed = true;
+
+              afhev(LogLevel.Error, "An error occurred in custom PASV handler: {0}", ex, false);
+            }
+
+            if (failed) {
+              tyrtt(false);
+              await brumx.hcsrp(jtmhu("550 Port resolution failure."), false);
+              return;
+            }
+          }
+
+          await brumx.hcsrp(hbfdr("227 Entering Passive Mode ({0},{1},{2})", address.ToString().Replace('.', ','), port >> 8, port & 0xff), false);
+        }
+
+        wxhze.eqvqm = eglfn(fbgdd.buzvg, wxhze.qhotw, null);
+      }
+    }
+  }
+}

@@ -1,0 +1,373 @@
+namespace wstin
+{
+    using System;
+    using System.Net.Sockets;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using Rebex;
+    using Rebex.Net;
+    using Rebex.Net.Servers;
+    using Rebex.Net.Servers.Ftp;
+    using static iadja.bnbyj;
+
+    internal partial class ztlmo :
+        bphfd,
+        System.IDisposable,
+        fffhi,
+        vdacx
+    {
+        /// <summary>
+        /// Builds the data connection over an accepted socket and, when secure, negotiates TLS on
+        /// it before returning. Every failure path returns a marker value instead of the
+        /// connection, and the connection is disposed unless TLS negotiation and the resumption
+        /// checks all passed.
+        /// </summary>
+        private async Task<tqifm> CreateDataSocket(Socket socket, bool secure, CancellationToken token)
+        {
+            // The new connection is stored on the shared state before negotiation, so the cleanup
+            // in the finally block can reach it.
+            this.wxhze.xbgcj = new mqacr(socket, secure, true,
+                    this.zymyp, this.nvdiu, this.iwmay, this.ndqfp, token);
+
+            if (secure)
+            {
+                // Stays false on every early return and every exception, so the finally block
+                // disposes the half-built connection in all of those cases.
+                bool secured = false;
+                try
+                {
+                    try
+                    {
+                        await this.wxhze.xbgcj.ghmnh(this.qymfb).ConfigureAwait(false);
+
+                        if (this.zymyp.FtpRequireDataSessionResumption)
+                        {
+                            // A null session here means the client did not resume a session at
+                            // all, or sent resumption data the server rejected.
+                            TlsSession sslSession = this.wxhze.xbgcj.voxla;
+                            if (sslSession == null)
+                            {
+                                this.wgzvd("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
+                                return wstin.ztlmo.sjmae;
+                            }
+                            // The protocol of the control connection decides how resumption is
+                            // verified. With TLS 1.3 the PSK session ticket must match, and with
+                            // older versions the session ID must match.
+                            if (this.bcvdd.rvzfj?.Protocol == TlsProtocol.TLS13)
+                            {
+                                //TLS 1.3
+                                var sessionTicket = sslSession.urjlh.bemcu(null)?.voqft;
+                                // A missing ticket yields null, which fails the comparison unless
+                                // the expected value is also null.
+                                if (sessionTicket?.ecrnl != this.bcvdd.qpaav)
+                                {
+                                    this.wgzvd("Closing data connection - TLS session resumed with unexpected PSK session ticket.");
+                                    return wstin.ztlmo.sjmae;
+                                }
+                            }
+                            else
+                            {
+                                //TLS < 1.3
+                                var dataSessionId = sslSession.whveg;
+                                // The check only runs when both session IDs are present. If either
+                                // is null the data connection is accepted without comparing IDs.
+                                if (dataSessionId != null)
+                                {
+                                    var controlSessionId = this.bcvdd.voxla?.whveg;
+                                    // Ordinal comparison, because session IDs are compared as
+                                    // exact values and not as culture-sensitive text.
+                                    if (controlSessionId != null && !dataSessionId.Equals(controlSessionId, StringComparison.Ordinal))
+                                    {
+                                        this.wgzvd("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
+                                        return wstin.ztlmo.sjmae;
+                                    }
+                                }
+                            }
+                        }
+
+                        secured = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        this.mrffv(ex, "Unable to secure data connection.", LogLevel.Info, true);
+                        // The exception picks which failure marker is returned, so the caller can
+                        // tell the two kinds of failure apart.
+                        return this.vmrdi(ex) ? wstin.ztlmo.izbyh : wstin.ztlmo.nflzx;
+                    }
+                }
+                finally
+                {
+                    if (!secured)
+                        await this.dsgeo(false).ConfigureAwait(false);
+                }
+            }
+
+            return (tqifm)this.wxhze.xbgcj;
+        }
+
+        /// <summary>
+        /// Runs one client session from the greeting to shutdown. Whatever happens, the caller's
+        /// completion source is signalled and the session is then torn down.
+        /// </summary>
+        private async Task itopg(TaskCompletionSource<object> sessionCompletion)
+        {
+            try
+            {
+                this.pflbh("Starting session.");
+                this.iwmay.ggvaj();
+                // Returning here skips the "Session started" log and the main loop, but the
+                // finally block still runs.
+                if (!await this.fkefq().ConfigureAwait(false))
+                    return;
+
+                if (await this.xezyy().ConfigureAwait(false))
+                {
+                    this.pflbh("Session started.");
+                    await this.oliyv().ConfigureAwait(false);
+                }
+            }
+            catch (Exception ex)
+            {
+                // Only exceptions that this check does not exclude are kept as the session's
+                // failure.
+                if (!this.npwxt(ex))
+                    this.lxmqh = ex;
+
+                this.afhev(LogLevel.Error, "Session ended with error: {0}", ex, true);
+
+                // On cancellation, or on socket errors matched below, no final reply is attempted,
+                // because the connection is already gone or being closed.
+                if (jlqah.vkngu(ex) || this.ioipo.IsCancellationRequested)
+                    return;
+
+                var socketException = jlqah.eympo<SocketException>(ex);
+                if (socketException != null && yyfbt.xuvto(socketException))
+                    return;
+
+                try
+                {
+                    // Tell the client that the session failed.
+                    await this.fyqda.svxvv(xuhrw).ConfigureAwait(false);
+                }
+                catch (Exception ex2)
+                {
+                    // A failure to send the last reply is logged at debug level only, so it cannot
+                    // hide the original error.
+                    this.mrffv(ex2, "Unable to send final '550' response.", LogLevel.Debug, false);
+                }
+            }
+            finally
+            {
+                // Completion is signalled before teardown is awaited, so a waiting caller is
+                // released even if teardown is slow or throws.
+                sessionCompletion.SetResult(null);
+                await this.mjrgk(false).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// Validates both protection modes and the TLS mode, logs the resulting setup, and moves
+        /// the session to Running. It returns false on any unknown enum value.
+        /// </summary>
+        private async Task<bool> gcrul()
+        {
+            // Casting an out-of-range integer to the enum is possible, so every mode value is
+            // checked explicitly.
+            switch (this.sakrm)
+            {
+                case FtpProtection.Clear:
+                case FtpProtection.Safe:
+                case FtpProtection.Confidential:
+                    break;
+                default:
+                    this.ieknr("Unknown control connection protection mode (0x{0:X4}).", (int)this.sakrm);
+                    return false;
+            }
+            switch (this.yjlup)
+            {
+                case FtpProtection.Clear:
+                case FtpProtection.Safe:
+                case FtpProtection.Confidential:
+                    break;
+                default:
+                    this.ieknr("Unknown data connection protection mode (0x{0:X4}).", (int)this.yjlup);
+                    return false;
+            }
+
+            switch (this.fffyi)
+            {
+                case SslMode.Explicit:
+                    this.jbnzt("Control connection TLS mode is '{0}'.", this.fffyi);
+                    this.jbnzt("Control connection protection mode is '{0}'.", jlqah.lysyc(this.sakrm));
+                    this.jbnzt("Data connection protection mode is '{0}'.", jlqah.lysyc(this.yjlup));
+                    break;
+                case SslMode.None:
+                    this.jbnzt("Control connection TLS mode is '{0}'.", this.fffyi);
+                    break;
+                case SslMode.Implicit:
+                    this.jbnzt("Control connection TLS mode is '{0}'.", this.fffyi);
+                    this.jbnzt("Data connection protection mode is '{0}'.", jlqah.lysyc(this.yjlup));
+                    // In implicit mode the control connection is secured at this point. A failure
+                    // stops the session before it reaches Running.
+                    if (!await this.voyct().ConfigureAwait(false))
+                        return false;
+                    break;
+                default:
+                    this.ieknr("Unknown TLS Mode (0x{0:X4}).", (int)this.fffyi);
+                    return false;
+            }
+
+            this.ouqun(FtpState.Running);
+            return true;
+        }
+
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "By design.")]
+        private async Task hbwrc()
+        {
+            while (true)
+            {
+                // Declared outside the try block so the quit check after the catch blocks can
+                // still read it. If an exception is thrown before parsing, it stays at its default
+                // value.
+                bbqsl command = default(bbqsl);
+                try
+                {
+                    string commandLine = await this.hodom().ConfigureAwait(false);
+
+                    // No more commands, the connection has been closed.
+                    if (commandLine == null)
+                        break;
+
+                    command = new bbqsl(commandLine, false);
+
+                    // In certain states not all commands can be issued. Check if we are allowed to continue.
+                    if (this.wxhze.ustic != null && !command.ttiyf)
+                    {
+                        await this.xzksm("550 Cannot process '{0}' during data transfer.", command.okuae).ConfigureAwait(false);
+                        continue;
+                    }
+
+                    // Process the command.
+                    switch (this.iuaaa.lgwgj)
+                    {
+                        case FtpState.Running:
+                            // Commands with this flag are refused until the condition checked here
+                            // is met.
+                            if (command.epibs && !this.vlqht.mzrtm)
+                            {
+                                await this.jtmhu(mgyyf).ConfigureAwait(false);
+                                continue;
+                            }
+                            break;
+                        case FtpState.WaitingForPassword:
+                            if (command.okuae != "PASS")
+                            {
+                                // Special case, two step authentication.
+                                try
+                                {
+                                    // The client broke the two-step login sequence. The pending
+                                    // login state is reset and the session returns to Running even
+                                    // if sending the reply throws.
+                                    await this.jtmhu(hcbyx).ConfigureAwait(false);
+                                }
+                                finally
+                                {
+                                    this.vlqht.pzmsh();
+                                    this.ouqun(FtpState.Running);
+                                }
+                                continue;
+                            }
+                            break;
+                        case FtpState.WaitingForAccount:
+                            // Special case, two step authentication.
+                            if (command.okuae != "ACCT")
+                            {
+                                try
+                                {
+                                    await this.jtmhu(ukajr).ConfigureAwait(false);
+                                }
+                                finally
+                                {
+                                    this.vlqht.pzmsh();
+                                    this.ouqun(FtpState.Running);
+                                }
+                                continue;
+                            }
+                            break;
+                        case FtpState.WaitingForRNTO:
+                            // Special case - expecting a destination file name or refusal to rename.
+                            if (command.okuae != "RNTO")
+                            {
+                                try
+                                {
+                                    // Any command other than RNTO cancels the pending rename, so
+                                    // the stored rename state is cleared whatever happens.
+                                    await this.jtmhu(jrhjn).ConfigureAwait(false);
+                                }
+                                finally
+                                {
+                                    this.tiwns = null;
+                                    this.zmqss = null;
+                                    this.ouqun(FtpState.Running);
+                                }
+                                continue;
+                            }
+                            break;
+                        case FtpState.EndingSession:
+                        case FtpState.Closing:
+                        case FtpState.Closed:
+                            // The session is over.
+                            return;
+                        default:
+                            // This shouldn't have happened.
+                            throw ztlmo.hswqm("Unexpected state (0x{0:X4}).", (int)this.iuaaa.lgwgj);
+                    }
+
+                    await command.ksyky(this).ConfigureAwait(false);
+                }
+                catch (yallo localFileException)
+                {
+                    // One error kind is mapped to a fixed message, and every other kind sends its
+                    // own message text after the 550 code.
+                    var type = (localFileException.rieqm == ughkm.wgucs) ? "No such file or directory." : localFileException.Message;
+                    if (!await this.twzqi("550 " + type).ConfigureAwait(false))
+                        break;
+                }
+                catch (FtpSessionException ex)
+                {
+                    // An exception that leaves the session unusable is rethrown, so the outer
+                    // session handler ends the session.
+                    if (!ex.IsSessionUsable)
+                        throw;
+
+                    // When the exception was already handled, no second reply is sent and the loop
+                    // continues.
+                    if (!ex.Handled)
+                    {
+                        this.ijyyv("An error occurred: {0}", ex.Message);
+                        if (!await this.twzqi(xuhrw).ConfigureAwait(false))
+                            break;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    if (this.thdiw(ex))
+                    {
+                        // For exceptions matched here, a specific reply is sent and the loop ends.
+                        // Any other unexpected exception also ends the loop after a generic reply.
+                        await this.twzqi(zcprg).ConfigureAwait(false);
+                        break;
+                    }
+
+                    this.bnwzr("An error occurred: {0}", ex, jlqah.yigqc(ex));
+                    await this.twzqi(xuhrw).ConfigureAwait(false);
+                    break;
+                }
+
+                // If the client is shutting down the connection, end the loop.
+                if (command.urdob || command.wcmyd || this.iuaaa.lgwgj == FtpState.EndingSession)
+                    break;
+            }
+        }
+    }
+}

@@ -1,0 +1,338 @@
+using Rebex.Net.Servers.Ftp;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace wstin
+{
+    internal partial class ztlmo : bphfd, IDisposable, fffhi, vdacx
+    {
+        /// <summary>
+        /// Reads the next control command, letting a finished data transfer be handled first.
+        /// Returns the command text, or null when the session should stop reading.
+        /// </summary>
+        private async Task<string> ReadCommandAsync()
+        {
+            // A transfer that already ended before the read starts is settled before another read
+            // is issued.
+            Task<bqvha> transfer = wxhze.ustic;
+            if (transfer != null && transfer.IsCompleted)
+            {
+                if (!await jtrro().ConfigureAwait(false))
+                {
+                    return null;
+                }
+            }
+
+            // The read is started before waiting so that a command arriving mid-transfer is not
+            // lost.
+            Task<bpmer.vevte> readTask = rryph.jrpee();
+            // The transfer task is read again because handling the finished transfer above may
+            // have replaced or cleared it.
+            transfer = wxhze.ustic;
+            if (transfer != null)
+            {
+                // Waits for whichever finishes first: the incoming command or the running
+                // transfer.
+                await pbzrs.sxsio(readTask, transfer).ConfigureAwait(false);
+
+                if (transfer.IsCompleted)
+                {
+                    if (!await jtrro().ConfigureAwait(false))
+                    {
+                        // The pending read is cancelled and handed to brumx.flurz so it is not
+                        // left running after this method returns null.
+                        ioipo.Cancel();
+                        brumx.flurz(readTask);
+                        return null;
+                    }
+                }
+            }
+
+            // If the transfer is still running, this waits for the command itself.
+            bpmer.vevte result = await readTask.ConfigureAwait(false);
+            switch (result.tqlpn)
+            {
+                case bpmer.wzuaj.gkjzx:
+                    return result.mtqku;
+
+                // This status is acted on only when thdiw(null) returns true. Otherwise it is
+                // treated the same as a lost connection.
+                case bpmer.wzuaj.qqisx:
+                    if (!thdiw(null))
+                    {
+                        goto case bpmer.wzuaj.fzadc;
+                    }
+
+                    // Resets the idle timeout flag so that the next timer expiry is reported
+                    // again.
+                    iwmay.hbrjz();
+
+                    // The control token source is replaced before the reply is sent, because the
+                    // old one may already be cancelled and would abort the write. It is linked to
+                    // the session token so that closing the session still cancels it.
+                    CancellationTokenSource previous = ioipo;
+                    ioipo = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[] { ecelu.Token });
+                    bcvdd.ozjnt = ioipo.Token;
+                    // The old source is disposed only after bcvdd.ozjnt points at the new token.
+                    previous.Dispose();
+
+                    await twzqi("550 Closing session due to inactivity.").ConfigureAwait(false);
+                    return null;
+
+                case bpmer.wzuaj.fzadc:
+                case bpmer.wzuaj.jzrab:
+                    if (wxhze.ustic == null)
+                    {
+                        wgzvd("Control connection lost.");
+                    }
+                    else
+                    {
+                        wgzvd("Control connection lost during data transfer.");
+                        // During a transfer, cancelling the control token also stops the transfer
+                        // that relies on it.
+                        ioipo.Cancel();
+                    }
+
+                    return null;
+
+                case bpmer.wzuaj.zdrjv:
+                    wgzvd("Unable to parse command (command too long).");
+                    // The session ends after the reply, because the rest of the oversized line
+                    // cannot be framed as a command.
+                    await twzqi(oytgg).ConfigureAwait(false);
+                    return null;
+
+                default:
+                    ieknr("Unknown command reader status (0x{0:X4}).", (int)result.tqlpn);
+                    return null;
+            }
+        }
+
+        /// <summary>
+        /// Shuts the session down once. The state change to Closing fails on repeat or concurrent
+        /// calls, so only the first caller proceeds. The finally block always marks the session
+        /// Closed and calls tesnx.
+        /// </summary>
+        private async Task CloseSessionAsync(bool quick)
+        {
+            if (!ouqun(FtpState.Closing))
+            {
+                return;
+            }
+
+            try
+            {
+                try
+                {
+                    pflbh("Closing session.");
+                    // Cancelling the session token first makes the running session and transfer
+                    // tasks stop before they are awaited.
+                    ecelu.Cancel();
+
+                    var tasks = new List<Task>();
+                    Task sessionTask = null;
+                    Task firstTransferTask = null;
+                    Task secondTransferTask = null;
+                    Task waitTask = null;
+
+                    try
+                    {
+                        if (wodev != null && !wodev.IsCompleted)
+                        {
+                            sessionTask = wodev;
+                            tasks.Add(sessionTask);
+                        }
+
+                        if (wxhze.eqvqm != null)
+                        {
+                            firstTransferTask = wxhze.eqvqm;
+                            tasks.Add(firstTransferTask ?? pbzrs.slyxa);
+                        }
+
+                        if (wxhze.ustic != null)
+                        {
+                            secondTransferTask = wxhze.ustic;
+                            tasks.Add(secondTransferTask ?? pbzrs.slyxa);
+                        }
+
+                        // A single task is awaited directly, and several tasks are combined
+                        // through pbzrs.yizld. In both cases dgjrp.jsosg bounds the wait with
+                        // zymyp.mdipp.
+                        if (tasks.Count == 1)
+                        {
+                            waitTask = dgjrp.jsosg(tasks[0], zymyp.mdipp);
+                        }
+                        else if (tasks.Count > 0)
+                        {
+                            waitTask = dgjrp.jsosg(pbzrs.yizld(tasks), zymyp.mdipp);
+                        }
+                    }
+                    catch (Exception error)
+                    {
+                        bnwzr(
+                            "An error occurred while preparing session to close: {0}",
+                            error,
+                            true);
+                    }
+
+                    if (waitTask != null)
+                    {
+                        try
+                        {
+                            await waitTask.ConfigureAwait(false);
+                        }
+                        catch (Exception error)
+                        {
+                            // The wait failure is attributed to whichever tracked task finished.
+                            // The general error is logged only when no task explains it and the
+                            // failure is not a timeout.
+                            bool handled = false;
+                            if (sessionTask != null && sessionTask.IsCompleted)
+                            {
+                                if (sessionTask.IsCanceled)
+                                {
+                                    pflbh("Main session task was canceled.");
+                                }
+                                else
+                                {
+                                    bnwzr(
+                                        "Main session task ended with error: {0}",
+                                        sessionTask.Exception,
+                                        true);
+                                }
+
+                                handled = true;
+                            }
+
+                            if (firstTransferTask != null && firstTransferTask.IsCompleted)
+                            {
+                                if (firstTransferTask.IsCanceled)
+                                {
+                                    pflbh("Data transfer task was canceled.");
+                                }
+                                else
+                                {
+                                    bnwzr(
+                                        "Data transfer task ended with error: {0}",
+                                        firstTransferTask.Exception,
+                                        true);
+                                }
+
+                                handled = true;
+                            }
+
+                            if (secondTransferTask != null && secondTransferTask.IsCompleted)
+                            {
+                                if (secondTransferTask.IsCanceled)
+                                {
+                                    pflbh("Data transfer task was canceled.");
+                                }
+                                else
+                                {
+                                    bnwzr(
+                                        "Data transfer task ended with error: {0}",
+                                        secondTransferTask.Exception,
+                                        true);
+                                }
+
+                                handled = true;
+                            }
+
+                            if (!handled && waitTask.IsFaulted)
+                            {
+                                if (error is TimeoutException || jlqah.ptzoa(waitTask.Exception))
+                                {
+                                    pflbh("Waiting for session to stop timed out.");
+                                    handled = true;
+                                }
+                            }
+
+                            if (!handled)
+                            {
+                                bnwzr(
+                                    "An error occurred while waiting for session to stop: {0}",
+                                    error,
+                                    false);
+                            }
+                        }
+                    }
+
+                    // The timers are disposed only after the tasks stop, so a late timeout cannot
+                    // fire during teardown.
+                    iwmay.Dispose();
+
+                    await dsgeo(true).ConfigureAwait(false);
+
+                    await xbjdu(quick).ConfigureAwait(false);
+
+                    if (wxhze.eqvqm != null)
+                    {
+                        await jsxml(true).ConfigureAwait(false);
+                    }
+
+                    if (wxhze.ustic != null)
+                    {
+                        await yjnwt(true).ConfigureAwait(false);
+                    }
+
+                    // Each token source is disposed in its own try block so that one failure does
+                    // not skip the rest.
+                    try
+                    {
+                        aeosd.Dispose();
+                    }
+                    catch (Exception error)
+                    {
+                        afhev(
+                            Rebex.LogLevel.Debug,
+                            "Unable to dispose CancellationTokenSource for data channel: {0}",
+                            error,
+                            true);
+                    }
+
+                    try
+                    {
+                        ioipo.Dispose();
+                    }
+                    catch (Exception error)
+                    {
+                        afhev(
+                            Rebex.LogLevel.Debug,
+                            "Unable to dispose CancellationTokenSource for control channel: {0}",
+                            error,
+                            true);
+                    }
+
+                    try
+                    {
+                        // The session source is disposed last because the control source was
+                        // linked to its token.
+                        ecelu.Dispose();
+                    }
+                    catch (Exception error)
+                    {
+                        afhev(
+                            Rebex.LogLevel.Debug,
+                            "Unable to dispose CancellationTokenSource for session: {0}",
+                            error,
+                            true);
+                    }
+                }
+                catch (Exception error)
+                {
+                    ijyyv(
+                        "An error occurred while closing session: {0}",
+                        error);
+                }
+            }
+            finally
+            {
+                ouqun(FtpState.Closed);
+                pflbh("Session closed.");
+                tesnx(lxmqh);
+            }
+        }
+    }
+}
