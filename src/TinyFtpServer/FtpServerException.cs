@@ -1,11 +1,23 @@
 using System;
+using System.Runtime.Serialization;
 
 
 namespace TinyFtpServer
 {
 
-    class FtpServerException : Exception
+    /// <summary>
+    /// Thrown when an error occurs in Rebex FTP Server or in the underlying components.
+    /// </summary>
+    [ Serializable() ] 
+    internal class FtpServerException : Exception
     {
+        /// <summary>
+        /// Constructor provided for the exception class.
+        /// </summary>
+        protected FtpServerException() : 
+                base() {
+        }
+
         public FtpServerException(string message)
             : base(message)
         {
@@ -18,6 +30,13 @@ namespace TinyFtpServer
             base(message, innerex)
         {
 
+        }
+
+        /// <summary>
+        /// Constructor provided for the exception class.
+        /// </summary>
+        protected FtpServerException(SerializationInfo info, StreamingContext context) : 
+                base(info, context) {
         }
     }
 

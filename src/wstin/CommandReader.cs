@@ -7,37 +7,44 @@ namespace wstin
 {
 	/// <summary>
 	/// Reads CRLF-terminated commands from the control channel into a fixed 2048-byte buffer and
-	/// keeps any surplus bytes for the next call.
+	/// keeps any surplus bytes for the next call. With password hiding on, PASS is logged masked.
 	/// </summary>
-	internal class CommandReader
+	internal class bpmer
 	{
-		public enum ReadStatus
+		/// <summary>
+		/// Outcome of one read: a line (gkjzx), a line over the limit (zdrjv), end of stream
+		/// (fzadc), a failed read (jzrab) or a canceled or timed-out read (qqisx).
+		/// </summary>
+		public enum wzuaj
 		{
-			Success = 0,
-			LineTooLong = 1,
-			EndOfStream = 2,
-			Error = 3,
-			Aborted = 4
+			gkjzx = 0,
+			zdrjv = 1,
+			fzadc = 2,
+			jzrab = 3,
+			qqisx = 4
 		}
 
-		public struct ReadResult
+		/// <summary>
+		/// Status of a read (tqlpn) and, on success, the command line without its CRLF (mtqku).
+		/// </summary>
+		public struct vevte
 		{
-			public CommandReader.ReadStatus Status;
+			public bpmer.wzuaj tqlpn;
 
-			public string Command;
+			public string mtqku;
 
-			public ReadResult(string command)
+			public vevte(string command)
 				: this()
 			{
-				this.Status = ReadStatus.Success;
-				this.Command = command;
+				this.tqlpn = wzuaj.gkjzx;
+				this.mtqku = command;
 			}
 
-			public static ReadResult FromStatus(CommandReader.ReadStatus status)
+			public static vevte FromStatus(bpmer.wzuaj status)
 			{
-				return new CommandReader.ReadResult
+				return new bpmer.vevte
 				{
-					Status = status
+					tqlpn = status
 				};
 			}
 		}
@@ -56,7 +63,7 @@ namespace wstin
 
 		private bool isClosed;
 
-		public Encoding Encoding
+		public Encoding kjcvt
 		{
 			get
 			{
@@ -88,10 +95,10 @@ namespace wstin
 			}
 		}
 
-		public CommandReader(mqacr channel, Encoding encoding, bool hidePassword)
+		public bpmer(mqacr channel, Encoding encoding, bool hidePassword)
 		{
 			this.channel = channel;
-			this.Encoding = encoding;
+			this.kjcvt = encoding;
 			this.buffer = new System.ArraySegment<byte>(new byte[BufferSize]);
 			this.hidePassword = hidePassword;
 		}
@@ -111,7 +118,7 @@ namespace wstin
 			}
 		}
 
-		public async Task<ReadResult> ReadCommandAsync()
+		public async Task<vevte> jrpee()
 		{
 			string line = null;
 			// Bytes left over from an earlier read may already hold a complete line, so they are
@@ -127,7 +134,7 @@ namespace wstin
 				// reading stops here.
 				if (this.bufferedCount >= BufferSize)
 				{
-					return ReadResult.FromStatus(ReadStatus.LineTooLong);
+					return vevte.FromStatus(wzuaj.zdrjv);
 				}
 
 				// New data is appended after the bytes already buffered.
@@ -142,12 +149,12 @@ namespace wstin
 					if (jlqah.obdxm(ex))
 					{
 						jlqah.ypgek(this.Log, "Reading from control connection was canceled.");
-						return ReadResult.FromStatus(ReadStatus.Aborted);
+						return vevte.FromStatus(wzuaj.qqisx);
 					}
 					if (jlqah.flbkp(ex))
 					{
 						jlqah.mbeac(this.Log, "Reading from control connection timed out.");
-						return ReadResult.FromStatus(ReadStatus.Aborted);
+						return vevte.FromStatus(wzuaj.qqisx);
 					}
 					if (oewzz.uhhti(this.Log, Rebex.LogLevel.Info))
 					{
@@ -164,54 +171,59 @@ namespace wstin
 						}
 					}
 					this.IsClosed = true;
-					return ReadResult.FromStatus(ReadStatus.Error);
+					return vevte.FromStatus(wzuaj.jzrab);
 				}
 
 				// A zero-byte read means the peer closed the connection.
 				if (received == 0)
 				{
 					this.IsClosed = true;
-					return ReadResult.FromStatus(ReadStatus.EndOfStream);
+					return vevte.FromStatus(wzuaj.fzadc);
 				}
 
 				this.bufferedCount += received;
-				// Only the newly received bytes are searched, since the older ones were already
-				// checked and held no LF.
+				// Only the newly received bytes are searched for LF, since the older ones were
+				// already checked and held no CR LF; a CR at the end of the older bytes still
+				// pairs with an LF at the start of the new ones.
 				line = this.ExtractLine(offset, received);
 			}
 
 			this.LogCommand(line);
-			return new ReadResult(line);
+			return new vevte(line);
 		}
 
+		/// <summary>
+		/// Returns the first line that ends in CR LF among the buffered bytes, searching every LF
+		/// in bytes [offset, offset + count), or null when none ends there yet.
+		/// </summary>
 		private string ExtractLine(int offset, int count)
 		{
-			ArraySegment<byte> arraySegment = this.buffer;
-			int lineFeed = Array.IndexOf<byte>(arraySegment.Array, 10, offset, count);
-			// An LF at index 0 has no preceding CR, so it is treated as no line at all.
-			if (lineFeed <= 0)
+			byte[] data = this.buffer.Array;
+			int end = offset + count;
+			int lineFeed = offset - 1;
+			while (true)
 			{
-				return null;
+				lineFeed = Array.IndexOf<byte>(data, 10, lineFeed + 1, end - lineFeed - 1);
+				if (lineFeed < 0)
+				{
+					return null;
+				}
+				// Only CR LF ends a line. A bare LF, including one at index 0, stays part of the
+				// line and the search goes on with the next LF.
+				if (lineFeed > 0 && data[lineFeed - 1] == 13)
+				{
+					break;
+				}
 			}
-			arraySegment = this.buffer;
-			// A bare LF that is not preceded by CR does not end a line, and scanning continues.
-			if (arraySegment.Array[lineFeed - 1] != 13)
-			{
-				return null;
-			}
-			Encoding lineEncoding = this.Encoding;
-			arraySegment = this.buffer;
 			// The CR is excluded from the decoded text. Telnet "CR NUL" pairs are turned back into
 			// a plain CR.
-			string line = lineEncoding.GetString(arraySegment.Array, 0, lineFeed - 1).Replace("\r\0", "\r");
+			string line = this.kjcvt.GetString(data, 0, lineFeed - 1).Replace("\r\0", "\r");
 			int consumed = lineFeed + 1;
-			// Example: with 20 bytes buffered and an LF at index 9, 10 bytes are consumed and the
-			// remaining 10 move to the front of the buffer.
+			// Example: with 20 bytes buffered and a CR LF ending at index 9, 10 bytes are consumed
+			// and the remaining 10 move to the front of the buffer.
 			if (consumed < this.bufferedCount)
 			{
 				this.bufferedCount -= consumed;
-				arraySegment = this.buffer;
-				byte[] data = arraySegment.Array;
 				Buffer.BlockCopy(data, consumed, data, 0, this.bufferedCount);
 			}
 			else

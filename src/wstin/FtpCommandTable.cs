@@ -5,18 +5,27 @@ using System.Threading.Tasks;
 namespace wstin
 {
 	/// <summary>
-	/// Maps FTP command names to handlers along with their login, in-transfer, setting and
-	/// session-closing flags.
+	/// Maps FTP command names to handlers along with their login, in-transfer, argument-trimming
+	/// and session-closing flags.
 	/// </summary>
-	internal static class FtpCommandTable
+	internal static class ivzsw
 	{
-		public static readonly bsswg<string, hlxgl> Commands;
+		/// <summary>
+		/// Commands by name, case-insensitive.
+		/// </summary>
+		public static readonly Dictionary<string, hlxgl> aupjd;
 
-		public static readonly bsswg<string, hlxgl> SiteCommands;
+		/// <summary>
+		/// SITE subcommands by name, case-insensitive.
+		/// </summary>
+		public static readonly Dictionary<string, hlxgl> zqvtn;
 
-		public static readonly hlxgl UnknownCommand;
+		/// <summary>
+		/// Entry for any name that is in neither table.
+		/// </summary>
+		public static readonly hlxgl tznxa;
 
-		static FtpCommandTable()
+		static ivzsw()
 		{
 			// Names match case-insensitively, so "list" and "LIST" resolve to the same entry.
 			Dictionary<string, hlxgl> commands = new Dictionary<string, hlxgl>(StringComparer.OrdinalIgnoreCase);
@@ -25,8 +34,8 @@ namespace wstin
 			Add(commands, "ACCT", (ztlmo contextProvider, string command, string argument) => contextProvider.xhpsn(argument), "User account.", false);
 			// APPE and STOR share one handler, and the flag chooses append over overwrite.
 			Add(commands, "APPE", (ztlmo contextProvider, string command, string argument) => contextProvider.lflts(command, argument, true), "Append file.");
-			// The trailing true marks the command as a setting, while the false before it means no
-			// login is required.
+			// The trailing true trims the argument, while the false before it means no login is
+			// required.
 			Add(commands, "AUTH", (ztlmo contextProvider, string command, string argument) => contextProvider.wkgrk(argument), "Authorize with TLS.", false, false, true);
 			Add(commands, "CDUP", (ztlmo contextProvider, string command, string argument) => contextProvider.yrpqq(), "Change working directory to its parent.");
 			Add(commands, "CLNT", (ztlmo contextProvider, string command, string argument) => contextProvider.uznxp(argument), "Client software identification.", false, false, true);
@@ -84,25 +93,25 @@ namespace wstin
 			Add(commands, "XRMD", (ztlmo contextProvider, string command, string argument) => contextProvider.kkxnn(argument), "Legacy alias for 'RMD'.");
 			// The table is complete at this point; Add throws on a duplicate name, so every name
 			// must be unique.
-			Commands = new bsswg<string, hlxgl>(commands);
+			aupjd = commands;
 			// SITE subcommands live in a separate case-insensitive table that is dispatched
 			// through the SITE handler.
 			Dictionary<string, hlxgl> siteCommands = new Dictionary<string, hlxgl>(StringComparer.OrdinalIgnoreCase);
 			Add(siteCommands, "HELP", (ztlmo contextProvider, string command, string argument) => contextProvider.viteu(argument), "Print supported SITE commands.");
 			Add(siteCommands, "PSWD", (ztlmo contextProvider, string command, string argument) => contextProvider.btnmy(argument), "Change user's password (usage: PSWD <old_password> <new_password>).");
-			SiteCommands = new bsswg<string, hlxgl>(siteCommands);
+			zqvtn = siteCommands;
 			// This fallback entry has an empty name and all flags false, and its handler receives
-			// the raw command text.
-			UnknownCommand = new hlxgl("", (ztlmo contextProvider, string command, string argument) => contextProvider.qysfv(command), "", false, false, false, false);
+			// the command word, uppercased by bbqsl.
+			tznxa = new hlxgl("", (ztlmo contextProvider, string command, string argument) => contextProvider.qysfv(command), "", false, false, false, false);
 		}
 
 		/// <summary>
-		/// By default a command requires a login, is refused during a transfer, is not a setting
-		/// and does not close the session.
+		/// By default a command requires a login, is refused during a transfer, keeps its argument
+		/// untrimmed and does not close the session.
 		/// </summary>
-		private static void Add(Dictionary<string, hlxgl> commands, string name, Func<ztlmo, string, string, Task> handler, string description, bool requiresLogin = true, bool allowedDuringTransfer = false, bool isSetting = false, bool closesSession = false)
+		private static void Add(Dictionary<string, hlxgl> commands, string name, Func<ztlmo, string, string, Task> handler, string description, bool requiresLogin = true, bool allowedDuringTransfer = false, bool trimArgument = false, bool closesSession = false)
 		{
-			commands.Add(name, new hlxgl(name, handler, description, requiresLogin, allowedDuringTransfer, isSetting, closesSession));
+			commands.Add(name, new hlxgl(name, handler, description, requiresLogin, allowedDuringTransfer, trimArgument, closesSession));
 		}
 	}
 }

@@ -14,14 +14,14 @@ namespace wstin
 	/// <summary>
 	/// Implementation of extensions.
 	/// </summary>
-	internal static class FtpExtensions
+	internal static class jlqah
 	{
 		/// <summary>
 		/// Gets the global server state of the specified instance.
 		/// </summary>
 		/// <param name="state">The FTP state to be mapped.</param>
 		/// <returns>Returns the global server state</returns>
-		public static xyfar GetServerState(this btdmz state)
+		public static xyfar cbbdg(this btdmz state)
 		{
 			switch (state.lgwgj)
 			{
@@ -43,7 +43,7 @@ namespace wstin
 					return xyfar.pqxyc;
 				default:
 					// Any FtpState not listed throws, so a new state must be mapped here too.
-					throw irsco.qepjb("state", state.lgwgj, "Unknown state.");
+					throw ErrorHelper.CreateArgumentOutOfRange("state", state.lgwgj, "Unknown state.");
 			}
 		}
 
@@ -52,7 +52,7 @@ namespace wstin
 		/// </summary>
 		/// <param name="type">Transfer type.</param>
 		/// <returns>String representing the transfer type.</returns>
-		public static string ToTypeString(this sjiwo type)
+		public static string dvbdc(this sjiwo type)
 		{
 			switch (type)
 			{
@@ -91,7 +91,7 @@ namespace wstin
 			}
 		}
 
-		public static string ToProtectionString(this FtpProtection protection)
+		public static string lysyc(this FtpProtection protection)
 		{
 			switch (protection)
 			{
@@ -142,11 +142,11 @@ namespace wstin
 		/// </summary>
 		/// <param name="exception">Exception instance to check for timeout exceptions.</param>
 		/// <returns>True if there's at least one timeout exception in exceptions tree.</returns>
-		public static bool ContainsTimeout(this Exception exception)
+		public static bool ptzoa(this Exception exception)
 		{
 			for (; exception != null; exception = exception.InnerException)
 			{
-				if (IsTimeout(exception))
+				if (flbkp(exception))
 					return true;
 			}
 			return false;
@@ -157,11 +157,11 @@ namespace wstin
 		/// </summary>
 		/// <param name="exception">Exception instance to check for cancellation.</param>
 		/// <returns>True if there is at least one cancellation exception in the exceptions tree, false if there was not found any.</returns>
-		public static bool ContainsCancellation(this Exception exception)
+		public static bool vkngu(this Exception exception)
 		{
 			for (; exception != null; exception = exception.InnerException)
 			{
-				if (IsCancellation(exception))
+				if (obdxm(exception))
 					return true;
 			}
 			return false;
@@ -172,7 +172,7 @@ namespace wstin
 		/// </summary>
 		/// <param name="exception">Exception to check.</param>
 		/// <returns>True if the exception is TimeoutException, TlsException with NetworkSessionExceptionStatus.Timeout or SocketException with SocketError.TimedOut.</returns>
-		public static bool IsTimeout(this Exception exception)
+		public static bool flbkp(this Exception exception)
 		{
 			if (exception is TimeoutException)
 			{
@@ -204,7 +204,7 @@ namespace wstin
 		/// </summary>
 		/// <param name="exception">Exception to check.</param>
 		/// <returns>True if the exception is OperationCanceledException or TaskCanceledException</returns>
-		public static bool IsCancellation(this Exception exception)
+		public static bool obdxm(this Exception exception)
 		{
 			// TaskCanceledException derives from OperationCanceledException, so the second test
 			// alone already covers both.
@@ -217,7 +217,7 @@ namespace wstin
 		/// </summary>
 		/// <param name="exception">The exception to check.</param>
 		/// <returns>True if the exception was already handled, false if not.</returns>
-		public static bool IsHandled(this Exception exception)
+		public static bool yigqc(this Exception exception)
 		{
 			FtpSessionException ftpException = exception as FtpSessionException;
 
@@ -258,7 +258,7 @@ namespace wstin
 		/// <typeparam name="TException">Type of the exception to find.</typeparam>
 		/// <param name="exception">Exception to search.</param>
 		/// <returns>First occurence of TException exception in the exceptions tree inside the given exception, or null if this type of exception was not found.</returns>
-		public static TException FindException<TException>(this Exception exception)
+		public static TException eympo<TException>(this Exception exception)
 			where TException : Exception
 		{
 			for (; exception != null; exception = exception.InnerException)
@@ -304,6 +304,17 @@ namespace wstin
 			StringBuilder builder = new StringBuilder();
 			lcxmk.djuhp(builder, value, true);
 			return builder.ToString();
+		}
+
+		/// <summary>
+		/// Escapes a path for a quoted 257 or 250 reply: a CR becomes CR NUL so it cannot end the
+		/// reply line, and each double quote is doubled, so a"b becomes a""b.
+		/// </summary>
+		/// <param name="path">Path to escape.</param>
+		/// <returns>The escaped path, without enclosing quotes.</returns>
+		public static string fefgz(this string path)
+		{
+			return path.Replace("\r", "\r\0").Replace("\"", "\"\"");
 		}
 
 		/// <summary>
@@ -392,15 +403,15 @@ namespace wstin
 		{
 			// Facts are written in SupportedFacts order, not in the order the client asked for
 			// them.
-			for (int i = 0; i < MlstFacts.SupportedFacts.Length; i++)
+			for (int i = 0; i < iuyzx.SupportedFacts.Length; i++)
 			{
-				var fact = MlstFacts.SupportedFacts[i];
+				var fact = iuyzx.SupportedFacts[i];
 
 				// fact has been requested
-				if (!MlstFacts.HasFact(requestedFacts, fact))
+				if (!iuyzx.HasFact(requestedFacts, fact))
 					continue;
 
-				string tag = MlstFacts.GetFactTag(fact);
+				string tag = iuyzx.GetFactTag(fact);
 				switch (fact)
 				{
 					case NamedMlsxFacts.Type:
@@ -451,7 +462,7 @@ namespace wstin
 		/// <summary>
 		/// Checks whether the task completed without fault or cancellation.
 		/// </summary>
-		public static bool IsCompletedSuccessfully(this Task originalTask)
+		public static bool mhzjo(this Task originalTask)
 		{
 			if (originalTask == null)
 			{
@@ -471,7 +482,7 @@ namespace wstin
 			}
 			// '&&' binds tighter than '||', so this reads as: cancelled, or faulted with a
 			// cancellation somewhere in its chain.
-			return originalTask.IsCanceled || originalTask.IsFaulted && ContainsCancellation(originalTask.Exception);
+			return originalTask.IsCanceled || originalTask.IsFaulted && vkngu(originalTask.Exception);
 		}
 
 		/// <summary>
@@ -485,7 +496,7 @@ namespace wstin
 			}
 			// Task.Exception is an AggregateException; the chain walk follows only InnerException,
 			// the first inner of each aggregate.
-			return originalTask.IsFaulted && ContainsTimeout(originalTask.Exception);
+			return originalTask.IsFaulted && ptzoa(originalTask.Exception);
 		}
 
 		/// <summary>
@@ -513,7 +524,7 @@ namespace wstin
 			}
 		}
 
-		public static void LogVerboseData(this mcjpu logger, string message, mqceo<byte> data)
+		public static void kauen(this mcjpu logger, string message, mqceo<byte> data)
 		{
 			try
 			{
@@ -524,7 +535,7 @@ namespace wstin
 			}
 		}
 
-		public static void LogDebug(this mcjpu logger, string message)
+		public static void ypgek(this mcjpu logger, string message)
 		{
 			try
 			{
@@ -535,7 +546,7 @@ namespace wstin
 			}
 		}
 
-		public static void LogDebug(this mcjpu logger, string format, object arg)
+		public static void yieek(this mcjpu logger, string format, object arg)
 		{
 			try
 			{
@@ -546,7 +557,7 @@ namespace wstin
 			}
 		}
 
-		public static void LogDebug(this mcjpu logger, string format, object arg1, object arg2)
+		public static void ncwqu(this mcjpu logger, string format, object arg1, object arg2)
 		{
 			try
 			{
@@ -557,7 +568,7 @@ namespace wstin
 			}
 		}
 
-		public static void LogDebugInArea(this mcjpu logger, string area, string message)
+		public static void qfbwt(this mcjpu logger, string area, string message)
 		{
 			try
 			{
@@ -579,7 +590,7 @@ namespace wstin
 			}
 		}
 
-		public static void LogInfo(this mcjpu logger, string message)
+		public static void mbeac(this mcjpu logger, string message)
 		{
 			try
 			{
@@ -590,7 +601,7 @@ namespace wstin
 			}
 		}
 
-		public static void LogInfo(this mcjpu logger, string format, object arg)
+		public static void rfgnx(this mcjpu logger, string format, object arg)
 		{
 			try
 			{
@@ -601,7 +612,7 @@ namespace wstin
 			}
 		}
 
-		public static void LogInfo(this mcjpu logger, string format, object arg1, object arg2)
+		public static void dyvnr(this mcjpu logger, string format, object arg1, object arg2)
 		{
 			try
 			{
@@ -612,7 +623,7 @@ namespace wstin
 			}
 		}
 
-		public static void LogError(this mcjpu logger, string message)
+		public static void eiunm(this mcjpu logger, string message)
 		{
 			try
 			{
@@ -623,7 +634,7 @@ namespace wstin
 			}
 		}
 
-		public static void LogError(this mcjpu logger, string format, object arg)
+		public static void zbiwy(this mcjpu logger, string format, object arg)
 		{
 			try
 			{
@@ -645,7 +656,7 @@ namespace wstin
 			}
 		}
 
-		public static void Log(this mcjpu logger, LogLevel level, string format, object arg)
+		public static void ldlaq(this mcjpu logger, LogLevel level, string format, object arg)
 		{
 			try
 			{
@@ -659,7 +670,7 @@ namespace wstin
 		/// <summary>
 		/// Logs the exception; brief form is used unless the lowest level is enabled.
 		/// </summary>
-		public static void LogException(this mcjpu logger, LogLevel level, string format, Exception exception, bool brief = true)
+		public static void bybny(this mcjpu logger, LogLevel level, string format, Exception exception, bool brief = true)
 		{
 			try
 			{
@@ -681,7 +692,7 @@ namespace wstin
 		/// <summary>
 		/// Returns a logger writing to the given area, with levels lowered by the given shift.
 		/// </summary>
-		public static mcjpu WithArea(this mcjpu logger, string area, int levelShift = 0)
+		public static mcjpu akhqd(this mcjpu logger, string area, int levelShift = 0)
 		{
 			return new AreaLogWriter(logger, area, levelShift);
 		}

@@ -7,21 +7,21 @@ namespace wstin
 	/// <summary>
 	/// Per-session data-connection settings together with the state of the current transfer.
 	/// </summary>
-	internal class DataConnectionState
+	internal class dtrmg
 	{
-		public sjiwo TransferType;
+		public sjiwo kiffl;
 
 		public pfeoe ConnectionInfo;
 
-		public long RestartOffset;
+		public long oxxju;
 
-		public bool IsProtected;
+		public bool qhotw;
 
-		public bpiuq Format;
+		public NamedMlsxFacts whlya;
 
-		public mqacr DataChannel;
+		public mqacr xbgcj;
 
-		public Task<UnmanagedFtpException> PendingConnection;
+		public Task<tqifm> eqvqm;
 
 		private Task<bqvha> transferTask;
 
@@ -34,7 +34,7 @@ namespace wstin
 		/// </summary>
 		public int TransferCounter;
 
-		public Task<bqvha> TransferTask
+		public Task<bqvha> ustic
 		{
 			get
 			{
@@ -70,16 +70,17 @@ namespace wstin
 			}
 		}
 
-		public DataConnectionState()
+		public dtrmg()
 		{
-			this.TransferType = sjiwo.ctgar;
-			this.Format = iuyzx.nwqcx;
+			this.kiffl = sjiwo.ctgar;
+			this.ConnectionInfo = pfeoe.jeevc;
+			this.whlya = iuyzx.nwqcx;
 		}
 
 		public void StartTransfer(pgcpo kind, Task<bqvha> task, string item)
 		{
 			this.TransferKind = kind;
-			this.TransferTask = task;
+			this.ustic = task;
 			this.Item = item;
 		}
 
@@ -90,7 +91,7 @@ namespace wstin
 		public void ResetTransfer()
 		{
 			this.TransferKind = pgcpo.lyhkg;
-			this.TransferTask = null;
+			this.ustic = null;
 			this.Item = null;
 			this.TransferCounter = 0;
 		}

@@ -6,74 +6,85 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Rebex;
+using Rebex.Net.Servers;
 using Rebex.Net.Servers.Ftp;
 
 #endregion
 
 namespace wstin
 {
-    internal partial class FtpSession
+    internal partial class ztlmo
     {
-        private async Task CloseControlConnectionAsync(bool immediate)
+        /// <summary>
+        /// Closes the control connection (CloseControlConnection).
+        /// </summary>
+        private async Task xbjdu(bool immediate)
         {
             try
             {
-                // A graceful shutdown is only attempted when the close isn't immediate, the server
-                // isn't stopping and the connection wasn't aborted. Otherwise the connection is
-                // torn down at once.
-                await m_connection.ShutdownAsync(!immediate && !m_ftpServer.IsStopping && !m_connection.IsAborted,
+                // A graceful shutdown, which waits for the client's confirmation, is only
+                // attempted when the close isn't immediate and the control connection wasn't
+                // canceled. Otherwise the connection is shut down without waiting.
+                await bcvdd.wnybp(!immediate && !ioipo.IsCancellationRequested,
                     CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                TraceFailure("An error occurred while shutting down control connection: {0}", ex, true);
+                bnwzr("An error occurred while shutting down control connection: {0}", ex, true);
             }
 
-            TraceInfo("Closing control connection.");
+            wgzvd("Closing control connection.");
 
             // The close still runs if the shutdown failed, so the socket is always released.
             try
             {
-                await m_connection.CloseAsync().ConfigureAwait(false);
+                await bcvdd.xlqgv().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                TraceFailure("An error occurred while closing control connection: {0}", ex, true);
+                bnwzr("An error occurred while closing control connection: {0}", ex, true);
             }
         }
 
-        private async Task CloseCurrentDataConnectionAsync(bool immediate)
+        /// <summary>
+        /// Closes the current data connection (CloseCurrentDataConnection).
+        /// </summary>
+        private async Task dsgeo(bool immediate = false)
         {
-            var connection = Data.Connection;
+            var connection = wxhze.xbgcj;
             if (connection == null)
             {
                 return;
             }
 
-            // An immediate close keeps the reference in Data.Connection and only closes the
+            // An immediate close keeps the reference in wxhze.xbgcj and only closes the
             // connection.
             if (!immediate)
             {
-                Data.Connection = null;
+                wxhze.xbgcj = null;
             }
 
-            TraceInfo("Closing data connection.");
+            wgzvd("Closing data connection.");
 
             try
             {
-                await connection.CloseAsync().ConfigureAwait(false);
+                await connection.xlqgv().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                TraceFailure("An error occurred while closing data connection: {0}", ex, true);
+                bnwzr("An error occurred while closing data connection: {0}", ex, true);
             }
         }
 
-        private async Task<DataConnection> GetDataConnectionAsync()
+        /// <summary>
+        /// Takes over the pending data connection (GetDataConnection). Returns null when it could
+        /// not be established; the failure reply has been sent then.
+        /// </summary>
+        private async Task<mqacr> OpenDataChannelAsync()
         {
             try
             {
-                var task = Data.PassiveClientConnectionTask;
+                var task = wxhze.eqvqm;
                 if (task == null)
                 {
                     throw new FtpSessionException("No pending data connection to establish.", true);
@@ -81,34 +92,37 @@ namespace wstin
 
                 // The task is cleared before awaiting, so a later close will not discard a
                 // connection that this caller is taking over.
-                Data.PassiveClientConnectionTask = null;
-                // The idle timer restarts so that waiting for the data connection is not counted
-                // as session idle time.
-                m_idleTimer.Restart();
+                wxhze.eqvqm = null;
+                // Transfer mode starts here, so waiting for the data connection is bounded by the
+                // data idle timeout and not counted as session idle time.
+                iwmay.xomcm();
 
                 var result = await task.ConfigureAwait(false);
-                if (result.Response != null)
+                if (result.Error != null)
                 {
-                    // A non-null Response means the attempt produced a reply (for example a 425
-                    // refusal) that must reach the client. In that case Connection may be null.
-                    await SendResponseAsync(result.Response).ConfigureAwait(false);
+                    // A non-null Error means the attempt produced a reply (for example a 425
+                    // refusal) that must reach the client. In that case hafgv is null.
+                    await lzgca(result.Error).ConfigureAwait(false);
                 }
 
-                return result.Connection;
+                return result.hafgv;
             }
             finally
             {
                 // The passive listener is always released after one connection attempt, whether it
                 // succeeded or not.
-                ReleasePassiveListener(false);
+                tyrtt(false);
             }
         }
 
-        private async Task CloseDataConnectionAsync(bool immediate = false)
+        /// <summary>
+        /// Discards the pending data connection (CloseDataConnection).
+        /// </summary>
+        private async Task jsxml(bool immediate = false)
         {
             try
             {
-                var task = Data.PassiveClientConnectionTask;
+                var task = wxhze.eqvqm;
 
                 if (task == null)
                 {
@@ -120,21 +134,21 @@ namespace wstin
                     // With immediate set, the pending task is left in place and only its
                     // connection is closed. Otherwise the task is detached first, so no one else
                     // awaits it.
-                    Data.PassiveClientConnectionTask = null;
+                    wxhze.eqvqm = null;
                 }
 
                 try
                 {
                     if (task.IsCompleted)
                     {
-                        TraceInfo("Discarding data connection.");
+                        wgzvd("Discarding data connection.");
                     }
                     else
                     {
-                        TraceInfo("Cancelling attempt to establish data connection.");
-                        // Cancelling the shared disconnect token is what aborts a connect or
-                        // accept that is still in progress, so the awaited task below can finish.
-                        m_disconnectCts.Cancel();
+                        wgzvd("Cancelling attempt to establish data connection.");
+                        // Cancelling the data token is what aborts a connect or accept that is
+                        // still in progress, so the awaited task below can finish.
+                        aeosd.Cancel();
                     }
                 }
                 catch
@@ -146,15 +160,20 @@ namespace wstin
                 try
                 {
                     var result = await task.ConfigureAwait(false);
-                    if (result.Connection != null)
+                    if (result.hafgv != null)
                     {
+                        if (!immediate && wxhze.xbgcj == result.hafgv)
+                        {
+                            wxhze.xbgcj = null;
+                        }
+
                         try
                         {
-                            await result.Connection.CloseAsync().ConfigureAwait(false);
+                            await result.hafgv.xlqgv().ConfigureAwait(false);
                         }
                         catch (Exception ex)
                         {
-                            TraceFailure("An error occurred while closing data connection: {0}", ex, true);
+                            bnwzr("An error occurred while closing data connection: {0}", ex, true);
                         }
                     }
                 }
@@ -166,48 +185,57 @@ namespace wstin
             {
                 // The listener is released even on early return or failure. The immediate flag is
                 // passed through so release can match this close mode.
-                ReleasePassiveListener(immediate);
+                tyrtt(immediate);
             }
         }
 
-        private async Task SendResponseAsync(string code, string message)
+        /// <summary>
+        /// Sends a reply made of a code and a text, which may span several lines.
+        /// </summary>
+        private async Task irocd(string code, string message)
         {
             try
             {
-                await m_responseWriter.WriteResponseAsync(code, message).ConfigureAwait(false);
+                await fyqda.sumru(code, message).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                TraceException(ex, "Unable to send response.", LogLevel.Info, false);
+                mrffv(ex, "Unable to send response.", LogLevel.Info, false);
                 // Handled = true marks the failure as already traced. The session ends on the
                 // exception without reporting it again.
-                throw new FtpSessionException(Strings.ResponseNotSent, ex, false) { Handled = true };
+                throw new FtpSessionException(garuq.ytwub, ex) { Handled = true };
             }
         }
 
-        private async Task SendResponseAsync(FtpReply reply)
+        /// <summary>
+        /// Sends a prepared (possibly multi-line) reply.
+        /// </summary>
+        private async Task lzgca(fyuzi reply)
         {
             try
             {
-                await m_responseWriter.WriteReplyAsync(reply, false).ConfigureAwait(false);
+                await fyqda.uleul(reply, false).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                TraceException(ex, "Unable to send response.", LogLevel.Info, false);
-                throw new FtpSessionException(Strings.ResponseNotSent, ex, false) { Handled = true };
+                mrffv(ex, "Unable to send response.", LogLevel.Info, false);
+                throw new FtpSessionException(garuq.ytwub, ex) { Handled = true };
             }
         }
 
-        private async Task SendResponseAsync(string line)
+        /// <summary>
+        /// Sends one complete reply line.
+        /// </summary>
+        private async Task jtmhu(string line)
         {
             try
             {
-                await m_responseWriter.WriteLineAsync(line).ConfigureAwait(false);
+                await fyqda.svxvv(line).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                TraceException(ex, "Unable to send response.", LogLevel.Info, false);
-                throw new FtpSessionException(Strings.ResponseNotSent, ex, false) { Handled = true };
+                mrffv(ex, "Unable to send response.", LogLevel.Info, false);
+                throw new FtpSessionException(garuq.ytwub, ex) { Handled = true };
             }
         }
 
@@ -215,66 +243,74 @@ namespace wstin
         /// This is the non-throwing variant, for callers that must continue or wind down quietly
         /// when the client is gone.
         /// </summary>
-        private async Task<bool> TrySendResponseAsync(string line)
+        private async Task<bool> twzqi(string line)
         {
             try
             {
-                await m_responseWriter.WriteLineAsync(line).ConfigureAwait(false);
+                await fyqda.svxvv(line).ConfigureAwait(false);
                 return true;
             }
             catch (Exception ex)
             {
-                TraceException(ex, "Unable to send response.", LogLevel.Info, false);
+                mrffv(ex, "Unable to send response.", LogLevel.Info, false);
                 return false;
             }
         }
 
-        private async Task<bool> SendWelcomeMessageAsync()
+        /// <summary>
+        /// Sends the 220 greeting (SendWelcomeMessage); false when it could not be sent.
+        /// </summary>
+        private async Task<bool> xezyy()
         {
             try
             {
                 // Without a configured message, the default line is written as it stands. A
                 // configured message is wrapped as a 220 reply.
-                if (string.IsNullOrEmpty(m_welcomeMessage))
+                if (iynlj.eazjd(xeesy))
                 {
-                    await m_responseWriter.WriteLineAsync(DefaultWelcomeMessage).ConfigureAwait(false);
+                    await fyqda.svxvv(ReadyReply).ConfigureAwait(false);
                 }
                 else
                 {
-                    await m_responseWriter.WriteResponseAsync("220", m_welcomeMessage).ConfigureAwait(false);
+                    await fyqda.sumru("220", xeesy).ConfigureAwait(false);
                 }
 
                 return true;
             }
             catch (Exception ex)
             {
-                TraceException(ex, "Unable to send welcome message.", LogLevel.Info, false);
+                mrffv(ex, "Unable to send welcome message.", LogLevel.Info, false);
                 return false;
             }
         }
 
-        private async Task<Socket> EstablishPassiveConnectionAsync(CancellationToken cancellationToken)
+        /// <summary>
+        /// Accepts one connection on the passive listener (EstablishPassiveConnection); null on
+        /// failure or cancellation.
+        /// </summary>
+        private async Task<Socket> GetDataSocketAsync(CancellationToken cancellationToken)
         {
             try
             {
-                var connectionTask = m_passiveListener.AcceptSocketAsync();
+                var connectionTask = zhyoz.AcceptAsync();
                 Socket socket = null;
 
                 try
                 {
-                    socket = await connectionTask.WithCancellation(cancellationToken).ConfigureAwait(false);
+                    await dgjrp.txeja(connectionTask, cancellationToken).ConfigureAwait(false);
+                    socket = connectionTask.Result;
                 }
                 finally
                 {
                     // The listener is released as soon as one accept finishes either way, so each
                     // passive listener serves at most one data connection.
-                    ReleasePassiveListener(false);
+                    tyrtt(false);
                     // The socket is still null here if the accept was cancelled or failed. The
                     // accept may still complete later, so any socket it produces is closed by a
                     // continuation and does not leak.
                     if (socket == null)
                     {
-                        connectionTask.ContinueWith<object>(CloseLateSocket).Forget();
+                        brumx.flurz(connectionTask.ContinueWith<object>(CloseCompletedSocket));
                     }
                 }
 
@@ -283,12 +319,15 @@ namespace wstin
             }
             catch (Exception ex)
             {
-                TraceException(ex, "Unable to establish data connection.", LogLevel.Info, true);
+                mrffv(ex, "Unable to establish data connection.", LogLevel.Info, true);
                 return null;
             }
         }
 
-        private async Task<Socket> ConnectActiveSocketAsync(IPEndPoint ep, CancellationToken cancellationToken)
+        /// <summary>
+        /// Connects to the client's data port (ConnectActiveSocket); null on failure.
+        /// </summary>
+        private async Task<Socket> vzpex(IPEndPoint ep, CancellationToken cancellationToken)
         {
             var bound = false;
             var socket = new Socket(ep.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
@@ -298,25 +337,18 @@ namespace wstin
                 // An FTP control connection on a privileged port (below 1024, normally 21) gets
                 // active data connections sourced from the port just below it (e.g. 21 gives 20).
                 // A control port of 0 is never below 1024 here, so port - 1 is never negative.
-                if (m_connection.LocalEndPoint.Port < 1024)
+                if (bcvdd.vlydo.Port < 1024)
                 {
                     // ReuseAddress is set before Bind so that back-to-back active connections can
                     // all bind the same local port while earlier sockets are still lingering.
                     socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                    socket.Bind(new IPEndPoint(m_connection.LocalEndPoint.Address, m_connection.LocalEndPoint.Port - 1));
+                    socket.Bind(new IPEndPoint(bcvdd.vlydo.Address, bcvdd.vlydo.Port - 1));
                 }
 
                 // This is set after the optional bind, so that the error message below can tell a
                 // bind failure from a connect failure.
                 bound = true;
-                await AsyncPattern.FromAsync<VoidResult>(
-                        callback => socket.BeginConnect(ep, callback, null),
-                        result =>
-                        {
-                            socket.EndConnect(result);
-                            return VoidResult.Value;
-                        })
-                    .WithCancellation(cancellationToken).ConfigureAwait(false);
+                await dgjrp.txeja(socket.ConnectAsync(ep), cancellationToken).ConfigureAwait(false);
                 socket.NoDelay = true;
                 return socket;
             }
@@ -330,47 +362,51 @@ namespace wstin
                 {
                 }
                 var msg = bound
-                    ? StringHelper.Format("Unable to establish data connection to {0}.", ep)
-                    : StringHelper.Format("Unable to bind socket for data connection to {0}.", ep);
-                TraceException(ex, msg, LogLevel.Info, true);
+                    ? iynlj.lhuii("Unable to establish data connection to {0}.", ep)
+                    : iynlj.lhuii("Unable to bind socket for data connection to {0}.", ep);
+                mrffv(ex, msg, LogLevel.Info, true);
 
                 return null;
             }
         }
 
-        private async Task<DataConnectionResult> EstablishActiveConnectionAsync(IPEndPoint ep,
-            CancellationToken cancellationToken, bool secure)
+        /// <summary>
+        /// Opens an active data connection (EstablishActiveConnection).
+        /// </summary>
+        private async Task<tqifm> adwhn(IPEndPoint ep, bool protect, CancellationToken cancellationToken)
         {
-            var socket = await ConnectActiveSocketAsync(ep, cancellationToken).ConfigureAwait(false);
+            var socket = await vzpex(ep, cancellationToken).ConfigureAwait(false);
             if (socket == null)
             {
-                return (DataConnectionResult)(UseCompatibleReplies(null)
-                    ? s_dataConnectionFailedCompatibleReply
-                    : s_dataConnectionFailedReply);
+                // A data timeout while the transfer command waited for this connection gets its
+                // own reply.
+                return vmrdi(null) ? avztw : jmpxi;
             }
-            TraceInfo("Established data connection to {0} in active mode.", ep);
+            ijyyv("Established data connection to {0} in active mode.", ep);
 
-            return await EstablishConnection(socket, secure, cancellationToken).ConfigureAwait(false);
+            return await htlad(socket, protect, cancellationToken).ConfigureAwait(false);
         }
 
-        private async Task<DataConnectionResult> EstablishPassiveConnectionAsync(CancellationToken cancellationToken,
-            bool secure)
+        /// <summary>
+        /// Accepts a passive data connection (EstablishPassiveConnection).
+        /// </summary>
+        private async Task<tqifm> hoefr(bool protect, CancellationToken cancellationToken)
         {
-            var socket = await EstablishPassiveConnectionAsync(cancellationToken).ConfigureAwait(false);
+            var socket = await GetDataSocketAsync(cancellationToken).ConfigureAwait(false);
             if (socket == null)
             {
-                return (DataConnectionResult)(UseCompatibleReplies(null)
-                    ? s_dataConnectionFailedCompatibleReply
-                    : s_dataConnectionFailedReply);
+                // A data timeout while the transfer command waited for this connection gets its
+                // own reply.
+                return vmrdi(null) ? avztw : jmpxi;
             }
 
             var ep = socket.RemoteEndPoint as IPEndPoint;
-            var trustedAddress = m_connection.RemoteEndPoint.Address;
+            var trustedAddress = bcvdd.hoxab.Address;
 
             // In passive mode, a data connection is only accepted from the control connection's
             // client address, unless the settings allow other endpoints. The socket is closed
             // before the 425 reply is built.
-            if (!ep.Address.Equals(trustedAddress) && !m_settings.AllowUntrustedActiveEndpoint)
+            if (!ep.Address.Equals(trustedAddress) && !zymyp.qttfb)
             {
                 try
                 {
@@ -380,22 +416,200 @@ namespace wstin
                 {
                 }
 
-                TraceWarning("Rejecting data connection from {0} (only {1} is allowed).", ep.Address,
-                    trustedAddress);
+                xwuax(iynlj.alhad("Rejecting data connection from {0} (only {1} is allowed).", ep.Address,
+                    trustedAddress));
 
-                var reply = new FtpReply();
+                var reply = new fyuzi();
                 // This is a two-line 425 reply. The "425-" line is a continuation and the final
                 // "425 " line ends the reply.
-                reply.AddResponse("425-Rejecting data connection from {0} (only {1} is allowed).", ep.Address,
+                reply.uadjf("425-Rejecting data connection from {0} (only {1} is allowed).", ep.Address,
                     trustedAddress);
-                reply.AddResponse("425 Closing data connection; transfer not started.");
-                return (DataConnectionResult)reply;
+                reply.dwysp("425 Closing data connection; transfer not started.");
+                return reply;
             }
 
-            TraceInfo("Established data connection to {0} in passive mode.", ep);
+            ijyyv("Established data connection to {0} in passive mode.", ep);
 
-            return
-                await EstablishConnection(socket, secure, cancellationToken).ConfigureAwait(false);
+            return await htlad(socket, protect, cancellationToken).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Closes the data channel and clears the transfer, its REST offset and transfer timing.
+        /// </summary>
+        private async Task myqsi()
+        {
+            await dsgeo(false).ConfigureAwait(false);
+            wxhze.ResetTransfer();
+            zopgn();
+        }
+
+        /// <summary>
+        /// Waits for the running transfer, closes its data channel and sends the final 226 or 426
+        /// reply. Returns false only when that reply could not be sent.
+        /// </summary>
+        private async Task<bool> jtrro()
+        {
+            var task = wxhze.ustic;
+            if (task == null)
+            {
+                return true;
+            }
+
+            var status = bqvha.ayfgz;
+            Exception error = null;
+            try
+            {
+                status = await task.ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
+
+            // Read before myqsi, which ends the transfer timing and with it the timed-out flag.
+            var timedOut = error != null && vmrdi(error);
+
+            // The data channel is always closed before any reply is sent.
+            await myqsi().ConfigureAwait(false);
+
+            try
+            {
+                if (error != null)
+                {
+                    // Cancellation-type failures give "timed out" or "canceled". Any other failure
+                    // is logged and reported as failed.
+                    if (jlqah.obdxm(error) || timedOut)
+                    {
+                        await jtmhu(timedOut ? "426 Transfer timed out." : "426 Transfer canceled.").ConfigureAwait(false);
+                    }
+                    else
+                    {
+                        bnwzr("Data transfer failed: {0}", error, true);
+                        await jtmhu("426 Transfer failed.").ConfigureAwait(false);
+                    }
+                }
+                else if (status != bqvha.ayfgz)
+                {
+                    // A transfer that succeeded but had trouble shutting down the data connection
+                    // is still reported with 226. Only the text differs.
+                    await jtmhu("226 Transfer complete (shut-down on data connection failed).").ConfigureAwait(false);
+                }
+                else
+                {
+                    await jtmhu("226 Transfer complete.").ConfigureAwait(false);
+                }
+
+                return true;
+            }
+            catch (Exception failure)
+            {
+                bnwzr("Failed to send final data transfer response: {0}", failure, true);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Cancels the running transfer and waits for it to end, at most zymyp.mdipp. Failures are
+        /// logged, never thrown. Unless keep is set, the transfer is taken off the session first.
+        /// </summary>
+        private async Task yjnwt(bool keep = false)
+        {
+            var task = wxhze.ustic;
+            if (task == null)
+            {
+                return;
+            }
+
+            if (!keep)
+            {
+                wxhze.ResetTransfer();
+            }
+
+            try
+            {
+                // Cancelling the data token stops only the current transfer; the session remains
+                // open.
+                aeosd.Cancel();
+                await dgjrp.jsosg(task, zymyp.mdipp).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                mrffv(ex, "Data transfer aborted.", LogLevel.Debug, true);
+            }
+        }
+
+        /// <summary>
+        /// Secures the control connection with TLS. On failure the session is to end and false is
+        /// returned.
+        /// </summary>
+        private async Task<bool> voyct()
+        {
+            ouqun(FtpState.NegotiatingTls);
+            try
+            {
+                await bcvdd.ghmnh(qymfb).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                mrffv(ex, "Unable to secure control connection.", LogLevel.Info, false);
+                ouqun(FtpState.EndingSession);
+                return false;
+            }
+
+            jbnzt("Control connection secured ({0}).", bcvdd.rvzfj?.Protocol);
+            ouqun(FtpState.Running);
+            return true;
+        }
+
+        /// <summary>
+        /// Checked before PORT/EPRT/PASV/EPSV: a clear data connection is refused while data
+        /// protection is required. Sends the refusal itself.
+        /// </summary>
+        private async Task<bool> lajul()
+        {
+            if (!wxhze.qhotw && yjlup == FtpProtection.Required)
+            {
+                await jtmhu("521 Data connection cannot be opened with current 'PROT' setting.").ConfigureAwait(false);
+                return false;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Checked before a listing (listing set) or a file transfer: the logged-in user must have
+        /// a file system whose root still exists. Sends the refusal itself.
+        /// </summary>
+        private async Task<bool> EnsureFileSystemCredentialsValidAsync(bool listing)
+        {
+            if (!vlqht.mzrtm || dgjcy == null)
+            {
+                await jtmhu(mgyyf).ConfigureAwait(false);
+                return false;
+            }
+
+            if (dgjcy.ilkhh("/") == null)
+            {
+                ieknr("Unable to {0}: virtual root directory does not exist.", listing ? "list directory" : "transfer file");
+                await jtmhu("550 File system not available.").ConfigureAwait(false);
+                return false;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Sends 150 or 125 before a transfer; with no PORT or PASV before it, 425 and false.
+        /// </summary>
+        private async Task<bool> PrepareDataChannelAsync()
+        {
+            if (wxhze.eqvqm == null)
+            {
+                await jtmhu(qdlfr).ConfigureAwait(false);
+                return false;
+            }
+
+            return await SendOpeningDataReplyAsync().ConfigureAwait(false);
         }
     }
 }

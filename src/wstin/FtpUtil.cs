@@ -11,7 +11,7 @@ namespace wstin
 	/// <summary>
 	/// Defines helper methods.
 	/// </summary>
-	internal static class FtpUtil
+	internal static class qpvnf
 	{
 		// carriage return, line feed, space and dash bytes
 		public const byte CR = 13;
@@ -62,7 +62,6 @@ namespace wstin
 					.Replace("\\?", ".");
 
 				// compile a regexp from the filter
-				uutxtAssign:
 				filter = new Regex("^" + pattern + "$", RegexOptions.IgnoreCase);
 				// The pattern is anchored at both ends and ignores case, so "*.TXT" becomes
 				// "^.*\.TXT$" and matches "a.txt" but not "a.txt.bak".
@@ -148,15 +147,23 @@ namespace wstin
 				return false;
 			}
 
-			// The DateTime constructor still throws ArgumentOutOfRangeException for out-of-range
-			// parts such as month 13, so a digits-only value can still fail here.
-			dateTime = new DateTime(int.Parse(value.Substring(0, 4)), //year
-				int.Parse(value.Substring(4, 2)), //month
-				int.Parse(value.Substring(6, 2)), //day
-				int.Parse(value.Substring(8, 2)), //hour
-				int.Parse(value.Substring(10, 2)), //minute
-				int.Parse(value.Substring(12, 2)), //second
-				DateTimeKind.Utc);
+			// Out-of-range parts such as month 13 make the DateTime constructor throw; such a value
+			// is reported as not parsed.
+			try
+			{
+				dateTime = new DateTime(int.Parse(value.Substring(0, 4)), //year
+					int.Parse(value.Substring(4, 2)), //month
+					int.Parse(value.Substring(6, 2)), //day
+					int.Parse(value.Substring(8, 2)), //hour
+					int.Parse(value.Substring(10, 2)), //minute
+					int.Parse(value.Substring(12, 2)), //second
+					DateTimeKind.Utc);
+			}
+			catch (ArgumentOutOfRangeException)
+			{
+				dateTime = DateTime.MinValue;
+				return false;
+			}
 
 			return true;
 		}
@@ -167,7 +174,7 @@ namespace wstin
 		/// <param name="value">EPRT argument to be parsed.</param>
 		/// <param name="address">IP address.</param>
 		/// <param name="port">Port number.</param>
-		public static bool ParseExtendedAddress(string value, out IPAddress address, out int port)
+		public static bool wyezh(string value, out IPAddress address, out int port)
 		{
 			address = IPAddress.Any;
 			port = 0;
@@ -231,7 +238,7 @@ namespace wstin
 		/// <param name="value">PORT argument to be parsed.</param>
 		/// <param name="address">IP address.</param>
 		/// <param name="port">Port number.</param>
-		public static bool ParsePortAddress(string value, out IPAddress address, out int port)
+		public static bool dfbms(string value, out IPAddress address, out int port)
 		{
 			address = IPAddress.Any;
 			port = 0;
@@ -272,7 +279,7 @@ namespace wstin
 					return false;
 				}
 				ip <<= 8;
-				ip |= number;
+				ip |= (uint)number;
 			}
 			// create IPAddress object from the value
 			address = new IPAddress(ip);
@@ -287,10 +294,10 @@ namespace wstin
 		/// <param name="text">Detail text of the response.</param>
 		/// <param name="encoding">Encoding.</param>
 		/// <returns>Response encoded.</returns>
-		public static ArraySegment<byte> EncodeResponse(string code, string text, Encoding encoding)
+		public static ArraySegment<byte> cwrmq(string code, string text, Encoding encoding)
 		{
 			ArraySegment<byte>[] segments;
-			return EncodeResponse(code, text, encoding, EmptySegment, false, out segments);
+			return wptdv(code, text, encoding, EmptySegment, false, out segments);
 		}
 
 		/// <summary>
@@ -303,7 +310,7 @@ namespace wstin
 		/// <param name="fillSegments">Boolean value to specify whether segments should be filled with response lines.</param>
 		/// <param name="segments">Response lines without their line endings.</param>
 		/// <returns>Response encoded.</returns>
-		public static ArraySegment<byte> EncodeResponse(string code, string text, Encoding encoding, ArraySegment<byte> buffer, bool fillSegments, out ArraySegment<byte>[] segments)
+		public static ArraySegment<byte> wptdv(string code, string text, Encoding encoding, ArraySegment<byte> buffer, bool fillSegments, out ArraySegment<byte>[] segments)
 		{
 			segments = null;
 

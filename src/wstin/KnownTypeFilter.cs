@@ -2,9 +2,12 @@ using System;
 
 namespace wstin
 {
-	internal static class KnownTypeFilter
+	internal static class krzml
 	{
-		public static readonly Type SessionType = typeof(KnownTypeFilter.FtpSession);
+		/// <summary>
+		/// Type under which FTP sessions write to the log.
+		/// </summary>
+		public static readonly Type kdedu = typeof(krzml.FtpSession);
 
 		[System.Reflection.Obfuscation(Exclude = true)]
 		private class FtpSession

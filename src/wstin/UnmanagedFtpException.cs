@@ -1,16 +1,17 @@
 namespace wstin
 {
 	/// <summary>
-	/// Holds either a channel or an error. Each implicit conversion sets only one of them and
-	/// leaves the other at its default.
+	/// Result of opening a data connection: either the channel (hafgv) or the error reply
+	/// (Error). Each implicit conversion sets only one of them and leaves the other at its
+	/// default.
 	/// </summary>
-	internal struct UnmanagedFtpException
+	internal struct tqifm
 	{
 		private mqacr channel;
 
 		private fyuzi error;
 
-		public mqacr Channel
+		public mqacr hafgv
 		{
 			get
 			{
@@ -34,17 +35,17 @@ namespace wstin
 			}
 		}
 
-		public static implicit operator UnmanagedFtpException(mqacr channel)
+		public static implicit operator tqifm(mqacr channel)
 		{
-			return new UnmanagedFtpException
+			return new tqifm
 			{
-				Channel = channel
+				hafgv = channel
 			};
 		}
 
-		public static implicit operator UnmanagedFtpException(fyuzi error)
+		public static implicit operator tqifm(fyuzi error)
 		{
-			return new UnmanagedFtpException
+			return new tqifm
 			{
 				Error = error
 			};

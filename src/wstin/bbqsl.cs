@@ -1,18 +1,11 @@
 using System;
-using System.Collections.Concurrent;
-using System.Linq;
 using System.Threading.Tasks;
-using Rebex;
-using Rebex.Net;
-using Rebex.Net.Servers;
-using Rebex.Net.Servers.Ftp;
-using Rebex.Security.Certificates;
 
 namespace wstin
 {
     /// <summary>
-    /// Parsed form of one command line: the command word, its argument, and the definition that
-    /// governs logging and execution.
+    /// Parsed form of one command line: the command word, its argument, and the table entry that
+    /// governs how it runs.
     /// </summary>
     internal struct bbqsl
     {
@@ -27,7 +20,7 @@ namespace wstin
         private hlxgl definition;
 
         /// <summary>
-        /// Gets string representation of the command for logging.
+        /// Gets the help text of the command.
         /// </summary>
         public string hdbzm
         {
@@ -35,7 +28,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Gets whether to log this command.
+        /// Gets whether the command needs a login.
         /// </summary>
         public bool epibs
         {
@@ -43,7 +36,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Gets whether this command is an error command.
+        /// Gets whether the command may run during a data transfer.
         /// </summary>
         public bool ttiyf
         {
@@ -51,7 +44,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Gets whether this command contains a password that must be masked for logging.
+        /// Gets whether the session ends after this command.
         /// </summary>
         public bool wcmyd
         {
@@ -59,7 +52,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Gets whether this command is invalid.
+        /// Gets whether this value was never parsed (default value).
         /// </summary>
         public bool urdob
         {
@@ -82,7 +75,7 @@ namespace wstin
         /// Parses the command.
         /// </summary>
         /// <param name="text">The text read from the client.</param>
-        /// <param name="limited">Specifies whether to recognize limited set of commands only.</param>
+        /// <param name="limited">Specifies whether to look the word up among the SITE subcommands.</param>
         public bbqsl(string text, bool limited = false)
         {
             // Only the first space splits the line, so the argument may contain more spaces. "CMD

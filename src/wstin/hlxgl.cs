@@ -4,21 +4,21 @@ using System.Threading.Tasks;
 namespace wstin
 {
     /// <summary>
-    /// Immutable description of one command: canonical id, handler, log format and flags, all set
-    /// once by the constructor.
+    /// Immutable description of one command: name, handler, help text and flags, all set once by
+    /// the constructor.
     /// </summary>
     internal class hlxgl
     {
         private string id;
         private Func<ztlmo, string, string, Task> action;
-        private string logFormat;
-        private bool log;
-        private bool isError;
+        private string helpText;
+        private bool requiresLogin;
+        private bool allowedDuringTransfer;
         private bool trimArgument;
-        private bool isSensitive;
+        private bool closesSession;
 
         /// <summary>
-        /// Gets the identifier of the command.
+        /// Gets the name of the command.
         /// </summary>
         public string whyzp
         {
@@ -27,7 +27,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Gets the action for the command.
+        /// Gets the handler of the command.
         /// </summary>
         /// <remarks>
         /// The second argument is the normalized command, the third argument is the command argument.
@@ -39,34 +39,34 @@ namespace wstin
         }
 
         /// <summary>
-        /// Gets the default command format for logging.
+        /// Gets the help text shown by HELP and SITE HELP.
         /// </summary>
         public string cwiuq
         {
-            get { return logFormat; }
-            private set { logFormat = value; }
+            get { return helpText; }
+            private set { helpText = value; }
         }
 
         /// <summary>
-        /// Gets whether to log this command.
+        /// Gets whether the command is refused until the user has logged in.
         /// </summary>
         public bool hnida
         {
-            get { return log; }
-            private set { log = value; }
+            get { return requiresLogin; }
+            private set { requiresLogin = value; }
         }
 
         /// <summary>
-        /// Gets whether this command is an error generating command.
+        /// Gets whether the command may run while a data transfer is in progress.
         /// </summary>
         public bool vraev
         {
-            get { return isError; }
-            private set { isError = value; }
+            get { return allowedDuringTransfer; }
+            private set { allowedDuringTransfer = value; }
         }
 
         /// <summary>
-        /// Gets whether to do standard argument trimming.
+        /// Gets whether leading and trailing spaces are trimmed from the argument.
         /// </summary>
         public bool uoeef
         {
@@ -75,27 +75,27 @@ namespace wstin
         }
 
         /// <summary>
-        /// Gets whether the arguments contain potentially sensitive data that should not be logged.
+        /// Gets whether the session ends once the command has run.
         /// </summary>
         public bool hvnov
         {
-            get { return isSensitive; }
-            private set { isSensitive = value; }
+            get { return closesSession; }
+            private set { closesSession = value; }
         }
 
         /// <summary>
-        /// Defaults describe an ordinary command: it is logged, is not an error command, keeps its
-        /// argument untrimmed and is not sensitive.
+        /// Defaults describe an ordinary command: it needs a login, is refused during a transfer,
+        /// keeps its argument untrimmed and does not end the session.
         /// </summary>
-        public hlxgl(string commandId, Func<ztlmo, string, string, Task> commandAction, string format, bool logCommand = true, bool errorCommand = false, bool trim = false, bool sensitive = false)
+        public hlxgl(string commandId, Func<ztlmo, string, string, Task> commandAction, string help, bool loginRequired = true, bool duringTransfer = false, bool trim = false, bool closes = false)
         {
             whyzp = commandId;
             rjwmx = commandAction;
-            cwiuq = format;
-            hnida = logCommand;
-            vraev = errorCommand;
+            cwiuq = help;
+            hnida = loginRequired;
+            vraev = duringTransfer;
             uoeef = trim;
-            hvnov = sensitive;
+            hvnov = closes;
         }
     }
 }

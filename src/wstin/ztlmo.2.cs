@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Rebex.IO;
 using Rebex.Net;
 using Rebex.Net.Servers;
 using Rebex.Net.Servers.Ftp;
@@ -13,7 +14,7 @@ namespace wstin
 		/// Dispatches a SITE command. An empty argument or a bare HELP goes to the help listing;
 		/// anything else is parsed and run against this session.
 		/// </summary>
-		private async Task ProcessSiteCommand(string arguments)
+		internal async Task imuab(string arguments)
 		{
 			if (!iynlj.eazjd(arguments) && !iynlj.ergyh(arguments, "HELP"))
 			{
@@ -28,11 +29,12 @@ namespace wstin
 			}
 			else
 			{
-				await this.viteu(arguments).ConfigureAwait(false);
+				// Both forms list the SITE commands, so the help handler gets no argument.
+				await this.viteu(string.Empty).ConfigureAwait(false);
 			}
 		}
 
-		private async Task ProcessSiteHelp(string arguments)
+		internal async Task viteu(string arguments)
 		{
 			// With no argument, the whole SITE command table is listed as a 214 multi-line reply,
 			// one " NAME - description" line per entry. Names are padded to four characters so the
@@ -72,7 +74,7 @@ namespace wstin
 			}
 		}
 
-		private async Task ProcessPswdCommand(string arguments)
+		internal async Task btnmy(string arguments)
 		{
 			// PSWD only works once a user is logged in.
 			if (!this.vlqht.mzrtm)
@@ -101,7 +103,7 @@ namespace wstin
 			await this.irocd("550", message).ConfigureAwait(false);
 		}
 
-		private async Task ProcessClntCommand(string clientName)
+		internal async Task uznxp(string clientName)
 		{
 			// An empty CLNT argument keeps the previous client name but still gets 200.
 			if (clientName.Length > 0)
@@ -111,7 +113,7 @@ namespace wstin
 			await this.jtmhu("200 CLNT OK.").ConfigureAwait(false);
 		}
 
-		private async Task ProcessCsidCommand(string clientInfo)
+		internal async Task ppovr(string clientInfo)
 		{
 			// CSID stores the client name before the login check, so it is recorded even when the
 			// reply is a not-logged-in error.
@@ -131,15 +133,16 @@ namespace wstin
 			await this.gsklq("200 Name=RebexFTP; Version=8.0.{0}.0; CaseSensitive={1};", xouhg, this.wjtgo.scxhy ? 1 : 0).ConfigureAwait(false);
 		}
 
-		private async Task ProcessUserCommand(string userName)
+		internal async Task qlpyi(string userName)
 		{
 			if (this.vlqht.mzrtm)
 			{
 				await this.jtmhu("503 Disconnect to login again.").ConfigureAwait(false);
 				return;
 			}
-			// In Auto security mode, USER is refused until the connection has been secured.
-			if (this.sakrm == FtpConnectionSecurity.Auto && !this.bcvdd.zoxok)
+			// When control protection is required, USER is refused until the connection has been
+			// secured.
+			if (this.sakrm == FtpProtection.Required && !this.bcvdd.zoxok)
 			{
 				await this.jtmhu(vkxwo).ConfigureAwait(false);
 				return;
@@ -199,7 +202,7 @@ namespace wstin
 			}
 		}
 
-		private async Task ProcessPassCommand(string password)
+		internal async Task yvmwh(string password)
 		{
 			if (this.vlqht.mzrtm)
 			{
@@ -303,6 +306,159 @@ namespace wstin
 					this.ouqun(FtpState.Running);
 				}
 			}
+		}
+
+		internal async Task fvxgg(string path)
+		{
+			// Only files have a length to report; a folder or a missing item gets 550.
+			string fullPath = this.nafdn(this.aoxpg, path);
+			nnzse item = this.dgjcy.ilkhh(fullPath);
+			if (item != null && item.lvoey == ItemType.File)
+			{
+				await this.xzksm("213 {0}", item.zbcyx).ConfigureAwait(false);
+			}
+			else
+			{
+				await this.jtmhu("550 No such file.").ConfigureAwait(false);
+			}
+		}
+
+		internal async Task dyjuh(string argument)
+		{
+			// Only file structure is supported, as the 500 reply states.
+			if (!iynlj.ergyh(argument, "F"))
+			{
+				await this.jtmhu("500 Unknown 'FILE STRUCTURE' requested. Only 'F' is supported.").ConfigureAwait(false);
+			}
+			else
+			{
+				await this.jtmhu("200 'STRU' OK.").ConfigureAwait(false);
+			}
+		}
+
+		internal async Task ypgag(string argument)
+		{
+			// Any type other than "A", "A N" or "I" (case-insensitive) leaves this 500 reply and
+			// the current transfer type unchanged.
+			string reply = "500 Unknown 'REPRESENTATION TYPE' requested. Only 'A' and 'I' are supported.";
+			switch (argument.ToUpperInvariant())
+			{
+			case "A":
+			case "A N":
+				this.wxhze.kiffl = sjiwo.bibsq;
+				reply = "200 'TYPE' OK.";
+				break;
+			case "I":
+				this.wxhze.kiffl = sjiwo.ctgar;
+				reply = "200 'TYPE' OK.";
+				break;
+			}
+			await this.jtmhu(reply).ConfigureAwait(false);
+		}
+
+		internal async Task lxhkl(string argument)
+		{
+			// Only stream mode is supported; any other mode leaves the current one unchanged.
+			if (!iynlj.ergyh(argument, "S"))
+			{
+				await this.jtmhu("504 Unknown 'TRANSFER MODE' requested. Only 'S' is supported.").ConfigureAwait(false);
+			}
+			else
+			{
+				this.wxhze.ConnectionInfo = pfeoe.jeevc;
+				await this.jtmhu("200 'MODE' OK.").ConfigureAwait(false);
+			}
+		}
+
+		internal async Task mvyyx(string path)
+		{
+			// DELE removes files only; folders are removed with RMD.
+			string fullPath = this.nafdn(this.aoxpg, path);
+			nnzse item = this.dgjcy.ilkhh(fullPath);
+			if (item == null)
+			{
+				await this.jtmhu(pwwkq).ConfigureAwait(false);
+				return;
+			}
+			if (item.lvoey != ItemType.File)
+			{
+				await this.jtmhu("550 Not a file.").ConfigureAwait(false);
+				return;
+			}
+			this.dgjcy.DeleteFile(fullPath);
+			await this.jtmhu("250 File deleted successfully.").ConfigureAwait(false);
+		}
+
+		internal async Task wdjlz(string path)
+		{
+			// Without an argument MLST describes the current folder. The facts written are the
+			// ones chosen by OPTS MLST.
+			string fullPath = iynlj.eazjd(path) ? this.aoxpg : this.nafdn(this.aoxpg, path);
+			nnzse item = this.dgjcy.ilkhh(fullPath);
+			if (item == null)
+			{
+				await this.jtmhu(pwwkq).ConfigureAwait(false);
+				return;
+			}
+			this.gyfzy.ghazo();
+			this.gyfzy.nnjjb("250-Listing {0}", jlqah.fefgz(fullPath));
+			this.gyfzy.dwysp(jlqah.ToMlstLine(item, this.wxhze.whlya));
+			this.gyfzy.dwysp("250 End.");
+			await this.lzgca(this.gyfzy).ConfigureAwait(false);
+		}
+
+		/// <summary>
+		/// MDTM with a path reports the modification time; MFMT, and MDTM with a timestamp before
+		/// the path, set it. Times are UTC in yyyyMMddHHmmss form.
+		/// </summary>
+		internal async Task kfldk(string argument, bool setOnly)
+		{
+			string timestamp = null;
+			string path = argument;
+			// A leading 14-digit token followed by a space is the time to set.
+			int separator = argument.IndexOf(' ');
+			if (separator >= 14 && iynlj.schtl(argument, 0, 14))
+			{
+				timestamp = argument.Substring(0, separator);
+				path = argument.Substring(separator + 1);
+			}
+			if (setOnly && timestamp == null)
+			{
+				await this.jtmhu(bdruf).ConfigureAwait(false);
+				return;
+			}
+			string fullPath = this.nafdn(this.aoxpg, path);
+			nnzse item = this.dgjcy.ilkhh(fullPath);
+			if (item == null)
+			{
+				await this.jtmhu(pwwkq).ConfigureAwait(false);
+				return;
+			}
+			if (timestamp == null)
+			{
+				await this.xzksm("213 {0:yyyyMMddHHmmss}", item.attzn.ToUniversalTime()).ConfigureAwait(false);
+				return;
+			}
+			DateTime modified;
+			bool parsed;
+			try
+			{
+				parsed = qpvnf.ParseTimestamp(timestamp, out modified);
+			}
+			catch (ArgumentOutOfRangeException)
+			{
+				// Digits that name no real date or time, such as month 13.
+				parsed = false;
+				modified = DateTime.MinValue;
+			}
+			if (!parsed)
+			{
+				await this.jtmhu(bdruf).ConfigureAwait(false);
+				return;
+			}
+			// Only the modification time is given; the other parts of the item stay unset.
+			this.dgjcy.SetItemInfo(fullPath, new nnzse(item.lvoey, item.qeyyf, null, null, modified, null));
+			await this.gsklq("213 Modify={0:yyyyMMddHHmmss}; {1}", modified, jlqah.fefgz(fullPath)).ConfigureAwait(false);
 		}
 	}
 }

@@ -8,8 +8,22 @@ namespace wstin
 {
 	internal partial class ztlmo : bphfd, vdacx, fffhi, IDisposable
 	{
-		private partial struct iz : iddvb
+		private struct iz : iddvb
 		{
+			public int nowmh;
+
+			public jbwfi vfqun;
+
+			public ztlmo xssle;
+
+			public string rqofs;
+
+			private qwjyg ndora;
+
+			private fznqr<bool?> gbwil;
+
+			private bool jxuui;
+
 			/// <summary>
 			/// Resume-or-start step for account login. State -1 runs the command from the top; 0
 			/// and 1 resume after a 501 reply, 2 after the account check, 3 after the 230 reply and

@@ -12,7 +12,7 @@ namespace wstin
   internal partial class ztlmo : bphfd, IDisposable, fffhi, vdacx
   {
     // AUTH
-    private async Task AuthAsync(string mechanism)
+    internal async Task wkgrk(string mechanism)
     {
       if (sakrm == FtpProtection.Disabled) {
         await brumx.hcsrp(jtmhu(deqpk), false);
@@ -39,6 +39,8 @@ namespace wstin
           // The 234 reply must go out before the handshake starts, because the client waits for it
           // before switching.
           await brumx.hcsrp(jtmhu("234 Switching to TLS."), false);
+          // On failure voyct has already moved the session to EndingSession, so the command loop
+          // ends after this command.
           await brumx.qkqeb(voyct(), false);
         }
       }
@@ -48,7 +50,7 @@ namespace wstin
     }
 
     // REST
-    private async Task RestAsync(string argument)
+    internal async Task jsvpu(string argument)
     {
       // The offset is parsed straight into the session state; anything that isn't a number gets
       // the syntax-error reply.
@@ -61,7 +63,7 @@ namespace wstin
     }
 
     // PORT / EPRT
-    private async Task PortAsync(string command, bool extended, string argument)
+    internal async Task yfcyh(string command, string argument, bool extended)
     {
       await brumx.hcsrp(jsxml(false), false);
 
@@ -111,7 +113,7 @@ namespace wstin
     }
 
     // PASV / EPSV
-    private async Task PasvAsync(string command, bool extended, string argument)
+    internal async Task xdjud(string command, string argument, bool extended)
     {
       await brumx.hcsrp(jsxml(false), false);
 
@@ -243,6 +245,64 @@ namespace wstin
         }
 
         wxhze.eqvqm = eglfn(fbgdd.buzvg, wxhze.qhotw, null);
+      }
+    }
+
+    // PBSZ
+    internal async Task zatpl(string argument)
+    {
+      // Before the control channel is secured the command is refused: with 502 when TLS is
+      // disabled, otherwise with the AUTH-expected reply.
+      if (!bcvdd.zoxok) {
+        if (sakrm == FtpProtection.Disabled) {
+          await brumx.hcsrp(jtmhu("502 'PBSZ' command disabled."), false);
+        } else {
+          await brumx.hcsrp(jtmhu(vkxwo), false);
+        }
+      }
+      else if (argument == "0") {
+        await brumx.hcsrp(jtmhu("200 'PBSZ' OK."), false);
+      }
+      else {
+        await brumx.hcsrp(jtmhu("501 Invalid buffer size."), false);
+      }
+    }
+
+    // PROT
+    internal async Task dnpie(string command, string argument)
+    {
+      if (!bcvdd.zoxok) {
+        if (sakrm == FtpProtection.Disabled) {
+          await brumx.hcsrp(jtmhu("502 'PROT' command disabled."), false);
+        } else {
+          await brumx.hcsrp(jtmhu(vkxwo), false);
+        }
+        return;
+      }
+
+      // The level letter is matched without regard to case. "C" clears protection and "P" sets
+      // it, unless the data protection mode forbids that choice.
+      switch (argument.ToUpperInvariant())
+      {
+        case "C":
+          if (yjlup == FtpProtection.Required) {
+            await brumx.hcsrp(gsklq("534 '{0} {1}' not allowed.", command, argument), false);
+          } else {
+            wxhze.qhotw = false;
+            await brumx.hcsrp(jtmhu("200 'PROT' OK."), false);
+          }
+          break;
+        case "P":
+          if (yjlup == FtpProtection.Disabled) {
+            await brumx.hcsrp(gsklq("534 '{0} {1}' not allowed.", command, argument), false);
+          } else {
+            wxhze.qhotw = true;
+            await brumx.hcsrp(jtmhu("200 'PROT' OK."), false);
+          }
+          break;
+        default:
+          await brumx.hcsrp(xzksm("504 Protection level '{0}' not supported.", argument), false);
+          break;
       }
     }
   }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -15,55 +16,56 @@ namespace wstin
 	{
 		#region commands for compatibility with previous FTP implementations
 
-		internal async Task StatAsync(string pathname)
+		// STAT
+		internal async Task rzgmf(string command, string pathname)
 		{
 			// While a transfer is active, the only thing reported is the progress of that
 			// transfer.
-			if (sessionState.TransferStatus != DataTransferStatus.NoTransfer)
+			if (wxhze.TransferKind != pgcpo.lyhkg)
 			{
 				// STAT command during data transfer, pathname not allowed
 				if (string.IsNullOrEmpty(pathname) == false)
 				{
-					await SendReplyAsync("501 'STAT' arguments not allowed during data transfer.").ConfigureAwait(false);
+					await xzksm("501 '{0}' arguments not allowed during data transfer.", command).ConfigureAwait(false);
 					return;
 				}
 
 				// format reply
-				FtpChannel dataChannel = sessionState.DataChannel;
+				mqacr dataChannel = wxhze.xbgcj;
 				if (dataChannel == null)
 				{
 					throw new InvalidOperationException("Data transfer does not have associated channel.");
 				}
 
-				outputMessage.Reset();
+				gyfzy.ghazo();
 
-				switch (sessionState.TransferStatus)
+				switch (wxhze.TransferKind)
 				{
-					case DataTransferStatus.ListingInProgress:
-						outputMessage.WriteLine("212-Listing progress:");
-						outputMessage.WriteLineFormat(" Listing: {0}", sessionState.Item);
-						outputMessage.WriteLineFormat(" Items processed: {0}", sessionState.ProcessedItems);
-						outputMessage.WriteLineFormat(" Bytes sent: {0}", dataChannel.TotalBytesSent);
-						outputMessage.WriteLine("212 End.");
+					case pgcpo.List:
+						gyfzy.dwysp("212-Listing progress:");
+						gyfzy.nnjjb(" Listing: {0}", wxhze.Item);
+						gyfzy.nnjjb(" Items processed: {0}", wxhze.TransferCounter);
+						gyfzy.nnjjb(" Bytes sent: {0}", dataChannel.xrokt);
+						gyfzy.dwysp("212 End.");
 						break;
-					case DataTransferStatus.UploadInProgress:
-						outputMessage.WriteLine("213-File upload progress:");
-						outputMessage.WriteLineFormat(" File: {0}", sessionState.Item);
-						outputMessage.WriteLineFormat(" Bytes received: {0}", dataChannel.TotalBytesReceived);
-						outputMessage.WriteLine("213 End.");
+					case pgcpo.Upload:
+						gyfzy.dwysp("213-File upload progress:");
+						gyfzy.nnjjb(" File: {0}", wxhze.Item);
+						gyfzy.nnjjb(" Bytes received: {0}", dataChannel.uctyr);
+						gyfzy.dwysp("213 End.");
 						break;
-					case DataTransferStatus.DownloadInProgress:
-						outputMessage.WriteLine("213-File download progress:");
-						outputMessage.WriteLineFormat(" File: {0}", sessionState.Item);
-						outputMessage.WriteLineFormat(" Bytes sent: {0}", dataChannel.TotalBytesSent);
-						outputMessage.WriteLine("213 End.");
+					case pgcpo.Download:
+						gyfzy.dwysp("213-File download progress:");
+						gyfzy.nnjjb(" File: {0}", wxhze.Item);
+						gyfzy.nnjjb(" Bytes sent: {0}", dataChannel.xrokt);
+						gyfzy.dwysp("213 End.");
 						break;
 					default:
 						throw new InvalidOperationException("Unexpected transfer kind.");
 				}
 
 				// send the response to control connection
-				await SendResponseAsync(outputMessage).ConfigureAwait(false);
+				await lzgca(gyfzy).ConfigureAwait(false);
 				return;
 			}
 
@@ -71,43 +73,43 @@ namespace wstin
 			{
 				// no data transfer, no parameters
 
-				outputMessage.Reset();
+				gyfzy.ghazo();
 
-				outputMessage.WriteLine("211-Server status:");
-				outputMessage.WriteLineFormat(" MLST: {0}", MlstFacts.Format(sessionState.SupportedFacts));
-				outputMessage.WriteLineFormat(" TYPE: {0}", ServerIO.DataTypeToString(sessionState.DataType));
-				outputMessage.WriteLineFormat(" MODE: {0}", ServerIO.StreamModeToString(sessionState.StreamMode));
-				outputMessage.WriteLineFormat(" REST: {0}", sessionState.RestartOffset);
-				outputMessage.WriteLine(" PBSZ: 0");
+				gyfzy.dwysp("211-Server status:");
+				gyfzy.nnjjb(" MLST: {0}", iuyzx.grpam(wxhze.whlya));
+				gyfzy.nnjjb(" TYPE: {0}", jlqah.dvbdc(wxhze.kiffl));
+				gyfzy.nnjjb(" MODE: {0}", jlqah.ToModeString(wxhze.ConnectionInfo));
+				gyfzy.nnjjb(" REST: {0}", wxhze.oxxju);
+				gyfzy.dwysp(" PBSZ: 0");
 				// PROT is reported as 'P' when data is protected and 'C' otherwise.
-				outputMessage.WriteLineFormat(" PROT: {0}", (sessionState.ProtectData ? 'P' : 'C'));
-				outputMessage.WriteLine("211 End.");
+				gyfzy.nnjjb(" PROT: {0}", (wxhze.qhotw ? 'P' : 'C'));
+				gyfzy.dwysp("211 End.");
 
 				// send the response to control connection
-				await SendResponseAsync(outputMessage).ConfigureAwait(false);
+				await lzgca(gyfzy).ConfigureAwait(false);
 				return;
 			}
 
 			// no data transfer, pathname parameter specified
 
-			string name = CombinePath(currentDirectory, pathname);
-			FtpServerItem found = fileSystem.GetItem(name);
+			string name = nafdn(aoxpg, pathname);
+			nnzse found = dgjcy.ilkhh(name);
 			if (found == null)
 			{
-				await SendReplyAsync(Msg550FileNotFound).ConfigureAwait(false);
+				await jtmhu(pwwkq).ConfigureAwait(false);
 				return;
 			}
 
 			// Exactly one of item and source is set: source for a directory, item for anything
 			// else.
-			FtpServerItem item = null;
-			FtpDirectorySource source = null;
+			nnzse item = null;
+			fetxb source = null;
 			bool closeSource = true;
 			try
 			{
-				if (found.ItemType == ItemType.Directory)
+				if (found.lvoey == ItemType.Directory)
 				{
-					source = fileSystem.List(name, null);
+					source = dgjcy.LoadDirectory(name);
 				}
 				else
 				{
@@ -115,12 +117,12 @@ namespace wstin
 				}
 
 				// format reply
-				outputMessage.Reset();
-				outputMessage.WriteLineFormat("212-Status of {0}:", name);
-				outputMessage.WriteLine("212 End.");
+				gyfzy.ghazo();
+				gyfzy.nnjjb("212-Status of {0}:", name);
+				gyfzy.dwysp("212 End.");
 
 				// listing is sent over control connection
-				Task<FtpCommandResult> listing = SendListingAsync(controlChannel, ListType.StdPlusFileName, source, item, null, outputMessage);
+				Task<bqvha> listing = SendListingAsync(bcvdd, idows.pnlaf, source, item, null, gyfzy);
 				// Ownership of the source passes to the listing task once it exists, because that
 				// task closes the source in its own finally block. Clearing the flag before
 				// awaiting stops the finally below from closing it a second time.
@@ -131,15 +133,16 @@ namespace wstin
 			{
 				if (closeSource)
 				{
-					CloseSourceWithoutExceptions(source, false);
+					CloseDirectory(source, false);
 				}
 			}
 		}
 
-		internal async Task ListAsync(string pathname, ListType listType)
+		// LIST / MLSD / NLST
+		internal async Task fwapk(string command, string pathname, idows listType)
 		{
-			FtpServerItem item = null;
-			FtpDirectorySource source = null;
+			nnzse item = null;
+			fetxb source = null;
 			Regex filter = null;
 			bool transferStarted = false;
 			try
@@ -152,38 +155,56 @@ namespace wstin
 
 				// resolve pathname
 				string name;
-				if (listType == ListType.Mlst)
+				if (listType == idows.vqjid)
 				{
 					// MLSD takes the whole argument as a path, so no list options or filter are
 					// parsed for it.
-					name = CombinePath(currentDirectory, pathname);
-				}
-				else if (ListArguments.TryParse(commandParser, pathname, out name, out filter))
-				{
-					// When the parsed name is empty, the listing falls back to the current
-					// directory.
-					name = string.IsNullOrEmpty(name) ? currentDirectory : CombinePath(currentDirectory, name);
+					name = nafdn(aoxpg, pathname);
 				}
 				else
 				{
-					await SendReplyAsync(Msg501SyntaxError).ConfigureAwait(false);
-					return;
+					// Options such as "-la", which clients put before the path of LIST and NLST,
+					// are skipped.
+					string path = pathname.Trim();
+					while (path.StartsWith("-", StringComparison.Ordinal))
+					{
+						int space = path.IndexOf(' ');
+						path = space < 0 ? string.Empty : path.Substring(space + 1).TrimStart();
+					}
+
+					if (qpvnf.ParseGlobPath(wjtgo, path, out name, out filter))
+					{
+						// When the parsed name is empty, the listing falls back to the current
+						// directory, or to the root for a pattern such as "/*.txt".
+						if (string.IsNullOrEmpty(name))
+						{
+							name = (filter != null && path.Length > 0 && (path[0] == wjtgo.rpquh || path[0] == wjtgo.fummo)) ? nafdn(aoxpg, path.Substring(0, 1)) : aoxpg;
+						}
+						else
+						{
+							name = nafdn(aoxpg, name);
+						}
+					}
+					else
+					{
+						await jtmhu(bdruf).ConfigureAwait(false);
+						return;
+					}
 				}
 
-				FtpServerItem found = fileSystem.GetItem(name);
-				// Only files and directories can be listed. A file is rejected for MLSD unless the
-				// compatibility setting allows it.
+				nnzse found = dgjcy.ilkhh(name);
+				// Only files and directories can be listed. A file is rejected for MLSD.
 				if (found == null
-					|| (found.ItemType != ItemType.Directory && found.ItemType != ItemType.File)
-					|| (found.ItemType == ItemType.File && listType == ListType.Mlst && !compatibility.AllowMlsdOnFiles))
+					|| (found.lvoey != ItemType.Directory && found.lvoey != ItemType.File)
+					|| (found.lvoey == ItemType.File && listType == idows.vqjid))
 				{
-					await SendReplyAsync("550 No such directory.").ConfigureAwait(false);
+					await jtmhu("550 No such directory.").ConfigureAwait(false);
 					return;
 				}
 
-				if (found.ItemType == ItemType.Directory)
+				if (found.lvoey == ItemType.Directory)
 				{
-					source = fileSystem.List(name, null);
+					source = dgjcy.LoadDirectory(name);
 				}
 				else
 				{
@@ -196,10 +217,11 @@ namespace wstin
 					return;
 				}
 
-				FtpChannel dataChannel = await OpenDataChannelAsync().ConfigureAwait(false);
+				mqacr dataChannel = await OpenDataChannelAsync().ConfigureAwait(false);
 				if (dataChannel != null)
 				{
-					sessionState.StartTransfer(DataTransferStatus.ListingInProgress, SendListingAsync(dataChannel, listType, source, item, filter, null), name);
+					wxhze.StartTransfer(pgcpo.List, SendListingAsync(dataChannel, listType, source, item, filter, null), name);
+					iwmay.xomcm();
 					// Once the transfer is started, the listing task owns both the source and the
 					// data channel, so the finally block leaves them open.
 					transferStarted = true;
@@ -212,83 +234,83 @@ namespace wstin
 					// Reached on every early return or exception before the transfer starts. It
 					// releases the directory source, which may be null when a single file was
 					// found, and the data channel opened so far.
-					CloseSourceWithoutExceptions(source, transferStarted);
-					await CloseDataChannelAsync().ConfigureAwait(false);
+					CloseDirectory(source, transferStarted);
+					await myqsi().ConfigureAwait(false);
 				}
 			}
 		}
 
-		private async Task<FtpCommandResult> SendListingAsync(FtpChannel channel, ListType listType, FtpDirectorySource source, FtpServerItem item, Regex filter, FtpMessageFormatter extraLines)
+		private async Task<bqvha> SendListingAsync(mqacr channel, idows listType, fetxb source, nnzse item, Regex filter, fyuzi extraLines)
 		{
-			bool onControlChannel = channel == controlChannel;
+			bool onControlChannel = channel == bcvdd;
 			bool completed = false;
 			try
 			{
 				// The caller's two lines are used as a header and a footer around the entries, so
 				// exactly two are required. On the control channel they become the opening and
 				// closing lines of the multi-line reply.
-				if (extraLines != null && extraLines.LineCount != 2)
+				if (extraLines != null && extraLines.fymbi != 2)
 				{
 					throw new InvalidOperationException("Unexpected number of response extra lines.");
 				}
 
 				if (!onControlChannel)
 				{
-					ServerIO.Log(channel.Log, "Data transfer started.");
+					jlqah.ypgek(channel.isqki, "Data transfer started.");
 				}
 
-				OutputBuffer buffer = new OutputBuffer(channel, dataListFormatting.BufferSize);
+				odlru writer = onControlChannel ? fyqda : new odlru(channel, fyqda.kprch);
 				DateTime now = DateTime.Now;
-				FtpMessageFormatter formatter = CreateMessageFormatter();
+				fyuzi formatter = GetReplyBuilder();
 				StringBuilder entryBuilder = new StringBuilder();
 
 				if (extraLines != null)
 				{
-					formatter.WriteLine(extraLines[0]);
+					formatter.dwysp(extraLines[0]);
 				}
 
-				FtpServerItem entry = source == null ? item : source.Read();
+				nnzse entry = source == null ? item : source.Read();
 				while (entry != null)
 				{
 					// The "." and ".." entries are never listed. The filter, when one is given,
 					// applies only to names that get past this check.
-					if (entry.Name != "." && entry.Name != ".." && (filter == null || filter.IsMatch(entry.Name)))
+					if (entry.qeyyf != "." && entry.qeyyf != ".." && (filter == null || filter.IsMatch(entry.qeyyf)))
 					{
 						switch (listType)
 						{
-							case ListType.StdPlusFileName:
-								formatter.WriteLine(ServerIO.FormatLongEntry(entry, now, timeZone, onControlChannel, entryBuilder));
+							case idows.pnlaf:
+								formatter.dwysp(entry.ToLsLine(now, hzett, onControlChannel, entryBuilder));
 								break;
-							case ListType.Mlst:
-								formatter.WriteLine(ServerIO.FormatMlstEntry(entry, sessionState.SupportedFacts, onControlChannel, entryBuilder));
+							case idows.vqjid:
+								formatter.dwysp(entry.ToMlsxLine(wxhze.whlya, onControlChannel, entryBuilder));
 								break;
-							case ListType.Names:
-								if (ListingNames.IsPlain(entry.Name))
+							case idows.qgguk:
+								if (lcxmk.qsbat(entry.qeyyf))
 								{
 									// On the control channel each entry line is indented by a
 									// space so that it cannot be read as a reply code line.
-									formatter.WriteLine(onControlChannel ? string.Concat(" ", entry.Name) : entry.Name);
+									formatter.dwysp(onControlChannel ? string.Concat(" ", entry.qeyyf) : entry.qeyyf);
 								}
 								else
 								{
 									// Names that fail the plain-name check are written in the
-									// compact entry form instead of as a bare name.
-									formatter.WriteLine(ServerIO.FormatCompactEntry(entry, onControlChannel, entryBuilder));
+									// quoted name form instead of as a bare name.
+									formatter.dwysp(entry.ToNameListLine(onControlChannel, entryBuilder));
 								}
 								break;
 							default:
 								throw new Rebex.Net.Servers.Ftp.FtpSessionException("Unsupported listing type.", true);
 						}
 
-						sessionState.ProcessedItems++;
+						wxhze.TransferCounter++;
 
 						// Output is flushed in chunks once the threshold is reached, so a large
 						// directory is never held in memory all at once. The formatter is reset
 						// only after its contents have been copied out.
-						if (formatter.TotalLength >= ListingFlushThreshold)
+						if (formatter.raqru >= SmallBufferSize)
 						{
-							await buffer.CopyFromAsync(formatter, !onControlChannel).ConfigureAwait(false);
-							formatter.Reset();
+							await writer.uleul(formatter, !onControlChannel).ConfigureAwait(false);
+							formatter.ghazo();
 						}
 					}
 
@@ -299,24 +321,24 @@ namespace wstin
 
 				if (extraLines != null)
 				{
-					formatter.WriteLine(extraLines[1]);
+					formatter.dwysp(extraLines[1]);
 				}
 
-				if (formatter.TotalLength > 0)
+				if (formatter.raqru > 0)
 				{
-					await buffer.CopyFromAsync(formatter, !onControlChannel).ConfigureAwait(false);
+					await writer.uleul(formatter, !onControlChannel).ConfigureAwait(false);
 				}
 
-				FtpCommandResult result;
+				bqvha result;
 				if (onControlChannel)
 				{
 					// The control-channel listing already contains its own final reply line, so no
 					// separate reply is sent.
-					result = FtpCommandResult.SuccessNoReply;
+					result = bqvha.ayfgz;
 				}
 				else
 				{
-					result = await channel.WaitForSentAsync(true).ConfigureAwait(false);
+					result = await channel.wnybp(true).ConfigureAwait(false);
 				}
 
 				completed = true;
@@ -326,13 +348,14 @@ namespace wstin
 			{
 				// The source is closed on both success and failure, and the flag tells the close
 				// helper which of the two happened.
-				CloseSourceWithoutExceptions(source, completed);
+				CloseDirectory(source, completed);
 			}
 		}
 
-		internal async Task RetrieveAsync(string pathname)
+		// RETR
+		internal async Task susje(string pathname)
 		{
-			ServerStream itemStream = null;
+			lftsb itemStream = null;
 			bool transferStarted = false;
 			try
 			{
@@ -343,13 +366,20 @@ namespace wstin
 				}
 
 				// open file in filesystem to read
-				string name = CombinePath(currentDirectory, pathname);
-				itemStream = fileSystem.OpenFile(name, FileOpenMode.Open, FileOpenAccess.Read);
+				string name = nafdn(aoxpg, pathname);
+				nnzse found = dgjcy.ilkhh(name);
+				if (found == null || found.lvoey != ItemType.File)
+				{
+					await jtmhu(pwwkq).ConfigureAwait(false);
+					return;
+				}
+
+				itemStream = dgjcy.OpenFileStream(name, VirtualFileMode.Open, ItemPermission.Read);
 				// The restart offset is applied before the data channel opens, so a failed seek
 				// aborts the command before any connection is made.
-				if (sessionState.RestartOffset > 0)
+				if (wxhze.oxxju > 0)
 				{
-					itemStream.Seek(SeekPosition.Begin, sessionState.RestartOffset);
+					itemStream.Seek(wxhze.oxxju, SeekOrigin.Begin);
 				}
 
 				bool channelPrepared = await PrepareDataChannelAsync().ConfigureAwait(false);
@@ -358,11 +388,12 @@ namespace wstin
 					return;
 				}
 
-				FtpChannel dataChannel = await OpenDataChannelAsync().ConfigureAwait(false);
+				mqacr dataChannel = await OpenDataChannelAsync().ConfigureAwait(false);
 				if (dataChannel != null)
 				{
 					// The started task takes over the stream and closes it when the transfer ends.
-					sessionState.StartTransfer(DataTransferStatus.DownloadInProgress, SendFileAsync(dataChannel, itemStream), name);
+					wxhze.StartTransfer(pgcpo.Download, SendFileAsync(dataChannel, itemStream), name);
+					iwmay.xomcm();
 					transferStarted = true;
 				}
 			}
@@ -370,45 +401,45 @@ namespace wstin
 			{
 				if (!transferStarted)
 				{
-					CloseStreamWithoutExceptions(itemStream, transferStarted);
-					await CloseDataChannelAsync().ConfigureAwait(false);
+					CloseFile(itemStream, transferStarted);
+					await myqsi().ConfigureAwait(false);
 				}
 			}
 		}
 
-		private async Task<FtpCommandResult> SendFileAsync(FtpChannel channel, ServerStream itemStream)
+		private async Task<bqvha> SendFileAsync(mqacr channel, lftsb itemStream)
 		{
 			bool completed = false;
 			try
 			{
-				ServerIO.Log(channel.Log, "Data transfer started.");
+				jlqah.ypgek(channel.isqki, "Data transfer started.");
 
 				long bytesSinceReport = 0L;
 				// Progress is logged at most once per 60000 clock ticks, and only when debug
 				// logging is enabled. nextReport moves forward by a fixed step, so after a long
 				// pause several later checks may fire in quick succession.
-				long nextReport = Clock.TickCount + 60000L;
-				ArraySegment<byte> buffer = GetSendBuffer(CopyBufferSize);
+				long nextReport = xsyjy.vphkw + 60000L;
+				ArraySegment<byte> buffer = GetBuffer(LargeBufferSize);
 
 				int bytesRead;
-				while ((bytesRead = itemStream.Read(buffer.Array, 0, buffer.Count)) > 0)
+				while ((bytesRead = itemStream.Read(buffer.Array, buffer.Offset, buffer.Count)) > 0)
 				{
-					await channel.AddToSendBufferAsync(Segments.Take(buffer, bytesRead)).ConfigureAwait(false);
+					await channel.zorci(twdxk.xptwg(buffer, bytesRead)).ConfigureAwait(false);
 
 					bytesSinceReport += bytesRead;
-					if (Tracing.IsEnabled(channel.Log, LogLevel.Debug) && Clock.TickCount > nextReport)
+					if (oewzz.uhhti(channel.isqki, LogLevel.Debug) && xsyjy.vphkw > nextReport)
 					{
 						// The first number is the bytes sent since the last report; the total
 						// comes from the channel's own counter.
-						ServerIO.LogDebug(channel.Log, "...{0} bytes transferred (total: {1})...", bytesSinceReport, channel.TotalBytesSent);
+						jlqah.ncwqu(channel.isqki, "...{0} bytes transferred (total: {1})...", bytesSinceReport, channel.xrokt);
 						bytesSinceReport = 0L;
 						nextReport += 60000L;
 					}
 				}
 
-				ServerIO.LogInfo(channel.Log, "Total bytes transferred: {0}.", channel.TotalBytesSent);
+				jlqah.rfgnx(channel.isqki, "Total bytes transferred: {0}.", channel.xrokt);
 
-				FtpCommandResult result = await channel.WaitForSentAsync(true).ConfigureAwait(false);
+				bqvha result = await channel.wnybp(true).ConfigureAwait(false);
 				completed = true;
 				return result;
 			}
@@ -416,7 +447,120 @@ namespace wstin
 			{
 				// The stream is closed in every case; the completed flag separates a normal close
 				// from one after a failure.
-				CloseStreamWithoutExceptions(itemStream, completed);
+				CloseFile(itemStream, completed);
+			}
+		}
+
+		// STOR / APPE
+		internal async Task lflts(string command, string pathname, bool append)
+		{
+			lftsb itemStream = null;
+			bool transferStarted = false;
+			try
+			{
+				bool credentialsValid = await EnsureFileSystemCredentialsValidAsync(false).ConfigureAwait(false);
+				if (credentialsValid == false)
+				{
+					return;
+				}
+
+				// Append always writes at the end, so a pending REST offset conflicts with it and
+				// is refused before any file is opened.
+				if (wxhze.oxxju > 0 && append)
+				{
+					await xzksm("501 Command '{0}' not allowed with 'REST'.", command).ConfigureAwait(false);
+					return;
+				}
+
+				string name = nafdn(aoxpg, pathname);
+				nnzse found = dgjcy.ilkhh(name);
+				if (found != null && found.lvoey == ItemType.Directory)
+				{
+					fyuzi reply = GetReplyBuilder();
+					reply.nnjjb("550-Cannot store \"{0}\" file.", jlqah.fefgz(pathname));
+					reply.nnjjb("550 Directory \"{0}\" already exists.", jlqah.fefgz(name));
+					await lzgca(reply).ConfigureAwait(false);
+					return;
+				}
+
+				// Append and resumed stores open the existing file; a plain store creates or
+				// truncates it. A nonzero REST offset decides between them.
+				itemStream = dgjcy.OpenFileStream(name, (append || wxhze.oxxju > 0) ? VirtualFileMode.OpenOrCreate : VirtualFileMode.Create, ItemPermission.Write);
+				if (append)
+				{
+					itemStream.Seek(0L, SeekOrigin.End);
+				}
+				else if (wxhze.oxxju > 0)
+				{
+					itemStream.Seek(wxhze.oxxju, SeekOrigin.Begin);
+				}
+
+				bool channelPrepared = await PrepareDataChannelAsync().ConfigureAwait(false);
+				if (channelPrepared == false)
+				{
+					return;
+				}
+
+				mqacr dataChannel = await OpenDataChannelAsync().ConfigureAwait(false);
+				if (dataChannel != null)
+				{
+					// The started task takes over the stream and closes it when the transfer ends.
+					wxhze.StartTransfer(pgcpo.Upload, TransferFileReverseAsync(dataChannel, itemStream), name);
+					iwmay.xomcm();
+					transferStarted = true;
+				}
+			}
+			finally
+			{
+				if (!transferStarted)
+				{
+					CloseFile(itemStream, transferStarted);
+					await myqsi().ConfigureAwait(false);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Receives the data connection's bytes into the file until the client closes its side.
+		/// </summary>
+		private async Task<bqvha> TransferFileReverseAsync(mqacr channel, lftsb itemStream)
+		{
+			bool completed = false;
+			try
+			{
+				jlqah.ypgek(channel.isqki, "Data transfer started.");
+
+				long bytesSinceReport = 0L;
+				long nextReport = xsyjy.vphkw + 60000L;
+				ArraySegment<byte> buffer = GetBuffer(LargeBufferSize);
+
+				// A read of zero means the client has closed its side: the upload is complete.
+				int bytesReceived;
+				while ((bytesReceived = await channel.boypw(buffer).ConfigureAwait(false)) > 0)
+				{
+					itemStream.Write(buffer.Array, buffer.Offset, bytesReceived);
+
+					bytesSinceReport += bytesReceived;
+					if (oewzz.uhhti(channel.isqki, LogLevel.Debug) && xsyjy.vphkw > nextReport)
+					{
+						jlqah.ncwqu(channel.isqki, "...{0} bytes transferred (total: {1})...", bytesSinceReport, channel.uctyr);
+						bytesSinceReport = 0L;
+						nextReport += 60000L;
+					}
+				}
+
+				itemStream.Flush();
+				jlqah.rfgnx(channel.isqki, "Total bytes transferred: {0}.", channel.uctyr);
+
+				bqvha result = await channel.wnybp(true).ConfigureAwait(false);
+				completed = true;
+				return result;
+			}
+			finally
+			{
+				// The file is closed before the transfer task ends, so the 226 reply only follows
+				// once everything received is on disk.
+				CloseFile(itemStream, completed);
 			}
 		}
 

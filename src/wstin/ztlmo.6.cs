@@ -8,7 +8,6 @@ namespace wstin
     using Rebex.Net;
     using Rebex.Net.Servers;
     using Rebex.Net.Servers.Ftp;
-    using static iadja.bnbyj;
 
     internal partial class ztlmo :
         bphfd,
@@ -22,7 +21,7 @@ namespace wstin
         /// connection, and the connection is disposed unless TLS negotiation and the resumption
         /// checks all passed.
         /// </summary>
-        private async Task<tqifm> CreateDataSocket(Socket socket, bool secure, CancellationToken token)
+        private async Task<tqifm> htlad(Socket socket, bool secure, CancellationToken token)
         {
             // The new connection is stored on the shared state before negotiation, so the cleanup
             // in the finally block can reach it.
@@ -109,7 +108,7 @@ namespace wstin
         /// Runs one client session from the greeting to shutdown. Whatever happens, the caller's
         /// completion source is signalled and the session is then torn down.
         /// </summary>
-        private async Task itopg(TaskCompletionSource<object> sessionCompletion)
+        private async Task ftllg(TaskCompletionSource<object> sessionCompletion)
         {
             try
             {
@@ -169,7 +168,7 @@ namespace wstin
         /// Validates both protection modes and the TLS mode, logs the resulting setup, and moves
         /// the session to Running. It returns false on any unknown enum value.
         /// </summary>
-        private async Task<bool> gcrul()
+        private async Task<bool> fkefq()
         {
             // Casting an out-of-range integer to the enum is possible, so every mode value is
             // checked explicitly.
@@ -222,7 +221,7 @@ namespace wstin
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "By design.")]
-        private async Task hbwrc()
+        private async Task oliyv()
         {
             while (true)
             {

@@ -12,7 +12,7 @@ namespace wstin
         /// Reads the next control command, letting a finished data transfer be handled first.
         /// Returns the command text, or null when the session should stop reading.
         /// </summary>
-        private async Task<string> ReadCommandAsync()
+        private async Task<string> hodom()
         {
             // A transfer that already ended before the read starts is settled before another read
             // is issued.
@@ -115,7 +115,7 @@ namespace wstin
         /// calls, so only the first caller proceeds. The finally block always marks the session
         /// Closed and calls tesnx.
         /// </summary>
-        private async Task CloseSessionAsync(bool quick)
+        private async Task mjrgk(bool quick = false)
         {
             if (!ouqun(FtpState.Closing))
             {

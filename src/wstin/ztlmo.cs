@@ -120,18 +120,6 @@ namespace wstin
 			this.ydwdp = session;
 		}
 
-		private Task<Socket> vzpex(IPEndPoint endPoint, CancellationToken cancellationToken)
-		{
-			ztlmo.kt stateMachine = default(ztlmo.kt);
-			stateMachine.rfxxm = oiohz<Socket>.dxtnr();
-			stateMachine.cplsh = this;
-			stateMachine.jhkzx = endPoint;
-			stateMachine.pcrns = cancellationToken;
-			stateMachine.oiblb = -1;
-			stateMachine.rfxxm.sdjqz<ztlmo.kt>(ref stateMachine);
-			return stateMachine.rfxxm.upgzy;
-		}
-
 		/// <summary>
 		/// Only two connect types are handled; any other value throws a session exception instead
 		/// of returning a task.
@@ -148,44 +136,6 @@ namespace wstin
 				return this.adwhn(endPoint, protect, token);
 			}
 			throw ztlmo.hswqm("Unexpected connect type.", new object[0]);
-		}
-
-		private Task<tqifm> adwhn(IPEndPoint endPoint, bool protect, CancellationToken cancellationToken)
-		{
-			ztlmo.ku stateMachine = default(ztlmo.ku);
-			stateMachine.arord = oiohz<tqifm>.dxtnr();
-			stateMachine.jzens = this;
-			stateMachine.llsnr = endPoint;
-			stateMachine.kmplj = protect;
-			stateMachine.bmgwb = cancellationToken;
-			stateMachine.engxp = -1;
-			stateMachine.arord.sdjqz<ztlmo.ku>(ref stateMachine);
-			return stateMachine.arord.upgzy;
-		}
-
-		private Task<tqifm> hoefr(bool protect, CancellationToken cancellationToken)
-		{
-			ztlmo.kv stateMachine = default(ztlmo.kv);
-			stateMachine.vaeua = oiohz<tqifm>.dxtnr();
-			stateMachine.bwpxs = this;
-			stateMachine.sdcve = protect;
-			stateMachine.ynijb = cancellationToken;
-			stateMachine.azikb = -1;
-			stateMachine.vaeua.sdjqz<ztlmo.kv>(ref stateMachine);
-			return stateMachine.vaeua.upgzy;
-		}
-
-		private Task<tqifm> htlad(Socket socket, bool protect, CancellationToken cancellationToken)
-		{
-			ztlmo.kw stateMachine = default(ztlmo.kw);
-			stateMachine.faqvt = oiohz<tqifm>.dxtnr();
-			stateMachine.uelit = this;
-			stateMachine.fpgbm = socket;
-			stateMachine.ppphr = protect;
-			stateMachine.rvtlf = cancellationToken;
-			stateMachine.gyvmw = -1;
-			stateMachine.faqvt.sdjqz<ztlmo.kw>(ref stateMachine);
-			return stateMachine.faqvt.upgzy;
 		}
 
 		/// <summary>
@@ -213,7 +163,8 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// Resets the byte count to zero before the next transfer.
+		/// Clears the REST offset and ends the transfer timing, so the data timeout stops and the
+		/// idle timeout applies again.
 		/// </summary>
 		private void zopgn()
 		{
@@ -243,47 +194,6 @@ namespace wstin
 				return;
 			}
 			this.afhev(level, operation + " Failed: {0}", error, true);
-		}
-
-		private Task ftllg(TaskCompletionSource<object> completion)
-		{
-			ztlmo.kx kx = default(ztlmo.kx);
-			kx.thtjc = jbwfi.frtvj();
-			kx.sbsjq = this;
-			kx.ztwlc = completion;
-			kx.czczm = -1;
-			kx.thtjc.cnwrp<ztlmo.kx>(ref kx);
-			return kx.thtjc.knymi;
-		}
-
-		private Task<bool> fkefq()
-		{
-			ztlmo.ky ky = default(ztlmo.ky);
-			ky.kxsvy = oiohz<bool>.dxtnr();
-			ky.zukco = this;
-			ky.ndnik = -1;
-			ky.kxsvy.sdjqz<ztlmo.ky>(ref ky);
-			return ky.kxsvy.upgzy;
-		}
-
-		private Task oliyv()
-		{
-			ztlmo.kz kz = default(ztlmo.kz);
-			kz.wjznf = jbwfi.frtvj();
-			kz.cwkas = this;
-			kz.krnhk = -1;
-			kz.wjznf.cnwrp<ztlmo.kz>(ref kz);
-			return kz.wjznf.knymi;
-		}
-
-		private Task<string> hodom()
-		{
-			ztlmo.la la = default(ztlmo.la);
-			la.pdhrh = oiohz<string>.dxtnr();
-			la.pcnfg = this;
-			la.yqpjq = -1;
-			la.pdhrh.sdjqz<ztlmo.la>(ref la);
-			return la.pdhrh.upgzy;
 		}
 
 		/// <summary>
@@ -316,17 +226,6 @@ namespace wstin
 		public void Dispose()
 		{
 			brumx.flurz(this.mjrgk(true));
-		}
-
-		private Task mjrgk(bool disposing = false)
-		{
-			ztlmo.lb lb = default(ztlmo.lb);
-			lb.zrtza = jbwfi.frtvj();
-			lb.nbpai = this;
-			lb.plglx = disposing;
-			lb.flrue = -1;
-			lb.zrtza.cnwrp<ztlmo.lb>(ref lb);
-			return lb.zrtza.knymi;
 		}
 
 		private bool ouqun(Rebex.Net.Servers.Ftp.FtpState state)
@@ -1097,7 +996,7 @@ namespace wstin
 							}
 							else
 							{
-								session.gyfzy.nnjjb("502 Command '{0}' not implemented.", command);
+								session.gyfzy.nnjjb("502 Command '{0}' not implemented.", command.okuae);
 							}
 						}
 						awaiter = brumx.hcsrp(session.lzgca(session.gyfzy), false).zdpmc();
@@ -1142,19 +1041,6 @@ namespace wstin
 			public string jjcki;
 
 			private qwjyg pendingAwaiter;
-		}
-
-		private partial struct iq : iddvb
-		{
-			public int etuap;
-
-			public jbwfi oreri;
-
-			public string gerzm;
-
-			public ztlmo qxmiz;
-
-			private qwjyg qqcos;
 		}
 	}
 }

@@ -155,9 +155,10 @@ namespace Rebex.Net.Servers
 		public string ShellName { get; set; }
 
 		/// <summary>
-		/// Gets or sets the emulated ("hardcoded") shell system type.
+		/// Gets or sets the emulated ("hardcoded") system type, which FTP's SYST command reports;
+		/// null or empty gives "UNIX Type: L8".
 		/// </summary>
-		public string ShellSystemType { get; set; }
+		public string qcmza { get; set; }
 
 		/// <summary>
 		/// Gets or sets the emulated ("hardcoded") server shell (and OS) version.
@@ -441,7 +442,10 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		internal bool FtpOption1
+		/// <summary>
+		/// Gets or sets whether the password of PASS is masked in the log.
+		/// </summary>
+		internal bool ehond
 		{
 			get
 			{
@@ -453,7 +457,11 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		internal bool FtpOption2
+		/// <summary>
+		/// Gets or sets whether data connections may go to or come from hosts other than the
+		/// client's.
+		/// </summary>
+		internal bool qttfb
 		{
 			get
 			{
@@ -494,7 +502,7 @@ namespace Rebex.Net.Servers
 		/// e.g. 60 s gives 60000 ms. -1 becomes -1000 and 0 stays 0, so callers must treat negative
 		/// results as unlimited.
 		/// </summary>
-		internal long FtpMaxIdleMilliseconds => (this.FtpMaxIdleDuration ?? this.MaxIdleDuration) * 0x3e8;
+		internal long mktnf => (this.FtpMaxIdleDuration ?? this.MaxIdleDuration) * 0x3e8;
 
 		/// <summary>
 		/// Gets or sets the maximum time (in seconds) to wait for the client to send a
@@ -517,7 +525,7 @@ namespace Rebex.Net.Servers
 		/// For example 30 s becomes 30000 ms; -1 becomes -1000, so a negative result has to be read
 		/// as unlimited.
 		/// </summary>
-		internal long FtpDataTransferMaxIdleMilliseconds => this.ftpDataTransferMaxIdleDuration * 0x3e8;
+		internal long lnbjf => this.ftpDataTransferMaxIdleDuration * 0x3e8;
 
 		/// <summary>
 		/// Gets or sets the maximum time (in seconds) for which the server will wait on 
@@ -539,7 +547,11 @@ namespace Rebex.Net.Servers
 		/// Gets or sets the range of TCP/IP ports that are used for FTP data channel communication.
 		/// </summary>
 		public PortRange FtpDataPortRange { get; set; }
-		internal bool FtpDataOption1
+		/// <summary>
+		/// Gets or sets whether the shutdown of the control connection waits for the client's
+		/// confirmation.
+		/// </summary>
+		internal bool qlhku
 		{
 			get
 			{
@@ -551,7 +563,11 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		internal bool FtpDataOption2
+		/// <summary>
+		/// Gets or sets whether the shutdown of a data connection waits for the client's
+		/// confirmation.
+		/// </summary>
+		internal bool jsezi
 		{
 			get
 			{
@@ -611,11 +627,26 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public Func<ServerSession, IPEndPoint, Task<IPEndPoint>> FtpGetServerEndPoint { get; set; }
 
-		internal readonly TimeSpan Timeout1 = TimeSpan.FromSeconds(20d);
-		internal readonly TimeSpan Timeout2 = TimeSpan.FromSeconds(15d);
-		internal readonly TimeSpan Timeout3 = TimeSpan.FromSeconds(10d);
+		/// <summary>
+		/// How long closing a session waits for its running tasks.
+		/// </summary>
+		internal readonly TimeSpan mdipp = TimeSpan.FromSeconds(20d);
+
+		/// <summary>
+		/// Shutdown timeout of the control connection.
+		/// </summary>
+		internal readonly TimeSpan bvwfe = TimeSpan.FromSeconds(15d);
+
+		/// <summary>
+		/// Shutdown timeout of a data connection.
+		/// </summary>
+		internal readonly TimeSpan gedsu = TimeSpan.FromSeconds(10d);
 		internal readonly TimeSpan Timeout4 = TimeSpan.FromSeconds(15d);
-		internal readonly TimeSpan Timeout5 = TimeSpan.FromSeconds(10d);
+
+		/// <summary>
+		/// How long disposing a connection's transport (TLS) may take.
+		/// </summary>
+		internal readonly TimeSpan zugxm = TimeSpan.FromSeconds(10d);
 		private readonly FileServer server;
 		private SshParameters sshParameters;
 		private DiffieHellmanParametersCache dhParametersCache;
@@ -671,10 +702,10 @@ namespace Rebex.Net.Servers
 			this.FtpEncoding = Encoding.UTF8;
 			this.FtpControlProtection = FtpProtection.Required;
 			this.FtpDataProtection = FtpProtection.Required;
-			this.FtpOption1 = true;
+			this.ehond = true;
 			this.FtpDataTransferMaxIdleDuration = 30;
-			this.FtpDataOption2 = true;
-			this.FtpDataOption1 = true;
+			this.jsezi = true;
+			this.qlhku = true;
 			this.FtpRequireDataSessionResumption = true;
 			this.FtpDataOption3 = true;
 			this.tlsParameters = new TlsParameters();
@@ -707,11 +738,11 @@ namespace Rebex.Net.Servers
 				// skipped.
 				if (keySize >= minKeySize && keySize <= maxKeySize)
 				{
-					// The same struct is reused; it can only be safely filled again if
-					// AddParameters keeps its own copy of the values.
+					// The same struct is reused; filling it again is safe because it is a value
+					// type, so xxzvb keeps its own copy of the two array references.
 					parameters.P = prime;
 					parameters.G = generator;
-					this.dhParametersCache.AddParameters(parameters, keySize);
+					this.dhParametersCache.xxzvb(parameters, keySize);
 				}
 			}
 		}

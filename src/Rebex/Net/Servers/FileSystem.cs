@@ -1,90 +1,93 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
-using System.IO;
 using Rebex.IO;
+
+namespace wstin
+{
+	/// <summary>
+	/// File system containing only the root directory: every other path and every write operation
+	/// fails with wgucs (no such file or directory).
+	/// </summary>
+	internal class cchfu : hcvwl
+	{
+		private static readonly tpizt Semantics = new tpizt('/', '/', true);
+
+		private static Exception CreateNotFoundException()
+		{
+			return new yallo(ughkm.wgucs);
+		}
+
+		fetxb hcvwl.LoadDirectory(string path)
+		{
+			throw CreateNotFoundException();
+		}
+
+		lftsb hcvwl.OpenFileStream(string path, VirtualFileMode mode, ItemPermission permissions)
+		{
+			throw CreateNotFoundException();
+		}
+
+		void hcvwl.gqmbe(string path)
+		{
+			throw CreateNotFoundException();
+		}
+
+		void hcvwl.DeleteFile(string path)
+		{
+			throw CreateNotFoundException();
+		}
+
+		void hcvwl.uymhp(string path)
+		{
+			throw CreateNotFoundException();
+		}
+
+		nnzse hcvwl.ilkhh(string path)
+		{
+			// Only the exact string "/" matches; paths such as "" or "//" are reported as not
+			// found. Unlike other file systems this one throws instead of returning null.
+			if (path == "/")
+			{
+				return new nnzse(ItemType.Directory, ".", null, null, null, null);
+			}
+			throw CreateNotFoundException();
+		}
+
+		void hcvwl.SetItemInfo(string path, nnzse info)
+		{
+			throw CreateNotFoundException();
+		}
+
+		void hcvwl.ucxhv(string sourcePath, string targetPath)
+		{
+			throw CreateNotFoundException();
+		}
+
+		void hcvwl.CopyFile(string sourcePath, string targetPath)
+		{
+			throw CreateNotFoundException();
+		}
+
+		tpizt hcvwl.itozz()
+		{
+			// Forward slash is used for every separator role.
+			return Semantics;
+		}
+	}
+}
 
 namespace Rebex.Net.Servers
 {
 	using wstin;
 
 	/// <summary>
-	/// File system containing only the root directory: every other path and every write operation
-	/// fails with PathNotFound.
+	/// Wraps a directory so that reading and closing it run inside the impersonation callback.
 	/// </summary>
-	internal class EmptyFileSystem : IpocFileSystem
+	internal class ImpersonatedDirectory : fetxb, IItemPermissionInfo
 	{
-		private static Exception CreateNotFoundException()
-		{
-			return new VirtualFileSystemException(FileSystemErrorCode.PathNotFound);
-		}
-
-		IpocDirectory IpocFileSystem.LoadDirectory(string path, string rootPath)
-		{
-			throw CreateNotFoundException();
-		}
-
-		VirtualFileStream IpocFileSystem.OpenFileStream(string path, VirtualFileMode mode, ItemPermission permissions)
-		{
-			throw CreateNotFoundException();
-		}
-
-		void IpocFileSystem.CreateDirectory(string path)
-		{
-			throw CreateNotFoundException();
-		}
-
-		void IpocFileSystem.DeleteFile(string path)
-		{
-			throw CreateNotFoundException();
-		}
-
-		void IpocFileSystem.DeleteDirectory(string path)
-		{
-			throw CreateNotFoundException();
-		}
-
-		ItemInfo IpocFileSystem.GetItemInfo(string path)
-		{
-			// Only the exact string "/" matches; paths such as "" or "//" are reported as not
-			// found.
-			if (path == "/")
-			{
-				return new ItemInfo(ItemType.Directory, null, ".", null, null, null, null);
-			}
-			throw CreateNotFoundException();
-		}
-
-		void IpocFileSystem.SetItemInfo(string path, ItemInfo info)
-		{
-			throw CreateNotFoundException();
-		}
-
-		void IpocFileSystem.MoveItem(string sourcePath, string targetPath)
-		{
-			throw CreateNotFoundException();
-		}
-
-		void IpocFileSystem.CopyFile(string sourcePath, string targetPath)
-		{
-			throw CreateNotFoundException();
-		}
-
-		PathSemanticsInfo IpocFileSystem.GetPathSemantics()
-		{
-			// Forward slash is used for every separator role.
-			return new PathSemanticsInfo('/', '/', '/', true, false, new char[0], false);
-		}
-	}
-
-	/// <summary>
-	/// Wraps a directory so that reading its permissions runs inside the impersonation callback.
-	/// </summary>
-	internal class ImpersonatedDirectory : IpocDirectory, IItemPermissionInfo
-	{
-		readonly IpocDirectory innerDirectory;
+		readonly fetxb innerDirectory;
 		readonly Func<Func<object>, object> impersonateFunc;
 
-		public ImpersonatedDirectory(IpocDirectory innerDirectory, Func<Func<object>, object> impersonateFunc)
+		public ImpersonatedDirectory(fetxb innerDirectory, Func<Func<object>, object> impersonateFunc)
 		{
 			if (innerDirectory == null)
 				throw new ArgumentNullException(nameof(innerDirectory));
@@ -95,25 +98,14 @@ namespace Rebex.Net.Servers
 			this.impersonateFunc = impersonateFunc;
 		}
 
-		/// <summary>
-		/// Called directly, without going through impersonation.
-		/// </summary>
-		public void UpdateHash(bool createHash)
+		public nnzse Read()
 		{
-			innerDirectory.UpdateHash(createHash);
+			return (nnzse)impersonateFunc(() => innerDirectory.Read());
 		}
 
-		/// <summary>
-		/// Intentionally a no-op, so the inner directory's permissions are never changed through
-		/// this wrapper.
-		/// </summary>
-		public void UpdatePermissions(ItemInfo p)
+		public void goejr(bool completed)
 		{
-		}
-
-		public ItemInfo GetPermissions()
-		{
-			return (ItemInfo)impersonateFunc(() => innerDirectory.GetPermissions());
+			impersonateFunc(() => { innerDirectory.goejr(completed); return null; });
 		}
 	}
 
@@ -121,12 +113,12 @@ namespace Rebex.Net.Servers
 	/// Runs each file-system call through impersonateFunc, which receives the call as a delegate
 	/// and returns its result as an object.
 	/// </summary>
-	internal class ImpersonatedFileSystem : IpocFileSystem
+	internal class ImpersonatedFileSystem : hcvwl
 	{
-		readonly IpocFileSystem innerFileSystem;
+		readonly hcvwl innerFileSystem;
 		Func<Func<object>, object> impersonateFunc;
 
-		public ImpersonatedFileSystem(IpocFileSystem innerFileSystem, Func<Func<object>, object> impersonateFunc)
+		public ImpersonatedFileSystem(hcvwl innerFileSystem, Func<Func<object>, object> impersonateFunc)
 		{
 			// Unlike ImpersonatedDirectory, nulls are not checked here, so a null argument only
 			// fails later, on first use.
@@ -134,60 +126,60 @@ namespace Rebex.Net.Servers
 			this.impersonateFunc = impersonateFunc;
 		}
 
-		IpocDirectory IpocFileSystem.LoadDirectory(string path, string rootPath)
+		fetxb hcvwl.LoadDirectory(string path)
 		{
 			// The directory is loaded under impersonation, and the result is wrapped so that later
-			// permission reads are impersonated too.
-			return new ImpersonatedDirectory((IpocDirectory)impersonateFunc(() => innerFileSystem.LoadDirectory(path, rootPath)), impersonateFunc);
+			// reads are impersonated too.
+			return new ImpersonatedDirectory((fetxb)impersonateFunc(() => innerFileSystem.LoadDirectory(path)), impersonateFunc);
 		}
 
-		VirtualFileStream IpocFileSystem.OpenFileStream(string path, VirtualFileMode mode, ItemPermission permissions)
+		lftsb hcvwl.OpenFileStream(string path, VirtualFileMode mode, ItemPermission permissions)
 		{
 			// Only opening the stream is impersonated; later reads and writes on the stream run
 			// under the caller's identity.
-			return (VirtualFileStream)impersonateFunc(() => innerFileSystem.OpenFileStream(path, mode, permissions));
+			return (lftsb)impersonateFunc(() => innerFileSystem.OpenFileStream(path, mode, permissions));
 		}
 
-		void IpocFileSystem.CreateDirectory(string path)
+		void hcvwl.gqmbe(string path)
 		{
 			// Void operations return null so they fit the object-returning callback.
-			impersonateFunc(() => { innerFileSystem.CreateDirectory(path); return null; });
+			impersonateFunc(() => { innerFileSystem.gqmbe(path); return null; });
 		}
 
-		void IpocFileSystem.DeleteFile(string path)
+		void hcvwl.DeleteFile(string path)
 		{
 			impersonateFunc(() => { innerFileSystem.DeleteFile(path); return null; });
 		}
 
-		void IpocFileSystem.DeleteDirectory(string path)
+		void hcvwl.uymhp(string path)
 		{
-			impersonateFunc(() => { innerFileSystem.DeleteDirectory(path); return null; });
+			impersonateFunc(() => { innerFileSystem.uymhp(path); return null; });
 		}
 
-		ItemInfo IpocFileSystem.GetItemInfo(string path)
+		nnzse hcvwl.ilkhh(string path)
 		{
-			return (ItemInfo)impersonateFunc(() => innerFileSystem.GetItemInfo(path));
+			return (nnzse)impersonateFunc(() => innerFileSystem.ilkhh(path));
 		}
 
-		void IpocFileSystem.SetItemInfo(string path, ItemInfo info)
+		void hcvwl.SetItemInfo(string path, nnzse info)
 		{
 			impersonateFunc(() => { innerFileSystem.SetItemInfo(path, info); return null; });
 		}
 
-		void IpocFileSystem.MoveItem(string sourcePath, string targetPath)
+		void hcvwl.ucxhv(string sourcePath, string targetPath)
 		{
-			impersonateFunc(() => { innerFileSystem.MoveItem(sourcePath, targetPath); return null; });
+			impersonateFunc(() => { innerFileSystem.ucxhv(sourcePath, targetPath); return null; });
 		}
 
-		void IpocFileSystem.CopyFile(string sourcePath, string targetPath)
+		void hcvwl.CopyFile(string sourcePath, string targetPath)
 		{
 			impersonateFunc(() => { innerFileSystem.CopyFile(sourcePath, targetPath); return null; });
 		}
 
-		PathSemanticsInfo IpocFileSystem.GetPathSemantics()
+		tpizt hcvwl.itozz()
 		{
 			// Called directly, without impersonation.
-			return innerFileSystem.GetPathSemantics();
+			return innerFileSystem.itozz();
 		}
 	}
 }

@@ -1,0 +1,18 @@
+namespace Rebex.IO
+{
+	/// <summary>
+	/// Kind of a file-system item.
+	/// </summary>
+	public enum ItemType
+	{
+		/// <summary>
+		/// A file (the default value: callers test "lvoey != 0" for "not a file").
+		/// </summary>
+		File = 0,
+
+		/// <summary>
+		/// A directory.
+		/// </summary>
+		Directory = 1,
+	}
+}

@@ -1,0 +1,13 @@
+namespace wstin
+{
+    /// <summary>
+    /// The user context of a logged-in session; ls-style listings receive it too.
+    /// </summary>
+    internal interface bgest
+    {
+        /// <summary>
+        /// Returns the virtual path of the user's home directory.
+        /// </summary>
+        string wixmj();
+    }
+}

@@ -1,0 +1,69 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace wstin
+{
+	/// <summary>
+	/// Task helpers: awaiters for the decompiled state machines, fire-and-forget, continuations.
+	/// </summary>
+	internal static class brumx
+	{
+		/// <summary>
+		/// Awaiter over a task (ConfigureAwait).
+		/// </summary>
+		public static qwjyg hcsrp(Task task, bool continueOnCapturedContext)
+		{
+			return new qwjyg(task, continueOnCapturedContext);
+		}
+
+		/// <summary>
+		/// Awaiter over a task with a result (ConfigureAwait).
+		/// </summary>
+		public static fznqr<T> qkqeb<T>(Task<T> task, bool continueOnCapturedContext)
+		{
+			return new fznqr<T>(task, continueOnCapturedContext);
+		}
+
+		/// <summary>
+		/// Lets a task run on without waiting for it; its exception, if any, is observed so it
+		/// never surfaces as an unobserved task exception.
+		/// </summary>
+		public static void flurz(Task task)
+		{
+			if (task == null)
+			{
+				return;
+			}
+			if (task.IsCompleted)
+			{
+				Exception observed = task.Exception;
+				return;
+			}
+			task.ContinueWith(
+				completed =>
+				{
+					Exception observed = completed.Exception;
+				},
+				CancellationToken.None,
+				TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously,
+				TaskScheduler.Default);
+		}
+
+		/// <summary>
+		/// Runs the action after the task, whatever its outcome; returns the continuation's task.
+		/// </summary>
+		public static Task nmotj(Task task, Action<Task> continuation)
+		{
+			return task.ContinueWith(continuation, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
+		}
+
+		/// <summary>
+		/// Converts a value task to a task.
+		/// </summary>
+		public static Task gjjgc(ValueTask task)
+		{
+			return task.AsTask();
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using Rebex;
+
+namespace wstin
+{
+	/// <summary>
+	/// A log that is both a public log writer and a log bound to one object.
+	/// </summary>
+	internal interface mcjpu : ILogWriter, knkmb
+	{
+	}
+}

@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using Rebex.IO;
+
+namespace wstin
+{
+	/// <summary>
+	/// Information about one file-system item: kind, name, size, times and attributes. Times are
+	/// local unless the creator passes UTC ones; readers convert with ToUniversalTime.
+	/// </summary>
+	internal class nnzse
+	{
+		private readonly ItemType type;
+		private readonly string name;
+		private readonly long length;
+		private readonly DateTime created;
+		private readonly DateTime modified;
+		private readonly FileAttributes attributes;
+
+		/// <summary>
+		/// A null length, time or attribute set gives 0, DateTime.MinValue or none.
+		/// </summary>
+		public nnzse(ItemType type, string name, long? length, DateTime? created, DateTime? modified, FileAttributes? attributes)
+		{
+			this.type = type;
+			this.name = name;
+			this.length = length ?? 0L;
+			this.created = created ?? DateTime.MinValue;
+			this.modified = modified ?? DateTime.MinValue;
+			this.attributes = attributes ?? (FileAttributes)0;
+		}
+
+		/// <summary>
+		/// Gets the kind of the item.
+		/// </summary>
+		public ItemType lvoey
+		{
+			get { return this.type; }
+		}
+
+		/// <summary>
+		/// Gets the name of the item (the last part of its path).
+		/// </summary>
+		public string qeyyf
+		{
+			get { return this.name; }
+		}
+
+		/// <summary>
+		/// Gets the size of a file in bytes (0 for a directory).
+		/// </summary>
+		public long zbcyx
+		{
+			get { return this.length; }
+		}
+
+		/// <summary>
+		/// Gets the creation time.
+		/// </summary>
+		public DateTime fvqqr
+		{
+			get { return this.created; }
+		}
+
+		/// <summary>
+		/// Gets the last modification time.
+		/// </summary>
+		public DateTime attzn
+		{
+			get { return this.modified; }
+		}
+
+		/// <summary>
+		/// Gets the attributes of the item.
+		/// </summary>
+		public FileAttributes mfeco
+		{
+			get { return this.attributes; }
+		}
+	}
+}

@@ -1,0 +1,19 @@
+using System.Globalization;
+using System.Text;
+
+namespace wstin
+{
+	/// <summary>
+	/// StringBuilder helpers.
+	/// </summary>
+	internal static class ucyyd
+	{
+		/// <summary>
+		/// Appends formatted text in the invariant culture.
+		/// </summary>
+		public static StringBuilder upnvc(StringBuilder builder, string format, params object[] args)
+		{
+			return builder.AppendFormat(CultureInfo.InvariantCulture, format, args);
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace wstin
+{
+	/// <summary>
+	/// A subsystem running on a channel.
+	/// </summary>
+	internal interface xwrwn
+	{
+	}
+}
