@@ -165,10 +165,14 @@ namespace Security.Tests
 		/// <summary>
 		/// Runs a data command over a passive connection and returns its bytes and both replies.
 		/// </summary>
-		public byte[] Download(string command, out string preliminary, out string final, bool extended = false, bool secure = false)
+		public byte[] Download(string command, out string preliminary, out string final, bool extended = false, bool secure = false, long restart = 0)
 		{
 			using (TcpClient data = this.Passive(extended))
 			{
+				if (restart > 0 && !this.Send("REST " + restart).StartsWith("350"))
+				{
+					throw new InvalidOperationException("REST refused.");
+				}
 				preliminary = this.Send(command);
 				if (!preliminary.StartsWith("1"))
 				{
