@@ -215,7 +215,7 @@ namespace wstin
 					}
 					else
 					{
-						string systemType = xudsg.zymyp.qcmza;
+						string systemType = xudsg.zymyp.ShellSystemType;
 						int replyState;
 						// With no system type configured, the reply falls back to the fixed UNIX
 						// L8 string.

@@ -158,7 +158,7 @@ namespace Rebex.Net.Servers
 		/// Gets or sets the emulated ("hardcoded") system type, which FTP's SYST command reports;
 		/// null or empty gives "UNIX Type: L8".
 		/// </summary>
-		public string qcmza { get; set; }
+		public string ShellSystemType { get; set; }
 
 		/// <summary>
 		/// Gets or sets the emulated ("hardcoded") server shell (and OS) version.
