@@ -128,6 +128,64 @@ namespace Security.Tests
 		}
 
 		[Fact]
+		public void LinesEndOnlyAtCrLf()
+		{
+			using (TestServer server = new TestServer())
+			using (FtpTestClient client = server.LoggedIn())
+			{
+				client.SendRaw("NO\nOP\r\nNOOP\r\nSYST\r\n");
+				Assert.StartsWith("500", client.ReadReply());
+				Assert.Equal("200 NOOP OK.", client.ReadReply());
+				Assert.StartsWith("215", client.ReadReply());
+			}
+		}
+
+		[Fact]
+		public void PasswordIsMaskedInTheLog()
+		{
+			LogCollector log = new LogCollector();
+			using (TestServer server = new TestServer(configure: s => s.Server.LogWriter = log))
+			using (FtpTestClient client = server.LoggedIn())
+			{
+				Assert.Equal("200 NOOP OK.", client.Send("NOOP"));
+			}
+			Assert.Contains("USER " + TestServer.UserName, log.Text);
+			Assert.Contains("PASS", log.Text);
+			Assert.DoesNotContain(TestServer.Password, log.Text);
+		}
+
+		private sealed class LogCollector : Rebex.ILogWriter
+		{
+			private readonly System.Text.StringBuilder text = new System.Text.StringBuilder();
+
+			public Rebex.LogLevel Level { get; set; } = Rebex.LogLevel.Verbose;
+
+			public string Text
+			{
+				get
+				{
+					lock (this.text)
+					{
+						return this.text.ToString();
+					}
+				}
+			}
+
+			public void Write(Rebex.LogLevel level, Type objectType, int objectId, string area, string message)
+			{
+				lock (this.text)
+				{
+					this.text.AppendLine(message);
+				}
+			}
+
+			public void Write(Rebex.LogLevel level, Type objectType, int objectId, string area, string message, byte[] buffer, int offset, int length)
+			{
+				this.Write(level, objectType, objectId, area, message);
+			}
+		}
+
+		[Fact]
 		public void QuitClosesTheSession()
 		{
 			using (TestServer server = new TestServer())

@@ -159,6 +159,23 @@ namespace Security.Tests
 		}
 
 		[Fact]
+		public void StalledTransferTimesOut()
+		{
+			using (TestServer server = new TestServer(configure: s => s.Server.Settings.SetFtpDataTransferMaxIdleDuration(1)))
+			using (FtpTestClient client = server.LoggedIn())
+			{
+				File.WriteAllBytes(server.PathOf("big.bin"), new byte[64 * 1024 * 1024]);
+				using (TcpClient data = client.Passive())
+				{
+					data.ReceiveBufferSize = 4096;
+					Assert.StartsWith("1", client.Send("RETR big.bin"));
+					Assert.StartsWith("426", client.ReadReply());
+				}
+				Assert.Equal("200 NOOP OK.", client.Send("NOOP"));
+			}
+		}
+
+		[Fact]
 		public void EpsvAllRefusesPasv()
 		{
 			using (TestServer server = new TestServer())
