@@ -663,7 +663,7 @@ namespace RebexTinyFtpServer
 				{
 					// A wildcard waiter needs the port to itself, since it would take any
 					// connection meant for another waiter.
-					if (this.Failed || this.acceptances.ContainsKey(remoteIP) || (PassiveListener.IsAny(remoteIP, this.Socket.AddressFamily) && this.acceptances.Count > 0))
+					if (this.Failed || this.acceptances.ContainsKey(remoteIP) || (PassiveListener.IsAny(remoteIP, this.Socket.AddressFamily) && this.acceptances.Count > 0) || this.acceptances.ContainsKey(this.Socket.AddressFamily == AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any))
 					{
 						return null;
 					}

@@ -51,10 +51,14 @@ namespace obdevio
 		{
 			switch (index)
 			{
-				case 0: // HashAlgorithm
+				case 0: // HashAlgorithm, left out when it is the default SHA-256
+					if (tag == GeneralTag.OctetString)
+						goto case 1;
 					hashAlgorithm = new AlgorithmIdentifier();
 					return hashAlgorithm;
 				case 1: // CertHash
+					if (certHash != null)
+						goto case 2;
 					certHash = new DerOctetString();
 					return certHash;
 				case 2: // IssuerSerial
@@ -72,18 +76,20 @@ namespace obdevio
 
 		void IDerSerializable.OnComponentsRead()
 		{
-			// All three components are required; a decoded value missing any of them is rejected.
+			// Only the hash is required; an absent hash algorithm is the default SHA-256, and the
+			// issuer serial is optional.
 			if (hashAlgorithm == null)
-				throw new System.Security.Cryptography.CryptographicException("ESSCertIDv2 does not contain a hash algorithm.");
+				hashAlgorithm = AlgorithmIdentifier.Create(HashingAlgorithmId.SHA256, true);
 			if (certHash == null)
 				throw new System.Security.Cryptography.CryptographicException("ESSCertIDv2 does not contain a hash.");
-			if (issuerSerial == null)
-				throw new System.Security.Cryptography.CryptographicException("ESSCertIDv2 does not contain an issuer serial.");
 		}
 
 		void IDerSerializable.Encode(DerSerializer serializer)
 		{
-			serializer.WriteSequenceOf(GeneralTag.Sequence, new IDerSerializable[] { hashAlgorithm, certHash, issuerSerial });
+			if (issuerSerial == null)
+				serializer.WriteSequenceOf(GeneralTag.Sequence, new IDerSerializable[] { hashAlgorithm, certHash });
+			else
+				serializer.WriteSequenceOf(GeneralTag.Sequence, new IDerSerializable[] { hashAlgorithm, certHash, issuerSerial });
 		}
 	}
 }

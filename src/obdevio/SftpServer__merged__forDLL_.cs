@@ -205,7 +205,7 @@ namespace obdevio
         {
             get
             {
-                int length = fileName.Length + itemAttributes.ndgnn;
+                int length = fileName.Length + (itemAttributes?.ndgnn ?? 48);
                 if (protocolVersion < 4)
                 {
                     length += longName.Length;
@@ -238,7 +238,10 @@ namespace obdevio
         {
             protocolVersion = version;
             fileName = reader.izqug();
-            longName = reader.izqug();
+            if (version < 4)
+            {
+                longName = reader.izqug();
+            }
             itemAttributes = new natvn(reader, version);
         }
     }
@@ -775,6 +778,10 @@ namespace obdevio
                             }
                             Thread.Sleep(1);
                         }
+                    }
+                    if (finished)
+                    {
+                        break;
                     }
                 }
                 if (finished)

@@ -62,11 +62,15 @@ internal class kpmfo {
 	}
 
 	/// <summary>
-	/// Returns null until a full line ending in CR LF is buffered; a bare LF does not end a line.
+	/// Returns null until a full line ending in CR LF is buffered; a bare LF does not end a line,
+	/// and the search goes on with the next LF.
 	/// </summary>
 	private string TryExtractLine(int start, int count) {
-		int lineEnd = Array.IndexOf(buffer.Array, (byte)10, start, count);
-		if (lineEnd <= 0 || buffer.Array[lineEnd - 1] != 13) {
+		int lineEnd = start - 1;
+		do {
+			lineEnd = Array.IndexOf(buffer.Array, (byte)10, lineEnd + 1, start + count - lineEnd - 1);
+		} while (lineEnd >= 0 && (lineEnd == 0 || buffer.Array[lineEnd - 1] != 13));
+		if (lineEnd < 0) {
 			return null;
 		}
 		// The line is always decoded from offset 0, since any earlier line has already been

@@ -160,13 +160,9 @@ namespace wstin
 					pos++;
 				}
 
-				// A space ends the name before a semicolon does, so "pwd;ls" with no space becomes
-				// one name; the semicolon is looked for only when no space follows.
-				int end = commandLine.IndexOf(' ', pos);
-				if (end < 0)
-				{
-					end = commandLine.IndexOf(';', pos);
-				}
+				// The name ends at the first space or semicolon, so "pwd;ls" and "pwd; ls" are two
+				// commands; a semicolon right after the name leaves the command with no arguments.
+				int end = commandLine.IndexOfAny(new char[] { ' ', ';' }, pos);
 				if (end < 0)
 				{
 					end = commandLine.Length;
@@ -176,7 +172,7 @@ namespace wstin
 				bool inQuotes = false;
 				arguments.Length = 0;
 				pos = end + 1;
-				while (pos < commandLine.Length)
+				while (pos < commandLine.Length && commandLine[end] != ';')
 				{
 					char c = commandLine[pos];
 					pos++;
@@ -191,6 +187,10 @@ namespace wstin
 						// A semicolon inside double quotes is kept as part of the arguments;
 						// quotes stay in the text for dirco to handle.
 						endOfCommand = !inQuotes;
+						if (inQuotes)
+						{
+							arguments.Append(c);
+						}
 						break;
 					default:
 						arguments.Append(c);
@@ -581,8 +581,7 @@ namespace wstin
 		public void capsd()
 		{
 			WriteAscii("\u001b[2J\u001b[H");
-			// Column 0 after clearing differs from the value 1 used elsewhere.
-			column = 0;
+			column = 1;
 			row = 0;
 		}
 

@@ -78,7 +78,7 @@ namespace wstin
                     // The old source is disposed only after bcvdd.ozjnt points at the new token.
                     previous.Dispose();
 
-                    await twzqi("550 Closing session due to inactivity.").ConfigureAwait(false);
+                    await twzqi("421 Closing session due to inactivity.").ConfigureAwait(false);
                     return null;
 
                 case bpmer.wzuaj.fzadc:

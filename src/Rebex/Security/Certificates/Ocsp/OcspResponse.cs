@@ -78,6 +78,7 @@ namespace Rebex.Security.Certificates.Ocsp
 		internal OcspResponse(OcspResponseStatus status)
 		{
 			responseStatus = status;
+			statusValue = new obdevio.oumqw((int)status);
 		}
 
 		/// <summary>
