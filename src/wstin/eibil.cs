@@ -101,31 +101,31 @@ namespace wstin
             try
             {
                 var remoteEndPoint = socket.RemoteEndPoint;
-                server.uesye(Rebex.LogLevel.Debug, "Accepted FTP connection from {0}.", remoteEndPoint);
+                server.Log(Rebex.LogLevel.Debug, "Accepted FTP connection from {0}.", remoteEndPoint);
 
                 if (!(remoteEndPoint is IPEndPoint))
                 {
-                    server.uesye(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0} (no IP endpoint).", remoteEndPoint);
+                    server.Log(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0} (no IP endpoint).", remoteEndPoint);
                     return;
                 }
 
                 object context;
                 string message;
-                if (!server.ufmhw(remoteEndPoint, socket.LocalEndPoint, out context, out message))
+                if (!server.CanAcceptNewSession(remoteEndPoint, socket.LocalEndPoint, out context, out message))
                 {
                     // Without a message the client is dropped with no reply. With one, the client
                     // gets a 421 reply carrying that message.
                     if (String.IsNullOrEmpty(message))
                     {
-                        server.uesye(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0}.", remoteEndPoint);
+                        server.Log(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0}.", remoteEndPoint);
                     }
                     else
                     {
                         // Checked first so line breaks are only replaced when the debug line will
                         // be written. Flattening them keeps the log entry on one line.
-                        if (server.ohxph(Rebex.LogLevel.Debug))
+                        if (server.IsLogEnabled(Rebex.LogLevel.Debug))
                         {
-                            server.pdgml(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0} ({1}).", remoteEndPoint,
+                            server.LogFormat(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0} ({1}).", remoteEndPoint,
                                 message.Replace("\r\n", " ").Replace("\n", " "));
                         }
 
@@ -144,12 +144,12 @@ namespace wstin
                 {
                     chains.Add(chain);
                 }
-                // Keys add their own chains, except those whose certificate thumbprint tzvkl
+                // Keys add their own chains, except those whose certificate thumbprint ContainsCertificate
                 // reports. Keys without a certificate or a chain are skipped.
                 foreach (var key in server.Keys)
                 {
                     var certificate = key.Certificate;
-                    if (certificate != null && !server.tzvkl(certificate.Thumbprint))
+                    if (certificate != null && !server.ContainsCertificate(certificate.Thumbprint))
                     {
                         var keyChain = key.GetCertificateChain();
                         if (keyChain != null)
@@ -161,7 +161,7 @@ namespace wstin
                 // No reply is sent here, and the finally closes the socket.
                 if (rmwgy && chains.Count == 0)
                 {
-                    server.pdgml(Rebex.LogLevel.Error,
+                    server.LogFormat(Rebex.LogLevel.Error,
                         "Rejecting FTP connection from {0} " + "(no server certificate, TLS_mode={1}, control_protection={2}, data_protection={3}).",
                         remoteEndPoint, sslMode, ahvhw.FtpControlProtection, ahvhw.FtpDataProtection);
                     return;
@@ -183,7 +183,7 @@ namespace wstin
 
                 try
                 {
-                    server.uszal(Rebex.LogLevel.Info, serverType, sessionId,
+                    server.Log(Rebex.LogLevel.Info, serverType, sessionId,
                         "Started on connection from {0}.", remoteEndPoint);
                     connection.viqrc = server.LogWriter;
                     // Attached before qgyhl so that a close raised while starting still removes
@@ -193,14 +193,14 @@ namespace wstin
                 }
                 catch (Exception error)
                 {
-                    // A failed start is reported through xijfl here. Dropping the session means
+                    // A failed start is reported through LogError here. Dropping the session means
                     // OnSessionClosed, if it runs later, finds nothing and does not report it
                     // again.
                     lock (syncRoot)
                     {
                         sessions.Remove(sessionId);
                     }
-                    server.xijfl(session, serverType, error);
+                    server.LogError(session, serverType, error);
                 }
             }
             catch (Exception error)
@@ -209,7 +209,7 @@ namespace wstin
                 {
                     sessions.Remove(sessionId);
                 }
-                server.uesye(Rebex.LogLevel.Info, "Error while initializing session: {0}", error);
+                server.Log(Rebex.LogLevel.Info, "Error while initializing session: {0}", error);
             }
             finally
             {
@@ -223,7 +223,7 @@ namespace wstin
             lock (syncRoot)
             {
                 // Remove fails when the session was already dropped, for example after a failed
-                // start. Returning then keeps the close from being logged and passed to ybgil
+                // start. Returning then keeps the close from being logged and passed to OnSessionEnded
                 // twice.
                 if (!sessions.Remove(connection.iuvrk))
                     return;
@@ -231,18 +231,18 @@ namespace wstin
             var session = (Rebex.Net.Servers.ServerSession) connection.ydwdp;
             if (e.lndek != null)
             {
-                server.xijfl(session, serverType, e.lndek);
+                server.LogError(session, serverType, e.lndek);
             }
-            server.uszal(Rebex.LogLevel.Info, serverType, connection.iuvrk,
+            server.Log(Rebex.LogLevel.Info, serverType, connection.iuvrk,
                 "Closed connection from {0}.", session.ClientEndPoint);
-            server.ybgil(session);
+            server.OnSessionEnded(session);
         }
 
         internal bool xyjli(Rebex.Net.Servers.ServerSession session, string userName,
                            out Rebex.Net.Servers.ServerUser user, out string message)
         {
             Rebex.Net.SshAuthenticationMethod sshMethod;
-            var methods = server.deojr(session, userName,
+            var methods = server.GetAuthenticationMethods(session, userName,
                 out user, out sshMethod, out message);
             // True lets the login go on: either a user was resolved, or password authentication is
             // allowed for this name.
@@ -253,23 +253,23 @@ namespace wstin
                                                   string password, out string message)
         {
             var partial = false;
-            var user = server.gkrin(session, userName, password, null, IntPtr.Zero, ref partial, out message);
+            var user = server.CheckPassword(session, userName, password, null, IntPtr.Zero, ref partial, out message);
             // Partial success counts as failure because FTP offers no further authentication step
             // here.
             if (user != null & partial)
             {
-                server.uszal(Rebex.LogLevel.Info, serverType, session.Id,
+                server.Log(Rebex.LogLevel.Info, serverType, session.Id,
                     "Partial authentication not supported for FTP.", userName);
                 user = null;
             }
             if (user != null)
             {
-                server.uszal(Rebex.LogLevel.Info, serverType, session.Id,
+                server.Log(Rebex.LogLevel.Info, serverType, session.Id,
                     "Authentication for '{0}' succeeded.", userName);
             }
             else
             {
-                server.uszal(Rebex.LogLevel.Info, serverType, session.Id,
+                server.Log(Rebex.LogLevel.Info, serverType, session.Id,
                     "Authentication for '{0}' failed.", userName);
             }
             return user;
@@ -278,7 +278,7 @@ namespace wstin
         internal bool oavhg(Rebex.Net.Servers.ServerSession session, string userName,
                  string oldPassword, string newPassword, out string message)
         {
-            return server.zgvye(session, userName, oldPassword, newPassword, out message);
+            return server.ChangePassword(session, userName, oldPassword, newPassword, out message);
         }
 
         internal bgest oolzj(Rebex.Net.Servers.ServerSession session, Rebex.Net.Servers.ServerUser user)
@@ -300,7 +300,7 @@ namespace wstin
             // users get a new cchfu.
             if (fsu != null && fs != null)
             {
-                var fse = fsu.zrghz(fs, session, context);
+                var fse = fsu.CreateFileSystem(fs, session, context);
                 if (fse == null)
                 {
                     throw new Rebex.Net.Servers.Ftp.FtpSessionException("File system not available.", false);
@@ -315,7 +315,7 @@ namespace wstin
             return new cchfu();
         }
 
-        internal override IEnumerable<Rebex.Net.Servers.ServerSession> isltm()
+        internal override IEnumerable<Rebex.Net.Servers.ServerSession> GetSessions()
         {
             lock (syncRoot)
             {
@@ -327,11 +327,11 @@ namespace wstin
             }
         }
 
-        internal override void bnfxs()
+        internal override void CloseAllSessions()
         {
             // Iterating the snapshot means sessions removed by OnSessionClosed during Close cannot
             // disturb the loop.
-            foreach (var session in isltm())
+            foreach (var session in GetSessions())
             {
                 session.Close();
             }

@@ -235,16 +235,16 @@ namespace wstin
 					FileServerUser fileServerUser = serverUser as FileServerUser;
 					if (fileServerUser != null)
 					{
-						Func<string, Task<bool?>> func = fileServerUser.jrscn();
+						Func<string, Task<bool?>> func = fileServerUser.GetCodeCheck();
 						// If a code validator is present, the login is held as a pending challenge
 						// instead of completing. The "230" text is stored and sent only after the
 						// code is accepted.
 						if (func != null)
 						{
-							this.vlqht.qlbul(serverUser, func, text, fileServerUser.cewid<string>("rejectionMessage") ?? "Code rejected.");
-							string text2 = fileServerUser.cewid<string>("instruction");
-							string text3 = fileServerUser.cewid<string>("prompt");
-							string text4 = fileServerUser.cewid<string>("name");
+							this.vlqht.qlbul(serverUser, func, text, fileServerUser.GetCustomText<string>("rejectionMessage") ?? "Code rejected.");
+							string text2 = fileServerUser.GetCustomText<string>("instruction");
+							string text3 = fileServerUser.GetCustomText<string>("prompt");
+							string text4 = fileServerUser.GetCustomText<string>("name");
 							List<string> list = new List<string>(3);
 							if (!string.IsNullOrEmpty(text4))
 							{

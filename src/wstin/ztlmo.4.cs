@@ -182,7 +182,7 @@ namespace wstin
         jbnzt("{0}::binding.", command);
 
         PortRange prng = zymyp.FtpDataPortRange ?? PortRange.Any;
-        int port = prng.sdgxj (zhyoz, bcvdd.vlydo.Address);
+        int port = prng.Bind (zhyoz, bcvdd.vlydo.Address);
 
         // A port of zero or less means no port in the range could be bound; the socket is released
         // before replying.

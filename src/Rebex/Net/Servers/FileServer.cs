@@ -42,7 +42,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		internal void OnSettingsChanged()
 		{
-			this.uesye(LogLevel.Debug, "Settings changed.");
+			this.Log(LogLevel.Debug, "Settings changed.");
 		}
 	}
 }

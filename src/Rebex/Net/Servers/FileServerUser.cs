@@ -54,7 +54,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Returns the second-factor check, or null when the user has none.
 		/// </summary>
-		internal Func<string, Task<bool?>> jrscn()
+		internal Func<string, Task<bool?>> GetCodeCheck()
 		{
 			return this.CodeCheck;
 		}
@@ -63,7 +63,7 @@ namespace Rebex.Net.Servers
 		/// Returns the custom text stored under the key, or the default value when none of that
 		/// type is stored.
 		/// </summary>
-		internal T cewid<T>(string key)
+		internal T GetCustomText<T>(string key)
 		{
 			object value;
 			if (this.CustomTexts.TryGetValue(key, out value) && value is T)
@@ -76,7 +76,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Creates the file system of a session of this user: the root folder on the local disk.
 		/// </summary>
-		internal hcvwl zrghz(FileServer server, ServerSession session, bgest context)
+		internal hcvwl CreateFileSystem(FileServer server, ServerSession session, bgest context)
 		{
 			return new LocalFileSystem(this.rootPath, server.Settings);
 		}

@@ -29,7 +29,7 @@ namespace Rebex.Net.Servers
 		/// Binds the socket to a port of this range on the given address.
 		/// </summary>
 		/// <returns>The bound port, or 0 when no port could be bound.</returns>
-		internal int sdgxj(Socket socket, IPAddress address)
+		internal int Bind(Socket socket, IPAddress address)
 		{
 			try
 			{

@@ -122,7 +122,7 @@ namespace Rebex.Net.Servers.Core
 				this.running = true;
 				foreach (ServerBinding binding in this.bindings)
 				{
-					this.uesye(LogLevel.Info, "Listening on {0} ({1}).", binding.Listener.LocalEndPoint, binding.Module.Name);
+					this.Log(LogLevel.Info, "Listening on {0} ({1}).", binding.Listener.LocalEndPoint, binding.Module.Name);
 					binding.AcceptLoop = this.AcceptAsync(binding.Listener, binding.Host);
 				}
 			}
@@ -156,10 +156,10 @@ namespace Rebex.Net.Servers.Core
 			}
 			foreach (ServerBinding binding in stopped)
 			{
-				binding.Host.bnfxs();
+				binding.Host.CloseAllSessions();
 				binding.Host = null;
 			}
-			this.uesye(LogLevel.Info, "Server stopped.");
+			this.Log(LogLevel.Info, "Server stopped.");
 		}
 
 		private async Task AcceptAsync(Socket listener, ServerModuleHost host)
@@ -184,7 +184,7 @@ namespace Rebex.Net.Servers.Core
 							return;
 						}
 					}
-					this.uesye(LogLevel.Error, "Error while accepting connection: {0}", error.Message);
+					this.Log(LogLevel.Error, "Error while accepting connection: {0}", error.Message);
 					// A failure that repeats (e.g. no free file handle) does not spin the loop.
 					await Task.Delay(100).ConfigureAwait(false);
 					continue;
@@ -195,7 +195,7 @@ namespace Rebex.Net.Servers.Core
 				}
 				catch (Exception error)
 				{
-					this.uesye(LogLevel.Error, "Error while accepting connection: {0}", error);
+					this.Log(LogLevel.Error, "Error while accepting connection: {0}", error);
 					socket.Close();
 				}
 			}
@@ -216,7 +216,7 @@ namespace Rebex.Net.Servers.Core
 		/// <summary>
 		/// Returns true when messages of the level would be written to the log.
 		/// </summary>
-		internal bool ohxph(LogLevel level)
+		internal bool IsLogEnabled(LogLevel level)
 		{
 			ILogWriter writer = this.LogWriter;
 			return writer != null && level >= writer.Level;
@@ -225,23 +225,23 @@ namespace Rebex.Net.Servers.Core
 		/// <summary>
 		/// Writes a server message to the log.
 		/// </summary>
-		internal void uesye(LogLevel level, string format, params object[] args)
+		internal void Log(LogLevel level, string format, params object[] args)
 		{
-			this.uszal(level, this.GetType(), 0, format, args);
+			this.Log(level, this.GetType(), 0, format, args);
 		}
 
 		/// <summary>
 		/// Writes a server message to the log.
 		/// </summary>
-		internal void pdgml(LogLevel level, string format, params object[] args)
+		internal void LogFormat(LogLevel level, string format, params object[] args)
 		{
-			this.uszal(level, this.GetType(), 0, format, args);
+			this.Log(level, this.GetType(), 0, format, args);
 		}
 
 		/// <summary>
 		/// Writes a message of the object of the given type and id (e.g. a session) to the log.
 		/// </summary>
-		internal void uszal(LogLevel level, Type objectType, int objectId, string format, params object[] args)
+		internal void Log(LogLevel level, Type objectType, int objectId, string format, params object[] args)
 		{
 			ILogWriter writer = this.LogWriter;
 			if (writer == null || level < writer.Level)
@@ -256,7 +256,7 @@ namespace Rebex.Net.Servers.Core
 		/// Decides whether a new connection is accepted. This server accepts every connection,
 		/// with no context and the default welcome message (null).
 		/// </summary>
-		internal bool ufmhw(EndPoint remoteEndPoint, EndPoint localEndPoint, out object context, out string message)
+		internal bool CanAcceptNewSession(EndPoint remoteEndPoint, EndPoint localEndPoint, out object context, out string message)
 		{
 			context = null;
 			message = null;
@@ -267,7 +267,7 @@ namespace Rebex.Net.Servers.Core
 		/// Returns true when a chain of <see cref="Certificates"/> has a leaf certificate with the
 		/// given thumbprint.
 		/// </summary>
-		internal bool tzvkl(string thumbprint)
+		internal bool ContainsCertificate(string thumbprint)
 		{
 			foreach (CertificateChain chain in this.Certificates)
 			{
@@ -283,17 +283,17 @@ namespace Rebex.Net.Servers.Core
 		/// <summary>
 		/// Logs an error that ended or broke a session.
 		/// </summary>
-		internal void xijfl(ServerSession session, Type objectType, Exception error)
+		internal void LogError(ServerSession session, Type objectType, Exception error)
 		{
-			this.uszal(LogLevel.Error, objectType, session.Id, "Session error: {0}", error);
+			this.Log(LogLevel.Error, objectType, session.Id, "Session error: {0}", error);
 		}
 
 		/// <summary>
 		/// Called when a session has ended.
 		/// </summary>
-		internal void ybgil(ServerSession session)
+		internal void OnSessionEnded(ServerSession session)
 		{
-			this.uesye(LogLevel.Verbose, "Session {0} ended.", session.Id);
+			this.Log(LogLevel.Verbose, "Session {0} ended.", session.Id);
 		}
 
 		/// <summary>
@@ -301,7 +301,7 @@ namespace Rebex.Net.Servers.Core
 		/// authentication and no user is resolved by name alone, so that the answer does not tell
 		/// which names exist.
 		/// </summary>
-		internal AuthenticationMethods deojr(ServerSession session, string userName, out ServerUser user, out SshAuthenticationMethod method, out string message)
+		internal AuthenticationMethods GetAuthenticationMethods(ServerSession session, string userName, out ServerUser user, out SshAuthenticationMethod method, out string message)
 		{
 			user = null;
 			method = SshAuthenticationMethod.None;
@@ -313,7 +313,7 @@ namespace Rebex.Net.Servers.Core
 		/// Checks a user's password.
 		/// </summary>
 		/// <returns>The user, or null when the user is unknown or the password is wrong.</returns>
-		internal ServerUser gkrin(ServerSession session, string userName, string password, object key, IntPtr token, ref bool partial, out string message)
+		internal ServerUser CheckPassword(ServerSession session, string userName, string password, object key, IntPtr token, ref bool partial, out string message)
 		{
 			partial = false;
 			message = null;
@@ -328,7 +328,7 @@ namespace Rebex.Net.Servers.Core
 		/// <summary>
 		/// Changes a user's password when the old one is right.
 		/// </summary>
-		internal bool zgvye(ServerSession session, string userName, string oldPassword, string newPassword, out string message)
+		internal bool ChangePassword(ServerSession session, string userName, string oldPassword, string newPassword, out string message)
 		{
 			message = null;
 			FileServerUser user = this.FindUser(userName);
@@ -337,7 +337,7 @@ namespace Rebex.Net.Servers.Core
 				return false;
 			}
 			user.Password = newPassword;
-			this.uszal(LogLevel.Info, this.GetType(), session.Id, "Password changed for '{0}'.", userName);
+			this.Log(LogLevel.Info, this.GetType(), session.Id, "Password changed for '{0}'.", userName);
 			return true;
 		}
 

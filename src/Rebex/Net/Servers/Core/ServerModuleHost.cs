@@ -44,11 +44,11 @@ namespace Rebex.Net.Servers.Core
 		/// <summary>
 		/// Returns the live sessions of this host.
 		/// </summary>
-		internal abstract IEnumerable<ServerSession> isltm();
+		internal abstract IEnumerable<ServerSession> GetSessions();
 
 		/// <summary>
 		/// Closes all sessions of this host.
 		/// </summary>
-		internal abstract void bnfxs();
+		internal abstract void CloseAllSessions();
 	}
 }
