@@ -406,7 +406,7 @@ namespace wstin
             // In passive mode, a data connection is only accepted from the control connection's
             // client address, unless the settings allow other endpoints. The socket is closed
             // before the 425 reply is built.
-            if (!ep.Address.Equals(trustedAddress) && !zymyp.qttfb)
+            if (!ep.Address.Equals(trustedAddress) && !zymyp.FtpAllowForeignDataConnections)
             {
                 try
                 {
@@ -509,7 +509,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Cancels the running transfer and waits for it to end, at most zymyp.mdipp. Failures are
+        /// Cancels the running transfer and waits for it to end, at most zymyp.taskWaitTimeout. Failures are
         /// logged, never thrown. Unless keep is set, the transfer is taken off the session first.
         /// </summary>
         private async Task yjnwt(bool keep = false)
@@ -530,7 +530,7 @@ namespace wstin
                 // Cancelling the data token stops only the current transfer; the session remains
                 // open.
                 aeosd.Cancel();
-                await dgjrp.jsosg(task, zymyp.mdipp).ConfigureAwait(false);
+                await dgjrp.jsosg(task, zymyp.taskWaitTimeout).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

@@ -392,8 +392,8 @@ namespace wstin
             // An explicit token overrides the lifecycle token, so shutdown can still run under a
             // fresh token after ozjnt has been cancelled.
             CancellationToken token = cancellationToken ?? ozjnt;
-            TimeSpan timeout = isDataChannel ? settings.gedsu : settings.bvwfe;
-            bool confirm = isDataChannel ? settings.jsezi : settings.qlhku;
+            TimeSpan timeout = isDataChannel ? settings.dataShutdownTimeout : settings.controlShutdownTimeout;
+            bool confirm = isDataChannel ? settings.FtpWaitForDataShutdownConfirmation : settings.FtpWaitForControlShutdownConfirmation;
             TimeSpan remaining = timeout;
 
             try
@@ -487,7 +487,7 @@ namespace wstin
                 return;
 
             // Close TLS tunnel
-            await dgjrp.jsosg(brumx.gjjgc(transport.DisposeAsync()), settings.zugxm).ConfigureAwait(false);
+            await dgjrp.jsosg(brumx.gjjgc(transport.DisposeAsync()), settings.transportDisposeTimeout).ConfigureAwait(false);
         }
     }
 }

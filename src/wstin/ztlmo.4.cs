@@ -94,9 +94,9 @@ namespace wstin
             }
             else
             {
-              // Unless the setting at zymyp.qttfb allows it, the data connection may only go back
+              // Unless the setting at zymyp.FtpAllowForeignDataConnections allows it, the data connection may only go back
               // to the same address the control connection came from.
-              if (!zymyp.qttfb && !address.Equals (bcvdd.hoxab.Address)) {
+              if (!zymyp.FtpAllowForeignDataConnections && !address.Equals (bcvdd.hoxab.Address)) {
                 await brumx.hcsrp(jtmhu("425 Connections to other hosts not allowed."), false);
               }
               else

@@ -159,14 +159,14 @@ namespace wstin
 
                         // A single task is awaited directly, and several tasks are combined
                         // through pbzrs.yizld. In both cases dgjrp.jsosg bounds the wait with
-                        // zymyp.mdipp.
+                        // zymyp.taskWaitTimeout.
                         if (tasks.Count == 1)
                         {
-                            waitTask = dgjrp.jsosg(tasks[0], zymyp.mdipp);
+                            waitTask = dgjrp.jsosg(tasks[0], zymyp.taskWaitTimeout);
                         }
                         else if (tasks.Count > 0)
                         {
-                            waitTask = dgjrp.jsosg(pbzrs.yizld(tasks), zymyp.mdipp);
+                            waitTask = dgjrp.jsosg(pbzrs.yizld(tasks), zymyp.taskWaitTimeout);
                         }
                     }
                     catch (Exception error)

@@ -64,7 +64,7 @@ namespace wstin
 			this.ecelu = new CancellationTokenSource();
 			this.ioipo = CancellationTokenSource.CreateLinkedTokenSource(this.ecelu.Token);
 			this.aeosd = CancellationTokenSource.CreateLinkedTokenSource(this.ioipo.Token);
-			this.iwmay = new sbbcq(this.hpoaj, this.zymyp.mktnf, this.zymyp.lnbjf, this.qfvxs);
+			this.iwmay = new sbbcq(this.hpoaj, this.zymyp.FtpMaxIdleMilliseconds, this.zymyp.FtpDataTransferMaxIdleMilliseconds, this.qfvxs);
 			// Implicit mode always uses TLS with control protection required; explicit mode uses
 			// TLS only when configured control protection is not disabled; None disables both
 			// control and data protection.
@@ -104,7 +104,7 @@ namespace wstin
 			// The control channel is built after TLS parameters are settled; when TLS is not used
 			// these parameters stay unset.
 			this.bcvdd = new mqacr(socket, useTls, false, this.zymyp, this.nvdiu, this.iwmay, this.ndqfp, this.ioipo.Token);
-			this.rryph = new bpmer(this.bcvdd, this.zymyp.FtpEncoding, this.zymyp.ehond);
+			this.rryph = new bpmer(this.bcvdd, this.zymyp.FtpEncoding, this.zymyp.FtpHidePassword);
 			this.fyqda = new odlru(this.bcvdd, this.zymyp.FtpEncoding);
 			// The log name uses the remote endpoint of the control connection, so it must follow
 			// creation of that connection.

@@ -445,15 +445,15 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Gets or sets whether the password of PASS is masked in the log.
 		/// </summary>
-		internal bool ehond
+		internal bool FtpHidePassword
 		{
 			get
 			{
-				return this.ftpOption1;
+				return this.ftpHidePassword;
 			}
 			set
 			{
-				this.ftpOption1 = value;
+				this.ftpHidePassword = value;
 			}
 		}
 
@@ -461,15 +461,15 @@ namespace Rebex.Net.Servers
 		/// Gets or sets whether data connections may go to or come from hosts other than the
 		/// client's.
 		/// </summary>
-		internal bool qttfb
+		internal bool FtpAllowForeignDataConnections
 		{
 			get
 			{
-				return this.ftpOption2;
+				return this.ftpAllowForeignDataConnections;
 			}
 			set
 			{
-				this.ftpOption2 = value;
+				this.ftpAllowForeignDataConnections = value;
 			}
 		}
 
@@ -502,7 +502,7 @@ namespace Rebex.Net.Servers
 		/// e.g. 60 s gives 60000 ms. -1 becomes -1000 and 0 stays 0, so callers must treat negative
 		/// results as unlimited.
 		/// </summary>
-		internal long mktnf => (this.FtpMaxIdleDuration ?? this.MaxIdleDuration) * 0x3e8;
+		internal long FtpMaxIdleMilliseconds => (this.FtpMaxIdleDuration ?? this.MaxIdleDuration) * 0x3e8;
 
 		/// <summary>
 		/// Gets or sets the maximum time (in seconds) to wait for the client to send a
@@ -525,7 +525,7 @@ namespace Rebex.Net.Servers
 		/// For example 30 s becomes 30000 ms; -1 becomes -1000, so a negative result has to be read
 		/// as unlimited.
 		/// </summary>
-		internal long lnbjf => this.ftpDataTransferMaxIdleDuration * 0x3e8;
+		internal long FtpDataTransferMaxIdleMilliseconds => this.ftpDataTransferMaxIdleDuration * 0x3e8;
 
 		/// <summary>
 		/// Gets or sets the maximum time (in seconds) for which the server will wait on 
@@ -551,15 +551,15 @@ namespace Rebex.Net.Servers
 		/// Gets or sets whether the shutdown of the control connection waits for the client's
 		/// confirmation.
 		/// </summary>
-		internal bool qlhku
+		internal bool FtpWaitForControlShutdownConfirmation
 		{
 			get
 			{
-				return this.ftpDataOption1;
+				return this.ftpWaitForControlShutdownConfirmation;
 			}
 			set
 			{
-				this.ftpDataOption1 = value;
+				this.ftpWaitForControlShutdownConfirmation = value;
 			}
 		}
 
@@ -567,15 +567,15 @@ namespace Rebex.Net.Servers
 		/// Gets or sets whether the shutdown of a data connection waits for the client's
 		/// confirmation.
 		/// </summary>
-		internal bool jsezi
+		internal bool FtpWaitForDataShutdownConfirmation
 		{
 			get
 			{
-				return this.ftpDataOption2;
+				return this.ftpWaitForDataShutdownConfirmation;
 			}
 			set
 			{
-				this.ftpDataOption2 = value;
+				this.ftpWaitForDataShutdownConfirmation = value;
 			}
 		}
 
@@ -630,23 +630,23 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// How long closing a session waits for its running tasks.
 		/// </summary>
-		internal readonly TimeSpan mdipp = TimeSpan.FromSeconds(20d);
+		internal readonly TimeSpan taskWaitTimeout = TimeSpan.FromSeconds(20d);
 
 		/// <summary>
 		/// Shutdown timeout of the control connection.
 		/// </summary>
-		internal readonly TimeSpan bvwfe = TimeSpan.FromSeconds(15d);
+		internal readonly TimeSpan controlShutdownTimeout = TimeSpan.FromSeconds(15d);
 
 		/// <summary>
 		/// Shutdown timeout of a data connection.
 		/// </summary>
-		internal readonly TimeSpan gedsu = TimeSpan.FromSeconds(10d);
+		internal readonly TimeSpan dataShutdownTimeout = TimeSpan.FromSeconds(10d);
 		internal readonly TimeSpan Timeout4 = TimeSpan.FromSeconds(15d);
 
 		/// <summary>
 		/// How long disposing a connection's transport (TLS) may take.
 		/// </summary>
-		internal readonly TimeSpan zugxm = TimeSpan.FromSeconds(10d);
+		internal readonly TimeSpan transportDisposeTimeout = TimeSpan.FromSeconds(10d);
 		private readonly FileServer server;
 		private SshParameters sshParameters;
 		private DiffieHellmanParametersCache dhParametersCache;
@@ -674,12 +674,12 @@ namespace Rebex.Net.Servers
 		private const string SftpReadPermissionsKey = "SftpReadPermissions";
 		private const string SftpWritePermissionsKey = "SftpWritePermissions";
 		private const string SftpDirectoryPermissionsKey = "SftpDirectoryPermissions";
-		private bool ftpOption1;
-		private bool ftpOption2;
+		private bool ftpHidePassword;
+		private bool ftpAllowForeignDataConnections;
 		private bool ftpOption3;
 		private bool ftpOption4;
-		private bool ftpDataOption1;
-		private bool ftpDataOption2;
+		private bool ftpWaitForControlShutdownConfirmation;
+		private bool ftpWaitForDataShutdownConfirmation;
 		private bool ftpDataOption3;
 		private string internalTag;
 
@@ -702,10 +702,10 @@ namespace Rebex.Net.Servers
 			this.FtpEncoding = Encoding.UTF8;
 			this.FtpControlProtection = FtpProtection.Required;
 			this.FtpDataProtection = FtpProtection.Required;
-			this.ehond = true;
+			this.FtpHidePassword = true;
 			this.FtpDataTransferMaxIdleDuration = 30;
-			this.jsezi = true;
-			this.qlhku = true;
+			this.FtpWaitForDataShutdownConfirmation = true;
+			this.FtpWaitForControlShutdownConfirmation = true;
 			this.FtpRequireDataSessionResumption = true;
 			this.FtpDataOption3 = true;
 			this.tlsParameters = new TlsParameters();
