@@ -149,7 +149,7 @@ namespace wstin
         /// </summary>
         public int qpaav
         {
-            get { return tlsSocket.yfybz; }
+            get { return tlsSocket.IssuedTicketId; }
         }
 
         /// <summary>
@@ -203,10 +203,10 @@ namespace wstin
                     tlsSocket.Parameters = new TlsParameters();
                 // This flag is the inverse of dataChannel, so the command and data channels of one
                 // session are configured differently.
-                tlsSocket.Parameters.uyibi = !dataChannel;
+                tlsSocket.Parameters.IsControlChannel = !dataChannel;
                 tlsSocket.LogWriter = jlqah.akhqd(log, dataChannel ? identifier : "TLS", 10);
-                tlsSocket.bbvid = 0;
-                tlsSocket.qafnj = 0;
+                tlsSocket.ReceiveTimeout = 0;
+                tlsSocket.SendTimeout = 0;
                 tlsSocket.Timeout = 0;
 
                 transport = tlsSocket;
@@ -251,7 +251,7 @@ namespace wstin
             if (certificates.Length == 0)
                 throw new Rebex.Net.Servers.Ftp.FtpSessionException("No certificate specified.", isDataChannel);
 
-            tlsSocket.Parameters.gsspx = certificates;
+            tlsSocket.Parameters.Certificates = certificates;
             // Set before the handshake starts; if negotiation throws or is cancelled, it stays
             // true and zoxok stays false.
             slzsg = true;
@@ -291,7 +291,7 @@ namespace wstin
             // check and then returns without I/O or owner notification.
             if (rvzfj.Protocol == TlsProtocol.TLS13)
             {
-                await dgjrp.txeja(tlsSocket.zojes(), ozjnt).ConfigureAwait(false);
+                await dgjrp.txeja(tlsSocket.SendNewSessionTicketAsync(), ozjnt).ConfigureAwait(false);
 
                 PrepareNextOperation();
             }

@@ -55,10 +55,10 @@ namespace wstin
                             if (this.bcvdd.rvzfj?.Protocol == TlsProtocol.TLS13)
                             {
                                 //TLS 1.3
-                                var sessionTicket = sslSession.urjlh.bemcu(null)?.voqft;
+                                var sessionTicket = sslSession.PreSharedKeys.GetPreSharedKey(null)?.Ticket;
                                 // A missing ticket yields null, which fails the comparison unless
                                 // the expected value is also null.
-                                if (sessionTicket?.ecrnl != this.bcvdd.qpaav)
+                                if (sessionTicket?.Id != this.bcvdd.qpaav)
                                 {
                                     this.wgzvd("Closing data connection - TLS session resumed with unexpected PSK session ticket.");
                                     return wstin.ztlmo.sjmae;
@@ -67,12 +67,12 @@ namespace wstin
                             else
                             {
                                 //TLS < 1.3
-                                var dataSessionId = sslSession.whveg;
+                                var dataSessionId = sslSession.SessionId;
                                 // The check only runs when both session IDs are present. If either
                                 // is null the data connection is accepted without comparing IDs.
                                 if (dataSessionId != null)
                                 {
-                                    var controlSessionId = this.bcvdd.voxla?.whveg;
+                                    var controlSessionId = this.bcvdd.voxla?.SessionId;
                                     // Ordinal comparison, because session IDs are compared as
                                     // exact values and not as culture-sensitive text.
                                     if (controlSessionId != null && !dataSessionId.Equals(controlSessionId, StringComparison.Ordinal))

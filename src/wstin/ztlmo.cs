@@ -93,12 +93,12 @@ namespace wstin
 				// settings below never alter the shared server configuration.
 				this.nvdiu = (this.nvdiu == null) ? new TlsParameters() : this.nvdiu.Clone();
 				this.nvdiu.Entity = TlsConnectionEnd.Server;
-				this.nvdiu.dcgmd = 0;
+				this.nvdiu.SessionCacheSize = 0;
 				this.nvdiu.wjhzf = true;
 				// Only set for TLS 1.3 or higher.
 				if (this.nvdiu.Version >= TlsVersion.TLS13)
 				{
-					this.nvdiu.lfkfi = new jibji(100, 50, 3600);
+					this.nvdiu.TicketSettings = new jibji(100, 50, 3600);
 				}
 			}
 			// The control channel is built after TLS parameters are settled; when TLS is not used

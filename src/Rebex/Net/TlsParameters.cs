@@ -15,7 +15,7 @@ namespace Rebex.Net
 		private int sessionCacheSize;
 		private bool serverFlag;
 		private jibji ticketSettings;
-		private bool commandChannel;
+		private bool controlChannel;
 		private CertificateChain[] certificates;
 
 		/// <summary>
@@ -54,13 +54,13 @@ namespace Rebex.Net
 			set { this.options = value; }
 		}
 
-		// dcgmd, wjhzf, lfkfi and uyibi tune the former TLS engine; SslStream has no counterpart,
+		// SessionCacheSize, wjhzf, TicketSettings and IsControlChannel tune the former TLS engine; SslStream has no counterpart,
 		// so they are kept and copied but change nothing.
 
 		/// <summary>
 		/// Gets or sets an engine setting that SslStream does not offer (kept, not applied).
 		/// </summary>
-		internal int dcgmd
+		internal int SessionCacheSize
 		{
 			get { return this.sessionCacheSize; }
 			set { this.sessionCacheSize = value; }
@@ -78,7 +78,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// Gets or sets the TLS 1.3 ticket settings (kept, not applied: SslStream issues its own tickets).
 		/// </summary>
-		internal jibji lfkfi
+		internal jibji TicketSettings
 		{
 			get { return this.ticketSettings; }
 			set { this.ticketSettings = value; }
@@ -87,17 +87,17 @@ namespace Rebex.Net
 		/// <summary>
 		/// Gets or sets whether the parameters serve a control channel (kept, not applied).
 		/// </summary>
-		internal bool uyibi
+		internal bool IsControlChannel
 		{
-			get { return this.commandChannel; }
-			set { this.commandChannel = value; }
+			get { return this.controlChannel; }
+			set { this.controlChannel = value; }
 		}
 
 		/// <summary>
 		/// Gets or sets the server's certificate chains; the handshake picks one by the client's
 		/// server name, or the first.
 		/// </summary>
-		internal CertificateChain[] gsspx
+		internal CertificateChain[] Certificates
 		{
 			get { return this.certificates; }
 			set { this.certificates = value; }

@@ -16,7 +16,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// Gets the session ID as text, or null when unknown (always, over SslStream).
 		/// </summary>
-		internal string whveg
+		internal string SessionId
 		{
 			get { return null; }
 		}
@@ -24,7 +24,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// Gets the TLS 1.3 pre-shared keys (session tickets) of this session.
 		/// </summary>
-		internal TicketStore urjlh
+		internal TicketStore PreSharedKeys
 		{
 			get { return this.tickets; }
 		}
@@ -38,7 +38,7 @@ namespace Rebex.Net
 			/// Returns the pre-shared key the client resumed with under the given identity (null for
 			/// any), or null when unknown: SslStream does not tell it, so this is always null.
 			/// </summary>
-			internal PreSharedKey bemcu(string identity)
+			internal PreSharedKey GetPreSharedKey(string identity)
 			{
 				return null;
 			}
@@ -59,7 +59,7 @@ namespace Rebex.Net
 			/// <summary>
 			/// Gets the session ticket.
 			/// </summary>
-			internal SessionTicket voqft
+			internal SessionTicket Ticket
 			{
 				get { return this.ticket; }
 			}
@@ -80,7 +80,7 @@ namespace Rebex.Net
 			/// <summary>
 			/// Gets the ticket's ID (compared with the ID the control connection issued).
 			/// </summary>
-			internal int ecrnl
+			internal int Id
 			{
 				get { return this.id; }
 			}

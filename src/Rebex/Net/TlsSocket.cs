@@ -61,13 +61,13 @@ namespace Rebex.Net
 			set { this.logWriter = value; }
 		}
 
-		// bbvid, qafnj and Timeout (milliseconds) are accepted and ignored: SslStream has no
+		// ReceiveTimeout, SendTimeout and Timeout (milliseconds) are accepted and ignored: SslStream has no
 		// per-operation timeouts; callers limit operations through cancellation instead.
 
 		/// <summary>
 		/// Gets or sets the receive timeout in milliseconds (ignored).
 		/// </summary>
-		internal int bbvid
+		internal int ReceiveTimeout
 		{
 			get { return this.receiveTimeout; }
 			set { this.receiveTimeout = value; }
@@ -76,7 +76,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// Gets or sets the send timeout in milliseconds (ignored).
 		/// </summary>
-		internal int qafnj
+		internal int SendTimeout
 		{
 			get { return this.sendTimeout; }
 			set { this.sendTimeout = value; }
@@ -119,7 +119,7 @@ namespace Rebex.Net
 		/// Gets the ID of the TLS 1.3 session ticket this connection issued: 0, unknown, since
 		/// SslStream does not tell it.
 		/// </summary>
-		internal int yfybz
+		internal int IssuedTicketId
 		{
 			get { return 0; }
 		}
@@ -134,7 +134,7 @@ namespace Rebex.Net
 			{
 				throw new InvalidOperationException(TlsMessages.SocketAlreadySecured);
 			}
-			CertificateChain[] chains = this.parameters.gsspx;
+			CertificateChain[] chains = this.parameters.Certificates;
 			if (chains == null || chains.Length == 0)
 			{
 				throw new InvalidOperationException(TlsMessages.ServerCertificateNotSpecified);
@@ -245,7 +245,7 @@ namespace Rebex.Net
 		/// Would send the server's new TLS 1.3 session ticket; SslStream sends its tickets itself,
 		/// so this completes at once.
 		/// </summary>
-		internal Task zojes()
+		internal Task SendNewSessionTicketAsync()
 		{
 			return Task.CompletedTask;
 		}
