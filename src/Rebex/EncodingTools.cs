@@ -23,7 +23,7 @@ namespace Rebex
 		/// <summary>
 		/// Whether the encoding is UTF-8.
 		/// </summary>
-		public static bool umxcu(Encoding encoding)
+		public static bool IsUtf8(Encoding encoding)
 		{
 			return encoding != null && encoding.CodePage == 65001;
 		}

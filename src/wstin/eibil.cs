@@ -297,7 +297,7 @@ namespace wstin
             var fs = server as Rebex.Net.Servers.FileServer;
             // A FileServerUser on a FileServer gets its own file system, which must exist and
             // resolve "/". Either failure ends the session with FtpSessionException. All other
-            // users get a new cchfu.
+            // users get a new EmptyFileSystem.
             if (fsu != null && fs != null)
             {
                 var fse = fsu.CreateFileSystem(fs, session, context);
@@ -312,7 +312,7 @@ namespace wstin
                 return fse;
             }
 
-            return new cchfu();
+            return new EmptyFileSystem();
         }
 
         internal override IEnumerable<Rebex.Net.Servers.ServerSession> GetSessions()

@@ -318,7 +318,7 @@ namespace wstin
 									// encoding is itself UTF-8, the reply is 202 and UTF-8 stays
 									// in effect.
 									cvnuc.rryph.kjcvt = cvnuc.fyqda.kprch = cvnuc.zymyp.FtpEncoding;
-									if (EncodingTools.umxcu(cvnuc.rryph.kjcvt))
+									if (EncodingTools.IsUtf8(cvnuc.rryph.kjcvt))
 									{
 										awaiter = brumx.hcsrp(cvnuc.jtmhu("202 Cannot disable UTF-8 encoding."), false);
 										replyState = 1;

@@ -739,10 +739,10 @@ namespace Rebex.Net.Servers
 				if (keySize >= minKeySize && keySize <= maxKeySize)
 				{
 					// The same struct is reused; filling it again is safe because it is a value
-					// type, so xxzvb keeps its own copy of the two array references.
+					// type, so AddParameters keeps its own copy of the two array references.
 					parameters.P = prime;
 					parameters.G = generator;
-					this.dhParametersCache.xxzvb(parameters, keySize);
+					this.dhParametersCache.AddParameters(parameters, keySize);
 				}
 			}
 		}

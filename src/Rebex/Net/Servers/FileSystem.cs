@@ -7,7 +7,7 @@ namespace wstin
 	/// File system containing only the root directory: every other path and every write operation
 	/// fails with wgucs (no such file or directory).
 	/// </summary>
-	internal class cchfu : hcvwl
+	internal class EmptyFileSystem : hcvwl
 	{
 		private static readonly tpizt Semantics = new tpizt('/', '/', true);
 

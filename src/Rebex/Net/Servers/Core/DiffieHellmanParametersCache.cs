@@ -210,7 +210,7 @@ namespace Rebex.Net.Servers.Core
                 }
 
                 int keySize = algorithm.KeySize;
-                xxzvb(parameters, keySize);
+                AddParameters(parameters, keySize);
             }
         }
 
@@ -218,7 +218,7 @@ namespace Rebex.Net.Servers.Core
         /// Files the parameters under the given size without importing them, so the caller must
         /// pass the true size.
         /// </summary>
-        internal void xxzvb(DiffieHellmanParameters parameters, int keySize)
+        internal void AddParameters(DiffieHellmanParameters parameters, int keySize)
         {
             ValidateKeySize(keySize);
 
