@@ -30,7 +30,7 @@ namespace obdevio
 				if (requestExtensions != null) return requestExtensions;
 				// Created on first access so callers can add extensions. gaubp leaves out an empty
 				// collection, so reading this alone does not change the encoding.
-				return requestExtensions = OcspExtensionCollection.agmaw();
+				return requestExtensions = OcspExtensionCollection.Create();
 			}
 		}
 
@@ -54,7 +54,7 @@ namespace obdevio
 			// null until jqmlq is read.
 			if (extensions != null && extensions.Length != 0)
 			{
-				requestExtensions = OcspExtensionCollection.agmaw(extensions);
+				requestExtensions = OcspExtensionCollection.Create(extensions);
 			}
 		}
 

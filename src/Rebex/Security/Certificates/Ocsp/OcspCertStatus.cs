@@ -62,7 +62,7 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// Tags 0x10000 to 0x10002 map to alternative indexes 0 to 2, matching the factories. Any
 		/// other tag yields null. Only the revoked alternative carries a RevokedInfo.
 		/// </summary>
-		internal static OcspCertStatus djbgp(
+		internal static OcspCertStatus CreateFromTag(
 			obdevio.gemlk expectedTag, bool constructed, int tagNumber
 		)
 		{

@@ -19,7 +19,7 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// A null or empty argument gives an empty collection. zfgjh runs once all items are added,
 		/// as the request parsers also do after reading extensions.
 		/// </summary>
-		internal static OcspExtensionCollection agmaw(
+		internal static OcspExtensionCollection Create(
 			params OcspExtension[] extensions)
 		{
 			var collection = new OcspExtensionCollection();

@@ -37,7 +37,7 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// <value>
 		/// The ASN.1 encoded OCSP response from the responder.
 		/// </value>
-		internal fvxke nnltv
+		internal fvxke BasicResponse
 		{
 			get
 			{
@@ -50,8 +50,8 @@ namespace Rebex.Security.Certificates.Ocsp
 		{
 			get
 			{
-				if (nnltv == null) return null;
-				return nnltv.odkbv;
+				if (BasicResponse == null) return null;
+				return BasicResponse.odkbv;
 			}
 		}
 
@@ -170,7 +170,7 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// Returns null instead of throwing when the data cannot be parsed. Only
 		/// CryptographicException is caught, so other errors from the stream still propagate.
 		/// </summary>
-		internal static OcspResponse cewjt(Stream input, rxcgq logger = null)
+		internal static OcspResponse Parse(Stream input, rxcgq logger = null)
 		{
 			try
 			{
@@ -194,13 +194,13 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// <summary>
 		/// Decides who signed the response. If the first embedded certificate qualifies as a
 		/// delegated signer, its checks give the result. Otherwise the response must be signed by
-		/// issuer itself. A zero status means success. nnltv is dereferenced without a null check,
+		/// issuer itself. A zero status means success. BasicResponse is dereferenced without a null check,
 		/// so the response must have a body.
 		/// </summary>
-		internal ValidationStatus otxql(Certificate issuer, DateTime? validationTime, bool checkEffectiveDate, rxcgq logger)
+		internal ValidationStatus ValidateSignature(Certificate issuer, DateTime? validationTime, bool checkEffectiveDate, rxcgq logger)
 		{
 			logger = logger ?? ajcby.qtvww;
-			var signatureAlgorithm = nnltv.pvpqq;
+			var signatureAlgorithm = BasicResponse.pvpqq;
 			// An unsupported signature algorithm is reported before any signer is examined.
 			if (signatureAlgorithm.minrl(false) == SignatureAlgorithmId.Unsupported)
 			{
@@ -208,7 +208,7 @@ namespace Rebex.Security.Certificates.Ocsp
 			}
 			// The loop body runs at most once, since the step sets the list to null. Each break
 			// skips the delegated signer and falls through to the issuer signature check.
-			for (var signerCertificates = nnltv.iulgy; signerCertificates != null && signerCertificates.Count > 0; signerCertificates = null)
+			for (var signerCertificates = BasicResponse.iulgy; signerCertificates != null && signerCertificates.Count > 0; signerCertificates = null)
 			{
 				var status = default(ValidationStatus);
 				var certificate = signerCertificates[0];
@@ -268,7 +268,7 @@ namespace Rebex.Security.Certificates.Ocsp
 				}
 				// If the accepted signer did not sign the response, the issuer signature check
 				// follows.
-				if (!nnltv.vbvhv(certificate))
+				if (!BasicResponse.vbvhv(certificate))
 				{
 					logger.merxt(LogLevel.Debug, "OCSP", "Ignoring delegated OCSP signer - response signature is not valid.");
 					break;
@@ -293,7 +293,7 @@ namespace Rebex.Security.Certificates.Ocsp
 				return status;
 			}
 			// Reached when no certificate is embedded or the delegated signer was ignored.
-			if (nnltv.vbvhv(issuer))
+			if (BasicResponse.vbvhv(issuer))
 			{
 				return default(ValidationStatus);
 			}

@@ -34,7 +34,7 @@ namespace Rebex.Security.Certificates.Ocsp
 				if (requestExtensions != null) return requestExtensions;
 				// Created on first access. gaubp leaves out an empty collection, so merely reading
 				// this property does not change the encoding.
-				return requestExtensions = OcspExtensionCollection.agmaw();
+				return requestExtensions = OcspExtensionCollection.Create();
 			}
 		}
 
