@@ -495,11 +495,11 @@ namespace RebexTinyFtpServer
 				}
 				if (this.uncachedCount > 0)
 				{
-					foreach (UncachedListener listener2 in this.uncachedListeners)
+					foreach (UncachedListener uncachedListener in this.uncachedListeners)
 					{
 						try
 						{
-							listener2.Close();
+							uncachedListener.Close();
 						}
 						catch
 						{
