@@ -7,7 +7,7 @@ namespace wstin
 	/// <summary>
 	/// Represents an SSH_MSG_USERAUTH_FAILURE packet.
 	/// </summary>
-	internal class mzrac : aejqo
+	internal class UserAuthFailurePacket : aejqo
 	{
 		private IEnumerable<string> methods;
 		private bool partialSuccess;
@@ -30,10 +30,10 @@ namespace wstin
 		// ---------------
 
 		/// <summary>
-		/// Initializes a new instance of the <see cref="mzrac"/> class
+		/// Initializes a new instance of the <see cref="UserAuthFailurePacket"/> class
 		/// with data from an incoming packet.
 		/// </summary>
-		public mzrac(lvouk reader)
+		public UserAuthFailurePacket(lvouk reader)
 			: base(bmbrv.mxcwx)
 		{
 			try
@@ -50,9 +50,9 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// Initializes a new instance of the <see cref="mzrac"/> class.
+		/// Initializes a new instance of the <see cref="UserAuthFailurePacket"/> class.
 		/// </summary>
-		public mzrac(bool partialSuccess, IEnumerable<string> methods)
+		public UserAuthFailurePacket(bool partialSuccess, IEnumerable<string> methods)
 			: base(bmbrv.mxcwx)
 		{
 			// A null list becomes empty, so tkdal always writes a valid name-list.
@@ -64,7 +64,7 @@ namespace wstin
 		/// <summary>
 		/// Authentication methods.
 		/// </summary>
-		public IEnumerable<string> yekvj
+		public IEnumerable<string> Methods
 		{
 			get { return this.methods; }
 		}
@@ -72,7 +72,7 @@ namespace wstin
 		/// <summary>
 		/// Partial success.
 		/// </summary>
-		public bool daxza
+		public bool PartialSuccess
 		{
 			get { return this.partialSuccess; }
 		}

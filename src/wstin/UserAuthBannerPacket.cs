@@ -6,7 +6,7 @@ namespace wstin
 	/// <summary>
 	/// Represents an SSH_MSG_USERAUTH_BANNER packet.
 	/// </summary>
-	internal class lyadw : aejqo
+	internal class UserAuthBannerPacket : aejqo
 	{
 		private string message;
 
@@ -17,7 +17,7 @@ namespace wstin
 			writer.xmhlt("");
 		}
 
-		public lyadw(lvouk reader)
+		public UserAuthBannerPacket(lvouk reader)
 			: base(bmbrv.pxsla)
 		{
 			try
@@ -32,7 +32,7 @@ namespace wstin
 			}
 		}
 
-		public lyadw(string message)
+		public UserAuthBannerPacket(string message)
 			: base(bmbrv.pxsla)
 		{
 			this.message = message;
@@ -41,7 +41,7 @@ namespace wstin
 		/// <summary>
 		/// Message.
 		/// </summary>
-		public string mwcxw
+		public string Message
 		{
 			get { return this.message; }
 		}

@@ -9,7 +9,7 @@ namespace wstin
 	/// <summary>
 	/// Represents an SSH_MSG_USERAUTH_REQUEST packet.
 	/// </summary>
-	internal class acoqi : aejqo
+	internal class UserAuthRequestPacket : aejqo
 	{
 		private string userName;
 		private string serviceName;
@@ -87,7 +87,7 @@ namespace wstin
 		// Factory methods
 		// ---------------
 
-		public acoqi(string userName, string serviceName)
+		public UserAuthRequestPacket(string userName, string serviceName)
 			: base(bmbrv.lzwhp)
 		{
 			this.userName = userName;
@@ -95,16 +95,16 @@ namespace wstin
 			this.method = "none";
 		}
 
-		public static acoqi qarjb(string userName, string serviceName, ObjectIdentifier[] mechanisms)
+		public static UserAuthRequestPacket CreateGssapiWithMic(string userName, string serviceName, ObjectIdentifier[] mechanisms)
 		{
-			return new acoqi(userName, serviceName)
+			return new UserAuthRequestPacket(userName, serviceName)
 			{
 				method = "gssapi-with-mic",
 				mechanisms = mechanisms
 			};
 		}
 
-		public acoqi(string userName, string serviceName, string password)
+		public UserAuthRequestPacket(string userName, string serviceName, string password)
 			: base(bmbrv.lzwhp)
 		{
 			this.userName = userName;
@@ -113,7 +113,7 @@ namespace wstin
 			this.password = password;
 		}
 
-		public acoqi(string userName, string serviceName, byte[] gssapiData)
+		public UserAuthRequestPacket(string userName, string serviceName, byte[] gssapiData)
 			: base(bmbrv.lzwhp)
 		{
 			this.userName = userName;
@@ -122,7 +122,7 @@ namespace wstin
 			this.gssapiData = gssapiData;
 		}
 
-		public acoqi(string userName, string serviceName, string[] submethods)
+		public UserAuthRequestPacket(string userName, string serviceName, string[] submethods)
 			: base(bmbrv.lzwhp)
 		{
 			this.userName = userName;
@@ -131,7 +131,7 @@ namespace wstin
 			this.submethods = submethods;
 		}
 
-		public acoqi(string userName, string serviceName, string algorithm, byte[] publicKey, byte[] signature)
+		public UserAuthRequestPacket(string userName, string serviceName, string algorithm, byte[] publicKey, byte[] signature)
 			: base(bmbrv.lzwhp)
 		{
 			this.userName = userName;
@@ -143,10 +143,10 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// Initializes a new instance of the <see cref="acoqi"/> class
+		/// Initializes a new instance of the <see cref="UserAuthRequestPacket"/> class
 		/// with data from an incoming packet.
 		/// </summary>
-		public acoqi(lvouk reader)
+		public UserAuthRequestPacket(lvouk reader)
 			: base(bmbrv.lzwhp)
 		{
 			try
@@ -206,7 +206,7 @@ namespace wstin
 		/// <summary>
 		/// Username.
 		/// </summary>
-		public string jkcwm
+		public string UserName
 		{
 			get { return this.userName; }
 		}
@@ -214,7 +214,7 @@ namespace wstin
 		/// <summary>
 		/// Next SSH service.
 		/// </summary>
-		public string uheia
+		public string ServiceName
 		{
 			get { return this.serviceName; }
 		}
@@ -222,7 +222,7 @@ namespace wstin
 		/// <summary>
 		/// Authentication method.
 		/// </summary>
-		public string gnaew
+		public string Method
 		{
 			get { return this.method; }
 		}
@@ -230,7 +230,7 @@ namespace wstin
 		/// <summary>
 		/// Password (authentication).
 		/// </summary>
-		public string asuwc
+		public string Password
 		{
 			get { return this.password; }
 		}
@@ -238,7 +238,7 @@ namespace wstin
 		/// <summary>
 		/// New password (password change).
 		/// </summary>
-		public string remcv
+		public string NewPassword
 		{
 			get { return this.newPassword; }
 		}
@@ -246,7 +246,7 @@ namespace wstin
 		/// <summary>
 		/// Signature algorithm.
 		/// </summary>
-		public string mlihp
+		public string Algorithm
 		{
 			get { return this.algorithm; }
 		}
@@ -254,7 +254,7 @@ namespace wstin
 		/// <summary>
 		/// Public key.
 		/// </summary>
-		public byte[] qbelb
+		public byte[] PublicKey
 		{
 			get { return this.publicKey; }
 		}
@@ -262,7 +262,7 @@ namespace wstin
 		/// <summary>
 		/// Signature.
 		/// </summary>
-		public byte[] scxlc
+		public byte[] Signature
 		{
 			get { return this.signature; }
 		}
@@ -270,7 +270,7 @@ namespace wstin
 		/// <summary>
 		/// GSSAPI provider.
 		/// </summary>
-		public byte[] rktsw
+		public byte[] GssapiData
 		{
 			get { return this.gssapiData; }
 		}
@@ -278,7 +278,7 @@ namespace wstin
 		/// <summary>
 		/// GSSAPI mechanisms.
 		/// </summary>
-		public IEnumerable<ObjectIdentifier> afywc
+		public IEnumerable<ObjectIdentifier> Mechanisms
 		{
 			get { return this.mechanisms; }
 		}

@@ -3,7 +3,7 @@ namespace wstin
 	/// <summary>
 	/// Represents an SSH_MSG_USERAUTH_SUCCESS packet.
 	/// </summary>
-	internal class xalpj : aejqo
+	internal class UserAuthSuccessPacket : aejqo
 	{
 		// ----------------------
 		// aejqo: Write() method
@@ -15,9 +15,9 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// Initializes a new instance of the <see cref="xalpj"/> class.
+		/// Initializes a new instance of the <see cref="UserAuthSuccessPacket"/> class.
 		/// </summary>
-		public xalpj()
+		public UserAuthSuccessPacket()
 			: base(bmbrv.xmfse)
 		{
 		}
