@@ -8,7 +8,7 @@ namespace wstin
 	/// <summary>
 	/// Represents an SSH server connection.
 	/// </summary>
-	internal class gtwug : dlgpk
+	internal class SshServerConnection : dlgpk
 	{
 		// configuration
 		private readonly wwzbx provider;
@@ -21,7 +21,7 @@ namespace wstin
 		// Constructor
 		// -----------
 
-		internal gtwug(Socket socket, Type sourceType, int sessionId, int timeout, wwzbx provider, SshParameters parameters)
+		internal SshServerConnection(Socket socket, Type sourceType, int sessionId, int timeout, wwzbx provider, SshParameters parameters)
 			: base(socket, sourceType, sessionId, timeout, dxnqc.cafev, parameters)
 		{
 			if(socket == null) throw new ArgumentNullException("socket");
@@ -116,13 +116,13 @@ namespace wstin
 		internal override efzin nuasl()
 		{
 			kfrnp handler = new kfrnp(this, provider, null);
-			// The handler is created with the current tbhfp value, so a later change to tbhfp does
+			// The handler is created with the current CustomText value, so a later change to CustomText does
 			// not reach a handler that already exists.
 			handler.fxoqa(customText);
 			return handler;
 		}
 
-		internal iuweq grrrc(string serviceName, wiekv context)
+		internal iuweq CreateService(string serviceName, wiekv context)
 		{
 			// kontrola, zda služba vyžadující autentizaci je dostupná či nikoliv
 			if (serviceName != "ssh-connection") throw new SshException(true, uvwot.wgfuo, "Service not supported by the server.");
@@ -132,13 +132,13 @@ namespace wstin
 
 		#region IMPLEMENTATION DETAILS
 
-		public int vmapy
+		public int CustomValue
 		{
 			get { return customValue; }
 			set { customValue = value; }
 		}
 
-		public string tbhfp
+		public string CustomText
 		{
 			get { return customText; }
 			set { customText = value; }

@@ -10,13 +10,13 @@ namespace wstin
 	/// <summary>
 	/// Represents a tunnel for port forwarding over a socket.
 	/// </summary>
-	internal class ydvuk : xwrwn
+	internal class SocketTunnel : xwrwn
 	{
 		/// <summary>
 		/// Depth of back-to-back synchronously completed receives before the next receive goes to
 		/// the thread pool. This keeps the stack from growing without bound.
 		/// </summary>
-		private const int maxNestedCalls = 100;  // HACK: how deep can be nested synchronous calls
+		private const int MaxNestedCalls = 100;  // HACK: how deep can be nested synchronous calls
 
 		private System.Threading.WaitCallback receiveCallback;
 
@@ -38,7 +38,7 @@ namespace wstin
 		/// <summary>
 		/// Occurs when tunnel is shut down.
 		/// </summary>
-		public event EventHandler<ztthi<Exception>> kobuc
+		public event EventHandler<ztthi<Exception>> Closed
 		{
 			add
 			{
@@ -68,16 +68,16 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// Initializes a new instance of the <see cref="ydvuk"/> class using the specified parameters.
+		/// Initializes a new instance of the <see cref="SocketTunnel"/> class using the specified parameters.
 		/// </summary>
 		/// <param name="id">Tunnel ID.</param>
 		/// <param name="socket">Socket that will be tunneled.</param>
-		/// <param name="sessionID">SSH session ID.</param>
+		/// <param name="sessionId">SSH session ID.</param>
 		/// <param name="debugLog">Debug log.</param>
-		public ydvuk(string id, Socket socket, int sessionID, ILogWriter debugLog)
+		public SocketTunnel(string id, Socket socket, int sessionId, ILogWriter debugLog)
 		{
 			this.id = id;
-			this.sessionId = sessionID;
+			this.sessionId = sessionId;
 			this.syncRoot = new object();
 			this.socket = socket;
 			this.debugLog = debugLog;
@@ -115,7 +115,7 @@ namespace wstin
 			}
 			catch(Exception e)
 			{
-				this.xdrct(e);
+				this.Close(e);
 			}
 		}
 
@@ -136,7 +136,7 @@ namespace wstin
 
 			if(!this.socket.Connected)
 			{
-				this.xdrct(null);
+				this.Close(null);
 				return;
 			}
 
@@ -160,7 +160,7 @@ namespace wstin
 			}
 			catch(Exception e)
 			{
-				this.xdrct(e);
+				this.Close(e);
 			}
 		}
 
@@ -171,10 +171,10 @@ namespace wstin
 
 		void xwrwn.zagmk()
 		{
-			this.xdrct(null);
+			this.Close(null);
 		}
 
-		public void xdrct(Exception error)
+		public void Close(Exception error)
 		{
 			// Only the first caller gets past this check. Later calls return at once, so the
 			// socket, channel and event are each handled once.
@@ -227,7 +227,7 @@ namespace wstin
 
 			if(!this.socket.Connected)
 			{
-				this.xdrct(null);
+				this.Close(null);
 				return;
 			}
 
@@ -237,7 +237,7 @@ namespace wstin
 			}
 			catch(Exception e)
 			{
-				this.xdrct(e);
+				this.Close(e);
 			}
 		}
 
@@ -253,7 +253,7 @@ namespace wstin
 			try { size = this.socket.EndReceive(result); }
 			catch(Exception e)
 			{
-				this.xdrct(e);
+				this.Close(e);
 				return;
 			}
 
@@ -261,7 +261,7 @@ namespace wstin
 			// error.
 			if(size == 0)
 			{
-				this.xdrct(null);
+				this.Close(null);
 				return;
 			}
 
@@ -269,8 +269,8 @@ namespace wstin
 
 			try
 			{
-				bool inRow = false;
-				int soc = 0;
+				bool stalled = false;
+				int stallStart = 0;
 				int offset = 0;
 				while(size > 0)
 				{
@@ -284,9 +284,9 @@ namespace wstin
 					// some data was not written - wait a while and try it again
 					if(passed == 0)
 					{
-						if(inRow)
+						if(stalled)
 						{
-							if(Environment.TickCount - soc > 180000)
+							if(Environment.TickCount - stallStart > 180000)
 							{
 								throw new lnwys("Timed out while sending data.");
 							}
@@ -295,8 +295,8 @@ namespace wstin
 						{
 							// The timer starts at the first stall. It is not reset when a later
 							// write succeeds, so it measures time from that first stall.
-							soc = Environment.TickCount;
-							inRow = true;
+							stallStart = Environment.TickCount;
+							stalled = true;
 						}
 
 						System.Threading.Thread.Sleep(1);
@@ -309,12 +309,12 @@ namespace wstin
 			}
 			catch(Exception e)
 			{
-				this.xdrct(e);
+				this.Close(e);
 				return;
 			}
 
 			// ask for the next receive operation only if max nesting level is not reached
-			if(this.nestingLevel < maxNestedCalls)
+			if(this.nestingLevel < MaxNestedCalls)
 			{
 				this.StartReceive();
 			}
