@@ -288,7 +288,7 @@ namespace wstin
 						{
 							if(Environment.TickCount - stallStart > 180000)
 							{
-								throw new lnwys("Timed out while sending data.");
+								throw new ChannelException("Timed out while sending data.");
 							}
 						}
 						else

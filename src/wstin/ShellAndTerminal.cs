@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace wstin
 {
-	internal class omrcn : yxger
+	internal class VirtualShell : yxger
 	{
 		private readonly ctust session;
 		private readonly string command;
@@ -23,7 +23,7 @@ namespace wstin
 		private readonly string welcomeMessage;
 		private bool isWinScp; // WINSCP support
 
-		public omrcn(ctust session, string command)
+		public VirtualShell(ctust session, string command)
 			: base(session)
 		{
 			this.session = session;
@@ -39,14 +39,14 @@ namespace wstin
 
 			String helpHint = (session.ephcm("help")) ? "\nFor a list of supported commands, type 'help'." : "";
 
-			krbtp message_id = (session.rcake) ? (krbtp)5 : (krbtp)7;
-			welcomeMessage = context.bxbnf(message_id, iynlj.alhad("Welcome to {0}!{1}", shellName, helpHint));
+			krbtp messageId = (session.rcake) ? (krbtp)5 : (krbtp)7;
+			welcomeMessage = context.bxbnf(messageId, iynlj.alhad("Welcome to {0}!{1}", shellName, helpHint));
 			// Configuring an empty message turns the welcome message off completely.
 			if (welcomeMessage == String.Empty) { welcomeMessage = null; } // disable custom message
 
-			String cid;
-			session.zmzzy.TryGetValue("SSH_CLIENT", out cid);
-			if (cid != null && cid.StartsWith("WinSCP"))
+			String sshClient;
+			session.zmzzy.TryGetValue("SSH_CLIENT", out sshClient);
+			if (sshClient != null && sshClient.StartsWith("WinSCP"))
 			{
 				isWinScp = true;
 			}
@@ -350,13 +350,13 @@ namespace wstin
 		}
 	}
 
-	internal class zpwxy
+	internal class Terminal
 	{
 		private class TerminalStream : xesky
 		{
 			private bool disposed;
 
-			private readonly zpwxy owner;
+			private readonly Terminal owner;
 
 			public override bool CanRead { get { return false; } }
 
@@ -374,7 +374,7 @@ namespace wstin
 				set { throw new System.NotSupportedException(); }
 			}
 
-			public TerminalStream(zpwxy owner)
+			public TerminalStream(Terminal owner)
 			{
 				this.owner = owner;
 			}
@@ -400,7 +400,7 @@ namespace wstin
 				{
 					throw new System.ObjectDisposedException("Stream");
 				}
-				owner.dqwab(buffer, offset, count);
+				owner.Write(buffer, offset, count);
 			}
 
 			protected override void xltmg()
@@ -421,7 +421,7 @@ namespace wstin
 		private int savedColumn;
 		private int savedRow;
 
-		public System.IO.Stream frxhu
+		public System.IO.Stream Stream
 		{
 			get
 			{
@@ -429,7 +429,7 @@ namespace wstin
 			}
 		}
 
-		public string xveev
+		public string TerminalType
 		{
 			get
 			{
@@ -437,12 +437,12 @@ namespace wstin
 			}
 		}
 
-		public zpwxy(ctust session)
+		public Terminal(ctust session)
 		{
 			column = 1;
 			row = 0;
 			this.session = session;
-			terminalStream = new zpwxy.TerminalStream(this);
+			terminalStream = new Terminal.TerminalStream(this);
 		}
 
 		private void WriteRaw(byte[] buffer, int offset, int count)
@@ -483,14 +483,14 @@ namespace wstin
 			WriteRaw(bytes, 0, bytes.Length);
 		}
 
-		public void plomp(string type, int width, int height)
+		public void SetTerminalInfo(string type, int width, int height)
 		{
 			terminalType = type;
 			columns = width;
 			rows = height;
 		}
 
-		public void dqwab(byte[] buffer, int offset, int count)
+		public void Write(byte[] buffer, int offset, int count)
 		{
 			if (count == 0)
 			{
@@ -578,49 +578,49 @@ namespace wstin
 			WriteRaw(converted.GetBuffer(), 0, (int)converted.Length);
 		}
 
-		public void capsd()
+		public void ClearScreen()
 		{
 			WriteAscii("\u001b[2J\u001b[H");
 			column = 1;
 			row = 0;
 		}
 
-		public void wtitv()
+		public void SaveCursor()
 		{
 			WriteAscii("\u001b[s");
 			savedColumn = column;
 			savedRow = row;
 		}
 
-		public void wfyoj()
+		public void RestoreCursor()
 		{
 			column = savedColumn;
 			row = savedRow;
 			WriteAscii("\u001b[u");
 		}
 
-		public void sfstj()
+		public void RequestCursorPosition()
 		{
 			WriteAscii("\u001b[6n");
 		}
 
-		public void bnugj()
+		public void EraseCharacter()
 		{
 			System.IO.MemoryStream buffer = new System.IO.MemoryStream();
 			AppendErase(buffer);
 			WriteBuffer(buffer);
 		}
 
-		public void iwnst(int delta)
+		public void MoveCursor(int delta)
 		{
 			System.IO.MemoryStream buffer = new System.IO.MemoryStream();
 			AppendCursorMove(buffer, delta);
 			WriteBuffer(buffer);
 		}
 
-		public void mfvzc(int delta)
+		public void MoveCursorBack(int delta)
 		{
-			iwnst(-delta);
+			MoveCursor(-delta);
 		}
 
 		private void AppendAscii(System.IO.MemoryStream buffer, string text)
@@ -745,15 +745,15 @@ namespace wstin
 		}
 	}
 
-	internal class lnwys : System.Exception
+	internal class ChannelException : System.Exception
 	{
-		public lnwys(string message)
+		public ChannelException(string message)
 			: base(message)
 		{
 		}
 	}
 
-	internal abstract class peogy : xwrwn
+	internal abstract class PacketSubsystem : xwrwn
 	{
 		private readonly int maxPacketSize;
 		private readonly byte[] headerBuffer;
@@ -778,12 +778,12 @@ namespace wstin
 		private readonly int maxQueuedSends;
 		private readonly bgest context;
 
-		public bool vqosy
+		public bool IsClosed
 		{
 			get { return this.closed; }
 		}
 
-		public bool xgvfz
+		public bool IsStarted
 		{
 			get { return this.started; }
 		}
@@ -804,13 +804,13 @@ namespace wstin
 			}
 		}
 
-		protected abstract bool ktyce(lvouk buffer);
+		protected abstract bool HandlePacket(lvouk buffer);
 
-		protected virtual void fmxcj(vdacx channel) { }
-		protected virtual void btgkc() { }
-		protected virtual void rygfy(System.Exception error) { }
+		protected virtual void OnStart(vdacx channel) { }
+		protected virtual void OnShutdown() { }
+		protected virtual void OnError(System.Exception error) { }
 
-		public peogy(string channelType, int packetSizeLimit, bgest context)
+		public PacketSubsystem(string channelType, int packetSizeLimit, bgest context)
 		{
 			this.channelType = channelType;
 			this.maxPacketSize = packetSizeLimit;
@@ -842,7 +842,7 @@ namespace wstin
 
 		void xwrwn.csikt()
 		{
-			this.fmxcj(this.channel);
+			this.OnStart(this.channel);
 			this.started = true;
 		}
 
@@ -887,10 +887,10 @@ namespace wstin
 					}
 
 					// Each queued length is laid over the buffer from the current read offset, so
-					// packets are handed to ktyce in arrival order.
+					// packets are handed to HandlePacket in arrival order.
 					this.receiveBuffer.pwrfd = this.receiveBuffer.sxawg + length;
-					bool success = this.ktyce(this.receiveBuffer);
-					// ktyce may consume less than the packet; the new offset is kept and the rest
+					bool success = this.HandlePacket(this.receiveBuffer);
+					// HandlePacket may consume less than the packet; the new offset is kept and the rest
 					// is offered together with the next packet.
 					int consumed = this.receiveBuffer.pwrfd;
 					this.receiveBuffer.sxawg = consumed;
@@ -925,7 +925,7 @@ namespace wstin
 						this.receiveBuffer.sxawg = 0;
 						this.receiveBuffer.pwrfd = 0;
 						// blyln goes through the send lock so it cannot interleave with ncpam
-						// calls in sbbkp.
+						// calls in Send.
 						lock (this.sendLock)
 						{
 							this.channel.blyln();
@@ -935,7 +935,7 @@ namespace wstin
 			}
 			catch (System.Exception e)
 			{
-				this.rygfy(e);
+				this.OnError(e);
 				lock (this.receiveLock)
 				{
 					this.processing = false;
@@ -975,7 +975,7 @@ namespace wstin
 								// unfinished packet are still copied after close.
 								if (this.closed)
 								{
-									throw new lnwys("Channel closed.");
+									throw new ChannelException("Channel closed.");
 								}
 								this.pendingPackets.Enqueue(this.currentPacketLength);
 								// Only one worker is queued at a time; ProcessPackets clears
@@ -1003,7 +1003,7 @@ namespace wstin
 						{
 							if (this.headerBuffer[0] != 0)
 							{
-								throw new lnwys("Invalid packet.");
+								throw new ChannelException("Invalid packet.");
 							}
 							// The 4-byte header is big-endian; the first byte must be zero, so
 							// lengths are limited to 24 bits. Example: 00 00 01 00 gives 256.
@@ -1013,11 +1013,11 @@ namespace wstin
 							// at least 1 and ProcessPackets always has bytes to hand over.
 							if (this.currentPacketLength < 1)
 							{
-								throw new lnwys("Undersized packet.");
+								throw new ChannelException("Undersized packet.");
 							}
 							if (this.currentPacketLength > this.maxPacketSize)
 							{
-								throw new lnwys("Oversized packet.");
+								throw new ChannelException("Oversized packet.");
 							}
 							this.headerLength = 0;
 						}
@@ -1026,7 +1026,7 @@ namespace wstin
 			}
 			catch (System.Exception e)
 			{
-				this.rygfy(e);
+				this.OnError(e);
 				this.Shutdown();
 			}
 		}
@@ -1046,7 +1046,7 @@ namespace wstin
 				}
 				catch (System.Exception e)
 				{
-					this.rygfy(e);
+					this.OnError(e);
 				}
 			}
 		}
@@ -1061,8 +1061,8 @@ namespace wstin
 			{
 				context.mzfzp(LogLevel.Error, "Error while closing SSH channel: {0}", new object[] { e });
 			}
-			// btgkc runs even when closing the channel fails.
-			this.btgkc();
+			// OnShutdown runs even when closing the channel fails.
+			this.OnShutdown();
 		}
 
 		void xwrwn.lukvp()
@@ -1075,7 +1075,7 @@ namespace wstin
 			Shutdown();
 		}
 
-		protected void sbbkp(System.ArraySegment<byte> segment, System.Action<System.Exception> callback)
+		protected void Send(System.ArraySegment<byte> segment, System.Action<System.Exception> callback)
 		{
 			byte[] data = segment.Array;
 			int offset = segment.Offset;
@@ -1113,7 +1113,7 @@ namespace wstin
 					this.sending = true;
 				}
 			}
-			// The callback runs outside the lock so it can call sbbkp again without deadlock.
+			// The callback runs outside the lock so it can call Send again without deadlock.
 			if (done)
 			{
 				callback(null);
@@ -1196,7 +1196,7 @@ namespace wstin
 							// across the wrap.
 							if (Environment.TickCount - start > 180000)
 							{
-								callback(new lnwys("Timed out while sending data."));
+								callback(new ChannelException("Timed out while sending data."));
 								break;
 							}
 
