@@ -10,7 +10,7 @@ using Rebex.Net;
 using Rebex.Security.Authentication;
 namespace wstin
 {
-	internal class tsmdk : wsgri
+	internal class SocketHttpConnection : wsgri
 	{
 		private readonly ISocketFactory socketFactory;
 
@@ -28,9 +28,9 @@ namespace wstin
 
 		private int? receiveBufferSize;
 
-		public const string fggdj = "http/1.1";
+		public const string HttpProtocolName = "http/1.1";
 
-		public TlsParameters ladzp
+		public TlsParameters TlsParameters
 		{
 			get
 			{
@@ -42,7 +42,7 @@ namespace wstin
 			}
 		}
 
-		public bool crrxj
+		public bool UseChannelBinding
 		{
 			get
 			{
@@ -54,11 +54,11 @@ namespace wstin
 			}
 		}
 
-		public TlsSocket jcwyj => currentSocket as TlsSocket;
+		public TlsSocket SecureSocket => currentSocket as TlsSocket;
 
-		public TlsCipher lfosb => cipher;
+		public TlsCipher Cipher => cipher;
 
-		public llwfs vdfmg
+		public llwfs AuthenticationSettings
 		{
 			get
 			{
@@ -70,7 +70,7 @@ namespace wstin
 			}
 		}
 
-		public int? fuloh
+		public int? SendBufferSize
 		{
 			get
 			{
@@ -82,7 +82,7 @@ namespace wstin
 			}
 		}
 
-		public int? pkioz
+		public int? ReceiveBufferSize
 		{
 			get
 			{
@@ -114,28 +114,28 @@ namespace wstin
 			}
 		}
 
-		public tsmdk(string host, int port, bool secure, ISocketFactory factory)
+		public SocketHttpConnection(string host, int port, bool secure, ISocketFactory factory)
 			: this(CreateUri(host, port, secure), factory)
 		{
 		}
 
-		public tsmdk(Uri uri, ISocketFactory factory = null)
+		public SocketHttpConnection(Uri uri, ISocketFactory factory = null)
 			: base(uri)
 		{
-			socketFactory = ffjom(factory);
+			socketFactory = CreateSocketFactory(factory);
 		}
 
-		protected virtual ISocketFactory ffjom(ISocketFactory factory)
+		protected virtual ISocketFactory CreateSocketFactory(ISocketFactory factory)
 		{
 			return factory ?? new Proxy();
 		}
 
-		protected virtual async Task<ISocket> ooftb(ISocket socket)
+		protected virtual async Task<ISocket> CreateTlsSocketAsync(ISocket socket)
 		{
 			TlsSocket tlsSocket = TlsSocket.gvsjb(socket, true);
 			tlsSocket.Timeout = jbncg;
 			tlsSocket.LogWriter = znjkr;
-			tlsSocket.Parameters = ladzp;
+			tlsSocket.Parameters = TlsParameters;
 			await tlsSocket.NegotiateAsync().ConfigureAwait(false);
 			return tlsSocket;
 		}
@@ -153,13 +153,13 @@ namespace wstin
 				ijton connector = (ijton)ydigq.yklhw(proxy, jbncg, endPoint);
 				// A null, zero or negative buffer size leaves the connector's default in place.
 				// Only a positive value is applied.
-				if (fuloh.GetValueOrDefault() > 0)
+				if (SendBufferSize.GetValueOrDefault() > 0)
 				{
-					connector.dblgk = fuloh;
+					connector.dblgk = SendBufferSize;
 				}
-				if (pkioz.GetValueOrDefault() > 0)
+				if (ReceiveBufferSize.GetValueOrDefault() > 0)
 				{
-					connector.owwih = pkioz;
+					connector.owwih = ReceiveBufferSize;
 				}
 				await connector.nzurc(endPoint).ConfigureAwait(false);
 				socket = connector.nhdqr();
@@ -174,18 +174,18 @@ namespace wstin
 				ProxySocket proxySocket = socket as ProxySocket;
 				if (proxySocket != null)
 				{
-					if (fuloh.GetValueOrDefault() > 0)
+					if (SendBufferSize.GetValueOrDefault() > 0)
 					{
-						proxySocket.SendBufferSize = fuloh.Value;
+						proxySocket.SendBufferSize = SendBufferSize.Value;
 					}
-					if (pkioz.GetValueOrDefault() > 0)
+					if (ReceiveBufferSize.GetValueOrDefault() > 0)
 					{
-						proxySocket.ReceiveBufferSize = pkioz.Value;
+						proxySocket.ReceiveBufferSize = ReceiveBufferSize.Value;
 					}
 				}
 				socket.Connect(ehbiq, xpdim);
 			}
-			// Here cipher is set on every path: the negotiated cipher, a fallback value when ooftb
+			// Here cipher is set on every path: the negotiated cipher, a fallback value when CreateTlsSocketAsync
 			// returns a socket that is not a TlsSocket, or null for a plain connection.
 			if (mopet)
 			{
@@ -193,9 +193,9 @@ namespace wstin
 				{
 					fmdfs(LogLevel.Debug, "HTTP", "Creating TlsSocket.");
 				}
-				// ooftb is virtual and may return a socket that is not a TlsSocket. The check
+				// CreateTlsSocketAsync is virtual and may return a socket that is not a TlsSocket. The check
 				// below covers that case.
-				socket = await ooftb(socket).ConfigureAwait(false);
+				socket = await CreateTlsSocketAsync(socket).ConfigureAwait(false);
 				TlsSocket tlsSocket = socket as TlsSocket;
 				if (tlsSocket != null)
 				{
@@ -211,7 +211,7 @@ namespace wstin
 				cipher = null;
 			}
 			// currentSocket is assigned only after a successful connect and handshake. This lets
-			// jcwyj expose a TlsSocket only once negotiation has completed.
+			// SecureSocket expose a TlsSocket only once negotiation has completed.
 			currentSocket = socket;
 			return socket;
 		}
@@ -315,14 +315,14 @@ namespace wstin
 
 		protected override void qnzau(SspiAuthentication authentication)
 		{
-			// Channel binding needs the crrxj flag set, authentication settings present, a TLS
+			// Channel binding needs the UseChannelBinding flag set, authentication settings present, a TLS
 			// connection and xsyjy.tirqv. If any one is missing, authentication goes ahead
 			// unbound.
-			if (!crrxj || vdfmg == null)
+			if (!UseChannelBinding || AuthenticationSettings == null)
 			{
 				return;
 			}
-			TlsSocket tlsSocket = jcwyj;
+			TlsSocket tlsSocket = SecureSocket;
 			if (tlsSocket == null || !xsyjy.tirqv)
 			{
 				return;
