@@ -9,7 +9,7 @@ namespace wstin
     using Rebex.Net.Servers;
     using Rebex.Net.Servers.Ftp;
 
-    internal partial class ztlmo :
+    internal partial class FtpSession :
         bphfd,
         System.IDisposable,
         fffhi,
@@ -47,7 +47,7 @@ namespace wstin
                             if (sslSession == null)
                             {
                                 this.wgzvd("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
-                                return wstin.ztlmo.sjmae;
+                                return wstin.FtpSession.sjmae;
                             }
                             // The protocol of the control connection decides how resumption is
                             // verified. With TLS 1.3 the PSK session ticket must match, and with
@@ -61,7 +61,7 @@ namespace wstin
                                 if (sessionTicket?.Id != this.bcvdd.qpaav)
                                 {
                                     this.wgzvd("Closing data connection - TLS session resumed with unexpected PSK session ticket.");
-                                    return wstin.ztlmo.sjmae;
+                                    return wstin.FtpSession.sjmae;
                                 }
                             }
                             else
@@ -78,7 +78,7 @@ namespace wstin
                                     if (controlSessionId != null && !dataSessionId.Equals(controlSessionId, StringComparison.Ordinal))
                                     {
                                         this.wgzvd("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
-                                        return wstin.ztlmo.sjmae;
+                                        return wstin.FtpSession.sjmae;
                                     }
                                 }
                             }
@@ -91,7 +91,7 @@ namespace wstin
                         this.mrffv(ex, "Unable to secure data connection.", LogLevel.Info, true);
                         // The exception picks which failure marker is returned, so the caller can
                         // tell the two kinds of failure apart.
-                        return this.vmrdi(ex) ? wstin.ztlmo.izbyh : wstin.ztlmo.nflzx;
+                        return this.vmrdi(ex) ? wstin.FtpSession.izbyh : wstin.FtpSession.nflzx;
                     }
                 }
                 finally
@@ -319,7 +319,7 @@ namespace wstin
                             return;
                         default:
                             // This shouldn't have happened.
-                            throw ztlmo.hswqm("Unexpected state (0x{0:X4}).", (int)this.iuaaa.lgwgj);
+                            throw FtpSession.hswqm("Unexpected state (0x{0:X4}).", (int)this.iuaaa.lgwgj);
                     }
 
                     await command.ksyky(this).ConfigureAwait(false);

@@ -6,15 +6,15 @@ using Rebex.Net.Servers.Ftp;
 
 namespace wstin
 {
-	internal partial class ztlmo : bphfd, vdacx, fffhi, IDisposable
+	internal partial class FtpSession : bphfd, vdacx, fffhi, IDisposable
 	{
-		private struct iz : iddvb
+		private struct AcctStateMachine : iddvb
 		{
 			public int nowmh;
 
 			public jbwfi vfqun;
 
-			public ztlmo xssle;
+			public FtpSession xssle;
 
 			public string rqofs;
 
@@ -188,13 +188,13 @@ namespace wstin
 			}
 		}
 
-		private struct ja : iddvb
+		private struct SystStateMachine : iddvb
 		{
 			public int zmbiw;
 
 			public jbwfi ktblk;
 
-			public ztlmo xudsg;
+			public FtpSession xudsg;
 
 			private qwjyg ijpht;
 
@@ -257,7 +257,7 @@ namespace wstin
 			}
 		}
 
-		private struct jb : iddvb
+		private struct OptsStateMachine : iddvb
 		{
 			public int dretl;
 
@@ -265,7 +265,7 @@ namespace wstin
 
 			public string pfggq;
 
-			public ztlmo cvnuc;
+			public FtpSession cvnuc;
 
 			private qwjyg atbar;
 
@@ -386,13 +386,13 @@ namespace wstin
 			}
 		}
 
-		private struct jc : iddvb
+		private struct CdupStateMachine : iddvb
 		{
 			public int ahsnp;
 
 			public jbwfi obhox;
 
-			public ztlmo ewfbu;
+			public FtpSession ewfbu;
 
 			private qwjyg bpajf;
 
@@ -443,13 +443,13 @@ namespace wstin
 			}
 		}
 
-		private struct jd : iddvb
+		private struct CwdStateMachine : iddvb
 		{
 			public int ejipd;
 
 			public jbwfi ihnou;
 
-			public ztlmo vldjh;
+			public FtpSession vldjh;
 
 			public string nzkmh;
 
@@ -513,13 +513,13 @@ namespace wstin
 			}
 		}
 
-		private struct je : iddvb
+		private struct PwdStateMachine : iddvb
 		{
 			public int cuwdf;
 
 			public jbwfi zeyre;
 
-			public ztlmo fkekh;
+			public FtpSession fkekh;
 
 			private qwjyg azqgy;
 
@@ -569,13 +569,13 @@ namespace wstin
 			}
 		}
 
-		private struct jf : iddvb
+		private struct MkdStateMachine : iddvb
 		{
 			public int exyrm;
 
 			public jbwfi kcgsr;
 
-			public ztlmo ifljv;
+			public FtpSession ifljv;
 
 			public string qybhk;
 
@@ -674,13 +674,13 @@ namespace wstin
 			}
 		}
 
-		private struct jg : iddvb
+		private struct RmdStateMachine : iddvb
 		{
 			public int isbeu;
 
 			public jbwfi hhmza;
 
-			public ztlmo acmfx;
+			public FtpSession acmfx;
 
 			public string hbjtm;
 
@@ -816,13 +816,13 @@ namespace wstin
 			}
 		}
 
-		private struct jh : iddvb
+		private struct RnfrStateMachine : iddvb
 		{
 			public int rchid;
 
 			public jbwfi vqkky;
 
-			public ztlmo wqtuf;
+			public FtpSession wqtuf;
 
 			public string rccut;
 
@@ -923,13 +923,13 @@ namespace wstin
 			}
 		}
 
-		private struct ji : iddvb
+		private struct RntoStateMachine : iddvb
 		{
 			public int lldie;
 
 			public jbwfi gzzur;
 
-			public ztlmo nmthq;
+			public FtpSession nmthq;
 
 			public string btdud;
 

@@ -13,7 +13,7 @@ using Rebex.Net.Servers.Ftp;
 
 namespace wstin
 {
-    internal partial class ztlmo
+    internal partial class FtpSession
     {
         /// <summary>
         /// Closes the control connection (CloseControlConnection).

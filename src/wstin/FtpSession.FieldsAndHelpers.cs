@@ -9,7 +9,7 @@ using Rebex.Security.Certificates;
 
 namespace wstin
 {
-	internal partial class ztlmo : bphfd, IDisposable, fffhi, vdacx
+	internal partial class FtpSession : bphfd, IDisposable, fffhi, vdacx
 	{
 		/// <summary>
 		/// Each reply starts with a three-digit code whose first digit gives its class: 1
@@ -213,17 +213,17 @@ namespace wstin
 
 namespace wstin
 {
-	internal partial class ztlmo
+	internal partial class FtpSession
 	{
 		/// <summary>
 		/// Each of these methods only creates its state machine, stores this and its arguments, and
 		/// starts it. The command's work runs inside the machine, and the returned task completes
 		/// when the machine finishes.
 		/// </summary>
-		[mcrvt(typeof(ij))]
+		[mcrvt(typeof(FeatStateMachine))]
 		internal Task wpgrf()
 		{
-			ij stateMachine = default(ij);
+			FeatStateMachine stateMachine = default(FeatStateMachine);
 			stateMachine.vhoai = jbwfi.frtvj();
 			stateMachine.aonya = this;
 			// -1 marks the machine as not yet started.
@@ -232,10 +232,10 @@ namespace wstin
 			return stateMachine.vhoai.knymi;
 		}
 
-		[mcrvt(typeof(ik))]
+		[mcrvt(typeof(UnknownCommandStateMachine))]
 		internal Task qysfv(string command)
 		{
-			ik stateMachine = default(ik);
+			UnknownCommandStateMachine stateMachine = default(UnknownCommandStateMachine);
 			stateMachine.igvze = jbwfi.frtvj();
 			stateMachine.wlruv = this;
 			stateMachine.guygt = command;
@@ -244,10 +244,10 @@ namespace wstin
 			return stateMachine.igvze.knymi;
 		}
 
-		[mcrvt(typeof(il))]
+		[mcrvt(typeof(NoopStateMachine))]
 		internal Task fcxke()
 		{
-			il stateMachine = default(il);
+			NoopStateMachine stateMachine = default(NoopStateMachine);
 			stateMachine.duria = jbwfi.frtvj();
 			stateMachine.vqrsi = this;
 			stateMachine.qioix = -1;
@@ -255,10 +255,10 @@ namespace wstin
 			return stateMachine.duria.knymi;
 		}
 
-		[mcrvt(typeof(im))]
+		[mcrvt(typeof(QuitStateMachine))]
 		internal Task vnkrb()
 		{
-			im stateMachine = default(im);
+			QuitStateMachine stateMachine = default(QuitStateMachine);
 			stateMachine.ypaho = jbwfi.frtvj();
 			stateMachine.tssfx = this;
 			stateMachine.sinqf = -1;
@@ -266,10 +266,10 @@ namespace wstin
 			return stateMachine.ypaho.knymi;
 		}
 
-		[mcrvt(typeof(io))]
+		[mcrvt(typeof(AborStateMachine))]
 		internal Task viieg()
 		{
-			io stateMachine = default(io);
+			AborStateMachine stateMachine = default(AborStateMachine);
 			stateMachine.iwcyg = jbwfi.frtvj();
 			stateMachine.mhhfv = this;
 			stateMachine.msbmo = -1;
@@ -277,10 +277,10 @@ namespace wstin
 			return stateMachine.iwcyg.knymi;
 		}
 
-		[mcrvt(typeof(ip))]
+		[mcrvt(typeof(HelpStateMachine))]
 		internal Task ylgbb(string argument)
 		{
-			ip stateMachine = default(ip);
+			HelpStateMachine stateMachine = default(HelpStateMachine);
 			stateMachine.lhdxc = jbwfi.frtvj();
 			stateMachine.hrlzt = this;
 			stateMachine.jjcki = argument;
@@ -289,10 +289,10 @@ namespace wstin
 			return stateMachine.lhdxc.knymi;
 		}
 
-		[mcrvt(typeof(iz))]
+		[mcrvt(typeof(AcctStateMachine))]
 		internal Task xhpsn(string argument)
 		{
-			iz stateMachine = default(iz);
+			AcctStateMachine stateMachine = default(AcctStateMachine);
 			stateMachine.vfqun = jbwfi.frtvj();
 			stateMachine.xssle = this;
 			stateMachine.rqofs = argument;
@@ -301,10 +301,10 @@ namespace wstin
 			return stateMachine.vfqun.knymi;
 		}
 
-		[mcrvt(typeof(ja))]
+		[mcrvt(typeof(SystStateMachine))]
 		internal Task mpbbe(string argument)
 		{
-			ja stateMachine = default(ja);
+			SystStateMachine stateMachine = default(SystStateMachine);
 			stateMachine.ktblk = jbwfi.frtvj();
 			stateMachine.xudsg = this;
 			stateMachine.zmbiw = -1;
@@ -312,10 +312,10 @@ namespace wstin
 			return stateMachine.ktblk.knymi;
 		}
 
-		[mcrvt(typeof(jb))]
+		[mcrvt(typeof(OptsStateMachine))]
 		internal Task vepop(string argument)
 		{
-			jb stateMachine = default(jb);
+			OptsStateMachine stateMachine = default(OptsStateMachine);
 			stateMachine.smxsg = jbwfi.frtvj();
 			stateMachine.cvnuc = this;
 			stateMachine.pfggq = argument;
@@ -324,10 +324,10 @@ namespace wstin
 			return stateMachine.smxsg.knymi;
 		}
 
-		[mcrvt(typeof(jc))]
+		[mcrvt(typeof(CdupStateMachine))]
 		internal Task yrpqq()
 		{
-			jc stateMachine = default(jc);
+			CdupStateMachine stateMachine = default(CdupStateMachine);
 			stateMachine.obhox = jbwfi.frtvj();
 			stateMachine.ewfbu = this;
 			stateMachine.ahsnp = -1;
@@ -335,10 +335,10 @@ namespace wstin
 			return stateMachine.obhox.knymi;
 		}
 
-		[mcrvt(typeof(jd))]
+		[mcrvt(typeof(CwdStateMachine))]
 		internal Task lifin(string argument)
 		{
-			jd stateMachine = default(jd);
+			CwdStateMachine stateMachine = default(CwdStateMachine);
 			stateMachine.ihnou = jbwfi.frtvj();
 			stateMachine.vldjh = this;
 			stateMachine.nzkmh = argument;
@@ -347,10 +347,10 @@ namespace wstin
 			return stateMachine.ihnou.knymi;
 		}
 
-		[mcrvt(typeof(je))]
+		[mcrvt(typeof(PwdStateMachine))]
 		internal Task rtddj()
 		{
-			je stateMachine = default(je);
+			PwdStateMachine stateMachine = default(PwdStateMachine);
 			stateMachine.zeyre = jbwfi.frtvj();
 			stateMachine.fkekh = this;
 			stateMachine.cuwdf = -1;
@@ -358,10 +358,10 @@ namespace wstin
 			return stateMachine.zeyre.knymi;
 		}
 
-		[mcrvt(typeof(jf))]
+		[mcrvt(typeof(MkdStateMachine))]
 		internal Task npqcu(string argument)
 		{
-			jf stateMachine = default(jf);
+			MkdStateMachine stateMachine = default(MkdStateMachine);
 			stateMachine.kcgsr = jbwfi.frtvj();
 			stateMachine.ifljv = this;
 			stateMachine.qybhk = argument;
@@ -370,10 +370,10 @@ namespace wstin
 			return stateMachine.kcgsr.knymi;
 		}
 
-		[mcrvt(typeof(jg))]
+		[mcrvt(typeof(RmdStateMachine))]
 		internal Task kkxnn(string argument)
 		{
-			jg stateMachine = default(jg);
+			RmdStateMachine stateMachine = default(RmdStateMachine);
 			stateMachine.hhmza = jbwfi.frtvj();
 			stateMachine.acmfx = this;
 			stateMachine.hbjtm = argument;
@@ -382,10 +382,10 @@ namespace wstin
 			return stateMachine.hhmza.knymi;
 		}
 
-		[mcrvt(typeof(jh))]
+		[mcrvt(typeof(RnfrStateMachine))]
 		internal Task ucqbv(string argument)
 		{
-			jh stateMachine = default(jh);
+			RnfrStateMachine stateMachine = default(RnfrStateMachine);
 			stateMachine.vqkky = jbwfi.frtvj();
 			stateMachine.wqtuf = this;
 			stateMachine.rccut = argument;
@@ -394,10 +394,10 @@ namespace wstin
 			return stateMachine.vqkky.knymi;
 		}
 
-		[mcrvt(typeof(ji))]
+		[mcrvt(typeof(RntoStateMachine))]
 		internal Task qshim(string argument)
 		{
-			ji stateMachine = default(ji);
+			RntoStateMachine stateMachine = default(RntoStateMachine);
 			stateMachine.gzzur = jbwfi.frtvj();
 			stateMachine.nmthq = this;
 			stateMachine.btdud = argument;

@@ -8,7 +8,7 @@ using Rebex.Net.Servers.Ftp;
 
 namespace wstin
 {
-	internal partial class ztlmo : bphfd, IDisposable, fffhi, vdacx
+	internal partial class FtpSession : bphfd, IDisposable, fffhi, vdacx
 	{
 		/// <summary>
 		/// Dispatches a SITE command. An empty argument or a bare HELP goes to the help listing;

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace wstin
 {
-    internal partial class ztlmo : bphfd, IDisposable, fffhi, vdacx
+    internal partial class FtpSession : bphfd, IDisposable, fffhi, vdacx
     {
         /// <summary>
         /// Reads the next control command, letting a finished data transfer be handled first.

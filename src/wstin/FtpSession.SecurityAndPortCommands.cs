@@ -9,7 +9,7 @@ using Rebex.Net.Servers;
 namespace wstin
 {
   // Handles connections and commands from the client session
-  internal partial class ztlmo : bphfd, IDisposable, fffhi, vdacx
+  internal partial class FtpSession : bphfd, IDisposable, fffhi, vdacx
   {
     // AUTH
     internal async Task wkgrk(string mechanism)

@@ -12,7 +12,7 @@ namespace wstin
 	/// <summary>
 	/// Represents a session with one client.
 	/// </summary>
-	internal partial class ztlmo
+	internal partial class FtpSession
 	{
 		#region commands for compatibility with previous FTP implementations
 

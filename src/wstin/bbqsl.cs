@@ -114,7 +114,7 @@ namespace wstin
         /// </summary>
         /// <param name="context">The command execution context.</param>
         /// <returns>An awaitable operation.</returns>
-        public Task ksyky(ztlmo context)
+        public Task ksyky(FtpSession context)
         {
             if (definition == null)
                 throw new InvalidOperationException("Command was not initialized.");

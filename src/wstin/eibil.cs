@@ -170,7 +170,7 @@ namespace wstin
                 // Interlocked keeps ids unique across connections accepted at the same time.
                 sessionId = Interlocked.Increment(ref lastSessionId);
 
-                var connection = new ztlmo(this, sessionId, socket, sslMode, chains.ToArray(), message);
+                var connection = new FtpSession(this, sessionId, socket, sslMode, chains.ToArray(), message);
                 var session = new Rebex.Net.Servers.ServerSession(connection);
                 session.Context = context;
                 connection.vngoc(session);
@@ -219,7 +219,7 @@ namespace wstin
 
         private void OnSessionClosed(object sender, ztthi<Exception> e)
         {
-            var connection = (ztlmo) sender;
+            var connection = (FtpSession) sender;
             lock (syncRoot)
             {
                 // Remove fails when the session was already dropped, for example after a failed

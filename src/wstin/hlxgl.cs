@@ -10,7 +10,7 @@ namespace wstin
     internal class hlxgl
     {
         private string id;
-        private Func<ztlmo, string, string, Task> action;
+        private Func<FtpSession, string, string, Task> action;
         private string helpText;
         private bool requiresLogin;
         private bool allowedDuringTransfer;
@@ -32,7 +32,7 @@ namespace wstin
         /// <remarks>
         /// The second argument is the normalized command, the third argument is the command argument.
         /// </remarks>
-        public Func<ztlmo, string, string, Task> rjwmx
+        public Func<FtpSession, string, string, Task> rjwmx
         {
             get { return action; }
             private set { action = value; }
@@ -87,7 +87,7 @@ namespace wstin
         /// Defaults describe an ordinary command: it needs a login, is refused during a transfer,
         /// keeps its argument untrimmed and does not end the session.
         /// </summary>
-        public hlxgl(string commandId, Func<ztlmo, string, string, Task> commandAction, string help, bool loginRequired = true, bool duringTransfer = false, bool trim = false, bool closes = false)
+        public hlxgl(string commandId, Func<FtpSession, string, string, Task> commandAction, string help, bool loginRequired = true, bool duringTransfer = false, bool trim = false, bool closes = false)
         {
             whyzp = commandId;
             rjwmx = commandAction;

@@ -12,7 +12,7 @@ using Rebex.Net.Servers.Ftp;
 
 namespace wstin
 {
-	internal partial class ztlmo : bphfd, IDisposable, fffhi, vdacx
+	internal partial class FtpSession : bphfd, IDisposable, fffhi, vdacx
 	{
 		private readonly fyuzi gyfzy = new fyuzi();
 
@@ -20,7 +20,7 @@ namespace wstin
 		/// Prebuilt replies shared by all sessions, so common failure answers are not rebuilt per
 		/// command. The abort reply holds two lines, 426 then 226, sent together.
 		/// </summary>
-		static ztlmo()
+		static FtpSession()
 		{
 			fyuzi cannotOpen = new fyuzi();
 			cannotOpen.dwysp(qdlfr);
@@ -43,7 +43,7 @@ namespace wstin
 			pmaea = transferAborted;
 		}
 
-		public ztlmo(eibil server, int sessionId, Socket socket, SslMode sslMode, Rebex.Security.Certificates.CertificateChain[] certificates, string serverName)
+		public FtpSession(eibil server, int sessionId, Socket socket, SslMode sslMode, Rebex.Security.Certificates.CertificateChain[] certificates, string serverName)
 		{
 			this.stbdw = server;
 			this.xlhzb = sessionId;
@@ -135,7 +135,7 @@ namespace wstin
 			{
 				return this.adwhn(endPoint, protect, token);
 			}
-			throw ztlmo.hswqm("Unexpected connect type.", new object[0]);
+			throw FtpSession.hswqm("Unexpected connect type.", new object[0]);
 		}
 
 		/// <summary>
@@ -330,7 +330,7 @@ namespace wstin
 		/// </summary>
 		fffhi[] bphfd.wiayn()
 		{
-			return new ztlmo[]
+			return new FtpSession[]
 			{
 				this
 			};
@@ -527,12 +527,12 @@ namespace wstin
 			this.bnwzr(message, error, true);
 		}
 
-		private struct ij : iddvb
+		private struct FeatStateMachine : iddvb
 		{
 			void iddvb.zmets()
 			{
 				int state = this.guixa;
-				ztlmo session = this.aonya;
+				FtpSession session = this.aonya;
 				try
 				{
 					qwjyg awaiter;
@@ -565,7 +565,7 @@ namespace wstin
 						{
 							this.guixa = 0;
 							this.pendingAwaiter = awaiter;
-							this.vhoai.acqnx<qwjyg, ztlmo.ij>(ref awaiter, ref this);
+							this.vhoai.acqnx<qwjyg, FtpSession.FeatStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -597,17 +597,17 @@ namespace wstin
 
 			public jbwfi vhoai;
 
-			public ztlmo aonya;
+			public FtpSession aonya;
 
 			private qwjyg pendingAwaiter;
 		}
 
-		private struct ik : iddvb
+		private struct UnknownCommandStateMachine : iddvb
 		{
 			void iddvb.zmets()
 			{
 				int state = this.sfuis;
-				ztlmo session = this.wlruv;
+				FtpSession session = this.wlruv;
 				try
 				{
 					qwjyg awaiter;
@@ -618,7 +618,7 @@ namespace wstin
 						{
 							this.sfuis = 0;
 							this.pendingAwaiter = awaiter;
-							this.igvze.acqnx<qwjyg, ztlmo.ik>(ref awaiter, ref this);
+							this.igvze.acqnx<qwjyg, FtpSession.UnknownCommandStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -650,19 +650,19 @@ namespace wstin
 
 			public jbwfi igvze;
 
-			public ztlmo wlruv;
+			public FtpSession wlruv;
 
 			public string guygt;
 
 			private qwjyg pendingAwaiter;
 		}
 
-		private struct il : iddvb
+		private struct NoopStateMachine : iddvb
 		{
 			void iddvb.zmets()
 			{
 				int state = this.qioix;
-				ztlmo session = this.vqrsi;
+				FtpSession session = this.vqrsi;
 				try
 				{
 					qwjyg awaiter;
@@ -673,7 +673,7 @@ namespace wstin
 						{
 							this.qioix = 0;
 							this.pendingAwaiter = awaiter;
-							this.duria.acqnx<qwjyg, ztlmo.il>(ref awaiter, ref this);
+							this.duria.acqnx<qwjyg, FtpSession.NoopStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -705,17 +705,17 @@ namespace wstin
 
 			public jbwfi duria;
 
-			public ztlmo vqrsi;
+			public FtpSession vqrsi;
 
 			private qwjyg pendingAwaiter;
 		}
 
-		private struct im : iddvb
+		private struct QuitStateMachine : iddvb
 		{
 			void iddvb.zmets()
 			{
 				int state = this.sinqf;
-				ztlmo session = this.tssfx;
+				FtpSession session = this.tssfx;
 				try
 				{
 					if (state == 1)
@@ -742,7 +742,7 @@ namespace wstin
 							{
 								this.sinqf = 0;
 								this.pendingCheck = checkAwaiter;
-								this.ypaho.acqnx<fznqr<bool>, ztlmo.im>(ref checkAwaiter, ref this);
+								this.ypaho.acqnx<fznqr<bool>, FtpSession.QuitStateMachine>(ref checkAwaiter, ref this);
 								return;
 							}
 							proceed = checkAwaiter.dczig();
@@ -754,7 +754,7 @@ namespace wstin
 							{
 								this.sinqf = 1;
 								this.pendingAwaiter = awaiter;
-								this.ypaho.acqnx<qwjyg, ztlmo.im>(ref awaiter, ref this);
+								this.ypaho.acqnx<qwjyg, FtpSession.QuitStateMachine>(ref awaiter, ref this);
 								return;
 							}
 							awaiter.dykzz();
@@ -781,19 +781,19 @@ namespace wstin
 
 			public jbwfi ypaho;
 
-			public ztlmo tssfx;
+			public FtpSession tssfx;
 
 			private fznqr<bool> pendingCheck;
 
 			private qwjyg pendingAwaiter;
 		}
 
-		private struct io : iddvb
+		private struct AborStateMachine : iddvb
 		{
 			void iddvb.zmets()
 			{
 				int state = this.msbmo;
-				ztlmo session = this.mhhfv;
+				FtpSession session = this.mhhfv;
 				try
 				{
 					qwjyg closeAwaiter;
@@ -846,7 +846,7 @@ namespace wstin
 								{
 									this.msbmo = step;
 									this.pendingAwaiter = awaiter;
-									this.iwcyg.acqnx<qwjyg, ztlmo.io>(ref awaiter, ref this);
+									this.iwcyg.acqnx<qwjyg, FtpSession.AborStateMachine>(ref awaiter, ref this);
 									return;
 								}
 								awaiter.dykzz();
@@ -864,7 +864,7 @@ namespace wstin
 						{
 							this.msbmo = 6;
 							this.pendingAwaiter = closeAwaiter;
-							this.iwcyg.acqnx<qwjyg, ztlmo.io>(ref closeAwaiter, ref this);
+							this.iwcyg.acqnx<qwjyg, FtpSession.AborStateMachine>(ref closeAwaiter, ref this);
 							return;
 						}
 					}
@@ -889,7 +889,7 @@ namespace wstin
 				this.iwcyg.ezsuh();
 			}
 
-			private qwjyg StartAbortStep(ztlmo session, int step)
+			private qwjyg StartAbortStep(FtpSession session, int step)
 			{
 				switch (step)
 				{
@@ -902,7 +902,7 @@ namespace wstin
 				case 3:
 					// Sends the shared two-line reply built in the static constructor: 426 for the
 					// interrupted transfer, then 226 for the abort itself.
-					return brumx.hcsrp(session.lzgca(ztlmo.pmaea), false).zdpmc();
+					return brumx.hcsrp(session.lzgca(FtpSession.pmaea), false).zdpmc();
 				case 4:
 					return brumx.hcsrp(session.jtmhu("226 ABOR OK."), false).zdpmc();
 				default:
@@ -940,7 +940,7 @@ namespace wstin
 
 			public jbwfi iwcyg;
 
-			public ztlmo mhhfv;
+			public FtpSession mhhfv;
 
 			private Exception caughtException;
 
@@ -949,12 +949,12 @@ namespace wstin
 			private qwjyg pendingAwaiter;
 		}
 
-		private struct ip : iddvb
+		private struct HelpStateMachine : iddvb
 		{
 			void iddvb.zmets()
 			{
 				int state = this.diuoz;
-				ztlmo session = this.hrlzt;
+				FtpSession session = this.hrlzt;
 				try
 				{
 					qwjyg awaiter;
@@ -1004,7 +1004,7 @@ namespace wstin
 						{
 							this.diuoz = 0;
 							this.pendingAwaiter = awaiter;
-							this.lhdxc.acqnx<qwjyg, ztlmo.ip>(ref awaiter, ref this);
+							this.lhdxc.acqnx<qwjyg, FtpSession.HelpStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -1036,7 +1036,7 @@ namespace wstin
 
 			public jbwfi lhdxc;
 
-			public ztlmo hrlzt;
+			public FtpSession hrlzt;
 
 			public string jjcki;
 
