@@ -25,8 +25,8 @@ namespace wstin
         {
             // The new connection is stored on the shared state before negotiation, so the cleanup
             // in the finally block can reach it.
-            this.wxhze.xbgcj = new mqacr(socket, secure, true,
-                    this.zymyp, this.nvdiu, this.iwmay, this.ndqfp, token);
+            this.dataState.xbgcj = new mqacr(socket, secure, true,
+                    this.settings, this.tlsParameters, this.timeouts, this.log, token);
 
             if (secure)
             {
@@ -37,31 +37,31 @@ namespace wstin
                 {
                     try
                     {
-                        await this.wxhze.xbgcj.ghmnh(this.qymfb).ConfigureAwait(false);
+                        await this.dataState.xbgcj.ghmnh(this.certificates).ConfigureAwait(false);
 
-                        if (this.zymyp.FtpRequireDataSessionResumption)
+                        if (this.settings.FtpRequireDataSessionResumption)
                         {
                             // A null session here means the client did not resume a session at
                             // all, or sent resumption data the server rejected.
-                            TlsSession sslSession = this.wxhze.xbgcj.voxla;
+                            TlsSession sslSession = this.dataState.xbgcj.voxla;
                             if (sslSession == null)
                             {
                                 this.wgzvd("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
-                                return wstin.FtpSession.sjmae;
+                                return wstin.FtpSession.resumptionRequiredResponse;
                             }
                             // The protocol of the control connection decides how resumption is
                             // verified. With TLS 1.3 the PSK session ticket must match, and with
                             // older versions the session ID must match.
-                            if (this.bcvdd.rvzfj?.Protocol == TlsProtocol.TLS13)
+                            if (this.controlChannel.rvzfj?.Protocol == TlsProtocol.TLS13)
                             {
                                 //TLS 1.3
                                 var sessionTicket = sslSession.PreSharedKeys.GetPreSharedKey(null)?.Ticket;
                                 // A missing ticket yields null, which fails the comparison unless
                                 // the expected value is also null.
-                                if (sessionTicket?.Id != this.bcvdd.qpaav)
+                                if (sessionTicket?.Id != this.controlChannel.qpaav)
                                 {
                                     this.wgzvd("Closing data connection - TLS session resumed with unexpected PSK session ticket.");
-                                    return wstin.FtpSession.sjmae;
+                                    return wstin.FtpSession.resumptionRequiredResponse;
                                 }
                             }
                             else
@@ -72,13 +72,13 @@ namespace wstin
                                 // is null the data connection is accepted without comparing IDs.
                                 if (dataSessionId != null)
                                 {
-                                    var controlSessionId = this.bcvdd.voxla?.SessionId;
+                                    var controlSessionId = this.controlChannel.voxla?.SessionId;
                                     // Ordinal comparison, because session IDs are compared as
                                     // exact values and not as culture-sensitive text.
                                     if (controlSessionId != null && !dataSessionId.Equals(controlSessionId, StringComparison.Ordinal))
                                     {
                                         this.wgzvd("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
-                                        return wstin.FtpSession.sjmae;
+                                        return wstin.FtpSession.resumptionRequiredResponse;
                                     }
                                 }
                             }
@@ -91,7 +91,7 @@ namespace wstin
                         this.mrffv(ex, "Unable to secure data connection.", LogLevel.Info, true);
                         // The exception picks which failure marker is returned, so the caller can
                         // tell the two kinds of failure apart.
-                        return this.vmrdi(ex) ? wstin.FtpSession.izbyh : wstin.FtpSession.nflzx;
+                        return this.vmrdi(ex) ? wstin.FtpSession.secureDataTimedOutResponse : wstin.FtpSession.cannotSecureDataResponse;
                     }
                 }
                 finally
@@ -101,7 +101,7 @@ namespace wstin
                 }
             }
 
-            return (tqifm)this.wxhze.xbgcj;
+            return (tqifm)this.dataState.xbgcj;
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace wstin
             try
             {
                 this.pflbh("Starting session.");
-                this.iwmay.ggvaj();
+                this.timeouts.ggvaj();
                 // Returning here skips the "Session started" log and the main loop, but the
                 // finally block still runs.
                 if (!await this.fkefq().ConfigureAwait(false))
@@ -130,13 +130,13 @@ namespace wstin
                 // Only exceptions that this check does not exclude are kept as the session's
                 // failure.
                 if (!this.npwxt(ex))
-                    this.lxmqh = ex;
+                    this.lastError = ex;
 
                 this.afhev(LogLevel.Error, "Session ended with error: {0}", ex, true);
 
                 // On cancellation, or on socket errors matched below, no final reply is attempted,
                 // because the connection is already gone or being closed.
-                if (jlqah.vkngu(ex) || this.ioipo.IsCancellationRequested)
+                if (jlqah.vkngu(ex) || this.controlCancellation.IsCancellationRequested)
                     return;
 
                 var socketException = jlqah.eympo<SocketException>(ex);
@@ -146,7 +146,7 @@ namespace wstin
                 try
                 {
                     // Tell the client that the session failed.
-                    await this.fyqda.svxvv(xuhrw).ConfigureAwait(false);
+                    await this.responseWriter.svxvv(InternalErrorReply).ConfigureAwait(false);
                 }
                 catch (Exception ex2)
                 {
@@ -172,47 +172,47 @@ namespace wstin
         {
             // Casting an out-of-range integer to the enum is possible, so every mode value is
             // checked explicitly.
-            switch (this.sakrm)
+            switch (this.controlProtection)
             {
                 case FtpProtection.Clear:
                 case FtpProtection.Safe:
                 case FtpProtection.Confidential:
                     break;
                 default:
-                    this.ieknr("Unknown control connection protection mode (0x{0:X4}).", (int)this.sakrm);
+                    this.ieknr("Unknown control connection protection mode (0x{0:X4}).", (int)this.controlProtection);
                     return false;
             }
-            switch (this.yjlup)
+            switch (this.dataProtection)
             {
                 case FtpProtection.Clear:
                 case FtpProtection.Safe:
                 case FtpProtection.Confidential:
                     break;
                 default:
-                    this.ieknr("Unknown data connection protection mode (0x{0:X4}).", (int)this.yjlup);
+                    this.ieknr("Unknown data connection protection mode (0x{0:X4}).", (int)this.dataProtection);
                     return false;
             }
 
-            switch (this.fffyi)
+            switch (this.sslMode)
             {
                 case SslMode.Explicit:
-                    this.jbnzt("Control connection TLS mode is '{0}'.", this.fffyi);
-                    this.jbnzt("Control connection protection mode is '{0}'.", jlqah.lysyc(this.sakrm));
-                    this.jbnzt("Data connection protection mode is '{0}'.", jlqah.lysyc(this.yjlup));
+                    this.jbnzt("Control connection TLS mode is '{0}'.", this.sslMode);
+                    this.jbnzt("Control connection protection mode is '{0}'.", jlqah.lysyc(this.controlProtection));
+                    this.jbnzt("Data connection protection mode is '{0}'.", jlqah.lysyc(this.dataProtection));
                     break;
                 case SslMode.None:
-                    this.jbnzt("Control connection TLS mode is '{0}'.", this.fffyi);
+                    this.jbnzt("Control connection TLS mode is '{0}'.", this.sslMode);
                     break;
                 case SslMode.Implicit:
-                    this.jbnzt("Control connection TLS mode is '{0}'.", this.fffyi);
-                    this.jbnzt("Data connection protection mode is '{0}'.", jlqah.lysyc(this.yjlup));
+                    this.jbnzt("Control connection TLS mode is '{0}'.", this.sslMode);
+                    this.jbnzt("Data connection protection mode is '{0}'.", jlqah.lysyc(this.dataProtection));
                     // In implicit mode the control connection is secured at this point. A failure
                     // stops the session before it reaches Running.
                     if (!await this.voyct().ConfigureAwait(false))
                         return false;
                     break;
                 default:
-                    this.ieknr("Unknown TLS Mode (0x{0:X4}).", (int)this.fffyi);
+                    this.ieknr("Unknown TLS Mode (0x{0:X4}).", (int)this.sslMode);
                     return false;
             }
 
@@ -240,21 +240,21 @@ namespace wstin
                     command = new bbqsl(commandLine, false);
 
                     // In certain states not all commands can be issued. Check if we are allowed to continue.
-                    if (this.wxhze.ustic != null && !command.ttiyf)
+                    if (this.dataState.ustic != null && !command.ttiyf)
                     {
                         await this.xzksm("550 Cannot process '{0}' during data transfer.", command.okuae).ConfigureAwait(false);
                         continue;
                     }
 
                     // Process the command.
-                    switch (this.iuaaa.lgwgj)
+                    switch (this.sessionState.lgwgj)
                     {
                         case FtpState.Running:
                             // Commands with this flag are refused until the condition checked here
                             // is met.
-                            if (command.epibs && !this.vlqht.mzrtm)
+                            if (command.epibs && !this.login.mzrtm)
                             {
-                                await this.jtmhu(mgyyf).ConfigureAwait(false);
+                                await this.jtmhu(NotLoggedInReply).ConfigureAwait(false);
                                 continue;
                             }
                             break;
@@ -267,11 +267,11 @@ namespace wstin
                                     // The client broke the two-step login sequence. The pending
                                     // login state is reset and the session returns to Running even
                                     // if sending the reply throws.
-                                    await this.jtmhu(hcbyx).ConfigureAwait(false);
+                                    await this.jtmhu(PassExpectedReply).ConfigureAwait(false);
                                 }
                                 finally
                                 {
-                                    this.vlqht.pzmsh();
+                                    this.login.pzmsh();
                                     this.ouqun(FtpState.Running);
                                 }
                                 continue;
@@ -283,11 +283,11 @@ namespace wstin
                             {
                                 try
                                 {
-                                    await this.jtmhu(ukajr).ConfigureAwait(false);
+                                    await this.jtmhu(AcctExpectedReply).ConfigureAwait(false);
                                 }
                                 finally
                                 {
-                                    this.vlqht.pzmsh();
+                                    this.login.pzmsh();
                                     this.ouqun(FtpState.Running);
                                 }
                                 continue;
@@ -301,12 +301,12 @@ namespace wstin
                                 {
                                     // Any command other than RNTO cancels the pending rename, so
                                     // the stored rename state is cleared whatever happens.
-                                    await this.jtmhu(jrhjn).ConfigureAwait(false);
+                                    await this.jtmhu(ExpectedRntoReply).ConfigureAwait(false);
                                 }
                                 finally
                                 {
-                                    this.tiwns = null;
-                                    this.zmqss = null;
+                                    this.renameFromItem = null;
+                                    this.renameFromPath = null;
                                     this.ouqun(FtpState.Running);
                                 }
                                 continue;
@@ -319,7 +319,7 @@ namespace wstin
                             return;
                         default:
                             // This shouldn't have happened.
-                            throw FtpSession.hswqm("Unexpected state (0x{0:X4}).", (int)this.iuaaa.lgwgj);
+                            throw FtpSession.hswqm("Unexpected state (0x{0:X4}).", (int)this.sessionState.lgwgj);
                     }
 
                     await command.ksyky(this).ConfigureAwait(false);
@@ -344,7 +344,7 @@ namespace wstin
                     if (!ex.Handled)
                     {
                         this.ijyyv("An error occurred: {0}", ex.Message);
-                        if (!await this.twzqi(xuhrw).ConfigureAwait(false))
+                        if (!await this.twzqi(InternalErrorReply).ConfigureAwait(false))
                             break;
                     }
                 }
@@ -354,17 +354,17 @@ namespace wstin
                     {
                         // For exceptions matched here, a specific reply is sent and the loop ends.
                         // Any other unexpected exception also ends the loop after a generic reply.
-                        await this.twzqi(zcprg).ConfigureAwait(false);
+                        await this.twzqi(OperationTimedOutReply).ConfigureAwait(false);
                         break;
                     }
 
                     this.bnwzr("An error occurred: {0}", ex, jlqah.yigqc(ex));
-                    await this.twzqi(xuhrw).ConfigureAwait(false);
+                    await this.twzqi(InternalErrorReply).ConfigureAwait(false);
                     break;
                 }
 
                 // If the client is shutting down the connection, end the loop.
-                if (command.urdob || command.wcmyd || this.iuaaa.lgwgj == FtpState.EndingSession)
+                if (command.urdob || command.wcmyd || this.sessionState.lgwgj == FtpState.EndingSession)
                     break;
             }
         }

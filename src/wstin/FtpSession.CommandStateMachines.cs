@@ -42,7 +42,7 @@ namespace wstin
 						nowmh = -1;
 						awaiter.dykzz();
 					}
-					else if (nowmh < 0 && xssle.vlqht.mzrtm)
+					else if (nowmh < 0 && xssle.login.mzrtm)
 					{
 						// A session that is already logged in is refused with 501 rather than
 						// logged in a second time.
@@ -57,7 +57,7 @@ namespace wstin
 						}
 						awaiter.dykzz();
 					}
-					else if (nowmh < 0 && xssle.vlqht.vxfeq != doaxb.dizph)
+					else if (nowmh < 0 && xssle.login.vxfeq != doaxb.dizph)
 					{
 						// An account is accepted only in the one waiting state the check names;
 						// any other state gets 501 asking for the user name first.
@@ -109,7 +109,7 @@ namespace wstin
 								}
 								else
 								{
-									checkAwaiter = brumx.qkqeb<bool?>(xssle.vlqht.nqytq(rqofs), false);
+									checkAwaiter = brumx.qkqeb<bool?>(xssle.login.nqytq(rqofs), false);
 									checkAwaiter = checkAwaiter.bcmfr();
 									if (!checkAwaiter.wdcgj)
 									{
@@ -126,8 +126,8 @@ namespace wstin
 									// The login is completed before 230 is sent. If sending
 									// throws, the flag is still false and the finally block runs
 									// the undo step.
-									xssle.vlqht.mfrfg();
-									qwjyg awaiter = brumx.hcsrp(xssle.irocd("230", xssle.vlqht.wesgu), false);
+									xssle.login.mfrfg();
+									qwjyg awaiter = brumx.hcsrp(xssle.irocd("230", xssle.login.wesgu), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
@@ -141,7 +141,7 @@ namespace wstin
 								}
 								else
 								{
-									qwjyg awaiter = brumx.hcsrp(xssle.irocd("530", xssle.vlqht.sbtod), false);
+									qwjyg awaiter = brumx.hcsrp(xssle.irocd("530", xssle.login.sbtod), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
@@ -164,7 +164,7 @@ namespace wstin
 							{
 								if (!jxuui)
 								{
-									xssle.vlqht.pzmsh();
+									xssle.login.pzmsh();
 								}
 								xssle.ouqun(FtpState.Running);
 							}
@@ -215,7 +215,7 @@ namespace wstin
 					}
 					else
 					{
-						string systemType = xudsg.zymyp.ShellSystemType;
+						string systemType = xudsg.settings.ShellSystemType;
 						int replyState;
 						// With no system type configured, the reply falls back to the fixed UNIX
 						// L8 string.
@@ -308,7 +308,7 @@ namespace wstin
 								// An empty argument counts the same as ON.
 								if (iynlj.ergyh(argument, "ON") || argument == "")
 								{
-									cvnuc.rryph.kjcvt = cvnuc.fyqda.kprch = EncodingTools.UTF8;
+									cvnuc.commandReader.kjcvt = cvnuc.responseWriter.kprch = EncodingTools.UTF8;
 									awaiter = brumx.hcsrp(cvnuc.jtmhu("200 Enabled UTF-8 encoding."), false);
 									replyState = 0;
 								}
@@ -317,8 +317,8 @@ namespace wstin
 									// OFF restores the configured server encoding. If that
 									// encoding is itself UTF-8, the reply is 202 and UTF-8 stays
 									// in effect.
-									cvnuc.rryph.kjcvt = cvnuc.fyqda.kprch = cvnuc.zymyp.FtpEncoding;
-									if (EncodingTools.IsUtf8(cvnuc.rryph.kjcvt))
+									cvnuc.commandReader.kjcvt = cvnuc.responseWriter.kprch = cvnuc.settings.FtpEncoding;
+									if (EncodingTools.IsUtf8(cvnuc.commandReader.kjcvt))
 									{
 										awaiter = brumx.hcsrp(cvnuc.jtmhu("202 Cannot disable UTF-8 encoding."), false);
 										replyState = 1;
@@ -338,8 +338,8 @@ namespace wstin
 							case "MLST":
 								// The reply echoes the option set as it stands after parsing, not
 								// the raw argument.
-								cvnuc.wxhze.whlya = iuyzx.pnogi(argument);
-								awaiter = brumx.hcsrp(cvnuc.xzksm("200 {0}", iuyzx.krrfc(cvnuc.wxhze.whlya)), false);
+								cvnuc.dataState.whlya = iuyzx.pnogi(argument);
+								awaiter = brumx.hcsrp(cvnuc.xzksm("200 {0}", iuyzx.krrfc(cvnuc.dataState.whlya)), false);
 								replyState = 4;
 								break;
 							default:
@@ -407,8 +407,8 @@ namespace wstin
 					qwjyg awaiter;
 					if (ahsnp != 0)
 					{
-						ewfbu.aoxpg = ewfbu.wjtgo.yrvid(ewfbu.aoxpg, "..");
-						awaiter = brumx.hcsrp(ewfbu.xzksm("250 Directory changed to \"{0}\".", jlqah.fefgz(ewfbu.aoxpg)), false);
+						ewfbu.currentDirectory = ewfbu.pathSemantics.yrvid(ewfbu.currentDirectory, "..");
+						awaiter = brumx.hcsrp(ewfbu.xzksm("250 Directory changed to \"{0}\".", jlqah.fefgz(ewfbu.currentDirectory)), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -471,8 +471,8 @@ namespace wstin
 						// The target is resolved against the current folder. The current folder
 						// changes only when the target exists and is a directory, so a missing
 						// path or a file gets 550 and leaves it unchanged.
-						string path = vldjh.nafdn(vldjh.aoxpg, nzkmh);
-						nnzse directoryInfo = vldjh.dgjcy.ilkhh(path);
+						string path = vldjh.nafdn(vldjh.currentDirectory, nzkmh);
+						nnzse directoryInfo = vldjh.fileSystem.ilkhh(path);
 						int replyState;
 						if (directoryInfo == null || directoryInfo.lvoey != ItemType.Directory)
 						{
@@ -481,7 +481,7 @@ namespace wstin
 						}
 						else
 						{
-							vldjh.aoxpg = path;
+							vldjh.currentDirectory = path;
 							awaiter = brumx.hcsrp(vldjh.xzksm("250 Directory changed to \"{0}\".", jlqah.fefgz(path)), false);
 							replyState = 0;
 						}
@@ -534,7 +534,7 @@ namespace wstin
 					qwjyg awaiter;
 					if (cuwdf != 0)
 					{
-						awaiter = brumx.hcsrp(fkekh.xzksm("257 \"{0}\" is current directory.", jlqah.fefgz(fkekh.aoxpg)), false);
+						awaiter = brumx.hcsrp(fkekh.xzksm("257 \"{0}\" is current directory.", jlqah.fefgz(fkekh.currentDirectory)), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -607,14 +607,14 @@ namespace wstin
 						string path = null;
 						if (exyrm != 0)
 						{
-							path = ifljv.nafdn(ifljv.aoxpg, qybhk);
+							path = ifljv.nafdn(ifljv.currentDirectory, qybhk);
 							bcwhq = 0;
 						}
 						try
 						{
 							if (exyrm != 0)
 							{
-								ifljv.dgjcy.gqmbe(path);
+								ifljv.fileSystem.gqmbe(path);
 								awaiter = brumx.hcsrp(ifljv.xzksm("257 \"{0}\" directory created.", jlqah.fefgz(path)), false);
 								awaiter = awaiter.zdpmc();
 								if (!awaiter.cxqrl)
@@ -712,7 +712,7 @@ namespace wstin
 					{
 						if (isbeu != 1)
 						{
-							aoqhj = acmfx.nafdn(acmfx.aoxpg, hbjtm);
+							aoqhj = acmfx.nafdn(acmfx.currentDirectory, hbjtm);
 						}
 						// The root is refused before the file system is asked to remove it.
 						if (isbeu != 1 && aoqhj == "/")
@@ -738,7 +738,7 @@ namespace wstin
 							{
 								if (isbeu != 1)
 								{
-									acmfx.dgjcy.uymhp(aoqhj);
+									acmfx.fileSystem.uymhp(aoqhj);
 									awaiter = brumx.hcsrp(acmfx.jtmhu("250 Directory removed successfully."), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
@@ -855,11 +855,11 @@ namespace wstin
 					}
 					else
 					{
-						string path = wqtuf.nafdn(wqtuf.aoxpg, rccut);
-						nnzse directoryInfo = wqtuf.dgjcy.ilkhh(path);
+						string path = wqtuf.nafdn(wqtuf.currentDirectory, rccut);
+						nnzse directoryInfo = wqtuf.fileSystem.ilkhh(path);
 						if (directoryInfo == null)
 						{
-							awaiter = brumx.hcsrp(wqtuf.jtmhu(pwwkq), false);
+							awaiter = brumx.hcsrp(wqtuf.jtmhu(NoSuchFileReply), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
@@ -887,8 +887,8 @@ namespace wstin
 						{
 							// The source item and path are stored before the 350 reply, because
 							// the destination step needs both.
-							wqtuf.tiwns = directoryInfo;
-							wqtuf.zmqss = path;
+							wqtuf.renameFromItem = directoryInfo;
+							wqtuf.renameFromPath = path;
 							string kind = ((directoryInfo.lvoey == ItemType.Directory) ? "Directory" : "File");
 							awaiter = brumx.hcsrp(wqtuf.xzksm("350 {0} exists, ready for destination name.", kind), false);
 							awaiter = awaiter.zdpmc();
@@ -952,9 +952,9 @@ namespace wstin
 						lldie = -1;
 						awaiter.dykzz();
 					}
-					else if (lldie != 1 && lldie != 2 && (nmthq.tiwns == null || nmthq.zmqss == null))
+					else if (lldie != 1 && lldie != 2 && (nmthq.renameFromItem == null || nmthq.renameFromPath == null))
 					{
-						awaiter = brumx.hcsrp(nmthq.jtmhu(mmhku), false);
+						awaiter = brumx.hcsrp(nmthq.jtmhu(ExpectedRnfrReply), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -978,12 +978,12 @@ namespace wstin
 							}
 							else
 							{
-								string path = nmthq.nafdn(nmthq.aoxpg, btdud);
+								string path = nmthq.nafdn(nmthq.currentDirectory, btdud);
 								// An existing target is never overwritten; it gets 553 instead.
-								if (nmthq.dgjcy.ilkhh(path) == null)
+								if (nmthq.fileSystem.ilkhh(path) == null)
 								{
-									nmthq.dgjcy.ucxhv(nmthq.zmqss, path);
-									string kind = ((nmthq.tiwns.lvoey == ItemType.Directory) ? "Directory" : "File");
+									nmthq.fileSystem.ucxhv(nmthq.renameFromPath, path);
+									string kind = ((nmthq.renameFromItem.lvoey == ItemType.Directory) ? "Directory" : "File");
 									awaiter = brumx.hcsrp(nmthq.xzksm("250 {0} renamed successfully.", kind), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
@@ -1017,8 +1017,8 @@ namespace wstin
 							// Running. A suspended step keeps it.
 							if (lldie < 0)
 							{
-								nmthq.tiwns = null;
-								nmthq.zmqss = null;
+								nmthq.renameFromItem = null;
+								nmthq.renameFromPath = null;
 								nmthq.ouqun(FtpState.Running);
 							}
 						}

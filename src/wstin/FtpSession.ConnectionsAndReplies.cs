@@ -25,7 +25,7 @@ namespace wstin
                 // A graceful shutdown, which waits for the client's confirmation, is only
                 // attempted when the close isn't immediate and the control connection wasn't
                 // canceled. Otherwise the connection is shut down without waiting.
-                await bcvdd.wnybp(!immediate && !ioipo.IsCancellationRequested,
+                await controlChannel.wnybp(!immediate && !controlCancellation.IsCancellationRequested,
                     CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -38,7 +38,7 @@ namespace wstin
             // The close still runs if the shutdown failed, so the socket is always released.
             try
             {
-                await bcvdd.xlqgv().ConfigureAwait(false);
+                await controlChannel.xlqgv().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -51,17 +51,17 @@ namespace wstin
         /// </summary>
         private async Task dsgeo(bool immediate = false)
         {
-            var connection = wxhze.xbgcj;
+            var connection = dataState.xbgcj;
             if (connection == null)
             {
                 return;
             }
 
-            // An immediate close keeps the reference in wxhze.xbgcj and only closes the
+            // An immediate close keeps the reference in dataState.xbgcj and only closes the
             // connection.
             if (!immediate)
             {
-                wxhze.xbgcj = null;
+                dataState.xbgcj = null;
             }
 
             wgzvd("Closing data connection.");
@@ -84,7 +84,7 @@ namespace wstin
         {
             try
             {
-                var task = wxhze.eqvqm;
+                var task = dataState.eqvqm;
                 if (task == null)
                 {
                     throw new FtpSessionException("No pending data connection to establish.", true);
@@ -92,10 +92,10 @@ namespace wstin
 
                 // The task is cleared before awaiting, so a later close will not discard a
                 // connection that this caller is taking over.
-                wxhze.eqvqm = null;
+                dataState.eqvqm = null;
                 // Transfer mode starts here, so waiting for the data connection is bounded by the
                 // data idle timeout and not counted as session idle time.
-                iwmay.xomcm();
+                timeouts.xomcm();
 
                 var result = await task.ConfigureAwait(false);
                 if (result.Error != null)
@@ -122,7 +122,7 @@ namespace wstin
         {
             try
             {
-                var task = wxhze.eqvqm;
+                var task = dataState.eqvqm;
 
                 if (task == null)
                 {
@@ -134,7 +134,7 @@ namespace wstin
                     // With immediate set, the pending task is left in place and only its
                     // connection is closed. Otherwise the task is detached first, so no one else
                     // awaits it.
-                    wxhze.eqvqm = null;
+                    dataState.eqvqm = null;
                 }
 
                 try
@@ -148,7 +148,7 @@ namespace wstin
                         wgzvd("Cancelling attempt to establish data connection.");
                         // Cancelling the data token is what aborts a connect or accept that is
                         // still in progress, so the awaited task below can finish.
-                        aeosd.Cancel();
+                        dataCancellation.Cancel();
                     }
                 }
                 catch
@@ -162,9 +162,9 @@ namespace wstin
                     var result = await task.ConfigureAwait(false);
                     if (result.hafgv != null)
                     {
-                        if (!immediate && wxhze.xbgcj == result.hafgv)
+                        if (!immediate && dataState.xbgcj == result.hafgv)
                         {
-                            wxhze.xbgcj = null;
+                            dataState.xbgcj = null;
                         }
 
                         try
@@ -196,7 +196,7 @@ namespace wstin
         {
             try
             {
-                await fyqda.sumru(code, message).ConfigureAwait(false);
+                await responseWriter.sumru(code, message).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -214,7 +214,7 @@ namespace wstin
         {
             try
             {
-                await fyqda.uleul(reply, false).ConfigureAwait(false);
+                await responseWriter.uleul(reply, false).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -230,7 +230,7 @@ namespace wstin
         {
             try
             {
-                await fyqda.svxvv(line).ConfigureAwait(false);
+                await responseWriter.svxvv(line).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -247,7 +247,7 @@ namespace wstin
         {
             try
             {
-                await fyqda.svxvv(line).ConfigureAwait(false);
+                await responseWriter.svxvv(line).ConfigureAwait(false);
                 return true;
             }
             catch (Exception ex)
@@ -266,13 +266,13 @@ namespace wstin
             {
                 // Without a configured message, the default line is written as it stands. A
                 // configured message is wrapped as a 220 reply.
-                if (iynlj.eazjd(xeesy))
+                if (iynlj.eazjd(welcomeMessage))
                 {
-                    await fyqda.svxvv(ReadyReply).ConfigureAwait(false);
+                    await responseWriter.svxvv(ReadyReply).ConfigureAwait(false);
                 }
                 else
                 {
-                    await fyqda.sumru("220", xeesy).ConfigureAwait(false);
+                    await responseWriter.sumru("220", welcomeMessage).ConfigureAwait(false);
                 }
 
                 return true;
@@ -292,7 +292,7 @@ namespace wstin
         {
             try
             {
-                var connectionTask = zhyoz.AcceptAsync();
+                var connectionTask = passiveListener.AcceptAsync();
                 Socket socket = null;
 
                 try
@@ -337,12 +337,12 @@ namespace wstin
                 // An FTP control connection on a privileged port (below 1024, normally 21) gets
                 // active data connections sourced from the port just below it (e.g. 21 gives 20).
                 // A control port of 0 is never below 1024 here, so port - 1 is never negative.
-                if (bcvdd.vlydo.Port < 1024)
+                if (controlChannel.vlydo.Port < 1024)
                 {
                     // ReuseAddress is set before Bind so that back-to-back active connections can
                     // all bind the same local port while earlier sockets are still lingering.
                     socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                    socket.Bind(new IPEndPoint(bcvdd.vlydo.Address, bcvdd.vlydo.Port - 1));
+                    socket.Bind(new IPEndPoint(controlChannel.vlydo.Address, controlChannel.vlydo.Port - 1));
                 }
 
                 // This is set after the optional bind, so that the error message below can tell a
@@ -380,7 +380,7 @@ namespace wstin
             {
                 // A data timeout while the transfer command waited for this connection gets its
                 // own reply.
-                return vmrdi(null) ? avztw : jmpxi;
+                return vmrdi(null) ? openDataTimedOutResponse : cannotOpenDataResponse;
             }
             ijyyv("Established data connection to {0} in active mode.", ep);
 
@@ -397,16 +397,16 @@ namespace wstin
             {
                 // A data timeout while the transfer command waited for this connection gets its
                 // own reply.
-                return vmrdi(null) ? avztw : jmpxi;
+                return vmrdi(null) ? openDataTimedOutResponse : cannotOpenDataResponse;
             }
 
             var ep = socket.RemoteEndPoint as IPEndPoint;
-            var trustedAddress = bcvdd.hoxab.Address;
+            var trustedAddress = controlChannel.hoxab.Address;
 
             // In passive mode, a data connection is only accepted from the control connection's
             // client address, unless the settings allow other endpoints. The socket is closed
             // before the 425 reply is built.
-            if (!ep.Address.Equals(trustedAddress) && !zymyp.FtpAllowForeignDataConnections)
+            if (!ep.Address.Equals(trustedAddress) && !settings.FtpAllowForeignDataConnections)
             {
                 try
                 {
@@ -439,7 +439,7 @@ namespace wstin
         private async Task myqsi()
         {
             await dsgeo(false).ConfigureAwait(false);
-            wxhze.ResetTransfer();
+            dataState.ResetTransfer();
             zopgn();
         }
 
@@ -449,7 +449,7 @@ namespace wstin
         /// </summary>
         private async Task<bool> jtrro()
         {
-            var task = wxhze.ustic;
+            var task = dataState.ustic;
             if (task == null)
             {
                 return true;
@@ -509,12 +509,12 @@ namespace wstin
         }
 
         /// <summary>
-        /// Cancels the running transfer and waits for it to end, at most zymyp.taskWaitTimeout. Failures are
+        /// Cancels the running transfer and waits for it to end, at most settings.taskWaitTimeout. Failures are
         /// logged, never thrown. Unless keep is set, the transfer is taken off the session first.
         /// </summary>
         private async Task yjnwt(bool keep = false)
         {
-            var task = wxhze.ustic;
+            var task = dataState.ustic;
             if (task == null)
             {
                 return;
@@ -522,15 +522,15 @@ namespace wstin
 
             if (!keep)
             {
-                wxhze.ResetTransfer();
+                dataState.ResetTransfer();
             }
 
             try
             {
                 // Cancelling the data token stops only the current transfer; the session remains
                 // open.
-                aeosd.Cancel();
-                await dgjrp.jsosg(task, zymyp.taskWaitTimeout).ConfigureAwait(false);
+                dataCancellation.Cancel();
+                await dgjrp.jsosg(task, settings.taskWaitTimeout).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -547,7 +547,7 @@ namespace wstin
             ouqun(FtpState.NegotiatingTls);
             try
             {
-                await bcvdd.ghmnh(qymfb).ConfigureAwait(false);
+                await controlChannel.ghmnh(certificates).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -556,7 +556,7 @@ namespace wstin
                 return false;
             }
 
-            jbnzt("Control connection secured ({0}).", bcvdd.rvzfj?.Protocol);
+            jbnzt("Control connection secured ({0}).", controlChannel.rvzfj?.Protocol);
             ouqun(FtpState.Running);
             return true;
         }
@@ -567,7 +567,7 @@ namespace wstin
         /// </summary>
         private async Task<bool> lajul()
         {
-            if (!wxhze.qhotw && yjlup == FtpProtection.Required)
+            if (!dataState.qhotw && dataProtection == FtpProtection.Required)
             {
                 await jtmhu("521 Data connection cannot be opened with current 'PROT' setting.").ConfigureAwait(false);
                 return false;
@@ -582,13 +582,13 @@ namespace wstin
         /// </summary>
         private async Task<bool> EnsureFileSystemCredentialsValidAsync(bool listing)
         {
-            if (!vlqht.mzrtm || dgjcy == null)
+            if (!login.mzrtm || fileSystem == null)
             {
-                await jtmhu(mgyyf).ConfigureAwait(false);
+                await jtmhu(NotLoggedInReply).ConfigureAwait(false);
                 return false;
             }
 
-            if (dgjcy.ilkhh("/") == null)
+            if (fileSystem.ilkhh("/") == null)
             {
                 ieknr("Unable to {0}: virtual root directory does not exist.", listing ? "list directory" : "transfer file");
                 await jtmhu("550 File system not available.").ConfigureAwait(false);
@@ -603,9 +603,9 @@ namespace wstin
         /// </summary>
         private async Task<bool> PrepareDataChannelAsync()
         {
-            if (wxhze.eqvqm == null)
+            if (dataState.eqvqm == null)
             {
-                await jtmhu(qdlfr).ConfigureAwait(false);
+                await jtmhu(CannotOpenDataReply).ConfigureAwait(false);
                 return false;
             }
 

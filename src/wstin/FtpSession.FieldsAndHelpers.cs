@@ -18,74 +18,74 @@ namespace wstin
 		/// </summary>
 		private const string ReadyReply = "220 Rebex FTP Server ready.";
 
-		private const string qdlfr = "425 Cannot open data connection.";
+		private const string CannotOpenDataReply = "425 Cannot open data connection.";
 
-		private const string rlpvv = "425 Attempt to open data connection timed out.";
+		private const string OpenDataTimedOutReply = "425 Attempt to open data connection timed out.";
 
-		private const string hgzte = "425 Attempt to secure data connection timed out.";
+		private const string SecureDataTimedOutReply = "425 Attempt to secure data connection timed out.";
 
-		private const string lgtvb = "425 Cannot secure data connection.";
+		private const string CannotSecureDataReply = "425 Cannot secure data connection.";
 
-		private const string gaxpd = "425 Cannot secure data connection - TLS session resumption required.";
+		private const string ResumptionRequiredReply = "425 Cannot secure data connection - TLS session resumption required.";
 
-		private const string oytgg = "500 Command too long.";
+		private const string CommandTooLongReply = "500 Command too long.";
 
 		/// <summary>
 		/// After sending EPSV ALL, a client has declared that it will use only EPSV to set up data
 		/// connections.
 		/// </summary>
-		private const string bjrgc = "500 Command not allowed after 'EPSV ALL'.";
+		private const string NotAllowedAfterEpsvAllReply = "500 Command not allowed after 'EPSV ALL'.";
 
 		/// <summary>
 		/// A PASV reply can only carry an IPv4 address and port, so on IPv6 connections EPSV is the
 		/// way to set up passive data transfers.
 		/// </summary>
-		private const string fscvh = "500 'PASV' not allowed when using IPv6.";
+		private const string PasvNotAllowedOnIpv6Reply = "500 'PASV' not allowed when using IPv6.";
 
-		private const string bdruf = "501 Invalid argument.";
+		private const string InvalidArgumentReply = "501 Invalid argument.";
 
-		private const string deqpk = "502 'AUTH' command disabled.";
+		private const string AuthDisabledReply = "502 'AUTH' command disabled.";
 
-		private const string jrhjn = "503 Expected 'RNTO' command.";
+		private const string ExpectedRntoReply = "503 Expected 'RNTO' command.";
 
-		private const string mmhku = "503 Expected 'RNFR' before 'RNTO' command.";
+		private const string ExpectedRnfrReply = "503 Expected 'RNFR' before 'RNTO' command.";
 
-		private const string vkxwo = "503 Expected 'AUTH' command.";
+		private const string ExpectedAuthReply = "503 Expected 'AUTH' command.";
 
 		/// <summary>
 		/// Both placeholders are {0}, so a single argument, the command name, fills both places.
 		/// </summary>
-		private const string yjkpk = "503 Cannot process '{0}' command after 'REST'. Canceling 'REST' settings. Send '{0}' again now.";
+		private const string CommandAfterRestReply = "503 Cannot process '{0}' command after 'REST'. Canceling 'REST' settings. Send '{0}' again now.";
 
-		private const string mgyyf = "530 Not logged in.";
+		private const string NotLoggedInReply = "530 Not logged in.";
 
-		private const string hcbyx = "530 Not logged in. 'PASS' command expected.";
+		private const string PassExpectedReply = "530 Not logged in. 'PASS' command expected.";
 
-		private const string ukajr = "530 Not logged in. 'ACCT' command expected.";
+		private const string AcctExpectedReply = "530 Not logged in. 'ACCT' command expected.";
 
-		private const string xuhrw = "550 Internal server error.";
+		private const string InternalErrorReply = "550 Internal server error.";
 
 		private const string InvalidPathReply = "550 Invalid path.";
 
-		private const string zcprg = "550 Operation timed out.";
+		private const string OperationTimedOutReply = "550 Operation timed out.";
 
-		private const string pwwkq = "550 No such file or directory.";
+		private const string NoSuchFileReply = "550 No such file or directory.";
 
 		/// <summary>
 		/// Static, so this and the other cached builders are shared by every session handler rather
 		/// than created per session.
 		/// </summary>
-		private static readonly fyuzi jmpxi;
+		private static readonly fyuzi cannotOpenDataResponse;
 
-		private static readonly fyuzi avztw;
+		private static readonly fyuzi openDataTimedOutResponse;
 
-		private static readonly fyuzi izbyh;
+		private static readonly fyuzi secureDataTimedOutResponse;
 
-		private static readonly fyuzi nflzx;
+		private static readonly fyuzi cannotSecureDataResponse;
 
-		private static readonly fyuzi sjmae;
+		private static readonly fyuzi resumptionRequiredResponse;
 
-		private static readonly fyuzi pmaea;
+		private static readonly fyuzi transferAbortedResponse;
 
 		internal const string ProtocolName = "FTP";
 
@@ -117,97 +117,97 @@ namespace wstin
 		/// </summary>
 		private fyuzi replyBuilder;
 
-		private readonly eibil stbdw;
+		private readonly eibil host;
 
-		private readonly FileServerSettings zymyp;
+		private readonly FileServerSettings settings;
 
-		private readonly int xlhzb;
+		private readonly int sessionId;
 
-		private readonly mqacr bcvdd;
+		private readonly mqacr controlChannel;
 
-		private readonly bpmer rryph;
+		private readonly bpmer commandReader;
 
-		private readonly odlru fyqda;
+		private readonly odlru responseWriter;
 
-		private readonly Rebex.Net.SslMode fffyi;
+		private readonly Rebex.Net.SslMode sslMode;
 
-		private readonly FtpProtection sakrm;
+		private readonly FtpProtection controlProtection;
 
-		private readonly FtpProtection yjlup;
+		private readonly FtpProtection dataProtection;
 
-		private readonly CertificateChain[] qymfb;
+		private readonly CertificateChain[] certificates;
 
-		private readonly TlsParameters nvdiu;
+		private readonly TlsParameters tlsParameters;
 
-		private readonly myaob ndqfp;
+		private readonly myaob log;
 
-		private readonly string xeesy;
+		private readonly string welcomeMessage;
 
-		private readonly bool nfelq;
+		private readonly bool acceptWindowsPaths;
 
-		private readonly DateTime xpvvv;
+		private readonly DateTime startTime;
 
-		private readonly sbbcq iwmay;
+		private readonly sbbcq timeouts;
 
-		private readonly gugcr vlqht;
+		private readonly gugcr login;
 
-		private readonly dtrmg wxhze;
+		private readonly dtrmg dataState;
 
 		/// <summary>
 		/// Once cancelled, vmrdi and thdiw return false for every
 		/// error.
 		/// </summary>
-		private readonly CancellationTokenSource ecelu;
+		private readonly CancellationTokenSource sessionCancellation;
 
 		/// <summary>
 		/// Cancelled by hpoaj for control-connection timeouts.
 		/// </summary>
-		private CancellationTokenSource ioipo;
+		private CancellationTokenSource controlCancellation;
 
 		/// <summary>
 		/// Cancelled by hpoaj for data-connection timeouts.
 		/// </summary>
-		private CancellationTokenSource aeosd;
+		private CancellationTokenSource dataCancellation;
 
-		private Task wodev;
+		private Task completionTask;
 
-		private ServerSession dyydj;
+		private ServerSession serverSession;
 
-		private btdmz iuaaa;
+		private btdmz sessionState;
 
-		private string mscps;
+		private string clientName;
 
-		private Exception lxmqh;
+		private Exception lastError;
 
 		/// <summary>
 		/// Cleared by tyrtt unless it is called with keepField set.
 		/// </summary>
-		private Socket zhyoz;
+		private Socket passiveListener;
 
 		/// <summary>
 		/// Grown by GetBuffer. It starts as a default segment with Count 0.
 		/// </summary>
 		private ArraySegment<byte> buffer;
 
-		private bgest hzett;
+		private bgest userContext;
 
-		private hcvwl dgjcy;
+		private hcvwl fileSystem;
 
-		private tpizt wjtgo;
+		private tpizt pathSemantics;
 
-		private nnzse tiwns;
+		private nnzse renameFromItem;
 
-		private string zmqss;
+		private string renameFromPath;
 
-		private bool dmbya;
+		private bool epsvAll;
 
-		private object qjett;
+		private object boundSession;
 
-		private string aoxpg;
+		private string currentDirectory;
 
-		private EventHandler<ztthi<Exception>> qidrr;
+		private EventHandler<ztthi<Exception>> closedHandler;
 
-		internal CertificateChain ControlCertificate => bcvdd.ajvsh;
+		internal CertificateChain ControlCertificate => controlChannel.ajvsh;
 	}
 }
 
@@ -408,10 +408,10 @@ namespace wstin
 
 		private string nafdn(string directory, string path)
 		{
-			// The path is normalized first, using nfelq, and only then combined with the base
-			// directory by wjtgo.
-			string normalized = lcxmk.fasti(path, wjtgo, nfelq);
-			return wjtgo.yrvid(directory, normalized);
+			// The path is normalized first, using acceptWindowsPaths, and only then combined with the base
+			// directory by pathSemantics.
+			string normalized = lcxmk.fasti(path, pathSemantics, acceptWindowsPaths);
+			return pathSemantics.yrvid(directory, normalized);
 		}
 
 		private ArraySegment<byte> GetBuffer(int size)
@@ -444,24 +444,24 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// Does nothing while iuaaa.tazyn is set. A data timeout cancels only
-		/// aeosd and leaves the control connection running. Every other kind cancels
-		/// ioipo. The matching source must be non-null when this runs, or Cancel
+		/// Does nothing while sessionState.tazyn is set. A data timeout cancels only
+		/// dataCancellation and leaves the control connection running. Every other kind cancels
+		/// controlCancellation. The matching source must be non-null when this runs, or Cancel
 		/// throws NullReferenceException.
 		/// </summary>
 		private void hpoaj(lxmwi kind)
 		{
-			if (!iuaaa.tazyn)
+			if (!sessionState.tazyn)
 			{
 				if (kind == lxmwi.sttcq)
 				{
 					wgzvd("Data connection timed out.");
-					aeosd.Cancel();
+					dataCancellation.Cancel();
 				}
 				else
 				{
 					wgzvd("Control connection timed out.");
-					ioipo.Cancel();
+					controlCancellation.Cancel();
 				}
 			}
 		}
@@ -472,13 +472,13 @@ namespace wstin
 			// error, the vgwzt option decides alone. With an error, it reports when vgwzt is set
 			// and jlqah.obdxm accepts the error, or whenever jlqah.flbkp accepts it, even with
 			// vgwzt off.
-			return ecelu.IsCancellationRequested ? false : (error == null ? iwmay.vgwzt : ((iwmay.vgwzt && jlqah.obdxm(error)) || jlqah.flbkp(error)));
+			return sessionCancellation.IsCancellationRequested ? false : (error == null ? timeouts.vgwzt : ((timeouts.vgwzt && jlqah.obdxm(error)) || jlqah.flbkp(error)));
 		}
 
 		private bool thdiw(Exception error)
 		{
 			// Same rule as vmrdi, but driven by the qtzzd option instead of vgwzt.
-			return !ecelu.IsCancellationRequested && (error == null ? iwmay.qtzzd : ((iwmay.qtzzd && jlqah.obdxm(error)) || jlqah.flbkp(error)));
+			return !sessionCancellation.IsCancellationRequested && (error == null ? timeouts.qtzzd : ((timeouts.qtzzd && jlqah.obdxm(error)) || jlqah.flbkp(error)));
 		}
 
 		private void CloseDirectory(fetxb directory, bool flag)
@@ -519,7 +519,7 @@ namespace wstin
 		{
 			// The socket is read into a local so the field can be cleared before closing. A second
 			// call then finds null and returns at once.
-			Socket socket = zhyoz;
+			Socket socket = passiveListener;
 			if (socket == null)
 			{
 				return;
@@ -527,7 +527,7 @@ namespace wstin
 			// With keepField set, the field keeps pointing at the socket after it has been closed.
 			if (!keepField)
 			{
-				zhyoz = null;
+				passiveListener = null;
 			}
 			// Errors from Close are swallowed so the caller's cleanup can continue.
 			try
@@ -563,16 +563,16 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// 125 is sent only when jlqah.mhzjo accepts wxhze.eqvqm and its Result has a non-null
+		/// 125 is sent only when jlqah.mhzjo accepts dataState.eqvqm and its Result has a non-null
 		/// hafgv. Otherwise 150 is sent. Because the condition short-circuits, Result is read only
 		/// after mhzjo has returned true. Either reply goes through twzqi, so the
 		/// outcome comes back as a bool.
 		/// </summary>
 		private Task<bool> SendOpeningDataReplyAsync()
 		{
-			return !jlqah.mhzjo(wxhze.eqvqm) || wxhze.eqvqm.Result.hafgv == null
-				? twzqi("150 Opening '{0}' data connection.", jlqah.dvbdc(wxhze.kiffl))
-				: twzqi("125 Data connection already open; starting '{0}' transfer.", jlqah.dvbdc(wxhze.kiffl));
+			return !jlqah.mhzjo(dataState.eqvqm) || dataState.eqvqm.Result.hafgv == null
+				? twzqi("150 Opening '{0}' data connection.", jlqah.dvbdc(dataState.kiffl))
+				: twzqi("125 Data connection already open; starting '{0}' transfer.", jlqah.dvbdc(dataState.kiffl));
 		}
 
 		/// <summary>

@@ -43,8 +43,8 @@ namespace wstin
 			{
 				// The shared reply buffer is cleared first so lines from an earlier multi-line
 				// reply are not sent again.
-				this.gyfzy.ghazo();
-				this.gyfzy.dwysp("214-Supported SITE commands:");
+				this.outputMessage.ghazo();
+				this.outputMessage.dwysp("214-Supported SITE commands:");
 				Dictionary<string, hlxgl> dictionary = ivzsw.zqvtn;
 				Dictionary<string, hlxgl>.Enumerator enumerator = dictionary.GetEnumerator();
 				try
@@ -52,15 +52,15 @@ namespace wstin
 					while (enumerator.MoveNext())
 					{
 						KeyValuePair<string, hlxgl> keyValuePair = enumerator.Current;
-						this.gyfzy.dwysp(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.cwiuq));
+						this.outputMessage.dwysp(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.cwiuq));
 					}
 				}
 				finally
 				{
 					enumerator.Dispose();
 				}
-				this.gyfzy.dwysp("214 End.");
-				await this.lzgca(this.gyfzy).ConfigureAwait(false);
+				this.outputMessage.dwysp("214 End.");
+				await this.lzgca(this.outputMessage).ConfigureAwait(false);
 			}
 			else
 			{
@@ -77,9 +77,9 @@ namespace wstin
 		internal async Task btnmy(string arguments)
 		{
 			// PSWD only works once a user is logged in.
-			if (!this.vlqht.mzrtm)
+			if (!this.login.mzrtm)
 			{
-				await this.jtmhu(mgyyf).ConfigureAwait(false);
+				await this.jtmhu(NotLoggedInReply).ConfigureAwait(false);
 				return;
 			}
 			// The split is on single spaces and exactly two parts are required. Passwords
@@ -91,15 +91,15 @@ namespace wstin
 				return;
 			}
 			string message;
-			if (this.stbdw.oavhg(this.dyydj, this.vlqht.mbung, array[0], array[1], out message))
+			if (this.host.oavhg(this.serverSession, this.login.mbung, array[0], array[1], out message))
 			{
 				// A message returned by the password handler takes precedence over the default
 				// text, for both success (200) and failure (550).
-				message = (message ?? iynlj.lhuii("Password changed for '{0}'.", this.vlqht.mbung));
+				message = (message ?? iynlj.lhuii("Password changed for '{0}'.", this.login.mbung));
 				await this.irocd("200", message).ConfigureAwait(false);
 				return;
 			}
-			message = (message ?? iynlj.lhuii("Cannot change password for '{0}'.", this.vlqht.mbung));
+			message = (message ?? iynlj.lhuii("Cannot change password for '{0}'.", this.login.mbung));
 			await this.irocd("550", message).ConfigureAwait(false);
 		}
 
@@ -122,29 +122,29 @@ namespace wstin
 			{
 				this.dunsx = trimmedInfo;
 			}
-			if (!this.vlqht.mzrtm)
+			if (!this.login.mzrtm)
 			{
-				await this.jtmhu(mgyyf).ConfigureAwait(false);
+				await this.jtmhu(NotLoggedInReply).ConfigureAwait(false);
 				return;
 			}
 			int xouhg = hcvdn.ocrwf().xouhg;
 			// CaseSensitive is reported as 1 or 0 from the logged-in user's file system settings,
 			// which are assigned at login.
-			await this.gsklq("200 Name=RebexFTP; Version=8.0.{0}.0; CaseSensitive={1};", xouhg, this.wjtgo.scxhy ? 1 : 0).ConfigureAwait(false);
+			await this.gsklq("200 Name=RebexFTP; Version=8.0.{0}.0; CaseSensitive={1};", xouhg, this.pathSemantics.scxhy ? 1 : 0).ConfigureAwait(false);
 		}
 
 		internal async Task qlpyi(string userName)
 		{
-			if (this.vlqht.mzrtm)
+			if (this.login.mzrtm)
 			{
 				await this.jtmhu("503 Disconnect to login again.").ConfigureAwait(false);
 				return;
 			}
 			// When control protection is required, USER is refused until the connection has been
 			// secured.
-			if (this.sakrm == FtpProtection.Required && !this.bcvdd.zoxok)
+			if (this.controlProtection == FtpProtection.Required && !this.controlChannel.zoxok)
 			{
-				await this.jtmhu(vkxwo).ConfigureAwait(false);
+				await this.jtmhu(ExpectedAuthReply).ConfigureAwait(false);
 				return;
 			}
 			if (string.IsNullOrEmpty(userName))
@@ -157,7 +157,7 @@ namespace wstin
 			{
 				ServerUser user;
 				string message;
-				if (!this.stbdw.xyjli(this.dyydj, userName, out user, out message))
+				if (!this.host.xyjli(this.serverSession, userName, out user, out message))
 				{
 					message = (message ?? "Authentication rejected");
 					await this.irocd("530", message).ConfigureAwait(false);
@@ -169,17 +169,17 @@ namespace wstin
 					// reply is 331.
 					if (user != null)
 					{
-						this.vlqht.gnvnk(user);
-						this.hzett = this.stbdw.oolzj(this.dyydj, user);
-						this.dgjcy = this.stbdw.ffftd(this.dyydj, user, this.hzett);
-						this.wjtgo = this.dgjcy.itozz();
-						this.aoxpg = this.hzett.wixmj();
+						this.login.gnvnk(user);
+						this.userContext = this.host.oolzj(this.serverSession, user);
+						this.fileSystem = this.host.ffftd(this.serverSession, user, this.userContext);
+						this.pathSemantics = this.fileSystem.itozz();
+						this.currentDirectory = this.userContext.wixmj();
 						message = (message ?? iynlj.lhuii("User '{0}' logged in.", userName));
 						await this.irocd("230", message).ConfigureAwait(false);
 					}
 					else
 					{
-						this.vlqht.nnjkf(userName);
+						this.login.nnjkf(userName);
 						message = (message ?? iynlj.lhuii("Password required for '{0}'.", userName));
 						await this.irocd("331", message).ConfigureAwait(false);
 					}
@@ -192,11 +192,11 @@ namespace wstin
 				{
 					// After a successful USER, the session waits for a password if only the name
 					// was accepted; otherwise it is logged in.
-					this.ouqun((this.vlqht.vxfeq == doaxb.wouoq) ? FtpState.PasswordRequired : FtpState.UserLoggedIn);
+					this.ouqun((this.login.vxfeq == doaxb.wouoq) ? FtpState.PasswordRequired : FtpState.UserLoggedIn);
 				}
 				else
 				{
-					this.vlqht.pzmsh();
+					this.login.pzmsh();
 					this.ouqun(FtpState.Running);
 				}
 			}
@@ -204,13 +204,13 @@ namespace wstin
 
 		internal async Task yvmwh(string password)
 		{
-			if (this.vlqht.mzrtm)
+			if (this.login.mzrtm)
 			{
 				await this.jtmhu("503 Disconnect to login again.").ConfigureAwait(false);
 				return;
 			}
 			// PASS is accepted only directly after a USER that asked for a password.
-			if (this.vlqht.vxfeq != doaxb.wouoq)
+			if (this.login.vxfeq != doaxb.wouoq)
 			{
 				await this.jtmhu("503 Login with 'USER' first.").ConfigureAwait(false);
 				return;
@@ -219,7 +219,7 @@ namespace wstin
 			try
 			{
 				string text;
-				ServerUser serverUser = this.stbdw.vwcma(this.dyydj, this.vlqht.mbung, password, out text);
+				ServerUser serverUser = this.host.vwcma(this.serverSession, this.login.mbung, password, out text);
 				if (serverUser == null)
 				{
 					text = (text ?? "Authentication rejected");
@@ -227,11 +227,11 @@ namespace wstin
 				}
 				else
 				{
-					this.hzett = this.stbdw.oolzj(this.dyydj, serverUser);
-					this.dgjcy = this.stbdw.ffftd(this.dyydj, serverUser, this.hzett);
-					this.wjtgo = this.dgjcy.itozz();
-					this.aoxpg = this.hzett.wixmj();
-					text = (text ?? iynlj.lhuii("User '{0}' logged in.", this.vlqht.mbung));
+					this.userContext = this.host.oolzj(this.serverSession, serverUser);
+					this.fileSystem = this.host.ffftd(this.serverSession, serverUser, this.userContext);
+					this.pathSemantics = this.fileSystem.itozz();
+					this.currentDirectory = this.userContext.wixmj();
+					text = (text ?? iynlj.lhuii("User '{0}' logged in.", this.login.mbung));
 					FileServerUser fileServerUser = serverUser as FileServerUser;
 					if (fileServerUser != null)
 					{
@@ -241,7 +241,7 @@ namespace wstin
 						// code is accepted.
 						if (func != null)
 						{
-							this.vlqht.qlbul(serverUser, func, text, fileServerUser.GetCustomText<string>("rejectionMessage") ?? "Code rejected.");
+							this.login.qlbul(serverUser, func, text, fileServerUser.GetCustomText<string>("rejectionMessage") ?? "Code rejected.");
 							string text2 = fileServerUser.GetCustomText<string>("instruction");
 							string text3 = fileServerUser.GetCustomText<string>("prompt");
 							string text4 = fileServerUser.GetCustomText<string>("name");
@@ -264,7 +264,7 @@ namespace wstin
 							{
 								list.Add("Enter code:");
 							}
-							this.gyfzy.ghazo();
+							this.outputMessage.ghazo();
 							// The first line gets "332-", middle lines get a leading space, and
 							// the last line gets "332 ". With a single line, only "332 <line>" is
 							// sent.
@@ -272,23 +272,23 @@ namespace wstin
 							{
 								if (i == 0)
 								{
-									this.gyfzy.dwysp("332-" + list[i]);
+									this.outputMessage.dwysp("332-" + list[i]);
 								}
 								else
 								{
-									this.gyfzy.dwysp(" " + list[i]);
+									this.outputMessage.dwysp(" " + list[i]);
 								}
 							}
-							this.gyfzy.dwysp("332 " + list[list.Count - 1]);
+							this.outputMessage.dwysp("332 " + list[list.Count - 1]);
 						}
 					}
-					if (this.vlqht.vxfeq == doaxb.dizph)
+					if (this.login.vxfeq == doaxb.dizph)
 					{
-						await this.lzgca(this.gyfzy).ConfigureAwait(false);
+						await this.lzgca(this.outputMessage).ConfigureAwait(false);
 					}
 					else
 					{
-						this.vlqht.gnvnk(serverUser);
+						this.login.gnvnk(serverUser);
 						await this.irocd("230", text).ConfigureAwait(false);
 					}
 					succeeded = true;
@@ -298,11 +298,11 @@ namespace wstin
 			{
 				if (succeeded)
 				{
-					this.ouqun((this.vlqht.vxfeq == doaxb.dizph) ? FtpState.PostLoginChallenge : FtpState.UserLoggedIn);
+					this.ouqun((this.login.vxfeq == doaxb.dizph) ? FtpState.PostLoginChallenge : FtpState.UserLoggedIn);
 				}
 				else
 				{
-					this.vlqht.pzmsh();
+					this.login.pzmsh();
 					this.ouqun(FtpState.Running);
 				}
 			}
@@ -311,8 +311,8 @@ namespace wstin
 		internal async Task fvxgg(string path)
 		{
 			// Only files have a length to report; a folder or a missing item gets 550.
-			string fullPath = this.nafdn(this.aoxpg, path);
-			nnzse item = this.dgjcy.ilkhh(fullPath);
+			string fullPath = this.nafdn(this.currentDirectory, path);
+			nnzse item = this.fileSystem.ilkhh(fullPath);
 			if (item != null && item.lvoey == ItemType.File)
 			{
 				await this.xzksm("213 {0}", item.zbcyx).ConfigureAwait(false);
@@ -345,11 +345,11 @@ namespace wstin
 			{
 			case "A":
 			case "A N":
-				this.wxhze.kiffl = sjiwo.bibsq;
+				this.dataState.kiffl = sjiwo.bibsq;
 				reply = "200 'TYPE' OK.";
 				break;
 			case "I":
-				this.wxhze.kiffl = sjiwo.ctgar;
+				this.dataState.kiffl = sjiwo.ctgar;
 				reply = "200 'TYPE' OK.";
 				break;
 			}
@@ -365,7 +365,7 @@ namespace wstin
 			}
 			else
 			{
-				this.wxhze.ConnectionInfo = pfeoe.jeevc;
+				this.dataState.ConnectionInfo = pfeoe.jeevc;
 				await this.jtmhu("200 'MODE' OK.").ConfigureAwait(false);
 			}
 		}
@@ -373,11 +373,11 @@ namespace wstin
 		internal async Task mvyyx(string path)
 		{
 			// DELE removes files only; folders are removed with RMD.
-			string fullPath = this.nafdn(this.aoxpg, path);
-			nnzse item = this.dgjcy.ilkhh(fullPath);
+			string fullPath = this.nafdn(this.currentDirectory, path);
+			nnzse item = this.fileSystem.ilkhh(fullPath);
 			if (item == null)
 			{
-				await this.jtmhu(pwwkq).ConfigureAwait(false);
+				await this.jtmhu(NoSuchFileReply).ConfigureAwait(false);
 				return;
 			}
 			if (item.lvoey != ItemType.File)
@@ -385,7 +385,7 @@ namespace wstin
 				await this.jtmhu("550 Not a file.").ConfigureAwait(false);
 				return;
 			}
-			this.dgjcy.DeleteFile(fullPath);
+			this.fileSystem.DeleteFile(fullPath);
 			await this.jtmhu("250 File deleted successfully.").ConfigureAwait(false);
 		}
 
@@ -393,18 +393,18 @@ namespace wstin
 		{
 			// Without an argument MLST describes the current folder. The facts written are the
 			// ones chosen by OPTS MLST.
-			string fullPath = iynlj.eazjd(path) ? this.aoxpg : this.nafdn(this.aoxpg, path);
-			nnzse item = this.dgjcy.ilkhh(fullPath);
+			string fullPath = iynlj.eazjd(path) ? this.currentDirectory : this.nafdn(this.currentDirectory, path);
+			nnzse item = this.fileSystem.ilkhh(fullPath);
 			if (item == null)
 			{
-				await this.jtmhu(pwwkq).ConfigureAwait(false);
+				await this.jtmhu(NoSuchFileReply).ConfigureAwait(false);
 				return;
 			}
-			this.gyfzy.ghazo();
-			this.gyfzy.nnjjb("250-Listing {0}", jlqah.fefgz(fullPath));
-			this.gyfzy.dwysp(jlqah.ToMlstLine(item, this.wxhze.whlya));
-			this.gyfzy.dwysp("250 End.");
-			await this.lzgca(this.gyfzy).ConfigureAwait(false);
+			this.outputMessage.ghazo();
+			this.outputMessage.nnjjb("250-Listing {0}", jlqah.fefgz(fullPath));
+			this.outputMessage.dwysp(jlqah.ToMlstLine(item, this.dataState.whlya));
+			this.outputMessage.dwysp("250 End.");
+			await this.lzgca(this.outputMessage).ConfigureAwait(false);
 		}
 
 		/// <summary>
@@ -424,14 +424,14 @@ namespace wstin
 			}
 			if (setOnly && timestamp == null)
 			{
-				await this.jtmhu(bdruf).ConfigureAwait(false);
+				await this.jtmhu(InvalidArgumentReply).ConfigureAwait(false);
 				return;
 			}
-			string fullPath = this.nafdn(this.aoxpg, path);
-			nnzse item = this.dgjcy.ilkhh(fullPath);
+			string fullPath = this.nafdn(this.currentDirectory, path);
+			nnzse item = this.fileSystem.ilkhh(fullPath);
 			if (item == null)
 			{
-				await this.jtmhu(pwwkq).ConfigureAwait(false);
+				await this.jtmhu(NoSuchFileReply).ConfigureAwait(false);
 				return;
 			}
 			if (timestamp == null)
@@ -453,11 +453,11 @@ namespace wstin
 			}
 			if (!parsed)
 			{
-				await this.jtmhu(bdruf).ConfigureAwait(false);
+				await this.jtmhu(InvalidArgumentReply).ConfigureAwait(false);
 				return;
 			}
 			// Only the modification time is given; the other parts of the item stay unset.
-			this.dgjcy.SetItemInfo(fullPath, new nnzse(item.lvoey, item.qeyyf, null, null, modified, null));
+			this.fileSystem.SetItemInfo(fullPath, new nnzse(item.lvoey, item.qeyyf, null, null, modified, null));
 			await this.gsklq("213 Modify={0:yyyyMMddHHmmss}; {1}", modified, jlqah.fefgz(fullPath)).ConfigureAwait(false);
 		}
 	}

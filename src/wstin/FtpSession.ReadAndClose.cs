@@ -16,7 +16,7 @@ namespace wstin
         {
             // A transfer that already ended before the read starts is settled before another read
             // is issued.
-            Task<bqvha> transfer = wxhze.ustic;
+            Task<bqvha> transfer = dataState.ustic;
             if (transfer != null && transfer.IsCompleted)
             {
                 if (!await jtrro().ConfigureAwait(false))
@@ -27,10 +27,10 @@ namespace wstin
 
             // The read is started before waiting so that a command arriving mid-transfer is not
             // lost.
-            Task<bpmer.vevte> readTask = rryph.jrpee();
+            Task<bpmer.vevte> readTask = commandReader.jrpee();
             // The transfer task is read again because handling the finished transfer above may
             // have replaced or cleared it.
-            transfer = wxhze.ustic;
+            transfer = dataState.ustic;
             if (transfer != null)
             {
                 // Waits for whichever finishes first: the incoming command or the running
@@ -43,7 +43,7 @@ namespace wstin
                     {
                         // The pending read is cancelled and handed to brumx.flurz so it is not
                         // left running after this method returns null.
-                        ioipo.Cancel();
+                        controlCancellation.Cancel();
                         brumx.flurz(readTask);
                         return null;
                     }
@@ -67,15 +67,15 @@ namespace wstin
 
                     // Resets the idle timeout flag so that the next timer expiry is reported
                     // again.
-                    iwmay.hbrjz();
+                    timeouts.hbrjz();
 
                     // The control token source is replaced before the reply is sent, because the
                     // old one may already be cancelled and would abort the write. It is linked to
                     // the session token so that closing the session still cancels it.
-                    CancellationTokenSource previous = ioipo;
-                    ioipo = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[] { ecelu.Token });
-                    bcvdd.ozjnt = ioipo.Token;
-                    // The old source is disposed only after bcvdd.ozjnt points at the new token.
+                    CancellationTokenSource previous = controlCancellation;
+                    controlCancellation = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[] { sessionCancellation.Token });
+                    controlChannel.ozjnt = controlCancellation.Token;
+                    // The old source is disposed only after controlChannel.ozjnt points at the new token.
                     previous.Dispose();
 
                     await twzqi("421 Closing session due to inactivity.").ConfigureAwait(false);
@@ -83,7 +83,7 @@ namespace wstin
 
                 case bpmer.wzuaj.fzadc:
                 case bpmer.wzuaj.jzrab:
-                    if (wxhze.ustic == null)
+                    if (dataState.ustic == null)
                     {
                         wgzvd("Control connection lost.");
                     }
@@ -92,7 +92,7 @@ namespace wstin
                         wgzvd("Control connection lost during data transfer.");
                         // During a transfer, cancelling the control token also stops the transfer
                         // that relies on it.
-                        ioipo.Cancel();
+                        controlCancellation.Cancel();
                     }
 
                     return null;
@@ -101,7 +101,7 @@ namespace wstin
                     wgzvd("Unable to parse command (command too long).");
                     // The session ends after the reply, because the rest of the oversized line
                     // cannot be framed as a command.
-                    await twzqi(oytgg).ConfigureAwait(false);
+                    await twzqi(CommandTooLongReply).ConfigureAwait(false);
                     return null;
 
                 default:
@@ -129,7 +129,7 @@ namespace wstin
                     pflbh("Closing session.");
                     // Cancelling the session token first makes the running session and transfer
                     // tasks stop before they are awaited.
-                    ecelu.Cancel();
+                    sessionCancellation.Cancel();
 
                     var tasks = new List<Task>();
                     Task sessionTask = null;
@@ -139,34 +139,34 @@ namespace wstin
 
                     try
                     {
-                        if (wodev != null && !wodev.IsCompleted)
+                        if (completionTask != null && !completionTask.IsCompleted)
                         {
-                            sessionTask = wodev;
+                            sessionTask = completionTask;
                             tasks.Add(sessionTask);
                         }
 
-                        if (wxhze.eqvqm != null)
+                        if (dataState.eqvqm != null)
                         {
-                            firstTransferTask = wxhze.eqvqm;
+                            firstTransferTask = dataState.eqvqm;
                             tasks.Add(firstTransferTask ?? pbzrs.slyxa);
                         }
 
-                        if (wxhze.ustic != null)
+                        if (dataState.ustic != null)
                         {
-                            secondTransferTask = wxhze.ustic;
+                            secondTransferTask = dataState.ustic;
                             tasks.Add(secondTransferTask ?? pbzrs.slyxa);
                         }
 
                         // A single task is awaited directly, and several tasks are combined
                         // through pbzrs.yizld. In both cases dgjrp.jsosg bounds the wait with
-                        // zymyp.taskWaitTimeout.
+                        // settings.taskWaitTimeout.
                         if (tasks.Count == 1)
                         {
-                            waitTask = dgjrp.jsosg(tasks[0], zymyp.taskWaitTimeout);
+                            waitTask = dgjrp.jsosg(tasks[0], settings.taskWaitTimeout);
                         }
                         else if (tasks.Count > 0)
                         {
-                            waitTask = dgjrp.jsosg(pbzrs.yizld(tasks), zymyp.taskWaitTimeout);
+                            waitTask = dgjrp.jsosg(pbzrs.yizld(tasks), settings.taskWaitTimeout);
                         }
                     }
                     catch (Exception error)
@@ -261,18 +261,18 @@ namespace wstin
 
                     // The timers are disposed only after the tasks stop, so a late timeout cannot
                     // fire during teardown.
-                    iwmay.Dispose();
+                    timeouts.Dispose();
 
                     await dsgeo(true).ConfigureAwait(false);
 
                     await xbjdu(quick).ConfigureAwait(false);
 
-                    if (wxhze.eqvqm != null)
+                    if (dataState.eqvqm != null)
                     {
                         await jsxml(true).ConfigureAwait(false);
                     }
 
-                    if (wxhze.ustic != null)
+                    if (dataState.ustic != null)
                     {
                         await yjnwt(true).ConfigureAwait(false);
                     }
@@ -281,7 +281,7 @@ namespace wstin
                     // not skip the rest.
                     try
                     {
-                        aeosd.Dispose();
+                        dataCancellation.Dispose();
                     }
                     catch (Exception error)
                     {
@@ -294,7 +294,7 @@ namespace wstin
 
                     try
                     {
-                        ioipo.Dispose();
+                        controlCancellation.Dispose();
                     }
                     catch (Exception error)
                     {
@@ -309,7 +309,7 @@ namespace wstin
                     {
                         // The session source is disposed last because the control source was
                         // linked to its token.
-                        ecelu.Dispose();
+                        sessionCancellation.Dispose();
                     }
                     catch (Exception error)
                     {
@@ -331,7 +331,7 @@ namespace wstin
             {
                 ouqun(FtpState.Closed);
                 pflbh("Session closed.");
-                tesnx(lxmqh);
+                tesnx(lastError);
             }
         }
     }

@@ -14,24 +14,24 @@ namespace wstin
     // AUTH
     internal async Task wkgrk(string mechanism)
     {
-      if (sakrm == FtpProtection.Disabled) {
-        await brumx.hcsrp(jtmhu(deqpk), false);
+      if (controlProtection == FtpProtection.Disabled) {
+        await brumx.hcsrp(jtmhu(AuthDisabledReply), false);
         return;
       }
 
       if (iynlj.ergyh(mechanism, "TLS") || iynlj.ergyh(mechanism, "SSL")) {
         // In implicit mode the channel is already secure from the start, so AUTH gets the same
         // reply as when protection is disabled.
-        if (fffyi == SslMode.Implicit) {
-          await brumx.hcsrp(jtmhu(deqpk), false);
+        if (sslMode == SslMode.Implicit) {
+          await brumx.hcsrp(jtmhu(AuthDisabledReply), false);
         }
-        else if (bcvdd.zoxok) {
+        else if (controlChannel.zoxok) {
           await brumx.hcsrp(jtmhu("534 TLS already negotiated."), false);
         }
-        else if (vlqht.mzrtm) {
+        else if (login.mzrtm) {
           await brumx.hcsrp(jtmhu("503 Unable to negotiate TLS when already authenticated."), false);
         }
-        else if (qymfb.Length == 0) {
+        else if (certificates.Length == 0) {
           xwuax("Unable to negotiate FTP over TLS (no server certificate).");
           await brumx.hcsrp(jtmhu("550 Unable to negotiate secure channel."), false);
         }
@@ -54,12 +54,12 @@ namespace wstin
     {
       // The offset is parsed straight into the session state; anything that isn't a number gets
       // the syntax-error reply.
-      if (!long.TryParse (argument, out wxhze.oxxju)) {
-        await brumx.hcsrp(jtmhu(bdruf), false);
+      if (!long.TryParse (argument, out dataState.oxxju)) {
+        await brumx.hcsrp(jtmhu(InvalidArgumentReply), false);
         return;
       }
 
-      await brumx.hcsrp(xzksm("350 Restarting at {0}.", wxhze.oxxju), false);
+      await brumx.hcsrp(xzksm("350 Restarting at {0}.", dataState.oxxju), false);
     }
 
     // PORT / EPRT
@@ -70,16 +70,16 @@ namespace wstin
       if (await brumx.qkqeb(lajul(), false))
       {
         // A pending REST offset is reset here rather than applied to the new data connection.
-        if (wxhze.oxxju > 0L) {
+        if (dataState.oxxju > 0L) {
           // restarting out of blue is not allowed
-          wxhze.oxxju = 0L;
+          dataState.oxxju = 0L;
 
-          await brumx.hcsrp(xzksm(yjkpk, command), false);
+          await brumx.hcsrp(xzksm(CommandAfterRestReply, command), false);
         }
         else
         {
-          if (dmbya) {
-            await brumx.hcsrp(jtmhu(bjrgc), false);
+          if (epsvAll) {
+            await brumx.hcsrp(jtmhu(NotAllowedAfterEpsvAllReply), false);
           }
           else
           {
@@ -90,21 +90,21 @@ namespace wstin
               : qpvnf.dfbms (argument, out address, out port);
 
             if (!parsed) {
-              await brumx.hcsrp(jtmhu(bdruf), false);
+              await brumx.hcsrp(jtmhu(InvalidArgumentReply), false);
             }
             else
             {
-              // Unless the setting at zymyp.FtpAllowForeignDataConnections allows it, the data connection may only go back
+              // Unless the setting at settings.FtpAllowForeignDataConnections allows it, the data connection may only go back
               // to the same address the control connection came from.
-              if (!zymyp.FtpAllowForeignDataConnections && !address.Equals (bcvdd.hoxab.Address)) {
+              if (!settings.FtpAllowForeignDataConnections && !address.Equals (controlChannel.hoxab.Address)) {
                 await brumx.hcsrp(jtmhu("425 Connections to other hosts not allowed."), false);
               }
               else
               {
-                if (bcvdd.zoxok) await brumx.hcsrp(bcvdd.lhysj(), false);
+                if (controlChannel.zoxok) await brumx.hcsrp(controlChannel.lhysj(), false);
                 await brumx.hcsrp(xzksm("200 {0} OK.", command), false);
 
-                wxhze.eqvqm = eglfn(fbgdd.lhzrk, wxhze.qhotw, new IPEndPoint (address, port));
+                dataState.eqvqm = eglfn(fbgdd.lhzrk, dataState.qhotw, new IPEndPoint (address, port));
               }
             }
           }
@@ -121,17 +121,17 @@ namespace wstin
       {
         // A REST offset can't carry over to a new data connection setup, so it is cleared and the
         // command is refused.
-        if (wxhze.oxxju > 0L) {
+        if (dataState.oxxju > 0L) {
           // restarting out of blue is not allowed
-          wxhze.oxxju = 0L;
+          dataState.oxxju = 0L;
 
-          await brumx.hcsrp(xzksm(yjkpk, command), false);
+          await brumx.hcsrp(xzksm(CommandAfterRestReply, command), false);
           return;
         }
 
         // Once EPSV ALL is in effect, only extended passive requests are accepted.
-        if (dmbya && !extended) {
-          await brumx.hcsrp(jtmhu(bjrgc), false);
+        if (epsvAll && !extended) {
+          await brumx.hcsrp(jtmhu(NotAllowedAfterEpsvAllReply), false);
           return;
         }
 
@@ -140,13 +140,13 @@ namespace wstin
           switch (argument)
           {
             case "1":
-              if (bcvdd.vlydo.AddressFamily != AddressFamily.InterNetwork) {
+              if (controlChannel.vlydo.AddressFamily != AddressFamily.InterNetwork) {
                 await brumx.hcsrp(jtmhu("522 Network protocol not supported. Use (2)."), false);
                 return;
               }
               break;
             case "2":
-              if (bcvdd.vlydo.AddressFamily != AddressFamily.InterNetworkV6) {
+              if (controlChannel.vlydo.AddressFamily != AddressFamily.InterNetworkV6) {
                 await brumx.hcsrp(jtmhu("522 Network protocol not supported. Use (1)."), false);
                 return;
               }
@@ -154,7 +154,7 @@ namespace wstin
             case "ALL":
               // After EPSV ALL, later PORT, EPRT and plain PASV requests are refused, but EPSV
               // still works.
-              dmbya = true;
+              epsvAll = true;
               await brumx.hcsrp(jtmhu("200 EPSV OK."), false);
               return;
             case "":
@@ -167,22 +167,22 @@ namespace wstin
         else
         {
           if (argument.Length > 0) {
-            await brumx.hcsrp(jtmhu(bdruf), false);
+            await brumx.hcsrp(jtmhu(InvalidArgumentReply), false);
             return;
           }
           // The 227 reply can only carry an IPv4 address, so plain PASV is refused on an IPv6
           // control connection.
-          if (bcvdd.vlydo.AddressFamily == AddressFamily.InterNetworkV6) {
-            await brumx.hcsrp(jtmhu(fscvh), false);
+          if (controlChannel.vlydo.AddressFamily == AddressFamily.InterNetworkV6) {
+            await brumx.hcsrp(jtmhu(PasvNotAllowedOnIpv6Reply), false);
             return;
           }
         }
 
-        zhyoz = new System.Net.Sockets.Socket (bcvdd.vlydo.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+        passiveListener = new System.Net.Sockets.Socket (controlChannel.vlydo.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
         jbnzt("{0}::binding.", command);
 
-        PortRange prng = zymyp.FtpDataPortRange ?? PortRange.Any;
-        int port = prng.Bind (zhyoz, bcvdd.vlydo.Address);
+        PortRange prng = settings.FtpDataPortRange ?? PortRange.Any;
+        int port = prng.Bind (passiveListener, controlChannel.vlydo.Address);
 
         // A port of zero or less means no port in the range could be bound; the socket is released
         // before replying.
@@ -192,24 +192,24 @@ namespace wstin
           return;
         }
 
-        qfyvc("{0}::listening({1}).", command, zhyoz.LocalEndPoint);
+        qfyvc("{0}::listening({1}).", command, passiveListener.LocalEndPoint);
         // A backlog of one is enough because a single data connection is expected.
-        zhyoz.Listen (1);
+        passiveListener.Listen (1);
 
-        if (bcvdd.zoxok) await brumx.hcsrp(bcvdd.lhysj(), false);
+        if (controlChannel.zoxok) await brumx.hcsrp(controlChannel.lhysj(), false);
         if (extended) {
           await brumx.hcsrp(xzksm("229 Entering Extended Passive Mode (|||{0}|)", port), false);
         } else {
-          IPAddress address = zymyp.FtpServerAddress ?? bcvdd.vlydo.Address;
+          IPAddress address = settings.FtpServerAddress ?? controlChannel.vlydo.Address;
 
-          var resolver = zymyp.FtpGetServerEndPoint;
+          var resolver = settings.FtpGetServerEndPoint;
           // A custom lookup may change the advertised address and port; if it returns null, the
           // address and port found above are kept.
           if (resolver != null) {
             bool failed = false;
 
             try {
-              var resolveTask = resolver (dyydj, new IPEndPoint (address, port));
+              var resolveTask = resolver (serverSession, new IPEndPoint (address, port));
               if (resolveTask != null) {
                 var endPoint = await brumx.qkqeb (resolveTask, false);
                 if (endPoint != null) {
@@ -244,7 +244,7 @@ namespace wstin
           await brumx.hcsrp(hbfdr("227 Entering Passive Mode ({0},{1},{2})", address.ToString().Replace('.', ','), port >> 8, port & 0xff), false);
         }
 
-        wxhze.eqvqm = eglfn(fbgdd.buzvg, wxhze.qhotw, null);
+        dataState.eqvqm = eglfn(fbgdd.buzvg, dataState.qhotw, null);
       }
     }
 
@@ -253,11 +253,11 @@ namespace wstin
     {
       // Before the control channel is secured the command is refused: with 502 when TLS is
       // disabled, otherwise with the AUTH-expected reply.
-      if (!bcvdd.zoxok) {
-        if (sakrm == FtpProtection.Disabled) {
+      if (!controlChannel.zoxok) {
+        if (controlProtection == FtpProtection.Disabled) {
           await brumx.hcsrp(jtmhu("502 'PBSZ' command disabled."), false);
         } else {
-          await brumx.hcsrp(jtmhu(vkxwo), false);
+          await brumx.hcsrp(jtmhu(ExpectedAuthReply), false);
         }
       }
       else if (argument == "0") {
@@ -271,11 +271,11 @@ namespace wstin
     // PROT
     internal async Task dnpie(string command, string argument)
     {
-      if (!bcvdd.zoxok) {
-        if (sakrm == FtpProtection.Disabled) {
+      if (!controlChannel.zoxok) {
+        if (controlProtection == FtpProtection.Disabled) {
           await brumx.hcsrp(jtmhu("502 'PROT' command disabled."), false);
         } else {
-          await brumx.hcsrp(jtmhu(vkxwo), false);
+          await brumx.hcsrp(jtmhu(ExpectedAuthReply), false);
         }
         return;
       }
@@ -285,18 +285,18 @@ namespace wstin
       switch (argument.ToUpperInvariant())
       {
         case "C":
-          if (yjlup == FtpProtection.Required) {
+          if (dataProtection == FtpProtection.Required) {
             await brumx.hcsrp(gsklq("534 '{0} {1}' not allowed.", command, argument), false);
           } else {
-            wxhze.qhotw = false;
+            dataState.qhotw = false;
             await brumx.hcsrp(jtmhu("200 'PROT' OK."), false);
           }
           break;
         case "P":
-          if (yjlup == FtpProtection.Disabled) {
+          if (dataProtection == FtpProtection.Disabled) {
             await brumx.hcsrp(gsklq("534 '{0} {1}' not allowed.", command, argument), false);
           } else {
-            wxhze.qhotw = true;
+            dataState.qhotw = true;
             await brumx.hcsrp(jtmhu("200 'PROT' OK."), false);
           }
           break;

@@ -21,7 +21,7 @@ namespace wstin
 		{
 			// While a transfer is active, the only thing reported is the progress of that
 			// transfer.
-			if (wxhze.TransferKind != pgcpo.lyhkg)
+			if (dataState.TransferKind != pgcpo.lyhkg)
 			{
 				// STAT command during data transfer, pathname not allowed
 				if (string.IsNullOrEmpty(pathname) == false)
@@ -31,41 +31,41 @@ namespace wstin
 				}
 
 				// format reply
-				mqacr dataChannel = wxhze.xbgcj;
+				mqacr dataChannel = dataState.xbgcj;
 				if (dataChannel == null)
 				{
 					throw new InvalidOperationException("Data transfer does not have associated channel.");
 				}
 
-				gyfzy.ghazo();
+				outputMessage.ghazo();
 
-				switch (wxhze.TransferKind)
+				switch (dataState.TransferKind)
 				{
 					case pgcpo.List:
-						gyfzy.dwysp("212-Listing progress:");
-						gyfzy.nnjjb(" Listing: {0}", wxhze.Item);
-						gyfzy.nnjjb(" Items processed: {0}", wxhze.TransferCounter);
-						gyfzy.nnjjb(" Bytes sent: {0}", dataChannel.xrokt);
-						gyfzy.dwysp("212 End.");
+						outputMessage.dwysp("212-Listing progress:");
+						outputMessage.nnjjb(" Listing: {0}", dataState.Item);
+						outputMessage.nnjjb(" Items processed: {0}", dataState.TransferCounter);
+						outputMessage.nnjjb(" Bytes sent: {0}", dataChannel.xrokt);
+						outputMessage.dwysp("212 End.");
 						break;
 					case pgcpo.Upload:
-						gyfzy.dwysp("213-File upload progress:");
-						gyfzy.nnjjb(" File: {0}", wxhze.Item);
-						gyfzy.nnjjb(" Bytes received: {0}", dataChannel.uctyr);
-						gyfzy.dwysp("213 End.");
+						outputMessage.dwysp("213-File upload progress:");
+						outputMessage.nnjjb(" File: {0}", dataState.Item);
+						outputMessage.nnjjb(" Bytes received: {0}", dataChannel.uctyr);
+						outputMessage.dwysp("213 End.");
 						break;
 					case pgcpo.Download:
-						gyfzy.dwysp("213-File download progress:");
-						gyfzy.nnjjb(" File: {0}", wxhze.Item);
-						gyfzy.nnjjb(" Bytes sent: {0}", dataChannel.xrokt);
-						gyfzy.dwysp("213 End.");
+						outputMessage.dwysp("213-File download progress:");
+						outputMessage.nnjjb(" File: {0}", dataState.Item);
+						outputMessage.nnjjb(" Bytes sent: {0}", dataChannel.xrokt);
+						outputMessage.dwysp("213 End.");
 						break;
 					default:
 						throw new InvalidOperationException("Unexpected transfer kind.");
 				}
 
 				// send the response to control connection
-				await lzgca(gyfzy).ConfigureAwait(false);
+				await lzgca(outputMessage).ConfigureAwait(false);
 				return;
 			}
 
@@ -73,30 +73,30 @@ namespace wstin
 			{
 				// no data transfer, no parameters
 
-				gyfzy.ghazo();
+				outputMessage.ghazo();
 
-				gyfzy.dwysp("211-Server status:");
-				gyfzy.nnjjb(" MLST: {0}", iuyzx.grpam(wxhze.whlya));
-				gyfzy.nnjjb(" TYPE: {0}", jlqah.dvbdc(wxhze.kiffl));
-				gyfzy.nnjjb(" MODE: {0}", jlqah.ToModeString(wxhze.ConnectionInfo));
-				gyfzy.nnjjb(" REST: {0}", wxhze.oxxju);
-				gyfzy.dwysp(" PBSZ: 0");
+				outputMessage.dwysp("211-Server status:");
+				outputMessage.nnjjb(" MLST: {0}", iuyzx.grpam(dataState.whlya));
+				outputMessage.nnjjb(" TYPE: {0}", jlqah.dvbdc(dataState.kiffl));
+				outputMessage.nnjjb(" MODE: {0}", jlqah.ToModeString(dataState.ConnectionInfo));
+				outputMessage.nnjjb(" REST: {0}", dataState.oxxju);
+				outputMessage.dwysp(" PBSZ: 0");
 				// PROT is reported as 'P' when data is protected and 'C' otherwise.
-				gyfzy.nnjjb(" PROT: {0}", (wxhze.qhotw ? 'P' : 'C'));
-				gyfzy.dwysp("211 End.");
+				outputMessage.nnjjb(" PROT: {0}", (dataState.qhotw ? 'P' : 'C'));
+				outputMessage.dwysp("211 End.");
 
 				// send the response to control connection
-				await lzgca(gyfzy).ConfigureAwait(false);
+				await lzgca(outputMessage).ConfigureAwait(false);
 				return;
 			}
 
 			// no data transfer, pathname parameter specified
 
-			string name = nafdn(aoxpg, pathname);
-			nnzse found = dgjcy.ilkhh(name);
+			string name = nafdn(currentDirectory, pathname);
+			nnzse found = fileSystem.ilkhh(name);
 			if (found == null)
 			{
-				await jtmhu(pwwkq).ConfigureAwait(false);
+				await jtmhu(NoSuchFileReply).ConfigureAwait(false);
 				return;
 			}
 
@@ -109,7 +109,7 @@ namespace wstin
 			{
 				if (found.lvoey == ItemType.Directory)
 				{
-					source = dgjcy.LoadDirectory(name);
+					source = fileSystem.LoadDirectory(name);
 				}
 				else
 				{
@@ -117,12 +117,12 @@ namespace wstin
 				}
 
 				// format reply
-				gyfzy.ghazo();
-				gyfzy.nnjjb("212-Status of {0}:", name);
-				gyfzy.dwysp("212 End.");
+				outputMessage.ghazo();
+				outputMessage.nnjjb("212-Status of {0}:", name);
+				outputMessage.dwysp("212 End.");
 
 				// listing is sent over control connection
-				Task<bqvha> listing = SendListingAsync(bcvdd, idows.pnlaf, source, item, null, gyfzy);
+				Task<bqvha> listing = SendListingAsync(controlChannel, idows.pnlaf, source, item, null, outputMessage);
 				// Ownership of the source passes to the listing task once it exists, because that
 				// task closes the source in its own finally block. Clearing the flag before
 				// awaiting stops the finally below from closing it a second time.
@@ -159,7 +159,7 @@ namespace wstin
 				{
 					// MLSD takes the whole argument as a path, so no list options or filter are
 					// parsed for it.
-					name = nafdn(aoxpg, pathname);
+					name = nafdn(currentDirectory, pathname);
 				}
 				else
 				{
@@ -172,27 +172,27 @@ namespace wstin
 						path = space < 0 ? string.Empty : path.Substring(space + 1).TrimStart();
 					}
 
-					if (qpvnf.ParseGlobPath(wjtgo, path, out name, out filter))
+					if (qpvnf.ParseGlobPath(pathSemantics, path, out name, out filter))
 					{
 						// When the parsed name is empty, the listing falls back to the current
 						// directory, or to the root for a pattern such as "/*.txt".
 						if (string.IsNullOrEmpty(name))
 						{
-							name = (filter != null && path.Length > 0 && (path[0] == wjtgo.rpquh || path[0] == wjtgo.fummo)) ? nafdn(aoxpg, path.Substring(0, 1)) : aoxpg;
+							name = (filter != null && path.Length > 0 && (path[0] == pathSemantics.rpquh || path[0] == pathSemantics.fummo)) ? nafdn(currentDirectory, path.Substring(0, 1)) : currentDirectory;
 						}
 						else
 						{
-							name = nafdn(aoxpg, name);
+							name = nafdn(currentDirectory, name);
 						}
 					}
 					else
 					{
-						await jtmhu(bdruf).ConfigureAwait(false);
+						await jtmhu(InvalidArgumentReply).ConfigureAwait(false);
 						return;
 					}
 				}
 
-				nnzse found = dgjcy.ilkhh(name);
+				nnzse found = fileSystem.ilkhh(name);
 				// Only files and directories can be listed. A file is rejected for MLSD.
 				if (found == null
 					|| (found.lvoey != ItemType.Directory && found.lvoey != ItemType.File)
@@ -204,7 +204,7 @@ namespace wstin
 
 				if (found.lvoey == ItemType.Directory)
 				{
-					source = dgjcy.LoadDirectory(name);
+					source = fileSystem.LoadDirectory(name);
 				}
 				else
 				{
@@ -220,8 +220,8 @@ namespace wstin
 				mqacr dataChannel = await OpenDataChannelAsync().ConfigureAwait(false);
 				if (dataChannel != null)
 				{
-					wxhze.StartTransfer(pgcpo.List, SendListingAsync(dataChannel, listType, source, item, filter, null), name);
-					iwmay.xomcm();
+					dataState.StartTransfer(pgcpo.List, SendListingAsync(dataChannel, listType, source, item, filter, null), name);
+					timeouts.xomcm();
 					// Once the transfer is started, the listing task owns both the source and the
 					// data channel, so the finally block leaves them open.
 					transferStarted = true;
@@ -242,7 +242,7 @@ namespace wstin
 
 		private async Task<bqvha> SendListingAsync(mqacr channel, idows listType, fetxb source, nnzse item, Regex filter, fyuzi extraLines)
 		{
-			bool onControlChannel = channel == bcvdd;
+			bool onControlChannel = channel == controlChannel;
 			bool completed = false;
 			try
 			{
@@ -259,7 +259,7 @@ namespace wstin
 					jlqah.ypgek(channel.isqki, "Data transfer started.");
 				}
 
-				odlru writer = onControlChannel ? fyqda : new odlru(channel, fyqda.kprch);
+				odlru writer = onControlChannel ? responseWriter : new odlru(channel, responseWriter.kprch);
 				DateTime now = DateTime.Now;
 				fyuzi formatter = GetReplyBuilder();
 				StringBuilder entryBuilder = new StringBuilder();
@@ -279,10 +279,10 @@ namespace wstin
 						switch (listType)
 						{
 							case idows.pnlaf:
-								formatter.dwysp(entry.ToLsLine(now, hzett, onControlChannel, entryBuilder));
+								formatter.dwysp(entry.ToLsLine(now, userContext, onControlChannel, entryBuilder));
 								break;
 							case idows.vqjid:
-								formatter.dwysp(entry.ToMlsxLine(wxhze.whlya, onControlChannel, entryBuilder));
+								formatter.dwysp(entry.ToMlsxLine(dataState.whlya, onControlChannel, entryBuilder));
 								break;
 							case idows.qgguk:
 								if (lcxmk.qsbat(entry.qeyyf))
@@ -302,7 +302,7 @@ namespace wstin
 								throw new Rebex.Net.Servers.Ftp.FtpSessionException("Unsupported listing type.", true);
 						}
 
-						wxhze.TransferCounter++;
+						dataState.TransferCounter++;
 
 						// Output is flushed in chunks once the threshold is reached, so a large
 						// directory is never held in memory all at once. The formatter is reset
@@ -366,20 +366,20 @@ namespace wstin
 				}
 
 				// open file in filesystem to read
-				string name = nafdn(aoxpg, pathname);
-				nnzse found = dgjcy.ilkhh(name);
+				string name = nafdn(currentDirectory, pathname);
+				nnzse found = fileSystem.ilkhh(name);
 				if (found == null || found.lvoey != ItemType.File)
 				{
-					await jtmhu(pwwkq).ConfigureAwait(false);
+					await jtmhu(NoSuchFileReply).ConfigureAwait(false);
 					return;
 				}
 
-				itemStream = dgjcy.OpenFileStream(name, VirtualFileMode.Open, ItemPermission.Read);
+				itemStream = fileSystem.OpenFileStream(name, VirtualFileMode.Open, ItemPermission.Read);
 				// The restart offset is applied before the data channel opens, so a failed seek
 				// aborts the command before any connection is made.
-				if (wxhze.oxxju > 0)
+				if (dataState.oxxju > 0)
 				{
-					itemStream.Seek(wxhze.oxxju, SeekOrigin.Begin);
+					itemStream.Seek(dataState.oxxju, SeekOrigin.Begin);
 				}
 
 				bool channelPrepared = await PrepareDataChannelAsync().ConfigureAwait(false);
@@ -392,8 +392,8 @@ namespace wstin
 				if (dataChannel != null)
 				{
 					// The started task takes over the stream and closes it when the transfer ends.
-					wxhze.StartTransfer(pgcpo.Download, SendFileAsync(dataChannel, itemStream), name);
-					iwmay.xomcm();
+					dataState.StartTransfer(pgcpo.Download, SendFileAsync(dataChannel, itemStream), name);
+					timeouts.xomcm();
 					transferStarted = true;
 				}
 			}
@@ -466,14 +466,14 @@ namespace wstin
 
 				// Append always writes at the end, so a pending REST offset conflicts with it and
 				// is refused before any file is opened.
-				if (wxhze.oxxju > 0 && append)
+				if (dataState.oxxju > 0 && append)
 				{
 					await xzksm("501 Command '{0}' not allowed with 'REST'.", command).ConfigureAwait(false);
 					return;
 				}
 
-				string name = nafdn(aoxpg, pathname);
-				nnzse found = dgjcy.ilkhh(name);
+				string name = nafdn(currentDirectory, pathname);
+				nnzse found = fileSystem.ilkhh(name);
 				if (found != null && found.lvoey == ItemType.Directory)
 				{
 					fyuzi reply = GetReplyBuilder();
@@ -485,14 +485,14 @@ namespace wstin
 
 				// Append and resumed stores open the existing file; a plain store creates or
 				// truncates it. A nonzero REST offset decides between them.
-				itemStream = dgjcy.OpenFileStream(name, (append || wxhze.oxxju > 0) ? VirtualFileMode.OpenOrCreate : VirtualFileMode.Create, ItemPermission.Write);
+				itemStream = fileSystem.OpenFileStream(name, (append || dataState.oxxju > 0) ? VirtualFileMode.OpenOrCreate : VirtualFileMode.Create, ItemPermission.Write);
 				if (append)
 				{
 					itemStream.Seek(0L, SeekOrigin.End);
 				}
-				else if (wxhze.oxxju > 0)
+				else if (dataState.oxxju > 0)
 				{
-					itemStream.Seek(wxhze.oxxju, SeekOrigin.Begin);
+					itemStream.Seek(dataState.oxxju, SeekOrigin.Begin);
 				}
 
 				bool channelPrepared = await PrepareDataChannelAsync().ConfigureAwait(false);
@@ -505,8 +505,8 @@ namespace wstin
 				if (dataChannel != null)
 				{
 					// The started task takes over the stream and closes it when the transfer ends.
-					wxhze.StartTransfer(pgcpo.Upload, TransferFileReverseAsync(dataChannel, itemStream), name);
-					iwmay.xomcm();
+					dataState.StartTransfer(pgcpo.Upload, TransferFileReverseAsync(dataChannel, itemStream), name);
+					timeouts.xomcm();
 					transferStarted = true;
 				}
 			}

@@ -14,7 +14,7 @@ namespace wstin
 {
 	internal partial class FtpSession : bphfd, IDisposable, fffhi, vdacx
 	{
-		private readonly fyuzi gyfzy = new fyuzi();
+		private readonly fyuzi outputMessage = new fyuzi();
 
 		/// <summary>
 		/// Prebuilt replies shared by all sessions, so common failure answers are not rebuilt per
@@ -23,92 +23,92 @@ namespace wstin
 		static FtpSession()
 		{
 			fyuzi cannotOpen = new fyuzi();
-			cannotOpen.dwysp(qdlfr);
-			jmpxi = cannotOpen;
+			cannotOpen.dwysp(CannotOpenDataReply);
+			cannotOpenDataResponse = cannotOpen;
 			fyuzi openTimedOut = new fyuzi();
-			openTimedOut.dwysp(rlpvv);
-			avztw = openTimedOut;
+			openTimedOut.dwysp(OpenDataTimedOutReply);
+			openDataTimedOutResponse = openTimedOut;
 			fyuzi secureTimedOut = new fyuzi();
-			secureTimedOut.dwysp(hgzte);
-			izbyh = secureTimedOut;
+			secureTimedOut.dwysp(SecureDataTimedOutReply);
+			secureDataTimedOutResponse = secureTimedOut;
 			fyuzi cannotSecure = new fyuzi();
-			cannotSecure.dwysp(lgtvb);
-			nflzx = cannotSecure;
+			cannotSecure.dwysp(CannotSecureDataReply);
+			cannotSecureDataResponse = cannotSecure;
 			fyuzi resumptionRequired = new fyuzi();
-			resumptionRequired.dwysp(gaxpd);
-			sjmae = resumptionRequired;
+			resumptionRequired.dwysp(ResumptionRequiredReply);
+			resumptionRequiredResponse = resumptionRequired;
 			fyuzi transferAborted = new fyuzi();
 			transferAborted.dwysp("426 Transfer aborted.");
 			transferAborted.dwysp("226 'ABOR' OK.");
-			pmaea = transferAborted;
+			transferAbortedResponse = transferAborted;
 		}
 
-		public FtpSession(eibil server, int sessionId, Socket socket, SslMode sslMode, Rebex.Security.Certificates.CertificateChain[] certificates, string serverName)
+		public FtpSession(eibil host, int sessionId, Socket socket, SslMode sslMode, Rebex.Security.Certificates.CertificateChain[] certificates, string welcomeMessage)
 		{
-			this.stbdw = server;
-			this.xlhzb = sessionId;
-			this.fffyi = sslMode;
-			this.qymfb = certificates;
-			this.zymyp = server.ahvhw;
-			this.xeesy = serverName;
-			this.nfelq = this.zymyp.AcceptWindowsPaths;
-			this.iuaaa = new btdmz();
-			this.ndqfp = new myaob(krzml.kdedu, sessionId, (ILogWriter)null);
-			this.vlqht = new gugcr();
-			this.wxhze = new dtrmg();
-			this.xpvvv = DateTime.UtcNow;
-			this.aoxpg = "/";
+			this.host = host;
+			this.sessionId = sessionId;
+			this.sslMode = sslMode;
+			this.certificates = certificates;
+			this.settings = host.ahvhw;
+			this.welcomeMessage = welcomeMessage;
+			this.acceptWindowsPaths = this.settings.AcceptWindowsPaths;
+			this.sessionState = new btdmz();
+			this.log = new myaob(krzml.kdedu, sessionId, (ILogWriter)null);
+			this.login = new gugcr();
+			this.dataState = new dtrmg();
+			this.startTime = DateTime.UtcNow;
+			this.currentDirectory = "/";
 			// Three-level cancellation chain: cancelling the outer source cancels the middle one,
 			// which cancels the per-connection one, but cancelling an inner source never reaches
 			// the outer ones.
-			this.ecelu = new CancellationTokenSource();
-			this.ioipo = CancellationTokenSource.CreateLinkedTokenSource(this.ecelu.Token);
-			this.aeosd = CancellationTokenSource.CreateLinkedTokenSource(this.ioipo.Token);
-			this.iwmay = new sbbcq(this.hpoaj, this.zymyp.FtpMaxIdleMilliseconds, this.zymyp.FtpDataTransferMaxIdleMilliseconds, this.qfvxs);
+			this.sessionCancellation = new CancellationTokenSource();
+			this.controlCancellation = CancellationTokenSource.CreateLinkedTokenSource(this.sessionCancellation.Token);
+			this.dataCancellation = CancellationTokenSource.CreateLinkedTokenSource(this.controlCancellation.Token);
+			this.timeouts = new sbbcq(this.hpoaj, this.settings.FtpMaxIdleMilliseconds, this.settings.FtpDataTransferMaxIdleMilliseconds, this.qfvxs);
 			// Implicit mode always uses TLS with control protection required; explicit mode uses
 			// TLS only when configured control protection is not disabled; None disables both
 			// control and data protection.
 			bool useTls = false;
-			switch (this.fffyi)
+			switch (this.sslMode)
 			{
 			case SslMode.None:
-				this.sakrm = Rebex.Net.Servers.FtpProtection.Disabled;
-				this.yjlup = Rebex.Net.Servers.FtpProtection.Disabled;
+				this.controlProtection = Rebex.Net.Servers.FtpProtection.Disabled;
+				this.dataProtection = Rebex.Net.Servers.FtpProtection.Disabled;
 				break;
 			case SslMode.Implicit:
-				this.sakrm = Rebex.Net.Servers.FtpProtection.Required;
-				this.yjlup = this.zymyp.FtpDataProtection;
+				this.controlProtection = Rebex.Net.Servers.FtpProtection.Required;
+				this.dataProtection = this.settings.FtpDataProtection;
 				useTls = true;
 				break;
 			case SslMode.Explicit:
-				this.sakrm = this.zymyp.FtpControlProtection;
-				this.yjlup = this.zymyp.FtpDataProtection;
-				useTls = this.sakrm != Rebex.Net.Servers.FtpProtection.Disabled;
+				this.controlProtection = this.settings.FtpControlProtection;
+				this.dataProtection = this.settings.FtpDataProtection;
+				useTls = this.controlProtection != Rebex.Net.Servers.FtpProtection.Disabled;
 				break;
 			}
 			if (useTls)
 			{
-				this.nvdiu = this.zymyp.TlsParameters;
+				this.tlsParameters = this.settings.TlsParameters;
 				// The configured parameters are cloned before being changed, so the server-side
 				// settings below never alter the shared server configuration.
-				this.nvdiu = (this.nvdiu == null) ? new TlsParameters() : this.nvdiu.Clone();
-				this.nvdiu.Entity = TlsConnectionEnd.Server;
-				this.nvdiu.SessionCacheSize = 0;
-				this.nvdiu.wjhzf = true;
+				this.tlsParameters = (this.tlsParameters == null) ? new TlsParameters() : this.tlsParameters.Clone();
+				this.tlsParameters.Entity = TlsConnectionEnd.Server;
+				this.tlsParameters.SessionCacheSize = 0;
+				this.tlsParameters.wjhzf = true;
 				// Only set for TLS 1.3 or higher.
-				if (this.nvdiu.Version >= TlsVersion.TLS13)
+				if (this.tlsParameters.Version >= TlsVersion.TLS13)
 				{
-					this.nvdiu.TicketSettings = new jibji(100, 50, 3600);
+					this.tlsParameters.TicketSettings = new jibji(100, 50, 3600);
 				}
 			}
 			// The control channel is built after TLS parameters are settled; when TLS is not used
 			// these parameters stay unset.
-			this.bcvdd = new mqacr(socket, useTls, false, this.zymyp, this.nvdiu, this.iwmay, this.ndqfp, this.ioipo.Token);
-			this.rryph = new bpmer(this.bcvdd, this.zymyp.FtpEncoding, this.zymyp.FtpHidePassword);
-			this.fyqda = new odlru(this.bcvdd, this.zymyp.FtpEncoding);
+			this.controlChannel = new mqacr(socket, useTls, false, this.settings, this.tlsParameters, this.timeouts, this.log, this.controlCancellation.Token);
+			this.commandReader = new bpmer(this.controlChannel, this.settings.FtpEncoding, this.settings.FtpHidePassword);
+			this.responseWriter = new odlru(this.controlChannel, this.settings.FtpEncoding);
 			// The log name uses the remote endpoint of the control connection, so it must follow
 			// creation of that connection.
-			this.dunsx = iynlj.lhuii("FTP({0})", this.bcvdd.hoxab);
+			this.dunsx = iynlj.lhuii("FTP({0})", this.controlChannel.hoxab);
 		}
 
 		/// <summary>
@@ -116,7 +116,7 @@ namespace wstin
 		/// </summary>
 		internal void vngoc(ServerSession session)
 		{
-			this.dyydj = session;
+			this.serverSession = session;
 			this.ydwdp = session;
 		}
 
@@ -154,12 +154,12 @@ namespace wstin
 		/// </summary>
 		private CancellationToken ekmok()
 		{
-			if (this.aeosd.IsCancellationRequested)
+			if (this.dataCancellation.IsCancellationRequested)
 			{
-				this.aeosd.Dispose();
-				this.aeosd = CancellationTokenSource.CreateLinkedTokenSource(this.ioipo.Token);
+				this.dataCancellation.Dispose();
+				this.dataCancellation = CancellationTokenSource.CreateLinkedTokenSource(this.controlCancellation.Token);
 			}
-			return this.aeosd.Token;
+			return this.dataCancellation.Token;
 		}
 
 		/// <summary>
@@ -168,8 +168,8 @@ namespace wstin
 		/// </summary>
 		private void zopgn()
 		{
-			this.wxhze.oxxju = 0L;
-			this.iwmay.zxufd();
+			this.dataState.oxxju = 0L;
+			this.timeouts.zxufd();
 		}
 
 		private static Rebex.Net.Servers.Ftp.FtpSessionException hswqm(string format, params object[] args)
@@ -204,7 +204,7 @@ namespace wstin
 		{
 			if (!this.ouqun(Rebex.Net.Servers.Ftp.FtpState.Starting))
 			{
-				if (this.iuaaa.tazyn)
+				if (this.sessionState.tazyn)
 				{
 					throw new InvalidOperationException("Session was already closed.");
 				}
@@ -215,7 +215,7 @@ namespace wstin
 				TaskCompletionSource<object> taskCompletionSource = new TaskCompletionSource<object>();
 				// The completion task is stored before the run loop starts, so other code can wait
 				// on it even if the loop ends at once.
-				this.wodev = taskCompletionSource.Task;
+				this.completionTask = taskCompletionSource.Task;
 				brumx.flurz(this.ftllg(taskCompletionSource));
 			}
 		}
@@ -230,14 +230,14 @@ namespace wstin
 
 		private bool ouqun(Rebex.Net.Servers.Ftp.FtpState state)
 		{
-			return this.iuaaa.htdij(state);
+			return this.sessionState.htdij(state);
 		}
 
 		public int iuvrk
 		{
 			get
 			{
-				return this.xlhzb;
+				return this.sessionId;
 			}
 		}
 
@@ -245,11 +245,11 @@ namespace wstin
 		{
 			get
 			{
-				return this.qjett;
+				return this.boundSession;
 			}
 			set
 			{
-				this.qjett = value;
+				this.boundSession = value;
 			}
 		}
 
@@ -257,7 +257,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.vlqht.wplbq;
+				return this.login.wplbq;
 			}
 		}
 
@@ -265,7 +265,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.bcvdd.vlydo;
+				return this.controlChannel.vlydo;
 			}
 		}
 
@@ -273,7 +273,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.bcvdd.hoxab;
+				return this.controlChannel.hoxab;
 			}
 		}
 
@@ -281,11 +281,11 @@ namespace wstin
 		{
 			get
 			{
-				return this.mscps;
+				return this.clientName;
 			}
 			set
 			{
-				this.mscps = value;
+				this.clientName = value;
 			}
 		}
 
@@ -293,11 +293,11 @@ namespace wstin
 		{
 			get
 			{
-				return this.ndqfp.fokzg;
+				return this.log.fokzg;
 			}
 			set
 			{
-				this.ndqfp.fokzg = value;
+				this.log.fokzg = value;
 			}
 		}
 
@@ -305,7 +305,7 @@ namespace wstin
 		{
 			get
 			{
-				return jlqah.cbbdg(this.iuaaa);
+				return jlqah.cbbdg(this.sessionState);
 			}
 		}
 
@@ -313,7 +313,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.xpvvv;
+				return this.startTime;
 			}
 		}
 
@@ -321,7 +321,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.iwmay.ikamw;
+				return this.timeouts.ikamw;
 			}
 		}
 
@@ -349,25 +349,25 @@ namespace wstin
 		{
 			add
 			{
-				EventHandler<ztthi<Exception>> eventHandler = this.qidrr;
+				EventHandler<ztthi<Exception>> eventHandler = this.closedHandler;
 				EventHandler<ztthi<Exception>> eventHandler2;
 				do
 				{
 					eventHandler2 = eventHandler;
 					EventHandler<ztthi<Exception>> value2 = (EventHandler<ztthi<Exception>>)Delegate.Combine(eventHandler2, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<ztthi<Exception>>>(ref this.qidrr, value2, eventHandler2);
+					eventHandler = Interlocked.CompareExchange<EventHandler<ztthi<Exception>>>(ref this.closedHandler, value2, eventHandler2);
 				}
 				while (eventHandler != eventHandler2);
 			}
 			remove
 			{
-				EventHandler<ztthi<Exception>> eventHandler = this.qidrr;
+				EventHandler<ztthi<Exception>> eventHandler = this.closedHandler;
 				EventHandler<ztthi<Exception>> eventHandler2;
 				do
 				{
 					eventHandler2 = eventHandler;
 					EventHandler<ztthi<Exception>> value2 = (EventHandler<ztthi<Exception>>)Delegate.Remove(eventHandler2, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<ztthi<Exception>>>(ref this.qidrr, value2, eventHandler2);
+					eventHandler = Interlocked.CompareExchange<EventHandler<ztthi<Exception>>>(ref this.closedHandler, value2, eventHandler2);
 				}
 				while (eventHandler != eventHandler2);
 			}
@@ -377,7 +377,7 @@ namespace wstin
 		{
 			// The handler list is copied into a local first, so a concurrent removal between the
 			// null check and the call cannot cause a null reference.
-			EventHandler<ztthi<Exception>> eventHandler = this.qidrr;
+			EventHandler<ztthi<Exception>> eventHandler = this.closedHandler;
 			if (eventHandler == null)
 			{
 				return;
@@ -397,7 +397,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.xpvvv;
+				return this.startTime;
 			}
 		}
 
@@ -405,7 +405,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.bcvdd.uctyr;
+				return this.controlChannel.uctyr;
 			}
 		}
 
@@ -413,7 +413,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.bcvdd.xrokt;
+				return this.controlChannel.xrokt;
 			}
 		}
 
@@ -432,7 +432,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.iuaaa.lgwgj == Rebex.Net.Servers.Ftp.FtpState.Closing;
+				return this.sessionState.lgwgj == Rebex.Net.Servers.Ftp.FtpState.Closing;
 			}
 		}
 
@@ -440,7 +440,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.xlhzb;
+				return this.sessionId;
 			}
 		}
 
@@ -474,32 +474,32 @@ namespace wstin
 
 		internal void pflbh(string message)
 		{
-			jlqah.ypgek(this.ndqfp, message);
+			jlqah.ypgek(this.log, message);
 		}
 
 		internal void jbnzt(string format, object arg0)
 		{
-			jlqah.yieek(this.ndqfp, format, arg0);
+			jlqah.yieek(this.log, format, arg0);
 		}
 
 		internal void qfyvc(string format, object arg0, object arg1)
 		{
-			jlqah.ncwqu(this.ndqfp, format, arg0, arg1);
+			jlqah.ncwqu(this.log, format, arg0, arg1);
 		}
 
 		internal void wgzvd(string message)
 		{
-			jlqah.mbeac(this.ndqfp, message);
+			jlqah.mbeac(this.log, message);
 		}
 
 		internal void ijyyv(string format, object arg0)
 		{
-			jlqah.rfgnx(this.ndqfp, format, arg0);
+			jlqah.rfgnx(this.log, format, arg0);
 		}
 
 		internal void vdjts(string format, object arg0, object arg1)
 		{
-			jlqah.dyvnr(this.ndqfp, format, arg0, arg1);
+			jlqah.dyvnr(this.log, format, arg0, arg1);
 		}
 
 		internal void bnwzr(string message, Exception error, bool detailed = true)
@@ -509,17 +509,17 @@ namespace wstin
 
 		internal void xwuax(string message)
 		{
-			jlqah.eiunm(this.ndqfp, message);
+			jlqah.eiunm(this.log, message);
 		}
 
 		internal void ieknr(string format, object arg0)
 		{
-			jlqah.zbiwy(this.ndqfp, format, arg0);
+			jlqah.zbiwy(this.log, format, arg0);
 		}
 
 		internal void afhev(LogLevel level, string message, Exception error, bool detailed = true)
 		{
-			jlqah.bybny(this.ndqfp, level, message, error, detailed);
+			jlqah.bybny(this.log, level, message, error, detailed);
 		}
 
 		private void qfvxs(string message, Exception error)
@@ -538,29 +538,29 @@ namespace wstin
 					qwjyg awaiter;
 					if (state != 0)
 					{
-						session.gyfzy.ghazo();
-						session.gyfzy.dwysp("211-Supported extensions:");
-						session.gyfzy.dwysp(" AUTH TLS;SSL;");
-						session.gyfzy.dwysp(" CDUP");
-						session.gyfzy.dwysp(" CLNT");
-						session.gyfzy.dwysp(" CSID");
-						session.gyfzy.dwysp(" EPSV");
-						session.gyfzy.dwysp(" EPRT");
-						session.gyfzy.dwysp(" MDTM");
-						session.gyfzy.dwysp(" MFMT");
+						session.outputMessage.ghazo();
+						session.outputMessage.dwysp("211-Supported extensions:");
+						session.outputMessage.dwysp(" AUTH TLS;SSL;");
+						session.outputMessage.dwysp(" CDUP");
+						session.outputMessage.dwysp(" CLNT");
+						session.outputMessage.dwysp(" CSID");
+						session.outputMessage.dwysp(" EPSV");
+						session.outputMessage.dwysp(" EPRT");
+						session.outputMessage.dwysp(" MDTM");
+						session.outputMessage.dwysp(" MFMT");
 						// The MLST line is built from the current list of facts, so it changes
 						// when that list changes.
-						session.gyfzy.nnjjb(" MLST {0}", iuyzx.grpam(session.wxhze.whlya));
-						session.gyfzy.dwysp(" PASV");
-						session.gyfzy.dwysp(" PBSZ");
-						session.gyfzy.dwysp(" PORT");
-						session.gyfzy.dwysp(" PROT C;P;");
-						session.gyfzy.dwysp(" REST STREAM");
-						session.gyfzy.dwysp(" SIZE");
-						session.gyfzy.dwysp(" TVFS");
-						session.gyfzy.dwysp(" UTF8");
-						session.gyfzy.dwysp("211 End.");
-						awaiter = brumx.hcsrp(session.lzgca(session.gyfzy), false).zdpmc();
+						session.outputMessage.nnjjb(" MLST {0}", iuyzx.grpam(session.dataState.whlya));
+						session.outputMessage.dwysp(" PASV");
+						session.outputMessage.dwysp(" PBSZ");
+						session.outputMessage.dwysp(" PORT");
+						session.outputMessage.dwysp(" PROT C;P;");
+						session.outputMessage.dwysp(" REST STREAM");
+						session.outputMessage.dwysp(" SIZE");
+						session.outputMessage.dwysp(" TVFS");
+						session.outputMessage.dwysp(" UTF8");
+						session.outputMessage.dwysp("211 End.");
+						awaiter = brumx.hcsrp(session.lzgca(session.outputMessage), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
 							this.guixa = 0;
@@ -735,7 +735,7 @@ namespace wstin
 							this.sinqf = -1;
 							proceed = resumedCheck.dczig();
 						}
-						else if (session.wxhze.ustic != null)
+						else if (session.dataState.ustic != null)
 						{
 							fznqr<bool> checkAwaiter = brumx.qkqeb<bool>(session.jtrro(), false).bcmfr();
 							if (!checkAwaiter.wdcgj)
@@ -824,12 +824,12 @@ namespace wstin
 								resumed.dykzz();
 								step = this.NextAbortStep(state);
 							}
-							else if (session.wxhze.ustic != null || session.wxhze.eqvqm != null)
+							else if (session.dataState.ustic != null || session.dataState.eqvqm != null)
 							{
 								// Recorded before the first await, because the abort steps may
 								// clear the transfer field and the final reply must still reflect
 								// whether a transfer was running.
-								this.transferActive = (session.wxhze.ustic != null);
+								this.transferActive = (session.dataState.ustic != null);
 								session.pflbh("Aborting data connection.");
 								step = 0;
 							}
@@ -902,7 +902,7 @@ namespace wstin
 				case 3:
 					// Sends the shared two-line reply built in the static constructor: 426 for the
 					// interrupted transfer, then 226 for the abort itself.
-					return brumx.hcsrp(session.lzgca(FtpSession.pmaea), false).zdpmc();
+					return brumx.hcsrp(session.lzgca(FtpSession.transferAbortedResponse), false).zdpmc();
 				case 4:
 					return brumx.hcsrp(session.jtmhu("226 ABOR OK."), false).zdpmc();
 				default:
@@ -960,20 +960,20 @@ namespace wstin
 					qwjyg awaiter;
 					if (state != 0)
 					{
-						session.gyfzy.ghazo();
+						session.outputMessage.ghazo();
 						// With no argument, every known command is listed with its name padded to
 						// four characters; with an argument, only that command is described, or
 						// 502 is sent when it is not known.
 						if (iynlj.eazjd(this.jjcki))
 						{
-							session.gyfzy.dwysp("214-Supported commands:");
+							session.outputMessage.dwysp("214-Supported commands:");
 							Dictionary<string, hlxgl>.Enumerator enumerator = ivzsw.aupjd.GetEnumerator();
 							try
 							{
 								while (enumerator.MoveNext())
 								{
 									KeyValuePair<string, hlxgl> keyValuePair = enumerator.Current;
-									session.gyfzy.dwysp(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.cwiuq));
+									session.outputMessage.dwysp(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.cwiuq));
 								}
 							}
 							finally
@@ -985,21 +985,21 @@ namespace wstin
 									enumerator.Dispose();
 								}
 							}
-							session.gyfzy.dwysp("214 End.");
+							session.outputMessage.dwysp("214 End.");
 						}
 						else
 						{
 							bbqsl command = new bbqsl(this.jjcki.Trim(), false);
 							if (!command.zuhwo)
 							{
-								session.gyfzy.uadjf("214 '{0}' - {1}", command.okuae, command.hdbzm);
+								session.outputMessage.uadjf("214 '{0}' - {1}", command.okuae, command.hdbzm);
 							}
 							else
 							{
-								session.gyfzy.nnjjb("502 Command '{0}' not implemented.", command.okuae);
+								session.outputMessage.nnjjb("502 Command '{0}' not implemented.", command.okuae);
 							}
 						}
-						awaiter = brumx.hcsrp(session.lzgca(session.gyfzy), false).zdpmc();
+						awaiter = brumx.hcsrp(session.lzgca(session.outputMessage), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
 							this.diuoz = 0;
