@@ -221,7 +221,7 @@ namespace wstin
 		/// when the machine finishes.
 		/// </summary>
 		[mcrvt(typeof(FeatStateMachine))]
-		internal Task wpgrf()
+		internal Task FeatAsync()
 		{
 			FeatStateMachine stateMachine = default(FeatStateMachine);
 			stateMachine.vhoai = jbwfi.frtvj();
@@ -233,7 +233,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(UnknownCommandStateMachine))]
-		internal Task qysfv(string command)
+		internal Task UnknownCommandAsync(string command)
 		{
 			UnknownCommandStateMachine stateMachine = default(UnknownCommandStateMachine);
 			stateMachine.igvze = jbwfi.frtvj();
@@ -245,7 +245,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(NoopStateMachine))]
-		internal Task fcxke()
+		internal Task NoopAsync()
 		{
 			NoopStateMachine stateMachine = default(NoopStateMachine);
 			stateMachine.duria = jbwfi.frtvj();
@@ -256,7 +256,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(QuitStateMachine))]
-		internal Task vnkrb()
+		internal Task QuitAsync()
 		{
 			QuitStateMachine stateMachine = default(QuitStateMachine);
 			stateMachine.ypaho = jbwfi.frtvj();
@@ -267,7 +267,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(AborStateMachine))]
-		internal Task viieg()
+		internal Task AborAsync()
 		{
 			AborStateMachine stateMachine = default(AborStateMachine);
 			stateMachine.iwcyg = jbwfi.frtvj();
@@ -278,7 +278,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(HelpStateMachine))]
-		internal Task ylgbb(string argument)
+		internal Task HelpAsync(string argument)
 		{
 			HelpStateMachine stateMachine = default(HelpStateMachine);
 			stateMachine.lhdxc = jbwfi.frtvj();
@@ -290,7 +290,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(AcctStateMachine))]
-		internal Task xhpsn(string argument)
+		internal Task AcctAsync(string argument)
 		{
 			AcctStateMachine stateMachine = default(AcctStateMachine);
 			stateMachine.vfqun = jbwfi.frtvj();
@@ -302,7 +302,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(SystStateMachine))]
-		internal Task mpbbe(string argument)
+		internal Task SystAsync(string argument)
 		{
 			SystStateMachine stateMachine = default(SystStateMachine);
 			stateMachine.ktblk = jbwfi.frtvj();
@@ -313,7 +313,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(OptsStateMachine))]
-		internal Task vepop(string argument)
+		internal Task OptsAsync(string argument)
 		{
 			OptsStateMachine stateMachine = default(OptsStateMachine);
 			stateMachine.smxsg = jbwfi.frtvj();
@@ -325,7 +325,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(CdupStateMachine))]
-		internal Task yrpqq()
+		internal Task CdupAsync()
 		{
 			CdupStateMachine stateMachine = default(CdupStateMachine);
 			stateMachine.obhox = jbwfi.frtvj();
@@ -336,7 +336,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(CwdStateMachine))]
-		internal Task lifin(string argument)
+		internal Task CwdAsync(string argument)
 		{
 			CwdStateMachine stateMachine = default(CwdStateMachine);
 			stateMachine.ihnou = jbwfi.frtvj();
@@ -348,7 +348,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(PwdStateMachine))]
-		internal Task rtddj()
+		internal Task PwdAsync()
 		{
 			PwdStateMachine stateMachine = default(PwdStateMachine);
 			stateMachine.zeyre = jbwfi.frtvj();
@@ -359,7 +359,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(MkdStateMachine))]
-		internal Task npqcu(string argument)
+		internal Task MkdAsync(string argument)
 		{
 			MkdStateMachine stateMachine = default(MkdStateMachine);
 			stateMachine.kcgsr = jbwfi.frtvj();
@@ -371,7 +371,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(RmdStateMachine))]
-		internal Task kkxnn(string argument)
+		internal Task RmdAsync(string argument)
 		{
 			RmdStateMachine stateMachine = default(RmdStateMachine);
 			stateMachine.hhmza = jbwfi.frtvj();
@@ -383,7 +383,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(RnfrStateMachine))]
-		internal Task ucqbv(string argument)
+		internal Task RnfrAsync(string argument)
 		{
 			RnfrStateMachine stateMachine = default(RnfrStateMachine);
 			stateMachine.vqkky = jbwfi.frtvj();
@@ -395,7 +395,7 @@ namespace wstin
 		}
 
 		[mcrvt(typeof(RntoStateMachine))]
-		internal Task qshim(string argument)
+		internal Task RntoAsync(string argument)
 		{
 			RntoStateMachine stateMachine = default(RntoStateMachine);
 			stateMachine.gzzur = jbwfi.frtvj();

@@ -14,7 +14,7 @@ namespace wstin
 		/// Dispatches a SITE command. An empty argument or a bare HELP goes to the help listing;
 		/// anything else is parsed and run against this session.
 		/// </summary>
-		internal async Task imuab(string arguments)
+		internal async Task SiteAsync(string arguments)
 		{
 			if (!iynlj.eazjd(arguments) && !iynlj.ergyh(arguments, "HELP"))
 			{
@@ -30,11 +30,11 @@ namespace wstin
 			else
 			{
 				// Both forms list the SITE commands, so the help handler gets no argument.
-				await this.viteu(string.Empty).ConfigureAwait(false);
+				await this.SiteHelpAsync(string.Empty).ConfigureAwait(false);
 			}
 		}
 
-		internal async Task viteu(string arguments)
+		internal async Task SiteHelpAsync(string arguments)
 		{
 			// With no argument, the whole SITE command table is listed as a 214 multi-line reply,
 			// one " NAME - description" line per entry. Names are padded to four characters so the
@@ -74,7 +74,7 @@ namespace wstin
 			}
 		}
 
-		internal async Task btnmy(string arguments)
+		internal async Task SitePswdAsync(string arguments)
 		{
 			// PSWD only works once a user is logged in.
 			if (!this.login.mzrtm)
@@ -84,14 +84,14 @@ namespace wstin
 			}
 			// The split is on single spaces and exactly two parts are required. Passwords
 			// containing spaces, or a double space between them, get a 501.
-			string[] array = arguments.Split(new char[] { ' ' });
-			if (array.Length != 2)
+			string[] passwords = arguments.Split(new char[] { ' ' });
+			if (passwords.Length != 2)
 			{
 				await this.jtmhu("501 Invalid arguments. Usage: PSWD <SP> <old_password> <SP> <new_password>").ConfigureAwait(false);
 				return;
 			}
 			string message;
-			if (this.host.oavhg(this.serverSession, this.login.mbung, array[0], array[1], out message))
+			if (this.host.oavhg(this.serverSession, this.login.mbung, passwords[0], passwords[1], out message))
 			{
 				// A message returned by the password handler takes precedence over the default
 				// text, for both success (200) and failure (550).
@@ -103,7 +103,7 @@ namespace wstin
 			await this.irocd("550", message).ConfigureAwait(false);
 		}
 
-		internal async Task uznxp(string clientName)
+		internal async Task ClntAsync(string clientName)
 		{
 			// An empty CLNT argument keeps the previous client name but still gets 200.
 			if (clientName.Length > 0)
@@ -113,7 +113,7 @@ namespace wstin
 			await this.jtmhu("200 CLNT OK.").ConfigureAwait(false);
 		}
 
-		internal async Task ppovr(string clientInfo)
+		internal async Task CsidAsync(string clientInfo)
 		{
 			// CSID stores the client name before the login check, so it is recorded even when the
 			// reply is a not-logged-in error.
@@ -127,13 +127,13 @@ namespace wstin
 				await this.jtmhu(NotLoggedInReply).ConfigureAwait(false);
 				return;
 			}
-			int xouhg = hcvdn.ocrwf().xouhg;
+			int buildNumber = hcvdn.ocrwf().xouhg;
 			// CaseSensitive is reported as 1 or 0 from the logged-in user's file system settings,
 			// which are assigned at login.
-			await this.gsklq("200 Name=RebexFTP; Version=8.0.{0}.0; CaseSensitive={1};", xouhg, this.pathSemantics.scxhy ? 1 : 0).ConfigureAwait(false);
+			await this.gsklq("200 Name=RebexFTP; Version=8.0.{0}.0; CaseSensitive={1};", buildNumber, this.pathSemantics.scxhy ? 1 : 0).ConfigureAwait(false);
 		}
 
-		internal async Task qlpyi(string userName)
+		internal async Task UserAsync(string userName)
 		{
 			if (this.login.mzrtm)
 			{
@@ -202,7 +202,7 @@ namespace wstin
 			}
 		}
 
-		internal async Task yvmwh(string password)
+		internal async Task PassAsync(string password)
 		{
 			if (this.login.mzrtm)
 			{
@@ -218,12 +218,12 @@ namespace wstin
 			bool succeeded = false;
 			try
 			{
-				string text;
-				ServerUser serverUser = this.host.vwcma(this.serverSession, this.login.mbung, password, out text);
+				string message;
+				ServerUser serverUser = this.host.vwcma(this.serverSession, this.login.mbung, password, out message);
 				if (serverUser == null)
 				{
-					text = (text ?? "Authentication rejected");
-					await this.irocd("530", text).ConfigureAwait(false);
+					message = (message ?? "Authentication rejected");
+					await this.irocd("530", message).ConfigureAwait(false);
 				}
 				else
 				{
@@ -231,55 +231,55 @@ namespace wstin
 					this.fileSystem = this.host.ffftd(this.serverSession, serverUser, this.userContext);
 					this.pathSemantics = this.fileSystem.itozz();
 					this.currentDirectory = this.userContext.wixmj();
-					text = (text ?? iynlj.lhuii("User '{0}' logged in.", this.login.mbung));
+					message = (message ?? iynlj.lhuii("User '{0}' logged in.", this.login.mbung));
 					FileServerUser fileServerUser = serverUser as FileServerUser;
 					if (fileServerUser != null)
 					{
-						Func<string, Task<bool?>> func = fileServerUser.GetCodeCheck();
+						Func<string, Task<bool?>> codeValidator = fileServerUser.GetCodeCheck();
 						// If a code validator is present, the login is held as a pending challenge
 						// instead of completing. The "230" text is stored and sent only after the
 						// code is accepted.
-						if (func != null)
+						if (codeValidator != null)
 						{
-							this.login.qlbul(serverUser, func, text, fileServerUser.GetCustomText<string>("rejectionMessage") ?? "Code rejected.");
-							string text2 = fileServerUser.GetCustomText<string>("instruction");
-							string text3 = fileServerUser.GetCustomText<string>("prompt");
-							string text4 = fileServerUser.GetCustomText<string>("name");
-							List<string> list = new List<string>(3);
-							if (!string.IsNullOrEmpty(text4))
+							this.login.qlbul(serverUser, codeValidator, message, fileServerUser.GetCustomText<string>("rejectionMessage") ?? "Code rejected.");
+							string instruction = fileServerUser.GetCustomText<string>("instruction");
+							string prompt = fileServerUser.GetCustomText<string>("prompt");
+							string serverName = fileServerUser.GetCustomText<string>("name");
+							List<string> lines = new List<string>(3);
+							if (!string.IsNullOrEmpty(serverName))
 							{
-								list.Add("Server name: " + text4);
+								lines.Add("Server name: " + serverName);
 							}
-							if (!string.IsNullOrEmpty(text2))
+							if (!string.IsNullOrEmpty(instruction))
 							{
-								list.Add(text2);
+								lines.Add(instruction);
 							}
-							if (!string.IsNullOrEmpty(text3))
+							if (!string.IsNullOrEmpty(prompt))
 							{
-								list.Add(text3);
+								lines.Add(prompt);
 							}
 							// When no name, instruction or prompt is configured, "Enter code:" is
 							// used so the 332 reply always has a final line.
-							if (list.Count == 0)
+							if (lines.Count == 0)
 							{
-								list.Add("Enter code:");
+								lines.Add("Enter code:");
 							}
 							this.outputMessage.ghazo();
 							// The first line gets "332-", middle lines get a leading space, and
 							// the last line gets "332 ". With a single line, only "332 <line>" is
 							// sent.
-							for (int i = 0; i < list.Count - 1; i++)
+							for (int i = 0; i < lines.Count - 1; i++)
 							{
 								if (i == 0)
 								{
-									this.outputMessage.dwysp("332-" + list[i]);
+									this.outputMessage.dwysp("332-" + lines[i]);
 								}
 								else
 								{
-									this.outputMessage.dwysp(" " + list[i]);
+									this.outputMessage.dwysp(" " + lines[i]);
 								}
 							}
-							this.outputMessage.dwysp("332 " + list[list.Count - 1]);
+							this.outputMessage.dwysp("332 " + lines[lines.Count - 1]);
 						}
 					}
 					if (this.login.vxfeq == doaxb.dizph)
@@ -289,7 +289,7 @@ namespace wstin
 					else
 					{
 						this.login.gnvnk(serverUser);
-						await this.irocd("230", text).ConfigureAwait(false);
+						await this.irocd("230", message).ConfigureAwait(false);
 					}
 					succeeded = true;
 				}
@@ -308,7 +308,7 @@ namespace wstin
 			}
 		}
 
-		internal async Task fvxgg(string path)
+		internal async Task SizeAsync(string path)
 		{
 			// Only files have a length to report; a folder or a missing item gets 550.
 			string fullPath = this.nafdn(this.currentDirectory, path);
@@ -323,7 +323,7 @@ namespace wstin
 			}
 		}
 
-		internal async Task dyjuh(string argument)
+		internal async Task StruAsync(string argument)
 		{
 			// Only file structure is supported, as the 500 reply states.
 			if (!iynlj.ergyh(argument, "F"))
@@ -336,7 +336,7 @@ namespace wstin
 			}
 		}
 
-		internal async Task ypgag(string argument)
+		internal async Task TypeAsync(string argument)
 		{
 			// Any type other than "A", "A N" or "I" (case-insensitive) leaves this 500 reply and
 			// the current transfer type unchanged.
@@ -356,7 +356,7 @@ namespace wstin
 			await this.jtmhu(reply).ConfigureAwait(false);
 		}
 
-		internal async Task lxhkl(string argument)
+		internal async Task ModeAsync(string argument)
 		{
 			// Only stream mode is supported; any other mode leaves the current one unchanged.
 			if (!iynlj.ergyh(argument, "S"))
@@ -370,7 +370,7 @@ namespace wstin
 			}
 		}
 
-		internal async Task mvyyx(string path)
+		internal async Task DeleAsync(string path)
 		{
 			// DELE removes files only; folders are removed with RMD.
 			string fullPath = this.nafdn(this.currentDirectory, path);
@@ -389,7 +389,7 @@ namespace wstin
 			await this.jtmhu("250 File deleted successfully.").ConfigureAwait(false);
 		}
 
-		internal async Task wdjlz(string path)
+		internal async Task MlstAsync(string path)
 		{
 			// Without an argument MLST describes the current folder. The facts written are the
 			// ones chosen by OPTS MLST.
@@ -411,7 +411,7 @@ namespace wstin
 		/// MDTM with a path reports the modification time; MFMT, and MDTM with a timestamp before
 		/// the path, set it. Times are UTC in yyyyMMddHHmmss form.
 		/// </summary>
-		internal async Task kfldk(string argument, bool setOnly)
+		internal async Task MdtmAsync(string argument, bool setOnly)
 		{
 			string timestamp = null;
 			string path = argument;

@@ -12,7 +12,7 @@ namespace wstin
   internal partial class FtpSession : bphfd, IDisposable, fffhi, vdacx
   {
     // AUTH
-    internal async Task wkgrk(string mechanism)
+    internal async Task AuthAsync(string mechanism)
     {
       if (controlProtection == FtpProtection.Disabled) {
         await brumx.hcsrp(jtmhu(AuthDisabledReply), false);
@@ -50,7 +50,7 @@ namespace wstin
     }
 
     // REST
-    internal async Task jsvpu(string argument)
+    internal async Task RestAsync(string argument)
     {
       // The offset is parsed straight into the session state; anything that isn't a number gets
       // the syntax-error reply.
@@ -63,7 +63,7 @@ namespace wstin
     }
 
     // PORT / EPRT
-    internal async Task yfcyh(string command, string argument, bool extended)
+    internal async Task PortAsync(string command, string argument, bool extended)
     {
       await brumx.hcsrp(jsxml(false), false);
 
@@ -113,7 +113,7 @@ namespace wstin
     }
 
     // PASV / EPSV
-    internal async Task xdjud(string command, string argument, bool extended)
+    internal async Task PasvAsync(string command, string argument, bool extended)
     {
       await brumx.hcsrp(jsxml(false), false);
 
@@ -181,8 +181,8 @@ namespace wstin
         passiveListener = new System.Net.Sockets.Socket (controlChannel.vlydo.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
         jbnzt("{0}::binding.", command);
 
-        PortRange prng = settings.FtpDataPortRange ?? PortRange.Any;
-        int port = prng.Bind (passiveListener, controlChannel.vlydo.Address);
+        PortRange portRange = settings.FtpDataPortRange ?? PortRange.Any;
+        int port = portRange.Bind (passiveListener, controlChannel.vlydo.Address);
 
         // A port of zero or less means no port in the range could be bound; the socket is released
         // before replying.
@@ -249,7 +249,7 @@ namespace wstin
     }
 
     // PBSZ
-    internal async Task zatpl(string argument)
+    internal async Task PbszAsync(string argument)
     {
       // Before the control channel is secured the command is refused: with 502 when TLS is
       // disabled, otherwise with the AUTH-expected reply.
@@ -269,7 +269,7 @@ namespace wstin
     }
 
     // PROT
-    internal async Task dnpie(string command, string argument)
+    internal async Task ProtAsync(string command, string argument)
     {
       if (!controlChannel.zoxok) {
         if (controlProtection == FtpProtection.Disabled) {

@@ -17,7 +17,7 @@ namespace wstin
 		#region commands for compatibility with previous FTP implementations
 
 		// STAT
-		internal async Task rzgmf(string command, string pathname)
+		internal async Task StatAsync(string command, string pathname)
 		{
 			// While a transfer is active, the only thing reported is the progress of that
 			// transfer.
@@ -139,7 +139,7 @@ namespace wstin
 		}
 
 		// LIST / MLSD / NLST
-		internal async Task fwapk(string command, string pathname, idows listType)
+		internal async Task ListAsync(string command, string pathname, idows listType)
 		{
 			nnzse item = null;
 			fetxb source = null;
@@ -353,7 +353,7 @@ namespace wstin
 		}
 
 		// RETR
-		internal async Task susje(string pathname)
+		internal async Task RetrAsync(string pathname)
 		{
 			lftsb itemStream = null;
 			bool transferStarted = false;
@@ -452,7 +452,7 @@ namespace wstin
 		}
 
 		// STOR / APPE
-		internal async Task lflts(string command, string pathname, bool append)
+		internal async Task StorAsync(string command, string pathname, bool append)
 		{
 			lftsb itemStream = null;
 			bool transferStarted = false;
@@ -505,7 +505,7 @@ namespace wstin
 				if (dataChannel != null)
 				{
 					// The started task takes over the stream and closes it when the transfer ends.
-					dataState.StartTransfer(pgcpo.Upload, TransferFileReverseAsync(dataChannel, itemStream), name);
+					dataState.StartTransfer(pgcpo.Upload, ReceiveFileAsync(dataChannel, itemStream), name);
 					timeouts.xomcm();
 					transferStarted = true;
 				}
@@ -523,7 +523,7 @@ namespace wstin
 		/// <summary>
 		/// Receives the data connection's bytes into the file until the client closes its side.
 		/// </summary>
-		private async Task<bqvha> TransferFileReverseAsync(mqacr channel, lftsb itemStream)
+		private async Task<bqvha> ReceiveFileAsync(mqacr channel, lftsb itemStream)
 		{
 			bool completed = false;
 			try
