@@ -21,7 +21,7 @@ namespace wstin
         /// connection, and the connection is disposed unless TLS negotiation and the resumption
         /// checks all passed.
         /// </summary>
-        private async Task<tqifm> htlad(Socket socket, bool secure, CancellationToken token)
+        private async Task<tqifm> CreateDataConnectionAsync(Socket socket, bool secure, CancellationToken token)
         {
             // The new connection is stored on the shared state before negotiation, so the cleanup
             // in the finally block can reach it.
@@ -46,7 +46,7 @@ namespace wstin
                             TlsSession sslSession = this.dataState.xbgcj.voxla;
                             if (sslSession == null)
                             {
-                                this.wgzvd("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
+                                this.LogInfo("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
                                 return wstin.FtpSession.resumptionRequiredResponse;
                             }
                             // The protocol of the control connection decides how resumption is
@@ -60,7 +60,7 @@ namespace wstin
                                 // the expected value is also null.
                                 if (sessionTicket?.Id != this.controlChannel.qpaav)
                                 {
-                                    this.wgzvd("Closing data connection - TLS session resumed with unexpected PSK session ticket.");
+                                    this.LogInfo("Closing data connection - TLS session resumed with unexpected PSK session ticket.");
                                     return wstin.FtpSession.resumptionRequiredResponse;
                                 }
                             }
@@ -77,7 +77,7 @@ namespace wstin
                                     // exact values and not as culture-sensitive text.
                                     if (controlSessionId != null && !dataSessionId.Equals(controlSessionId, StringComparison.Ordinal))
                                     {
-                                        this.wgzvd("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
+                                        this.LogInfo("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
                                         return wstin.FtpSession.resumptionRequiredResponse;
                                     }
                                 }
@@ -88,16 +88,16 @@ namespace wstin
                     }
                     catch (Exception ex)
                     {
-                        this.mrffv(ex, "Unable to secure data connection.", LogLevel.Info, true);
+                        this.LogOperationFailure(ex, "Unable to secure data connection.", LogLevel.Info, true);
                         // The exception picks which failure marker is returned, so the caller can
                         // tell the two kinds of failure apart.
-                        return this.vmrdi(ex) ? wstin.FtpSession.secureDataTimedOutResponse : wstin.FtpSession.cannotSecureDataResponse;
+                        return this.IsDataTimeout(ex) ? wstin.FtpSession.secureDataTimedOutResponse : wstin.FtpSession.cannotSecureDataResponse;
                     }
                 }
                 finally
                 {
                     if (!secured)
-                        await this.dsgeo(false).ConfigureAwait(false);
+                        await this.CloseCurrentDataConnectionAsync(false).ConfigureAwait(false);
                 }
             }
 
@@ -108,31 +108,31 @@ namespace wstin
         /// Runs one client session from the greeting to shutdown. Whatever happens, the caller's
         /// completion source is signalled and the session is then torn down.
         /// </summary>
-        private async Task ftllg(TaskCompletionSource<object> sessionCompletion)
+        private async Task RunAsync(TaskCompletionSource<object> sessionCompletion)
         {
             try
             {
-                this.pflbh("Starting session.");
+                this.LogDebug("Starting session.");
                 this.timeouts.ggvaj();
                 // Returning here skips the "Session started" log and the main loop, but the
                 // finally block still runs.
-                if (!await this.fkefq().ConfigureAwait(false))
+                if (!await this.InitializeAsync().ConfigureAwait(false))
                     return;
 
-                if (await this.xezyy().ConfigureAwait(false))
+                if (await this.SendWelcomeMessageAsync().ConfigureAwait(false))
                 {
-                    this.pflbh("Session started.");
-                    await this.oliyv().ConfigureAwait(false);
+                    this.LogDebug("Session started.");
+                    await this.ProcessCommandsAsync().ConfigureAwait(false);
                 }
             }
             catch (Exception ex)
             {
                 // Only exceptions that this check does not exclude are kept as the session's
                 // failure.
-                if (!this.npwxt(ex))
+                if (!this.IsExpectedFailure(ex))
                     this.lastError = ex;
 
-                this.afhev(LogLevel.Error, "Session ended with error: {0}", ex, true);
+                this.LogException(LogLevel.Error, "Session ended with error: {0}", ex, true);
 
                 // On cancellation, or on socket errors matched below, no final reply is attempted,
                 // because the connection is already gone or being closed.
@@ -152,7 +152,7 @@ namespace wstin
                 {
                     // A failure to send the last reply is logged at debug level only, so it cannot
                     // hide the original error.
-                    this.mrffv(ex2, "Unable to send final '550' response.", LogLevel.Debug, false);
+                    this.LogOperationFailure(ex2, "Unable to send final '550' response.", LogLevel.Debug, false);
                 }
             }
             finally
@@ -160,7 +160,7 @@ namespace wstin
                 // Completion is signalled before teardown is awaited, so a waiting caller is
                 // released even if teardown is slow or throws.
                 sessionCompletion.SetResult(null);
-                await this.mjrgk(false).ConfigureAwait(false);
+                await this.CloseSessionAsync(false).ConfigureAwait(false);
             }
         }
 
@@ -168,7 +168,7 @@ namespace wstin
         /// Validates both protection modes and the TLS mode, logs the resulting setup, and moves
         /// the session to Running. It returns false on any unknown enum value.
         /// </summary>
-        private async Task<bool> fkefq()
+        private async Task<bool> InitializeAsync()
         {
             // Casting an out-of-range integer to the enum is possible, so every mode value is
             // checked explicitly.
@@ -179,7 +179,7 @@ namespace wstin
                 case FtpProtection.Confidential:
                     break;
                 default:
-                    this.ieknr("Unknown control connection protection mode (0x{0:X4}).", (int)this.controlProtection);
+                    this.LogError("Unknown control connection protection mode (0x{0:X4}).", (int)this.controlProtection);
                     return false;
             }
             switch (this.dataProtection)
@@ -189,39 +189,39 @@ namespace wstin
                 case FtpProtection.Confidential:
                     break;
                 default:
-                    this.ieknr("Unknown data connection protection mode (0x{0:X4}).", (int)this.dataProtection);
+                    this.LogError("Unknown data connection protection mode (0x{0:X4}).", (int)this.dataProtection);
                     return false;
             }
 
             switch (this.sslMode)
             {
                 case SslMode.Explicit:
-                    this.jbnzt("Control connection TLS mode is '{0}'.", this.sslMode);
-                    this.jbnzt("Control connection protection mode is '{0}'.", jlqah.lysyc(this.controlProtection));
-                    this.jbnzt("Data connection protection mode is '{0}'.", jlqah.lysyc(this.dataProtection));
+                    this.LogDebug("Control connection TLS mode is '{0}'.", this.sslMode);
+                    this.LogDebug("Control connection protection mode is '{0}'.", jlqah.lysyc(this.controlProtection));
+                    this.LogDebug("Data connection protection mode is '{0}'.", jlqah.lysyc(this.dataProtection));
                     break;
                 case SslMode.None:
-                    this.jbnzt("Control connection TLS mode is '{0}'.", this.sslMode);
+                    this.LogDebug("Control connection TLS mode is '{0}'.", this.sslMode);
                     break;
                 case SslMode.Implicit:
-                    this.jbnzt("Control connection TLS mode is '{0}'.", this.sslMode);
-                    this.jbnzt("Data connection protection mode is '{0}'.", jlqah.lysyc(this.dataProtection));
+                    this.LogDebug("Control connection TLS mode is '{0}'.", this.sslMode);
+                    this.LogDebug("Data connection protection mode is '{0}'.", jlqah.lysyc(this.dataProtection));
                     // In implicit mode the control connection is secured at this point. A failure
                     // stops the session before it reaches Running.
-                    if (!await this.voyct().ConfigureAwait(false))
+                    if (!await this.SecureControlConnectionAsync().ConfigureAwait(false))
                         return false;
                     break;
                 default:
-                    this.ieknr("Unknown TLS Mode (0x{0:X4}).", (int)this.sslMode);
+                    this.LogError("Unknown TLS Mode (0x{0:X4}).", (int)this.sslMode);
                     return false;
             }
 
-            this.ouqun(FtpState.Running);
+            this.TrySetState(FtpState.Running);
             return true;
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "By design.")]
-        private async Task oliyv()
+        private async Task ProcessCommandsAsync()
         {
             while (true)
             {
@@ -231,7 +231,7 @@ namespace wstin
                 bbqsl command = default(bbqsl);
                 try
                 {
-                    string commandLine = await this.hodom().ConfigureAwait(false);
+                    string commandLine = await this.ReadCommandAsync().ConfigureAwait(false);
 
                     // No more commands, the connection has been closed.
                     if (commandLine == null)
@@ -242,7 +242,7 @@ namespace wstin
                     // In certain states not all commands can be issued. Check if we are allowed to continue.
                     if (this.dataState.ustic != null && !command.ttiyf)
                     {
-                        await this.xzksm("550 Cannot process '{0}' during data transfer.", command.okuae).ConfigureAwait(false);
+                        await this.SendReplyAsync("550 Cannot process '{0}' during data transfer.", command.okuae).ConfigureAwait(false);
                         continue;
                     }
 
@@ -254,7 +254,7 @@ namespace wstin
                             // is met.
                             if (command.epibs && !this.login.mzrtm)
                             {
-                                await this.jtmhu(NotLoggedInReply).ConfigureAwait(false);
+                                await this.SendResponseAsync(NotLoggedInReply).ConfigureAwait(false);
                                 continue;
                             }
                             break;
@@ -267,12 +267,12 @@ namespace wstin
                                     // The client broke the two-step login sequence. The pending
                                     // login state is reset and the session returns to Running even
                                     // if sending the reply throws.
-                                    await this.jtmhu(PassExpectedReply).ConfigureAwait(false);
+                                    await this.SendResponseAsync(PassExpectedReply).ConfigureAwait(false);
                                 }
                                 finally
                                 {
                                     this.login.pzmsh();
-                                    this.ouqun(FtpState.Running);
+                                    this.TrySetState(FtpState.Running);
                                 }
                                 continue;
                             }
@@ -283,12 +283,12 @@ namespace wstin
                             {
                                 try
                                 {
-                                    await this.jtmhu(AcctExpectedReply).ConfigureAwait(false);
+                                    await this.SendResponseAsync(AcctExpectedReply).ConfigureAwait(false);
                                 }
                                 finally
                                 {
                                     this.login.pzmsh();
-                                    this.ouqun(FtpState.Running);
+                                    this.TrySetState(FtpState.Running);
                                 }
                                 continue;
                             }
@@ -301,13 +301,13 @@ namespace wstin
                                 {
                                     // Any command other than RNTO cancels the pending rename, so
                                     // the stored rename state is cleared whatever happens.
-                                    await this.jtmhu(ExpectedRntoReply).ConfigureAwait(false);
+                                    await this.SendResponseAsync(ExpectedRntoReply).ConfigureAwait(false);
                                 }
                                 finally
                                 {
                                     this.renameFromItem = null;
                                     this.renameFromPath = null;
-                                    this.ouqun(FtpState.Running);
+                                    this.TrySetState(FtpState.Running);
                                 }
                                 continue;
                             }
@@ -319,7 +319,7 @@ namespace wstin
                             return;
                         default:
                             // This shouldn't have happened.
-                            throw FtpSession.hswqm("Unexpected state (0x{0:X4}).", (int)this.sessionState.lgwgj);
+                            throw FtpSession.CreateSessionException("Unexpected state (0x{0:X4}).", (int)this.sessionState.lgwgj);
                     }
 
                     await command.ksyky(this).ConfigureAwait(false);
@@ -329,7 +329,7 @@ namespace wstin
                     // One error kind is mapped to a fixed message, and every other kind sends its
                     // own message text after the 550 code.
                     var type = (localFileException.rieqm == ughkm.wgucs) ? "No such file or directory." : localFileException.Message;
-                    if (!await this.twzqi("550 " + type).ConfigureAwait(false))
+                    if (!await this.TrySendResponseAsync("550 " + type).ConfigureAwait(false))
                         break;
                 }
                 catch (FtpSessionException ex)
@@ -343,23 +343,23 @@ namespace wstin
                     // continues.
                     if (!ex.Handled)
                     {
-                        this.ijyyv("An error occurred: {0}", ex.Message);
-                        if (!await this.twzqi(InternalErrorReply).ConfigureAwait(false))
+                        this.LogInfo("An error occurred: {0}", ex.Message);
+                        if (!await this.TrySendResponseAsync(InternalErrorReply).ConfigureAwait(false))
                             break;
                     }
                 }
                 catch (Exception ex)
                 {
-                    if (this.thdiw(ex))
+                    if (this.IsIdleTimeout(ex))
                     {
                         // For exceptions matched here, a specific reply is sent and the loop ends.
                         // Any other unexpected exception also ends the loop after a generic reply.
-                        await this.twzqi(OperationTimedOutReply).ConfigureAwait(false);
+                        await this.TrySendResponseAsync(OperationTimedOutReply).ConfigureAwait(false);
                         break;
                     }
 
-                    this.bnwzr("An error occurred: {0}", ex, jlqah.yigqc(ex));
-                    await this.twzqi(InternalErrorReply).ConfigureAwait(false);
+                    this.LogFailure("An error occurred: {0}", ex, jlqah.yigqc(ex));
+                    await this.TrySendResponseAsync(InternalErrorReply).ConfigureAwait(false);
                     break;
                 }
 

@@ -46,7 +46,7 @@ namespace wstin
 					{
 						// A session that is already logged in is refused with 501 rather than
 						// logged in a second time.
-						qwjyg awaiter = brumx.hcsrp(xssle.jtmhu("501 Disconnect first to re-login."), false);
+						qwjyg awaiter = brumx.hcsrp(xssle.SendResponseAsync("501 Disconnect first to re-login."), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -61,7 +61,7 @@ namespace wstin
 					{
 						// An account is accepted only in the one waiting state the check names;
 						// any other state gets 501 asking for the user name first.
-						qwjyg awaiter = brumx.hcsrp(xssle.jtmhu("501 Unable to accept 'ACCT' in the current state. Send 'USER' first."), false);
+						qwjyg awaiter = brumx.hcsrp(xssle.SendResponseAsync("501 Unable to accept 'ACCT' in the current state. Send 'USER' first."), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -127,7 +127,7 @@ namespace wstin
 									// throws, the flag is still false and the finally block runs
 									// the undo step.
 									xssle.login.mfrfg();
-									qwjyg awaiter = brumx.hcsrp(xssle.irocd("230", xssle.login.wesgu), false);
+									qwjyg awaiter = brumx.hcsrp(xssle.SendResponseAsync("230", xssle.login.wesgu), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
@@ -141,7 +141,7 @@ namespace wstin
 								}
 								else
 								{
-									qwjyg awaiter = brumx.hcsrp(xssle.irocd("530", xssle.login.sbtod), false);
+									qwjyg awaiter = brumx.hcsrp(xssle.SendResponseAsync("530", xssle.login.sbtod), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
@@ -166,7 +166,7 @@ namespace wstin
 								{
 									xssle.login.pzmsh();
 								}
-								xssle.ouqun(FtpState.Running);
+								xssle.TrySetState(FtpState.Running);
 							}
 						}
 					}
@@ -221,12 +221,12 @@ namespace wstin
 						// L8 string.
 						if (string.IsNullOrEmpty(systemType))
 						{
-							awaiter = brumx.hcsrp(xudsg.jtmhu("215 UNIX Type: L8"), false);
+							awaiter = brumx.hcsrp(xudsg.SendResponseAsync("215 UNIX Type: L8"), false);
 							replyState = 0;
 						}
 						else
 						{
-							awaiter = brumx.hcsrp(xudsg.xzksm("215 {0}", systemType), false);
+							awaiter = brumx.hcsrp(xudsg.SendReplyAsync("215 {0}", systemType), false);
 							replyState = 1;
 						}
 						awaiter = awaiter.zdpmc();
@@ -309,7 +309,7 @@ namespace wstin
 								if (iynlj.ergyh(argument, "ON") || argument == "")
 								{
 									cvnuc.commandReader.kjcvt = cvnuc.responseWriter.kprch = EncodingTools.UTF8;
-									awaiter = brumx.hcsrp(cvnuc.jtmhu("200 Enabled UTF-8 encoding."), false);
+									awaiter = brumx.hcsrp(cvnuc.SendResponseAsync("200 Enabled UTF-8 encoding."), false);
 									replyState = 0;
 								}
 								else if (iynlj.ergyh(argument, "OFF"))
@@ -320,18 +320,18 @@ namespace wstin
 									cvnuc.commandReader.kjcvt = cvnuc.responseWriter.kprch = cvnuc.settings.FtpEncoding;
 									if (EncodingTools.IsUtf8(cvnuc.commandReader.kjcvt))
 									{
-										awaiter = brumx.hcsrp(cvnuc.jtmhu("202 Cannot disable UTF-8 encoding."), false);
+										awaiter = brumx.hcsrp(cvnuc.SendResponseAsync("202 Cannot disable UTF-8 encoding."), false);
 										replyState = 1;
 									}
 									else
 									{
-										awaiter = brumx.hcsrp(cvnuc.jtmhu("200 Disabled UTF-8 encoding."), false);
+										awaiter = brumx.hcsrp(cvnuc.SendResponseAsync("200 Disabled UTF-8 encoding."), false);
 										replyState = 2;
 									}
 								}
 								else
 								{
-									awaiter = brumx.hcsrp(cvnuc.xzksm("501 Invalid options for '{0}'.", option), false);
+									awaiter = brumx.hcsrp(cvnuc.SendReplyAsync("501 Invalid options for '{0}'.", option), false);
 									replyState = 3;
 								}
 								break;
@@ -339,7 +339,7 @@ namespace wstin
 								// The reply echoes the option set as it stands after parsing, not
 								// the raw argument.
 								cvnuc.dataState.whlya = iuyzx.pnogi(argument);
-								awaiter = brumx.hcsrp(cvnuc.xzksm("200 {0}", iuyzx.krrfc(cvnuc.dataState.whlya)), false);
+								awaiter = brumx.hcsrp(cvnuc.SendReplyAsync("200 {0}", iuyzx.krrfc(cvnuc.dataState.whlya)), false);
 								replyState = 4;
 								break;
 							default:
@@ -348,12 +348,12 @@ namespace wstin
 								// implemented".
 								if (option.Length == 0)
 								{
-									awaiter = brumx.hcsrp(cvnuc.jtmhu("501 Invalid number of arguments."), false);
+									awaiter = brumx.hcsrp(cvnuc.SendResponseAsync("501 Invalid number of arguments."), false);
 									replyState = 5;
 								}
 								else
 								{
-									awaiter = brumx.hcsrp(cvnuc.xzksm("500 'OPTS {0}' not implemented.", option), false);
+									awaiter = brumx.hcsrp(cvnuc.SendReplyAsync("500 'OPTS {0}' not implemented.", option), false);
 									replyState = 6;
 								}
 								break;
@@ -408,7 +408,7 @@ namespace wstin
 					if (ahsnp != 0)
 					{
 						ewfbu.currentDirectory = ewfbu.pathSemantics.yrvid(ewfbu.currentDirectory, "..");
-						awaiter = brumx.hcsrp(ewfbu.xzksm("250 Directory changed to \"{0}\".", jlqah.fefgz(ewfbu.currentDirectory)), false);
+						awaiter = brumx.hcsrp(ewfbu.SendReplyAsync("250 Directory changed to \"{0}\".", jlqah.fefgz(ewfbu.currentDirectory)), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -471,18 +471,18 @@ namespace wstin
 						// The target is resolved against the current folder. The current folder
 						// changes only when the target exists and is a directory, so a missing
 						// path or a file gets 550 and leaves it unchanged.
-						string path = vldjh.nafdn(vldjh.currentDirectory, nzkmh);
+						string path = vldjh.ResolvePath(vldjh.currentDirectory, nzkmh);
 						nnzse directoryInfo = vldjh.fileSystem.ilkhh(path);
 						int replyState;
 						if (directoryInfo == null || directoryInfo.lvoey != ItemType.Directory)
 						{
-							awaiter = brumx.hcsrp(vldjh.jtmhu("550 No such directory."), false);
+							awaiter = brumx.hcsrp(vldjh.SendResponseAsync("550 No such directory."), false);
 							replyState = 1;
 						}
 						else
 						{
 							vldjh.currentDirectory = path;
-							awaiter = brumx.hcsrp(vldjh.xzksm("250 Directory changed to \"{0}\".", jlqah.fefgz(path)), false);
+							awaiter = brumx.hcsrp(vldjh.SendReplyAsync("250 Directory changed to \"{0}\".", jlqah.fefgz(path)), false);
 							replyState = 0;
 						}
 						awaiter = awaiter.zdpmc();
@@ -534,7 +534,7 @@ namespace wstin
 					qwjyg awaiter;
 					if (cuwdf != 0)
 					{
-						awaiter = brumx.hcsrp(fkekh.xzksm("257 \"{0}\" is current directory.", jlqah.fefgz(fkekh.currentDirectory)), false);
+						awaiter = brumx.hcsrp(fkekh.SendReplyAsync("257 \"{0}\" is current directory.", jlqah.fefgz(fkekh.currentDirectory)), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -607,7 +607,7 @@ namespace wstin
 						string path = null;
 						if (exyrm != 0)
 						{
-							path = ifljv.nafdn(ifljv.currentDirectory, qybhk);
+							path = ifljv.ResolvePath(ifljv.currentDirectory, qybhk);
 							bcwhq = 0;
 						}
 						try
@@ -615,7 +615,7 @@ namespace wstin
 							if (exyrm != 0)
 							{
 								ifljv.fileSystem.gqmbe(path);
-								awaiter = brumx.hcsrp(ifljv.xzksm("257 \"{0}\" directory created.", jlqah.fefgz(path)), false);
+								awaiter = brumx.hcsrp(ifljv.SendReplyAsync("257 \"{0}\" directory created.", jlqah.fefgz(path)), false);
 								awaiter = awaiter.zdpmc();
 								if (!awaiter.cxqrl)
 								{
@@ -641,7 +641,7 @@ namespace wstin
 						if (bcwhq == 1)
 						{
 							yallo failure = (yallo)ovqjs;
-							awaiter = brumx.hcsrp(ifljv.xzksm("550 {0}", failure.Message), false);
+							awaiter = brumx.hcsrp(ifljv.SendReplyAsync("550 {0}", failure.Message), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
@@ -712,12 +712,12 @@ namespace wstin
 					{
 						if (isbeu != 1)
 						{
-							aoqhj = acmfx.nafdn(acmfx.currentDirectory, hbjtm);
+							aoqhj = acmfx.ResolvePath(acmfx.currentDirectory, hbjtm);
 						}
 						// The root is refused before the file system is asked to remove it.
 						if (isbeu != 1 && aoqhj == "/")
 						{
-							awaiter = brumx.hcsrp(acmfx.jtmhu("550 Cannot remove root directory."), false);
+							awaiter = brumx.hcsrp(acmfx.SendResponseAsync("550 Cannot remove root directory."), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
@@ -739,7 +739,7 @@ namespace wstin
 								if (isbeu != 1)
 								{
 									acmfx.fileSystem.uymhp(aoqhj);
-									awaiter = brumx.hcsrp(acmfx.jtmhu("250 Directory removed successfully."), false);
+									awaiter = brumx.hcsrp(acmfx.SendResponseAsync("250 Directory removed successfully."), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
@@ -782,7 +782,7 @@ namespace wstin
 								{
 									reply = "550 " + failure.Message;
 								}
-								awaiter = brumx.hcsrp(acmfx.jtmhu(reply), false);
+								awaiter = brumx.hcsrp(acmfx.SendResponseAsync(reply), false);
 								awaiter = awaiter.zdpmc();
 								if (!awaiter.cxqrl)
 								{
@@ -851,15 +851,15 @@ namespace wstin
 						kovrj = default(qwjyg);
 						rchid = -1;
 						awaiter.dykzz();
-						wqtuf.ouqun(FtpState.WaitingForRNTO);
+						wqtuf.TrySetState(FtpState.WaitingForRNTO);
 					}
 					else
 					{
-						string path = wqtuf.nafdn(wqtuf.currentDirectory, rccut);
+						string path = wqtuf.ResolvePath(wqtuf.currentDirectory, rccut);
 						nnzse directoryInfo = wqtuf.fileSystem.ilkhh(path);
 						if (directoryInfo == null)
 						{
-							awaiter = brumx.hcsrp(wqtuf.jtmhu(NoSuchFileReply), false);
+							awaiter = brumx.hcsrp(wqtuf.SendResponseAsync(NoSuchFileReply), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
@@ -872,7 +872,7 @@ namespace wstin
 						}
 						else if (directoryInfo.lvoey != 0 && directoryInfo.lvoey != ItemType.Directory)
 						{
-							awaiter = brumx.hcsrp(wqtuf.jtmhu("550 Unable to rename the specified item."), false);
+							awaiter = brumx.hcsrp(wqtuf.SendResponseAsync("550 Unable to rename the specified item."), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
@@ -890,7 +890,7 @@ namespace wstin
 							wqtuf.renameFromItem = directoryInfo;
 							wqtuf.renameFromPath = path;
 							string kind = ((directoryInfo.lvoey == ItemType.Directory) ? "Directory" : "File");
-							awaiter = brumx.hcsrp(wqtuf.xzksm("350 {0} exists, ready for destination name.", kind), false);
+							awaiter = brumx.hcsrp(wqtuf.SendReplyAsync("350 {0} exists, ready for destination name.", kind), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
@@ -902,7 +902,7 @@ namespace wstin
 							awaiter.dykzz();
 							// The session switches to waiting for the destination name only after
 							// the 350 reply has been sent.
-							wqtuf.ouqun(FtpState.WaitingForRNTO);
+							wqtuf.TrySetState(FtpState.WaitingForRNTO);
 						}
 					}
 				}
@@ -954,7 +954,7 @@ namespace wstin
 					}
 					else if (lldie != 1 && lldie != 2 && (nmthq.renameFromItem == null || nmthq.renameFromPath == null))
 					{
-						awaiter = brumx.hcsrp(nmthq.jtmhu(ExpectedRnfrReply), false);
+						awaiter = brumx.hcsrp(nmthq.SendResponseAsync(ExpectedRnfrReply), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -978,13 +978,13 @@ namespace wstin
 							}
 							else
 							{
-								string path = nmthq.nafdn(nmthq.currentDirectory, btdud);
+								string path = nmthq.ResolvePath(nmthq.currentDirectory, btdud);
 								// An existing target is never overwritten; it gets 553 instead.
 								if (nmthq.fileSystem.ilkhh(path) == null)
 								{
 									nmthq.fileSystem.ucxhv(nmthq.renameFromPath, path);
 									string kind = ((nmthq.renameFromItem.lvoey == ItemType.Directory) ? "Directory" : "File");
-									awaiter = brumx.hcsrp(nmthq.xzksm("250 {0} renamed successfully.", kind), false);
+									awaiter = brumx.hcsrp(nmthq.SendReplyAsync("250 {0} renamed successfully.", kind), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
@@ -997,7 +997,7 @@ namespace wstin
 								}
 								else
 								{
-									awaiter = brumx.hcsrp(nmthq.jtmhu("553 Target already exists."), false);
+									awaiter = brumx.hcsrp(nmthq.SendResponseAsync("553 Target already exists."), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
@@ -1019,7 +1019,7 @@ namespace wstin
 							{
 								nmthq.renameFromItem = null;
 								nmthq.renameFromPath = null;
-								nmthq.ouqun(FtpState.Running);
+								nmthq.TrySetState(FtpState.Running);
 							}
 						}
 					}

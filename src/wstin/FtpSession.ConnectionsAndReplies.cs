@@ -18,7 +18,7 @@ namespace wstin
         /// <summary>
         /// Closes the control connection (CloseControlConnection).
         /// </summary>
-        private async Task xbjdu(bool immediate)
+        private async Task CloseControlConnectionAsync(bool immediate)
         {
             try
             {
@@ -30,10 +30,10 @@ namespace wstin
             }
             catch (Exception ex)
             {
-                bnwzr("An error occurred while shutting down control connection: {0}", ex, true);
+                LogFailure("An error occurred while shutting down control connection: {0}", ex, true);
             }
 
-            wgzvd("Closing control connection.");
+            LogInfo("Closing control connection.");
 
             // The close still runs if the shutdown failed, so the socket is always released.
             try
@@ -42,14 +42,14 @@ namespace wstin
             }
             catch (Exception ex)
             {
-                bnwzr("An error occurred while closing control connection: {0}", ex, true);
+                LogFailure("An error occurred while closing control connection: {0}", ex, true);
             }
         }
 
         /// <summary>
         /// Closes the current data connection (CloseCurrentDataConnection).
         /// </summary>
-        private async Task dsgeo(bool immediate = false)
+        private async Task CloseCurrentDataConnectionAsync(bool immediate = false)
         {
             var connection = dataState.xbgcj;
             if (connection == null)
@@ -64,7 +64,7 @@ namespace wstin
                 dataState.xbgcj = null;
             }
 
-            wgzvd("Closing data connection.");
+            LogInfo("Closing data connection.");
 
             try
             {
@@ -72,7 +72,7 @@ namespace wstin
             }
             catch (Exception ex)
             {
-                bnwzr("An error occurred while closing data connection: {0}", ex, true);
+                LogFailure("An error occurred while closing data connection: {0}", ex, true);
             }
         }
 
@@ -102,7 +102,7 @@ namespace wstin
                 {
                     // A non-null Error means the attempt produced a reply (for example a 425
                     // refusal) that must reach the client. In that case hafgv is null.
-                    await lzgca(result.Error).ConfigureAwait(false);
+                    await SendResponseAsync(result.Error).ConfigureAwait(false);
                 }
 
                 return result.hafgv;
@@ -111,14 +111,14 @@ namespace wstin
             {
                 // The passive listener is always released after one connection attempt, whether it
                 // succeeded or not.
-                tyrtt(false);
+                ReleasePassiveListener(false);
             }
         }
 
         /// <summary>
         /// Discards the pending data connection (CloseDataConnection).
         /// </summary>
-        private async Task jsxml(bool immediate = false)
+        private async Task DiscardPendingDataConnectionAsync(bool immediate = false)
         {
             try
             {
@@ -141,11 +141,11 @@ namespace wstin
                 {
                     if (task.IsCompleted)
                     {
-                        wgzvd("Discarding data connection.");
+                        LogInfo("Discarding data connection.");
                     }
                     else
                     {
-                        wgzvd("Cancelling attempt to establish data connection.");
+                        LogInfo("Cancelling attempt to establish data connection.");
                         // Cancelling the data token is what aborts a connect or accept that is
                         // still in progress, so the awaited task below can finish.
                         dataCancellation.Cancel();
@@ -173,7 +173,7 @@ namespace wstin
                         }
                         catch (Exception ex)
                         {
-                            bnwzr("An error occurred while closing data connection: {0}", ex, true);
+                            LogFailure("An error occurred while closing data connection: {0}", ex, true);
                         }
                     }
                 }
@@ -185,14 +185,14 @@ namespace wstin
             {
                 // The listener is released even on early return or failure. The immediate flag is
                 // passed through so release can match this close mode.
-                tyrtt(immediate);
+                ReleasePassiveListener(immediate);
             }
         }
 
         /// <summary>
         /// Sends a reply made of a code and a text, which may span several lines.
         /// </summary>
-        private async Task irocd(string code, string message)
+        private async Task SendResponseAsync(string code, string message)
         {
             try
             {
@@ -200,7 +200,7 @@ namespace wstin
             }
             catch (Exception ex)
             {
-                mrffv(ex, "Unable to send response.", LogLevel.Info, false);
+                LogOperationFailure(ex, "Unable to send response.", LogLevel.Info, false);
                 // Handled = true marks the failure as already traced. The session ends on the
                 // exception without reporting it again.
                 throw new FtpSessionException(garuq.ytwub, ex) { Handled = true };
@@ -210,7 +210,7 @@ namespace wstin
         /// <summary>
         /// Sends a prepared (possibly multi-line) reply.
         /// </summary>
-        private async Task lzgca(fyuzi reply)
+        private async Task SendResponseAsync(fyuzi reply)
         {
             try
             {
@@ -218,7 +218,7 @@ namespace wstin
             }
             catch (Exception ex)
             {
-                mrffv(ex, "Unable to send response.", LogLevel.Info, false);
+                LogOperationFailure(ex, "Unable to send response.", LogLevel.Info, false);
                 throw new FtpSessionException(garuq.ytwub, ex) { Handled = true };
             }
         }
@@ -226,7 +226,7 @@ namespace wstin
         /// <summary>
         /// Sends one complete reply line.
         /// </summary>
-        private async Task jtmhu(string line)
+        private async Task SendResponseAsync(string line)
         {
             try
             {
@@ -234,7 +234,7 @@ namespace wstin
             }
             catch (Exception ex)
             {
-                mrffv(ex, "Unable to send response.", LogLevel.Info, false);
+                LogOperationFailure(ex, "Unable to send response.", LogLevel.Info, false);
                 throw new FtpSessionException(garuq.ytwub, ex) { Handled = true };
             }
         }
@@ -243,7 +243,7 @@ namespace wstin
         /// This is the non-throwing variant, for callers that must continue or wind down quietly
         /// when the client is gone.
         /// </summary>
-        private async Task<bool> twzqi(string line)
+        private async Task<bool> TrySendResponseAsync(string line)
         {
             try
             {
@@ -252,7 +252,7 @@ namespace wstin
             }
             catch (Exception ex)
             {
-                mrffv(ex, "Unable to send response.", LogLevel.Info, false);
+                LogOperationFailure(ex, "Unable to send response.", LogLevel.Info, false);
                 return false;
             }
         }
@@ -260,7 +260,7 @@ namespace wstin
         /// <summary>
         /// Sends the 220 greeting (SendWelcomeMessage); false when it could not be sent.
         /// </summary>
-        private async Task<bool> xezyy()
+        private async Task<bool> SendWelcomeMessageAsync()
         {
             try
             {
@@ -279,7 +279,7 @@ namespace wstin
             }
             catch (Exception ex)
             {
-                mrffv(ex, "Unable to send welcome message.", LogLevel.Info, false);
+                LogOperationFailure(ex, "Unable to send welcome message.", LogLevel.Info, false);
                 return false;
             }
         }
@@ -304,7 +304,7 @@ namespace wstin
                 {
                     // The listener is released as soon as one accept finishes either way, so each
                     // passive listener serves at most one data connection.
-                    tyrtt(false);
+                    ReleasePassiveListener(false);
                     // The socket is still null here if the accept was cancelled or failed. The
                     // accept may still complete later, so any socket it produces is closed by a
                     // continuation and does not leak.
@@ -319,7 +319,7 @@ namespace wstin
             }
             catch (Exception ex)
             {
-                mrffv(ex, "Unable to establish data connection.", LogLevel.Info, true);
+                LogOperationFailure(ex, "Unable to establish data connection.", LogLevel.Info, true);
                 return null;
             }
         }
@@ -327,7 +327,7 @@ namespace wstin
         /// <summary>
         /// Connects to the client's data port (ConnectActiveSocket); null on failure.
         /// </summary>
-        private async Task<Socket> vzpex(IPEndPoint ep, CancellationToken cancellationToken)
+        private async Task<Socket> ConnectActiveSocketAsync(IPEndPoint ep, CancellationToken cancellationToken)
         {
             var bound = false;
             var socket = new Socket(ep.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
@@ -364,7 +364,7 @@ namespace wstin
                 var msg = bound
                     ? iynlj.lhuii("Unable to establish data connection to {0}.", ep)
                     : iynlj.lhuii("Unable to bind socket for data connection to {0}.", ep);
-                mrffv(ex, msg, LogLevel.Info, true);
+                LogOperationFailure(ex, msg, LogLevel.Info, true);
 
                 return null;
             }
@@ -373,31 +373,31 @@ namespace wstin
         /// <summary>
         /// Opens an active data connection (EstablishActiveConnection).
         /// </summary>
-        private async Task<tqifm> adwhn(IPEndPoint ep, bool protect, CancellationToken cancellationToken)
+        private async Task<tqifm> EstablishActiveConnectionAsync(IPEndPoint ep, bool protect, CancellationToken cancellationToken)
         {
-            var socket = await vzpex(ep, cancellationToken).ConfigureAwait(false);
+            var socket = await ConnectActiveSocketAsync(ep, cancellationToken).ConfigureAwait(false);
             if (socket == null)
             {
                 // A data timeout while the transfer command waited for this connection gets its
                 // own reply.
-                return vmrdi(null) ? openDataTimedOutResponse : cannotOpenDataResponse;
+                return IsDataTimeout(null) ? openDataTimedOutResponse : cannotOpenDataResponse;
             }
-            ijyyv("Established data connection to {0} in active mode.", ep);
+            LogInfo("Established data connection to {0} in active mode.", ep);
 
-            return await htlad(socket, protect, cancellationToken).ConfigureAwait(false);
+            return await CreateDataConnectionAsync(socket, protect, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
         /// Accepts a passive data connection (EstablishPassiveConnection).
         /// </summary>
-        private async Task<tqifm> hoefr(bool protect, CancellationToken cancellationToken)
+        private async Task<tqifm> EstablishPassiveConnectionAsync(bool protect, CancellationToken cancellationToken)
         {
             var socket = await GetDataSocketAsync(cancellationToken).ConfigureAwait(false);
             if (socket == null)
             {
                 // A data timeout while the transfer command waited for this connection gets its
                 // own reply.
-                return vmrdi(null) ? openDataTimedOutResponse : cannotOpenDataResponse;
+                return IsDataTimeout(null) ? openDataTimedOutResponse : cannotOpenDataResponse;
             }
 
             var ep = socket.RemoteEndPoint as IPEndPoint;
@@ -416,7 +416,7 @@ namespace wstin
                 {
                 }
 
-                xwuax(iynlj.alhad("Rejecting data connection from {0} (only {1} is allowed).", ep.Address,
+                LogError(iynlj.alhad("Rejecting data connection from {0} (only {1} is allowed).", ep.Address,
                     trustedAddress));
 
                 var reply = new fyuzi();
@@ -428,26 +428,26 @@ namespace wstin
                 return reply;
             }
 
-            ijyyv("Established data connection to {0} in passive mode.", ep);
+            LogInfo("Established data connection to {0} in passive mode.", ep);
 
-            return await htlad(socket, protect, cancellationToken).ConfigureAwait(false);
+            return await CreateDataConnectionAsync(socket, protect, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
         /// Closes the data channel and clears the transfer, its REST offset and transfer timing.
         /// </summary>
-        private async Task myqsi()
+        private async Task CloseDataChannelAsync()
         {
-            await dsgeo(false).ConfigureAwait(false);
+            await CloseCurrentDataConnectionAsync(false).ConfigureAwait(false);
             dataState.ResetTransfer();
-            zopgn();
+            ClearRestartAndTiming();
         }
 
         /// <summary>
         /// Waits for the running transfer, closes its data channel and sends the final 226 or 426
         /// reply. Returns false only when that reply could not be sent.
         /// </summary>
-        private async Task<bool> jtrro()
+        private async Task<bool> CompleteTransferAsync()
         {
             var task = dataState.ustic;
             if (task == null)
@@ -466,11 +466,11 @@ namespace wstin
                 error = ex;
             }
 
-            // Read before myqsi, which ends the transfer timing and with it the timed-out flag.
-            var timedOut = error != null && vmrdi(error);
+            // Read before CloseDataChannelAsync, which ends the transfer timing and with it the timed-out flag.
+            var timedOut = error != null && IsDataTimeout(error);
 
             // The data channel is always closed before any reply is sent.
-            await myqsi().ConfigureAwait(false);
+            await CloseDataChannelAsync().ConfigureAwait(false);
 
             try
             {
@@ -480,30 +480,30 @@ namespace wstin
                     // is logged and reported as failed.
                     if (jlqah.obdxm(error) || timedOut)
                     {
-                        await jtmhu(timedOut ? "426 Transfer timed out." : "426 Transfer canceled.").ConfigureAwait(false);
+                        await SendResponseAsync(timedOut ? "426 Transfer timed out." : "426 Transfer canceled.").ConfigureAwait(false);
                     }
                     else
                     {
-                        bnwzr("Data transfer failed: {0}", error, true);
-                        await jtmhu("426 Transfer failed.").ConfigureAwait(false);
+                        LogFailure("Data transfer failed: {0}", error, true);
+                        await SendResponseAsync("426 Transfer failed.").ConfigureAwait(false);
                     }
                 }
                 else if (status != bqvha.ayfgz)
                 {
                     // A transfer that succeeded but had trouble shutting down the data connection
                     // is still reported with 226. Only the text differs.
-                    await jtmhu("226 Transfer complete (shut-down on data connection failed).").ConfigureAwait(false);
+                    await SendResponseAsync("226 Transfer complete (shut-down on data connection failed).").ConfigureAwait(false);
                 }
                 else
                 {
-                    await jtmhu("226 Transfer complete.").ConfigureAwait(false);
+                    await SendResponseAsync("226 Transfer complete.").ConfigureAwait(false);
                 }
 
                 return true;
             }
             catch (Exception failure)
             {
-                bnwzr("Failed to send final data transfer response: {0}", failure, true);
+                LogFailure("Failed to send final data transfer response: {0}", failure, true);
                 return false;
             }
         }
@@ -512,7 +512,7 @@ namespace wstin
         /// Cancels the running transfer and waits for it to end, at most settings.taskWaitTimeout. Failures are
         /// logged, never thrown. Unless keep is set, the transfer is taken off the session first.
         /// </summary>
-        private async Task yjnwt(bool keep = false)
+        private async Task AbortTransferAsync(bool keep = false)
         {
             var task = dataState.ustic;
             if (task == null)
@@ -534,7 +534,7 @@ namespace wstin
             }
             catch (Exception ex)
             {
-                mrffv(ex, "Data transfer aborted.", LogLevel.Debug, true);
+                LogOperationFailure(ex, "Data transfer aborted.", LogLevel.Debug, true);
             }
         }
 
@@ -542,22 +542,22 @@ namespace wstin
         /// Secures the control connection with TLS. On failure the session is to end and false is
         /// returned.
         /// </summary>
-        private async Task<bool> voyct()
+        private async Task<bool> SecureControlConnectionAsync()
         {
-            ouqun(FtpState.NegotiatingTls);
+            TrySetState(FtpState.NegotiatingTls);
             try
             {
                 await controlChannel.ghmnh(certificates).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                mrffv(ex, "Unable to secure control connection.", LogLevel.Info, false);
-                ouqun(FtpState.EndingSession);
+                LogOperationFailure(ex, "Unable to secure control connection.", LogLevel.Info, false);
+                TrySetState(FtpState.EndingSession);
                 return false;
             }
 
-            jbnzt("Control connection secured ({0}).", controlChannel.rvzfj?.Protocol);
-            ouqun(FtpState.Running);
+            LogDebug("Control connection secured ({0}).", controlChannel.rvzfj?.Protocol);
+            TrySetState(FtpState.Running);
             return true;
         }
 
@@ -565,11 +565,11 @@ namespace wstin
         /// Checked before PORT/EPRT/PASV/EPSV: a clear data connection is refused while data
         /// protection is required. Sends the refusal itself.
         /// </summary>
-        private async Task<bool> lajul()
+        private async Task<bool> CheckDataProtectionAsync()
         {
             if (!dataState.qhotw && dataProtection == FtpProtection.Required)
             {
-                await jtmhu("521 Data connection cannot be opened with current 'PROT' setting.").ConfigureAwait(false);
+                await SendResponseAsync("521 Data connection cannot be opened with current 'PROT' setting.").ConfigureAwait(false);
                 return false;
             }
 
@@ -584,14 +584,14 @@ namespace wstin
         {
             if (!login.mzrtm || fileSystem == null)
             {
-                await jtmhu(NotLoggedInReply).ConfigureAwait(false);
+                await SendResponseAsync(NotLoggedInReply).ConfigureAwait(false);
                 return false;
             }
 
             if (fileSystem.ilkhh("/") == null)
             {
-                ieknr("Unable to {0}: virtual root directory does not exist.", listing ? "list directory" : "transfer file");
-                await jtmhu("550 File system not available.").ConfigureAwait(false);
+                LogError("Unable to {0}: virtual root directory does not exist.", listing ? "list directory" : "transfer file");
+                await SendResponseAsync("550 File system not available.").ConfigureAwait(false);
                 return false;
             }
 
@@ -605,7 +605,7 @@ namespace wstin
         {
             if (dataState.eqvqm == null)
             {
-                await jtmhu(CannotOpenDataReply).ConfigureAwait(false);
+                await SendResponseAsync(CannotOpenDataReply).ConfigureAwait(false);
                 return false;
             }
 

@@ -154,18 +154,18 @@ namespace wstin
 		private readonly dtrmg dataState;
 
 		/// <summary>
-		/// Once cancelled, vmrdi and thdiw return false for every
+		/// Once cancelled, IsDataTimeout and IsIdleTimeout return false for every
 		/// error.
 		/// </summary>
 		private readonly CancellationTokenSource sessionCancellation;
 
 		/// <summary>
-		/// Cancelled by hpoaj for control-connection timeouts.
+		/// Cancelled by OnTimeout for control-connection timeouts.
 		/// </summary>
 		private CancellationTokenSource controlCancellation;
 
 		/// <summary>
-		/// Cancelled by hpoaj for data-connection timeouts.
+		/// Cancelled by OnTimeout for data-connection timeouts.
 		/// </summary>
 		private CancellationTokenSource dataCancellation;
 
@@ -180,7 +180,7 @@ namespace wstin
 		private Exception lastError;
 
 		/// <summary>
-		/// Cleared by tyrtt unless it is called with keepField set.
+		/// Cleared by ReleasePassiveListener unless it is called with keepField set.
 		/// </summary>
 		private Socket passiveListener;
 
@@ -406,7 +406,7 @@ namespace wstin
 			return stateMachine.gzzur.knymi;
 		}
 
-		private string nafdn(string directory, string path)
+		private string ResolvePath(string directory, string path)
 		{
 			// The path is normalized first, using acceptWindowsPaths, and only then combined with the base
 			// directory by pathSemantics.
@@ -449,24 +449,24 @@ namespace wstin
 		/// controlCancellation. The matching source must be non-null when this runs, or Cancel
 		/// throws NullReferenceException.
 		/// </summary>
-		private void hpoaj(lxmwi kind)
+		private void OnTimeout(lxmwi kind)
 		{
 			if (!sessionState.tazyn)
 			{
 				if (kind == lxmwi.sttcq)
 				{
-					wgzvd("Data connection timed out.");
+					LogInfo("Data connection timed out.");
 					dataCancellation.Cancel();
 				}
 				else
 				{
-					wgzvd("Control connection timed out.");
+					LogInfo("Control connection timed out.");
 					controlCancellation.Cancel();
 				}
 			}
 		}
 
-		private bool vmrdi(Exception error)
+		private bool IsDataTimeout(Exception error)
 		{
 			// Returns false whenever shutdown has been requested, whatever the error. With no
 			// error, the vgwzt option decides alone. With an error, it reports when vgwzt is set
@@ -475,47 +475,47 @@ namespace wstin
 			return sessionCancellation.IsCancellationRequested ? false : (error == null ? timeouts.vgwzt : ((timeouts.vgwzt && jlqah.obdxm(error)) || jlqah.flbkp(error)));
 		}
 
-		private bool thdiw(Exception error)
+		private bool IsIdleTimeout(Exception error)
 		{
-			// Same rule as vmrdi, but driven by the qtzzd option instead of vgwzt.
+			// Same rule as IsDataTimeout, but driven by the qtzzd option instead of vgwzt.
 			return !sessionCancellation.IsCancellationRequested && (error == null ? timeouts.qtzzd : ((timeouts.qtzzd && jlqah.obdxm(error)) || jlqah.flbkp(error)));
 		}
 
-		private void CloseDirectory(fetxb directory, bool flag)
+		private void CloseDirectory(fetxb directory, bool completed)
 		{
-			// A null directory is skipped. A failure while closing is passed to bnwzr instead of
+			// A null directory is skipped. A failure while closing is passed to LogFailure instead of
 			// propagating, so the caller's cleanup goes on.
 			try
 			{
 				if (directory != null)
 				{
-					directory.goejr(flag);
+					directory.goejr(completed);
 				}
 			}
 			catch (Exception error)
 			{
-				bnwzr("An error occurred while closing directory: {0}", error, true);
+				LogFailure("An error occurred while closing directory: {0}", error, true);
 			}
 		}
 
-		private void CloseFile(lftsb file, bool flag)
+		private void CloseFile(lftsb file, bool completed)
 		{
-			// Same rule for files: null is skipped and a closing error goes to bnwzr instead of
+			// Same rule for files: null is skipped and a closing error goes to LogFailure instead of
 			// being thrown.
 			try
 			{
 				if (file != null)
 				{
-					file.goejr(flag);
+					file.goejr(completed);
 				}
 			}
 			catch (Exception error)
 			{
-				bnwzr("An error occurred while closing file: {0}", error, true);
+				LogFailure("An error occurred while closing file: {0}", error, true);
 			}
 		}
 
-		private void tyrtt(bool keepField = false)
+		private void ReleasePassiveListener(bool keepField = false)
 		{
 			// The socket is read into a local so the field can be cleared before closing. A second
 			// call then finds null and returns at once.
@@ -539,40 +539,40 @@ namespace wstin
 			}
 		}
 
-		private Task xzksm(string format, object arg0)
+		private Task SendReplyAsync(string format, object arg0)
 		{
-			// Formats the reply through iynlj and then sends the resulting line with jtmhu. The
-			// two- and three-argument forms gsklq and hbfdr follow the same path.
-			return jtmhu(iynlj.lhuii(format, arg0));
+			// Formats the reply through iynlj and then sends the resulting line with SendResponseAsync. The
+			// two- and three-argument forms SendReplyAsync and SendReplyAsync follow the same path.
+			return SendResponseAsync(iynlj.lhuii(format, arg0));
 		}
 
-		private Task gsklq(string format, object arg0, object arg1)
+		private Task SendReplyAsync(string format, object arg0, object arg1)
 		{
-			return jtmhu(iynlj.alhad(format, arg0, arg1));
+			return SendResponseAsync(iynlj.alhad(format, arg0, arg1));
 		}
 
-		private Task hbfdr(string format, object arg0, object arg1, object arg2)
+		private Task SendReplyAsync(string format, object arg0, object arg1, object arg2)
 		{
-			return jtmhu(iynlj.hjnhy(format, arg0, arg1, arg2));
+			return SendResponseAsync(iynlj.hjnhy(format, arg0, arg1, arg2));
 		}
 
-		private Task<bool> twzqi(string format, object arg0)
+		private Task<bool> TrySendResponseAsync(string format, object arg0)
 		{
-			// Formats the reply, then takes its bool result from the single-argument twzqi.
-			return twzqi(iynlj.lhuii(format, arg0));
+			// Formats the reply, then takes its bool result from the single-argument TrySendResponseAsync.
+			return TrySendResponseAsync(iynlj.lhuii(format, arg0));
 		}
 
 		/// <summary>
 		/// 125 is sent only when jlqah.mhzjo accepts dataState.eqvqm and its Result has a non-null
 		/// hafgv. Otherwise 150 is sent. Because the condition short-circuits, Result is read only
-		/// after mhzjo has returned true. Either reply goes through twzqi, so the
+		/// after mhzjo has returned true. Either reply goes through TrySendResponseAsync, so the
 		/// outcome comes back as a bool.
 		/// </summary>
 		private Task<bool> SendOpeningDataReplyAsync()
 		{
 			return !jlqah.mhzjo(dataState.eqvqm) || dataState.eqvqm.Result.hafgv == null
-				? twzqi("150 Opening '{0}' data connection.", jlqah.dvbdc(dataState.kiffl))
-				: twzqi("125 Data connection already open; starting '{0}' transfer.", jlqah.dvbdc(dataState.kiffl));
+				? TrySendResponseAsync("150 Opening '{0}' data connection.", jlqah.dvbdc(dataState.kiffl))
+				: TrySendResponseAsync("125 Data connection already open; starting '{0}' transfer.", jlqah.dvbdc(dataState.kiffl));
 		}
 
 		/// <summary>

@@ -22,7 +22,7 @@ namespace wstin
 				// An unrecognized SITE verb gets a 502 reply and is never executed.
 				if (siteCommand.zuhwo)
 				{
-					await this.xzksm("502 SITE command '{0}' not implemented.", siteCommand.okuae).ConfigureAwait(false);
+					await this.SendReplyAsync("502 SITE command '{0}' not implemented.", siteCommand.okuae).ConfigureAwait(false);
 					return;
 				}
 				await siteCommand.ksyky(this).ConfigureAwait(false);
@@ -60,17 +60,17 @@ namespace wstin
 					enumerator.Dispose();
 				}
 				this.outputMessage.dwysp("214 End.");
-				await this.lzgca(this.outputMessage).ConfigureAwait(false);
+				await this.SendResponseAsync(this.outputMessage).ConfigureAwait(false);
 			}
 			else
 			{
 				bbqsl siteCommand = new bbqsl(arguments, true);
 				if (siteCommand.zuhwo)
 				{
-					await this.xzksm("502 SITE command '{0}' not implemented.", siteCommand.okuae).ConfigureAwait(false);
+					await this.SendReplyAsync("502 SITE command '{0}' not implemented.", siteCommand.okuae).ConfigureAwait(false);
 					return;
 				}
-				await this.gsklq("214 '{0}' - {1}", siteCommand.okuae, siteCommand.hdbzm).ConfigureAwait(false);
+				await this.SendReplyAsync("214 '{0}' - {1}", siteCommand.okuae, siteCommand.hdbzm).ConfigureAwait(false);
 			}
 		}
 
@@ -79,7 +79,7 @@ namespace wstin
 			// PSWD only works once a user is logged in.
 			if (!this.login.mzrtm)
 			{
-				await this.jtmhu(NotLoggedInReply).ConfigureAwait(false);
+				await this.SendResponseAsync(NotLoggedInReply).ConfigureAwait(false);
 				return;
 			}
 			// The split is on single spaces and exactly two parts are required. Passwords
@@ -87,7 +87,7 @@ namespace wstin
 			string[] passwords = arguments.Split(new char[] { ' ' });
 			if (passwords.Length != 2)
 			{
-				await this.jtmhu("501 Invalid arguments. Usage: PSWD <SP> <old_password> <SP> <new_password>").ConfigureAwait(false);
+				await this.SendResponseAsync("501 Invalid arguments. Usage: PSWD <SP> <old_password> <SP> <new_password>").ConfigureAwait(false);
 				return;
 			}
 			string message;
@@ -96,11 +96,11 @@ namespace wstin
 				// A message returned by the password handler takes precedence over the default
 				// text, for both success (200) and failure (550).
 				message = (message ?? iynlj.lhuii("Password changed for '{0}'.", this.login.mbung));
-				await this.irocd("200", message).ConfigureAwait(false);
+				await this.SendResponseAsync("200", message).ConfigureAwait(false);
 				return;
 			}
 			message = (message ?? iynlj.lhuii("Cannot change password for '{0}'.", this.login.mbung));
-			await this.irocd("550", message).ConfigureAwait(false);
+			await this.SendResponseAsync("550", message).ConfigureAwait(false);
 		}
 
 		internal async Task ClntAsync(string clientName)
@@ -110,7 +110,7 @@ namespace wstin
 			{
 				this.dunsx = clientName;
 			}
-			await this.jtmhu("200 CLNT OK.").ConfigureAwait(false);
+			await this.SendResponseAsync("200 CLNT OK.").ConfigureAwait(false);
 		}
 
 		internal async Task CsidAsync(string clientInfo)
@@ -124,32 +124,32 @@ namespace wstin
 			}
 			if (!this.login.mzrtm)
 			{
-				await this.jtmhu(NotLoggedInReply).ConfigureAwait(false);
+				await this.SendResponseAsync(NotLoggedInReply).ConfigureAwait(false);
 				return;
 			}
 			int buildNumber = hcvdn.ocrwf().xouhg;
 			// CaseSensitive is reported as 1 or 0 from the logged-in user's file system settings,
 			// which are assigned at login.
-			await this.gsklq("200 Name=RebexFTP; Version=8.0.{0}.0; CaseSensitive={1};", buildNumber, this.pathSemantics.scxhy ? 1 : 0).ConfigureAwait(false);
+			await this.SendReplyAsync("200 Name=RebexFTP; Version=8.0.{0}.0; CaseSensitive={1};", buildNumber, this.pathSemantics.scxhy ? 1 : 0).ConfigureAwait(false);
 		}
 
 		internal async Task UserAsync(string userName)
 		{
 			if (this.login.mzrtm)
 			{
-				await this.jtmhu("503 Disconnect to login again.").ConfigureAwait(false);
+				await this.SendResponseAsync("503 Disconnect to login again.").ConfigureAwait(false);
 				return;
 			}
 			// When control protection is required, USER is refused until the connection has been
 			// secured.
 			if (this.controlProtection == FtpProtection.Required && !this.controlChannel.zoxok)
 			{
-				await this.jtmhu(ExpectedAuthReply).ConfigureAwait(false);
+				await this.SendResponseAsync(ExpectedAuthReply).ConfigureAwait(false);
 				return;
 			}
 			if (string.IsNullOrEmpty(userName))
 			{
-				await this.jtmhu("501 User name not specified.").ConfigureAwait(false);
+				await this.SendResponseAsync("501 User name not specified.").ConfigureAwait(false);
 				return;
 			}
 			bool succeeded = false;
@@ -160,7 +160,7 @@ namespace wstin
 				if (!this.host.xyjli(this.serverSession, userName, out user, out message))
 				{
 					message = (message ?? "Authentication rejected");
-					await this.irocd("530", message).ConfigureAwait(false);
+					await this.SendResponseAsync("530", message).ConfigureAwait(false);
 				}
 				else
 				{
@@ -175,13 +175,13 @@ namespace wstin
 						this.pathSemantics = this.fileSystem.itozz();
 						this.currentDirectory = this.userContext.wixmj();
 						message = (message ?? iynlj.lhuii("User '{0}' logged in.", userName));
-						await this.irocd("230", message).ConfigureAwait(false);
+						await this.SendResponseAsync("230", message).ConfigureAwait(false);
 					}
 					else
 					{
 						this.login.nnjkf(userName);
 						message = (message ?? iynlj.lhuii("Password required for '{0}'.", userName));
-						await this.irocd("331", message).ConfigureAwait(false);
+						await this.SendResponseAsync("331", message).ConfigureAwait(false);
 					}
 					succeeded = true;
 				}
@@ -192,12 +192,12 @@ namespace wstin
 				{
 					// After a successful USER, the session waits for a password if only the name
 					// was accepted; otherwise it is logged in.
-					this.ouqun((this.login.vxfeq == doaxb.wouoq) ? FtpState.PasswordRequired : FtpState.UserLoggedIn);
+					this.TrySetState((this.login.vxfeq == doaxb.wouoq) ? FtpState.PasswordRequired : FtpState.UserLoggedIn);
 				}
 				else
 				{
 					this.login.pzmsh();
-					this.ouqun(FtpState.Running);
+					this.TrySetState(FtpState.Running);
 				}
 			}
 		}
@@ -206,13 +206,13 @@ namespace wstin
 		{
 			if (this.login.mzrtm)
 			{
-				await this.jtmhu("503 Disconnect to login again.").ConfigureAwait(false);
+				await this.SendResponseAsync("503 Disconnect to login again.").ConfigureAwait(false);
 				return;
 			}
 			// PASS is accepted only directly after a USER that asked for a password.
 			if (this.login.vxfeq != doaxb.wouoq)
 			{
-				await this.jtmhu("503 Login with 'USER' first.").ConfigureAwait(false);
+				await this.SendResponseAsync("503 Login with 'USER' first.").ConfigureAwait(false);
 				return;
 			}
 			bool succeeded = false;
@@ -223,7 +223,7 @@ namespace wstin
 				if (serverUser == null)
 				{
 					message = (message ?? "Authentication rejected");
-					await this.irocd("530", message).ConfigureAwait(false);
+					await this.SendResponseAsync("530", message).ConfigureAwait(false);
 				}
 				else
 				{
@@ -284,12 +284,12 @@ namespace wstin
 					}
 					if (this.login.vxfeq == doaxb.dizph)
 					{
-						await this.lzgca(this.outputMessage).ConfigureAwait(false);
+						await this.SendResponseAsync(this.outputMessage).ConfigureAwait(false);
 					}
 					else
 					{
 						this.login.gnvnk(serverUser);
-						await this.irocd("230", message).ConfigureAwait(false);
+						await this.SendResponseAsync("230", message).ConfigureAwait(false);
 					}
 					succeeded = true;
 				}
@@ -298,12 +298,12 @@ namespace wstin
 			{
 				if (succeeded)
 				{
-					this.ouqun((this.login.vxfeq == doaxb.dizph) ? FtpState.PostLoginChallenge : FtpState.UserLoggedIn);
+					this.TrySetState((this.login.vxfeq == doaxb.dizph) ? FtpState.PostLoginChallenge : FtpState.UserLoggedIn);
 				}
 				else
 				{
 					this.login.pzmsh();
-					this.ouqun(FtpState.Running);
+					this.TrySetState(FtpState.Running);
 				}
 			}
 		}
@@ -311,15 +311,15 @@ namespace wstin
 		internal async Task SizeAsync(string path)
 		{
 			// Only files have a length to report; a folder or a missing item gets 550.
-			string fullPath = this.nafdn(this.currentDirectory, path);
+			string fullPath = this.ResolvePath(this.currentDirectory, path);
 			nnzse item = this.fileSystem.ilkhh(fullPath);
 			if (item != null && item.lvoey == ItemType.File)
 			{
-				await this.xzksm("213 {0}", item.zbcyx).ConfigureAwait(false);
+				await this.SendReplyAsync("213 {0}", item.zbcyx).ConfigureAwait(false);
 			}
 			else
 			{
-				await this.jtmhu("550 No such file.").ConfigureAwait(false);
+				await this.SendResponseAsync("550 No such file.").ConfigureAwait(false);
 			}
 		}
 
@@ -328,11 +328,11 @@ namespace wstin
 			// Only file structure is supported, as the 500 reply states.
 			if (!iynlj.ergyh(argument, "F"))
 			{
-				await this.jtmhu("500 Unknown 'FILE STRUCTURE' requested. Only 'F' is supported.").ConfigureAwait(false);
+				await this.SendResponseAsync("500 Unknown 'FILE STRUCTURE' requested. Only 'F' is supported.").ConfigureAwait(false);
 			}
 			else
 			{
-				await this.jtmhu("200 'STRU' OK.").ConfigureAwait(false);
+				await this.SendResponseAsync("200 'STRU' OK.").ConfigureAwait(false);
 			}
 		}
 
@@ -353,7 +353,7 @@ namespace wstin
 				reply = "200 'TYPE' OK.";
 				break;
 			}
-			await this.jtmhu(reply).ConfigureAwait(false);
+			await this.SendResponseAsync(reply).ConfigureAwait(false);
 		}
 
 		internal async Task ModeAsync(string argument)
@@ -361,50 +361,50 @@ namespace wstin
 			// Only stream mode is supported; any other mode leaves the current one unchanged.
 			if (!iynlj.ergyh(argument, "S"))
 			{
-				await this.jtmhu("504 Unknown 'TRANSFER MODE' requested. Only 'S' is supported.").ConfigureAwait(false);
+				await this.SendResponseAsync("504 Unknown 'TRANSFER MODE' requested. Only 'S' is supported.").ConfigureAwait(false);
 			}
 			else
 			{
 				this.dataState.ConnectionInfo = pfeoe.jeevc;
-				await this.jtmhu("200 'MODE' OK.").ConfigureAwait(false);
+				await this.SendResponseAsync("200 'MODE' OK.").ConfigureAwait(false);
 			}
 		}
 
 		internal async Task DeleAsync(string path)
 		{
 			// DELE removes files only; folders are removed with RMD.
-			string fullPath = this.nafdn(this.currentDirectory, path);
+			string fullPath = this.ResolvePath(this.currentDirectory, path);
 			nnzse item = this.fileSystem.ilkhh(fullPath);
 			if (item == null)
 			{
-				await this.jtmhu(NoSuchFileReply).ConfigureAwait(false);
+				await this.SendResponseAsync(NoSuchFileReply).ConfigureAwait(false);
 				return;
 			}
 			if (item.lvoey != ItemType.File)
 			{
-				await this.jtmhu("550 Not a file.").ConfigureAwait(false);
+				await this.SendResponseAsync("550 Not a file.").ConfigureAwait(false);
 				return;
 			}
 			this.fileSystem.DeleteFile(fullPath);
-			await this.jtmhu("250 File deleted successfully.").ConfigureAwait(false);
+			await this.SendResponseAsync("250 File deleted successfully.").ConfigureAwait(false);
 		}
 
 		internal async Task MlstAsync(string path)
 		{
 			// Without an argument MLST describes the current folder. The facts written are the
 			// ones chosen by OPTS MLST.
-			string fullPath = iynlj.eazjd(path) ? this.currentDirectory : this.nafdn(this.currentDirectory, path);
+			string fullPath = iynlj.eazjd(path) ? this.currentDirectory : this.ResolvePath(this.currentDirectory, path);
 			nnzse item = this.fileSystem.ilkhh(fullPath);
 			if (item == null)
 			{
-				await this.jtmhu(NoSuchFileReply).ConfigureAwait(false);
+				await this.SendResponseAsync(NoSuchFileReply).ConfigureAwait(false);
 				return;
 			}
 			this.outputMessage.ghazo();
 			this.outputMessage.nnjjb("250-Listing {0}", jlqah.fefgz(fullPath));
 			this.outputMessage.dwysp(jlqah.ToMlstLine(item, this.dataState.whlya));
 			this.outputMessage.dwysp("250 End.");
-			await this.lzgca(this.outputMessage).ConfigureAwait(false);
+			await this.SendResponseAsync(this.outputMessage).ConfigureAwait(false);
 		}
 
 		/// <summary>
@@ -424,19 +424,19 @@ namespace wstin
 			}
 			if (setOnly && timestamp == null)
 			{
-				await this.jtmhu(InvalidArgumentReply).ConfigureAwait(false);
+				await this.SendResponseAsync(InvalidArgumentReply).ConfigureAwait(false);
 				return;
 			}
-			string fullPath = this.nafdn(this.currentDirectory, path);
+			string fullPath = this.ResolvePath(this.currentDirectory, path);
 			nnzse item = this.fileSystem.ilkhh(fullPath);
 			if (item == null)
 			{
-				await this.jtmhu(NoSuchFileReply).ConfigureAwait(false);
+				await this.SendResponseAsync(NoSuchFileReply).ConfigureAwait(false);
 				return;
 			}
 			if (timestamp == null)
 			{
-				await this.xzksm("213 {0:yyyyMMddHHmmss}", item.attzn.ToUniversalTime()).ConfigureAwait(false);
+				await this.SendReplyAsync("213 {0:yyyyMMddHHmmss}", item.attzn.ToUniversalTime()).ConfigureAwait(false);
 				return;
 			}
 			DateTime modified;
@@ -453,12 +453,12 @@ namespace wstin
 			}
 			if (!parsed)
 			{
-				await this.jtmhu(InvalidArgumentReply).ConfigureAwait(false);
+				await this.SendResponseAsync(InvalidArgumentReply).ConfigureAwait(false);
 				return;
 			}
 			// Only the modification time is given; the other parts of the item stay unset.
 			this.fileSystem.SetItemInfo(fullPath, new nnzse(item.lvoey, item.qeyyf, null, null, modified, null));
-			await this.gsklq("213 Modify={0:yyyyMMddHHmmss}; {1}", modified, jlqah.fefgz(fullPath)).ConfigureAwait(false);
+			await this.SendReplyAsync("213 Modify={0:yyyyMMddHHmmss}; {1}", modified, jlqah.fefgz(fullPath)).ConfigureAwait(false);
 		}
 	}
 }

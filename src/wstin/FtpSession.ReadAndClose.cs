@@ -12,14 +12,14 @@ namespace wstin
         /// Reads the next control command, letting a finished data transfer be handled first.
         /// Returns the command text, or null when the session should stop reading.
         /// </summary>
-        private async Task<string> hodom()
+        private async Task<string> ReadCommandAsync()
         {
             // A transfer that already ended before the read starts is settled before another read
             // is issued.
             Task<bqvha> transfer = dataState.ustic;
             if (transfer != null && transfer.IsCompleted)
             {
-                if (!await jtrro().ConfigureAwait(false))
+                if (!await CompleteTransferAsync().ConfigureAwait(false))
                 {
                     return null;
                 }
@@ -39,7 +39,7 @@ namespace wstin
 
                 if (transfer.IsCompleted)
                 {
-                    if (!await jtrro().ConfigureAwait(false))
+                    if (!await CompleteTransferAsync().ConfigureAwait(false))
                     {
                         // The pending read is cancelled and handed to brumx.flurz so it is not
                         // left running after this method returns null.
@@ -57,10 +57,10 @@ namespace wstin
                 case bpmer.wzuaj.gkjzx:
                     return result.mtqku;
 
-                // This status is acted on only when thdiw(null) returns true. Otherwise it is
+                // This status is acted on only when IsIdleTimeout(null) returns true. Otherwise it is
                 // treated the same as a lost connection.
                 case bpmer.wzuaj.qqisx:
-                    if (!thdiw(null))
+                    if (!IsIdleTimeout(null))
                     {
                         goto case bpmer.wzuaj.fzadc;
                     }
@@ -78,18 +78,18 @@ namespace wstin
                     // The old source is disposed only after controlChannel.ozjnt points at the new token.
                     previous.Dispose();
 
-                    await twzqi("421 Closing session due to inactivity.").ConfigureAwait(false);
+                    await TrySendResponseAsync("421 Closing session due to inactivity.").ConfigureAwait(false);
                     return null;
 
                 case bpmer.wzuaj.fzadc:
                 case bpmer.wzuaj.jzrab:
                     if (dataState.ustic == null)
                     {
-                        wgzvd("Control connection lost.");
+                        LogInfo("Control connection lost.");
                     }
                     else
                     {
-                        wgzvd("Control connection lost during data transfer.");
+                        LogInfo("Control connection lost during data transfer.");
                         // During a transfer, cancelling the control token also stops the transfer
                         // that relies on it.
                         controlCancellation.Cancel();
@@ -98,14 +98,14 @@ namespace wstin
                     return null;
 
                 case bpmer.wzuaj.zdrjv:
-                    wgzvd("Unable to parse command (command too long).");
+                    LogInfo("Unable to parse command (command too long).");
                     // The session ends after the reply, because the rest of the oversized line
                     // cannot be framed as a command.
-                    await twzqi(CommandTooLongReply).ConfigureAwait(false);
+                    await TrySendResponseAsync(CommandTooLongReply).ConfigureAwait(false);
                     return null;
 
                 default:
-                    ieknr("Unknown command reader status (0x{0:X4}).", (int)result.tqlpn);
+                    LogError("Unknown command reader status (0x{0:X4}).", (int)result.tqlpn);
                     return null;
             }
         }
@@ -113,11 +113,11 @@ namespace wstin
         /// <summary>
         /// Shuts the session down once. The state change to Closing fails on repeat or concurrent
         /// calls, so only the first caller proceeds. The finally block always marks the session
-        /// Closed and calls tesnx.
+        /// Closed and calls OnClosed.
         /// </summary>
-        private async Task mjrgk(bool quick = false)
+        private async Task CloseSessionAsync(bool quick = false)
         {
-            if (!ouqun(FtpState.Closing))
+            if (!TrySetState(FtpState.Closing))
             {
                 return;
             }
@@ -126,7 +126,7 @@ namespace wstin
             {
                 try
                 {
-                    pflbh("Closing session.");
+                    LogDebug("Closing session.");
                     // Cancelling the session token first makes the running session and transfer
                     // tasks stop before they are awaited.
                     sessionCancellation.Cancel();
@@ -171,7 +171,7 @@ namespace wstin
                     }
                     catch (Exception error)
                     {
-                        bnwzr(
+                        LogFailure(
                             "An error occurred while preparing session to close: {0}",
                             error,
                             true);
@@ -193,11 +193,11 @@ namespace wstin
                             {
                                 if (sessionTask.IsCanceled)
                                 {
-                                    pflbh("Main session task was canceled.");
+                                    LogDebug("Main session task was canceled.");
                                 }
                                 else
                                 {
-                                    bnwzr(
+                                    LogFailure(
                                         "Main session task ended with error: {0}",
                                         sessionTask.Exception,
                                         true);
@@ -210,11 +210,11 @@ namespace wstin
                             {
                                 if (firstTransferTask.IsCanceled)
                                 {
-                                    pflbh("Data transfer task was canceled.");
+                                    LogDebug("Data transfer task was canceled.");
                                 }
                                 else
                                 {
-                                    bnwzr(
+                                    LogFailure(
                                         "Data transfer task ended with error: {0}",
                                         firstTransferTask.Exception,
                                         true);
@@ -227,11 +227,11 @@ namespace wstin
                             {
                                 if (secondTransferTask.IsCanceled)
                                 {
-                                    pflbh("Data transfer task was canceled.");
+                                    LogDebug("Data transfer task was canceled.");
                                 }
                                 else
                                 {
-                                    bnwzr(
+                                    LogFailure(
                                         "Data transfer task ended with error: {0}",
                                         secondTransferTask.Exception,
                                         true);
@@ -244,14 +244,14 @@ namespace wstin
                             {
                                 if (error is TimeoutException || jlqah.ptzoa(waitTask.Exception))
                                 {
-                                    pflbh("Waiting for session to stop timed out.");
+                                    LogDebug("Waiting for session to stop timed out.");
                                     handled = true;
                                 }
                             }
 
                             if (!handled)
                             {
-                                bnwzr(
+                                LogFailure(
                                     "An error occurred while waiting for session to stop: {0}",
                                     error,
                                     false);
@@ -263,18 +263,18 @@ namespace wstin
                     // fire during teardown.
                     timeouts.Dispose();
 
-                    await dsgeo(true).ConfigureAwait(false);
+                    await CloseCurrentDataConnectionAsync(true).ConfigureAwait(false);
 
-                    await xbjdu(quick).ConfigureAwait(false);
+                    await CloseControlConnectionAsync(quick).ConfigureAwait(false);
 
                     if (dataState.eqvqm != null)
                     {
-                        await jsxml(true).ConfigureAwait(false);
+                        await DiscardPendingDataConnectionAsync(true).ConfigureAwait(false);
                     }
 
                     if (dataState.ustic != null)
                     {
-                        await yjnwt(true).ConfigureAwait(false);
+                        await AbortTransferAsync(true).ConfigureAwait(false);
                     }
 
                     // Each token source is disposed in its own try block so that one failure does
@@ -285,7 +285,7 @@ namespace wstin
                     }
                     catch (Exception error)
                     {
-                        afhev(
+                        LogException(
                             Rebex.LogLevel.Debug,
                             "Unable to dispose CancellationTokenSource for data channel: {0}",
                             error,
@@ -298,7 +298,7 @@ namespace wstin
                     }
                     catch (Exception error)
                     {
-                        afhev(
+                        LogException(
                             Rebex.LogLevel.Debug,
                             "Unable to dispose CancellationTokenSource for control channel: {0}",
                             error,
@@ -313,7 +313,7 @@ namespace wstin
                     }
                     catch (Exception error)
                     {
-                        afhev(
+                        LogException(
                             Rebex.LogLevel.Debug,
                             "Unable to dispose CancellationTokenSource for session: {0}",
                             error,
@@ -322,16 +322,16 @@ namespace wstin
                 }
                 catch (Exception error)
                 {
-                    ijyyv(
+                    LogInfo(
                         "An error occurred while closing session: {0}",
                         error);
                 }
             }
             finally
             {
-                ouqun(FtpState.Closed);
-                pflbh("Session closed.");
-                tesnx(lastError);
+                TrySetState(FtpState.Closed);
+                LogDebug("Session closed.");
+                OnClosed(lastError);
             }
         }
     }

@@ -15,7 +15,7 @@ namespace wstin
     internal async Task AuthAsync(string mechanism)
     {
       if (controlProtection == FtpProtection.Disabled) {
-        await brumx.hcsrp(jtmhu(AuthDisabledReply), false);
+        await brumx.hcsrp(SendResponseAsync(AuthDisabledReply), false);
         return;
       }
 
@@ -23,29 +23,29 @@ namespace wstin
         // In implicit mode the channel is already secure from the start, so AUTH gets the same
         // reply as when protection is disabled.
         if (sslMode == SslMode.Implicit) {
-          await brumx.hcsrp(jtmhu(AuthDisabledReply), false);
+          await brumx.hcsrp(SendResponseAsync(AuthDisabledReply), false);
         }
         else if (controlChannel.zoxok) {
-          await brumx.hcsrp(jtmhu("534 TLS already negotiated."), false);
+          await brumx.hcsrp(SendResponseAsync("534 TLS already negotiated."), false);
         }
         else if (login.mzrtm) {
-          await brumx.hcsrp(jtmhu("503 Unable to negotiate TLS when already authenticated."), false);
+          await brumx.hcsrp(SendResponseAsync("503 Unable to negotiate TLS when already authenticated."), false);
         }
         else if (certificates.Length == 0) {
-          xwuax("Unable to negotiate FTP over TLS (no server certificate).");
-          await brumx.hcsrp(jtmhu("550 Unable to negotiate secure channel."), false);
+          LogError("Unable to negotiate FTP over TLS (no server certificate).");
+          await brumx.hcsrp(SendResponseAsync("550 Unable to negotiate secure channel."), false);
         }
         else {
           // The 234 reply must go out before the handshake starts, because the client waits for it
           // before switching.
-          await brumx.hcsrp(jtmhu("234 Switching to TLS."), false);
-          // On failure voyct has already moved the session to EndingSession, so the command loop
+          await brumx.hcsrp(SendResponseAsync("234 Switching to TLS."), false);
+          // On failure SecureControlConnectionAsync has already moved the session to EndingSession, so the command loop
           // ends after this command.
-          await brumx.qkqeb(voyct(), false);
+          await brumx.qkqeb(SecureControlConnectionAsync(), false);
         }
       }
       else {
-        await brumx.hcsrp(jtmhu("504 Authentication mechanism not supported."), false);
+        await brumx.hcsrp(SendResponseAsync("504 Authentication mechanism not supported."), false);
       }
     }
 
@@ -55,31 +55,31 @@ namespace wstin
       // The offset is parsed straight into the session state; anything that isn't a number gets
       // the syntax-error reply.
       if (!long.TryParse (argument, out dataState.oxxju)) {
-        await brumx.hcsrp(jtmhu(InvalidArgumentReply), false);
+        await brumx.hcsrp(SendResponseAsync(InvalidArgumentReply), false);
         return;
       }
 
-      await brumx.hcsrp(xzksm("350 Restarting at {0}.", dataState.oxxju), false);
+      await brumx.hcsrp(SendReplyAsync("350 Restarting at {0}.", dataState.oxxju), false);
     }
 
     // PORT / EPRT
     internal async Task PortAsync(string command, string argument, bool extended)
     {
-      await brumx.hcsrp(jsxml(false), false);
+      await brumx.hcsrp(DiscardPendingDataConnectionAsync(false), false);
 
-      if (await brumx.qkqeb(lajul(), false))
+      if (await brumx.qkqeb(CheckDataProtectionAsync(), false))
       {
         // A pending REST offset is reset here rather than applied to the new data connection.
         if (dataState.oxxju > 0L) {
           // restarting out of blue is not allowed
           dataState.oxxju = 0L;
 
-          await brumx.hcsrp(xzksm(CommandAfterRestReply, command), false);
+          await brumx.hcsrp(SendReplyAsync(CommandAfterRestReply, command), false);
         }
         else
         {
           if (epsvAll) {
-            await brumx.hcsrp(jtmhu(NotAllowedAfterEpsvAllReply), false);
+            await brumx.hcsrp(SendResponseAsync(NotAllowedAfterEpsvAllReply), false);
           }
           else
           {
@@ -90,21 +90,21 @@ namespace wstin
               : qpvnf.dfbms (argument, out address, out port);
 
             if (!parsed) {
-              await brumx.hcsrp(jtmhu(InvalidArgumentReply), false);
+              await brumx.hcsrp(SendResponseAsync(InvalidArgumentReply), false);
             }
             else
             {
               // Unless the setting at settings.FtpAllowForeignDataConnections allows it, the data connection may only go back
               // to the same address the control connection came from.
               if (!settings.FtpAllowForeignDataConnections && !address.Equals (controlChannel.hoxab.Address)) {
-                await brumx.hcsrp(jtmhu("425 Connections to other hosts not allowed."), false);
+                await brumx.hcsrp(SendResponseAsync("425 Connections to other hosts not allowed."), false);
               }
               else
               {
                 if (controlChannel.zoxok) await brumx.hcsrp(controlChannel.lhysj(), false);
-                await brumx.hcsrp(xzksm("200 {0} OK.", command), false);
+                await brumx.hcsrp(SendReplyAsync("200 {0} OK.", command), false);
 
-                dataState.eqvqm = eglfn(fbgdd.lhzrk, dataState.qhotw, new IPEndPoint (address, port));
+                dataState.eqvqm = StartDataConnection(fbgdd.lhzrk, dataState.qhotw, new IPEndPoint (address, port));
               }
             }
           }
@@ -115,9 +115,9 @@ namespace wstin
     // PASV / EPSV
     internal async Task PasvAsync(string command, string argument, bool extended)
     {
-      await brumx.hcsrp(jsxml(false), false);
+      await brumx.hcsrp(DiscardPendingDataConnectionAsync(false), false);
 
-      if (await brumx.qkqeb(lajul(), false))
+      if (await brumx.qkqeb(CheckDataProtectionAsync(), false))
       {
         // A REST offset can't carry over to a new data connection setup, so it is cleared and the
         // command is refused.
@@ -125,13 +125,13 @@ namespace wstin
           // restarting out of blue is not allowed
           dataState.oxxju = 0L;
 
-          await brumx.hcsrp(xzksm(CommandAfterRestReply, command), false);
+          await brumx.hcsrp(SendReplyAsync(CommandAfterRestReply, command), false);
           return;
         }
 
         // Once EPSV ALL is in effect, only extended passive requests are accepted.
         if (epsvAll && !extended) {
-          await brumx.hcsrp(jtmhu(NotAllowedAfterEpsvAllReply), false);
+          await brumx.hcsrp(SendResponseAsync(NotAllowedAfterEpsvAllReply), false);
           return;
         }
 
@@ -141,13 +141,13 @@ namespace wstin
           {
             case "1":
               if (controlChannel.vlydo.AddressFamily != AddressFamily.InterNetwork) {
-                await brumx.hcsrp(jtmhu("522 Network protocol not supported. Use (2)."), false);
+                await brumx.hcsrp(SendResponseAsync("522 Network protocol not supported. Use (2)."), false);
                 return;
               }
               break;
             case "2":
               if (controlChannel.vlydo.AddressFamily != AddressFamily.InterNetworkV6) {
-                await brumx.hcsrp(jtmhu("522 Network protocol not supported. Use (1)."), false);
+                await brumx.hcsrp(SendResponseAsync("522 Network protocol not supported. Use (1)."), false);
                 return;
               }
               break;
@@ -155,31 +155,31 @@ namespace wstin
               // After EPSV ALL, later PORT, EPRT and plain PASV requests are refused, but EPSV
               // still works.
               epsvAll = true;
-              await brumx.hcsrp(jtmhu("200 EPSV OK."), false);
+              await brumx.hcsrp(SendResponseAsync("200 EPSV OK."), false);
               return;
             case "":
               break;
             default:
-              await brumx.hcsrp(jtmhu("522 Network protocol not supported. Use one of (1,2)."), false);
+              await brumx.hcsrp(SendResponseAsync("522 Network protocol not supported. Use one of (1,2)."), false);
               return;
           }
         }
         else
         {
           if (argument.Length > 0) {
-            await brumx.hcsrp(jtmhu(InvalidArgumentReply), false);
+            await brumx.hcsrp(SendResponseAsync(InvalidArgumentReply), false);
             return;
           }
           // The 227 reply can only carry an IPv4 address, so plain PASV is refused on an IPv6
           // control connection.
           if (controlChannel.vlydo.AddressFamily == AddressFamily.InterNetworkV6) {
-            await brumx.hcsrp(jtmhu(PasvNotAllowedOnIpv6Reply), false);
+            await brumx.hcsrp(SendResponseAsync(PasvNotAllowedOnIpv6Reply), false);
             return;
           }
         }
 
         passiveListener = new System.Net.Sockets.Socket (controlChannel.vlydo.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
-        jbnzt("{0}::binding.", command);
+        LogDebug("{0}::binding.", command);
 
         PortRange portRange = settings.FtpDataPortRange ?? PortRange.Any;
         int port = portRange.Bind (passiveListener, controlChannel.vlydo.Address);
@@ -187,18 +187,18 @@ namespace wstin
         // A port of zero or less means no port in the range could be bound; the socket is released
         // before replying.
         if (port <= 0) {
-          tyrtt(false);
-          await brumx.hcsrp(jtmhu("550 No free port available."), false);
+          ReleasePassiveListener(false);
+          await brumx.hcsrp(SendResponseAsync("550 No free port available."), false);
           return;
         }
 
-        qfyvc("{0}::listening({1}).", command, passiveListener.LocalEndPoint);
+        LogDebug("{0}::listening({1}).", command, passiveListener.LocalEndPoint);
         // A backlog of one is enough because a single data connection is expected.
         passiveListener.Listen (1);
 
         if (controlChannel.zoxok) await brumx.hcsrp(controlChannel.lhysj(), false);
         if (extended) {
-          await brumx.hcsrp(xzksm("229 Entering Extended Passive Mode (|||{0}|)", port), false);
+          await brumx.hcsrp(SendReplyAsync("229 Entering Extended Passive Mode (|||{0}|)", port), false);
         } else {
           IPAddress address = settings.FtpServerAddress ?? controlChannel.vlydo.Address;
 
@@ -218,7 +218,7 @@ namespace wstin
                   if (endPoint.AddressFamily != AddressFamily.InterNetwork) {
                     failed = true;
 
-                    ieknr("IPv4 address is required (got {0}).", endPoint.Address);
+                    LogError("IPv4 address is required (got {0}).", endPoint.Address);
                   } else {
                     address = endPoint.Address;
                     port = endPoint.Port;
@@ -231,20 +231,20 @@ namespace wstin
               // of ending the session.
               failed = true;
 
-              afhev(LogLevel.Error, "An error occurred in custom PASV handler: {0}", ex, false);
+              LogException(LogLevel.Error, "An error occurred in custom PASV handler: {0}", ex, false);
             }
 
             if (failed) {
-              tyrtt(false);
-              await brumx.hcsrp(jtmhu("550 Port resolution failure."), false);
+              ReleasePassiveListener(false);
+              await brumx.hcsrp(SendResponseAsync("550 Port resolution failure."), false);
               return;
             }
           }
 
-          await brumx.hcsrp(hbfdr("227 Entering Passive Mode ({0},{1},{2})", address.ToString().Replace('.', ','), port >> 8, port & 0xff), false);
+          await brumx.hcsrp(SendReplyAsync("227 Entering Passive Mode ({0},{1},{2})", address.ToString().Replace('.', ','), port >> 8, port & 0xff), false);
         }
 
-        dataState.eqvqm = eglfn(fbgdd.buzvg, dataState.qhotw, null);
+        dataState.eqvqm = StartDataConnection(fbgdd.buzvg, dataState.qhotw, null);
       }
     }
 
@@ -255,16 +255,16 @@ namespace wstin
       // disabled, otherwise with the AUTH-expected reply.
       if (!controlChannel.zoxok) {
         if (controlProtection == FtpProtection.Disabled) {
-          await brumx.hcsrp(jtmhu("502 'PBSZ' command disabled."), false);
+          await brumx.hcsrp(SendResponseAsync("502 'PBSZ' command disabled."), false);
         } else {
-          await brumx.hcsrp(jtmhu(ExpectedAuthReply), false);
+          await brumx.hcsrp(SendResponseAsync(ExpectedAuthReply), false);
         }
       }
       else if (argument == "0") {
-        await brumx.hcsrp(jtmhu("200 'PBSZ' OK."), false);
+        await brumx.hcsrp(SendResponseAsync("200 'PBSZ' OK."), false);
       }
       else {
-        await brumx.hcsrp(jtmhu("501 Invalid buffer size."), false);
+        await brumx.hcsrp(SendResponseAsync("501 Invalid buffer size."), false);
       }
     }
 
@@ -273,9 +273,9 @@ namespace wstin
     {
       if (!controlChannel.zoxok) {
         if (controlProtection == FtpProtection.Disabled) {
-          await brumx.hcsrp(jtmhu("502 'PROT' command disabled."), false);
+          await brumx.hcsrp(SendResponseAsync("502 'PROT' command disabled."), false);
         } else {
-          await brumx.hcsrp(jtmhu(ExpectedAuthReply), false);
+          await brumx.hcsrp(SendResponseAsync(ExpectedAuthReply), false);
         }
         return;
       }
@@ -286,22 +286,22 @@ namespace wstin
       {
         case "C":
           if (dataProtection == FtpProtection.Required) {
-            await brumx.hcsrp(gsklq("534 '{0} {1}' not allowed.", command, argument), false);
+            await brumx.hcsrp(SendReplyAsync("534 '{0} {1}' not allowed.", command, argument), false);
           } else {
             dataState.qhotw = false;
-            await brumx.hcsrp(jtmhu("200 'PROT' OK."), false);
+            await brumx.hcsrp(SendResponseAsync("200 'PROT' OK."), false);
           }
           break;
         case "P":
           if (dataProtection == FtpProtection.Disabled) {
-            await brumx.hcsrp(gsklq("534 '{0} {1}' not allowed.", command, argument), false);
+            await brumx.hcsrp(SendReplyAsync("534 '{0} {1}' not allowed.", command, argument), false);
           } else {
             dataState.qhotw = true;
-            await brumx.hcsrp(jtmhu("200 'PROT' OK."), false);
+            await brumx.hcsrp(SendResponseAsync("200 'PROT' OK."), false);
           }
           break;
         default:
-          await brumx.hcsrp(xzksm("504 Protection level '{0}' not supported.", argument), false);
+          await brumx.hcsrp(SendReplyAsync("504 Protection level '{0}' not supported.", argument), false);
           break;
       }
     }

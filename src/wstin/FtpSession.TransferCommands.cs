@@ -26,7 +26,7 @@ namespace wstin
 				// STAT command during data transfer, pathname not allowed
 				if (string.IsNullOrEmpty(pathname) == false)
 				{
-					await xzksm("501 '{0}' arguments not allowed during data transfer.", command).ConfigureAwait(false);
+					await SendReplyAsync("501 '{0}' arguments not allowed during data transfer.", command).ConfigureAwait(false);
 					return;
 				}
 
@@ -65,7 +65,7 @@ namespace wstin
 				}
 
 				// send the response to control connection
-				await lzgca(outputMessage).ConfigureAwait(false);
+				await SendResponseAsync(outputMessage).ConfigureAwait(false);
 				return;
 			}
 
@@ -86,17 +86,17 @@ namespace wstin
 				outputMessage.dwysp("211 End.");
 
 				// send the response to control connection
-				await lzgca(outputMessage).ConfigureAwait(false);
+				await SendResponseAsync(outputMessage).ConfigureAwait(false);
 				return;
 			}
 
 			// no data transfer, pathname parameter specified
 
-			string name = nafdn(currentDirectory, pathname);
+			string name = ResolvePath(currentDirectory, pathname);
 			nnzse found = fileSystem.ilkhh(name);
 			if (found == null)
 			{
-				await jtmhu(NoSuchFileReply).ConfigureAwait(false);
+				await SendResponseAsync(NoSuchFileReply).ConfigureAwait(false);
 				return;
 			}
 
@@ -159,7 +159,7 @@ namespace wstin
 				{
 					// MLSD takes the whole argument as a path, so no list options or filter are
 					// parsed for it.
-					name = nafdn(currentDirectory, pathname);
+					name = ResolvePath(currentDirectory, pathname);
 				}
 				else
 				{
@@ -178,16 +178,16 @@ namespace wstin
 						// directory, or to the root for a pattern such as "/*.txt".
 						if (string.IsNullOrEmpty(name))
 						{
-							name = (filter != null && path.Length > 0 && (path[0] == pathSemantics.rpquh || path[0] == pathSemantics.fummo)) ? nafdn(currentDirectory, path.Substring(0, 1)) : currentDirectory;
+							name = (filter != null && path.Length > 0 && (path[0] == pathSemantics.rpquh || path[0] == pathSemantics.fummo)) ? ResolvePath(currentDirectory, path.Substring(0, 1)) : currentDirectory;
 						}
 						else
 						{
-							name = nafdn(currentDirectory, name);
+							name = ResolvePath(currentDirectory, name);
 						}
 					}
 					else
 					{
-						await jtmhu(InvalidArgumentReply).ConfigureAwait(false);
+						await SendResponseAsync(InvalidArgumentReply).ConfigureAwait(false);
 						return;
 					}
 				}
@@ -198,7 +198,7 @@ namespace wstin
 					|| (found.lvoey != ItemType.Directory && found.lvoey != ItemType.File)
 					|| (found.lvoey == ItemType.File && listType == idows.vqjid))
 				{
-					await jtmhu("550 No such directory.").ConfigureAwait(false);
+					await SendResponseAsync("550 No such directory.").ConfigureAwait(false);
 					return;
 				}
 
@@ -235,7 +235,7 @@ namespace wstin
 					// releases the directory source, which may be null when a single file was
 					// found, and the data channel opened so far.
 					CloseDirectory(source, transferStarted);
-					await myqsi().ConfigureAwait(false);
+					await CloseDataChannelAsync().ConfigureAwait(false);
 				}
 			}
 		}
@@ -366,11 +366,11 @@ namespace wstin
 				}
 
 				// open file in filesystem to read
-				string name = nafdn(currentDirectory, pathname);
+				string name = ResolvePath(currentDirectory, pathname);
 				nnzse found = fileSystem.ilkhh(name);
 				if (found == null || found.lvoey != ItemType.File)
 				{
-					await jtmhu(NoSuchFileReply).ConfigureAwait(false);
+					await SendResponseAsync(NoSuchFileReply).ConfigureAwait(false);
 					return;
 				}
 
@@ -402,7 +402,7 @@ namespace wstin
 				if (!transferStarted)
 				{
 					CloseFile(itemStream, transferStarted);
-					await myqsi().ConfigureAwait(false);
+					await CloseDataChannelAsync().ConfigureAwait(false);
 				}
 			}
 		}
@@ -468,18 +468,18 @@ namespace wstin
 				// is refused before any file is opened.
 				if (dataState.oxxju > 0 && append)
 				{
-					await xzksm("501 Command '{0}' not allowed with 'REST'.", command).ConfigureAwait(false);
+					await SendReplyAsync("501 Command '{0}' not allowed with 'REST'.", command).ConfigureAwait(false);
 					return;
 				}
 
-				string name = nafdn(currentDirectory, pathname);
+				string name = ResolvePath(currentDirectory, pathname);
 				nnzse found = fileSystem.ilkhh(name);
 				if (found != null && found.lvoey == ItemType.Directory)
 				{
 					fyuzi reply = GetReplyBuilder();
 					reply.nnjjb("550-Cannot store \"{0}\" file.", jlqah.fefgz(pathname));
 					reply.nnjjb("550 Directory \"{0}\" already exists.", jlqah.fefgz(name));
-					await lzgca(reply).ConfigureAwait(false);
+					await SendResponseAsync(reply).ConfigureAwait(false);
 					return;
 				}
 
@@ -515,7 +515,7 @@ namespace wstin
 				if (!transferStarted)
 				{
 					CloseFile(itemStream, transferStarted);
-					await myqsi().ConfigureAwait(false);
+					await CloseDataChannelAsync().ConfigureAwait(false);
 				}
 			}
 		}

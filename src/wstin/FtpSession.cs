@@ -64,7 +64,7 @@ namespace wstin
 			this.sessionCancellation = new CancellationTokenSource();
 			this.controlCancellation = CancellationTokenSource.CreateLinkedTokenSource(this.sessionCancellation.Token);
 			this.dataCancellation = CancellationTokenSource.CreateLinkedTokenSource(this.controlCancellation.Token);
-			this.timeouts = new sbbcq(this.hpoaj, this.settings.FtpMaxIdleMilliseconds, this.settings.FtpDataTransferMaxIdleMilliseconds, this.qfvxs);
+			this.timeouts = new sbbcq(this.OnTimeout, this.settings.FtpMaxIdleMilliseconds, this.settings.FtpDataTransferMaxIdleMilliseconds, this.OnTimerError);
 			// Implicit mode always uses TLS with control protection required; explicit mode uses
 			// TLS only when configured control protection is not disabled; None disables both
 			// control and data protection.
@@ -114,7 +114,7 @@ namespace wstin
 		/// <summary>
 		/// The same session object is stored in two fields, one of which backs the public property.
 		/// </summary>
-		internal void vngoc(ServerSession session)
+		internal void BindSession(ServerSession session)
 		{
 			this.serverSession = session;
 			this.ydwdp = session;
@@ -124,25 +124,25 @@ namespace wstin
 		/// Only two connect types are handled; any other value throws a session exception instead
 		/// of returning a task.
 		/// </summary>
-		private Task<tqifm> eglfn(fbgdd connectType, bool protect, IPEndPoint endPoint = null)
+		private Task<tqifm> StartDataConnection(fbgdd connectType, bool protect, IPEndPoint endPoint = null)
 		{
-			CancellationToken token = this.ekmok();
+			CancellationToken token = this.GetDataCancellationToken();
 			if (connectType == fbgdd.buzvg)
 			{
-				return this.hoefr(protect, token);
+				return this.EstablishPassiveConnectionAsync(protect, token);
 			}
 			if (connectType == fbgdd.lhzrk)
 			{
-				return this.adwhn(endPoint, protect, token);
+				return this.EstablishActiveConnectionAsync(endPoint, protect, token);
 			}
-			throw FtpSession.hswqm("Unexpected connect type.", new object[0]);
+			throw FtpSession.CreateSessionException("Unexpected connect type.", new object[0]);
 		}
 
 		/// <summary>
 		/// True for errors treated as expected connection failures: session, TLS, socket, timeout
 		/// and cancellation errors, plus one internal type.
 		/// </summary>
-		private bool npwxt(Exception error)
+		private bool IsExpectedFailure(Exception error)
 		{
 			return error is Rebex.Net.Servers.Ftp.FtpSessionException || error is yallo || error is TlsException || error is SocketException || error is TimeoutException || jlqah.obdxm(error);
 		}
@@ -152,7 +152,7 @@ namespace wstin
 		/// canceled it is replaced, so a past abort does not cancel later connections; cancelling
 		/// the session source still reaches every new token through the middle source.
 		/// </summary>
-		private CancellationToken ekmok()
+		private CancellationToken GetDataCancellationToken()
 		{
 			if (this.dataCancellation.IsCancellationRequested)
 			{
@@ -166,13 +166,13 @@ namespace wstin
 		/// Clears the REST offset and ends the transfer timing, so the data timeout stops and the
 		/// idle timeout applies again.
 		/// </summary>
-		private void zopgn()
+		private void ClearRestartAndTiming()
 		{
 			this.dataState.oxxju = 0L;
 			this.timeouts.zxufd();
 		}
 
-		private static Rebex.Net.Servers.Ftp.FtpSessionException hswqm(string format, params object[] args)
+		private static Rebex.Net.Servers.Ftp.FtpSessionException CreateSessionException(string format, params object[] args)
 		{
 			return new Rebex.Net.Servers.Ftp.FtpSessionException(iynlj.iokdl(format, args), false);
 		}
@@ -181,28 +181,28 @@ namespace wstin
 		/// A timeout is logged as "Timed out." only when the caller asks for it; a cancellation is
 		/// always logged as "Canceled."; anything else is logged with details at the given level.
 		/// </summary>
-		private void mrffv(Exception error, string operation, LogLevel level = LogLevel.Info, bool reportTimeout = false)
+		private void LogOperationFailure(Exception error, string operation, LogLevel level = LogLevel.Info, bool reportTimeout = false)
 		{
-			if (reportTimeout && vmrdi(error))
+			if (reportTimeout && IsDataTimeout(error))
 			{
-				this.pflbh(operation + " Timed out.");
+				this.LogDebug(operation + " Timed out.");
 				return;
 			}
 			if (jlqah.obdxm(error))
 			{
-				this.pflbh(operation + " Canceled.");
+				this.LogDebug(operation + " Canceled.");
 				return;
 			}
-			this.afhev(level, operation + " Failed: {0}", error, true);
+			this.LogException(level, operation + " Failed: {0}", error, true);
 		}
 
 		/// <summary>
 		/// Starts the session only once. A second call throws, with a message that tells a closed
 		/// session apart from one already started.
 		/// </summary>
-		public void qgyhl()
+		public void Start()
 		{
-			if (!this.ouqun(Rebex.Net.Servers.Ftp.FtpState.Starting))
+			if (!this.TrySetState(Rebex.Net.Servers.Ftp.FtpState.Starting))
 			{
 				if (this.sessionState.tazyn)
 				{
@@ -216,7 +216,7 @@ namespace wstin
 				// The completion task is stored before the run loop starts, so other code can wait
 				// on it even if the loop ends at once.
 				this.completionTask = taskCompletionSource.Task;
-				brumx.flurz(this.ftllg(taskCompletionSource));
+				brumx.flurz(this.RunAsync(taskCompletionSource));
 			}
 		}
 
@@ -225,10 +225,10 @@ namespace wstin
 		/// </summary>
 		public void Dispose()
 		{
-			brumx.flurz(this.mjrgk(true));
+			brumx.flurz(this.CloseSessionAsync(true));
 		}
 
-		private bool ouqun(Rebex.Net.Servers.Ftp.FtpState state)
+		private bool TrySetState(Rebex.Net.Servers.Ftp.FtpState state)
 		{
 			return this.sessionState.htdij(state);
 		}
@@ -289,7 +289,7 @@ namespace wstin
 			}
 		}
 
-		public ILogWriter viqrc
+		public ILogWriter LogWriter
 		{
 			get
 			{
@@ -345,7 +345,7 @@ namespace wstin
 		/// Handlers are added and removed with a compare-and-swap loop, so concurrent subscribers
 		/// never lose each other's changes without a lock.
 		/// </summary>
-		public event EventHandler<ztthi<Exception>> uzwip
+		public event EventHandler<ztthi<Exception>> Closed
 		{
 			add
 			{
@@ -373,7 +373,7 @@ namespace wstin
 			}
 		}
 
-		private void tesnx(Exception error)
+		private void OnClosed(Exception error)
 		{
 			// The handler list is copied into a local first, so a concurrent removal between the
 			// null check and the call cannot cause a null reference.
@@ -472,59 +472,59 @@ namespace wstin
 			throw new NotSupportedException();
 		}
 
-		internal void pflbh(string message)
+		internal void LogDebug(string message)
 		{
 			jlqah.ypgek(this.log, message);
 		}
 
-		internal void jbnzt(string format, object arg0)
+		internal void LogDebug(string format, object arg0)
 		{
 			jlqah.yieek(this.log, format, arg0);
 		}
 
-		internal void qfyvc(string format, object arg0, object arg1)
+		internal void LogDebug(string format, object arg0, object arg1)
 		{
 			jlqah.ncwqu(this.log, format, arg0, arg1);
 		}
 
-		internal void wgzvd(string message)
+		internal void LogInfo(string message)
 		{
 			jlqah.mbeac(this.log, message);
 		}
 
-		internal void ijyyv(string format, object arg0)
+		internal void LogInfo(string format, object arg0)
 		{
 			jlqah.rfgnx(this.log, format, arg0);
 		}
 
-		internal void vdjts(string format, object arg0, object arg1)
+		internal void LogInfo(string format, object arg0, object arg1)
 		{
 			jlqah.dyvnr(this.log, format, arg0, arg1);
 		}
 
-		internal void bnwzr(string message, Exception error, bool detailed = true)
+		internal void LogFailure(string message, Exception error, bool detailed = true)
 		{
-			this.afhev(LogLevel.Info, message, error, detailed);
+			this.LogException(LogLevel.Info, message, error, detailed);
 		}
 
-		internal void xwuax(string message)
+		internal void LogError(string message)
 		{
 			jlqah.eiunm(this.log, message);
 		}
 
-		internal void ieknr(string format, object arg0)
+		internal void LogError(string format, object arg0)
 		{
 			jlqah.zbiwy(this.log, format, arg0);
 		}
 
-		internal void afhev(LogLevel level, string message, Exception error, bool detailed = true)
+		internal void LogException(LogLevel level, string message, Exception error, bool detailed = true)
 		{
 			jlqah.bybny(this.log, level, message, error, detailed);
 		}
 
-		private void qfvxs(string message, Exception error)
+		private void OnTimerError(string message, Exception error)
 		{
-			this.bnwzr(message, error, true);
+			this.LogFailure(message, error, true);
 		}
 
 		private struct FeatStateMachine : iddvb
@@ -560,7 +560,7 @@ namespace wstin
 						session.outputMessage.dwysp(" TVFS");
 						session.outputMessage.dwysp(" UTF8");
 						session.outputMessage.dwysp("211 End.");
-						awaiter = brumx.hcsrp(session.lzgca(session.outputMessage), false).zdpmc();
+						awaiter = brumx.hcsrp(session.SendResponseAsync(session.outputMessage), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
 							this.guixa = 0;
@@ -613,7 +613,7 @@ namespace wstin
 					qwjyg awaiter;
 					if (state != 0)
 					{
-						awaiter = brumx.hcsrp(session.xzksm("500 Command '{0}' not understood.", this.guygt), false).zdpmc();
+						awaiter = brumx.hcsrp(session.SendReplyAsync("500 Command '{0}' not understood.", this.guygt), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
 							this.sfuis = 0;
@@ -668,7 +668,7 @@ namespace wstin
 					qwjyg awaiter;
 					if (state != 0)
 					{
-						awaiter = brumx.hcsrp(session.jtmhu("200 NOOP OK."), false).zdpmc();
+						awaiter = brumx.hcsrp(session.SendResponseAsync("200 NOOP OK."), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
 							this.qioix = 0;
@@ -737,7 +737,7 @@ namespace wstin
 						}
 						else if (session.dataState.ustic != null)
 						{
-							fznqr<bool> checkAwaiter = brumx.qkqeb<bool>(session.jtrro(), false).bcmfr();
+							fznqr<bool> checkAwaiter = brumx.qkqeb<bool>(session.CompleteTransferAsync(), false).bcmfr();
 							if (!checkAwaiter.wdcgj)
 							{
 								this.sinqf = 0;
@@ -749,7 +749,7 @@ namespace wstin
 						}
 						if (proceed)
 						{
-							qwjyg awaiter = brumx.hcsrp(session.jtmhu("221 Closing session."), false).zdpmc();
+							qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("221 Closing session."), false).zdpmc();
 							if (!awaiter.cxqrl)
 							{
 								this.sinqf = 1;
@@ -830,7 +830,7 @@ namespace wstin
 								// clear the transfer field and the final reply must still reflect
 								// whether a transfer was running.
 								this.transferActive = (session.dataState.ustic != null);
-								session.pflbh("Aborting data connection.");
+								session.LogDebug("Aborting data connection.");
 								step = 0;
 							}
 							else
@@ -859,7 +859,7 @@ namespace wstin
 						}
 						// This close step runs whether or not the abort steps succeeded; it sits
 						// outside the inner try so it is never skipped.
-						closeAwaiter = brumx.hcsrp(session.myqsi(), false).zdpmc();
+						closeAwaiter = brumx.hcsrp(session.CloseDataChannelAsync(), false).zdpmc();
 						if (!closeAwaiter.cxqrl)
 						{
 							this.msbmo = 6;
@@ -894,19 +894,19 @@ namespace wstin
 				switch (step)
 				{
 				case 0:
-					return brumx.hcsrp(session.jsxml(false), false).zdpmc();
+					return brumx.hcsrp(session.DiscardPendingDataConnectionAsync(false), false).zdpmc();
 				case 1:
-					return brumx.hcsrp(session.yjnwt(false), false).zdpmc();
+					return brumx.hcsrp(session.AbortTransferAsync(false), false).zdpmc();
 				case 2:
-					return brumx.hcsrp(session.dsgeo(false), false).zdpmc();
+					return brumx.hcsrp(session.CloseCurrentDataConnectionAsync(false), false).zdpmc();
 				case 3:
 					// Sends the shared two-line reply built in the static constructor: 426 for the
 					// interrupted transfer, then 226 for the abort itself.
-					return brumx.hcsrp(session.lzgca(FtpSession.transferAbortedResponse), false).zdpmc();
+					return brumx.hcsrp(session.SendResponseAsync(FtpSession.transferAbortedResponse), false).zdpmc();
 				case 4:
-					return brumx.hcsrp(session.jtmhu("226 ABOR OK."), false).zdpmc();
+					return brumx.hcsrp(session.SendResponseAsync("226 ABOR OK."), false).zdpmc();
 				default:
-					return brumx.hcsrp(session.jtmhu("226 Nothing to abort."), false).zdpmc();
+					return brumx.hcsrp(session.SendResponseAsync("226 Nothing to abort."), false).zdpmc();
 				}
 			}
 
@@ -999,7 +999,7 @@ namespace wstin
 								session.outputMessage.nnjjb("502 Command '{0}' not implemented.", command.okuae);
 							}
 						}
-						awaiter = brumx.hcsrp(session.lzgca(session.outputMessage), false).zdpmc();
+						awaiter = brumx.hcsrp(session.SendResponseAsync(session.outputMessage), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
 							this.diuoz = 0;

@@ -173,7 +173,7 @@ namespace wstin
                 var connection = new FtpSession(this, sessionId, socket, sslMode, chains.ToArray(), message);
                 var session = new Rebex.Net.Servers.ServerSession(connection);
                 session.Context = context;
-                connection.vngoc(session);
+                connection.BindSession(session);
                 lock (syncRoot)
                 {
                     sessions.Add(sessionId, session);
@@ -185,11 +185,11 @@ namespace wstin
                 {
                     server.Log(Rebex.LogLevel.Info, serverType, sessionId,
                         "Started on connection from {0}.", remoteEndPoint);
-                    connection.viqrc = server.LogWriter;
-                    // Attached before qgyhl so that a close raised while starting still removes
+                    connection.LogWriter = server.LogWriter;
+                    // Attached before Start so that a close raised while starting still removes
                     // the session.
-                    connection.uzwip += OnSessionClosed;
-                    connection.qgyhl();
+                    connection.Closed += OnSessionClosed;
+                    connection.Start();
                 }
                 catch (Exception error)
                 {
