@@ -10,19 +10,19 @@ namespace wstin
 	{
 		private struct AcctStateMachine : iddvb
 		{
-			public int nowmh;
+			public int state;
 
-			public jbwfi vfqun;
+			public jbwfi builder;
 
-			public FtpSession xssle;
+			public FtpSession session;
 
-			public string rqofs;
+			public string argument;
 
-			private qwjyg ndora;
+			private qwjyg pendingAwaiter;
 
-			private fznqr<bool?> gbwil;
+			private fznqr<bool?> pendingCheck;
 
-			private bool jxuui;
+			private bool loginCompleted;
 
 			/// <summary>
 			/// Resume-or-start step for account login. State -1 runs the command from the top; 0
@@ -35,87 +35,87 @@ namespace wstin
 				{
 					// States 0 and 1 only finish a pending 501 reply; nothing else runs, so the
 					// session state stays as it was.
-					if (nowmh == 0 || nowmh == 1)
+					if (state == 0 || state == 1)
 					{
-						qwjyg awaiter = ndora;
-						ndora = default(qwjyg);
-						nowmh = -1;
+						qwjyg awaiter = pendingAwaiter;
+						pendingAwaiter = default(qwjyg);
+						state = -1;
 						awaiter.dykzz();
 					}
-					else if (nowmh < 0 && xssle.login.mzrtm)
+					else if (state < 0 && session.login.mzrtm)
 					{
 						// A session that is already logged in is refused with 501 rather than
 						// logged in a second time.
-						qwjyg awaiter = brumx.hcsrp(xssle.SendResponseAsync("501 Disconnect first to re-login."), false);
+						qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("501 Disconnect first to re-login."), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
-							nowmh = 0;
-							ndora = awaiter;
-							vfqun.acqnx(ref awaiter, ref this);
+							state = 0;
+							pendingAwaiter = awaiter;
+							builder.acqnx(ref awaiter, ref this);
 							return;
 						}
 						awaiter.dykzz();
 					}
-					else if (nowmh < 0 && xssle.login.vxfeq != doaxb.dizph)
+					else if (state < 0 && session.login.vxfeq != doaxb.dizph)
 					{
 						// An account is accepted only in the one waiting state the check names;
 						// any other state gets 501 asking for the user name first.
-						qwjyg awaiter = brumx.hcsrp(xssle.SendResponseAsync("501 Unable to accept 'ACCT' in the current state. Send 'USER' first."), false);
+						qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("501 Unable to accept 'ACCT' in the current state. Send 'USER' first."), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
-							nowmh = 1;
-							ndora = awaiter;
-							vfqun.acqnx(ref awaiter, ref this);
+							state = 1;
+							pendingAwaiter = awaiter;
+							builder.acqnx(ref awaiter, ref this);
 							return;
 						}
 						awaiter.dykzz();
 					}
 					else
 					{
-						if (nowmh < 0)
+						if (state < 0)
 						{
 							// The logged-in flag starts false on first entry only. When resuming,
 							// it must keep its value so the finally block below knows whether to
 							// undo the login.
-							jxuui = false;
+							loginCompleted = false;
 						}
 						try
 						{
-							if (nowmh == 3 || nowmh == 4)
+							if (state == 3 || state == 4)
 							{
 								// The state number records which reply was pending: 3 follows a
 								// successful login, 4 a refusal. The flag is set only after the
 								// 230 reply has been sent.
-								bool loggedIn = nowmh == 3;
-								qwjyg awaiter = ndora;
-								ndora = default(qwjyg);
-								nowmh = -1;
+								bool loggedIn = state == 3;
+								qwjyg awaiter = pendingAwaiter;
+								pendingAwaiter = default(qwjyg);
+								state = -1;
 								awaiter.dykzz();
 								if (loggedIn)
 								{
-									jxuui = true;
+									loginCompleted = true;
 								}
 							}
 							else
 							{
 								fznqr<bool?> checkAwaiter;
-								if (nowmh == 2)
+								if (state == 2)
 								{
-									checkAwaiter = gbwil;
-									gbwil = default(fznqr<bool?>);
-									nowmh = -1;
+									checkAwaiter = pendingCheck;
+									pendingCheck = default(fznqr<bool?>);
+									state = -1;
 								}
 								else
 								{
-									checkAwaiter = brumx.qkqeb<bool?>(xssle.login.nqytq(rqofs), false);
+									checkAwaiter = brumx.qkqeb<bool?>(session.login.nqytq(argument), false);
 									checkAwaiter = checkAwaiter.bcmfr();
 									if (!checkAwaiter.wdcgj)
 									{
-										nowmh = 2;
-										gbwil = checkAwaiter;
-										vfqun.acqnx(ref checkAwaiter, ref this);
+										state = 2;
+										pendingCheck = checkAwaiter;
+										builder.acqnx(ref checkAwaiter, ref this);
 										return;
 									}
 								}
@@ -126,28 +126,28 @@ namespace wstin
 									// The login is completed before 230 is sent. If sending
 									// throws, the flag is still false and the finally block runs
 									// the undo step.
-									xssle.login.mfrfg();
-									qwjyg awaiter = brumx.hcsrp(xssle.SendResponseAsync("230", xssle.login.wesgu), false);
+									session.login.mfrfg();
+									qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("230", session.login.wesgu), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
-										nowmh = 3;
-										ndora = awaiter;
-										vfqun.acqnx(ref awaiter, ref this);
+										state = 3;
+										pendingAwaiter = awaiter;
+										builder.acqnx(ref awaiter, ref this);
 										return;
 									}
 									awaiter.dykzz();
-									jxuui = true;
+									loginCompleted = true;
 								}
 								else
 								{
-									qwjyg awaiter = brumx.hcsrp(xssle.SendResponseAsync("530", xssle.login.sbtod), false);
+									qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("530", session.login.sbtod), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
-										nowmh = 4;
-										ndora = awaiter;
-										vfqun.acqnx(ref awaiter, ref this);
+										state = 4;
+										pendingAwaiter = awaiter;
+										builder.acqnx(ref awaiter, ref this);
 										return;
 									}
 									awaiter.dykzz();
@@ -160,43 +160,43 @@ namespace wstin
 							// step leaves a non-negative state. On both success and failure the
 							// session returns to Running, and the login is undone unless 230 went
 							// out.
-							if (nowmh < 0)
+							if (state < 0)
 							{
-								if (!jxuui)
+								if (!loginCompleted)
 								{
-									xssle.login.pzmsh();
+									session.login.pzmsh();
 								}
-								xssle.TrySetState(FtpState.Running);
+								session.TrySetState(FtpState.Running);
 							}
 						}
 					}
 				}
 				catch (Exception ex)
 				{
-					nowmh = -2;
-					vfqun.pnvgz(ex);
+					state = -2;
+					builder.pnvgz(ex);
 					return;
 				}
-				nowmh = -2;
-				vfqun.ezsuh();
+				state = -2;
+				builder.ezsuh();
 			}
 
 			[DebuggerHidden]
 			void iddvb.yftsd(iddvb stateMachine)
 			{
-				vfqun.svdng(stateMachine);
+				builder.svdng(stateMachine);
 			}
 		}
 
 		private struct SystStateMachine : iddvb
 		{
-			public int zmbiw;
+			public int state;
 
-			public jbwfi ktblk;
+			public jbwfi builder;
 
-			public FtpSession xudsg;
+			public FtpSession session;
 
-			private qwjyg ijpht;
+			private qwjyg pendingAwaiter;
 
 			/// <summary>
 			/// SYST reply. State 0 or 1 means a reply was already pending and is only finished
@@ -207,34 +207,34 @@ namespace wstin
 				try
 				{
 					qwjyg awaiter;
-					if (zmbiw == 0 || zmbiw == 1)
+					if (state == 0 || state == 1)
 					{
-						awaiter = ijpht;
-						ijpht = default(qwjyg);
-						zmbiw = -1;
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(qwjyg);
+						state = -1;
 					}
 					else
 					{
-						string systemType = xudsg.settings.ShellSystemType;
+						string systemType = session.settings.ShellSystemType;
 						int replyState;
 						// With no system type configured, the reply falls back to the fixed UNIX
 						// L8 string.
 						if (string.IsNullOrEmpty(systemType))
 						{
-							awaiter = brumx.hcsrp(xudsg.SendResponseAsync("215 UNIX Type: L8"), false);
+							awaiter = brumx.hcsrp(session.SendResponseAsync("215 UNIX Type: L8"), false);
 							replyState = 0;
 						}
 						else
 						{
-							awaiter = brumx.hcsrp(xudsg.SendReplyAsync("215 {0}", systemType), false);
+							awaiter = brumx.hcsrp(session.SendReplyAsync("215 {0}", systemType), false);
 							replyState = 1;
 						}
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
-							zmbiw = replyState;
-							ijpht = awaiter;
-							ktblk.acqnx(ref awaiter, ref this);
+							state = replyState;
+							pendingAwaiter = awaiter;
+							builder.acqnx(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -242,32 +242,32 @@ namespace wstin
 				}
 				catch (Exception ex)
 				{
-					zmbiw = -2;
-					ktblk.pnvgz(ex);
+					state = -2;
+					builder.pnvgz(ex);
 					return;
 				}
-				zmbiw = -2;
-				ktblk.ezsuh();
+				state = -2;
+				builder.ezsuh();
 			}
 
 			[DebuggerHidden]
 			void iddvb.yftsd(iddvb stateMachine)
 			{
-				ktblk.svdng(stateMachine);
+				builder.svdng(stateMachine);
 			}
 		}
 
 		private struct OptsStateMachine : iddvb
 		{
-			public int dretl;
+			public int state;
 
-			public jbwfi smxsg;
+			public jbwfi builder;
 
-			public string pfggq;
+			public string optionText;
 
-			public FtpSession cvnuc;
+			public FtpSession session;
 
-			private qwjyg atbar;
+			private qwjyg pendingAwaiter;
 
 			/// <summary>
 			/// OPTS handler. Any non-negative state resumes a pending reply. The option name is
@@ -279,25 +279,25 @@ namespace wstin
 				try
 				{
 					qwjyg awaiter;
-					if (dretl >= 0)
+					if (state >= 0)
 					{
-						awaiter = atbar;
-						atbar = default(qwjyg);
-						dretl = -1;
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(qwjyg);
+						state = -1;
 					}
 					else
 					{
-						int index = pfggq.IndexOf(' ');
+						int index = optionText.IndexOf(' ');
 						string option;
 						string argument;
 						if (index >= 0)
 						{
-							option = pfggq.Substring(0, index).ToUpperInvariant();
-							argument = pfggq.Substring(index + 1);
+							option = optionText.Substring(0, index).ToUpperInvariant();
+							argument = optionText.Substring(index + 1);
 						}
 						else
 						{
-							option = pfggq.ToUpperInvariant();
+							option = optionText.ToUpperInvariant();
 							argument = "";
 						}
 						int replyState;
@@ -308,8 +308,8 @@ namespace wstin
 								// An empty argument counts the same as ON.
 								if (iynlj.ergyh(argument, "ON") || argument == "")
 								{
-									cvnuc.commandReader.kjcvt = cvnuc.responseWriter.kprch = EncodingTools.UTF8;
-									awaiter = brumx.hcsrp(cvnuc.SendResponseAsync("200 Enabled UTF-8 encoding."), false);
+									session.commandReader.kjcvt = session.responseWriter.kprch = EncodingTools.UTF8;
+									awaiter = brumx.hcsrp(session.SendResponseAsync("200 Enabled UTF-8 encoding."), false);
 									replyState = 0;
 								}
 								else if (iynlj.ergyh(argument, "OFF"))
@@ -317,29 +317,29 @@ namespace wstin
 									// OFF restores the configured server encoding. If that
 									// encoding is itself UTF-8, the reply is 202 and UTF-8 stays
 									// in effect.
-									cvnuc.commandReader.kjcvt = cvnuc.responseWriter.kprch = cvnuc.settings.FtpEncoding;
-									if (EncodingTools.IsUtf8(cvnuc.commandReader.kjcvt))
+									session.commandReader.kjcvt = session.responseWriter.kprch = session.settings.FtpEncoding;
+									if (EncodingTools.IsUtf8(session.commandReader.kjcvt))
 									{
-										awaiter = brumx.hcsrp(cvnuc.SendResponseAsync("202 Cannot disable UTF-8 encoding."), false);
+										awaiter = brumx.hcsrp(session.SendResponseAsync("202 Cannot disable UTF-8 encoding."), false);
 										replyState = 1;
 									}
 									else
 									{
-										awaiter = brumx.hcsrp(cvnuc.SendResponseAsync("200 Disabled UTF-8 encoding."), false);
+										awaiter = brumx.hcsrp(session.SendResponseAsync("200 Disabled UTF-8 encoding."), false);
 										replyState = 2;
 									}
 								}
 								else
 								{
-									awaiter = brumx.hcsrp(cvnuc.SendReplyAsync("501 Invalid options for '{0}'.", option), false);
+									awaiter = brumx.hcsrp(session.SendReplyAsync("501 Invalid options for '{0}'.", option), false);
 									replyState = 3;
 								}
 								break;
 							case "MLST":
 								// The reply echoes the option set as it stands after parsing, not
 								// the raw argument.
-								cvnuc.dataState.whlya = iuyzx.pnogi(argument);
-								awaiter = brumx.hcsrp(cvnuc.SendReplyAsync("200 {0}", iuyzx.krrfc(cvnuc.dataState.whlya)), false);
+								session.dataState.whlya = iuyzx.pnogi(argument);
+								awaiter = brumx.hcsrp(session.SendReplyAsync("200 {0}", iuyzx.krrfc(session.dataState.whlya)), false);
 								replyState = 4;
 								break;
 							default:
@@ -348,12 +348,12 @@ namespace wstin
 								// implemented".
 								if (option.Length == 0)
 								{
-									awaiter = brumx.hcsrp(cvnuc.SendResponseAsync("501 Invalid number of arguments."), false);
+									awaiter = brumx.hcsrp(session.SendResponseAsync("501 Invalid number of arguments."), false);
 									replyState = 5;
 								}
 								else
 								{
-									awaiter = brumx.hcsrp(cvnuc.SendReplyAsync("500 'OPTS {0}' not implemented.", option), false);
+									awaiter = brumx.hcsrp(session.SendReplyAsync("500 'OPTS {0}' not implemented.", option), false);
 									replyState = 6;
 								}
 								break;
@@ -361,9 +361,9 @@ namespace wstin
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
-							dretl = replyState;
-							atbar = awaiter;
-							smxsg.acqnx(ref awaiter, ref this);
+							state = replyState;
+							pendingAwaiter = awaiter;
+							builder.acqnx(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -371,30 +371,30 @@ namespace wstin
 				}
 				catch (Exception ex)
 				{
-					dretl = -2;
-					smxsg.pnvgz(ex);
+					state = -2;
+					builder.pnvgz(ex);
 					return;
 				}
-				dretl = -2;
-				smxsg.ezsuh();
+				state = -2;
+				builder.ezsuh();
 			}
 
 			[DebuggerHidden]
 			void iddvb.yftsd(iddvb stateMachine)
 			{
-				smxsg.svdng(stateMachine);
+				builder.svdng(stateMachine);
 			}
 		}
 
 		private struct CdupStateMachine : iddvb
 		{
-			public int ahsnp;
+			public int state;
 
-			public jbwfi obhox;
+			public jbwfi builder;
 
-			public FtpSession ewfbu;
+			public FtpSession session;
 
-			private qwjyg bpajf;
+			private qwjyg pendingAwaiter;
 
 			/// <summary>
 			/// Changes to the parent folder. The state starts non-zero, 0 means the reply is
@@ -405,92 +405,92 @@ namespace wstin
 				try
 				{
 					qwjyg awaiter;
-					if (ahsnp != 0)
+					if (state != 0)
 					{
-						ewfbu.currentDirectory = ewfbu.pathSemantics.yrvid(ewfbu.currentDirectory, "..");
-						awaiter = brumx.hcsrp(ewfbu.SendReplyAsync("250 Directory changed to \"{0}\".", jlqah.fefgz(ewfbu.currentDirectory)), false);
+						session.currentDirectory = session.pathSemantics.yrvid(session.currentDirectory, "..");
+						awaiter = brumx.hcsrp(session.SendReplyAsync("250 Directory changed to \"{0}\".", jlqah.fefgz(session.currentDirectory)), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
-							ahsnp = 0;
-							bpajf = awaiter;
-							obhox.acqnx(ref awaiter, ref this);
+							state = 0;
+							pendingAwaiter = awaiter;
+							builder.acqnx(ref awaiter, ref this);
 							return;
 						}
 					}
 					else
 					{
-						awaiter = bpajf;
-						bpajf = default(qwjyg);
-						ahsnp = -1;
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(qwjyg);
+						state = -1;
 					}
 					awaiter.dykzz();
 				}
 				catch (Exception ex)
 				{
-					ahsnp = -2;
-					obhox.pnvgz(ex);
+					state = -2;
+					builder.pnvgz(ex);
 					return;
 				}
-				ahsnp = -2;
-				obhox.ezsuh();
+				state = -2;
+				builder.ezsuh();
 			}
 
 			[DebuggerHidden]
 			void iddvb.yftsd(iddvb stateMachine)
 			{
-				obhox.svdng(stateMachine);
+				builder.svdng(stateMachine);
 			}
 		}
 
 		private struct CwdStateMachine : iddvb
 		{
-			public int ejipd;
+			public int state;
 
-			public jbwfi ihnou;
+			public jbwfi builder;
 
-			public FtpSession vldjh;
+			public FtpSession session;
 
-			public string nzkmh;
+			public string argument;
 
-			private qwjyg fdfxq;
+			private qwjyg pendingAwaiter;
 
 			void iddvb.zmets()
 			{
 				try
 				{
 					qwjyg awaiter;
-					if (ejipd == 0 || ejipd == 1)
+					if (state == 0 || state == 1)
 					{
-						awaiter = fdfxq;
-						fdfxq = default(qwjyg);
-						ejipd = -1;
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(qwjyg);
+						state = -1;
 					}
 					else
 					{
 						// The target is resolved against the current folder. The current folder
 						// changes only when the target exists and is a directory, so a missing
 						// path or a file gets 550 and leaves it unchanged.
-						string path = vldjh.ResolvePath(vldjh.currentDirectory, nzkmh);
-						nnzse directoryInfo = vldjh.fileSystem.ilkhh(path);
+						string path = session.ResolvePath(session.currentDirectory, argument);
+						nnzse directoryInfo = session.fileSystem.ilkhh(path);
 						int replyState;
 						if (directoryInfo == null || directoryInfo.lvoey != ItemType.Directory)
 						{
-							awaiter = brumx.hcsrp(vldjh.SendResponseAsync("550 No such directory."), false);
+							awaiter = brumx.hcsrp(session.SendResponseAsync("550 No such directory."), false);
 							replyState = 1;
 						}
 						else
 						{
-							vldjh.currentDirectory = path;
-							awaiter = brumx.hcsrp(vldjh.SendReplyAsync("250 Directory changed to \"{0}\".", jlqah.fefgz(path)), false);
+							session.currentDirectory = path;
+							awaiter = brumx.hcsrp(session.SendReplyAsync("250 Directory changed to \"{0}\".", jlqah.fefgz(path)), false);
 							replyState = 0;
 						}
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
-							ejipd = replyState;
-							fdfxq = awaiter;
-							ihnou.acqnx(ref awaiter, ref this);
+							state = replyState;
+							pendingAwaiter = awaiter;
+							builder.acqnx(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -498,30 +498,30 @@ namespace wstin
 				}
 				catch (Exception ex)
 				{
-					ejipd = -2;
-					ihnou.pnvgz(ex);
+					state = -2;
+					builder.pnvgz(ex);
 					return;
 				}
-				ejipd = -2;
-				ihnou.ezsuh();
+				state = -2;
+				builder.ezsuh();
 			}
 
 			[DebuggerHidden]
 			void iddvb.yftsd(iddvb stateMachine)
 			{
-				ihnou.svdng(stateMachine);
+				builder.svdng(stateMachine);
 			}
 		}
 
 		private struct PwdStateMachine : iddvb
 		{
-			public int cuwdf;
+			public int state;
 
-			public jbwfi zeyre;
+			public jbwfi builder;
 
-			public FtpSession fkekh;
+			public FtpSession session;
 
-			private qwjyg azqgy;
+			private qwjyg pendingAwaiter;
 
 			/// <summary>
 			/// PWD: reports the current folder inside quotes, formatted the same way as the
@@ -532,58 +532,58 @@ namespace wstin
 				try
 				{
 					qwjyg awaiter;
-					if (cuwdf != 0)
+					if (state != 0)
 					{
-						awaiter = brumx.hcsrp(fkekh.SendReplyAsync("257 \"{0}\" is current directory.", jlqah.fefgz(fkekh.currentDirectory)), false);
+						awaiter = brumx.hcsrp(session.SendReplyAsync("257 \"{0}\" is current directory.", jlqah.fefgz(session.currentDirectory)), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
-							cuwdf = 0;
-							azqgy = awaiter;
-							zeyre.acqnx(ref awaiter, ref this);
+							state = 0;
+							pendingAwaiter = awaiter;
+							builder.acqnx(ref awaiter, ref this);
 							return;
 						}
 					}
 					else
 					{
-						awaiter = azqgy;
-						azqgy = default(qwjyg);
-						cuwdf = -1;
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(qwjyg);
+						state = -1;
 					}
 					awaiter.dykzz();
 				}
 				catch (Exception ex)
 				{
-					cuwdf = -2;
-					zeyre.pnvgz(ex);
+					state = -2;
+					builder.pnvgz(ex);
 					return;
 				}
-				cuwdf = -2;
-				zeyre.ezsuh();
+				state = -2;
+				builder.ezsuh();
 			}
 
 			[DebuggerHidden]
 			void iddvb.yftsd(iddvb stateMachine)
 			{
-				zeyre.svdng(stateMachine);
+				builder.svdng(stateMachine);
 			}
 		}
 
 		private struct MkdStateMachine : iddvb
 		{
-			public int exyrm;
+			public int state;
 
-			public jbwfi kcgsr;
+			public jbwfi builder;
 
-			public FtpSession ifljv;
+			public FtpSession session;
 
-			public string qybhk;
+			public string argument;
 
-			private object ovqjs;
+			private object caughtError;
 
-			private int bcwhq;
+			private int errorFlag;
 
-			private qwjyg hxgsu;
+			private qwjyg pendingAwaiter;
 
 			/// <summary>
 			/// Creates a folder. State 0 resumes the 257 reply and 1 resumes the 550 reply. The
@@ -595,59 +595,59 @@ namespace wstin
 				try
 				{
 					qwjyg awaiter;
-					if (exyrm == 1)
+					if (state == 1)
 					{
-						awaiter = hxgsu;
-						hxgsu = default(qwjyg);
-						exyrm = -1;
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(qwjyg);
+						state = -1;
 						awaiter.dykzz();
 					}
 					else
 					{
 						string path = null;
-						if (exyrm != 0)
+						if (state != 0)
 						{
-							path = ifljv.ResolvePath(ifljv.currentDirectory, qybhk);
-							bcwhq = 0;
+							path = session.ResolvePath(session.currentDirectory, argument);
+							errorFlag = 0;
 						}
 						try
 						{
-							if (exyrm != 0)
+							if (state != 0)
 							{
-								ifljv.fileSystem.gqmbe(path);
-								awaiter = brumx.hcsrp(ifljv.SendReplyAsync("257 \"{0}\" directory created.", jlqah.fefgz(path)), false);
+								session.fileSystem.gqmbe(path);
+								awaiter = brumx.hcsrp(session.SendReplyAsync("257 \"{0}\" directory created.", jlqah.fefgz(path)), false);
 								awaiter = awaiter.zdpmc();
 								if (!awaiter.cxqrl)
 								{
-									exyrm = 0;
-									hxgsu = awaiter;
-									kcgsr.acqnx(ref awaiter, ref this);
+									state = 0;
+									pendingAwaiter = awaiter;
+									builder.acqnx(ref awaiter, ref this);
 									return;
 								}
 							}
 							else
 							{
-								awaiter = hxgsu;
-								hxgsu = default(qwjyg);
-								exyrm = -1;
+								awaiter = pendingAwaiter;
+								pendingAwaiter = default(qwjyg);
+								state = -1;
 							}
 							awaiter.dykzz();
 						}
 						catch (yallo error)
 						{
-							ovqjs = error;
-							bcwhq = 1;
+							caughtError = error;
+							errorFlag = 1;
 						}
-						if (bcwhq == 1)
+						if (errorFlag == 1)
 						{
-							yallo failure = (yallo)ovqjs;
-							awaiter = brumx.hcsrp(ifljv.SendReplyAsync("550 {0}", failure.Message), false);
+							yallo failure = (yallo)caughtError;
+							awaiter = brumx.hcsrp(session.SendReplyAsync("550 {0}", failure.Message), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
-								exyrm = 1;
-								hxgsu = awaiter;
-								kcgsr.acqnx(ref awaiter, ref this);
+								state = 1;
+								pendingAwaiter = awaiter;
+								builder.acqnx(ref awaiter, ref this);
 								return;
 							}
 							awaiter.dykzz();
@@ -655,42 +655,42 @@ namespace wstin
 					}
 					// The captured error is released so the finished state machine does not keep
 					// it alive.
-					ovqjs = null;
+					caughtError = null;
 				}
 				catch (Exception ex)
 				{
-					exyrm = -2;
-					kcgsr.pnvgz(ex);
+					state = -2;
+					builder.pnvgz(ex);
 					return;
 				}
-				exyrm = -2;
-				kcgsr.ezsuh();
+				state = -2;
+				builder.ezsuh();
 			}
 
 			[DebuggerHidden]
 			void iddvb.yftsd(iddvb stateMachine)
 			{
-				kcgsr.svdng(stateMachine);
+				builder.svdng(stateMachine);
 			}
 		}
 
 		private struct RmdStateMachine : iddvb
 		{
-			public int isbeu;
+			public int state;
 
-			public jbwfi hhmza;
+			public jbwfi builder;
 
-			public FtpSession acmfx;
+			public FtpSession session;
 
-			public string hbjtm;
+			public string argument;
 
-			private string aoqhj;
+			private string resolvedPath;
 
-			private qwjyg vvahf;
+			private qwjyg pendingAwaiter;
 
-			private object jnxtc;
+			private object caughtError;
 
-			private int alvet;
+			private int errorFlag;
 
 			/// <summary>
 			/// Removes a folder. State 0 resumes the root refusal, 1 the success reply and 2 the
@@ -701,70 +701,70 @@ namespace wstin
 				try
 				{
 					qwjyg awaiter;
-					if (isbeu == 0 || isbeu == 2)
+					if (state == 0 || state == 2)
 					{
-						awaiter = vvahf;
-						vvahf = default(qwjyg);
-						isbeu = -1;
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(qwjyg);
+						state = -1;
 						awaiter.dykzz();
 					}
 					else
 					{
-						if (isbeu != 1)
+						if (state != 1)
 						{
-							aoqhj = acmfx.ResolvePath(acmfx.currentDirectory, hbjtm);
+							resolvedPath = session.ResolvePath(session.currentDirectory, argument);
 						}
 						// The root is refused before the file system is asked to remove it.
-						if (isbeu != 1 && aoqhj == "/")
+						if (state != 1 && resolvedPath == "/")
 						{
-							awaiter = brumx.hcsrp(acmfx.SendResponseAsync("550 Cannot remove root directory."), false);
+							awaiter = brumx.hcsrp(session.SendResponseAsync("550 Cannot remove root directory."), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
-								isbeu = 0;
-								vvahf = awaiter;
-								hhmza.acqnx(ref awaiter, ref this);
+								state = 0;
+								pendingAwaiter = awaiter;
+								builder.acqnx(ref awaiter, ref this);
 								return;
 							}
 							awaiter.dykzz();
 						}
 						else
 						{
-							if (isbeu != 1)
+							if (state != 1)
 							{
-								alvet = 0;
+								errorFlag = 0;
 							}
 							try
 							{
-								if (isbeu != 1)
+								if (state != 1)
 								{
-									acmfx.fileSystem.uymhp(aoqhj);
-									awaiter = brumx.hcsrp(acmfx.SendResponseAsync("250 Directory removed successfully."), false);
+									session.fileSystem.uymhp(resolvedPath);
+									awaiter = brumx.hcsrp(session.SendResponseAsync("250 Directory removed successfully."), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
-										isbeu = 1;
-										vvahf = awaiter;
-										hhmza.acqnx(ref awaiter, ref this);
+										state = 1;
+										pendingAwaiter = awaiter;
+										builder.acqnx(ref awaiter, ref this);
 										return;
 									}
 								}
 								else
 								{
-									awaiter = vvahf;
-									vvahf = default(qwjyg);
-									isbeu = -1;
+									awaiter = pendingAwaiter;
+									pendingAwaiter = default(qwjyg);
+									state = -1;
 								}
 								awaiter.dykzz();
 							}
 							catch (yallo error)
 							{
-								jnxtc = error;
-								alvet = 1;
+								caughtError = error;
+								errorFlag = 1;
 							}
-							if (alvet == 1)
+							if (errorFlag == 1)
 							{
-								yallo failure = (yallo)jnxtc;
+								yallo failure = (yallo)caughtError;
 								ughkm code = failure.rieqm;
 								string reply;
 								// These three error codes share one "no such directory" reply, and
@@ -782,51 +782,51 @@ namespace wstin
 								{
 									reply = "550 " + failure.Message;
 								}
-								awaiter = brumx.hcsrp(acmfx.SendResponseAsync(reply), false);
+								awaiter = brumx.hcsrp(session.SendResponseAsync(reply), false);
 								awaiter = awaiter.zdpmc();
 								if (!awaiter.cxqrl)
 								{
-									isbeu = 2;
-									vvahf = awaiter;
-									hhmza.acqnx(ref awaiter, ref this);
+									state = 2;
+									pendingAwaiter = awaiter;
+									builder.acqnx(ref awaiter, ref this);
 									return;
 								}
 								awaiter.dykzz();
 							}
 						}
 					}
-					jnxtc = null;
+					caughtError = null;
 				}
 				catch (Exception ex)
 				{
-					isbeu = -2;
-					aoqhj = null;
-					hhmza.pnvgz(ex);
+					state = -2;
+					resolvedPath = null;
+					builder.pnvgz(ex);
 					return;
 				}
-				isbeu = -2;
-				aoqhj = null;
-				hhmza.ezsuh();
+				state = -2;
+				resolvedPath = null;
+				builder.ezsuh();
 			}
 
 			[DebuggerHidden]
 			void iddvb.yftsd(iddvb stateMachine)
 			{
-				hhmza.svdng(stateMachine);
+				builder.svdng(stateMachine);
 			}
 		}
 
 		private struct RnfrStateMachine : iddvb
 		{
-			public int rchid;
+			public int state;
 
-			public jbwfi vqkky;
+			public jbwfi builder;
 
-			public FtpSession wqtuf;
+			public FtpSession session;
 
-			public string rccut;
+			public string argument;
 
-			private qwjyg kovrj;
+			private qwjyg pendingAwaiter;
 
 			/// <summary>
 			/// First half of a rename. State 1 resumes after 350 and then switches the session to
@@ -838,47 +838,47 @@ namespace wstin
 				try
 				{
 					qwjyg awaiter;
-					if (rchid == 0 || rchid == 2)
+					if (state == 0 || state == 2)
 					{
-						awaiter = kovrj;
-						kovrj = default(qwjyg);
-						rchid = -1;
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(qwjyg);
+						state = -1;
 						awaiter.dykzz();
 					}
-					else if (rchid == 1)
+					else if (state == 1)
 					{
-						awaiter = kovrj;
-						kovrj = default(qwjyg);
-						rchid = -1;
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(qwjyg);
+						state = -1;
 						awaiter.dykzz();
-						wqtuf.TrySetState(FtpState.WaitingForRNTO);
+						session.TrySetState(FtpState.WaitingForRNTO);
 					}
 					else
 					{
-						string path = wqtuf.ResolvePath(wqtuf.currentDirectory, rccut);
-						nnzse directoryInfo = wqtuf.fileSystem.ilkhh(path);
+						string path = session.ResolvePath(session.currentDirectory, argument);
+						nnzse directoryInfo = session.fileSystem.ilkhh(path);
 						if (directoryInfo == null)
 						{
-							awaiter = brumx.hcsrp(wqtuf.SendResponseAsync(NoSuchFileReply), false);
+							awaiter = brumx.hcsrp(session.SendResponseAsync(NoSuchFileReply), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
-								rchid = 2;
-								kovrj = awaiter;
-								vqkky.acqnx(ref awaiter, ref this);
+								state = 2;
+								pendingAwaiter = awaiter;
+								builder.acqnx(ref awaiter, ref this);
 								return;
 							}
 							awaiter.dykzz();
 						}
 						else if (directoryInfo.lvoey != 0 && directoryInfo.lvoey != ItemType.Directory)
 						{
-							awaiter = brumx.hcsrp(wqtuf.SendResponseAsync("550 Unable to rename the specified item."), false);
+							awaiter = brumx.hcsrp(session.SendResponseAsync("550 Unable to rename the specified item."), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
-								rchid = 0;
-								kovrj = awaiter;
-								vqkky.acqnx(ref awaiter, ref this);
+								state = 0;
+								pendingAwaiter = awaiter;
+								builder.acqnx(ref awaiter, ref this);
 								return;
 							}
 							awaiter.dykzz();
@@ -887,53 +887,53 @@ namespace wstin
 						{
 							// The source item and path are stored before the 350 reply, because
 							// the destination step needs both.
-							wqtuf.renameFromItem = directoryInfo;
-							wqtuf.renameFromPath = path;
+							session.renameFromItem = directoryInfo;
+							session.renameFromPath = path;
 							string kind = ((directoryInfo.lvoey == ItemType.Directory) ? "Directory" : "File");
-							awaiter = brumx.hcsrp(wqtuf.SendReplyAsync("350 {0} exists, ready for destination name.", kind), false);
+							awaiter = brumx.hcsrp(session.SendReplyAsync("350 {0} exists, ready for destination name.", kind), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
-								rchid = 1;
-								kovrj = awaiter;
-								vqkky.acqnx(ref awaiter, ref this);
+								state = 1;
+								pendingAwaiter = awaiter;
+								builder.acqnx(ref awaiter, ref this);
 								return;
 							}
 							awaiter.dykzz();
 							// The session switches to waiting for the destination name only after
 							// the 350 reply has been sent.
-							wqtuf.TrySetState(FtpState.WaitingForRNTO);
+							session.TrySetState(FtpState.WaitingForRNTO);
 						}
 					}
 				}
 				catch (Exception ex)
 				{
-					rchid = -2;
-					vqkky.pnvgz(ex);
+					state = -2;
+					builder.pnvgz(ex);
 					return;
 				}
-				rchid = -2;
-				vqkky.ezsuh();
+				state = -2;
+				builder.ezsuh();
 			}
 
 			[DebuggerHidden]
 			void iddvb.yftsd(iddvb stateMachine)
 			{
-				vqkky.svdng(stateMachine);
+				builder.svdng(stateMachine);
 			}
 		}
 
 		private struct RntoStateMachine : iddvb
 		{
-			public int lldie;
+			public int state;
 
-			public jbwfi gzzur;
+			public jbwfi builder;
 
-			public FtpSession nmthq;
+			public FtpSession session;
 
-			public string btdud;
+			public string argument;
 
-			private qwjyg tlgbp;
+			private qwjyg pendingAwaiter;
 
 			/// <summary>
 			/// Second half of a rename. It is refused unless the first half stored both the source
@@ -945,22 +945,22 @@ namespace wstin
 				try
 				{
 					qwjyg awaiter;
-					if (lldie == 0)
+					if (state == 0)
 					{
-						awaiter = tlgbp;
-						tlgbp = default(qwjyg);
-						lldie = -1;
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(qwjyg);
+						state = -1;
 						awaiter.dykzz();
 					}
-					else if (lldie != 1 && lldie != 2 && (nmthq.renameFromItem == null || nmthq.renameFromPath == null))
+					else if (state != 1 && state != 2 && (session.renameFromItem == null || session.renameFromPath == null))
 					{
-						awaiter = brumx.hcsrp(nmthq.SendResponseAsync(ExpectedRnfrReply), false);
+						awaiter = brumx.hcsrp(session.SendResponseAsync(ExpectedRnfrReply), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
-							lldie = 0;
-							tlgbp = awaiter;
-							gzzur.acqnx(ref awaiter, ref this);
+							state = 0;
+							pendingAwaiter = awaiter;
+							builder.acqnx(ref awaiter, ref this);
 							return;
 						}
 						awaiter.dykzz();
@@ -969,41 +969,41 @@ namespace wstin
 					{
 						try
 						{
-							if (lldie == 1 || lldie == 2)
+							if (state == 1 || state == 2)
 							{
-								awaiter = tlgbp;
-								tlgbp = default(qwjyg);
-								lldie = -1;
+								awaiter = pendingAwaiter;
+								pendingAwaiter = default(qwjyg);
+								state = -1;
 								awaiter.dykzz();
 							}
 							else
 							{
-								string path = nmthq.ResolvePath(nmthq.currentDirectory, btdud);
+								string path = session.ResolvePath(session.currentDirectory, argument);
 								// An existing target is never overwritten; it gets 553 instead.
-								if (nmthq.fileSystem.ilkhh(path) == null)
+								if (session.fileSystem.ilkhh(path) == null)
 								{
-									nmthq.fileSystem.ucxhv(nmthq.renameFromPath, path);
-									string kind = ((nmthq.renameFromItem.lvoey == ItemType.Directory) ? "Directory" : "File");
-									awaiter = brumx.hcsrp(nmthq.SendReplyAsync("250 {0} renamed successfully.", kind), false);
+									session.fileSystem.ucxhv(session.renameFromPath, path);
+									string kind = ((session.renameFromItem.lvoey == ItemType.Directory) ? "Directory" : "File");
+									awaiter = brumx.hcsrp(session.SendReplyAsync("250 {0} renamed successfully.", kind), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
-										lldie = 1;
-										tlgbp = awaiter;
-										gzzur.acqnx(ref awaiter, ref this);
+										state = 1;
+										pendingAwaiter = awaiter;
+										builder.acqnx(ref awaiter, ref this);
 										return;
 									}
 									awaiter.dykzz();
 								}
 								else
 								{
-									awaiter = brumx.hcsrp(nmthq.SendResponseAsync("553 Target already exists."), false);
+									awaiter = brumx.hcsrp(session.SendResponseAsync("553 Target already exists."), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
-										lldie = 2;
-										tlgbp = awaiter;
-										gzzur.acqnx(ref awaiter, ref this);
+										state = 2;
+										pendingAwaiter = awaiter;
+										builder.acqnx(ref awaiter, ref this);
 										return;
 									}
 									awaiter.dykzz();
@@ -1015,29 +1015,29 @@ namespace wstin
 							// Once a destination has been tried, whether it succeeded, got 553 or
 							// threw, the stored source is cleared and the session returns to
 							// Running. A suspended step keeps it.
-							if (lldie < 0)
+							if (state < 0)
 							{
-								nmthq.renameFromItem = null;
-								nmthq.renameFromPath = null;
-								nmthq.TrySetState(FtpState.Running);
+								session.renameFromItem = null;
+								session.renameFromPath = null;
+								session.TrySetState(FtpState.Running);
 							}
 						}
 					}
 				}
 				catch (Exception ex)
 				{
-					lldie = -2;
-					gzzur.pnvgz(ex);
+					state = -2;
+					builder.pnvgz(ex);
 					return;
 				}
-				lldie = -2;
-				gzzur.ezsuh();
+				state = -2;
+				builder.ezsuh();
 			}
 
 			[DebuggerHidden]
 			void iddvb.yftsd(iddvb stateMachine)
 			{
-				gzzur.svdng(stateMachine);
+				builder.svdng(stateMachine);
 			}
 		}
 	}

@@ -224,186 +224,186 @@ namespace wstin
 		internal Task FeatAsync()
 		{
 			FeatStateMachine stateMachine = default(FeatStateMachine);
-			stateMachine.vhoai = jbwfi.frtvj();
-			stateMachine.aonya = this;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
 			// -1 marks the machine as not yet started.
-			stateMachine.guixa = -1;
-			stateMachine.vhoai.cnwrp(ref stateMachine);
-			return stateMachine.vhoai.knymi;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(UnknownCommandStateMachine))]
 		internal Task UnknownCommandAsync(string command)
 		{
 			UnknownCommandStateMachine stateMachine = default(UnknownCommandStateMachine);
-			stateMachine.igvze = jbwfi.frtvj();
-			stateMachine.wlruv = this;
-			stateMachine.guygt = command;
-			stateMachine.sfuis = -1;
-			stateMachine.igvze.cnwrp(ref stateMachine);
-			return stateMachine.igvze.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.command = command;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(NoopStateMachine))]
 		internal Task NoopAsync()
 		{
 			NoopStateMachine stateMachine = default(NoopStateMachine);
-			stateMachine.duria = jbwfi.frtvj();
-			stateMachine.vqrsi = this;
-			stateMachine.qioix = -1;
-			stateMachine.duria.cnwrp(ref stateMachine);
-			return stateMachine.duria.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(QuitStateMachine))]
 		internal Task QuitAsync()
 		{
 			QuitStateMachine stateMachine = default(QuitStateMachine);
-			stateMachine.ypaho = jbwfi.frtvj();
-			stateMachine.tssfx = this;
-			stateMachine.sinqf = -1;
-			stateMachine.ypaho.cnwrp(ref stateMachine);
-			return stateMachine.ypaho.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(AborStateMachine))]
 		internal Task AborAsync()
 		{
 			AborStateMachine stateMachine = default(AborStateMachine);
-			stateMachine.iwcyg = jbwfi.frtvj();
-			stateMachine.mhhfv = this;
-			stateMachine.msbmo = -1;
-			stateMachine.iwcyg.cnwrp(ref stateMachine);
-			return stateMachine.iwcyg.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(HelpStateMachine))]
 		internal Task HelpAsync(string argument)
 		{
 			HelpStateMachine stateMachine = default(HelpStateMachine);
-			stateMachine.lhdxc = jbwfi.frtvj();
-			stateMachine.hrlzt = this;
-			stateMachine.jjcki = argument;
-			stateMachine.diuoz = -1;
-			stateMachine.lhdxc.cnwrp(ref stateMachine);
-			return stateMachine.lhdxc.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.argument = argument;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(AcctStateMachine))]
 		internal Task AcctAsync(string argument)
 		{
 			AcctStateMachine stateMachine = default(AcctStateMachine);
-			stateMachine.vfqun = jbwfi.frtvj();
-			stateMachine.xssle = this;
-			stateMachine.rqofs = argument;
-			stateMachine.nowmh = -1;
-			stateMachine.vfqun.cnwrp(ref stateMachine);
-			return stateMachine.vfqun.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.argument = argument;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(SystStateMachine))]
 		internal Task SystAsync(string argument)
 		{
 			SystStateMachine stateMachine = default(SystStateMachine);
-			stateMachine.ktblk = jbwfi.frtvj();
-			stateMachine.xudsg = this;
-			stateMachine.zmbiw = -1;
-			stateMachine.ktblk.cnwrp(ref stateMachine);
-			return stateMachine.ktblk.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(OptsStateMachine))]
 		internal Task OptsAsync(string argument)
 		{
 			OptsStateMachine stateMachine = default(OptsStateMachine);
-			stateMachine.smxsg = jbwfi.frtvj();
-			stateMachine.cvnuc = this;
-			stateMachine.pfggq = argument;
-			stateMachine.dretl = -1;
-			stateMachine.smxsg.cnwrp(ref stateMachine);
-			return stateMachine.smxsg.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.optionText = argument;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(CdupStateMachine))]
 		internal Task CdupAsync()
 		{
 			CdupStateMachine stateMachine = default(CdupStateMachine);
-			stateMachine.obhox = jbwfi.frtvj();
-			stateMachine.ewfbu = this;
-			stateMachine.ahsnp = -1;
-			stateMachine.obhox.cnwrp(ref stateMachine);
-			return stateMachine.obhox.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(CwdStateMachine))]
 		internal Task CwdAsync(string argument)
 		{
 			CwdStateMachine stateMachine = default(CwdStateMachine);
-			stateMachine.ihnou = jbwfi.frtvj();
-			stateMachine.vldjh = this;
-			stateMachine.nzkmh = argument;
-			stateMachine.ejipd = -1;
-			stateMachine.ihnou.cnwrp(ref stateMachine);
-			return stateMachine.ihnou.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.argument = argument;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(PwdStateMachine))]
 		internal Task PwdAsync()
 		{
 			PwdStateMachine stateMachine = default(PwdStateMachine);
-			stateMachine.zeyre = jbwfi.frtvj();
-			stateMachine.fkekh = this;
-			stateMachine.cuwdf = -1;
-			stateMachine.zeyre.cnwrp(ref stateMachine);
-			return stateMachine.zeyre.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(MkdStateMachine))]
 		internal Task MkdAsync(string argument)
 		{
 			MkdStateMachine stateMachine = default(MkdStateMachine);
-			stateMachine.kcgsr = jbwfi.frtvj();
-			stateMachine.ifljv = this;
-			stateMachine.qybhk = argument;
-			stateMachine.exyrm = -1;
-			stateMachine.kcgsr.cnwrp(ref stateMachine);
-			return stateMachine.kcgsr.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.argument = argument;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(RmdStateMachine))]
 		internal Task RmdAsync(string argument)
 		{
 			RmdStateMachine stateMachine = default(RmdStateMachine);
-			stateMachine.hhmza = jbwfi.frtvj();
-			stateMachine.acmfx = this;
-			stateMachine.hbjtm = argument;
-			stateMachine.isbeu = -1;
-			stateMachine.hhmza.cnwrp(ref stateMachine);
-			return stateMachine.hhmza.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.argument = argument;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(RnfrStateMachine))]
 		internal Task RnfrAsync(string argument)
 		{
 			RnfrStateMachine stateMachine = default(RnfrStateMachine);
-			stateMachine.vqkky = jbwfi.frtvj();
-			stateMachine.wqtuf = this;
-			stateMachine.rccut = argument;
-			stateMachine.rchid = -1;
-			stateMachine.vqkky.cnwrp(ref stateMachine);
-			return stateMachine.vqkky.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.argument = argument;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		[mcrvt(typeof(RntoStateMachine))]
 		internal Task RntoAsync(string argument)
 		{
 			RntoStateMachine stateMachine = default(RntoStateMachine);
-			stateMachine.gzzur = jbwfi.frtvj();
-			stateMachine.nmthq = this;
-			stateMachine.btdud = argument;
-			stateMachine.lldie = -1;
-			stateMachine.gzzur.cnwrp(ref stateMachine);
-			return stateMachine.gzzur.knymi;
+			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.session = this;
+			stateMachine.argument = argument;
+			stateMachine.state = -1;
+			stateMachine.builder.cnwrp(ref stateMachine);
+			return stateMachine.builder.knymi;
 		}
 
 		private string ResolvePath(string directory, string path)

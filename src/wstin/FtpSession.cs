@@ -531,8 +531,8 @@ namespace wstin
 		{
 			void iddvb.zmets()
 			{
-				int state = this.guixa;
-				FtpSession session = this.aonya;
+				int state = this.state;
+				FtpSession session = this.session;
 				try
 				{
 					qwjyg awaiter;
@@ -563,9 +563,9 @@ namespace wstin
 						awaiter = brumx.hcsrp(session.SendResponseAsync(session.outputMessage), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
-							this.guixa = 0;
+							this.state = 0;
 							this.pendingAwaiter = awaiter;
-							this.vhoai.acqnx<qwjyg, FtpSession.FeatStateMachine>(ref awaiter, ref this);
+							this.builder.acqnx<qwjyg, FtpSession.FeatStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -573,31 +573,31 @@ namespace wstin
 					{
 						awaiter = this.pendingAwaiter;
 						this.pendingAwaiter = default(qwjyg);
-						this.guixa = -1;
+						this.state = -1;
 					}
 					awaiter.dykzz();
 				}
 				catch (Exception ex)
 				{
-					this.guixa = -2;
-					this.vhoai.pnvgz(ex);
+					this.state = -2;
+					this.builder.pnvgz(ex);
 					return;
 				}
-				this.guixa = -2;
-				this.vhoai.ezsuh();
+				this.state = -2;
+				this.builder.ezsuh();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb p0)
+			void iddvb.yftsd(iddvb stateMachine)
 			{
-				this.vhoai.svdng(p0);
+				this.builder.svdng(stateMachine);
 			}
 
-			public int guixa;
+			public int state;
 
-			public jbwfi vhoai;
+			public jbwfi builder;
 
-			public FtpSession aonya;
+			public FtpSession session;
 
 			private qwjyg pendingAwaiter;
 		}
@@ -606,19 +606,19 @@ namespace wstin
 		{
 			void iddvb.zmets()
 			{
-				int state = this.sfuis;
-				FtpSession session = this.wlruv;
+				int state = this.state;
+				FtpSession session = this.session;
 				try
 				{
 					qwjyg awaiter;
 					if (state != 0)
 					{
-						awaiter = brumx.hcsrp(session.SendReplyAsync("500 Command '{0}' not understood.", this.guygt), false).zdpmc();
+						awaiter = brumx.hcsrp(session.SendReplyAsync("500 Command '{0}' not understood.", this.command), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
-							this.sfuis = 0;
+							this.state = 0;
 							this.pendingAwaiter = awaiter;
-							this.igvze.acqnx<qwjyg, FtpSession.UnknownCommandStateMachine>(ref awaiter, ref this);
+							this.builder.acqnx<qwjyg, FtpSession.UnknownCommandStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -626,33 +626,33 @@ namespace wstin
 					{
 						awaiter = this.pendingAwaiter;
 						this.pendingAwaiter = default(qwjyg);
-						this.sfuis = -1;
+						this.state = -1;
 					}
 					awaiter.dykzz();
 				}
 				catch (Exception ex)
 				{
-					this.sfuis = -2;
-					this.igvze.pnvgz(ex);
+					this.state = -2;
+					this.builder.pnvgz(ex);
 					return;
 				}
-				this.sfuis = -2;
-				this.igvze.ezsuh();
+				this.state = -2;
+				this.builder.ezsuh();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb p0)
+			void iddvb.yftsd(iddvb stateMachine)
 			{
-				this.igvze.svdng(p0);
+				this.builder.svdng(stateMachine);
 			}
 
-			public int sfuis;
+			public int state;
 
-			public jbwfi igvze;
+			public jbwfi builder;
 
-			public FtpSession wlruv;
+			public FtpSession session;
 
-			public string guygt;
+			public string command;
 
 			private qwjyg pendingAwaiter;
 		}
@@ -661,8 +661,8 @@ namespace wstin
 		{
 			void iddvb.zmets()
 			{
-				int state = this.qioix;
-				FtpSession session = this.vqrsi;
+				int state = this.state;
+				FtpSession session = this.session;
 				try
 				{
 					qwjyg awaiter;
@@ -671,9 +671,9 @@ namespace wstin
 						awaiter = brumx.hcsrp(session.SendResponseAsync("200 NOOP OK."), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
-							this.qioix = 0;
+							this.state = 0;
 							this.pendingAwaiter = awaiter;
-							this.duria.acqnx<qwjyg, FtpSession.NoopStateMachine>(ref awaiter, ref this);
+							this.builder.acqnx<qwjyg, FtpSession.NoopStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -681,31 +681,31 @@ namespace wstin
 					{
 						awaiter = this.pendingAwaiter;
 						this.pendingAwaiter = default(qwjyg);
-						this.qioix = -1;
+						this.state = -1;
 					}
 					awaiter.dykzz();
 				}
 				catch (Exception ex)
 				{
-					this.qioix = -2;
-					this.duria.pnvgz(ex);
+					this.state = -2;
+					this.builder.pnvgz(ex);
 					return;
 				}
-				this.qioix = -2;
-				this.duria.ezsuh();
+				this.state = -2;
+				this.builder.ezsuh();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb p0)
+			void iddvb.yftsd(iddvb stateMachine)
 			{
-				this.duria.svdng(p0);
+				this.builder.svdng(stateMachine);
 			}
 
-			public int qioix;
+			public int state;
 
-			public jbwfi duria;
+			public jbwfi builder;
 
-			public FtpSession vqrsi;
+			public FtpSession session;
 
 			private qwjyg pendingAwaiter;
 		}
@@ -714,15 +714,15 @@ namespace wstin
 		{
 			void iddvb.zmets()
 			{
-				int state = this.sinqf;
-				FtpSession session = this.tssfx;
+				int state = this.state;
+				FtpSession session = this.session;
 				try
 				{
 					if (state == 1)
 					{
 						qwjyg resumed = this.pendingAwaiter;
 						this.pendingAwaiter = default(qwjyg);
-						this.sinqf = -1;
+						this.state = -1;
 						resumed.dykzz();
 					}
 					else
@@ -732,7 +732,7 @@ namespace wstin
 						{
 							fznqr<bool> resumedCheck = this.pendingCheck;
 							this.pendingCheck = default(fznqr<bool>);
-							this.sinqf = -1;
+							this.state = -1;
 							proceed = resumedCheck.dczig();
 						}
 						else if (session.dataState.ustic != null)
@@ -740,9 +740,9 @@ namespace wstin
 							fznqr<bool> checkAwaiter = brumx.qkqeb<bool>(session.CompleteTransferAsync(), false).bcmfr();
 							if (!checkAwaiter.wdcgj)
 							{
-								this.sinqf = 0;
+								this.state = 0;
 								this.pendingCheck = checkAwaiter;
-								this.ypaho.acqnx<fznqr<bool>, FtpSession.QuitStateMachine>(ref checkAwaiter, ref this);
+								this.builder.acqnx<fznqr<bool>, FtpSession.QuitStateMachine>(ref checkAwaiter, ref this);
 								return;
 							}
 							proceed = checkAwaiter.dczig();
@@ -752,9 +752,9 @@ namespace wstin
 							qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("221 Closing session."), false).zdpmc();
 							if (!awaiter.cxqrl)
 							{
-								this.sinqf = 1;
+								this.state = 1;
 								this.pendingAwaiter = awaiter;
-								this.ypaho.acqnx<qwjyg, FtpSession.QuitStateMachine>(ref awaiter, ref this);
+								this.builder.acqnx<qwjyg, FtpSession.QuitStateMachine>(ref awaiter, ref this);
 								return;
 							}
 							awaiter.dykzz();
@@ -763,25 +763,25 @@ namespace wstin
 				}
 				catch (Exception ex)
 				{
-					this.sinqf = -2;
-					this.ypaho.pnvgz(ex);
+					this.state = -2;
+					this.builder.pnvgz(ex);
 					return;
 				}
-				this.sinqf = -2;
-				this.ypaho.ezsuh();
+				this.state = -2;
+				this.builder.ezsuh();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb p0)
+			void iddvb.yftsd(iddvb stateMachine)
 			{
-				this.ypaho.svdng(p0);
+				this.builder.svdng(stateMachine);
 			}
 
-			public int sinqf;
+			public int state;
 
-			public jbwfi ypaho;
+			public jbwfi builder;
 
-			public FtpSession tssfx;
+			public FtpSession session;
 
 			private fznqr<bool> pendingCheck;
 
@@ -792,8 +792,8 @@ namespace wstin
 		{
 			void iddvb.zmets()
 			{
-				int state = this.msbmo;
-				FtpSession session = this.mhhfv;
+				int state = this.state;
+				FtpSession session = this.session;
 				try
 				{
 					qwjyg closeAwaiter;
@@ -803,7 +803,7 @@ namespace wstin
 					{
 						closeAwaiter = this.pendingAwaiter;
 						this.pendingAwaiter = default(qwjyg);
-						this.msbmo = -1;
+						this.state = -1;
 					}
 					else
 					{
@@ -820,7 +820,7 @@ namespace wstin
 							{
 								qwjyg resumed = this.pendingAwaiter;
 								this.pendingAwaiter = default(qwjyg);
-								this.msbmo = -1;
+								this.state = -1;
 								resumed.dykzz();
 								step = this.NextAbortStep(state);
 							}
@@ -844,9 +844,9 @@ namespace wstin
 								qwjyg awaiter = this.StartAbortStep(session, step);
 								if (!awaiter.cxqrl)
 								{
-									this.msbmo = step;
+									this.state = step;
 									this.pendingAwaiter = awaiter;
-									this.iwcyg.acqnx<qwjyg, FtpSession.AborStateMachine>(ref awaiter, ref this);
+									this.builder.acqnx<qwjyg, FtpSession.AborStateMachine>(ref awaiter, ref this);
 									return;
 								}
 								awaiter.dykzz();
@@ -862,9 +862,9 @@ namespace wstin
 						closeAwaiter = brumx.hcsrp(session.CloseDataChannelAsync(), false).zdpmc();
 						if (!closeAwaiter.cxqrl)
 						{
-							this.msbmo = 6;
+							this.state = 6;
 							this.pendingAwaiter = closeAwaiter;
-							this.iwcyg.acqnx<qwjyg, FtpSession.AborStateMachine>(ref closeAwaiter, ref this);
+							this.builder.acqnx<qwjyg, FtpSession.AborStateMachine>(ref closeAwaiter, ref this);
 							return;
 						}
 					}
@@ -881,12 +881,12 @@ namespace wstin
 				}
 				catch (Exception ex2)
 				{
-					this.msbmo = -2;
-					this.iwcyg.pnvgz(ex2);
+					this.state = -2;
+					this.builder.pnvgz(ex2);
 					return;
 				}
-				this.msbmo = -2;
-				this.iwcyg.ezsuh();
+				this.state = -2;
+				this.builder.ezsuh();
 			}
 
 			private qwjyg StartAbortStep(FtpSession session, int step)
@@ -931,16 +931,16 @@ namespace wstin
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb p0)
+			void iddvb.yftsd(iddvb stateMachine)
 			{
-				this.iwcyg.svdng(p0);
+				this.builder.svdng(stateMachine);
 			}
 
-			public int msbmo;
+			public int state;
 
-			public jbwfi iwcyg;
+			public jbwfi builder;
 
-			public FtpSession mhhfv;
+			public FtpSession session;
 
 			private Exception caughtException;
 
@@ -953,8 +953,8 @@ namespace wstin
 		{
 			void iddvb.zmets()
 			{
-				int state = this.diuoz;
-				FtpSession session = this.hrlzt;
+				int state = this.state;
+				FtpSession session = this.session;
 				try
 				{
 					qwjyg awaiter;
@@ -964,7 +964,7 @@ namespace wstin
 						// With no argument, every known command is listed with its name padded to
 						// four characters; with an argument, only that command is described, or
 						// 502 is sent when it is not known.
-						if (iynlj.eazjd(this.jjcki))
+						if (iynlj.eazjd(this.argument))
 						{
 							session.outputMessage.dwysp("214-Supported commands:");
 							Dictionary<string, hlxgl>.Enumerator enumerator = ivzsw.aupjd.GetEnumerator();
@@ -989,7 +989,7 @@ namespace wstin
 						}
 						else
 						{
-							bbqsl command = new bbqsl(this.jjcki.Trim(), false);
+							bbqsl command = new bbqsl(this.argument.Trim(), false);
 							if (!command.zuhwo)
 							{
 								session.outputMessage.uadjf("214 '{0}' - {1}", command.okuae, command.hdbzm);
@@ -1002,9 +1002,9 @@ namespace wstin
 						awaiter = brumx.hcsrp(session.SendResponseAsync(session.outputMessage), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
-							this.diuoz = 0;
+							this.state = 0;
 							this.pendingAwaiter = awaiter;
-							this.lhdxc.acqnx<qwjyg, FtpSession.HelpStateMachine>(ref awaiter, ref this);
+							this.builder.acqnx<qwjyg, FtpSession.HelpStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -1012,33 +1012,33 @@ namespace wstin
 					{
 						awaiter = this.pendingAwaiter;
 						this.pendingAwaiter = default(qwjyg);
-						this.diuoz = -1;
+						this.state = -1;
 					}
 					awaiter.dykzz();
 				}
 				catch (Exception ex)
 				{
-					this.diuoz = -2;
-					this.lhdxc.pnvgz(ex);
+					this.state = -2;
+					this.builder.pnvgz(ex);
 					return;
 				}
-				this.diuoz = -2;
-				this.lhdxc.ezsuh();
+				this.state = -2;
+				this.builder.ezsuh();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb p0)
+			void iddvb.yftsd(iddvb stateMachine)
 			{
-				this.lhdxc.svdng(p0);
+				this.builder.svdng(stateMachine);
 			}
 
-			public int diuoz;
+			public int state;
 
-			public jbwfi lhdxc;
+			public jbwfi builder;
 
-			public FtpSession hrlzt;
+			public FtpSession session;
 
-			public string jjcki;
+			public string argument;
 
 			private qwjyg pendingAwaiter;
 		}
