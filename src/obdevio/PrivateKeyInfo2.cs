@@ -15,8 +15,8 @@ namespace obdevio
 		/// Only the first four component tags are stored; later components still raise oidCount,
 		/// which is all the classification needs beyond index 2.
 		/// </summary>
-		private GeneralTag[] oids = new GeneralTag[4];
-		private int oidCount;
+		private GeneralTag[] tags = new GeneralTag[4];
+		private int componentCount;
 
 		/// <summary>
 		/// Classifies by the tags of the top-level components. With a non-integer first component
@@ -34,17 +34,17 @@ namespace obdevio
 			keyAlgorithm = KeyAlgorithm.Unsupported;
 			format = PrivateKeyInfo.Format.Unknown;
 
-			if (keyInfo.oids[0] != GeneralTag.Integer)
+			if (keyInfo.tags[0] != GeneralTag.Integer)
 			{
-				if (keyInfo.oidCount == 2)
+				if (keyInfo.componentCount == 2)
 				{
-					if (keyInfo.oids[1] == GeneralTag.OctetString)
+					if (keyInfo.tags[1] == GeneralTag.OctetString)
 					{
 						format = PrivateKeyInfo.Format.EncryptedPkcs8;
 						keyAlgorithm = KeyAlgorithm.Unsupported;
 						return true;
 					}
-					else if (keyInfo.oids[1] == GeneralTag.BitString)
+					else if (keyInfo.tags[1] == GeneralTag.BitString)
 					{
 						format = PrivateKeyInfo.Format.Unknown;
 						keyAlgorithm = KeyAlgorithm.Unsupported;
@@ -52,28 +52,28 @@ namespace obdevio
 					}
 				}
 			}
-			else if (keyInfo.oidCount >= 3)
+			else if (keyInfo.componentCount >= 3)
 			{
-				if (keyInfo.oids[1] == GeneralTag.Integer)
+				if (keyInfo.tags[1] == GeneralTag.Integer)
 				{
-					if (keyInfo.oids[2] != GeneralTag.Integer)
+					if (keyInfo.tags[2] != GeneralTag.Integer)
 						return false;
 
 					version = String.Empty;
 					format = PrivateKeyInfo.Format.Traditional;
 
-					if (keyInfo.oidCount == 6)
+					if (keyInfo.componentCount == 6)
 					{
 						keyAlgorithm = KeyAlgorithm.DSA;
 						return true;
 					}
-					else if (keyInfo.oidCount >= 9)
+					else if (keyInfo.componentCount >= 9)
 					{
 						keyAlgorithm = KeyAlgorithm.RSA;
 						return true;
 					}
 				}
-				else if (keyInfo.oids[2] == GeneralTag.OctetString)
+				else if (keyInfo.tags[2] == GeneralTag.OctetString)
 				{
 					format = PrivateKeyInfo.Format.Pkcs8;
 					keyAlgorithm = KeyAlgorithm.Unsupported;
@@ -92,9 +92,9 @@ namespace obdevio
 		{
 			// Set from the latest index, so it ends up equal to the component count even past the
 			// array size.
-			oidCount = index + 1;
-			if (index < oids.Length)
-				oids[index] = tag;
+			componentCount = index + 1;
+			if (index < tags.Length)
+				tags[index] = tag;
 			// Returning null keeps inner content from being parsed; only the tags matter here.
 			return null;
 		}

@@ -54,15 +54,15 @@ namespace obdevio
 			// = 11, Q = 13 and D = 103 give DP = 103 mod 10 = 3 and DQ = 103 mod 12 = 7.
 			if (rp.DP == null || rp.DQ == null)
 			{
-				BigInteger u = BigInteger.FromBytes(rp.P) - (BigInteger)1;
-				BigInteger v = BigInteger.FromBytes(rp.Q) - (BigInteger)1;
+				BigInteger pMinusOne = BigInteger.FromBytes(rp.P) - (BigInteger)1;
+				BigInteger qMinusOne = BigInteger.FromBytes(rp.Q) - (BigInteger)1;
 				BigInteger d = BigInteger.FromBytes(rp.D);
 
-				BigInteger e = d.Mod(u);
-				BigInteger a = d.Mod(v);
+				BigInteger dp = d.Mod(pMinusOne);
+				BigInteger dq = d.Mod(qMinusOne);
 
-				exponent1 = new DerInteger(e.ToBytes(false), false);
-				exponent2 = new DerInteger(a.ToBytes(false), false);
+				exponent1 = new DerInteger(dp.ToBytes(false), false);
+				exponent2 = new DerInteger(dq.ToBytes(false), false);
 			}
 			else
 			{
@@ -109,15 +109,15 @@ namespace obdevio
 
 			// DP and DQ are not read from the blob, so they are always derived here, as in the
 			// RSAParameters constructor.
-			BigInteger P = BigInteger.FromBytes(p1) - (BigInteger)1;
-			BigInteger Q = BigInteger.FromBytes(p2) - (BigInteger)1;
-			BigInteger D = BigInteger.FromBytes(d);
+			BigInteger pMinusOne = BigInteger.FromBytes(p1) - (BigInteger)1;
+			BigInteger qMinusOne = BigInteger.FromBytes(p2) - (BigInteger)1;
+			BigInteger dValue = BigInteger.FromBytes(d);
 
-			BigInteger dmodp = D.Mod(P);
-			BigInteger dmodq = D.Mod(Q);
+			BigInteger dp = dValue.Mod(pMinusOne);
+			BigInteger dq = dValue.Mod(qMinusOne);
 
-			this.exponent1 = new DerInteger(dmodp.ToBytes(false), false);
-			this.exponent2 = new DerInteger(dmodq.ToBytes(false), false);
+			this.exponent1 = new DerInteger(dp.ToBytes(false), false);
+			this.exponent2 = new DerInteger(dq.ToBytes(false), false);
 		}
 
 		/// <summary>

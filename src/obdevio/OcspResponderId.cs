@@ -3,21 +3,21 @@ using Rebex.Security.Certificates;
 
 namespace obdevio
 {
-	internal class jaclf
+	internal class OcspResponderId
 	{
 		private eqgne byName;
 		private zwxdv byKey;
 
-		internal jaclf()
+		internal OcspResponderId()
 		{
 		}
 
-		public jaclf(DistinguishedName name)
+		public OcspResponderId(DistinguishedName name)
 		{
 			byName = new eqgne(name);
 		}
 
-		public jaclf(byte[] keyHashSha1)
+		public OcspResponderId(byte[] keyHashSha1)
 		{
 			byKey = new zwxdv(keyHashSha1);
 		}
@@ -27,7 +27,7 @@ namespace obdevio
 		/// 0x10001 yields the name type and 0x10002 the key-hash type, the same types the two
 		/// constructors create. Other tags give null.
 		/// </summary>
-		public static isgga cvhyv(gemlk expectedTag, bool constructed, int tagNumber)
+		public static isgga CreateComponent(gemlk expectedTag, bool constructed, int tagNumber)
 		{
 			switch (tagNumber)
 			{

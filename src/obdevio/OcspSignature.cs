@@ -7,13 +7,13 @@ namespace obdevio
 	/// <summary>
 	/// Signature block: the algorithm, the signature value, and an optional list of certificates.
 	/// </summary>
-	internal class dskao : isgga
+	internal class OcspSignature : isgga
 	{
 		private AlgorithmIdentifier signatureAlgorithm;
 		private idwgo signature;
 		private CertificateCollection certificates;
 
-		internal dskao()
+		internal OcspSignature()
 		{
 		}
 

@@ -9,7 +9,7 @@ namespace obdevio
 	/// Request body: an optional version, an optional requestor name, the required list of single
 	/// requests, and optional extensions.
 	/// </summary>
-	internal class tcepz : isgga
+	internal class OcspTbsRequest : isgga
 	{
 		private const int DefaultVersion = 0;
 
@@ -18,12 +18,12 @@ namespace obdevio
 		private OcspSingleRequestCollection requestList;
 		private OcspExtensionCollection requestExtensions;
 
-		public OcspSingleRequestCollection xxyhr
+		public OcspSingleRequestCollection RequestList
 		{
 			get { return requestList; }
 		}
 
-		public OcspExtensionCollection jqmlq
+		public OcspExtensionCollection RequestExtensions
 		{
 			get
 			{
@@ -35,11 +35,11 @@ namespace obdevio
 		}
 
 
-		internal tcepz()
+		internal OcspTbsRequest()
 		{
 		}
 
-		public tcepz(migds requestorName, OcspCertId[] certIds, params OcspExtension[] extensions)
+		public OcspTbsRequest(migds requestorName, OcspCertId[] certIds, params OcspExtension[] extensions)
 		{
 			requestor = requestorName;
 			requestList = new OcspSingleRequestCollection();
@@ -51,7 +51,7 @@ namespace obdevio
 				requestList.Add(new OcspSingleRequest(item));
 			}
 			// Extensions are stored only when at least one is given. Otherwise the field stays
-			// null until jqmlq is read.
+			// null until RequestExtensions is read.
 			if (extensions != null && extensions.Length != 0)
 			{
 				requestExtensions = OcspExtensionCollection.Create(extensions);
@@ -121,7 +121,7 @@ namespace obdevio
 			// The list is written even when it holds no requests. The order of this list is the
 			// order of the encoding.
 			list.Add(requestList);
-			// An empty extension collection, such as one created lazily by jqmlq, is omitted.
+			// An empty extension collection, such as one created lazily by RequestExtensions, is omitted.
 			if (requestExtensions != null && requestExtensions.Count > 0)
 			{
 				list.Add(new ftrmn(requestExtensions, 2));
