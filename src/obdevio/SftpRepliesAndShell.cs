@@ -19,13 +19,13 @@ namespace obdevio
     /// Reply message carrying a hash result: the hashing algorithm name followed by the hash bytes,
     /// written in that order.
     /// </summary>
-    internal class riaae : xzuka
+    internal class SftpHashReply : xzuka
     {
         private readonly string algorithm;
 
         private readonly byte[] hashValues;
 
-        public riaae(string hashingAlgorithmName, byte[] hashes)
+        public SftpHashReply(string hashingAlgorithmName, byte[] hashes)
             : base(wnznu.zinnw)
         {
             algorithm = hashingAlgorithmName;
@@ -43,9 +43,9 @@ namespace obdevio
     }
 
     /// <summary>
-    /// Status reply: a numeric code and a text message, exposed again through buvcp and bidbl.
+    /// Status reply: a numeric code and a text message, exposed again through StatusCode and StatusMessage.
     /// </summary>
-    internal class trizb : xzuka
+    internal class SftpStatusReply : xzuka
     {
         private readonly onijr statusCode;
 
@@ -62,24 +62,24 @@ namespace obdevio
             writer.nobss(0);
         }
 
-        public trizb(onijr code, string message)
+        public SftpStatusReply(onijr code, string message)
             : base(wnznu.dwgrs)
         {
             statusCode = code;
             statusMessage = message;
         }
 
-        public onijr buvcp => statusCode;
+        public onijr StatusCode => statusCode;
 
-        public string bidbl => statusMessage;
+        public string StatusMessage => statusMessage;
     }
 
     /// <summary>
-    /// Listing reply: an entry count followed by that many entries, each written by ytkxg.qhwtw.
+    /// Listing reply: an entry count followed by that many entries, each written by SftpNameEntry.Write.
     /// </summary>
-    internal class xgozr : xzuka
+    internal class SftpNameReply : xzuka
     {
-        private readonly List<ytkxg> entries;
+        private readonly List<SftpNameEntry> entries;
 
         public override void gewdq(nkeyj writer)
         {
@@ -89,21 +89,21 @@ namespace obdevio
             int index = 0;
             while (index < entries.Count)
             {
-                entries[index].qhwtw(writer);
+                entries[index].Write(writer);
                 index++;
             }
         }
 
-        public xgozr(List<ytkxg> items)
+        public SftpNameReply(List<SftpNameEntry> items)
             : base(wnznu.jniog)
         {
             entries = items;
         }
 
-        public xgozr(ytkxg item)
+        public SftpNameReply(SftpNameEntry item)
             : base(wnznu.jniog)
         {
-            entries = new List<ytkxg>(1);
+            entries = new List<SftpNameEntry>(1);
             entries.Add(item);
         }
 
@@ -112,17 +112,17 @@ namespace obdevio
         /// same protocol version. Each entry consumes its own bytes, so they must be read in
         /// sequence.
         /// </summary>
-        public xgozr(nkeyj reader, int version)
+        public SftpNameReply(nkeyj reader, int version)
             : base(wnznu.jniog)
         {
             int count = reader.strvm();
-            entries = new List<ytkxg>(count);
+            entries = new List<SftpNameEntry>(count);
             int index = 0;
             while (true)
             {
                 if (index < count)
                 {
-                    ytkxg item = new ytkxg(reader, version);
+                    SftpNameEntry item = new SftpNameEntry(reader, version);
                     entries.Add(item);
                     index++;
                     continue;
@@ -133,27 +133,27 @@ namespace obdevio
     }
 
     /// <summary>
-    /// Attribute reply wrapping a single natvn, written or read with the given protocol version.
+    /// Attribute reply wrapping a single SftpAttributes, written or read with the given protocol version.
     /// </summary>
-    internal class gvylx : xzuka
+    internal class SftpAttributesReply : xzuka
     {
-        private readonly natvn itemAttributes;
+        private readonly SftpAttributes itemAttributes;
 
         public override void gewdq(nkeyj writer)
         {
-            itemAttributes.fatya(writer);
+            itemAttributes.Write(writer);
         }
 
-        public gvylx(natvn attributes)
+        public SftpAttributesReply(SftpAttributes attributes)
             : base(wnznu.gxlgf)
         {
             itemAttributes = attributes;
         }
 
-        public gvylx(nkeyj reader, int version)
+        public SftpAttributesReply(nkeyj reader, int version)
             : base(wnznu.gxlgf)
         {
-            itemAttributes = new natvn(reader, version);
+            itemAttributes = new SftpAttributes(reader, version);
         }
     }
 
@@ -161,7 +161,7 @@ namespace obdevio
     /// One listing entry. Below protocol version 4 it also carries a long display name. From
     /// version 4 on, only the file name and the attributes go on the wire.
     /// </summary>
-    internal class ytkxg
+    internal class SftpNameEntry
     {
         private readonly int protocolVersion;
 
@@ -169,9 +169,9 @@ namespace obdevio
 
         private readonly string longName;
 
-        private readonly natvn itemAttributes;
+        private readonly SftpAttributes itemAttributes;
 
-        public void qhwtw(nkeyj writer)
+        public void Write(nkeyj writer)
         {
             writer.usrgg(fileName);
             if (protocolVersion < 4)
@@ -182,7 +182,7 @@ namespace obdevio
             // written so the entry keeps the shape the reader expects.
             if (itemAttributes != null)
             {
-                itemAttributes.fatya(writer);
+                itemAttributes.Write(writer);
             }
             else
             {
@@ -198,14 +198,14 @@ namespace obdevio
         }
 
         /// <summary>
-        /// Size estimate for the entry: name length, plus the fixed 48 from ndgnn, plus the long
+        /// Size estimate for the entry: name length, plus the fixed 48 from EstimatedSize, plus the long
         /// name below version 4.
         /// </summary>
-        public int gkirg
+        public int EstimatedSize
         {
             get
             {
-                int length = fileName.Length + (itemAttributes?.ndgnn ?? 48);
+                int length = fileName.Length + (itemAttributes?.EstimatedSize ?? 48);
                 if (protocolVersion < 4)
                 {
                     length += longName.Length;
@@ -214,11 +214,11 @@ namespace obdevio
             }
         }
 
-        public ytkxg(string filename, string longname, natvn attributes)
+        public SftpNameEntry(string filename, string longname, SftpAttributes attributes)
         {
             // The entry's protocol version is taken from its attributes so that both serialize the
             // same way.
-            protocolVersion = attributes.wlyvc;
+            protocolVersion = attributes.ProtocolVersion;
             fileName = filename;
             longName = longname;
             itemAttributes = attributes;
@@ -227,14 +227,14 @@ namespace obdevio
         /// <summary>
         /// The path is used as both the name and the long name. No attributes are attached.
         /// </summary>
-        public ytkxg(int version, string path)
+        public SftpNameEntry(int version, string path)
         {
             protocolVersion = version;
             fileName = path;
             longName = path;
         }
 
-        public ytkxg(nkeyj reader, int version)
+        public SftpNameEntry(nkeyj reader, int version)
         {
             protocolVersion = version;
             fileName = reader.izqug();
@@ -242,7 +242,7 @@ namespace obdevio
             {
                 longName = reader.izqug();
             }
-            itemAttributes = new natvn(reader, version);
+            itemAttributes = new SftpAttributes(reader, version);
         }
     }
 
@@ -250,7 +250,7 @@ namespace obdevio
     /// File attributes. Each field is present on the wire only when its bit is set in validFlags,
     /// and the layout differs below protocol version 4 and from version 4 onward.
     /// </summary>
-    internal class natvn
+    internal class SftpAttributes
     {
         private int protocolVersion;
 
@@ -286,7 +286,7 @@ namespace obdevio
         /// Write order must mirror the reading constructor: flags, the type byte (version 4 and
         /// later), size, owner and group, permissions, then times.
         /// </summary>
-        public void fatya(nkeyj writer)
+        public void Write(nkeyj writer)
         {
             writer.bppwx((uint)validFlags);
             if (protocolVersion >= 4)
@@ -359,11 +359,11 @@ namespace obdevio
             }
         }
 
-        public int wlyvc => protocolVersion;
+        public int ProtocolVersion => protocolVersion;
 
-        public int ndgnn => 48;
+        public int EstimatedSize => 48;
 
-        public natvn(int version, xoqch flags, long size, int ownerId, int groupId, string ownerName, string groupName, uint permissions, gxppd type, DateTime created, DateTime accessed, DateTime modified)
+        public SftpAttributes(int version, xoqch flags, long size, int ownerId, int groupId, string ownerName, string groupName, uint permissions, gxppd type, DateTime created, DateTime accessed, DateTime modified)
         {
             protocolVersion = version;
             // The mask 0x7FFFFFBF clears the highest bit and the 0x40 bit of the caller's flags
@@ -385,10 +385,10 @@ namespace obdevio
         }
 
         /// <summary>
-        /// Reads attributes in exactly the order fatya writes them. Fields whose flag is clear keep
+        /// Reads attributes in exactly the order Write writes them. Fields whose flag is clear keep
         /// their default of zero or null.
         /// </summary>
-        public natvn(nkeyj reader, int version)
+        public SftpAttributes(nkeyj reader, int version)
         {
             protocolVersion = version;
             validFlags = (xoqch)reader.abunc();
@@ -466,23 +466,23 @@ namespace obdevio
             }
         }
 
-        public xoqch rpobf => validFlags;
+        public xoqch Flags => validFlags;
 
-        public gxppd segcs => itemType;
+        public gxppd FileType => itemType;
 
-        public long wmebv => itemSize;
+        public long Size => itemSize;
 
-        public int yppae => ownerUid;
+        public int OwnerId => ownerUid;
 
-        public int iyusy => groupGid;
+        public int GroupId => groupGid;
 
-        public uint ancov => permissionBits;
+        public uint Permissions => permissionBits;
 
-        public DateTime ssyjr => ptvdx.qjcwa(createSeconds, createNanoseconds);
+        public DateTime CreationTime => ptvdx.qjcwa(createSeconds, createNanoseconds);
 
-        public DateTime yufld => ptvdx.qjcwa(accessSeconds, accessNanoseconds);
+        public DateTime AccessTime => ptvdx.qjcwa(accessSeconds, accessNanoseconds);
 
-        public DateTime bsspm => ptvdx.qjcwa(modifySeconds, modifyNanoseconds);
+        public DateTime ModificationTime => ptvdx.qjcwa(modifySeconds, modifyNanoseconds);
     }
 
     /// <summary>
@@ -490,7 +490,7 @@ namespace obdevio
     /// output and error output each go through their own pipe and are pumped to the channel by a
     /// dedicated background thread.
     /// </summary>
-    internal class dzohq : ISubsystem, lmkan
+    internal class VirtualShellSubsystem : ISubsystem, lmkan
     {
         /// <summary>
         /// These constants match the 1000 ms wait used in Shutdown.
@@ -549,7 +549,7 @@ namespace obdevio
 
         private readonly Dictionary<string, string> variables;
 
-        public dzohq(aowlt context, ShellType type, string subsystemName)
+        public VirtualShellSubsystem(aowlt context, ShellType type, string subsystemName)
         {
             syncRoot = new object();
             variables = new Dictionary<string, string>();
