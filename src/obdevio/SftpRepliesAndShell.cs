@@ -979,36 +979,36 @@ namespace obdevio
     /// Base for authentication methods. The constants are the standard SSH authentication method
     /// names.
     /// </summary>
-    internal abstract class femek
+    internal abstract class SshUserAuthenticationBase
     {
-        public const string vzcya = "none";
+        public const string MethodNone = "none";
 
-        public const string cyddx = "keyboard-interactive";
+        public const string MethodKeyboardInteractive = "keyboard-interactive";
 
-        public const string ssywj = "password";
+        public const string MethodPassword = "password";
 
-        public const string vglgs = "publickey";
+        public const string MethodPublicKey = "publickey";
 
-        public abstract bool fcucy(elgps session, nkeyj reader);
+        public abstract bool ProcessPacket(elgps messageType, nkeyj reader);
 
-        public abstract jmyos tzesa();
+        public abstract jmyos CreateAuthenticatedService();
 
         public virtual void lfbri()
         {
         }
 
-        public virtual string bzxgj => null;
+        public virtual string UserName => null;
 
-        protected femek()
+        protected SshUserAuthenticationBase()
         {
         }
     }
 
-    internal class lmead
+    internal class SspiAuthenticationContext
     {
         private SspiAuthentication authentication;
 
-        public SspiAuthentication ybwxv()
+        public SspiAuthentication GetAuthentication()
         {
             return authentication;
         }
@@ -1017,7 +1017,7 @@ namespace obdevio
         /// Sets up Windows integrated sign-in for incoming connections with the given package and
         /// target name, requesting mutual authentication.
         /// </summary>
-        public lmead(string package, string targetName)
+        public SspiAuthenticationContext(string package, string targetName)
         {
             authentication = new SspiAuthentication(package, SspiCredentialUsage.Inbound, SspiDataRepresentation.Native, targetName, SspiRequirements.MutualAuthentication, null, null, null);
         }

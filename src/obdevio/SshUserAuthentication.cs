@@ -10,13 +10,13 @@ using Rebex.Security.Cryptography;
 namespace obdevio
 {
 	// Handles the user authentication portion of a ssh session.
-	internal partial class lziug : femek
+	internal partial class SshUserAuthentication : SshUserAuthenticationBase
 	{
 		private readonly fqwhi sshSession;
 
 		private readonly gzndg authenticatorFactory;
 
-		private readonly lmead authenticationContext;
+		private readonly SspiAuthenticationContext authenticationContext;
 
 		private kwncl authenticator;
 
@@ -36,7 +36,7 @@ namespace obdevio
 
 		private string banner;
 
-		public void iwzkn(string text)
+		public void SetBanner(string text)
 		{
 			if (text != null)
 			{
@@ -54,7 +54,7 @@ namespace obdevio
 		/// Only valid after a method has fully succeeded; a partial success leaves the user unset,
 		/// so this still throws.
 		/// </summary>
-		public override jmyos tzesa()
+		public override jmyos CreateAuthenticatedService()
 		{
 			if (authenticatedUser == null)
 			{
@@ -63,9 +63,9 @@ namespace obdevio
 			return sshSession.ntpqz(serviceName, authenticatedUser);
 		}
 
-		public override string bzxgj => userName;
+		public override string UserName => userName;
 
-		public lziug(fqwhi session, gzndg provider, lmead context)
+		public SshUserAuthentication(fqwhi session, gzndg provider, SspiAuthenticationContext context)
 		{
 			sshSession = session;
 			authenticatorFactory = provider;
@@ -79,19 +79,19 @@ namespace obdevio
 			}
 		}
 
-		public override bool fcucy(elgps p0, nkeyj p1)
+		public override bool ProcessPacket(elgps messageType, nkeyj reader)
 		{
-			switch (p0)
+			switch (messageType)
 			{
 			case elgps.bfove:
 			{
-				xrwap request = new xrwap(p1);
+				xrwap request = new xrwap(reader);
 				return ProcessRequest(request);
 			}
 			case elgps.ltrii:
 				if (interactiveAuthenticator != null)
 				{
-					jukgp response = new jukgp(p1);
+					jukgp response = new jukgp(reader);
 					return ProcessInfoResponse(response);
 				}
 				break;
@@ -136,14 +136,14 @@ namespace obdevio
 			}
 			// A method that is unknown or already used counts as "", which reaches the default
 			// branch and gets a plain failure reply without using up an attempt.
-			string text = request.qbvor;
-			if (text != null && !remainingMethods.Contains(text))
+			string methodName = request.qbvor;
+			if (methodName != null && !remainingMethods.Contains(methodName))
 			{
-				text = "";
+				methodName = "";
 			}
-			switch (text)
+			switch (methodName)
 			{
-			case ssywj:
+			case MethodPassword:
 			{
 				string password = request.gkwse;
 				if (request.vsabv != null)
@@ -165,7 +165,7 @@ namespace obdevio
 				}
 				// A method that succeeded is removed, so a partial success must be finished with a
 				// different method.
-				remainingMethods.Remove(ssywj);
+				remainingMethods.Remove(MethodPassword);
 				if (result.kbkhe)
 				{
 					sshSession.pqkri(LogLevel.Debug, "Partially authenticated '{0}'.", userName);
@@ -176,7 +176,7 @@ namespace obdevio
 				sshSession.iseau(new qfmaa());
 				return false;
 			}
-			case cyddx:
+			case MethodKeyboardInteractive:
 				interactiveAuthenticator = authenticator.syyed();
 				if (interactiveAuthenticator == null)
 				{
@@ -186,7 +186,7 @@ namespace obdevio
 				// are counted in ProcessInfoResponse.
 				SendInfoRequest();
 				return true;
-			case vglgs:
+			case MethodPublicKey:
 			{
 				SshHostKeyAlgorithm algorithm = SshPublicKey.xpmoe(request.zrjzg);
 				bool supported;
@@ -264,14 +264,14 @@ namespace obdevio
 				writer.vkqpo(true);
 				writer.usrgg(request.zrjzg);
 				writer.hypse(keyData);
-				byte[] data = writer.jwjwk();
-				zsbdq result = authenticator.crbpi(sshPublicKey, data, signature, request.zrjzg);
+				byte[] signedData = writer.jwjwk();
+				zsbdq result = authenticator.crbpi(sshPublicKey, signedData, signature, request.zrjzg);
 				if (result == null)
 				{
 					sshSession.pqkri(LogLevel.Debug, "Unable to authenticate '{0}' using a private key.", userName);
 					break;
 				}
-				remainingMethods.Remove(vglgs);
+				remainingMethods.Remove(MethodPublicKey);
 				if (result.kbkhe)
 				{
 					sshSession.pqkri(LogLevel.Debug, "Partially authenticated '{0}'.", userName);
@@ -282,7 +282,7 @@ namespace obdevio
 				sshSession.iseau(new qfmaa());
 				return false;
 			}
-			case vzcya:
+			case MethodNone:
 				authenticatedUser = authenticator.lfzrh();
 				if (authenticatedUser == null)
 				{
@@ -336,7 +336,7 @@ namespace obdevio
 				SendInfoRequest();
 				return true;
 			}
-			remainingMethods.Remove(cyddx);
+			remainingMethods.Remove(MethodKeyboardInteractive);
 			if (result.kbkhe)
 			{
 				sshSession.pqkri(LogLevel.Debug, "Partially authenticated '{0}'.", userName);
@@ -381,31 +381,31 @@ namespace obdevio
 				this.userName = userName;
 			}
 
-			void wpglb.oxsjb(out string p0, out string p1, out string[] p2, out bool[] p3)
+			void wpglb.oxsjb(out string name, out string instruction, out string[] prompts, out bool[] echoes)
 			{
 				if (verifyCode != null)
 				{
-					p0 = GetParameter("name") as string ?? "";
-					p1 = GetParameter("instruction") as string ?? "Verification code:";
-					p2 = new string[1] { GetParameter("prompt") as string ?? "Enter code:" };
+					name = GetParameter("name") as string ?? "";
+					instruction = GetParameter("instruction") as string ?? "Verification code:";
+					prompts = new string[1] { GetParameter("prompt") as string ?? "Enter code:" };
 					object echo = GetParameter("echo");
 					// The code is echoed only when "echo" is present and is the boolean true.
-					p3 = new bool[1] { echo is bool && (bool)echo };
+					echoes = new bool[1] { echo is bool && (bool)echo };
 				}
 				else if (passwordPrompted)
 				{
-					p0 = null;
-					p1 = null;
-					p2 = null;
-					p3 = null;
+					name = null;
+					instruction = null;
+					prompts = null;
+					echoes = null;
 				}
 				else
 				{
 					passwordPrompted = true;
-					p0 = "";
-					p1 = "";
-					p2 = new string[1] { "Password: " };
-					p3 = new bool[1];
+					name = "";
+					instruction = "";
+					prompts = new string[1] { "Password: " };
+					echoes = new bool[1];
 				}
 			}
 
@@ -424,15 +424,15 @@ namespace obdevio
 				return verifyCode == null ? authenticationResult : null;
 			}
 
-			bool wpglb.tjrgo(string[] p0)
+			bool wpglb.tjrgo(string[] responses)
 			{
 				if (verifyCode != null)
 				{
-					if (p0.Length != 1)
+					if (responses.Length != 1)
 					{
 						return false;
 					}
-					string code = p0[0];
+					string code = responses[0];
 					// A null verdict accepts this response but keeps the code pending, so the same
 					// prompt is sent again.
 					bool? verified = verifyCode(code);
@@ -452,11 +452,11 @@ namespace obdevio
 					return true;
 				}
 				// A second password after one has already been accepted is rejected.
-				if (p0.Length != 1 || authenticationResult != null)
+				if (responses.Length != 1 || authenticationResult != null)
 				{
 					return false;
 				}
-				string password = p0[0];
+				string password = responses[0];
 				authenticationResult = authenticationProvider.ahswp(password);
 				if (authenticationResult != null)
 				{
