@@ -5,7 +5,7 @@ using Rebex.Net.Protocols.Ssh;
 namespace obdevio
 {
 	// Represents a single channel within a ssh session and moves its data back and forth.
-	internal class iqeup : hetrp, IOutgoingChannel
+	internal class SshChannel : hetrp, IOutgoingChannel
 	{
 		private enum ChannelMode
 		{
@@ -27,12 +27,12 @@ namespace obdevio
 
 			private int count;
 
-			protected override void vyoiz(nkeyj p0)
+			protected override void vyoiz(nkeyj writer)
 			{
-				p0.nobss(remoteChannelId);
+				writer.nobss(remoteChannelId);
 				if (request != null)
 				{
-					request.zqdfj(p0);
+					request.zqdfj(writer);
 					return;
 				}
 				if (data != null)
@@ -41,9 +41,9 @@ namespace obdevio
 					// payload as extended data.
 					if (dataType != -1)
 					{
-						p0.nobss(dataType);
+						writer.nobss(dataType);
 					}
-					p0.neqmb(data, offset, count);
+					writer.neqmb(data, offset, count);
 				}
 			}
 
@@ -112,7 +112,7 @@ namespace obdevio
 
 		private readonly shvsa sshSession;
 
-		private readonly vfhrk connectionService;
+		private readonly SshConnectionService connectionService;
 
 		private readonly DateTime createdAt;
 
@@ -138,9 +138,9 @@ namespace obdevio
 
 		private object syncRoot = new object();
 
-		public int hpzmw => localChannelId;
+		public int LocalChannelId => localChannelId;
 
-		public int ddxrr => remoteChannelId;
+		public int RemoteChannelId => remoteChannelId;
 
 		bool IOutgoingChannel.Closing => (state & cwxcz.pitce) == cwxcz.pitce;
 
@@ -168,7 +168,7 @@ namespace obdevio
 
 		string IOutgoingChannel.RemoteSoftwareIdentifier => sshSession.RemoteSoftwareIdentifier;
 
-		internal iqeup(shvsa session, vfhrk service, zcgzr open, nuulc confirmation, bool localOpen)
+		internal SshChannel(shvsa session, SshConnectionService service, zcgzr open, nuulc confirmation, bool localOpen)
 		{
 			createdAt = DateTime.Now.ToUniversalTime();
 			if (localOpen)
@@ -311,16 +311,16 @@ namespace obdevio
 		{
 			lock (syncRoot)
 			{
-				uint num = 0u;
+				uint windowIncrement = 0u;
 				int inputBufferRemainingSpace = subsystem.InputBufferRemainingSpace;
 				if (inputBufferRemainingSpace >= localWindow && localWindow < inputBufferRemainingSpace / 2)
 				{
-					num = (uint)(inputBufferRemainingSpace - localWindow);
+					windowIncrement = (uint)(inputBufferRemainingSpace - localWindow);
 					localWindow = inputBufferRemainingSpace;
 				}
-				if (num > 0)
+				if (windowIncrement > 0)
 				{
-					SendRequest(new sitks(num));
+					SendRequest(new sitks(windowIncrement));
 				}
 			}
 		}
@@ -344,7 +344,7 @@ namespace obdevio
 			string error;
 			try
 			{
-				subsystem = connectionService.auhhv(subsystemName, command, out error);
+				subsystem = connectionService.CreateSubsystem(subsystemName, command, out error);
 				if (subsystem != null)
 				{
 					subsystem.SetTerminalInfo(terminalType, terminalColumns, terminalRows);
@@ -380,7 +380,7 @@ namespace obdevio
 			return true;
 		}
 
-		internal bool mvijj(ISubsystem channelSubsystem)
+		internal bool AttachSubsystem(ISubsystem channelSubsystem)
 		{
 			if (channelSubsystem == null)
 			{
@@ -407,7 +407,7 @@ namespace obdevio
 			return true;
 		}
 
-		internal void nyevn(elgps messageType, nkeyj reader, int sequenceNumber)
+		internal void ProcessPacket(elgps messageType, nkeyj reader, int sequenceNumber)
 		{
 			if ((state & cwxcz.ggicc) == cwxcz.ggicc)
 			{
@@ -575,7 +575,7 @@ namespace obdevio
 			return true;
 		}
 
-		internal void ydlwm()
+		internal void Terminate()
 		{
 			lock (syncRoot)
 			{

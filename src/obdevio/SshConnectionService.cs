@@ -6,13 +6,13 @@ using Rebex.Net.Protocols.Ssh;
 
 namespace obdevio
 {
-	internal abstract class vfhrk : jmyos
+	internal abstract class SshConnectionService : jmyos
 	{
 		private readonly object syncRoot;
 
 		private shvsa sshSession;
 
-		private readonly Dictionary<int, iqeup> channels;
+		private readonly Dictionary<int, SshChannel> channels;
 
 		private readonly zqame context;
 
@@ -33,10 +33,10 @@ namespace obdevio
 			}
 		}
 
-		public vfhrk(zqame provider)
+		public SshConnectionService(zqame provider)
 		{
 			syncRoot = new object();
-			channels = new Dictionary<int, iqeup>();
+			channels = new Dictionary<int, SshChannel>();
 			context = provider;
 		}
 
@@ -44,7 +44,7 @@ namespace obdevio
 		/// The identifier is reserved with a null entry until the channel is registered. Numbers
 		/// still in use are skipped when the counter wraps around.
 		/// </summary>
-		internal int tgwgq()
+		internal int ReserveChannelId()
 		{
 			lock (syncRoot)
 			{
@@ -60,7 +60,7 @@ namespace obdevio
 			}
 		}
 
-		internal void qogdz(int channelId, iqeup channel)
+		internal void RegisterChannel(int channelId, SshChannel channel)
 		{
 			lock (syncRoot)
 			{
@@ -71,7 +71,7 @@ namespace obdevio
 		/// <summary>
 		/// An unknown identifier is a protocol error that closes the session.
 		/// </summary>
-		internal void vomor(int channelId)
+		internal void RemoveChannel(int channelId)
 		{
 			lock (syncRoot)
 			{
@@ -80,11 +80,11 @@ namespace obdevio
 					throw new SshException(true, znfqx.snapp, zwsqb.ilcsh("Channel {0} does not exist.", channelId));
 				}
 				channels.Remove(channelId);
-				sshSession.pqkri(LogLevel.Debug, "Shutting down channel {0}.", value.ddxrr);
+				sshSession.pqkri(LogLevel.Debug, "Shutting down channel {0}.", value.RemoteChannelId);
 			}
 		}
 
-		internal iqeup szznh(int channelId)
+		internal SshChannel GetChannel(int channelId)
 		{
 			lock (syncRoot)
 			{
@@ -106,20 +106,20 @@ namespace obdevio
 			sshSession.jxrlh(LogLevel.Debug, "Shutting down session.");
 			lock (syncRoot)
 			{
-				foreach (iqeup value in channels.Values)
+				foreach (SshChannel value in channels.Values)
 				{
 					// Entries reserved but not yet registered are still null and are skipped.
 					if (value != null)
 					{
-						sshSession.pqkri(LogLevel.Debug, "Shutting down channel {0}.", value.ddxrr);
-						value.ydlwm();
+						sshSession.pqkri(LogLevel.Debug, "Shutting down channel {0}.", value.RemoteChannelId);
+						value.Terminate();
 					}
 				}
 				channels.Clear();
 			}
 		}
 
-		internal ISubsystem auhhv(string subsystemName, string command, out string error)
+		internal ISubsystem CreateSubsystem(string subsystemName, string command, out string error)
 		{
 			return context.ozivk(subsystemName, command, out error);
 		}
@@ -144,7 +144,7 @@ namespace obdevio
 			return context.vtznx(socket, port);
 		}
 
-		internal object fmvyy()
+		internal object GetUser()
 		{
 			return context.tltrq();
 		}
