@@ -9,42 +9,42 @@ namespace wstin
 	/// Reads CRLF-terminated commands from the control channel into a fixed 2048-byte buffer and
 	/// keeps any surplus bytes for the next call. With password hiding on, PASS is logged masked.
 	/// </summary>
-	internal class bpmer
+	internal class CommandReader
 	{
 		/// <summary>
-		/// Outcome of one read: a line (gkjzx), a line over the limit (zdrjv), end of stream
-		/// (fzadc), a failed read (jzrab) or a canceled or timed-out read (qqisx).
+		/// Outcome of one read: a line (Success), a line over the limit (LineTooLong), end of stream
+		/// (EndOfStream), a failed read (Error) or a canceled or timed-out read (Aborted).
 		/// </summary>
-		public enum wzuaj
+		public enum ReadStatus
 		{
-			gkjzx = 0,
-			zdrjv = 1,
-			fzadc = 2,
-			jzrab = 3,
-			qqisx = 4
+			Success = 0,
+			LineTooLong = 1,
+			EndOfStream = 2,
+			Error = 3,
+			Aborted = 4
 		}
 
 		/// <summary>
-		/// Status of a read (tqlpn) and, on success, the command line without its CRLF (mtqku).
+		/// Status of a read (Status) and, on success, the command line without its CRLF (Command).
 		/// </summary>
-		public struct vevte
+		public struct ReadResult
 		{
-			public bpmer.wzuaj tqlpn;
+			public CommandReader.ReadStatus Status;
 
-			public string mtqku;
+			public string Command;
 
-			public vevte(string command)
+			public ReadResult(string command)
 				: this()
 			{
-				this.tqlpn = wzuaj.gkjzx;
-				this.mtqku = command;
+				this.Status = ReadStatus.Success;
+				this.Command = command;
 			}
 
-			public static vevte FromStatus(bpmer.wzuaj status)
+			public static ReadResult FromStatus(CommandReader.ReadStatus status)
 			{
-				return new bpmer.vevte
+				return new CommandReader.ReadResult
 				{
-					tqlpn = status
+					Status = status
 				};
 			}
 		}
@@ -63,7 +63,7 @@ namespace wstin
 
 		private bool isClosed;
 
-		public Encoding kjcvt
+		public Encoding Encoding
 		{
 			get
 			{
@@ -95,10 +95,10 @@ namespace wstin
 			}
 		}
 
-		public bpmer(mqacr channel, Encoding encoding, bool hidePassword)
+		public CommandReader(mqacr channel, Encoding encoding, bool hidePassword)
 		{
 			this.channel = channel;
-			this.kjcvt = encoding;
+			this.Encoding = encoding;
 			this.buffer = new System.ArraySegment<byte>(new byte[BufferSize]);
 			this.hidePassword = hidePassword;
 		}
@@ -118,7 +118,7 @@ namespace wstin
 			}
 		}
 
-		public async Task<vevte> jrpee()
+		public async Task<ReadResult> ReadCommandAsync()
 		{
 			string line = null;
 			// Bytes left over from an earlier read may already hold a complete line, so they are
@@ -134,7 +134,7 @@ namespace wstin
 				// reading stops here.
 				if (this.bufferedCount >= BufferSize)
 				{
-					return vevte.FromStatus(wzuaj.zdrjv);
+					return ReadResult.FromStatus(ReadStatus.LineTooLong);
 				}
 
 				// New data is appended after the bytes already buffered.
@@ -149,12 +149,12 @@ namespace wstin
 					if (jlqah.obdxm(ex))
 					{
 						jlqah.ypgek(this.Log, "Reading from control connection was canceled.");
-						return vevte.FromStatus(wzuaj.qqisx);
+						return ReadResult.FromStatus(ReadStatus.Aborted);
 					}
 					if (jlqah.flbkp(ex))
 					{
 						jlqah.mbeac(this.Log, "Reading from control connection timed out.");
-						return vevte.FromStatus(wzuaj.qqisx);
+						return ReadResult.FromStatus(ReadStatus.Aborted);
 					}
 					if (oewzz.uhhti(this.Log, Rebex.LogLevel.Info))
 					{
@@ -171,14 +171,14 @@ namespace wstin
 						}
 					}
 					this.IsClosed = true;
-					return vevte.FromStatus(wzuaj.jzrab);
+					return ReadResult.FromStatus(ReadStatus.Error);
 				}
 
 				// A zero-byte read means the peer closed the connection.
 				if (received == 0)
 				{
 					this.IsClosed = true;
-					return vevte.FromStatus(wzuaj.fzadc);
+					return ReadResult.FromStatus(ReadStatus.EndOfStream);
 				}
 
 				this.bufferedCount += received;
@@ -189,7 +189,7 @@ namespace wstin
 			}
 
 			this.LogCommand(line);
-			return new vevte(line);
+			return new ReadResult(line);
 		}
 
 		/// <summary>
@@ -217,7 +217,7 @@ namespace wstin
 			}
 			// The CR is excluded from the decoded text. Telnet "CR NUL" pairs are turned back into
 			// a plain CR.
-			string line = this.kjcvt.GetString(data, 0, lineFeed - 1).Replace("\r\0", "\r");
+			string line = this.Encoding.GetString(data, 0, lineFeed - 1).Replace("\r\0", "\r");
 			int consumed = lineFeed + 1;
 			// Example: with 20 bytes buffered and a CR LF ending at index 9, 10 bytes are consumed
 			// and the remaining 10 move to the front of the buffer.

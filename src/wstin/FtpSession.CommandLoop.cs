@@ -228,7 +228,7 @@ namespace wstin
                 // Declared outside the try block so the quit check after the catch blocks can
                 // still read it. If an exception is thrown before parsing, it stays at its default
                 // value.
-                bbqsl command = default(bbqsl);
+                FtpCommand command = default(FtpCommand);
                 try
                 {
                     string commandLine = await this.ReadCommandAsync().ConfigureAwait(false);
@@ -237,12 +237,12 @@ namespace wstin
                     if (commandLine == null)
                         break;
 
-                    command = new bbqsl(commandLine, false);
+                    command = new FtpCommand(commandLine, false);
 
                     // In certain states not all commands can be issued. Check if we are allowed to continue.
-                    if (this.dataState.ustic != null && !command.ttiyf)
+                    if (this.dataState.ustic != null && !command.AllowedDuringTransfer)
                     {
-                        await this.SendReplyAsync("550 Cannot process '{0}' during data transfer.", command.okuae).ConfigureAwait(false);
+                        await this.SendReplyAsync("550 Cannot process '{0}' during data transfer.", command.Verb).ConfigureAwait(false);
                         continue;
                     }
 
@@ -252,14 +252,14 @@ namespace wstin
                         case FtpState.Running:
                             // Commands with this flag are refused until the condition checked here
                             // is met.
-                            if (command.epibs && !this.login.mzrtm)
+                            if (command.RequiresLogin && !this.login.mzrtm)
                             {
                                 await this.SendResponseAsync(NotLoggedInReply).ConfigureAwait(false);
                                 continue;
                             }
                             break;
                         case FtpState.WaitingForPassword:
-                            if (command.okuae != "PASS")
+                            if (command.Verb != "PASS")
                             {
                                 // Special case, two step authentication.
                                 try
@@ -279,7 +279,7 @@ namespace wstin
                             break;
                         case FtpState.WaitingForAccount:
                             // Special case, two step authentication.
-                            if (command.okuae != "ACCT")
+                            if (command.Verb != "ACCT")
                             {
                                 try
                                 {
@@ -295,7 +295,7 @@ namespace wstin
                             break;
                         case FtpState.WaitingForRNTO:
                             // Special case - expecting a destination file name or refusal to rename.
-                            if (command.okuae != "RNTO")
+                            if (command.Verb != "RNTO")
                             {
                                 try
                                 {
@@ -322,7 +322,7 @@ namespace wstin
                             throw FtpSession.CreateSessionException("Unexpected state (0x{0:X4}).", (int)this.sessionState.lgwgj);
                     }
 
-                    await command.ksyky(this).ConfigureAwait(false);
+                    await command.RunAsync(this).ConfigureAwait(false);
                 }
                 catch (yallo localFileException)
                 {
@@ -364,7 +364,7 @@ namespace wstin
                 }
 
                 // If the client is shutting down the connection, end the loop.
-                if (command.urdob || command.wcmyd || this.sessionState.lgwgj == FtpState.EndingSession)
+                if (command.IsUninitialized || command.ClosesSession || this.sessionState.lgwgj == FtpState.EndingSession)
                     break;
             }
         }

@@ -308,7 +308,7 @@ namespace wstin
 								// An empty argument counts the same as ON.
 								if (iynlj.ergyh(argument, "ON") || argument == "")
 								{
-									session.commandReader.kjcvt = session.responseWriter.kprch = EncodingTools.UTF8;
+									session.commandReader.Encoding = session.responseWriter.kprch = EncodingTools.UTF8;
 									awaiter = brumx.hcsrp(session.SendResponseAsync("200 Enabled UTF-8 encoding."), false);
 									replyState = 0;
 								}
@@ -317,8 +317,8 @@ namespace wstin
 									// OFF restores the configured server encoding. If that
 									// encoding is itself UTF-8, the reply is 202 and UTF-8 stays
 									// in effect.
-									session.commandReader.kjcvt = session.responseWriter.kprch = session.settings.FtpEncoding;
-									if (EncodingTools.IsUtf8(session.commandReader.kjcvt))
+									session.commandReader.Encoding = session.responseWriter.kprch = session.settings.FtpEncoding;
+									if (EncodingTools.IsUtf8(session.commandReader.Encoding))
 									{
 										awaiter = brumx.hcsrp(session.SendResponseAsync("202 Cannot disable UTF-8 encoding."), false);
 										replyState = 1;

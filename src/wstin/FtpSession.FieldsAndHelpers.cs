@@ -125,7 +125,7 @@ namespace wstin
 
 		private readonly mqacr controlChannel;
 
-		private readonly bpmer commandReader;
+		private readonly CommandReader commandReader;
 
 		private readonly odlru responseWriter;
 

@@ -18,14 +18,14 @@ namespace wstin
 		{
 			if (!iynlj.eazjd(arguments) && !iynlj.ergyh(arguments, "HELP"))
 			{
-				bbqsl siteCommand = new bbqsl(arguments, true);
+				FtpCommand siteCommand = new FtpCommand(arguments, true);
 				// An unrecognized SITE verb gets a 502 reply and is never executed.
-				if (siteCommand.zuhwo)
+				if (siteCommand.IsUnknown)
 				{
-					await this.SendReplyAsync("502 SITE command '{0}' not implemented.", siteCommand.okuae).ConfigureAwait(false);
+					await this.SendReplyAsync("502 SITE command '{0}' not implemented.", siteCommand.Verb).ConfigureAwait(false);
 					return;
 				}
-				await siteCommand.ksyky(this).ConfigureAwait(false);
+				await siteCommand.RunAsync(this).ConfigureAwait(false);
 			}
 			else
 			{
@@ -45,14 +45,14 @@ namespace wstin
 				// reply are not sent again.
 				this.outputMessage.ghazo();
 				this.outputMessage.dwysp("214-Supported SITE commands:");
-				Dictionary<string, hlxgl> dictionary = ivzsw.zqvtn;
-				Dictionary<string, hlxgl>.Enumerator enumerator = dictionary.GetEnumerator();
+				Dictionary<string, FtpCommandDefinition> dictionary = FtpCommandTable.SiteCommands;
+				Dictionary<string, FtpCommandDefinition>.Enumerator enumerator = dictionary.GetEnumerator();
 				try
 				{
 					while (enumerator.MoveNext())
 					{
-						KeyValuePair<string, hlxgl> keyValuePair = enumerator.Current;
-						this.outputMessage.dwysp(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.cwiuq));
+						KeyValuePair<string, FtpCommandDefinition> keyValuePair = enumerator.Current;
+						this.outputMessage.dwysp(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.HelpText));
 					}
 				}
 				finally
@@ -64,13 +64,13 @@ namespace wstin
 			}
 			else
 			{
-				bbqsl siteCommand = new bbqsl(arguments, true);
-				if (siteCommand.zuhwo)
+				FtpCommand siteCommand = new FtpCommand(arguments, true);
+				if (siteCommand.IsUnknown)
 				{
-					await this.SendReplyAsync("502 SITE command '{0}' not implemented.", siteCommand.okuae).ConfigureAwait(false);
+					await this.SendReplyAsync("502 SITE command '{0}' not implemented.", siteCommand.Verb).ConfigureAwait(false);
 					return;
 				}
-				await this.SendReplyAsync("214 '{0}' - {1}", siteCommand.okuae, siteCommand.hdbzm).ConfigureAwait(false);
+				await this.SendReplyAsync("214 '{0}' - {1}", siteCommand.Verb, siteCommand.HelpText).ConfigureAwait(false);
 			}
 		}
 

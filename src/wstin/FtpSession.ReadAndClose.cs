@@ -27,7 +27,7 @@ namespace wstin
 
             // The read is started before waiting so that a command arriving mid-transfer is not
             // lost.
-            Task<bpmer.vevte> readTask = commandReader.jrpee();
+            Task<CommandReader.ReadResult> readTask = commandReader.ReadCommandAsync();
             // The transfer task is read again because handling the finished transfer above may
             // have replaced or cleared it.
             transfer = dataState.ustic;
@@ -51,18 +51,18 @@ namespace wstin
             }
 
             // If the transfer is still running, this waits for the command itself.
-            bpmer.vevte result = await readTask.ConfigureAwait(false);
-            switch (result.tqlpn)
+            CommandReader.ReadResult result = await readTask.ConfigureAwait(false);
+            switch (result.Status)
             {
-                case bpmer.wzuaj.gkjzx:
-                    return result.mtqku;
+                case CommandReader.ReadStatus.Success:
+                    return result.Command;
 
                 // This status is acted on only when IsIdleTimeout(null) returns true. Otherwise it is
                 // treated the same as a lost connection.
-                case bpmer.wzuaj.qqisx:
+                case CommandReader.ReadStatus.Aborted:
                     if (!IsIdleTimeout(null))
                     {
-                        goto case bpmer.wzuaj.fzadc;
+                        goto case CommandReader.ReadStatus.EndOfStream;
                     }
 
                     // Resets the idle timeout flag so that the next timer expiry is reported
@@ -81,8 +81,8 @@ namespace wstin
                     await TrySendResponseAsync("421 Closing session due to inactivity.").ConfigureAwait(false);
                     return null;
 
-                case bpmer.wzuaj.fzadc:
-                case bpmer.wzuaj.jzrab:
+                case CommandReader.ReadStatus.EndOfStream:
+                case CommandReader.ReadStatus.Error:
                     if (dataState.ustic == null)
                     {
                         LogInfo("Control connection lost.");
@@ -97,7 +97,7 @@ namespace wstin
 
                     return null;
 
-                case bpmer.wzuaj.zdrjv:
+                case CommandReader.ReadStatus.LineTooLong:
                     LogInfo("Unable to parse command (command too long).");
                     // The session ends after the reply, because the rest of the oversized line
                     // cannot be framed as a command.
@@ -105,7 +105,7 @@ namespace wstin
                     return null;
 
                 default:
-                    LogError("Unknown command reader status (0x{0:X4}).", (int)result.tqlpn);
+                    LogError("Unknown command reader status (0x{0:X4}).", (int)result.Status);
                     return null;
             }
         }

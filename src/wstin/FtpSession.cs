@@ -104,7 +104,7 @@ namespace wstin
 			// The control channel is built after TLS parameters are settled; when TLS is not used
 			// these parameters stay unset.
 			this.controlChannel = new mqacr(socket, useTls, false, this.settings, this.tlsParameters, this.timeouts, this.log, this.controlCancellation.Token);
-			this.commandReader = new bpmer(this.controlChannel, this.settings.FtpEncoding, this.settings.FtpHidePassword);
+			this.commandReader = new CommandReader(this.controlChannel, this.settings.FtpEncoding, this.settings.FtpHidePassword);
 			this.responseWriter = new odlru(this.controlChannel, this.settings.FtpEncoding);
 			// The log name uses the remote endpoint of the control connection, so it must follow
 			// creation of that connection.
@@ -967,13 +967,13 @@ namespace wstin
 						if (iynlj.eazjd(this.argument))
 						{
 							session.outputMessage.dwysp("214-Supported commands:");
-							Dictionary<string, hlxgl>.Enumerator enumerator = ivzsw.aupjd.GetEnumerator();
+							Dictionary<string, FtpCommandDefinition>.Enumerator enumerator = FtpCommandTable.Commands.GetEnumerator();
 							try
 							{
 								while (enumerator.MoveNext())
 								{
-									KeyValuePair<string, hlxgl> keyValuePair = enumerator.Current;
-									session.outputMessage.dwysp(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.cwiuq));
+									KeyValuePair<string, FtpCommandDefinition> keyValuePair = enumerator.Current;
+									session.outputMessage.dwysp(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.HelpText));
 								}
 							}
 							finally
@@ -989,14 +989,14 @@ namespace wstin
 						}
 						else
 						{
-							bbqsl command = new bbqsl(this.argument.Trim(), false);
-							if (!command.zuhwo)
+							FtpCommand command = new FtpCommand(this.argument.Trim(), false);
+							if (!command.IsUnknown)
 							{
-								session.outputMessage.uadjf("214 '{0}' - {1}", command.okuae, command.hdbzm);
+								session.outputMessage.uadjf("214 '{0}' - {1}", command.Verb, command.HelpText);
 							}
 							else
 							{
-								session.outputMessage.nnjjb("502 Command '{0}' not implemented.", command.okuae);
+								session.outputMessage.nnjjb("502 Command '{0}' not implemented.", command.Verb);
 							}
 						}
 						awaiter = brumx.hcsrp(session.SendResponseAsync(session.outputMessage), false).zdpmc();

@@ -7,7 +7,7 @@ namespace wstin
     /// Immutable description of one command: name, handler, help text and flags, all set once by
     /// the constructor.
     /// </summary>
-    internal class hlxgl
+    internal class FtpCommandDefinition
     {
         private string id;
         private Func<FtpSession, string, string, Task> action;
@@ -20,7 +20,7 @@ namespace wstin
         /// <summary>
         /// Gets the name of the command.
         /// </summary>
-        public string whyzp
+        public string Name
         {
             get { return id; }
             private set { id = value; }
@@ -32,7 +32,7 @@ namespace wstin
         /// <remarks>
         /// The second argument is the normalized command, the third argument is the command argument.
         /// </remarks>
-        public Func<FtpSession, string, string, Task> rjwmx
+        public Func<FtpSession, string, string, Task> Handler
         {
             get { return action; }
             private set { action = value; }
@@ -41,7 +41,7 @@ namespace wstin
         /// <summary>
         /// Gets the help text shown by HELP and SITE HELP.
         /// </summary>
-        public string cwiuq
+        public string HelpText
         {
             get { return helpText; }
             private set { helpText = value; }
@@ -50,7 +50,7 @@ namespace wstin
         /// <summary>
         /// Gets whether the command is refused until the user has logged in.
         /// </summary>
-        public bool hnida
+        public bool RequiresLogin
         {
             get { return requiresLogin; }
             private set { requiresLogin = value; }
@@ -59,7 +59,7 @@ namespace wstin
         /// <summary>
         /// Gets whether the command may run while a data transfer is in progress.
         /// </summary>
-        public bool vraev
+        public bool AllowedDuringTransfer
         {
             get { return allowedDuringTransfer; }
             private set { allowedDuringTransfer = value; }
@@ -68,7 +68,7 @@ namespace wstin
         /// <summary>
         /// Gets whether leading and trailing spaces are trimmed from the argument.
         /// </summary>
-        public bool uoeef
+        public bool TrimArgument
         {
             get { return trimArgument; }
             private set { trimArgument = value; }
@@ -77,7 +77,7 @@ namespace wstin
         /// <summary>
         /// Gets whether the session ends once the command has run.
         /// </summary>
-        public bool hvnov
+        public bool ClosesSession
         {
             get { return closesSession; }
             private set { closesSession = value; }
@@ -87,15 +87,15 @@ namespace wstin
         /// Defaults describe an ordinary command: it needs a login, is refused during a transfer,
         /// keeps its argument untrimmed and does not end the session.
         /// </summary>
-        public hlxgl(string commandId, Func<FtpSession, string, string, Task> commandAction, string help, bool loginRequired = true, bool duringTransfer = false, bool trim = false, bool closes = false)
+        public FtpCommandDefinition(string commandId, Func<FtpSession, string, string, Task> commandAction, string help, bool loginRequired = true, bool duringTransfer = false, bool trim = false, bool closes = false)
         {
-            whyzp = commandId;
-            rjwmx = commandAction;
-            cwiuq = help;
-            hnida = loginRequired;
-            vraev = duringTransfer;
-            uoeef = trim;
-            hvnov = closes;
+            Name = commandId;
+            Handler = commandAction;
+            HelpText = help;
+            RequiresLogin = loginRequired;
+            AllowedDuringTransfer = duringTransfer;
+            TrimArgument = trim;
+            ClosesSession = closes;
         }
     }
 }
