@@ -51,7 +51,7 @@ namespace wstin
 
 		private const int BufferSize = 2048;
 
-		private readonly mqacr channel;
+		private readonly FtpChannel channel;
 
 		private readonly System.ArraySegment<byte> buffer;
 
@@ -79,7 +79,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.channel.isqki;
+				return this.channel.Logger;
 			}
 		}
 
@@ -95,7 +95,7 @@ namespace wstin
 			}
 		}
 
-		public CommandReader(mqacr channel, Encoding encoding, bool hidePassword)
+		public CommandReader(FtpChannel channel, Encoding encoding, bool hidePassword)
 		{
 			this.channel = channel;
 			this.Encoding = encoding;
@@ -142,7 +142,7 @@ namespace wstin
 				int received;
 				try
 				{
-					received = await this.channel.boypw(twdxk.kstvp<byte>(this.buffer, offset)).ConfigureAwait(false);
+					received = await this.channel.ReceiveAsync(twdxk.kstvp<byte>(this.buffer, offset)).ConfigureAwait(false);
 				}
 				catch (Exception ex)
 				{
@@ -161,7 +161,7 @@ namespace wstin
 						SocketException socketError = jlqah.eympo<SocketException>(ex);
 						// 10054 is the Windows socket code for a connection reset by the peer, and
 						// it is logged as a client-side close.
-						if (socketError != null && yyfbt.levah(socketError) == 10054)
+						if (socketError != null && SocketUtil.GetErrorCode(socketError) == 10054)
 						{
 							jlqah.mbeac(this.Log, "Control connection was forcibly closed by the client.");
 						}

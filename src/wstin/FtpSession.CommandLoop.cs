@@ -25,7 +25,7 @@ namespace wstin
         {
             // The new connection is stored on the shared state before negotiation, so the cleanup
             // in the finally block can reach it.
-            this.dataState.xbgcj = new mqacr(socket, secure, true,
+            this.dataState.xbgcj = new FtpChannel(socket, secure, true,
                     this.settings, this.tlsParameters, this.timeouts, this.log, token);
 
             if (secure)
@@ -37,13 +37,13 @@ namespace wstin
                 {
                     try
                     {
-                        await this.dataState.xbgcj.ghmnh(this.certificates).ConfigureAwait(false);
+                        await this.dataState.xbgcj.SecureAsync(this.certificates).ConfigureAwait(false);
 
                         if (this.settings.FtpRequireDataSessionResumption)
                         {
                             // A null session here means the client did not resume a session at
                             // all, or sent resumption data the server rejected.
-                            TlsSession sslSession = this.dataState.xbgcj.voxla;
+                            TlsSession sslSession = this.dataState.xbgcj.Session;
                             if (sslSession == null)
                             {
                                 this.LogInfo("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
@@ -52,13 +52,13 @@ namespace wstin
                             // The protocol of the control connection decides how resumption is
                             // verified. With TLS 1.3 the PSK session ticket must match, and with
                             // older versions the session ID must match.
-                            if (this.controlChannel.rvzfj?.Protocol == TlsProtocol.TLS13)
+                            if (this.controlChannel.Cipher?.Protocol == TlsProtocol.TLS13)
                             {
                                 //TLS 1.3
                                 var sessionTicket = sslSession.PreSharedKeys.GetPreSharedKey(null)?.Ticket;
                                 // A missing ticket yields null, which fails the comparison unless
                                 // the expected value is also null.
-                                if (sessionTicket?.Id != this.controlChannel.qpaav)
+                                if (sessionTicket?.Id != this.controlChannel.SessionTicketId)
                                 {
                                     this.LogInfo("Closing data connection - TLS session resumed with unexpected PSK session ticket.");
                                     return wstin.FtpSession.resumptionRequiredResponse;
@@ -72,7 +72,7 @@ namespace wstin
                                 // is null the data connection is accepted without comparing IDs.
                                 if (dataSessionId != null)
                                 {
-                                    var controlSessionId = this.controlChannel.voxla?.SessionId;
+                                    var controlSessionId = this.controlChannel.Session?.SessionId;
                                     // Ordinal comparison, because session IDs are compared as
                                     // exact values and not as culture-sensitive text.
                                     if (controlSessionId != null && !dataSessionId.Equals(controlSessionId, StringComparison.Ordinal))
@@ -140,7 +140,7 @@ namespace wstin
                     return;
 
                 var socketException = jlqah.eympo<SocketException>(ex);
-                if (socketException != null && yyfbt.xuvto(socketException))
+                if (socketException != null && SocketUtil.IsConnectionLost(socketException))
                     return;
 
                 try

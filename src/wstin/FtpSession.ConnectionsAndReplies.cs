@@ -25,7 +25,7 @@ namespace wstin
                 // A graceful shutdown, which waits for the client's confirmation, is only
                 // attempted when the close isn't immediate and the control connection wasn't
                 // canceled. Otherwise the connection is shut down without waiting.
-                await controlChannel.wnybp(!immediate && !controlCancellation.IsCancellationRequested,
+                await controlChannel.ShutdownAsync(!immediate && !controlCancellation.IsCancellationRequested,
                     CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -38,7 +38,7 @@ namespace wstin
             // The close still runs if the shutdown failed, so the socket is always released.
             try
             {
-                await controlChannel.xlqgv().ConfigureAwait(false);
+                await controlChannel.DisposeAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -68,7 +68,7 @@ namespace wstin
 
             try
             {
-                await connection.xlqgv().ConfigureAwait(false);
+                await connection.DisposeAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -80,7 +80,7 @@ namespace wstin
         /// Takes over the pending data connection (GetDataConnection). Returns null when it could
         /// not be established; the failure reply has been sent then.
         /// </summary>
-        private async Task<mqacr> OpenDataChannelAsync()
+        private async Task<FtpChannel> OpenDataChannelAsync()
         {
             try
             {
@@ -169,7 +169,7 @@ namespace wstin
 
                         try
                         {
-                            await result.hafgv.xlqgv().ConfigureAwait(false);
+                            await result.hafgv.DisposeAsync().ConfigureAwait(false);
                         }
                         catch (Exception ex)
                         {
@@ -337,12 +337,12 @@ namespace wstin
                 // An FTP control connection on a privileged port (below 1024, normally 21) gets
                 // active data connections sourced from the port just below it (e.g. 21 gives 20).
                 // A control port of 0 is never below 1024 here, so port - 1 is never negative.
-                if (controlChannel.vlydo.Port < 1024)
+                if (controlChannel.LocalEndPoint.Port < 1024)
                 {
                     // ReuseAddress is set before Bind so that back-to-back active connections can
                     // all bind the same local port while earlier sockets are still lingering.
                     socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                    socket.Bind(new IPEndPoint(controlChannel.vlydo.Address, controlChannel.vlydo.Port - 1));
+                    socket.Bind(new IPEndPoint(controlChannel.LocalEndPoint.Address, controlChannel.LocalEndPoint.Port - 1));
                 }
 
                 // This is set after the optional bind, so that the error message below can tell a
@@ -401,7 +401,7 @@ namespace wstin
             }
 
             var ep = socket.RemoteEndPoint as IPEndPoint;
-            var trustedAddress = controlChannel.hoxab.Address;
+            var trustedAddress = controlChannel.RemoteEndPoint.Address;
 
             // In passive mode, a data connection is only accepted from the control connection's
             // client address, unless the settings allow other endpoints. The socket is closed
@@ -547,7 +547,7 @@ namespace wstin
             TrySetState(FtpState.NegotiatingTls);
             try
             {
-                await controlChannel.ghmnh(certificates).ConfigureAwait(false);
+                await controlChannel.SecureAsync(certificates).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -556,7 +556,7 @@ namespace wstin
                 return false;
             }
 
-            LogDebug("Control connection secured ({0}).", controlChannel.rvzfj?.Protocol);
+            LogDebug("Control connection secured ({0}).", controlChannel.Cipher?.Protocol);
             TrySetState(FtpState.Running);
             return true;
         }

@@ -19,7 +19,7 @@ namespace wstin
 
 		public NamedMlsxFacts whlya;
 
-		public mqacr xbgcj;
+		public FtpChannel xbgcj;
 
 		public Task<tqifm> eqvqm;
 

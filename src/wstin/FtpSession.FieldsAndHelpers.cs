@@ -123,7 +123,7 @@ namespace wstin
 
 		private readonly int sessionId;
 
-		private readonly mqacr controlChannel;
+		private readonly FtpChannel controlChannel;
 
 		private readonly CommandReader commandReader;
 
@@ -207,7 +207,7 @@ namespace wstin
 
 		private EventHandler<ztthi<Exception>> closedHandler;
 
-		internal CertificateChain ControlCertificate => controlChannel.ajvsh;
+		internal CertificateChain ControlCertificate => controlChannel.ClientCertificate;
 	}
 }
 
@@ -449,11 +449,11 @@ namespace wstin
 		/// controlCancellation. The matching source must be non-null when this runs, or Cancel
 		/// throws NullReferenceException.
 		/// </summary>
-		private void OnTimeout(lxmwi kind)
+		private void OnTimeout(ChannelKind kind)
 		{
 			if (!sessionState.tazyn)
 			{
-				if (kind == lxmwi.sttcq)
+				if (kind == ChannelKind.Data)
 				{
 					LogInfo("Data connection timed out.");
 					dataCancellation.Cancel();
@@ -469,16 +469,16 @@ namespace wstin
 		private bool IsDataTimeout(Exception error)
 		{
 			// Returns false whenever shutdown has been requested, whatever the error. With no
-			// error, the vgwzt option decides alone. With an error, it reports when vgwzt is set
+			// error, the IsDataTimedOut option decides alone. With an error, it reports when IsDataTimedOut is set
 			// and jlqah.obdxm accepts the error, or whenever jlqah.flbkp accepts it, even with
-			// vgwzt off.
-			return sessionCancellation.IsCancellationRequested ? false : (error == null ? timeouts.vgwzt : ((timeouts.vgwzt && jlqah.obdxm(error)) || jlqah.flbkp(error)));
+			// IsDataTimedOut off.
+			return sessionCancellation.IsCancellationRequested ? false : (error == null ? timeouts.IsDataTimedOut : ((timeouts.IsDataTimedOut && jlqah.obdxm(error)) || jlqah.flbkp(error)));
 		}
 
 		private bool IsIdleTimeout(Exception error)
 		{
-			// Same rule as IsDataTimeout, but driven by the qtzzd option instead of vgwzt.
-			return !sessionCancellation.IsCancellationRequested && (error == null ? timeouts.qtzzd : ((timeouts.qtzzd && jlqah.obdxm(error)) || jlqah.flbkp(error)));
+			// Same rule as IsDataTimeout, but driven by the IsIdleTimedOut option instead of IsDataTimedOut.
+			return !sessionCancellation.IsCancellationRequested && (error == null ? timeouts.IsIdleTimedOut : ((timeouts.IsIdleTimedOut && jlqah.obdxm(error)) || jlqah.flbkp(error)));
 		}
 
 		private void CloseDirectory(fetxb directory, bool completed)

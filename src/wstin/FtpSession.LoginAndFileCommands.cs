@@ -142,7 +142,7 @@ namespace wstin
 			}
 			// When control protection is required, USER is refused until the connection has been
 			// secured.
-			if (this.controlProtection == FtpProtection.Required && !this.controlChannel.zoxok)
+			if (this.controlProtection == FtpProtection.Required && !this.controlChannel.IsSecure)
 			{
 				await this.SendResponseAsync(ExpectedAuthReply).ConfigureAwait(false);
 				return;

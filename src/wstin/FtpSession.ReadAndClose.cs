@@ -74,8 +74,8 @@ namespace wstin
                     // the session token so that closing the session still cancels it.
                     CancellationTokenSource previous = controlCancellation;
                     controlCancellation = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[] { sessionCancellation.Token });
-                    controlChannel.ozjnt = controlCancellation.Token;
-                    // The old source is disposed only after controlChannel.ozjnt points at the new token.
+                    controlChannel.Cancellation = controlCancellation.Token;
+                    // The old source is disposed only after controlChannel.Cancellation points at the new token.
                     previous.Dispose();
 
                     await TrySendResponseAsync("421 Closing session due to inactivity.").ConfigureAwait(false);

@@ -25,7 +25,7 @@ namespace wstin
         if (sslMode == SslMode.Implicit) {
           await brumx.hcsrp(SendResponseAsync(AuthDisabledReply), false);
         }
-        else if (controlChannel.zoxok) {
+        else if (controlChannel.IsSecure) {
           await brumx.hcsrp(SendResponseAsync("534 TLS already negotiated."), false);
         }
         else if (login.mzrtm) {
@@ -96,12 +96,12 @@ namespace wstin
             {
               // Unless the setting at settings.FtpAllowForeignDataConnections allows it, the data connection may only go back
               // to the same address the control connection came from.
-              if (!settings.FtpAllowForeignDataConnections && !address.Equals (controlChannel.hoxab.Address)) {
+              if (!settings.FtpAllowForeignDataConnections && !address.Equals (controlChannel.RemoteEndPoint.Address)) {
                 await brumx.hcsrp(SendResponseAsync("425 Connections to other hosts not allowed."), false);
               }
               else
               {
-                if (controlChannel.zoxok) await brumx.hcsrp(controlChannel.lhysj(), false);
+                if (controlChannel.IsSecure) await brumx.hcsrp(controlChannel.SendSessionTicketAsync(), false);
                 await brumx.hcsrp(SendReplyAsync("200 {0} OK.", command), false);
 
                 dataState.eqvqm = StartDataConnection(fbgdd.lhzrk, dataState.qhotw, new IPEndPoint (address, port));
@@ -140,13 +140,13 @@ namespace wstin
           switch (argument)
           {
             case "1":
-              if (controlChannel.vlydo.AddressFamily != AddressFamily.InterNetwork) {
+              if (controlChannel.LocalEndPoint.AddressFamily != AddressFamily.InterNetwork) {
                 await brumx.hcsrp(SendResponseAsync("522 Network protocol not supported. Use (2)."), false);
                 return;
               }
               break;
             case "2":
-              if (controlChannel.vlydo.AddressFamily != AddressFamily.InterNetworkV6) {
+              if (controlChannel.LocalEndPoint.AddressFamily != AddressFamily.InterNetworkV6) {
                 await brumx.hcsrp(SendResponseAsync("522 Network protocol not supported. Use (1)."), false);
                 return;
               }
@@ -172,17 +172,17 @@ namespace wstin
           }
           // The 227 reply can only carry an IPv4 address, so plain PASV is refused on an IPv6
           // control connection.
-          if (controlChannel.vlydo.AddressFamily == AddressFamily.InterNetworkV6) {
+          if (controlChannel.LocalEndPoint.AddressFamily == AddressFamily.InterNetworkV6) {
             await brumx.hcsrp(SendResponseAsync(PasvNotAllowedOnIpv6Reply), false);
             return;
           }
         }
 
-        passiveListener = new System.Net.Sockets.Socket (controlChannel.vlydo.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+        passiveListener = new System.Net.Sockets.Socket (controlChannel.LocalEndPoint.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
         LogDebug("{0}::binding.", command);
 
         PortRange portRange = settings.FtpDataPortRange ?? PortRange.Any;
-        int port = portRange.Bind (passiveListener, controlChannel.vlydo.Address);
+        int port = portRange.Bind (passiveListener, controlChannel.LocalEndPoint.Address);
 
         // A port of zero or less means no port in the range could be bound; the socket is released
         // before replying.
@@ -196,11 +196,11 @@ namespace wstin
         // A backlog of one is enough because a single data connection is expected.
         passiveListener.Listen (1);
 
-        if (controlChannel.zoxok) await brumx.hcsrp(controlChannel.lhysj(), false);
+        if (controlChannel.IsSecure) await brumx.hcsrp(controlChannel.SendSessionTicketAsync(), false);
         if (extended) {
           await brumx.hcsrp(SendReplyAsync("229 Entering Extended Passive Mode (|||{0}|)", port), false);
         } else {
-          IPAddress address = settings.FtpServerAddress ?? controlChannel.vlydo.Address;
+          IPAddress address = settings.FtpServerAddress ?? controlChannel.LocalEndPoint.Address;
 
           var resolver = settings.FtpGetServerEndPoint;
           // A custom lookup may change the advertised address and port; if it returns null, the
@@ -253,7 +253,7 @@ namespace wstin
     {
       // Before the control channel is secured the command is refused: with 502 when TLS is
       // disabled, otherwise with the AUTH-expected reply.
-      if (!controlChannel.zoxok) {
+      if (!controlChannel.IsSecure) {
         if (controlProtection == FtpProtection.Disabled) {
           await brumx.hcsrp(SendResponseAsync("502 'PBSZ' command disabled."), false);
         } else {
@@ -271,7 +271,7 @@ namespace wstin
     // PROT
     internal async Task ProtAsync(string command, string argument)
     {
-      if (!controlChannel.zoxok) {
+      if (!controlChannel.IsSecure) {
         if (controlProtection == FtpProtection.Disabled) {
           await brumx.hcsrp(SendResponseAsync("502 'PROT' command disabled."), false);
         } else {

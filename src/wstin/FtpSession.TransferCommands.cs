@@ -31,7 +31,7 @@ namespace wstin
 				}
 
 				// format reply
-				mqacr dataChannel = dataState.xbgcj;
+				FtpChannel dataChannel = dataState.xbgcj;
 				if (dataChannel == null)
 				{
 					throw new InvalidOperationException("Data transfer does not have associated channel.");
@@ -45,19 +45,19 @@ namespace wstin
 						outputMessage.dwysp("212-Listing progress:");
 						outputMessage.nnjjb(" Listing: {0}", dataState.Item);
 						outputMessage.nnjjb(" Items processed: {0}", dataState.TransferCounter);
-						outputMessage.nnjjb(" Bytes sent: {0}", dataChannel.xrokt);
+						outputMessage.nnjjb(" Bytes sent: {0}", dataChannel.BytesSent);
 						outputMessage.dwysp("212 End.");
 						break;
 					case pgcpo.Upload:
 						outputMessage.dwysp("213-File upload progress:");
 						outputMessage.nnjjb(" File: {0}", dataState.Item);
-						outputMessage.nnjjb(" Bytes received: {0}", dataChannel.uctyr);
+						outputMessage.nnjjb(" Bytes received: {0}", dataChannel.BytesReceived);
 						outputMessage.dwysp("213 End.");
 						break;
 					case pgcpo.Download:
 						outputMessage.dwysp("213-File download progress:");
 						outputMessage.nnjjb(" File: {0}", dataState.Item);
-						outputMessage.nnjjb(" Bytes sent: {0}", dataChannel.xrokt);
+						outputMessage.nnjjb(" Bytes sent: {0}", dataChannel.BytesSent);
 						outputMessage.dwysp("213 End.");
 						break;
 					default:
@@ -217,7 +217,7 @@ namespace wstin
 					return;
 				}
 
-				mqacr dataChannel = await OpenDataChannelAsync().ConfigureAwait(false);
+				FtpChannel dataChannel = await OpenDataChannelAsync().ConfigureAwait(false);
 				if (dataChannel != null)
 				{
 					dataState.StartTransfer(pgcpo.List, SendListingAsync(dataChannel, listType, source, item, filter, null), name);
@@ -240,7 +240,7 @@ namespace wstin
 			}
 		}
 
-		private async Task<bqvha> SendListingAsync(mqacr channel, idows listType, fetxb source, nnzse item, Regex filter, fyuzi extraLines)
+		private async Task<bqvha> SendListingAsync(FtpChannel channel, idows listType, fetxb source, nnzse item, Regex filter, fyuzi extraLines)
 		{
 			bool onControlChannel = channel == controlChannel;
 			bool completed = false;
@@ -256,7 +256,7 @@ namespace wstin
 
 				if (!onControlChannel)
 				{
-					jlqah.ypgek(channel.isqki, "Data transfer started.");
+					jlqah.ypgek(channel.Logger, "Data transfer started.");
 				}
 
 				odlru writer = onControlChannel ? responseWriter : new odlru(channel, responseWriter.kprch);
@@ -338,7 +338,7 @@ namespace wstin
 				}
 				else
 				{
-					result = await channel.wnybp(true).ConfigureAwait(false);
+					result = await channel.ShutdownAsync(true).ConfigureAwait(false);
 				}
 
 				completed = true;
@@ -388,7 +388,7 @@ namespace wstin
 					return;
 				}
 
-				mqacr dataChannel = await OpenDataChannelAsync().ConfigureAwait(false);
+				FtpChannel dataChannel = await OpenDataChannelAsync().ConfigureAwait(false);
 				if (dataChannel != null)
 				{
 					// The started task takes over the stream and closes it when the transfer ends.
@@ -407,12 +407,12 @@ namespace wstin
 			}
 		}
 
-		private async Task<bqvha> SendFileAsync(mqacr channel, lftsb itemStream)
+		private async Task<bqvha> SendFileAsync(FtpChannel channel, lftsb itemStream)
 		{
 			bool completed = false;
 			try
 			{
-				jlqah.ypgek(channel.isqki, "Data transfer started.");
+				jlqah.ypgek(channel.Logger, "Data transfer started.");
 
 				long bytesSinceReport = 0L;
 				// Progress is logged at most once per 60000 clock ticks, and only when debug
@@ -424,22 +424,22 @@ namespace wstin
 				int bytesRead;
 				while ((bytesRead = itemStream.Read(buffer.Array, buffer.Offset, buffer.Count)) > 0)
 				{
-					await channel.zorci(twdxk.xptwg(buffer, bytesRead)).ConfigureAwait(false);
+					await channel.SendAsync(twdxk.xptwg(buffer, bytesRead)).ConfigureAwait(false);
 
 					bytesSinceReport += bytesRead;
-					if (oewzz.uhhti(channel.isqki, LogLevel.Debug) && xsyjy.vphkw > nextReport)
+					if (oewzz.uhhti(channel.Logger, LogLevel.Debug) && xsyjy.vphkw > nextReport)
 					{
 						// The first number is the bytes sent since the last report; the total
 						// comes from the channel's own counter.
-						jlqah.ncwqu(channel.isqki, "...{0} bytes transferred (total: {1})...", bytesSinceReport, channel.xrokt);
+						jlqah.ncwqu(channel.Logger, "...{0} bytes transferred (total: {1})...", bytesSinceReport, channel.BytesSent);
 						bytesSinceReport = 0L;
 						nextReport += 60000L;
 					}
 				}
 
-				jlqah.rfgnx(channel.isqki, "Total bytes transferred: {0}.", channel.xrokt);
+				jlqah.rfgnx(channel.Logger, "Total bytes transferred: {0}.", channel.BytesSent);
 
-				bqvha result = await channel.wnybp(true).ConfigureAwait(false);
+				bqvha result = await channel.ShutdownAsync(true).ConfigureAwait(false);
 				completed = true;
 				return result;
 			}
@@ -501,7 +501,7 @@ namespace wstin
 					return;
 				}
 
-				mqacr dataChannel = await OpenDataChannelAsync().ConfigureAwait(false);
+				FtpChannel dataChannel = await OpenDataChannelAsync().ConfigureAwait(false);
 				if (dataChannel != null)
 				{
 					// The started task takes over the stream and closes it when the transfer ends.
@@ -523,12 +523,12 @@ namespace wstin
 		/// <summary>
 		/// Receives the data connection's bytes into the file until the client closes its side.
 		/// </summary>
-		private async Task<bqvha> ReceiveFileAsync(mqacr channel, lftsb itemStream)
+		private async Task<bqvha> ReceiveFileAsync(FtpChannel channel, lftsb itemStream)
 		{
 			bool completed = false;
 			try
 			{
-				jlqah.ypgek(channel.isqki, "Data transfer started.");
+				jlqah.ypgek(channel.Logger, "Data transfer started.");
 
 				long bytesSinceReport = 0L;
 				long nextReport = xsyjy.vphkw + 60000L;
@@ -536,23 +536,23 @@ namespace wstin
 
 				// A read of zero means the client has closed its side: the upload is complete.
 				int bytesReceived;
-				while ((bytesReceived = await channel.boypw(buffer).ConfigureAwait(false)) > 0)
+				while ((bytesReceived = await channel.ReceiveAsync(buffer).ConfigureAwait(false)) > 0)
 				{
 					itemStream.Write(buffer.Array, buffer.Offset, bytesReceived);
 
 					bytesSinceReport += bytesReceived;
-					if (oewzz.uhhti(channel.isqki, LogLevel.Debug) && xsyjy.vphkw > nextReport)
+					if (oewzz.uhhti(channel.Logger, LogLevel.Debug) && xsyjy.vphkw > nextReport)
 					{
-						jlqah.ncwqu(channel.isqki, "...{0} bytes transferred (total: {1})...", bytesSinceReport, channel.uctyr);
+						jlqah.ncwqu(channel.Logger, "...{0} bytes transferred (total: {1})...", bytesSinceReport, channel.BytesReceived);
 						bytesSinceReport = 0L;
 						nextReport += 60000L;
 					}
 				}
 
 				itemStream.Flush();
-				jlqah.rfgnx(channel.isqki, "Total bytes transferred: {0}.", channel.uctyr);
+				jlqah.rfgnx(channel.Logger, "Total bytes transferred: {0}.", channel.BytesReceived);
 
-				bqvha result = await channel.wnybp(true).ConfigureAwait(false);
+				bqvha result = await channel.ShutdownAsync(true).ConfigureAwait(false);
 				completed = true;
 				return result;
 			}

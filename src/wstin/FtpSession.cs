@@ -103,12 +103,12 @@ namespace wstin
 			}
 			// The control channel is built after TLS parameters are settled; when TLS is not used
 			// these parameters stay unset.
-			this.controlChannel = new mqacr(socket, useTls, false, this.settings, this.tlsParameters, this.timeouts, this.log, this.controlCancellation.Token);
+			this.controlChannel = new FtpChannel(socket, useTls, false, this.settings, this.tlsParameters, this.timeouts, this.log, this.controlCancellation.Token);
 			this.commandReader = new CommandReader(this.controlChannel, this.settings.FtpEncoding, this.settings.FtpHidePassword);
 			this.responseWriter = new odlru(this.controlChannel, this.settings.FtpEncoding);
 			// The log name uses the remote endpoint of the control connection, so it must follow
 			// creation of that connection.
-			this.dunsx = iynlj.lhuii("FTP({0})", this.controlChannel.hoxab);
+			this.dunsx = iynlj.lhuii("FTP({0})", this.controlChannel.RemoteEndPoint);
 		}
 
 		/// <summary>
@@ -265,7 +265,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.controlChannel.vlydo;
+				return this.controlChannel.LocalEndPoint;
 			}
 		}
 
@@ -273,7 +273,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.controlChannel.hoxab;
+				return this.controlChannel.RemoteEndPoint;
 			}
 		}
 
@@ -405,7 +405,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.controlChannel.uctyr;
+				return this.controlChannel.BytesReceived;
 			}
 		}
 
@@ -413,7 +413,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.controlChannel.xrokt;
+				return this.controlChannel.BytesSent;
 			}
 		}
 

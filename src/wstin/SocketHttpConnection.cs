@@ -216,13 +216,13 @@ namespace wstin
 			return socket;
 		}
 
-		protected override async Task<Tuple<uluxv, dsgqr>> bxchy()
+		protected override async Task<Tuple<ITransport, dsgqr>> bxchy()
 		{
 			ISocket socket = await ConnectSocketAsync().ConfigureAwait(false);
 			// If the socket already serves as a channel, it is used directly. Otherwise the code
 			// prefers the underlying System.Net socket and falls back to wrapping the Rebex
 			// ISocket.
-			uluxv channel = socket as uluxv;
+			ITransport channel = socket as ITransport;
 			if (channel == null)
 			{
 				Socket netSocket = null;
@@ -238,7 +238,7 @@ namespace wstin
 				if (netSocket != null)
 				{
 					fmdfs(LogLevel.Debug, "HTTP", "Creating NetSocketToChannelAdapter.");
-					channel = new zkttg(netSocket);
+					channel = new PlainTransport(netSocket);
 				}
 				else
 				{
@@ -249,7 +249,7 @@ namespace wstin
 			// The same buffered channel is returned in both tuple slots, so both roles share one
 			// buffer.
 			bjcir bufferedChannel = new bjcir(channel);
-			return new Tuple<uluxv, dsgqr>(bufferedChannel, bufferedChannel);
+			return new Tuple<ITransport, dsgqr>(bufferedChannel, bufferedChannel);
 		}
 
 		public override void gpewl(bool allowSilentClose)
@@ -379,7 +379,7 @@ namespace wstin
 			return new HttpException(error.Message, status, error);
 		}
 
-		public uluxv hemvx()
+		public ITransport hemvx()
 		{
 			ArraySegment<byte> buffer;
 			return new frept(zdmaq().hlnld(out buffer), buffer);

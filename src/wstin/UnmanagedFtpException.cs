@@ -7,11 +7,11 @@ namespace wstin
 	/// </summary>
 	internal struct tqifm
 	{
-		private mqacr channel;
+		private FtpChannel channel;
 
 		private fyuzi error;
 
-		public mqacr hafgv
+		public FtpChannel hafgv
 		{
 			get
 			{
@@ -35,7 +35,7 @@ namespace wstin
 			}
 		}
 
-		public static implicit operator tqifm(mqacr channel)
+		public static implicit operator tqifm(FtpChannel channel)
 		{
 			return new tqifm
 			{

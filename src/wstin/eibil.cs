@@ -134,7 +134,7 @@ namespace wstin
                         // The continuation closes the socket after the reply is sent, so the
                         // finally must not close it under the pending write.
                         closeSocket = false;
-                        brumx.flurz(brumx.nmotj(yyfbt.tdxqp(socket, response), delegate(Task task) { socket.Close(); }));
+                        brumx.flurz(brumx.nmotj(SocketUtil.SendAllAsync(socket, response), delegate(Task task) { socket.Close(); }));
                     }
                     return;
                 }

@@ -12,13 +12,13 @@ namespace wstin
     internal class odlru
     {
         private const int DefaultBufferSize = 2048;
-        private readonly mqacr channel;
+        private readonly FtpChannel channel;
 
         private ArraySegment<byte> buffer;
 
         private Encoding encoding;
         public Encoding kprch { get => encoding; set => encoding = value; }
-        public odlru(mqacr channel, Encoding encoding)
+        public odlru(FtpChannel channel, Encoding encoding)
         {
             this.channel = channel;
             buffer = new ArraySegment<byte>(new byte[DefaultBufferSize]);
@@ -27,7 +27,7 @@ namespace wstin
 
         private void LogResponse(string line)
         {
-            jlqah.qfbwt(channel.isqki, "Response", line);
+            jlqah.qfbwt(channel.Logger, "Response", line);
         }
 
         public async Task svxvv(string line)
@@ -45,13 +45,13 @@ namespace wstin
 
             var length = WriteLineToBuffer(line);
 
-            await brumx.hcsrp(channel.zorci(twdxk.xptwg(buffer, length)), false);
+            await brumx.hcsrp(channel.SendAsync(twdxk.xptwg(buffer, length)), false);
         }
 
         public async Task sumru(string code, string text)
         {
             // Lines are split out for logging only when debug logging is on.
-            var logEnabled = oewzz.uhhti(channel.isqki, Rebex.LogLevel.Debug);
+            var logEnabled = oewzz.uhhti(channel.Logger, Rebex.LogLevel.Debug);
             var data = qpvnf.wptdv(
                 code, text, kprch, buffer, logEnabled, out var lines);
             if (logEnabled)
@@ -62,7 +62,7 @@ namespace wstin
                 }
             }
 
-            await brumx.hcsrp(channel.zorci(data), false);
+            await brumx.hcsrp(channel.SendAsync(data), false);
         }
 
         public async Task uleul(fyuzi lines, bool isListing = false)
@@ -79,7 +79,7 @@ namespace wstin
                 if (used + maxSize > buffer.Count && used > 0)
                 {
                     // flush what has been buffered so far
-                    await brumx.hcsrp(channel.zorci(twdxk.xptwg(buffer, used)), false);
+                    await brumx.hcsrp(channel.SendAsync(twdxk.xptwg(buffer, used)), false);
                     used = 0;
                 }
 
@@ -94,7 +94,7 @@ namespace wstin
 
             if (used > 0)
             {
-                await brumx.hcsrp(channel.zorci(twdxk.xptwg(buffer, used)), false);
+                await brumx.hcsrp(channel.SendAsync(twdxk.xptwg(buffer, used)), false);
             }
         }
 

@@ -6,14 +6,14 @@ namespace wstin
     /// <summary>
     /// Provides timeout tracking for the control channel and data transfers.
     /// </summary>
-    class sbbcq : ezwhk, IDisposable
+    class sbbcq : IChannelOwner, IDisposable
     {
         private readonly Timer _timer;
         private readonly DateTime _startTime;
         private readonly long _startTicks;
 
-        private readonly jtseo _disposed;
-        private readonly jtseo _transferActive;
+        private readonly AtomicFlag _disposed;
+        private readonly AtomicFlag _transferActive;
 
         /// <summary>
         /// A value of zero or less disables the corresponding timeout; see GetRemainingTime.
@@ -21,7 +21,7 @@ namespace wstin
         private readonly long _idleTimeout;
         private readonly long _dataTimeout;
 
-        private readonly Action<lxmwi> _timeoutCallback;
+        private readonly Action<ChannelKind> _timeoutCallback;
         private readonly Action<string, Exception> _errorCallback;
 
         private long _lastControlActivity;
@@ -30,11 +30,11 @@ namespace wstin
         private bool _dataTimedOut;
         private int _errorCount;
 
-        public bool qtzzd => _idleTimedOut;
+        public bool IsIdleTimedOut => _idleTimedOut;
 
-        public bool vgwzt => _dataTimedOut;
+        public bool IsDataTimedOut => _dataTimedOut;
 
-        public sbbcq(Action<lxmwi> timeoutCallback, long idleTimeout, long dataTimeout, Action<string, Exception> errorCallback)
+        public sbbcq(Action<ChannelKind> timeoutCallback, long idleTimeout, long dataTimeout, Action<string, Exception> errorCallback)
         {
             _timer = new Timer(OnTimer, null, Timeout.Infinite, Timeout.Infinite);
             _startTime = DateTime.UtcNow;
@@ -49,8 +49,8 @@ namespace wstin
             _timeoutCallback = timeoutCallback;
             _errorCallback = errorCallback;
 
-            _disposed = new jtseo();
-            _transferActive = new jtseo();
+            _disposed = new AtomicFlag();
+            _transferActive = new AtomicFlag();
         }
 
         public DateTime ikamw
@@ -74,7 +74,7 @@ namespace wstin
         public void xomcm()
         {
             _lastDataActivity = xsyjy.vphkw;
-            _transferActive.xhhsm();
+            _transferActive.TrySet();
             _dataTimedOut = false;
 
             Reschedule();
@@ -86,7 +86,7 @@ namespace wstin
         /// </summary>
         public void zxufd()
         {
-            _transferActive.hfrst();
+            _transferActive.Clear();
             _dataTimedOut = false;
 
             Reschedule();
@@ -104,7 +104,7 @@ namespace wstin
         /// </summary>
         private long GetRemainingTime()
         {
-            if (_transferActive.hasmq)
+            if (_transferActive.IsSet)
             {
                 var elapsed = xsyjy.vphkw - _lastDataActivity;
 
@@ -138,19 +138,19 @@ namespace wstin
 
                 if (remaining <= 0)
                 {
-                    if (_transferActive.hasmq)
+                    if (_transferActive.IsSet)
                     {
                         // The activity stamp is refreshed before the callback. Without that, the
                         // next check would see zero remaining time and fire again at once.
                         _dataTimedOut = true;
-                        egkwz(lxmwi.sttcq);
-                        _timeoutCallback(lxmwi.sttcq);
+                        OnActivity(ChannelKind.Data);
+                        _timeoutCallback(ChannelKind.Data);
                     }
                     else
                     {
                         _idleTimedOut = true;
-                        egkwz(lxmwi.asytk);
-                        _timeoutCallback(lxmwi.asytk);
+                        OnActivity(ChannelKind.Control);
+                        _timeoutCallback(ChannelKind.Control);
                     }
 
                     // The remaining time is recomputed after the callback because the callback may
@@ -174,9 +174,9 @@ namespace wstin
             }
         }
 
-        public void egkwz(lxmwi channel)
+        public void OnActivity(ChannelKind channel)
         {
-            if (channel == lxmwi.sttcq)
+            if (channel == ChannelKind.Data)
             {
                 _lastDataActivity = xsyjy.vphkw;
             }
@@ -188,7 +188,7 @@ namespace wstin
 
         private void Reschedule()
         {
-            if (_disposed.hasmq || _errorCount > 10)
+            if (_disposed.IsSet || _errorCount > 10)
             {
                 return;
             }
@@ -212,7 +212,7 @@ namespace wstin
 
         private void ScheduleTimer(long remaining)
         {
-            if (_disposed.hasmq || _errorCount > 10)
+            if (_disposed.IsSet || _errorCount > 10)
             {
                 return;
             }
@@ -249,8 +249,8 @@ namespace wstin
 
         public void Dispose()
         {
-            // Only the first call disposes the timer, as reported by the flag's xhhsm result.
-            if (!_disposed.xhhsm())
+            // Only the first call disposes the timer, as reported by the flag's TrySet result.
+            if (!_disposed.TrySet())
             {
                 return;
             }

@@ -15,7 +15,7 @@ namespace Rebex.Net
 	/// A connected socket that carries plain data until <see cref="NegotiateAsync"/> makes it the
 	/// server side of a TLS connection, over .NET's <see cref="SslStream"/>.
 	/// </summary>
-	public class TlsSocket : uluxv
+	public class TlsSocket : ITransport
 	{
 		private readonly Socket socket;
 		private readonly bool ownsSocket;

@@ -5,10 +5,10 @@ using System.Threading.Tasks;
 namespace wstin
 {
 	/// <summary>
-	/// A connected byte channel: a plain socket (<see cref="zkttg"/>) or a TLS socket
+	/// A connected byte channel: a plain socket (<see cref="PlainTransport"/>) or a TLS socket
 	/// (<see cref="Rebex.Net.TlsSocket"/>).
 	/// </summary>
-	internal interface uluxv
+	internal interface ITransport
 	{
 		/// <summary>
 		/// Receives data; returns 0 when the other side has closed the connection.

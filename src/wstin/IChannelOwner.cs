@@ -3,21 +3,21 @@ namespace wstin
 	/// <summary>
 	/// Owner of a channel: told of activity, knows whether a timeout has expired.
 	/// </summary>
-	internal interface ezwhk
+	internal interface IChannelOwner
 	{
 		/// <summary>
 		/// Records activity on the control or data channel.
 		/// </summary>
-		void egkwz(lxmwi channel);
+		void OnActivity(ChannelKind channel);
 
 		/// <summary>
 		/// Whether the data connection timed out.
 		/// </summary>
-		bool vgwzt { get; }
+		bool IsDataTimedOut { get; }
 
 		/// <summary>
 		/// Whether the session timed out while idle.
 		/// </summary>
-		bool qtzzd { get; }
+		bool IsIdleTimedOut { get; }
 	}
 }

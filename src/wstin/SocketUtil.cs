@@ -7,12 +7,12 @@ namespace wstin
 	/// <summary>
 	/// Socket helpers.
 	/// </summary>
-	internal static class yyfbt
+	internal static class SocketUtil
 	{
 		/// <summary>
 		/// The socket error code as a number (10054 is a connection reset).
 		/// </summary>
-		public static int levah(SocketException error)
+		public static int GetErrorCode(SocketException error)
 		{
 			return (int)error.SocketErrorCode;
 		}
@@ -20,7 +20,7 @@ namespace wstin
 		/// <summary>
 		/// Whether the error means that the connection is gone.
 		/// </summary>
-		public static bool xuvto(SocketException error)
+		public static bool IsConnectionLost(SocketException error)
 		{
 			switch (error.SocketErrorCode)
 			{
@@ -39,7 +39,7 @@ namespace wstin
 		/// <summary>
 		/// Sends all the data.
 		/// </summary>
-		public static async Task tdxqp(Socket socket, ArraySegment<byte> data)
+		public static async Task SendAllAsync(Socket socket, ArraySegment<byte> data)
 		{
 			while (data.Count > 0)
 			{

@@ -3,11 +3,11 @@ namespace wstin
 	/// <summary>
 	/// Channel kind: control or data. Each value has two names.
 	/// </summary>
-	internal enum lxmwi
+	internal enum ChannelKind
 	{
-		asytk = 0,
-		qsoeo = asytk,
-		sttcq = 1,
-		uzlgw = sttcq,
+		Control = 0,
+		ControlChannel = Control,
+		Data = 1,
+		DataChannel = Data,
 	}
 }

@@ -8,11 +8,11 @@ namespace wstin
 	/// <summary>
 	/// A plain (unencrypted) channel over a connected socket, which it owns.
 	/// </summary>
-	internal class zkttg : uluxv
+	internal class PlainTransport : ITransport
 	{
 		private readonly Socket socket;
 
-		public zkttg(Socket socket)
+		public PlainTransport(Socket socket)
 		{
 			if (socket == null)
 			{

@@ -5,14 +5,14 @@ namespace wstin
 	/// <summary>
 	/// A thread-safe flag.
 	/// </summary>
-	internal sealed class jtseo
+	internal sealed class AtomicFlag
 	{
 		private int value;
 
 		/// <summary>
 		/// Whether the flag is set.
 		/// </summary>
-		public bool hasmq
+		public bool IsSet
 		{
 			get
 			{
@@ -23,7 +23,7 @@ namespace wstin
 		/// <summary>
 		/// Sets the flag; true only for the call that set it.
 		/// </summary>
-		public bool xhhsm()
+		public bool TrySet()
 		{
 			return Interlocked.Exchange(ref this.value, 1) == 0;
 		}
@@ -31,7 +31,7 @@ namespace wstin
 		/// <summary>
 		/// Clears the flag.
 		/// </summary>
-		public void hfrst()
+		public void Clear()
 		{
 			Interlocked.Exchange(ref this.value, 0);
 		}

@@ -7,12 +7,12 @@ namespace wstin
 	/// <summary>
 	/// Channel operations under a cancellation token, and a receive with a time limit.
 	/// </summary>
-	internal static class pvgzy
+	internal static class TransportUtil
 	{
 		/// <summary>
 		/// Receives data; 0 means the other side has closed the connection.
 		/// </summary>
-		public static Task<int> lajxe(uluxv channel, ArraySegment<byte> buffer, CancellationToken cancellationToken)
+		public static Task<int> ReceiveAsync(ITransport channel, ArraySegment<byte> buffer, CancellationToken cancellationToken)
 		{
 			return channel.ReceiveAsync(buffer, cancellationToken);
 		}
@@ -20,7 +20,7 @@ namespace wstin
 		/// <summary>
 		/// Sends data; returns the number of bytes the channel took.
 		/// </summary>
-		public static Task<int> besds(uluxv channel, ArraySegment<byte> buffer, CancellationToken cancellationToken)
+		public static Task<int> SendAsync(ITransport channel, ArraySegment<byte> buffer, CancellationToken cancellationToken)
 		{
 			return channel.SendAsync(buffer, cancellationToken);
 		}
@@ -29,7 +29,7 @@ namespace wstin
 		/// Receives data within the time limit (negative: none); throws <see cref="TimeoutException"/>
 		/// when it passes, or <see cref="OperationCanceledException"/> when the token is cancelled.
 		/// </summary>
-		public static async Task<int> wbstd(uluxv channel, ArraySegment<byte> buffer, TimeSpan timeout, CancellationToken cancellationToken)
+		public static async Task<int> ReceiveWithTimeoutAsync(ITransport channel, ArraySegment<byte> buffer, TimeSpan timeout, CancellationToken cancellationToken)
 		{
 			using (CancellationTokenSource limit = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
 			{

@@ -17,7 +17,7 @@ namespace wstin
     /// Wraps one accepted command or data connection, optionally upgrading it to TLS, and reports
     /// every completed operation to the owner until the shared state says otherwise.
     /// </summary>
-    internal class mqacr
+    internal class FtpChannel
     {
         /// <summary>
         /// Shared by every instance during shutdown; the bytes read into it are thrown away, so
@@ -29,15 +29,15 @@ namespace wstin
         /// draw their own number.
         /// </summary>
         private static long lastIdentifier;
-        private readonly uluxv transport;
+        private readonly ITransport transport;
         private readonly TlsSocket tlsSocket;
         private readonly bool isDataChannel;
         private readonly IPEndPoint localEndPoint;
         private readonly IPEndPoint remoteEndPoint;
         private readonly Rebex.Net.Servers.FileServerSettings settings;
-        private readonly ezwhk owner;
+        private readonly IChannelOwner owner;
 
-        private readonly jtseo state;
+        private readonly AtomicFlag state;
         private mcjpu logWriter;
         private long bytesSent;
         private long bytesReceived;
@@ -51,7 +51,7 @@ namespace wstin
         /// <summary>
         /// Gets local endpoint of the connected client.
         /// </summary>
-        public IPEndPoint vlydo
+        public IPEndPoint LocalEndPoint
         {
             get { return localEndPoint; }
         }
@@ -59,7 +59,7 @@ namespace wstin
         /// <summary>
         /// Gets remote endpoint of the connected client.
         /// </summary>
-        public IPEndPoint hoxab
+        public IPEndPoint RemoteEndPoint
         {
             get { return remoteEndPoint; }
         }
@@ -67,7 +67,7 @@ namespace wstin
         /// <summary>
         /// Gets or sets cancellation token linked to this instance's lifecycle.
         /// </summary>
-        public CancellationToken ozjnt
+        public CancellationToken Cancellation
         {
             get { return cancellation; }
             set { cancellation = value; }
@@ -76,7 +76,7 @@ namespace wstin
         /// <summary>
         /// Gets or sets log writer.
         /// </summary>
-        public mcjpu isqki
+        public mcjpu Logger
         {
             get { return logWriter; }
             private set { logWriter = value; }
@@ -85,7 +85,7 @@ namespace wstin
         /// <summary>
         /// Gets count of total bytes sent to the other side.
         /// </summary>
-        public long xrokt
+        public long BytesSent
         {
             get { return bytesSent; }
             private set { bytesSent = value; }
@@ -94,7 +94,7 @@ namespace wstin
         /// <summary>
         /// Gets count of total bytes received from the other side.
         /// </summary>
-        public long uctyr
+        public long BytesReceived
         {
             get { return bytesReceived; }
             private set { bytesReceived = value; }
@@ -103,7 +103,7 @@ namespace wstin
         /// <summary>
         /// Gets whether this session has been upgraded to TLS but the negotiation did not complete yet.
         /// </summary>
-        public bool slzsg
+        public bool IsNegotiating
         {
             get { return negotiating; }
             private set { negotiating = value; }
@@ -112,7 +112,7 @@ namespace wstin
         /// <summary>
         /// Gets whether this session has been upgraded to TLS.
         /// </summary>
-        public bool zoxok
+        public bool IsSecure
         {
             get { return secured; }
             private set { secured = value; }
@@ -121,15 +121,15 @@ namespace wstin
         /// <summary>
         /// Gets whether TLS cipher is available.
         /// </summary>
-        public bool xsvow
+        public bool HasCipher
         {
-            get { return rvzfj != null; }
+            get { return Cipher != null; }
         }
 
         /// <summary>
         /// Gets TLS cipher used by this session.
         /// </summary>
-        public TlsCipher rvzfj
+        public TlsCipher Cipher
         {
             get { return cipher; }
             private set { cipher = value; }
@@ -138,7 +138,7 @@ namespace wstin
         /// <summary>
         /// Gets TLS session used by this connection.
         /// </summary>
-        public TlsSession voxla
+        public TlsSession Session
         {
             get { return session; }
             private set { session = value; }
@@ -147,7 +147,7 @@ namespace wstin
         /// <summary>
         /// Gets TLS session identifier used by this connection.
         /// </summary>
-        public int qpaav
+        public int SessionTicketId
         {
             get { return tlsSocket.IssuedTicketId; }
         }
@@ -155,14 +155,14 @@ namespace wstin
         /// <summary>
         /// Gets client certificate. Only available after negotiating TLS session.
         /// </summary>
-        public CertificateChain ajvsh
+        public CertificateChain ClientCertificate
         {
             get { return clientCertificate; }
             private set { clientCertificate = value; }
         }
 
         /// <summary>
-        /// Initializes new instance of the <see cref="mqacr" /> class.
+        /// Initializes new instance of the <see cref="FtpChannel" /> class.
         /// </summary>
         /// <param name="socket">The socket accepted as a new connection.</param>
         /// <param name="useTls">Specifies whether to initialize a TLS connection.</param>
@@ -172,20 +172,20 @@ namespace wstin
         /// <param name="channelOwner">The owner notified about channel activity.</param>
         /// <param name="log">The log writer to use for this connection.</param>
         /// <param name="token">The connection lifecycle cancellation token.</param>
-        public mqacr(Socket socket, bool useTls, bool dataChannel, Rebex.Net.Servers.FileServerSettings serverSettings, TlsParameters tlsParameters, ezwhk channelOwner, mcjpu log, CancellationToken token)
+        public FtpChannel(Socket socket, bool useTls, bool dataChannel, Rebex.Net.Servers.FileServerSettings serverSettings, TlsParameters tlsParameters, IChannelOwner channelOwner, mcjpu log, CancellationToken token)
         {
             localEndPoint = (IPEndPoint)socket.LocalEndPoint;
             remoteEndPoint = (IPEndPoint)socket.RemoteEndPoint;
             isDataChannel = dataChannel;
             owner = channelOwner;
             settings = serverSettings;
-            state = new jtseo();
-            ozjnt = token;
+            state = new AtomicFlag();
+            Cancellation = token;
 
             // Only data channels get a tag, so their log lines can be told apart from the command
             // channel's; the command channel logs through the writer it was given.
             string identifier = dataChannel ? string.Format("Data({0})", NextIdentifier()) : null;
-            isqki = dataChannel ? jlqah.akhqd(log, identifier, 0) : log;
+            Logger = dataChannel ? jlqah.akhqd(log, identifier, 0) : log;
 
             // Zero timeouts on the raw socket mean "no limit"; time limits are applied per
             // operation through the cancellation token and the shutdown timeout instead.
@@ -194,7 +194,7 @@ namespace wstin
 
             if (useTls)
             {
-                // The socket is wrapped here, before any I/O, but the handshake waits for ghmnh,
+                // The socket is wrapped here, before any I/O, but the handshake waits for SecureAsync,
                 // so the channel can carry plain traffic first.
                 tlsSocket = new TlsSocket(socket, true);
                 if (tlsParameters != null)
@@ -213,7 +213,7 @@ namespace wstin
             }
             else
             {
-                transport = new zkttg(socket);
+                transport = new PlainTransport(socket);
             }
 
         }
@@ -239,12 +239,12 @@ namespace wstin
         /// <param name="certificates">The certificates to select client certificate from.</param>
         /// <returns>An awaitable operation.</returns>
         /// <exception cref="Rebex.Net.Servers.Ftp.FtpSessionException">Channel is not configured for TLS. -or- Channel was already secured. -or- No certificate was specified.</exception>
-        public async Task ghmnh(CertificateChain[] certificates)
+        public async Task SecureAsync(CertificateChain[] certificates)
         {
             if (tlsSocket == null)
                 throw new Rebex.Net.Servers.Ftp.FtpSessionException("Channel was not configured for TLS.", isDataChannel);
 
-            if (zoxok)
+            if (IsSecure)
                 throw new Rebex.Net.Servers.Ftp.FtpSessionException("Channel is already secured with TLS.", isDataChannel);
 
             // A null array throws NullReferenceException here, not FtpSessionException.
@@ -253,20 +253,20 @@ namespace wstin
 
             tlsSocket.Parameters.Certificates = certificates;
             // Set before the handshake starts; if negotiation throws or is cancelled, it stays
-            // true and zoxok stays false.
-            slzsg = true;
+            // true and IsSecure stays false.
+            IsNegotiating = true;
 
-            // The handshake is raced against ozjnt so that cancelling the connection also abandons
+            // The handshake is raced against Cancellation so that cancelling the connection also abandons
             // a negotiation that hangs.
-            await dgjrp.txeja(tlsSocket.NegotiateAsync(), ozjnt).ConfigureAwait(false);
+            await dgjrp.txeja(tlsSocket.NegotiateAsync(), Cancellation).ConfigureAwait(false);
 
-            slzsg = false;
-            zoxok = true;
+            IsNegotiating = false;
+            IsSecure = true;
             // Cipher, session and client certificate are copied only after a successful handshake,
-            // so they stay null while zoxok is false.
-            rvzfj = tlsSocket.Cipher;
-            voxla = tlsSocket.Session;
-            ajvsh = tlsSocket.ClientCertificate;
+            // so they stay null while IsSecure is false.
+            Cipher = tlsSocket.Cipher;
+            Session = tlsSocket.Session;
+            ClientCertificate = tlsSocket.ClientCertificate;
             PrepareNextOperation();
         }
 
@@ -274,7 +274,7 @@ namespace wstin
         /// Shuts down the client connection.
         /// </summary>
         /// <exception cref="Rebex.Net.Servers.Ftp.FtpSessionException">Called on data channel. -or- Channel is not configured for TLS. -or- Channel is not secured yet.</exception>
-        public async Task lhysj()
+        public async Task SendSessionTicketAsync()
         {
             if (isDataChannel) {
             throw new Rebex.Net.Servers.Ftp.FtpSessionException("Method call not intended for data channel.", true);
@@ -283,15 +283,15 @@ namespace wstin
         if (tlsSocket == null) {
             throw new Rebex.Net.Servers.Ftp.FtpSessionException("Channel was not configured for TLS.", isDataChannel);
         }
-        if (!zoxok) {
+        if (!IsSecure) {
                 throw new Rebex.Net.Servers.Ftp.FtpSessionException("Channel is not secured with TLS yet.", isDataChannel);
             }
 
             // Only TLS 1.3 channels do anything here; on older protocols the call passes every
             // check and then returns without I/O or owner notification.
-            if (rvzfj.Protocol == TlsProtocol.TLS13)
+            if (Cipher.Protocol == TlsProtocol.TLS13)
             {
-                await dgjrp.txeja(tlsSocket.SendNewSessionTicketAsync(), ozjnt).ConfigureAwait(false);
+                await dgjrp.txeja(tlsSocket.SendNewSessionTicketAsync(), Cancellation).ConfigureAwait(false);
 
                 PrepareNextOperation();
             }
@@ -305,18 +305,18 @@ namespace wstin
         /// An awaitable task with result of the operation. If the connection is closed by the remote end, it returns zero
         /// when awaited.
         /// </returns>
-        public async Task<int> boypw(ArraySegment<byte> buffer)
+        public async Task<int> ReceiveAsync(ArraySegment<byte> buffer)
         {
-            int received = await pvgzy.lajxe(transport, buffer, ozjnt).ConfigureAwait(false);
+            int received = await TransportUtil.ReceiveAsync(transport, buffer, Cancellation).ConfigureAwait(false);
 
             // Payloads are logged only before TLS is in place, and only at Verbose level, so
             // decrypted secure traffic never reaches the log.
-            if (!zoxok && received > 0 && oewzz.uhhti(isqki, LogLevel.Verbose))
-                jlqah.kauen(isqki, "Received data:", twdxk.xrgvu<byte>(buffer, 0, received));
+            if (!IsSecure && received > 0 && oewzz.uhhti(Logger, LogLevel.Verbose))
+                jlqah.kauen(Logger, "Received data:", twdxk.xrgvu<byte>(buffer, 0, received));
 
             // A zero result (remote end closed) still counts as an operation and notifies the
             // owner.
-            uctyr = uctyr + received;
+            BytesReceived = BytesReceived + received;
             PrepareNextOperation();
             return received;
         }
@@ -327,25 +327,25 @@ namespace wstin
         /// <param name="buffer">Data buffer.</param>
         /// <returns>
         /// An awaitable task with result of the operation. The task has no result - it only tracks the send.
-        /// There is no guarantee that all data was sent - please use the <see cref="xrokt"/> statistics to verify correct
+        /// There is no guarantee that all data was sent - please use the <see cref="BytesSent"/> statistics to verify correct
         /// send.
         /// </returns>
-        public async Task zorci(ArraySegment<byte> buffer)
+        public async Task SendAsync(ArraySegment<byte> buffer)
         {
             // A single send may accept only part of the segment, so the loop advances past the
             // accepted bytes and tries again.
             while (buffer.Count > 0)
             {
-                int sent = await pvgzy.besds(transport, buffer, ozjnt).ConfigureAwait(false);
-                // A send that accepts nothing ends the loop quietly; callers compare xrokt with
+                int sent = await TransportUtil.SendAsync(transport, buffer, Cancellation).ConfigureAwait(false);
+                // A send that accepts nothing ends the loop quietly; callers compare BytesSent with
                 // the length they meant to send to spot a short write.
                 if (sent == 0)
                     break;
 
-                if (!zoxok && sent > 0 && oewzz.uhhti(isqki, LogLevel.Verbose))
-                    jlqah.kauen(isqki, "Sent data:", twdxk.xrgvu<byte>(buffer, 0, sent));
+                if (!IsSecure && sent > 0 && oewzz.uhhti(Logger, LogLevel.Verbose))
+                    jlqah.kauen(Logger, "Sent data:", twdxk.xrgvu<byte>(buffer, 0, sent));
 
-                xrokt = xrokt + sent;
+                BytesSent = BytesSent + sent;
                 buffer = twdxk.kstvp<byte>(buffer, sent);
                 PrepareNextOperation();
             }
@@ -358,10 +358,10 @@ namespace wstin
         {
             // Once the shared state has set this flag, owner notifications stop, so a closing
             // channel does not report activity.
-            if (state.hasmq)
+            if (state.IsSet)
                 return;
 
-            owner.egkwz(isDataChannel ? lxmwi.uzlgw : lxmwi.qsoeo);
+            owner.OnActivity(isDataChannel ? ChannelKind.DataChannel : ChannelKind.ControlChannel);
         }
 
         /// <summary>
@@ -373,7 +373,7 @@ namespace wstin
         {
             // A cancellation counts as a timeout only when the owner's flag for this channel type
             // is set; other errors are judged by flbkp alone.
-            return ((isDataChannel ? owner.vgwzt : owner.qtzzd) && jlqah.obdxm(error)) || jlqah.flbkp(error);
+            return ((isDataChannel ? owner.IsDataTimedOut : owner.IsIdleTimedOut) && jlqah.obdxm(error)) || jlqah.flbkp(error);
         }
 
         /// <summary>
@@ -385,13 +385,13 @@ namespace wstin
         /// </param>
         /// <param name="cancellationToken">The cancellation token.</param>
         /// <returns>The result of the shutdown.</returns>
-        public async Task<bqvha> wnybp(bool waitForConfirmation = true, CancellationToken? cancellationToken = null)
+        public async Task<bqvha> ShutdownAsync(bool waitForConfirmation = true, CancellationToken? cancellationToken = null)
         {
-            jlqah.yieek(isqki, "Shutting down {0} connection.", isDataChannel ? "data" : "control");
+            jlqah.yieek(Logger, "Shutting down {0} connection.", isDataChannel ? "data" : "control");
 
             // An explicit token overrides the lifecycle token, so shutdown can still run under a
-            // fresh token after ozjnt has been cancelled.
-            CancellationToken token = cancellationToken ?? ozjnt;
+            // fresh token after Cancellation has been cancelled.
+            CancellationToken token = cancellationToken ?? Cancellation;
             TimeSpan timeout = isDataChannel ? settings.dataShutdownTimeout : settings.controlShutdownTimeout;
             bool confirm = isDataChannel ? settings.FtpWaitForDataShutdownConfirmation : settings.FtpWaitForControlShutdownConfirmation;
             TimeSpan remaining = timeout;
@@ -403,11 +403,11 @@ namespace wstin
             catch (Exception ex)
             {
                 if (IsTimeout(ex))
-                    jlqah.ypgek(isqki, "Unable to shutdown connection. Timed out.");
+                    jlqah.ypgek(Logger, "Unable to shutdown connection. Timed out.");
                 else if (jlqah.obdxm(ex))
-                    jlqah.ypgek(isqki, "Unable to shutdown connection. Canceled.");
+                    jlqah.ypgek(Logger, "Unable to shutdown connection. Canceled.");
                 else
-                    jlqah.bybny(isqki, LogLevel.Info, "Unable to shutdown connection. Failed: {0}", ex, true);
+                    jlqah.bybny(Logger, LogLevel.Info, "Unable to shutdown connection. Failed: {0}", ex, true);
                 // If our side of the shutdown fails, the remote end is never waited for.
                 return bqvha.dwogk;
             }
@@ -417,7 +417,7 @@ namespace wstin
             if (!(waitForConfirmation && confirm))
                 return bqvha.ayfgz;
 
-            jlqah.ypgek(isqki, "Awaiting shutdown confirmation from remote end.");
+            jlqah.ypgek(Logger, "Awaiting shutdown confirmation from remote end.");
             try
             {
                 // wait for client to confirm the shutdown
@@ -427,19 +427,19 @@ namespace wstin
                 // shutdown open forever, even within the time limit.
                 for (int attempt = 0; attempt < 64; attempt++)
                 {
-                    var received = await pvgzy.wbstd(transport, discardBuffer, remaining, token).ConfigureAwait(false);
+                    var received = await TransportUtil.ReceiveWithTimeoutAsync(transport, discardBuffer, remaining, token).ConfigureAwait(false);
                     // A read of zero or less means the peer closed its side, which is the
                     // confirmation being waited for.
                     if (received <= 0)
                     {
-                        jlqah.ypgek(isqki, "Shutdown confirmed by remote end.");
+                        jlqah.ypgek(Logger, "Shutdown confirmed by remote end.");
                         return bqvha.ayfgz;
                     }
                     // A data channel should be silent by now, so any bytes are reported as a
                     // distinct result; command-channel bytes are drained and discarded.
                     if (isDataChannel)
                     {
-                        jlqah.ypgek(isqki, "Received unexpected data while waiting for shutdown confirmation.");
+                        jlqah.ypgek(Logger, "Received unexpected data while waiting for shutdown confirmation.");
                         return bqvha.xrexx;
                     }
 
@@ -450,26 +450,26 @@ namespace wstin
                     // Anything at or under one millisecond is treated as used up.
                     if (remainingMs <= 1)
                     {
-                        jlqah.ypgek(isqki, "Shutdown not confirmed. Timed out.");
+                        jlqah.ypgek(Logger, "Shutdown not confirmed. Timed out.");
                         return bqvha.dwogk;
                     }
                     remaining = TimeSpan.FromMilliseconds(remainingMs);
                 }
-                jlqah.ypgek(isqki, "Shutdown not confirmed. Received too much data. Giving up.");
+                jlqah.ypgek(Logger, "Shutdown not confirmed. Received too much data. Giving up.");
                 return bqvha.dwogk;
             }
             catch (Exception ex)
             {
                 if (IsTimeout(ex))
-                    jlqah.ypgek(isqki, "Shutdown not confirmed. Timed out.");
+                    jlqah.ypgek(Logger, "Shutdown not confirmed. Timed out.");
                 else if (jlqah.obdxm(ex))
-                    jlqah.ypgek(isqki, "Shutdown not confirmed. Canceled.");
+                    jlqah.ypgek(Logger, "Shutdown not confirmed. Canceled.");
                 else
                 {
-                    jlqah.bybny(isqki, LogLevel.Info, "Shutdown not confirmed. Failed: {0}", ex, true);
+                    jlqah.bybny(Logger, LogLevel.Info, "Shutdown not confirmed. Failed: {0}", ex, true);
                     SocketException socketError = jlqah.eympo<SocketException>(ex);
                     if (socketError != null)
-                        jlqah.ldlaq(isqki, LogLevel.Info, "Shutdown confirmation socket error code: 0x{0:X8} ({0}).", yyfbt.levah(socketError));
+                        jlqah.ldlaq(Logger, LogLevel.Info, "Shutdown confirmation socket error code: 0x{0:X8} ({0}).", SocketUtil.GetErrorCode(socketError));
                 }
                 return bqvha.dwogk;
             }
@@ -479,11 +479,11 @@ namespace wstin
         /// Cleans up TLS and other resources of this instance when it is not going to be reused.
         /// </summary>
         /// <returns>An awaitable operation.</returns>
-        public async Task xlqgv()
+        public async Task DisposeAsync()
         {
-            // xhhsm gates disposal, and returning without work when it is false makes repeat calls
+            // TrySet gates disposal, and returning without work when it is false makes repeat calls
             // harmless.
-            if (!state.xhhsm())
+            if (!state.TrySet())
                 return;
 
             // Close TLS tunnel
