@@ -385,7 +385,7 @@ namespace wstin
         /// </param>
         /// <param name="cancellationToken">The cancellation token.</param>
         /// <returns>The result of the shutdown.</returns>
-        public async Task<bqvha> ShutdownAsync(bool waitForConfirmation = true, CancellationToken? cancellationToken = null)
+        public async Task<TransferResult> ShutdownAsync(bool waitForConfirmation = true, CancellationToken? cancellationToken = null)
         {
             jlqah.yieek(Logger, "Shutting down {0} connection.", isDataChannel ? "data" : "control");
 
@@ -409,13 +409,13 @@ namespace wstin
                 else
                     jlqah.bybny(Logger, LogLevel.Info, "Unable to shutdown connection. Failed: {0}", ex, true);
                 // If our side of the shutdown fails, the remote end is never waited for.
-                return bqvha.dwogk;
+                return TransferResult.Failed;
             }
 
             // Confirmation is awaited only when both the caller and the settings for this channel
             // type ask for it; otherwise a sent shutdown counts as success.
             if (!(waitForConfirmation && confirm))
-                return bqvha.ayfgz;
+                return TransferResult.Success;
 
             jlqah.ypgek(Logger, "Awaiting shutdown confirmation from remote end.");
             try
@@ -433,14 +433,14 @@ namespace wstin
                     if (received <= 0)
                     {
                         jlqah.ypgek(Logger, "Shutdown confirmed by remote end.");
-                        return bqvha.ayfgz;
+                        return TransferResult.Success;
                     }
                     // A data channel should be silent by now, so any bytes are reported as a
                     // distinct result; command-channel bytes are drained and discarded.
                     if (isDataChannel)
                     {
                         jlqah.ypgek(Logger, "Received unexpected data while waiting for shutdown confirmation.");
-                        return bqvha.xrexx;
+                        return TransferResult.UnexpectedData;
                     }
 
                     var elapsed = xsyjy.vphkw - start;
@@ -451,12 +451,12 @@ namespace wstin
                     if (remainingMs <= 1)
                     {
                         jlqah.ypgek(Logger, "Shutdown not confirmed. Timed out.");
-                        return bqvha.dwogk;
+                        return TransferResult.Failed;
                     }
                     remaining = TimeSpan.FromMilliseconds(remainingMs);
                 }
                 jlqah.ypgek(Logger, "Shutdown not confirmed. Received too much data. Giving up.");
-                return bqvha.dwogk;
+                return TransferResult.Failed;
             }
             catch (Exception ex)
             {
@@ -471,7 +471,7 @@ namespace wstin
                     if (socketError != null)
                         jlqah.ldlaq(Logger, LogLevel.Info, "Shutdown confirmation socket error code: 0x{0:X8} ({0}).", SocketUtil.GetErrorCode(socketError));
                 }
-                return bqvha.dwogk;
+                return TransferResult.Failed;
             }
         }
 

@@ -50,15 +50,15 @@ namespace wstin
 			Add(commands, "HELP", (FtpSession session, string command, string argument) => session.HelpAsync(argument), "Print help.", false, false, true);
 			// LIST, MLSD and NLST share one listing handler and differ only in the output format
 			// passed to it.
-			Add(commands, "LIST", (FtpSession session, string command, string argument) => session.ListAsync(command, argument, idows.pnlaf), "List directory or single file (reports server's local time).");
+			Add(commands, "LIST", (FtpSession session, string command, string argument) => session.ListAsync(command, argument, ListingKind.List), "List directory or single file (reports server's local time).");
 			Add(commands, "MDTM", (FtpSession session, string command, string argument) => session.MdtmAsync(argument, false), "Get or set the last modification time (in UTC).");
 			// MDTM and MFMT share one handler, and the flag selects the set-only form.
 			Add(commands, "MFMT", (FtpSession session, string command, string argument) => session.MdtmAsync(argument, true), "Sets the last modification time (in UTC).");
 			Add(commands, "MKD", (FtpSession session, string command, string argument) => session.MkdAsync(argument), "Create directory.");
-			Add(commands, "MLSD", (FtpSession session, string command, string argument) => session.ListAsync(command, argument, idows.vqjid), "List directory in machine-processing format.");
+			Add(commands, "MLSD", (FtpSession session, string command, string argument) => session.ListAsync(command, argument, ListingKind.Mlsd), "List directory in machine-processing format.");
 			Add(commands, "MLST", (FtpSession session, string command, string argument) => session.MlstAsync(argument), "Get info about single item in machine-processing format.");
 			Add(commands, "MODE", (FtpSession session, string command, string argument) => session.ModeAsync(argument), "Set data transfer mode.", true, false, true);
-			Add(commands, "NLST", (FtpSession session, string command, string argument) => session.ListAsync(command, argument, idows.qgguk), "List directory (item names only).");
+			Add(commands, "NLST", (FtpSession session, string command, string argument) => session.ListAsync(command, argument, ListingKind.Nlst), "List directory (item names only).");
 			Add(commands, "NOOP", (FtpSession session, string command, string argument) => session.NoopAsync(), "No operation.", false, true);
 			Add(commands, "OPTS", (FtpSession session, string command, string argument) => session.OptsAsync(argument), "Set options.", false, false, true);
 			Add(commands, "PASS", (FtpSession session, string command, string argument) => session.PassAsync(argument), "User password.", false);

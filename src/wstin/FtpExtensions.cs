@@ -52,17 +52,17 @@ namespace wstin
 		/// </summary>
 		/// <param name="type">Transfer type.</param>
 		/// <returns>String representing the transfer type.</returns>
-		public static string dvbdc(this sjiwo type)
+		public static string dvbdc(this TransferType type)
 		{
 			switch (type)
 			{
-				case sjiwo.bibsq:
+				case TransferType.Ascii:
 					return "ASCII";
-				case sjiwo.igzye:
+				case TransferType.Ebcdic:
 					return "EBCDIC";
-				case sjiwo.ctgar:
+				case TransferType.Binary:
 					return "BINARY";
-				case sjiwo.jrsik:
+				case TransferType.LocalByte:
 					return "Local Byte";
 				default:
 					// Unmapped values are shown as hex, so for example 5 becomes "Unknown
@@ -76,15 +76,15 @@ namespace wstin
 		/// </summary>
 		/// <param name="modeType">Transfer mode.</param>
 		/// <returns>String representing the current modes.</returns>
-		public static string ToModeString(this pfeoe modeType)
+		public static string ToModeString(this TransferMode modeType)
 		{
 			switch (modeType)
 			{
-				case pfeoe.jeevc:
+				case TransferMode.Stream:
 					return "Stream";
-				case pfeoe.bffbo:
+				case TransferMode.Compressed:
 					return "Compressed";
-				case pfeoe.qeuqt:
+				case TransferMode.Block:
 					return "Block";
 				default:
 					return iynlj.lhuii("Unknown (0x{0:X4}).", (int)modeType);

@@ -21,11 +21,11 @@ namespace wstin
         /// connection, and the connection is disposed unless TLS negotiation and the resumption
         /// checks all passed.
         /// </summary>
-        private async Task<tqifm> CreateDataConnectionAsync(Socket socket, bool secure, CancellationToken token)
+        private async Task<DataConnectionResult> CreateDataConnectionAsync(Socket socket, bool secure, CancellationToken token)
         {
             // The new connection is stored on the shared state before negotiation, so the cleanup
             // in the finally block can reach it.
-            this.dataState.xbgcj = new FtpChannel(socket, secure, true,
+            this.dataState.DataChannel = new FtpChannel(socket, secure, true,
                     this.settings, this.tlsParameters, this.timeouts, this.log, token);
 
             if (secure)
@@ -37,13 +37,13 @@ namespace wstin
                 {
                     try
                     {
-                        await this.dataState.xbgcj.SecureAsync(this.certificates).ConfigureAwait(false);
+                        await this.dataState.DataChannel.SecureAsync(this.certificates).ConfigureAwait(false);
 
                         if (this.settings.FtpRequireDataSessionResumption)
                         {
                             // A null session here means the client did not resume a session at
                             // all, or sent resumption data the server rejected.
-                            TlsSession sslSession = this.dataState.xbgcj.Session;
+                            TlsSession sslSession = this.dataState.DataChannel.Session;
                             if (sslSession == null)
                             {
                                 this.LogInfo("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
@@ -101,7 +101,7 @@ namespace wstin
                 }
             }
 
-            return (tqifm)this.dataState.xbgcj;
+            return (DataConnectionResult)this.dataState.DataChannel;
         }
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace wstin
                 try
                 {
                     // Tell the client that the session failed.
-                    await this.responseWriter.svxvv(InternalErrorReply).ConfigureAwait(false);
+                    await this.responseWriter.WriteLineAsync(InternalErrorReply).ConfigureAwait(false);
                 }
                 catch (Exception ex2)
                 {
@@ -240,7 +240,7 @@ namespace wstin
                     command = new FtpCommand(commandLine, false);
 
                     // In certain states not all commands can be issued. Check if we are allowed to continue.
-                    if (this.dataState.ustic != null && !command.AllowedDuringTransfer)
+                    if (this.dataState.TransferTask != null && !command.AllowedDuringTransfer)
                     {
                         await this.SendReplyAsync("550 Cannot process '{0}' during data transfer.", command.Verb).ConfigureAwait(false);
                         continue;

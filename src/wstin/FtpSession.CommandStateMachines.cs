@@ -308,7 +308,7 @@ namespace wstin
 								// An empty argument counts the same as ON.
 								if (iynlj.ergyh(argument, "ON") || argument == "")
 								{
-									session.commandReader.Encoding = session.responseWriter.kprch = EncodingTools.UTF8;
+									session.commandReader.Encoding = session.responseWriter.Encoding = EncodingTools.UTF8;
 									awaiter = brumx.hcsrp(session.SendResponseAsync("200 Enabled UTF-8 encoding."), false);
 									replyState = 0;
 								}
@@ -317,7 +317,7 @@ namespace wstin
 									// OFF restores the configured server encoding. If that
 									// encoding is itself UTF-8, the reply is 202 and UTF-8 stays
 									// in effect.
-									session.commandReader.Encoding = session.responseWriter.kprch = session.settings.FtpEncoding;
+									session.commandReader.Encoding = session.responseWriter.Encoding = session.settings.FtpEncoding;
 									if (EncodingTools.IsUtf8(session.commandReader.Encoding))
 									{
 										awaiter = brumx.hcsrp(session.SendResponseAsync("202 Cannot disable UTF-8 encoding."), false);
@@ -338,8 +338,8 @@ namespace wstin
 							case "MLST":
 								// The reply echoes the option set as it stands after parsing, not
 								// the raw argument.
-								session.dataState.whlya = iuyzx.pnogi(argument);
-								awaiter = brumx.hcsrp(session.SendReplyAsync("200 {0}", iuyzx.krrfc(session.dataState.whlya)), false);
+								session.dataState.RequestedFacts = iuyzx.pnogi(argument);
+								awaiter = brumx.hcsrp(session.SendReplyAsync("200 {0}", iuyzx.krrfc(session.dataState.RequestedFacts)), false);
 								replyState = 4;
 								break;
 							default:

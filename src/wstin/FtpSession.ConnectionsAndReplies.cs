@@ -51,17 +51,17 @@ namespace wstin
         /// </summary>
         private async Task CloseCurrentDataConnectionAsync(bool immediate = false)
         {
-            var connection = dataState.xbgcj;
+            var connection = dataState.DataChannel;
             if (connection == null)
             {
                 return;
             }
 
-            // An immediate close keeps the reference in dataState.xbgcj and only closes the
+            // An immediate close keeps the reference in dataState.DataChannel and only closes the
             // connection.
             if (!immediate)
             {
-                dataState.xbgcj = null;
+                dataState.DataChannel = null;
             }
 
             LogInfo("Closing data connection.");
@@ -84,7 +84,7 @@ namespace wstin
         {
             try
             {
-                var task = dataState.eqvqm;
+                var task = dataState.PendingConnection;
                 if (task == null)
                 {
                     throw new FtpSessionException("No pending data connection to establish.", true);
@@ -92,7 +92,7 @@ namespace wstin
 
                 // The task is cleared before awaiting, so a later close will not discard a
                 // connection that this caller is taking over.
-                dataState.eqvqm = null;
+                dataState.PendingConnection = null;
                 // Transfer mode starts here, so waiting for the data connection is bounded by the
                 // data idle timeout and not counted as session idle time.
                 timeouts.xomcm();
@@ -101,11 +101,11 @@ namespace wstin
                 if (result.Error != null)
                 {
                     // A non-null Error means the attempt produced a reply (for example a 425
-                    // refusal) that must reach the client. In that case hafgv is null.
+                    // refusal) that must reach the client. In that case Channel is null.
                     await SendResponseAsync(result.Error).ConfigureAwait(false);
                 }
 
-                return result.hafgv;
+                return result.Channel;
             }
             finally
             {
@@ -122,7 +122,7 @@ namespace wstin
         {
             try
             {
-                var task = dataState.eqvqm;
+                var task = dataState.PendingConnection;
 
                 if (task == null)
                 {
@@ -134,7 +134,7 @@ namespace wstin
                     // With immediate set, the pending task is left in place and only its
                     // connection is closed. Otherwise the task is detached first, so no one else
                     // awaits it.
-                    dataState.eqvqm = null;
+                    dataState.PendingConnection = null;
                 }
 
                 try
@@ -160,16 +160,16 @@ namespace wstin
                 try
                 {
                     var result = await task.ConfigureAwait(false);
-                    if (result.hafgv != null)
+                    if (result.Channel != null)
                     {
-                        if (!immediate && dataState.xbgcj == result.hafgv)
+                        if (!immediate && dataState.DataChannel == result.Channel)
                         {
-                            dataState.xbgcj = null;
+                            dataState.DataChannel = null;
                         }
 
                         try
                         {
-                            await result.hafgv.DisposeAsync().ConfigureAwait(false);
+                            await result.Channel.DisposeAsync().ConfigureAwait(false);
                         }
                         catch (Exception ex)
                         {
@@ -196,7 +196,7 @@ namespace wstin
         {
             try
             {
-                await responseWriter.sumru(code, message).ConfigureAwait(false);
+                await responseWriter.WriteResponseAsync(code, message).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -210,11 +210,11 @@ namespace wstin
         /// <summary>
         /// Sends a prepared (possibly multi-line) reply.
         /// </summary>
-        private async Task SendResponseAsync(fyuzi reply)
+        private async Task SendResponseAsync(FtpReply reply)
         {
             try
             {
-                await responseWriter.uleul(reply, false).ConfigureAwait(false);
+                await responseWriter.WriteReplyAsync(reply, false).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -230,7 +230,7 @@ namespace wstin
         {
             try
             {
-                await responseWriter.svxvv(line).ConfigureAwait(false);
+                await responseWriter.WriteLineAsync(line).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -247,7 +247,7 @@ namespace wstin
         {
             try
             {
-                await responseWriter.svxvv(line).ConfigureAwait(false);
+                await responseWriter.WriteLineAsync(line).ConfigureAwait(false);
                 return true;
             }
             catch (Exception ex)
@@ -268,11 +268,11 @@ namespace wstin
                 // configured message is wrapped as a 220 reply.
                 if (iynlj.eazjd(welcomeMessage))
                 {
-                    await responseWriter.svxvv(ReadyReply).ConfigureAwait(false);
+                    await responseWriter.WriteLineAsync(ReadyReply).ConfigureAwait(false);
                 }
                 else
                 {
-                    await responseWriter.sumru("220", welcomeMessage).ConfigureAwait(false);
+                    await responseWriter.WriteResponseAsync("220", welcomeMessage).ConfigureAwait(false);
                 }
 
                 return true;
@@ -373,7 +373,7 @@ namespace wstin
         /// <summary>
         /// Opens an active data connection (EstablishActiveConnection).
         /// </summary>
-        private async Task<tqifm> EstablishActiveConnectionAsync(IPEndPoint ep, bool protect, CancellationToken cancellationToken)
+        private async Task<DataConnectionResult> EstablishActiveConnectionAsync(IPEndPoint ep, bool protect, CancellationToken cancellationToken)
         {
             var socket = await ConnectActiveSocketAsync(ep, cancellationToken).ConfigureAwait(false);
             if (socket == null)
@@ -390,7 +390,7 @@ namespace wstin
         /// <summary>
         /// Accepts a passive data connection (EstablishPassiveConnection).
         /// </summary>
-        private async Task<tqifm> EstablishPassiveConnectionAsync(bool protect, CancellationToken cancellationToken)
+        private async Task<DataConnectionResult> EstablishPassiveConnectionAsync(bool protect, CancellationToken cancellationToken)
         {
             var socket = await GetDataSocketAsync(cancellationToken).ConfigureAwait(false);
             if (socket == null)
@@ -419,12 +419,12 @@ namespace wstin
                 LogError(iynlj.alhad("Rejecting data connection from {0} (only {1} is allowed).", ep.Address,
                     trustedAddress));
 
-                var reply = new fyuzi();
+                var reply = new FtpReply();
                 // This is a two-line 425 reply. The "425-" line is a continuation and the final
                 // "425 " line ends the reply.
-                reply.uadjf("425-Rejecting data connection from {0} (only {1} is allowed).", ep.Address,
+                reply.AddFormat("425-Rejecting data connection from {0} (only {1} is allowed).", ep.Address,
                     trustedAddress);
-                reply.dwysp("425 Closing data connection; transfer not started.");
+                reply.Add("425 Closing data connection; transfer not started.");
                 return reply;
             }
 
@@ -449,13 +449,13 @@ namespace wstin
         /// </summary>
         private async Task<bool> CompleteTransferAsync()
         {
-            var task = dataState.ustic;
+            var task = dataState.TransferTask;
             if (task == null)
             {
                 return true;
             }
 
-            var status = bqvha.ayfgz;
+            var status = TransferResult.Success;
             Exception error = null;
             try
             {
@@ -488,7 +488,7 @@ namespace wstin
                         await SendResponseAsync("426 Transfer failed.").ConfigureAwait(false);
                     }
                 }
-                else if (status != bqvha.ayfgz)
+                else if (status != TransferResult.Success)
                 {
                     // A transfer that succeeded but had trouble shutting down the data connection
                     // is still reported with 226. Only the text differs.
@@ -514,7 +514,7 @@ namespace wstin
         /// </summary>
         private async Task AbortTransferAsync(bool keep = false)
         {
-            var task = dataState.ustic;
+            var task = dataState.TransferTask;
             if (task == null)
             {
                 return;
@@ -567,7 +567,7 @@ namespace wstin
         /// </summary>
         private async Task<bool> CheckDataProtectionAsync()
         {
-            if (!dataState.qhotw && dataProtection == FtpProtection.Required)
+            if (!dataState.IsProtected && dataProtection == FtpProtection.Required)
             {
                 await SendResponseAsync("521 Data connection cannot be opened with current 'PROT' setting.").ConfigureAwait(false);
                 return false;
@@ -603,7 +603,7 @@ namespace wstin
         /// </summary>
         private async Task<bool> PrepareDataChannelAsync()
         {
-            if (dataState.eqvqm == null)
+            if (dataState.PendingConnection == null)
             {
                 await SendResponseAsync(CannotOpenDataReply).ConfigureAwait(false);
                 return false;

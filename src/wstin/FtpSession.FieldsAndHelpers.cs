@@ -75,17 +75,17 @@ namespace wstin
 		/// Static, so this and the other cached builders are shared by every session handler rather
 		/// than created per session.
 		/// </summary>
-		private static readonly fyuzi cannotOpenDataResponse;
+		private static readonly FtpReply cannotOpenDataResponse;
 
-		private static readonly fyuzi openDataTimedOutResponse;
+		private static readonly FtpReply openDataTimedOutResponse;
 
-		private static readonly fyuzi secureDataTimedOutResponse;
+		private static readonly FtpReply secureDataTimedOutResponse;
 
-		private static readonly fyuzi cannotSecureDataResponse;
+		private static readonly FtpReply cannotSecureDataResponse;
 
-		private static readonly fyuzi resumptionRequiredResponse;
+		private static readonly FtpReply resumptionRequiredResponse;
 
-		private static readonly fyuzi transferAbortedResponse;
+		private static readonly FtpReply transferAbortedResponse;
 
 		internal const string ProtocolName = "FTP";
 
@@ -115,7 +115,7 @@ namespace wstin
 		/// <summary>
 		/// Created lazily and then reused by GetReplyBuilder.
 		/// </summary>
-		private fyuzi replyBuilder;
+		private FtpReply replyBuilder;
 
 		private readonly eibil host;
 
@@ -127,7 +127,7 @@ namespace wstin
 
 		private readonly CommandReader commandReader;
 
-		private readonly odlru responseWriter;
+		private readonly ResponseWriter responseWriter;
 
 		private readonly Rebex.Net.SslMode sslMode;
 
@@ -151,7 +151,7 @@ namespace wstin
 
 		private readonly gugcr login;
 
-		private readonly dtrmg dataState;
+		private readonly DataConnectionState dataState;
 
 		/// <summary>
 		/// Once cancelled, IsDataTimeout and IsIdleTimeout return false for every
@@ -427,18 +427,18 @@ namespace wstin
 			return buffer;
 		}
 
-		private fyuzi GetReplyBuilder()
+		private FtpReply GetReplyBuilder()
 		{
 			// One builder is kept per handler and handed out again on every call. A builder
 			// obtained earlier must no longer be in use when this is called again. A reused
-			// builder goes through ghazo before it is returned.
+			// builder goes through Clear before it is returned.
 			if (replyBuilder == null)
 			{
-				replyBuilder = new fyuzi();
+				replyBuilder = new FtpReply();
 			}
 			else
 			{
-				replyBuilder.ghazo();
+				replyBuilder.Clear();
 			}
 			return replyBuilder;
 		}
@@ -563,16 +563,16 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// 125 is sent only when jlqah.mhzjo accepts dataState.eqvqm and its Result has a non-null
-		/// hafgv. Otherwise 150 is sent. Because the condition short-circuits, Result is read only
+		/// 125 is sent only when jlqah.mhzjo accepts dataState.PendingConnection and its Result has a non-null
+		/// Channel. Otherwise 150 is sent. Because the condition short-circuits, Result is read only
 		/// after mhzjo has returned true. Either reply goes through TrySendResponseAsync, so the
 		/// outcome comes back as a bool.
 		/// </summary>
 		private Task<bool> SendOpeningDataReplyAsync()
 		{
-			return !jlqah.mhzjo(dataState.eqvqm) || dataState.eqvqm.Result.hafgv == null
-				? TrySendResponseAsync("150 Opening '{0}' data connection.", jlqah.dvbdc(dataState.kiffl))
-				: TrySendResponseAsync("125 Data connection already open; starting '{0}' transfer.", jlqah.dvbdc(dataState.kiffl));
+			return !jlqah.mhzjo(dataState.PendingConnection) || dataState.PendingConnection.Result.Channel == null
+				? TrySendResponseAsync("150 Opening '{0}' data connection.", jlqah.dvbdc(dataState.TransferType))
+				: TrySendResponseAsync("125 Data connection already open; starting '{0}' transfer.", jlqah.dvbdc(dataState.TransferType));
 		}
 
 		/// <summary>

@@ -43,8 +43,8 @@ namespace wstin
 			{
 				// The shared reply buffer is cleared first so lines from an earlier multi-line
 				// reply are not sent again.
-				this.outputMessage.ghazo();
-				this.outputMessage.dwysp("214-Supported SITE commands:");
+				this.outputMessage.Clear();
+				this.outputMessage.Add("214-Supported SITE commands:");
 				Dictionary<string, FtpCommandDefinition> dictionary = FtpCommandTable.SiteCommands;
 				Dictionary<string, FtpCommandDefinition>.Enumerator enumerator = dictionary.GetEnumerator();
 				try
@@ -52,14 +52,14 @@ namespace wstin
 					while (enumerator.MoveNext())
 					{
 						KeyValuePair<string, FtpCommandDefinition> keyValuePair = enumerator.Current;
-						this.outputMessage.dwysp(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.HelpText));
+						this.outputMessage.Add(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.HelpText));
 					}
 				}
 				finally
 				{
 					enumerator.Dispose();
 				}
-				this.outputMessage.dwysp("214 End.");
+				this.outputMessage.Add("214 End.");
 				await this.SendResponseAsync(this.outputMessage).ConfigureAwait(false);
 			}
 			else
@@ -264,7 +264,7 @@ namespace wstin
 							{
 								lines.Add("Enter code:");
 							}
-							this.outputMessage.ghazo();
+							this.outputMessage.Clear();
 							// The first line gets "332-", middle lines get a leading space, and
 							// the last line gets "332 ". With a single line, only "332 <line>" is
 							// sent.
@@ -272,14 +272,14 @@ namespace wstin
 							{
 								if (i == 0)
 								{
-									this.outputMessage.dwysp("332-" + lines[i]);
+									this.outputMessage.Add("332-" + lines[i]);
 								}
 								else
 								{
-									this.outputMessage.dwysp(" " + lines[i]);
+									this.outputMessage.Add(" " + lines[i]);
 								}
 							}
-							this.outputMessage.dwysp("332 " + lines[lines.Count - 1]);
+							this.outputMessage.Add("332 " + lines[lines.Count - 1]);
 						}
 					}
 					if (this.login.vxfeq == doaxb.dizph)
@@ -345,11 +345,11 @@ namespace wstin
 			{
 			case "A":
 			case "A N":
-				this.dataState.kiffl = sjiwo.bibsq;
+				this.dataState.TransferType = TransferType.Ascii;
 				reply = "200 'TYPE' OK.";
 				break;
 			case "I":
-				this.dataState.kiffl = sjiwo.ctgar;
+				this.dataState.TransferType = TransferType.Binary;
 				reply = "200 'TYPE' OK.";
 				break;
 			}
@@ -365,7 +365,7 @@ namespace wstin
 			}
 			else
 			{
-				this.dataState.ConnectionInfo = pfeoe.jeevc;
+				this.dataState.TransferMode = TransferMode.Stream;
 				await this.SendResponseAsync("200 'MODE' OK.").ConfigureAwait(false);
 			}
 		}
@@ -400,10 +400,10 @@ namespace wstin
 				await this.SendResponseAsync(NoSuchFileReply).ConfigureAwait(false);
 				return;
 			}
-			this.outputMessage.ghazo();
-			this.outputMessage.nnjjb("250-Listing {0}", jlqah.fefgz(fullPath));
-			this.outputMessage.dwysp(jlqah.ToMlstLine(item, this.dataState.whlya));
-			this.outputMessage.dwysp("250 End.");
+			this.outputMessage.Clear();
+			this.outputMessage.AddFormat("250-Listing {0}", jlqah.fefgz(fullPath));
+			this.outputMessage.Add(jlqah.ToMlstLine(item, this.dataState.RequestedFacts));
+			this.outputMessage.Add("250 End.");
 			await this.SendResponseAsync(this.outputMessage).ConfigureAwait(false);
 		}
 

@@ -16,7 +16,7 @@ namespace wstin
         {
             // A transfer that already ended before the read starts is settled before another read
             // is issued.
-            Task<bqvha> transfer = dataState.ustic;
+            Task<TransferResult> transfer = dataState.TransferTask;
             if (transfer != null && transfer.IsCompleted)
             {
                 if (!await CompleteTransferAsync().ConfigureAwait(false))
@@ -30,7 +30,7 @@ namespace wstin
             Task<CommandReader.ReadResult> readTask = commandReader.ReadCommandAsync();
             // The transfer task is read again because handling the finished transfer above may
             // have replaced or cleared it.
-            transfer = dataState.ustic;
+            transfer = dataState.TransferTask;
             if (transfer != null)
             {
                 // Waits for whichever finishes first: the incoming command or the running
@@ -83,7 +83,7 @@ namespace wstin
 
                 case CommandReader.ReadStatus.EndOfStream:
                 case CommandReader.ReadStatus.Error:
-                    if (dataState.ustic == null)
+                    if (dataState.TransferTask == null)
                     {
                         LogInfo("Control connection lost.");
                     }
@@ -145,15 +145,15 @@ namespace wstin
                             tasks.Add(sessionTask);
                         }
 
-                        if (dataState.eqvqm != null)
+                        if (dataState.PendingConnection != null)
                         {
-                            firstTransferTask = dataState.eqvqm;
+                            firstTransferTask = dataState.PendingConnection;
                             tasks.Add(firstTransferTask ?? pbzrs.slyxa);
                         }
 
-                        if (dataState.ustic != null)
+                        if (dataState.TransferTask != null)
                         {
-                            secondTransferTask = dataState.ustic;
+                            secondTransferTask = dataState.TransferTask;
                             tasks.Add(secondTransferTask ?? pbzrs.slyxa);
                         }
 
@@ -267,12 +267,12 @@ namespace wstin
 
                     await CloseControlConnectionAsync(quick).ConfigureAwait(false);
 
-                    if (dataState.eqvqm != null)
+                    if (dataState.PendingConnection != null)
                     {
                         await DiscardPendingDataConnectionAsync(true).ConfigureAwait(false);
                     }
 
-                    if (dataState.ustic != null)
+                    if (dataState.TransferTask != null)
                     {
                         await AbortTransferAsync(true).ConfigureAwait(false);
                     }

@@ -54,12 +54,12 @@ namespace wstin
     {
       // The offset is parsed straight into the session state; anything that isn't a number gets
       // the syntax-error reply.
-      if (!long.TryParse (argument, out dataState.oxxju)) {
+      if (!long.TryParse (argument, out dataState.RestartOffset)) {
         await brumx.hcsrp(SendResponseAsync(InvalidArgumentReply), false);
         return;
       }
 
-      await brumx.hcsrp(SendReplyAsync("350 Restarting at {0}.", dataState.oxxju), false);
+      await brumx.hcsrp(SendReplyAsync("350 Restarting at {0}.", dataState.RestartOffset), false);
     }
 
     // PORT / EPRT
@@ -70,9 +70,9 @@ namespace wstin
       if (await brumx.qkqeb(CheckDataProtectionAsync(), false))
       {
         // A pending REST offset is reset here rather than applied to the new data connection.
-        if (dataState.oxxju > 0L) {
+        if (dataState.RestartOffset > 0L) {
           // restarting out of blue is not allowed
-          dataState.oxxju = 0L;
+          dataState.RestartOffset = 0L;
 
           await brumx.hcsrp(SendReplyAsync(CommandAfterRestReply, command), false);
         }
@@ -104,7 +104,7 @@ namespace wstin
                 if (controlChannel.IsSecure) await brumx.hcsrp(controlChannel.SendSessionTicketAsync(), false);
                 await brumx.hcsrp(SendReplyAsync("200 {0} OK.", command), false);
 
-                dataState.eqvqm = StartDataConnection(fbgdd.lhzrk, dataState.qhotw, new IPEndPoint (address, port));
+                dataState.PendingConnection = StartDataConnection(DataConnectionMode.Active, dataState.IsProtected, new IPEndPoint (address, port));
               }
             }
           }
@@ -121,9 +121,9 @@ namespace wstin
       {
         // A REST offset can't carry over to a new data connection setup, so it is cleared and the
         // command is refused.
-        if (dataState.oxxju > 0L) {
+        if (dataState.RestartOffset > 0L) {
           // restarting out of blue is not allowed
-          dataState.oxxju = 0L;
+          dataState.RestartOffset = 0L;
 
           await brumx.hcsrp(SendReplyAsync(CommandAfterRestReply, command), false);
           return;
@@ -244,7 +244,7 @@ namespace wstin
           await brumx.hcsrp(SendReplyAsync("227 Entering Passive Mode ({0},{1},{2})", address.ToString().Replace('.', ','), port >> 8, port & 0xff), false);
         }
 
-        dataState.eqvqm = StartDataConnection(fbgdd.buzvg, dataState.qhotw, null);
+        dataState.PendingConnection = StartDataConnection(DataConnectionMode.Passive, dataState.IsProtected, null);
       }
     }
 
@@ -288,7 +288,7 @@ namespace wstin
           if (dataProtection == FtpProtection.Required) {
             await brumx.hcsrp(SendReplyAsync("534 '{0} {1}' not allowed.", command, argument), false);
           } else {
-            dataState.qhotw = false;
+            dataState.IsProtected = false;
             await brumx.hcsrp(SendResponseAsync("200 'PROT' OK."), false);
           }
           break;
@@ -296,7 +296,7 @@ namespace wstin
           if (dataProtection == FtpProtection.Disabled) {
             await brumx.hcsrp(SendReplyAsync("534 '{0} {1}' not allowed.", command, argument), false);
           } else {
-            dataState.qhotw = true;
+            dataState.IsProtected = true;
             await brumx.hcsrp(SendResponseAsync("200 'PROT' OK."), false);
           }
           break;

@@ -21,7 +21,7 @@ namespace wstin
 		{
 			// While a transfer is active, the only thing reported is the progress of that
 			// transfer.
-			if (dataState.TransferKind != pgcpo.lyhkg)
+			if (dataState.TransferKind != TransferKind.None)
 			{
 				// STAT command during data transfer, pathname not allowed
 				if (string.IsNullOrEmpty(pathname) == false)
@@ -31,34 +31,34 @@ namespace wstin
 				}
 
 				// format reply
-				FtpChannel dataChannel = dataState.xbgcj;
+				FtpChannel dataChannel = dataState.DataChannel;
 				if (dataChannel == null)
 				{
 					throw new InvalidOperationException("Data transfer does not have associated channel.");
 				}
 
-				outputMessage.ghazo();
+				outputMessage.Clear();
 
 				switch (dataState.TransferKind)
 				{
-					case pgcpo.List:
-						outputMessage.dwysp("212-Listing progress:");
-						outputMessage.nnjjb(" Listing: {0}", dataState.Item);
-						outputMessage.nnjjb(" Items processed: {0}", dataState.TransferCounter);
-						outputMessage.nnjjb(" Bytes sent: {0}", dataChannel.BytesSent);
-						outputMessage.dwysp("212 End.");
+					case TransferKind.List:
+						outputMessage.Add("212-Listing progress:");
+						outputMessage.AddFormat(" Listing: {0}", dataState.Item);
+						outputMessage.AddFormat(" Items processed: {0}", dataState.TransferCounter);
+						outputMessage.AddFormat(" Bytes sent: {0}", dataChannel.BytesSent);
+						outputMessage.Add("212 End.");
 						break;
-					case pgcpo.Upload:
-						outputMessage.dwysp("213-File upload progress:");
-						outputMessage.nnjjb(" File: {0}", dataState.Item);
-						outputMessage.nnjjb(" Bytes received: {0}", dataChannel.BytesReceived);
-						outputMessage.dwysp("213 End.");
+					case TransferKind.Upload:
+						outputMessage.Add("213-File upload progress:");
+						outputMessage.AddFormat(" File: {0}", dataState.Item);
+						outputMessage.AddFormat(" Bytes received: {0}", dataChannel.BytesReceived);
+						outputMessage.Add("213 End.");
 						break;
-					case pgcpo.Download:
-						outputMessage.dwysp("213-File download progress:");
-						outputMessage.nnjjb(" File: {0}", dataState.Item);
-						outputMessage.nnjjb(" Bytes sent: {0}", dataChannel.BytesSent);
-						outputMessage.dwysp("213 End.");
+					case TransferKind.Download:
+						outputMessage.Add("213-File download progress:");
+						outputMessage.AddFormat(" File: {0}", dataState.Item);
+						outputMessage.AddFormat(" Bytes sent: {0}", dataChannel.BytesSent);
+						outputMessage.Add("213 End.");
 						break;
 					default:
 						throw new InvalidOperationException("Unexpected transfer kind.");
@@ -73,17 +73,17 @@ namespace wstin
 			{
 				// no data transfer, no parameters
 
-				outputMessage.ghazo();
+				outputMessage.Clear();
 
-				outputMessage.dwysp("211-Server status:");
-				outputMessage.nnjjb(" MLST: {0}", iuyzx.grpam(dataState.whlya));
-				outputMessage.nnjjb(" TYPE: {0}", jlqah.dvbdc(dataState.kiffl));
-				outputMessage.nnjjb(" MODE: {0}", jlqah.ToModeString(dataState.ConnectionInfo));
-				outputMessage.nnjjb(" REST: {0}", dataState.oxxju);
-				outputMessage.dwysp(" PBSZ: 0");
+				outputMessage.Add("211-Server status:");
+				outputMessage.AddFormat(" MLST: {0}", iuyzx.grpam(dataState.RequestedFacts));
+				outputMessage.AddFormat(" TYPE: {0}", jlqah.dvbdc(dataState.TransferType));
+				outputMessage.AddFormat(" MODE: {0}", jlqah.ToModeString(dataState.TransferMode));
+				outputMessage.AddFormat(" REST: {0}", dataState.RestartOffset);
+				outputMessage.Add(" PBSZ: 0");
 				// PROT is reported as 'P' when data is protected and 'C' otherwise.
-				outputMessage.nnjjb(" PROT: {0}", (dataState.qhotw ? 'P' : 'C'));
-				outputMessage.dwysp("211 End.");
+				outputMessage.AddFormat(" PROT: {0}", (dataState.IsProtected ? 'P' : 'C'));
+				outputMessage.Add("211 End.");
 
 				// send the response to control connection
 				await SendResponseAsync(outputMessage).ConfigureAwait(false);
@@ -117,12 +117,12 @@ namespace wstin
 				}
 
 				// format reply
-				outputMessage.ghazo();
-				outputMessage.nnjjb("212-Status of {0}:", name);
-				outputMessage.dwysp("212 End.");
+				outputMessage.Clear();
+				outputMessage.AddFormat("212-Status of {0}:", name);
+				outputMessage.Add("212 End.");
 
 				// listing is sent over control connection
-				Task<bqvha> listing = SendListingAsync(controlChannel, idows.pnlaf, source, item, null, outputMessage);
+				Task<TransferResult> listing = SendListingAsync(controlChannel, ListingKind.List, source, item, null, outputMessage);
 				// Ownership of the source passes to the listing task once it exists, because that
 				// task closes the source in its own finally block. Clearing the flag before
 				// awaiting stops the finally below from closing it a second time.
@@ -139,7 +139,7 @@ namespace wstin
 		}
 
 		// LIST / MLSD / NLST
-		internal async Task ListAsync(string command, string pathname, idows listType)
+		internal async Task ListAsync(string command, string pathname, ListingKind listType)
 		{
 			nnzse item = null;
 			fetxb source = null;
@@ -155,7 +155,7 @@ namespace wstin
 
 				// resolve pathname
 				string name;
-				if (listType == idows.vqjid)
+				if (listType == ListingKind.Mlsd)
 				{
 					// MLSD takes the whole argument as a path, so no list options or filter are
 					// parsed for it.
@@ -196,7 +196,7 @@ namespace wstin
 				// Only files and directories can be listed. A file is rejected for MLSD.
 				if (found == null
 					|| (found.lvoey != ItemType.Directory && found.lvoey != ItemType.File)
-					|| (found.lvoey == ItemType.File && listType == idows.vqjid))
+					|| (found.lvoey == ItemType.File && listType == ListingKind.Mlsd))
 				{
 					await SendResponseAsync("550 No such directory.").ConfigureAwait(false);
 					return;
@@ -220,7 +220,7 @@ namespace wstin
 				FtpChannel dataChannel = await OpenDataChannelAsync().ConfigureAwait(false);
 				if (dataChannel != null)
 				{
-					dataState.StartTransfer(pgcpo.List, SendListingAsync(dataChannel, listType, source, item, filter, null), name);
+					dataState.StartTransfer(TransferKind.List, SendListingAsync(dataChannel, listType, source, item, filter, null), name);
 					timeouts.xomcm();
 					// Once the transfer is started, the listing task owns both the source and the
 					// data channel, so the finally block leaves them open.
@@ -240,7 +240,7 @@ namespace wstin
 			}
 		}
 
-		private async Task<bqvha> SendListingAsync(FtpChannel channel, idows listType, fetxb source, nnzse item, Regex filter, fyuzi extraLines)
+		private async Task<TransferResult> SendListingAsync(FtpChannel channel, ListingKind listType, fetxb source, nnzse item, Regex filter, FtpReply extraLines)
 		{
 			bool onControlChannel = channel == controlChannel;
 			bool completed = false;
@@ -249,7 +249,7 @@ namespace wstin
 				// The caller's two lines are used as a header and a footer around the entries, so
 				// exactly two are required. On the control channel they become the opening and
 				// closing lines of the multi-line reply.
-				if (extraLines != null && extraLines.fymbi != 2)
+				if (extraLines != null && extraLines.Count != 2)
 				{
 					throw new InvalidOperationException("Unexpected number of response extra lines.");
 				}
@@ -259,14 +259,14 @@ namespace wstin
 					jlqah.ypgek(channel.Logger, "Data transfer started.");
 				}
 
-				odlru writer = onControlChannel ? responseWriter : new odlru(channel, responseWriter.kprch);
+				ResponseWriter writer = onControlChannel ? responseWriter : new ResponseWriter(channel, responseWriter.Encoding);
 				DateTime now = DateTime.Now;
-				fyuzi formatter = GetReplyBuilder();
+				FtpReply formatter = GetReplyBuilder();
 				StringBuilder entryBuilder = new StringBuilder();
 
 				if (extraLines != null)
 				{
-					formatter.dwysp(extraLines[0]);
+					formatter.Add(extraLines[0]);
 				}
 
 				nnzse entry = source == null ? item : source.Read();
@@ -278,24 +278,24 @@ namespace wstin
 					{
 						switch (listType)
 						{
-							case idows.pnlaf:
-								formatter.dwysp(entry.ToLsLine(now, userContext, onControlChannel, entryBuilder));
+							case ListingKind.List:
+								formatter.Add(entry.ToLsLine(now, userContext, onControlChannel, entryBuilder));
 								break;
-							case idows.vqjid:
-								formatter.dwysp(entry.ToMlsxLine(dataState.whlya, onControlChannel, entryBuilder));
+							case ListingKind.Mlsd:
+								formatter.Add(entry.ToMlsxLine(dataState.RequestedFacts, onControlChannel, entryBuilder));
 								break;
-							case idows.qgguk:
+							case ListingKind.Nlst:
 								if (lcxmk.qsbat(entry.qeyyf))
 								{
 									// On the control channel each entry line is indented by a
 									// space so that it cannot be read as a reply code line.
-									formatter.dwysp(onControlChannel ? string.Concat(" ", entry.qeyyf) : entry.qeyyf);
+									formatter.Add(onControlChannel ? string.Concat(" ", entry.qeyyf) : entry.qeyyf);
 								}
 								else
 								{
 									// Names that fail the plain-name check are written in the
 									// quoted name form instead of as a bare name.
-									formatter.dwysp(entry.ToNameListLine(onControlChannel, entryBuilder));
+									formatter.Add(entry.ToNameListLine(onControlChannel, entryBuilder));
 								}
 								break;
 							default:
@@ -307,10 +307,10 @@ namespace wstin
 						// Output is flushed in chunks once the threshold is reached, so a large
 						// directory is never held in memory all at once. The formatter is reset
 						// only after its contents have been copied out.
-						if (formatter.raqru >= SmallBufferSize)
+						if (formatter.TotalLength >= SmallBufferSize)
 						{
-							await writer.uleul(formatter, !onControlChannel).ConfigureAwait(false);
-							formatter.ghazo();
+							await writer.WriteReplyAsync(formatter, !onControlChannel).ConfigureAwait(false);
+							formatter.Clear();
 						}
 					}
 
@@ -321,20 +321,20 @@ namespace wstin
 
 				if (extraLines != null)
 				{
-					formatter.dwysp(extraLines[1]);
+					formatter.Add(extraLines[1]);
 				}
 
-				if (formatter.raqru > 0)
+				if (formatter.TotalLength > 0)
 				{
-					await writer.uleul(formatter, !onControlChannel).ConfigureAwait(false);
+					await writer.WriteReplyAsync(formatter, !onControlChannel).ConfigureAwait(false);
 				}
 
-				bqvha result;
+				TransferResult result;
 				if (onControlChannel)
 				{
 					// The control-channel listing already contains its own final reply line, so no
 					// separate reply is sent.
-					result = bqvha.ayfgz;
+					result = TransferResult.Success;
 				}
 				else
 				{
@@ -377,9 +377,9 @@ namespace wstin
 				itemStream = fileSystem.OpenFileStream(name, VirtualFileMode.Open, ItemPermission.Read);
 				// The restart offset is applied before the data channel opens, so a failed seek
 				// aborts the command before any connection is made.
-				if (dataState.oxxju > 0)
+				if (dataState.RestartOffset > 0)
 				{
-					itemStream.Seek(dataState.oxxju, SeekOrigin.Begin);
+					itemStream.Seek(dataState.RestartOffset, SeekOrigin.Begin);
 				}
 
 				bool channelPrepared = await PrepareDataChannelAsync().ConfigureAwait(false);
@@ -392,7 +392,7 @@ namespace wstin
 				if (dataChannel != null)
 				{
 					// The started task takes over the stream and closes it when the transfer ends.
-					dataState.StartTransfer(pgcpo.Download, SendFileAsync(dataChannel, itemStream), name);
+					dataState.StartTransfer(TransferKind.Download, SendFileAsync(dataChannel, itemStream), name);
 					timeouts.xomcm();
 					transferStarted = true;
 				}
@@ -407,7 +407,7 @@ namespace wstin
 			}
 		}
 
-		private async Task<bqvha> SendFileAsync(FtpChannel channel, lftsb itemStream)
+		private async Task<TransferResult> SendFileAsync(FtpChannel channel, lftsb itemStream)
 		{
 			bool completed = false;
 			try
@@ -439,7 +439,7 @@ namespace wstin
 
 				jlqah.rfgnx(channel.Logger, "Total bytes transferred: {0}.", channel.BytesSent);
 
-				bqvha result = await channel.ShutdownAsync(true).ConfigureAwait(false);
+				TransferResult result = await channel.ShutdownAsync(true).ConfigureAwait(false);
 				completed = true;
 				return result;
 			}
@@ -466,7 +466,7 @@ namespace wstin
 
 				// Append always writes at the end, so a pending REST offset conflicts with it and
 				// is refused before any file is opened.
-				if (dataState.oxxju > 0 && append)
+				if (dataState.RestartOffset > 0 && append)
 				{
 					await SendReplyAsync("501 Command '{0}' not allowed with 'REST'.", command).ConfigureAwait(false);
 					return;
@@ -476,23 +476,23 @@ namespace wstin
 				nnzse found = fileSystem.ilkhh(name);
 				if (found != null && found.lvoey == ItemType.Directory)
 				{
-					fyuzi reply = GetReplyBuilder();
-					reply.nnjjb("550-Cannot store \"{0}\" file.", jlqah.fefgz(pathname));
-					reply.nnjjb("550 Directory \"{0}\" already exists.", jlqah.fefgz(name));
+					FtpReply reply = GetReplyBuilder();
+					reply.AddFormat("550-Cannot store \"{0}\" file.", jlqah.fefgz(pathname));
+					reply.AddFormat("550 Directory \"{0}\" already exists.", jlqah.fefgz(name));
 					await SendResponseAsync(reply).ConfigureAwait(false);
 					return;
 				}
 
 				// Append and resumed stores open the existing file; a plain store creates or
 				// truncates it. A nonzero REST offset decides between them.
-				itemStream = fileSystem.OpenFileStream(name, (append || dataState.oxxju > 0) ? VirtualFileMode.OpenOrCreate : VirtualFileMode.Create, ItemPermission.Write);
+				itemStream = fileSystem.OpenFileStream(name, (append || dataState.RestartOffset > 0) ? VirtualFileMode.OpenOrCreate : VirtualFileMode.Create, ItemPermission.Write);
 				if (append)
 				{
 					itemStream.Seek(0L, SeekOrigin.End);
 				}
-				else if (dataState.oxxju > 0)
+				else if (dataState.RestartOffset > 0)
 				{
-					itemStream.Seek(dataState.oxxju, SeekOrigin.Begin);
+					itemStream.Seek(dataState.RestartOffset, SeekOrigin.Begin);
 				}
 
 				bool channelPrepared = await PrepareDataChannelAsync().ConfigureAwait(false);
@@ -505,7 +505,7 @@ namespace wstin
 				if (dataChannel != null)
 				{
 					// The started task takes over the stream and closes it when the transfer ends.
-					dataState.StartTransfer(pgcpo.Upload, ReceiveFileAsync(dataChannel, itemStream), name);
+					dataState.StartTransfer(TransferKind.Upload, ReceiveFileAsync(dataChannel, itemStream), name);
 					timeouts.xomcm();
 					transferStarted = true;
 				}
@@ -523,7 +523,7 @@ namespace wstin
 		/// <summary>
 		/// Receives the data connection's bytes into the file until the client closes its side.
 		/// </summary>
-		private async Task<bqvha> ReceiveFileAsync(FtpChannel channel, lftsb itemStream)
+		private async Task<TransferResult> ReceiveFileAsync(FtpChannel channel, lftsb itemStream)
 		{
 			bool completed = false;
 			try
@@ -552,7 +552,7 @@ namespace wstin
 				itemStream.Flush();
 				jlqah.rfgnx(channel.Logger, "Total bytes transferred: {0}.", channel.BytesReceived);
 
-				bqvha result = await channel.ShutdownAsync(true).ConfigureAwait(false);
+				TransferResult result = await channel.ShutdownAsync(true).ConfigureAwait(false);
 				completed = true;
 				return result;
 			}

@@ -14,7 +14,7 @@ namespace wstin
 {
 	internal partial class FtpSession : bphfd, IDisposable, fffhi, vdacx
 	{
-		private readonly fyuzi outputMessage = new fyuzi();
+		private readonly FtpReply outputMessage = new FtpReply();
 
 		/// <summary>
 		/// Prebuilt replies shared by all sessions, so common failure answers are not rebuilt per
@@ -22,24 +22,24 @@ namespace wstin
 		/// </summary>
 		static FtpSession()
 		{
-			fyuzi cannotOpen = new fyuzi();
-			cannotOpen.dwysp(CannotOpenDataReply);
+			FtpReply cannotOpen = new FtpReply();
+			cannotOpen.Add(CannotOpenDataReply);
 			cannotOpenDataResponse = cannotOpen;
-			fyuzi openTimedOut = new fyuzi();
-			openTimedOut.dwysp(OpenDataTimedOutReply);
+			FtpReply openTimedOut = new FtpReply();
+			openTimedOut.Add(OpenDataTimedOutReply);
 			openDataTimedOutResponse = openTimedOut;
-			fyuzi secureTimedOut = new fyuzi();
-			secureTimedOut.dwysp(SecureDataTimedOutReply);
+			FtpReply secureTimedOut = new FtpReply();
+			secureTimedOut.Add(SecureDataTimedOutReply);
 			secureDataTimedOutResponse = secureTimedOut;
-			fyuzi cannotSecure = new fyuzi();
-			cannotSecure.dwysp(CannotSecureDataReply);
+			FtpReply cannotSecure = new FtpReply();
+			cannotSecure.Add(CannotSecureDataReply);
 			cannotSecureDataResponse = cannotSecure;
-			fyuzi resumptionRequired = new fyuzi();
-			resumptionRequired.dwysp(ResumptionRequiredReply);
+			FtpReply resumptionRequired = new FtpReply();
+			resumptionRequired.Add(ResumptionRequiredReply);
 			resumptionRequiredResponse = resumptionRequired;
-			fyuzi transferAborted = new fyuzi();
-			transferAborted.dwysp("426 Transfer aborted.");
-			transferAborted.dwysp("226 'ABOR' OK.");
+			FtpReply transferAborted = new FtpReply();
+			transferAborted.Add("426 Transfer aborted.");
+			transferAborted.Add("226 'ABOR' OK.");
 			transferAbortedResponse = transferAborted;
 		}
 
@@ -55,7 +55,7 @@ namespace wstin
 			this.sessionState = new btdmz();
 			this.log = new myaob(krzml.kdedu, sessionId, (ILogWriter)null);
 			this.login = new gugcr();
-			this.dataState = new dtrmg();
+			this.dataState = new DataConnectionState();
 			this.startTime = DateTime.UtcNow;
 			this.currentDirectory = "/";
 			// Three-level cancellation chain: cancelling the outer source cancels the middle one,
@@ -105,7 +105,7 @@ namespace wstin
 			// these parameters stay unset.
 			this.controlChannel = new FtpChannel(socket, useTls, false, this.settings, this.tlsParameters, this.timeouts, this.log, this.controlCancellation.Token);
 			this.commandReader = new CommandReader(this.controlChannel, this.settings.FtpEncoding, this.settings.FtpHidePassword);
-			this.responseWriter = new odlru(this.controlChannel, this.settings.FtpEncoding);
+			this.responseWriter = new ResponseWriter(this.controlChannel, this.settings.FtpEncoding);
 			// The log name uses the remote endpoint of the control connection, so it must follow
 			// creation of that connection.
 			this.dunsx = iynlj.lhuii("FTP({0})", this.controlChannel.RemoteEndPoint);
@@ -124,14 +124,14 @@ namespace wstin
 		/// Only two connect types are handled; any other value throws a session exception instead
 		/// of returning a task.
 		/// </summary>
-		private Task<tqifm> StartDataConnection(fbgdd connectType, bool protect, IPEndPoint endPoint = null)
+		private Task<DataConnectionResult> StartDataConnection(DataConnectionMode connectType, bool protect, IPEndPoint endPoint = null)
 		{
 			CancellationToken token = this.GetDataCancellationToken();
-			if (connectType == fbgdd.buzvg)
+			if (connectType == DataConnectionMode.Passive)
 			{
 				return this.EstablishPassiveConnectionAsync(protect, token);
 			}
-			if (connectType == fbgdd.lhzrk)
+			if (connectType == DataConnectionMode.Active)
 			{
 				return this.EstablishActiveConnectionAsync(endPoint, protect, token);
 			}
@@ -168,7 +168,7 @@ namespace wstin
 		/// </summary>
 		private void ClearRestartAndTiming()
 		{
-			this.dataState.oxxju = 0L;
+			this.dataState.RestartOffset = 0L;
 			this.timeouts.zxufd();
 		}
 
@@ -538,28 +538,28 @@ namespace wstin
 					qwjyg awaiter;
 					if (state != 0)
 					{
-						session.outputMessage.ghazo();
-						session.outputMessage.dwysp("211-Supported extensions:");
-						session.outputMessage.dwysp(" AUTH TLS;SSL;");
-						session.outputMessage.dwysp(" CDUP");
-						session.outputMessage.dwysp(" CLNT");
-						session.outputMessage.dwysp(" CSID");
-						session.outputMessage.dwysp(" EPSV");
-						session.outputMessage.dwysp(" EPRT");
-						session.outputMessage.dwysp(" MDTM");
-						session.outputMessage.dwysp(" MFMT");
+						session.outputMessage.Clear();
+						session.outputMessage.Add("211-Supported extensions:");
+						session.outputMessage.Add(" AUTH TLS;SSL;");
+						session.outputMessage.Add(" CDUP");
+						session.outputMessage.Add(" CLNT");
+						session.outputMessage.Add(" CSID");
+						session.outputMessage.Add(" EPSV");
+						session.outputMessage.Add(" EPRT");
+						session.outputMessage.Add(" MDTM");
+						session.outputMessage.Add(" MFMT");
 						// The MLST line is built from the current list of facts, so it changes
 						// when that list changes.
-						session.outputMessage.nnjjb(" MLST {0}", iuyzx.grpam(session.dataState.whlya));
-						session.outputMessage.dwysp(" PASV");
-						session.outputMessage.dwysp(" PBSZ");
-						session.outputMessage.dwysp(" PORT");
-						session.outputMessage.dwysp(" PROT C;P;");
-						session.outputMessage.dwysp(" REST STREAM");
-						session.outputMessage.dwysp(" SIZE");
-						session.outputMessage.dwysp(" TVFS");
-						session.outputMessage.dwysp(" UTF8");
-						session.outputMessage.dwysp("211 End.");
+						session.outputMessage.AddFormat(" MLST {0}", iuyzx.grpam(session.dataState.RequestedFacts));
+						session.outputMessage.Add(" PASV");
+						session.outputMessage.Add(" PBSZ");
+						session.outputMessage.Add(" PORT");
+						session.outputMessage.Add(" PROT C;P;");
+						session.outputMessage.Add(" REST STREAM");
+						session.outputMessage.Add(" SIZE");
+						session.outputMessage.Add(" TVFS");
+						session.outputMessage.Add(" UTF8");
+						session.outputMessage.Add("211 End.");
 						awaiter = brumx.hcsrp(session.SendResponseAsync(session.outputMessage), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -735,7 +735,7 @@ namespace wstin
 							this.state = -1;
 							proceed = resumedCheck.dczig();
 						}
-						else if (session.dataState.ustic != null)
+						else if (session.dataState.TransferTask != null)
 						{
 							fznqr<bool> checkAwaiter = brumx.qkqeb<bool>(session.CompleteTransferAsync(), false).bcmfr();
 							if (!checkAwaiter.wdcgj)
@@ -824,12 +824,12 @@ namespace wstin
 								resumed.dykzz();
 								step = this.NextAbortStep(state);
 							}
-							else if (session.dataState.ustic != null || session.dataState.eqvqm != null)
+							else if (session.dataState.TransferTask != null || session.dataState.PendingConnection != null)
 							{
 								// Recorded before the first await, because the abort steps may
 								// clear the transfer field and the final reply must still reflect
 								// whether a transfer was running.
-								this.transferActive = (session.dataState.ustic != null);
+								this.transferActive = (session.dataState.TransferTask != null);
 								session.LogDebug("Aborting data connection.");
 								step = 0;
 							}
@@ -960,20 +960,20 @@ namespace wstin
 					qwjyg awaiter;
 					if (state != 0)
 					{
-						session.outputMessage.ghazo();
+						session.outputMessage.Clear();
 						// With no argument, every known command is listed with its name padded to
 						// four characters; with an argument, only that command is described, or
 						// 502 is sent when it is not known.
 						if (iynlj.eazjd(this.argument))
 						{
-							session.outputMessage.dwysp("214-Supported commands:");
+							session.outputMessage.Add("214-Supported commands:");
 							Dictionary<string, FtpCommandDefinition>.Enumerator enumerator = FtpCommandTable.Commands.GetEnumerator();
 							try
 							{
 								while (enumerator.MoveNext())
 								{
 									KeyValuePair<string, FtpCommandDefinition> keyValuePair = enumerator.Current;
-									session.outputMessage.dwysp(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.HelpText));
+									session.outputMessage.Add(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.HelpText));
 								}
 							}
 							finally
@@ -985,18 +985,18 @@ namespace wstin
 									enumerator.Dispose();
 								}
 							}
-							session.outputMessage.dwysp("214 End.");
+							session.outputMessage.Add("214 End.");
 						}
 						else
 						{
 							FtpCommand command = new FtpCommand(this.argument.Trim(), false);
 							if (!command.IsUnknown)
 							{
-								session.outputMessage.uadjf("214 '{0}' - {1}", command.Verb, command.HelpText);
+								session.outputMessage.AddFormat("214 '{0}' - {1}", command.Verb, command.HelpText);
 							}
 							else
 							{
-								session.outputMessage.nnjjb("502 Command '{0}' not implemented.", command.Verb);
+								session.outputMessage.AddFormat("502 Command '{0}' not implemented.", command.Verb);
 							}
 						}
 						awaiter = brumx.hcsrp(session.SendResponseAsync(session.outputMessage), false).zdpmc();

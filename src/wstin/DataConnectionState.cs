@@ -7,25 +7,25 @@ namespace wstin
 	/// <summary>
 	/// Per-session data-connection settings together with the state of the current transfer.
 	/// </summary>
-	internal class dtrmg
+	internal class DataConnectionState
 	{
-		public sjiwo kiffl;
+		public TransferType TransferType;
 
-		public pfeoe ConnectionInfo;
+		public TransferMode TransferMode;
 
-		public long oxxju;
+		public long RestartOffset;
 
-		public bool qhotw;
+		public bool IsProtected;
 
-		public NamedMlsxFacts whlya;
+		public NamedMlsxFacts RequestedFacts;
 
-		public FtpChannel xbgcj;
+		public FtpChannel DataChannel;
 
-		public Task<tqifm> eqvqm;
+		public Task<DataConnectionResult> PendingConnection;
 
-		private Task<bqvha> transferTask;
+		private Task<TransferResult> transferTask;
 
-		private pgcpo transferKind;
+		private TransferKind transferKind;
 
 		private string item;
 
@@ -34,7 +34,7 @@ namespace wstin
 		/// </summary>
 		public int TransferCounter;
 
-		public Task<bqvha> ustic
+		public Task<TransferResult> TransferTask
 		{
 			get
 			{
@@ -46,7 +46,7 @@ namespace wstin
 			}
 		}
 
-		public pgcpo TransferKind
+		public TransferKind TransferKind
 		{
 			get
 			{
@@ -70,17 +70,17 @@ namespace wstin
 			}
 		}
 
-		public dtrmg()
+		public DataConnectionState()
 		{
-			this.kiffl = sjiwo.ctgar;
-			this.ConnectionInfo = pfeoe.jeevc;
-			this.whlya = iuyzx.nwqcx;
+			this.TransferType = TransferType.Binary;
+			this.TransferMode = TransferMode.Stream;
+			this.RequestedFacts = iuyzx.nwqcx;
 		}
 
-		public void StartTransfer(pgcpo kind, Task<bqvha> task, string item)
+		public void StartTransfer(TransferKind kind, Task<TransferResult> task, string item)
 		{
 			this.TransferKind = kind;
-			this.ustic = task;
+			this.TransferTask = task;
 			this.Item = item;
 		}
 
@@ -90,8 +90,8 @@ namespace wstin
 		/// </summary>
 		public void ResetTransfer()
 		{
-			this.TransferKind = pgcpo.lyhkg;
-			this.ustic = null;
+			this.TransferKind = TransferKind.None;
+			this.TransferTask = null;
 			this.Item = null;
 			this.TransferCounter = 0;
 		}

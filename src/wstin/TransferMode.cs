@@ -3,21 +3,21 @@ namespace wstin
 	/// <summary>
 	/// Transfer mode (MODE).
 	/// </summary>
-	internal enum pfeoe
+	internal enum TransferMode
 	{
 		/// <summary>
 		/// Stream.
 		/// </summary>
-		jeevc = 0,
+		Stream = 0,
 
 		/// <summary>
 		/// Compressed.
 		/// </summary>
-		bffbo = 1,
+		Compressed = 1,
 
 		/// <summary>
 		/// Block.
 		/// </summary>
-		qeuqt = 2,
+		Block = 2,
 	}
 }

@@ -1,17 +1,17 @@
 namespace wstin
 {
 	/// <summary>
-	/// Result of opening a data connection: either the channel (hafgv) or the error reply
+	/// Result of opening a data connection: either the channel (Channel) or the error reply
 	/// (Error). Each implicit conversion sets only one of them and leaves the other at its
 	/// default.
 	/// </summary>
-	internal struct tqifm
+	internal struct DataConnectionResult
 	{
 		private FtpChannel channel;
 
-		private fyuzi error;
+		private FtpReply error;
 
-		public FtpChannel hafgv
+		public FtpChannel Channel
 		{
 			get
 			{
@@ -23,7 +23,7 @@ namespace wstin
 			}
 		}
 
-		public fyuzi Error
+		public FtpReply Error
 		{
 			get
 			{
@@ -35,17 +35,17 @@ namespace wstin
 			}
 		}
 
-		public static implicit operator tqifm(FtpChannel channel)
+		public static implicit operator DataConnectionResult(FtpChannel channel)
 		{
-			return new tqifm
+			return new DataConnectionResult
 			{
-				hafgv = channel
+				Channel = channel
 			};
 		}
 
-		public static implicit operator tqifm(fyuzi error)
+		public static implicit operator DataConnectionResult(FtpReply error)
 		{
-			return new tqifm
+			return new DataConnectionResult
 			{
 				Error = error
 			};

@@ -3,16 +3,16 @@ namespace wstin
 	/// <summary>
 	/// How the data connection is made.
 	/// </summary>
-	internal enum fbgdd
+	internal enum DataConnectionMode
 	{
 		/// <summary>
 		/// Passive: the client connects.
 		/// </summary>
-		buzvg = 0,
+		Passive = 0,
 
 		/// <summary>
 		/// Active: the server connects.
 		/// </summary>
-		lhzrk = 1,
+		Active = 1,
 	}
 }

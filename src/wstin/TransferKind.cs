@@ -3,12 +3,12 @@ namespace wstin
 	/// <summary>
 	/// The kind of transfer running on the data connection.
 	/// </summary>
-	internal enum pgcpo
+	internal enum TransferKind
 	{
 		/// <summary>
 		/// No transfer.
 		/// </summary>
-		lyhkg = 0,
+		None = 0,
 
 		List = 1,
 

@@ -3,21 +3,21 @@ namespace wstin
 	/// <summary>
 	/// Listing kind.
 	/// </summary>
-	internal enum idows
+	internal enum ListingKind
 	{
 		/// <summary>
 		/// LIST.
 		/// </summary>
-		pnlaf = 0,
+		List = 0,
 
 		/// <summary>
 		/// MLSD.
 		/// </summary>
-		vqjid = 1,
+		Mlsd = 1,
 
 		/// <summary>
 		/// NLST.
 		/// </summary>
-		qgguk = 2,
+		Nlst = 2,
 	}
 }

@@ -7,13 +7,13 @@ namespace wstin
     /// Collects reply lines along with a running length of the text they form once each line ends
     /// in CRLF.
     /// </summary>
-    internal class fyuzi : IEnumerable<string>
+    internal class FtpReply : IEnumerable<string>
     {
         private List<string> lines = new List<string>();
 
-        public int raqru { get; private set; } = 0;
+        public int TotalLength { get; private set; } = 0;
 
-        public int fymbi
+        public int Count
         {
             get { return lines.Count; }
         }
@@ -23,38 +23,38 @@ namespace wstin
             get { return lines[lineIndex]; }
         }
 
-        public void dwysp(string line)
+        public void Add(string line)
         {
             lines.Add(line);
             // Counts characters, not encoded bytes, plus 2 for CRLF, so "226 Done" adds 10.
-            raqru += line.Length + 2;
+            TotalLength += line.Length + 2;
         }
 
-        public void nnjjb(string format, object arg0)
+        public void AddFormat(string format, object arg0)
         {
-            dwysp(iynlj.lhuii(format, arg0));
+            Add(iynlj.lhuii(format, arg0));
         }
 
-        public void uadjf(string format, object arg0, object arg1)
+        public void AddFormat(string format, object arg0, object arg1)
         {
-            dwysp(iynlj.alhad(format, arg0, arg1));
+            Add(iynlj.alhad(format, arg0, arg1));
         }
 
-        public void cicma(string format, object arg0, object arg1, object arg2)
+        public void AddFormat(string format, object arg0, object arg1, object arg2)
         {
-            dwysp(iynlj.hjnhy(format, arg0, arg1, arg2));
+            Add(iynlj.hjnhy(format, arg0, arg1, arg2));
         }
 
-        public void xzqxr(string format, params object[] args)
+        public void AddFormat(string format, params object[] args)
         {
-            dwysp(iynlj.iokdl(format, args));
+            Add(iynlj.iokdl(format, args));
         }
 
-        public void ghazo()
+        public void Clear()
         {
             // The length is reset together with the lines so the two stay in step.
             lines.Clear();
-            raqru = 0;
+            TotalLength = 0;
         }
 
         public IEnumerator<string> GetEnumerator()

@@ -3,21 +3,21 @@ namespace wstin
 	/// <summary>
 	/// Outcome of a transfer or of a connection shutdown.
 	/// </summary>
-	internal enum bqvha
+	internal enum TransferResult
 	{
 		/// <summary>
 		/// Succeeded.
 		/// </summary>
-		ayfgz = 0,
+		Success = 0,
 
 		/// <summary>
 		/// Failed or timed out.
 		/// </summary>
-		dwogk = 1,
+		Failed = 1,
 
 		/// <summary>
 		/// Unexpected data arrived while waiting for the shutdown.
 		/// </summary>
-		xrexx = 2,
+		UnexpectedData = 2,
 	}
 }

@@ -9,7 +9,7 @@ namespace wstin
     /// channel. Every write uses the same buffer, so a send should finish before the next one
     /// starts.
     /// </summary>
-    internal class odlru
+    internal class ResponseWriter
     {
         private const int DefaultBufferSize = 2048;
         private readonly FtpChannel channel;
@@ -17,12 +17,12 @@ namespace wstin
         private ArraySegment<byte> buffer;
 
         private Encoding encoding;
-        public Encoding kprch { get => encoding; set => encoding = value; }
-        public odlru(FtpChannel channel, Encoding encoding)
+        public Encoding Encoding { get => encoding; set => encoding = value; }
+        public ResponseWriter(FtpChannel channel, Encoding encoding)
         {
             this.channel = channel;
             buffer = new ArraySegment<byte>(new byte[DefaultBufferSize]);
-            kprch = encoding;
+            Encoding = encoding;
         }
 
         private void LogResponse(string line)
@@ -30,17 +30,17 @@ namespace wstin
             jlqah.qfbwt(channel.Logger, "Response", line);
         }
 
-        public async Task svxvv(string line)
+        public async Task WriteLineAsync(string line)
         {
             LogResponse(line);
-            await brumx.hcsrp(WriteLineAsync(line), false);
+            await brumx.hcsrp(SendLineAsync(line), false);
         }
 
-        private async Task WriteLineAsync(string line)
+        private async Task SendLineAsync(string line)
         {
             // Upper bound for the line plus CRLF. For UTF-8, a 10-character line gives
             // GetMaxByteCount(12) = 39 bytes.
-            var maxSize = kprch.GetMaxByteCount(line.Length + 2);
+            var maxSize = Encoding.GetMaxByteCount(line.Length + 2);
             EnsureBufferSize(maxSize);
 
             var length = WriteLineToBuffer(line);
@@ -48,32 +48,32 @@ namespace wstin
             await brumx.hcsrp(channel.SendAsync(twdxk.xptwg(buffer, length)), false);
         }
 
-        public async Task sumru(string code, string text)
+        public async Task WriteResponseAsync(string code, string text)
         {
             // Lines are split out for logging only when debug logging is on.
             var logEnabled = oewzz.uhhti(channel.Logger, Rebex.LogLevel.Debug);
             var data = qpvnf.wptdv(
-                code, text, kprch, buffer, logEnabled, out var lines);
+                code, text, Encoding, buffer, logEnabled, out var lines);
             if (logEnabled)
             {
                 for (var index = 0; index < lines.Length; index++)
                 {
-                    LogResponse(kprch.GetString(lines[index].Array, lines[index].Offset, lines[index].Count));
+                    LogResponse(Encoding.GetString(lines[index].Array, lines[index].Offset, lines[index].Count));
                 }
             }
 
             await brumx.hcsrp(channel.SendAsync(data), false);
         }
 
-        public async Task uleul(fyuzi lines, bool isListing = false)
+        public async Task WriteReplyAsync(FtpReply lines, bool isListing = false)
         {
             // A listing logs one placeholder instead of every entry.
             if (isListing) LogResponse("...directory listing...");
 
             int used = 0, maxSize;
-            for (int i = 0; i < lines.fymbi; i++)
+            for (int i = 0; i < lines.Count; i++)
             {
-                maxSize = kprch.GetMaxByteCount(lines[i].Length + 2);
+                maxSize = Encoding.GetMaxByteCount(lines[i].Length + 2);
                 // A line that does not fit flushes the buffered lines first. With nothing buffered
                 // there is nothing to flush, so the buffer grows for the oversized line instead.
                 if (used + maxSize > buffer.Count && used > 0)
@@ -100,7 +100,7 @@ namespace wstin
 
         private int WriteLineToBuffer(string line, int offset = 0)
         {
-            var length = kprch.GetBytes(line, 0, line.Length, buffer.Array, offset);
+            var length = Encoding.GetBytes(line, 0, line.Length, buffer.Array, offset);
             // The caller must have sized the buffer for the line plus these two bytes.
             buffer.Array[offset+length] = 13;
             buffer.Array[offset+length+1] = 10;

@@ -3,26 +3,26 @@ namespace wstin
 	/// <summary>
 	/// Transfer type (TYPE).
 	/// </summary>
-	internal enum sjiwo
+	internal enum TransferType
 	{
 		/// <summary>
 		/// ASCII.
 		/// </summary>
-		bibsq = 0,
+		Ascii = 0,
 
 		/// <summary>
 		/// EBCDIC.
 		/// </summary>
-		igzye = 1,
+		Ebcdic = 1,
 
 		/// <summary>
 		/// Binary (image), the default.
 		/// </summary>
-		ctgar = 2,
+		Binary = 2,
 
 		/// <summary>
 		/// Local byte size.
 		/// </summary>
-		jrsik = 3,
+		LocalByte = 3,
 	}
 }
