@@ -21,29 +21,29 @@ namespace wstin
 		/// </summary>
 		/// <param name="state">The FTP state to be mapped.</param>
 		/// <returns>Returns the global server state</returns>
-		public static xyfar cbbdg(this btdmz state)
+		public static ServerSessionState cbbdg(this FtpSessionState state)
 		{
-			switch (state.lgwgj)
+			switch (state.State)
 			{
 				case FtpState.Initializing:
 				case FtpState.Starting:
-					return xyfar.zkviv;
+					return ServerSessionState.Starting;
 				case FtpState.Running:
 				case FtpState.WaitingForRNTO:
-					return xyfar.iybsh;
+					return ServerSessionState.Running;
 				case FtpState.EndingSession:
 				case FtpState.Closing:
-					return xyfar.yyzpx;
+					return ServerSessionState.Closing;
 				case FtpState.Closed:
-					return xyfar.knknu;
+					return ServerSessionState.Closed;
 				case FtpState.NegotiatingTls:
-					return xyfar.prsbx;
+					return ServerSessionState.NegotiatingTls;
 				case FtpState.WaitingForPassword:
 				case FtpState.WaitingForAccount:
-					return xyfar.pqxyc;
+					return ServerSessionState.Authenticating;
 				default:
 					// Any FtpState not listed throws, so a new state must be mapped here too.
-					throw ErrorHelper.CreateArgumentOutOfRange("state", state.lgwgj, "Unknown state.");
+					throw ErrorHelper.CreateArgumentOutOfRange("state", state.State, "Unknown state.");
 			}
 		}
 
@@ -348,7 +348,7 @@ namespace wstin
 		/// <param name="directoryIndent">True if indent of directory name should be used.</param>
 		/// <param name="builder">Provided string buffer</param>
 		/// <returns>Returns the string representing the FTP server line.</returns>
-		public static string ToLsLine(this nnzse item, DateTime currentTime, bgest listingState, bool directoryIndent, StringBuilder builder)
+		public static string ToLsLine(this nnzse item, DateTime currentTime, IUserContext listingState, bool directoryIndent, StringBuilder builder)
 		{
 			builder.Length = 0;
 			if (directoryIndent) builder.Append(' ');

@@ -10,10 +10,10 @@ namespace wstin
     using Rebex.Net.Servers.Ftp;
 
     internal partial class FtpSession :
-        bphfd,
+        IServerSession,
         System.IDisposable,
-        fffhi,
-        vdacx
+        IChannelInfo,
+        IOutgoingChannel
     {
         /// <summary>
         /// Builds the data connection over an accepted socket and, when secure, negotiates TLS on
@@ -113,7 +113,7 @@ namespace wstin
             try
             {
                 this.LogDebug("Starting session.");
-                this.timeouts.ggvaj();
+                this.timeouts.Start();
                 // Returning here skips the "Session started" log and the main loop, but the
                 // finally block still runs.
                 if (!await this.InitializeAsync().ConfigureAwait(false))
@@ -247,12 +247,12 @@ namespace wstin
                     }
 
                     // Process the command.
-                    switch (this.sessionState.lgwgj)
+                    switch (this.sessionState.State)
                     {
                         case FtpState.Running:
                             // Commands with this flag are refused until the condition checked here
                             // is met.
-                            if (command.RequiresLogin && !this.login.mzrtm)
+                            if (command.RequiresLogin && !this.login.IsLoggedIn)
                             {
                                 await this.SendResponseAsync(NotLoggedInReply).ConfigureAwait(false);
                                 continue;
@@ -271,7 +271,7 @@ namespace wstin
                                 }
                                 finally
                                 {
-                                    this.login.pzmsh();
+                                    this.login.Reset();
                                     this.TrySetState(FtpState.Running);
                                 }
                                 continue;
@@ -287,7 +287,7 @@ namespace wstin
                                 }
                                 finally
                                 {
-                                    this.login.pzmsh();
+                                    this.login.Reset();
                                     this.TrySetState(FtpState.Running);
                                 }
                                 continue;
@@ -319,7 +319,7 @@ namespace wstin
                             return;
                         default:
                             // This shouldn't have happened.
-                            throw FtpSession.CreateSessionException("Unexpected state (0x{0:X4}).", (int)this.sessionState.lgwgj);
+                            throw FtpSession.CreateSessionException("Unexpected state (0x{0:X4}).", (int)this.sessionState.State);
                     }
 
                     await command.RunAsync(this).ConfigureAwait(false);
@@ -364,7 +364,7 @@ namespace wstin
                 }
 
                 // If the client is shutting down the connection, end the loop.
-                if (command.IsUninitialized || command.ClosesSession || this.sessionState.lgwgj == FtpState.EndingSession)
+                if (command.IsUninitialized || command.ClosesSession || this.sessionState.State == FtpState.EndingSession)
                     break;
             }
         }

@@ -6,7 +6,7 @@ using Rebex.Net.Servers.Ftp;
 
 namespace wstin
 {
-	internal partial class FtpSession : bphfd, vdacx, fffhi, IDisposable
+	internal partial class FtpSession : IServerSession, IOutgoingChannel, IChannelInfo, IDisposable
 	{
 		private struct AcctStateMachine : iddvb
 		{
@@ -42,7 +42,7 @@ namespace wstin
 						state = -1;
 						awaiter.dykzz();
 					}
-					else if (state < 0 && session.login.mzrtm)
+					else if (state < 0 && session.login.IsLoggedIn)
 					{
 						// A session that is already logged in is refused with 501 rather than
 						// logged in a second time.
@@ -57,7 +57,7 @@ namespace wstin
 						}
 						awaiter.dykzz();
 					}
-					else if (state < 0 && session.login.vxfeq != doaxb.dizph)
+					else if (state < 0 && session.login.Step != LoginStep.CodeExpected)
 					{
 						// An account is accepted only in the one waiting state the check names;
 						// any other state gets 501 asking for the user name first.
@@ -109,7 +109,7 @@ namespace wstin
 								}
 								else
 								{
-									checkAwaiter = brumx.qkqeb<bool?>(session.login.nqytq(argument), false);
+									checkAwaiter = brumx.qkqeb<bool?>(session.login.CodeVerifier(argument), false);
 									checkAwaiter = checkAwaiter.bcmfr();
 									if (!checkAwaiter.wdcgj)
 									{
@@ -126,8 +126,8 @@ namespace wstin
 									// The login is completed before 230 is sent. If sending
 									// throws, the flag is still false and the finally block runs
 									// the undo step.
-									session.login.mfrfg();
-									qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("230", session.login.wesgu), false);
+									session.login.CompleteCode();
+									qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("230", session.login.SuccessMessage), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
@@ -141,7 +141,7 @@ namespace wstin
 								}
 								else
 								{
-									qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("530", session.login.sbtod), false);
+									qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("530", session.login.RejectionMessage), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
@@ -164,7 +164,7 @@ namespace wstin
 							{
 								if (!loginCompleted)
 								{
-									session.login.pzmsh();
+									session.login.Reset();
 								}
 								session.TrySetState(FtpState.Running);
 							}

@@ -95,7 +95,7 @@ namespace wstin
                 dataState.PendingConnection = null;
                 // Transfer mode starts here, so waiting for the data connection is bounded by the
                 // data idle timeout and not counted as session idle time.
-                timeouts.xomcm();
+                timeouts.StartTransfer();
 
                 var result = await task.ConfigureAwait(false);
                 if (result.Error != null)
@@ -203,7 +203,7 @@ namespace wstin
                 LogOperationFailure(ex, "Unable to send response.", LogLevel.Info, false);
                 // Handled = true marks the failure as already traced. The session ends on the
                 // exception without reporting it again.
-                throw new FtpSessionException(garuq.ytwub, ex) { Handled = true };
+                throw new FtpSessionException(FtpSessionErrorReason.ResponseNotSent, ex) { Handled = true };
             }
         }
 
@@ -219,7 +219,7 @@ namespace wstin
             catch (Exception ex)
             {
                 LogOperationFailure(ex, "Unable to send response.", LogLevel.Info, false);
-                throw new FtpSessionException(garuq.ytwub, ex) { Handled = true };
+                throw new FtpSessionException(FtpSessionErrorReason.ResponseNotSent, ex) { Handled = true };
             }
         }
 
@@ -235,7 +235,7 @@ namespace wstin
             catch (Exception ex)
             {
                 LogOperationFailure(ex, "Unable to send response.", LogLevel.Info, false);
-                throw new FtpSessionException(garuq.ytwub, ex) { Handled = true };
+                throw new FtpSessionException(FtpSessionErrorReason.ResponseNotSent, ex) { Handled = true };
             }
         }
 
@@ -582,7 +582,7 @@ namespace wstin
         /// </summary>
         private async Task<bool> EnsureFileSystemCredentialsValidAsync(bool listing)
         {
-            if (!login.mzrtm || fileSystem == null)
+            if (!login.IsLoggedIn || fileSystem == null)
             {
                 await SendResponseAsync(NotLoggedInReply).ConfigureAwait(false);
                 return false;

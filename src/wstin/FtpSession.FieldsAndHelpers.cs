@@ -9,7 +9,7 @@ using Rebex.Security.Certificates;
 
 namespace wstin
 {
-	internal partial class FtpSession : bphfd, IDisposable, fffhi, vdacx
+	internal partial class FtpSession : IServerSession, IDisposable, IChannelInfo, IOutgoingChannel
 	{
 		/// <summary>
 		/// Each reply starts with a three-digit code whose first digit gives its class: 1
@@ -117,7 +117,7 @@ namespace wstin
 		/// </summary>
 		private FtpReply replyBuilder;
 
-		private readonly eibil host;
+		private readonly FtpModuleHost host;
 
 		private readonly FileServerSettings settings;
 
@@ -147,9 +147,9 @@ namespace wstin
 
 		private readonly DateTime startTime;
 
-		private readonly sbbcq timeouts;
+		private readonly TimeoutTracker timeouts;
 
-		private readonly gugcr login;
+		private readonly LoginState login;
 
 		private readonly DataConnectionState dataState;
 
@@ -173,7 +173,7 @@ namespace wstin
 
 		private ServerSession serverSession;
 
-		private btdmz sessionState;
+		private FtpSessionState sessionState;
 
 		private string clientName;
 
@@ -189,7 +189,7 @@ namespace wstin
 		/// </summary>
 		private ArraySegment<byte> buffer;
 
-		private bgest userContext;
+		private IUserContext userContext;
 
 		private hcvwl fileSystem;
 
@@ -205,7 +205,7 @@ namespace wstin
 
 		private string currentDirectory;
 
-		private EventHandler<ztthi<Exception>> closedHandler;
+		private EventHandler<ValueEventArgs<Exception>> closedHandler;
 
 		internal CertificateChain ControlCertificate => controlChannel.ClientCertificate;
 	}
@@ -444,14 +444,14 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// Does nothing while sessionState.tazyn is set. A data timeout cancels only
+		/// Does nothing while sessionState.IsClosingOrClosed is set. A data timeout cancels only
 		/// dataCancellation and leaves the control connection running. Every other kind cancels
 		/// controlCancellation. The matching source must be non-null when this runs, or Cancel
 		/// throws NullReferenceException.
 		/// </summary>
 		private void OnTimeout(ChannelKind kind)
 		{
-			if (!sessionState.tazyn)
+			if (!sessionState.IsClosingOrClosed)
 			{
 				if (kind == ChannelKind.Data)
 				{

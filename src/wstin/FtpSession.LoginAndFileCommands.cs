@@ -8,7 +8,7 @@ using Rebex.Net.Servers.Ftp;
 
 namespace wstin
 {
-	internal partial class FtpSession : bphfd, IDisposable, fffhi, vdacx
+	internal partial class FtpSession : IServerSession, IDisposable, IChannelInfo, IOutgoingChannel
 	{
 		/// <summary>
 		/// Dispatches a SITE command. An empty argument or a bare HELP goes to the help listing;
@@ -77,7 +77,7 @@ namespace wstin
 		internal async Task SitePswdAsync(string arguments)
 		{
 			// PSWD only works once a user is logged in.
-			if (!this.login.mzrtm)
+			if (!this.login.IsLoggedIn)
 			{
 				await this.SendResponseAsync(NotLoggedInReply).ConfigureAwait(false);
 				return;
@@ -91,15 +91,15 @@ namespace wstin
 				return;
 			}
 			string message;
-			if (this.host.oavhg(this.serverSession, this.login.mbung, passwords[0], passwords[1], out message))
+			if (this.host.ChangePassword(this.serverSession, this.login.UserName, passwords[0], passwords[1], out message))
 			{
 				// A message returned by the password handler takes precedence over the default
 				// text, for both success (200) and failure (550).
-				message = (message ?? iynlj.lhuii("Password changed for '{0}'.", this.login.mbung));
+				message = (message ?? iynlj.lhuii("Password changed for '{0}'.", this.login.UserName));
 				await this.SendResponseAsync("200", message).ConfigureAwait(false);
 				return;
 			}
-			message = (message ?? iynlj.lhuii("Cannot change password for '{0}'.", this.login.mbung));
+			message = (message ?? iynlj.lhuii("Cannot change password for '{0}'.", this.login.UserName));
 			await this.SendResponseAsync("550", message).ConfigureAwait(false);
 		}
 
@@ -108,7 +108,7 @@ namespace wstin
 			// An empty CLNT argument keeps the previous client name but still gets 200.
 			if (clientName.Length > 0)
 			{
-				this.dunsx = clientName;
+				this.ClientName = clientName;
 			}
 			await this.SendResponseAsync("200 CLNT OK.").ConfigureAwait(false);
 		}
@@ -120,9 +120,9 @@ namespace wstin
 			string trimmedInfo = clientInfo.Trim();
 			if (trimmedInfo.Length > 0)
 			{
-				this.dunsx = trimmedInfo;
+				this.ClientName = trimmedInfo;
 			}
-			if (!this.login.mzrtm)
+			if (!this.login.IsLoggedIn)
 			{
 				await this.SendResponseAsync(NotLoggedInReply).ConfigureAwait(false);
 				return;
@@ -135,7 +135,7 @@ namespace wstin
 
 		internal async Task UserAsync(string userName)
 		{
-			if (this.login.mzrtm)
+			if (this.login.IsLoggedIn)
 			{
 				await this.SendResponseAsync("503 Disconnect to login again.").ConfigureAwait(false);
 				return;
@@ -157,7 +157,7 @@ namespace wstin
 			{
 				ServerUser user;
 				string message;
-				if (!this.host.xyjli(this.serverSession, userName, out user, out message))
+				if (!this.host.AcceptUser(this.serverSession, userName, out user, out message))
 				{
 					message = (message ?? "Authentication rejected");
 					await this.SendResponseAsync("530", message).ConfigureAwait(false);
@@ -169,17 +169,17 @@ namespace wstin
 					// reply is 331.
 					if (user != null)
 					{
-						this.login.gnvnk(user);
-						this.userContext = this.host.oolzj(this.serverSession, user);
-						this.fileSystem = this.host.ffftd(this.serverSession, user, this.userContext);
+						this.login.LogIn(user);
+						this.userContext = this.host.CreateUserContext(this.serverSession, user);
+						this.fileSystem = this.host.GetFileSystem(this.serverSession, user, this.userContext);
 						this.pathSemantics = this.fileSystem.itozz();
-						this.currentDirectory = this.userContext.wixmj();
+						this.currentDirectory = this.userContext.GetHomePath();
 						message = (message ?? iynlj.lhuii("User '{0}' logged in.", userName));
 						await this.SendResponseAsync("230", message).ConfigureAwait(false);
 					}
 					else
 					{
-						this.login.nnjkf(userName);
+						this.login.ExpectPassword(userName);
 						message = (message ?? iynlj.lhuii("Password required for '{0}'.", userName));
 						await this.SendResponseAsync("331", message).ConfigureAwait(false);
 					}
@@ -192,11 +192,11 @@ namespace wstin
 				{
 					// After a successful USER, the session waits for a password if only the name
 					// was accepted; otherwise it is logged in.
-					this.TrySetState((this.login.vxfeq == doaxb.wouoq) ? FtpState.PasswordRequired : FtpState.UserLoggedIn);
+					this.TrySetState((this.login.Step == LoginStep.PasswordExpected) ? FtpState.PasswordRequired : FtpState.UserLoggedIn);
 				}
 				else
 				{
-					this.login.pzmsh();
+					this.login.Reset();
 					this.TrySetState(FtpState.Running);
 				}
 			}
@@ -204,13 +204,13 @@ namespace wstin
 
 		internal async Task PassAsync(string password)
 		{
-			if (this.login.mzrtm)
+			if (this.login.IsLoggedIn)
 			{
 				await this.SendResponseAsync("503 Disconnect to login again.").ConfigureAwait(false);
 				return;
 			}
 			// PASS is accepted only directly after a USER that asked for a password.
-			if (this.login.vxfeq != doaxb.wouoq)
+			if (this.login.Step != LoginStep.PasswordExpected)
 			{
 				await this.SendResponseAsync("503 Login with 'USER' first.").ConfigureAwait(false);
 				return;
@@ -219,7 +219,7 @@ namespace wstin
 			try
 			{
 				string message;
-				ServerUser serverUser = this.host.vwcma(this.serverSession, this.login.mbung, password, out message);
+				ServerUser serverUser = this.host.Authenticate(this.serverSession, this.login.UserName, password, out message);
 				if (serverUser == null)
 				{
 					message = (message ?? "Authentication rejected");
@@ -227,11 +227,11 @@ namespace wstin
 				}
 				else
 				{
-					this.userContext = this.host.oolzj(this.serverSession, serverUser);
-					this.fileSystem = this.host.ffftd(this.serverSession, serverUser, this.userContext);
+					this.userContext = this.host.CreateUserContext(this.serverSession, serverUser);
+					this.fileSystem = this.host.GetFileSystem(this.serverSession, serverUser, this.userContext);
 					this.pathSemantics = this.fileSystem.itozz();
-					this.currentDirectory = this.userContext.wixmj();
-					message = (message ?? iynlj.lhuii("User '{0}' logged in.", this.login.mbung));
+					this.currentDirectory = this.userContext.GetHomePath();
+					message = (message ?? iynlj.lhuii("User '{0}' logged in.", this.login.UserName));
 					FileServerUser fileServerUser = serverUser as FileServerUser;
 					if (fileServerUser != null)
 					{
@@ -241,7 +241,7 @@ namespace wstin
 						// code is accepted.
 						if (codeValidator != null)
 						{
-							this.login.qlbul(serverUser, codeValidator, message, fileServerUser.GetCustomText<string>("rejectionMessage") ?? "Code rejected.");
+							this.login.ExpectCode(serverUser, codeValidator, message, fileServerUser.GetCustomText<string>("rejectionMessage") ?? "Code rejected.");
 							string instruction = fileServerUser.GetCustomText<string>("instruction");
 							string prompt = fileServerUser.GetCustomText<string>("prompt");
 							string serverName = fileServerUser.GetCustomText<string>("name");
@@ -282,13 +282,13 @@ namespace wstin
 							this.outputMessage.Add("332 " + lines[lines.Count - 1]);
 						}
 					}
-					if (this.login.vxfeq == doaxb.dizph)
+					if (this.login.Step == LoginStep.CodeExpected)
 					{
 						await this.SendResponseAsync(this.outputMessage).ConfigureAwait(false);
 					}
 					else
 					{
-						this.login.gnvnk(serverUser);
+						this.login.LogIn(serverUser);
 						await this.SendResponseAsync("230", message).ConfigureAwait(false);
 					}
 					succeeded = true;
@@ -298,11 +298,11 @@ namespace wstin
 			{
 				if (succeeded)
 				{
-					this.TrySetState((this.login.vxfeq == doaxb.dizph) ? FtpState.PostLoginChallenge : FtpState.UserLoggedIn);
+					this.TrySetState((this.login.Step == LoginStep.CodeExpected) ? FtpState.PostLoginChallenge : FtpState.UserLoggedIn);
 				}
 				else
 				{
-					this.login.pzmsh();
+					this.login.Reset();
 					this.TrySetState(FtpState.Running);
 				}
 			}

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace wstin
 {
-    internal partial class FtpSession : bphfd, IDisposable, fffhi, vdacx
+    internal partial class FtpSession : IServerSession, IDisposable, IChannelInfo, IOutgoingChannel
     {
         /// <summary>
         /// Reads the next control command, letting a finished data transfer be handled first.
@@ -67,7 +67,7 @@ namespace wstin
 
                     // Resets the idle timeout flag so that the next timer expiry is reported
                     // again.
-                    timeouts.hbrjz();
+                    timeouts.ClearIdleTimeout();
 
                     // The control token source is replaced before the reply is sent, because the
                     // old one may already be cancelled and would abort the write. It is linked to

@@ -9,7 +9,7 @@ using Rebex.Net.Servers;
 namespace wstin
 {
   // Handles connections and commands from the client session
-  internal partial class FtpSession : bphfd, IDisposable, fffhi, vdacx
+  internal partial class FtpSession : IServerSession, IDisposable, IChannelInfo, IOutgoingChannel
   {
     // AUTH
     internal async Task AuthAsync(string mechanism)
@@ -28,7 +28,7 @@ namespace wstin
         else if (controlChannel.IsSecure) {
           await brumx.hcsrp(SendResponseAsync("534 TLS already negotiated."), false);
         }
-        else if (login.mzrtm) {
+        else if (login.IsLoggedIn) {
           await brumx.hcsrp(SendResponseAsync("503 Unable to negotiate TLS when already authenticated."), false);
         }
         else if (certificates.Length == 0) {

@@ -221,7 +221,7 @@ namespace wstin
 				if (dataChannel != null)
 				{
 					dataState.StartTransfer(TransferKind.List, SendListingAsync(dataChannel, listType, source, item, filter, null), name);
-					timeouts.xomcm();
+					timeouts.StartTransfer();
 					// Once the transfer is started, the listing task owns both the source and the
 					// data channel, so the finally block leaves them open.
 					transferStarted = true;
@@ -393,7 +393,7 @@ namespace wstin
 				{
 					// The started task takes over the stream and closes it when the transfer ends.
 					dataState.StartTransfer(TransferKind.Download, SendFileAsync(dataChannel, itemStream), name);
-					timeouts.xomcm();
+					timeouts.StartTransfer();
 					transferStarted = true;
 				}
 			}
@@ -506,7 +506,7 @@ namespace wstin
 				{
 					// The started task takes over the stream and closes it when the transfer ends.
 					dataState.StartTransfer(TransferKind.Upload, ReceiveFileAsync(dataChannel, itemStream), name);
-					timeouts.xomcm();
+					timeouts.StartTransfer();
 					transferStarted = true;
 				}
 			}

@@ -12,7 +12,7 @@ using Rebex.Net.Servers.Ftp;
 
 namespace wstin
 {
-	internal partial class FtpSession : bphfd, IDisposable, fffhi, vdacx
+	internal partial class FtpSession : IServerSession, IDisposable, IChannelInfo, IOutgoingChannel
 	{
 		private readonly FtpReply outputMessage = new FtpReply();
 
@@ -43,18 +43,18 @@ namespace wstin
 			transferAbortedResponse = transferAborted;
 		}
 
-		public FtpSession(eibil host, int sessionId, Socket socket, SslMode sslMode, Rebex.Security.Certificates.CertificateChain[] certificates, string welcomeMessage)
+		public FtpSession(FtpModuleHost host, int sessionId, Socket socket, SslMode sslMode, Rebex.Security.Certificates.CertificateChain[] certificates, string welcomeMessage)
 		{
 			this.host = host;
 			this.sessionId = sessionId;
 			this.sslMode = sslMode;
 			this.certificates = certificates;
-			this.settings = host.ahvhw;
+			this.settings = host.Settings;
 			this.welcomeMessage = welcomeMessage;
 			this.acceptWindowsPaths = this.settings.AcceptWindowsPaths;
-			this.sessionState = new btdmz();
-			this.log = new myaob(krzml.kdedu, sessionId, (ILogWriter)null);
-			this.login = new gugcr();
+			this.sessionState = new FtpSessionState();
+			this.log = new myaob(KnownTypeFilter.SessionType, sessionId, (ILogWriter)null);
+			this.login = new LoginState();
 			this.dataState = new DataConnectionState();
 			this.startTime = DateTime.UtcNow;
 			this.currentDirectory = "/";
@@ -64,7 +64,7 @@ namespace wstin
 			this.sessionCancellation = new CancellationTokenSource();
 			this.controlCancellation = CancellationTokenSource.CreateLinkedTokenSource(this.sessionCancellation.Token);
 			this.dataCancellation = CancellationTokenSource.CreateLinkedTokenSource(this.controlCancellation.Token);
-			this.timeouts = new sbbcq(this.OnTimeout, this.settings.FtpMaxIdleMilliseconds, this.settings.FtpDataTransferMaxIdleMilliseconds, this.OnTimerError);
+			this.timeouts = new TimeoutTracker(this.OnTimeout, this.settings.FtpMaxIdleMilliseconds, this.settings.FtpDataTransferMaxIdleMilliseconds, this.OnTimerError);
 			// Implicit mode always uses TLS with control protection required; explicit mode uses
 			// TLS only when configured control protection is not disabled; None disables both
 			// control and data protection.
@@ -108,7 +108,7 @@ namespace wstin
 			this.responseWriter = new ResponseWriter(this.controlChannel, this.settings.FtpEncoding);
 			// The log name uses the remote endpoint of the control connection, so it must follow
 			// creation of that connection.
-			this.dunsx = iynlj.lhuii("FTP({0})", this.controlChannel.RemoteEndPoint);
+			this.ClientName = iynlj.lhuii("FTP({0})", this.controlChannel.RemoteEndPoint);
 		}
 
 		/// <summary>
@@ -117,7 +117,7 @@ namespace wstin
 		internal void BindSession(ServerSession session)
 		{
 			this.serverSession = session;
-			this.ydwdp = session;
+			this.Session = session;
 		}
 
 		/// <summary>
@@ -169,7 +169,7 @@ namespace wstin
 		private void ClearRestartAndTiming()
 		{
 			this.dataState.RestartOffset = 0L;
-			this.timeouts.zxufd();
+			this.timeouts.EndTransfer();
 		}
 
 		private static Rebex.Net.Servers.Ftp.FtpSessionException CreateSessionException(string format, params object[] args)
@@ -204,7 +204,7 @@ namespace wstin
 		{
 			if (!this.TrySetState(Rebex.Net.Servers.Ftp.FtpState.Starting))
 			{
-				if (this.sessionState.tazyn)
+				if (this.sessionState.IsClosingOrClosed)
 				{
 					throw new InvalidOperationException("Session was already closed.");
 				}
@@ -230,10 +230,10 @@ namespace wstin
 
 		private bool TrySetState(Rebex.Net.Servers.Ftp.FtpState state)
 		{
-			return this.sessionState.htdij(state);
+			return this.sessionState.TrySetState(state);
 		}
 
-		public int iuvrk
+		public int Id
 		{
 			get
 			{
@@ -241,7 +241,7 @@ namespace wstin
 			}
 		}
 
-		public object ydwdp
+		public object Session
 		{
 			get
 			{
@@ -253,15 +253,15 @@ namespace wstin
 			}
 		}
 
-		object bphfd.dauuo
+		object IServerSession.User
 		{
 			get
 			{
-				return this.login.wplbq;
+				return this.login.User;
 			}
 		}
 
-		public EndPoint joacz
+		public EndPoint LocalEndPoint
 		{
 			get
 			{
@@ -269,7 +269,7 @@ namespace wstin
 			}
 		}
 
-		public EndPoint bbsco
+		public EndPoint RemoteEndPoint
 		{
 			get
 			{
@@ -277,7 +277,7 @@ namespace wstin
 			}
 		}
 
-		public string dunsx
+		public string ClientName
 		{
 			get
 			{
@@ -301,7 +301,7 @@ namespace wstin
 			}
 		}
 
-		xyfar bphfd.agpao
+		ServerSessionState IServerSession.State
 		{
 			get
 			{
@@ -309,7 +309,7 @@ namespace wstin
 			}
 		}
 
-		DateTime bphfd.wftzb
+		DateTime IServerSession.StartTime
 		{
 			get
 			{
@@ -317,18 +317,18 @@ namespace wstin
 			}
 		}
 
-		DateTime bphfd.kwebp
+		DateTime IServerSession.LastActivity
 		{
 			get
 			{
-				return this.timeouts.ikamw;
+				return this.timeouts.LastActivity;
 			}
 		}
 
 		/// <summary>
 		/// A control session reports itself as its only channel.
 		/// </summary>
-		fffhi[] bphfd.wiayn()
+		IChannelInfo[] IServerSession.GetChannels()
 		{
 			return new FtpSession[]
 			{
@@ -336,7 +336,7 @@ namespace wstin
 			};
 		}
 
-		void bphfd.xkjja()
+		void IServerSession.Close()
 		{
 			this.Dispose();
 		}
@@ -345,29 +345,29 @@ namespace wstin
 		/// Handlers are added and removed with a compare-and-swap loop, so concurrent subscribers
 		/// never lose each other's changes without a lock.
 		/// </summary>
-		public event EventHandler<ztthi<Exception>> Closed
+		public event EventHandler<ValueEventArgs<Exception>> Closed
 		{
 			add
 			{
-				EventHandler<ztthi<Exception>> eventHandler = this.closedHandler;
-				EventHandler<ztthi<Exception>> eventHandler2;
+				EventHandler<ValueEventArgs<Exception>> eventHandler = this.closedHandler;
+				EventHandler<ValueEventArgs<Exception>> eventHandler2;
 				do
 				{
 					eventHandler2 = eventHandler;
-					EventHandler<ztthi<Exception>> value2 = (EventHandler<ztthi<Exception>>)Delegate.Combine(eventHandler2, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<ztthi<Exception>>>(ref this.closedHandler, value2, eventHandler2);
+					EventHandler<ValueEventArgs<Exception>> value2 = (EventHandler<ValueEventArgs<Exception>>)Delegate.Combine(eventHandler2, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<ValueEventArgs<Exception>>>(ref this.closedHandler, value2, eventHandler2);
 				}
 				while (eventHandler != eventHandler2);
 			}
 			remove
 			{
-				EventHandler<ztthi<Exception>> eventHandler = this.closedHandler;
-				EventHandler<ztthi<Exception>> eventHandler2;
+				EventHandler<ValueEventArgs<Exception>> eventHandler = this.closedHandler;
+				EventHandler<ValueEventArgs<Exception>> eventHandler2;
 				do
 				{
 					eventHandler2 = eventHandler;
-					EventHandler<ztthi<Exception>> value2 = (EventHandler<ztthi<Exception>>)Delegate.Remove(eventHandler2, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<ztthi<Exception>>>(ref this.closedHandler, value2, eventHandler2);
+					EventHandler<ValueEventArgs<Exception>> value2 = (EventHandler<ValueEventArgs<Exception>>)Delegate.Remove(eventHandler2, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<ValueEventArgs<Exception>>>(ref this.closedHandler, value2, eventHandler2);
 				}
 				while (eventHandler != eventHandler2);
 			}
@@ -377,15 +377,15 @@ namespace wstin
 		{
 			// The handler list is copied into a local first, so a concurrent removal between the
 			// null check and the call cannot cause a null reference.
-			EventHandler<ztthi<Exception>> eventHandler = this.closedHandler;
+			EventHandler<ValueEventArgs<Exception>> eventHandler = this.closedHandler;
 			if (eventHandler == null)
 			{
 				return;
 			}
-			eventHandler(this, new ztthi<Exception>(error));
+			eventHandler(this, new ValueEventArgs<Exception>(error));
 		}
 
-		string fffhi.jrxxe
+		string IChannelInfo.Name
 		{
 			get
 			{
@@ -393,7 +393,7 @@ namespace wstin
 			}
 		}
 
-		DateTime fffhi.wszbf
+		DateTime IChannelInfo.StartTime
 		{
 			get
 			{
@@ -401,7 +401,7 @@ namespace wstin
 			}
 		}
 
-		long fffhi.cxnwc
+		long IChannelInfo.BytesReceived
 		{
 			get
 			{
@@ -409,7 +409,7 @@ namespace wstin
 			}
 		}
 
-		long fffhi.sotpa
+		long IChannelInfo.BytesSent
 		{
 			get
 			{
@@ -420,7 +420,7 @@ namespace wstin
 		/// <summary>
 		/// Always null for this session type.
 		/// </summary>
-		xwrwn fffhi.dtznp
+		ISubsystem IChannelInfo.Subsystem
 		{
 			get
 			{
@@ -428,15 +428,15 @@ namespace wstin
 			}
 		}
 
-		bool vdacx.kkzrl
+		bool IOutgoingChannel.IsClosing
 		{
 			get
 			{
-				return this.sessionState.lgwgj == Rebex.Net.Servers.Ftp.FtpState.Closing;
+				return this.sessionState.State == Rebex.Net.Servers.Ftp.FtpState.Closing;
 			}
 		}
 
-		int vdacx.wrtri
+		int IOutgoingChannel.Id
 		{
 			get
 			{
@@ -447,27 +447,27 @@ namespace wstin
 		/// <summary>
 		/// This session supports none of the stream operations of this interface; each one throws.
 		/// </summary>
-		int vdacx.ncpam(byte[] buffer, int offset, int count)
+		int IOutgoingChannel.Send(byte[] buffer, int offset, int count)
 		{
 			throw new NotSupportedException();
 		}
 
-		int vdacx.mbjjv(int timeout, byte[] buffer, int offset, int count)
+		int IOutgoingChannel.SendData(int timeout, byte[] buffer, int offset, int count)
 		{
 			throw new NotSupportedException();
 		}
 
-		void vdacx.blyln()
+		void IOutgoingChannel.AdjustWindow()
 		{
 			throw new NotSupportedException();
 		}
 
-		void vdacx.fzobu(int? value)
+		void IOutgoingChannel.Close(int? value)
 		{
 			throw new NotSupportedException();
 		}
 
-		void vdacx.rbhqa()
+		void IOutgoingChannel.SendEof()
 		{
 			throw new NotSupportedException();
 		}

@@ -2,12 +2,12 @@ using System;
 
 namespace wstin
 {
-	internal static class krzml
+	internal static class KnownTypeFilter
 	{
 		/// <summary>
 		/// Type under which FTP sessions write to the log.
 		/// </summary>
-		public static readonly Type kdedu = typeof(krzml.FtpSession);
+		public static readonly Type SessionType = typeof(KnownTypeFilter.FtpSession);
 
 		[System.Reflection.Obfuscation(Exclude = true)]
 		private class FtpSession

@@ -13,7 +13,7 @@ namespace wstin
 		private readonly ctust session;
 		private readonly string command;
 
-		private readonly bgest context;
+		private readonly IUserContext context;
 		private readonly hcvwl fileSystem;
 		private readonly tpizt pathHelper;
 
@@ -325,7 +325,7 @@ namespace wstin
 				string path;
 				if (args.jesqj.Count == 0)
 				{
-					path = this.context.wixmj();
+					path = this.context.GetHomePath();
 				}
 				else
 				{
@@ -753,7 +753,7 @@ namespace wstin
 		}
 	}
 
-	internal abstract class PacketSubsystem : xwrwn
+	internal abstract class PacketSubsystem : ISubsystem
 	{
 		private readonly int maxPacketSize;
 		private readonly byte[] headerBuffer;
@@ -772,11 +772,11 @@ namespace wstin
 		private volatile bool throttled;
 		private volatile bool started;
 		private readonly string channelType;
-		private vdacx channel;
+		private IOutgoingChannel channel;
 		private bool sending;
 		private readonly System.Collections.Generic.Queue<System.Tuple<System.ArraySegment<byte>, System.Action<System.Exception>>> sendQueue;
 		private readonly int maxQueuedSends;
-		private readonly bgest context;
+		private readonly IUserContext context;
 
 		public bool IsClosed
 		{
@@ -788,12 +788,12 @@ namespace wstin
 			get { return this.started; }
 		}
 
-		string xwrwn.lveak
+		string ISubsystem.lveak
 		{
 			get { return this.channelType; }
 		}
 
-		int xwrwn.vuvpo
+		int ISubsystem.vuvpo
 		{
 			get
 			{
@@ -806,11 +806,11 @@ namespace wstin
 
 		protected abstract bool HandlePacket(lvouk buffer);
 
-		protected virtual void OnStart(vdacx channel) { }
+		protected virtual void OnStart(IOutgoingChannel channel) { }
 		protected virtual void OnShutdown() { }
 		protected virtual void OnError(System.Exception error) { }
 
-		public PacketSubsystem(string channelType, int packetSizeLimit, bgest context)
+		public PacketSubsystem(string channelType, int packetSizeLimit, IUserContext context)
 		{
 			this.channelType = channelType;
 			this.maxPacketSize = packetSizeLimit;
@@ -831,16 +831,16 @@ namespace wstin
 			}
 		}
 
-		void xwrwn.kpqjf(string terminalType, int columns, int rows)
+		void ISubsystem.kpqjf(string terminalType, int columns, int rows)
 		{
 		}
 
-		void xwrwn.umneh(vdacx channel, string name)
+		void ISubsystem.umneh(IOutgoingChannel channel, string name)
 		{
 			this.channel = channel;
 		}
 
-		void xwrwn.csikt()
+		void ISubsystem.csikt()
 		{
 			this.OnStart(this.channel);
 			this.started = true;
@@ -924,11 +924,11 @@ namespace wstin
 						}
 						this.receiveBuffer.sxawg = 0;
 						this.receiveBuffer.pwrfd = 0;
-						// blyln goes through the send lock so it cannot interleave with ncpam
+						// AdjustWindow goes through the send lock so it cannot interleave with Send
 						// calls in Send.
 						lock (this.sendLock)
 						{
-							this.channel.blyln();
+							this.channel.AdjustWindow();
 						}
 					}
 				}
@@ -945,7 +945,7 @@ namespace wstin
 			}
 		}
 
-		void xwrwn.achza(byte[] buffer, int offset, int count)
+		void ISubsystem.achza(byte[] buffer, int offset, int count)
 		{
 			xsyjy.vguoa(buffer, offset, count);
 			try
@@ -1033,7 +1033,7 @@ namespace wstin
 
 		private void CloseChannel()
 		{
-			// Closing under the send lock makes sure no ncpam call runs on a closed channel; the
+			// Closing under the send lock makes sure no Send call runs on a closed channel; the
 			// flag makes repeat calls do nothing.
 			lock (this.sendLock)
 			{
@@ -1042,7 +1042,7 @@ namespace wstin
 
 				try
 				{
-					this.channel.fzobu(default(int?));
+					this.channel.Close(default(int?));
 				}
 				catch (System.Exception e)
 				{
@@ -1065,12 +1065,12 @@ namespace wstin
 			this.OnShutdown();
 		}
 
-		void xwrwn.lukvp()
+		void ISubsystem.lukvp()
 		{
 			Shutdown();
 		}
 
-		void xwrwn.zagmk()
+		void ISubsystem.zagmk()
 		{
 			Shutdown();
 		}
@@ -1101,7 +1101,7 @@ namespace wstin
 					return;
 				}
 
-				int written = this.channel.ncpam(data, offset, remaining);
+				int written = this.channel.Send(data, offset, remaining);
 				offset += written;
 				remaining -= written;
 				if (remaining == 0)
@@ -1140,7 +1140,7 @@ namespace wstin
 							}
 							else
 							{
-								int sent = this.channel.ncpam(data, offset, remaining);
+								int sent = this.channel.Send(data, offset, remaining);
 								offset += sent;
 								remaining -= sent;
 								if (sent > 0)

@@ -10,7 +10,7 @@ namespace wstin
 	/// <summary>
 	/// Represents a tunnel for port forwarding over a socket.
 	/// </summary>
-	internal class SocketTunnel : xwrwn
+	internal class SocketTunnel : ISubsystem
 	{
 		/// <summary>
 		/// Depth of back-to-back synchronously completed receives before the next receive goes to
@@ -26,29 +26,29 @@ namespace wstin
 		private readonly object syncRoot;
 
 		private readonly Socket socket;
-		private vdacx channel;
+		private IOutgoingChannel channel;
 
 		private byte[] receiveBuffer;
 		private volatile bool isClosed;
 
 		private int nestingLevel;
 
-		private EventHandler<ztthi<Exception>> closedHandler;
+		private EventHandler<ValueEventArgs<Exception>> closedHandler;
 
 		/// <summary>
 		/// Occurs when tunnel is shut down.
 		/// </summary>
-		public event EventHandler<ztthi<Exception>> Closed
+		public event EventHandler<ValueEventArgs<Exception>> Closed
 		{
 			add
 			{
 				// Lock-free add: retry the combine until no other thread has replaced the delegate
 				// in between.
-				EventHandler<ztthi<Exception>> current = closedHandler, previous;
+				EventHandler<ValueEventArgs<Exception>> current = closedHandler, previous;
 				do
 				{
 					previous = current;
-					EventHandler<ztthi<Exception>> combined = (EventHandler<ztthi<Exception>>)System.Delegate.Combine(previous, value);
+					EventHandler<ValueEventArgs<Exception>> combined = (EventHandler<ValueEventArgs<Exception>>)System.Delegate.Combine(previous, value);
 					current = System.Threading.Interlocked.CompareExchange(ref closedHandler, combined, previous);
 				}
 				while(current != previous);
@@ -56,11 +56,11 @@ namespace wstin
 			remove
 			{
 				// Same compare-and-swap loop as add, so a concurrent add or remove is never lost.
-				EventHandler<ztthi<Exception>> current = closedHandler, previous;
+				EventHandler<ValueEventArgs<Exception>> current = closedHandler, previous;
 				do
 				{
 					previous = current;
-					EventHandler<ztthi<Exception>> combined = (EventHandler<ztthi<Exception>>)System.Delegate.Remove(previous, value);
+					EventHandler<ValueEventArgs<Exception>> combined = (EventHandler<ValueEventArgs<Exception>>)System.Delegate.Remove(previous, value);
 					current = System.Threading.Interlocked.CompareExchange(ref closedHandler, combined, previous);
 				}
 				while(current != previous);
@@ -94,17 +94,17 @@ namespace wstin
 
 		#region Tunnel implementation
 
-		int xwrwn.vuvpo
+		int ISubsystem.vuvpo
 		{
 			get { return 64 * 1024; }
 		}
 
-		string xwrwn.lveak
+		string ISubsystem.lveak
 		{
 			get { return this.id; }
 		}
 
-		void xwrwn.lukvp()
+		void ISubsystem.lukvp()
 		{
 			try
 			{
@@ -119,7 +119,7 @@ namespace wstin
 			}
 		}
 
-		void xwrwn.umneh(vdacx channel, string info)
+		void ISubsystem.umneh(IOutgoingChannel channel, string info)
 		{
 			if(this.channel != null) throw new InvalidOperationException("Already initialized.");
 
@@ -130,7 +130,7 @@ namespace wstin
 			this.Log(LogLevel.Debug, "Tunnel initialized.");
 		}
 
-		void xwrwn.achza(byte[] buffer, int offset, int count)
+		void ISubsystem.achza(byte[] buffer, int offset, int count)
 		{
 			if(this.isClosed) return;
 
@@ -164,12 +164,12 @@ namespace wstin
 			}
 		}
 
-		void xwrwn.kpqjf(string name, int code, int value)
+		void ISubsystem.kpqjf(string name, int code, int value)
 		{
 			// ignored
 		}
 
-		void xwrwn.zagmk()
+		void ISubsystem.zagmk()
 		{
 			this.Close(null);
 		}
@@ -189,7 +189,7 @@ namespace wstin
 
 			// Called after close has started, so channel errors are only logged and never stop the
 			// event from being raised.
-			try { this.channel.fzobu(null); }
+			try { this.channel.Close(null); }
 			catch(Exception e) { this.Log(LogLevel.Error, "Error when closing channel: {0}", e); }
 
 			// An ObjectDisposedException caused by accessing an already closed socket
@@ -202,13 +202,13 @@ namespace wstin
 			var closed = this.closedHandler;
 			if(closed != null)
 			{
-				closed(this, new ztthi<Exception>(error));
+				closed(this, new ValueEventArgs<Exception>(error));
 			}
 
 			this.Log(LogLevel.Debug, "Shutting down tunnel.");
 		}
 
-		void xwrwn.csikt()
+		void ISubsystem.csikt()
 		{
 			if(this.channel == null) throw new InvalidOperationException("Not initialized.");
 
@@ -276,7 +276,7 @@ namespace wstin
 				{
 					if(this.isClosed) return;
 
-					int passed = this.channel.ncpam(this.receiveBuffer, offset, size);
+					int passed = this.channel.Send(this.receiveBuffer, offset, size);
 
 					offset += passed;
 					size -= passed;

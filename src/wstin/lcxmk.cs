@@ -89,7 +89,7 @@ namespace wstin
 		/// <param name="utc">Whether times are shown in UTC.</param>
 		/// <param name="context">Session context of the listing.</param>
 		/// <param name="links">Link count shown after the permissions.</param>
-		public static void ayzyq(StringBuilder builder, nnzse item, DateTime now, bool utc, bgest context, int links)
+		public static void ayzyq(StringBuilder builder, nnzse item, DateTime now, bool utc, IUserContext context, int links)
 		{
 			bool directory = item.lvoey == ItemType.Directory;
 			bool readOnly = (item.mfeco & FileAttributes.ReadOnly) != 0;

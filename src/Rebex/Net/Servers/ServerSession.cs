@@ -9,9 +9,9 @@ namespace Rebex.Net.Servers
 	/// </summary>
 	public class ServerSession
 	{
-		private readonly bphfd connection;
+		private readonly IServerSession connection;
 
-		internal ServerSession(bphfd connection)
+		internal ServerSession(IServerSession connection)
 		{
 			if (connection == null)
 			{
@@ -27,7 +27,7 @@ namespace Rebex.Net.Servers
 		{
 			get
 			{
-				return this.connection.iuvrk;
+				return this.connection.Id;
 			}
 		}
 
@@ -43,7 +43,7 @@ namespace Rebex.Net.Servers
 		{
 			get
 			{
-				return this.connection.bbsco;
+				return this.connection.RemoteEndPoint;
 			}
 		}
 
@@ -52,7 +52,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public void Close()
 		{
-			this.connection.xkjja();
+			this.connection.Close();
 		}
 	}
 }

@@ -29,7 +29,7 @@ namespace Rebex.Net.Servers.Ftp
 		/// <exclude />
 		protected internal override ServerModuleHost CreateHost(Rebex.Net.Servers.Core.Server server)
 		{
-			return new eibil(server, this, sslMode);
+			return new FtpModuleHost(server, this, sslMode);
 		}
 
 		/// <summary>

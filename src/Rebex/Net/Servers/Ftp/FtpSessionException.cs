@@ -12,10 +12,10 @@ namespace Rebex.Net.Servers.Ftp
 	[Obfuscation(Exclude = true)]
 	internal class FtpSessionException : Exception
 	{
-		private readonly garuq status;
+		private readonly FtpSessionErrorReason status;
 		private readonly bool sessionUsable;
 		private bool handled;
-		public garuq Status
+		public FtpSessionErrorReason Status
 		{
 			get
 			{
@@ -48,29 +48,29 @@ namespace Rebex.Net.Servers.Ftp
 		/// exception.
 		/// </summary>
 		public FtpSessionException(string message, bool sessionUsable = false)
-			: this(garuq.lduos, message, null, sessionUsable)
+			: this(FtpSessionErrorReason.InternalError, message, null, sessionUsable)
 		{
 		}
 
-		public FtpSessionException(garuq status, Exception inner, bool sessionUsable = false)
+		public FtpSessionException(FtpSessionErrorReason status, Exception inner, bool sessionUsable = false)
 			: this(status, GetMessage(status), inner, sessionUsable)
 		{
 		}
 
-		private FtpSessionException(garuq status, string message, Exception inner, bool sessionUsable = false)
+		private FtpSessionException(FtpSessionErrorReason status, string message, Exception inner, bool sessionUsable = false)
 			: base(message, inner)
 		{
 			this.status = status;
 			this.sessionUsable = sessionUsable;
 		}
 
-		public static string GetMessage(garuq status)
+		public static string GetMessage(FtpSessionErrorReason status)
 		{
 			switch (status)
 			{
-				case garuq.lduos:
+				case FtpSessionErrorReason.InternalError:
 					return "Internal server error.";
-				case garuq.ytwub:
+				case FtpSessionErrorReason.ResponseNotSent:
 					return "Failed to send FTP response.";
 				default:
 					// Unlisted statuses are reported by number as four hex digits, for example

@@ -3,16 +3,16 @@ namespace wstin
 	/// <summary>
 	/// Reason of an FTP session failure.
 	/// </summary>
-	internal enum garuq
+	internal enum FtpSessionErrorReason
 	{
 		/// <summary>
 		/// Internal server error.
 		/// </summary>
-		lduos = 0,
+		InternalError = 0,
 
 		/// <summary>
 		/// A reply could not be sent.
 		/// </summary>
-		ytwub = 1,
+		ResponseNotSent = 1,
 	}
 }

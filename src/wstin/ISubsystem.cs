@@ -3,7 +3,7 @@ namespace wstin
 	/// <summary>
 	/// A subsystem running on a channel.
 	/// </summary>
-	internal interface xwrwn
+	internal interface ISubsystem
 	{
 	}
 }

@@ -6,20 +6,20 @@ namespace wstin
     /// Holds the session state behind a lock. Closed is terminal, Closing may only move to Closed,
     /// and Starting is accepted only from Initializing.
     /// </summary>
-    class btdmz
+    class FtpSessionState
     {
         private readonly object _syncRoot;
         private FtpState _state;
 
-        public FtpState lgwgj => _state;
+        public FtpState State => _state;
 
         /// <summary>
         /// States with a numeric value of 100 or more count as a group. The code treats this as an
         /// ordering of the enum values.
         /// </summary>
-        public bool tazyn => (int)_state >= 100;
+        public bool IsClosingOrClosed => (int)_state >= 100;
 
-        public btdmz()
+        public FtpSessionState()
         {
             _syncRoot = new object();
             _state = Rebex.Net.Servers.Ftp.FtpState.Initializing;
@@ -28,7 +28,7 @@ namespace wstin
         /// <summary>
         /// Returns false when the transition is refused, in which case the state is left unchanged.
         /// </summary>
-        public bool htdij(FtpState newState)
+        public bool TrySetState(FtpState newState)
         {
             lock (_syncRoot)
             {

@@ -6,61 +6,61 @@ namespace wstin
 	/// <summary>
 	/// A server session as the server sees it.
 	/// </summary>
-	internal interface bphfd
+	internal interface IServerSession
 	{
 		/// <summary>
 		/// The logged-in user, or null.
 		/// </summary>
-		object dauuo { get; }
+		object User { get; }
 
 		/// <summary>
 		/// The session state.
 		/// </summary>
-		xyfar agpao { get; }
+		ServerSessionState State { get; }
 
 		/// <summary>
 		/// When the session started.
 		/// </summary>
-		DateTime wftzb { get; }
+		DateTime StartTime { get; }
 
 		/// <summary>
 		/// When the session was last active.
 		/// </summary>
-		DateTime kwebp { get; }
+		DateTime LastActivity { get; }
 
 		/// <summary>
 		/// Session id.
 		/// </summary>
-		int iuvrk { get; }
+		int Id { get; }
 
 		/// <summary>
 		/// The client's end point.
 		/// </summary>
-		EndPoint bbsco { get; }
+		EndPoint RemoteEndPoint { get; }
 
 		/// <summary>
 		/// The server's end point.
 		/// </summary>
-		EndPoint joacz { get; }
+		EndPoint LocalEndPoint { get; }
 
 		/// <summary>
 		/// The client's name (client software or remote end point).
 		/// </summary>
-		string dunsx { get; set; }
+		string ClientName { get; set; }
 
 		/// <summary>
 		/// The public session object bound to this session.
 		/// </summary>
-		object ydwdp { get; set; }
+		object Session { get; set; }
 
 		/// <summary>
 		/// The session's channels.
 		/// </summary>
-		fffhi[] wiayn();
+		IChannelInfo[] GetChannels();
 
 		/// <summary>
 		/// Closes the session.
 		/// </summary>
-		void xkjja();
+		void Close();
 	}
 }

@@ -6,15 +6,15 @@ namespace wstin
     /// The user context of one FTP session: the server, module, host and session it belongs to,
     /// and the logged-in user.
     /// </summary>
-    internal class ssarr : bgest
+    internal class FtpUserContext : IUserContext
     {
         private readonly Rebex.Net.Servers.Core.Server server;
         private readonly Rebex.Net.Servers.Ftp.FtpModule module;
-        private readonly eibil host;
+        private readonly FtpModuleHost host;
         private readonly Rebex.Net.Servers.ServerSession session;
         private readonly Rebex.Net.Servers.ServerUser user;
 
-        public ssarr(Rebex.Net.Servers.Core.Server server, Rebex.Net.Servers.Ftp.FtpModule module, eibil host,
+        public FtpUserContext(Rebex.Net.Servers.Core.Server server, Rebex.Net.Servers.Ftp.FtpModule module, FtpModuleHost host,
                      Rebex.Net.Servers.ServerSession session, Rebex.Net.Servers.ServerUser user)
         {
             if (user == null)
@@ -31,7 +31,7 @@ namespace wstin
         /// <summary>
         /// The home directory is the root of the user's file system.
         /// </summary>
-        public string wixmj()
+        public string GetHomePath()
         {
             return "/";
         }

@@ -5,31 +5,31 @@ namespace wstin
 	/// <summary>
 	/// A channel of a server session.
 	/// </summary>
-	internal interface fffhi
+	internal interface IChannelInfo
 	{
 		/// <summary>
 		/// Channel name.
 		/// </summary>
-		string jrxxe { get; }
+		string Name { get; }
 
 		/// <summary>
 		/// When the channel was opened.
 		/// </summary>
-		DateTime wszbf { get; }
+		DateTime StartTime { get; }
 
 		/// <summary>
 		/// Bytes received.
 		/// </summary>
-		long cxnwc { get; }
+		long BytesReceived { get; }
 
 		/// <summary>
 		/// Bytes sent.
 		/// </summary>
-		long sotpa { get; }
+		long BytesSent { get; }
 
 		/// <summary>
 		/// The subsystem running on the channel, or null.
 		/// </summary>
-		xwrwn dtznp { get; }
+		ISubsystem Subsystem { get; }
 	}
 }

@@ -6,7 +6,7 @@ namespace wstin
     /// <summary>
     /// Provides timeout tracking for the control channel and data transfers.
     /// </summary>
-    class sbbcq : IChannelOwner, IDisposable
+    class TimeoutTracker : IChannelOwner, IDisposable
     {
         private readonly Timer _timer;
         private readonly DateTime _startTime;
@@ -34,11 +34,11 @@ namespace wstin
 
         public bool IsDataTimedOut => _dataTimedOut;
 
-        public sbbcq(Action<ChannelKind> timeoutCallback, long idleTimeout, long dataTimeout, Action<string, Exception> errorCallback)
+        public TimeoutTracker(Action<ChannelKind> timeoutCallback, long idleTimeout, long dataTimeout, Action<string, Exception> errorCallback)
         {
             _timer = new Timer(OnTimer, null, Timeout.Infinite, Timeout.Infinite);
             _startTime = DateTime.UtcNow;
-            // Activity is stored as ticks from xsyjy.vphkw. ikamw converts them back to wall-clock
+            // Activity is stored as ticks from xsyjy.vphkw. LastActivity converts them back to wall-clock
             // time relative to this start pair. For example, a last activity 5000 after
             // _startTicks gives _startTime plus 5 seconds.
             _startTicks = xsyjy.vphkw;
@@ -53,7 +53,7 @@ namespace wstin
             _transferActive = new AtomicFlag();
         }
 
-        public DateTime ikamw
+        public DateTime LastActivity
         {
             get
             {
@@ -62,7 +62,7 @@ namespace wstin
             }
         }
 
-        public void ggvaj()
+        public void Start()
         {
             _lastControlActivity = _lastDataActivity = xsyjy.vphkw;
             Reschedule();
@@ -71,7 +71,7 @@ namespace wstin
         /// <summary>
         /// Starts transfer mode. While a transfer is active, only the data timeout applies.
         /// </summary>
-        public void xomcm()
+        public void StartTransfer()
         {
             _lastDataActivity = xsyjy.vphkw;
             _transferActive.TrySet();
@@ -84,7 +84,7 @@ namespace wstin
         /// Ends transfer mode. The idle timeout is measured from the later of the two activity
         /// stamps, so the transfer time counts as activity.
         /// </summary>
-        public void zxufd()
+        public void EndTransfer()
         {
             _transferActive.Clear();
             _dataTimedOut = false;
@@ -92,7 +92,7 @@ namespace wstin
             Reschedule();
         }
 
-        public void hbrjz()
+        public void ClearIdleTimeout()
         {
             _idleTimedOut = false;
         }

@@ -3,41 +3,41 @@ namespace wstin
 	/// <summary>
 	/// An outgoing channel.
 	/// </summary>
-	internal interface vdacx
+	internal interface IOutgoingChannel
 	{
 		/// <summary>
 		/// Whether the channel is closing.
 		/// </summary>
-		bool kkzrl { get; }
+		bool IsClosing { get; }
 
 		/// <summary>
 		/// Channel id.
 		/// </summary>
-		int wrtri { get; }
+		int Id { get; }
 
 		/// <summary>
 		/// Sends data; returns the number of bytes sent.
 		/// </summary>
-		int ncpam(byte[] buffer, int offset, int count);
+		int Send(byte[] buffer, int offset, int count);
 
 		/// <summary>
 		/// Sends data of the given type; returns the number of bytes sent.
 		/// </summary>
-		int mbjjv(int dataType, byte[] buffer, int offset, int count);
+		int SendData(int dataType, byte[] buffer, int offset, int count);
 
 		/// <summary>
 		/// Adjusts the receive window.
 		/// </summary>
-		void blyln();
+		void AdjustWindow();
 
 		/// <summary>
 		/// Closes the channel with an optional exit code.
 		/// </summary>
-		void fzobu(int? exitCode);
+		void Close(int? exitCode);
 
 		/// <summary>
 		/// Signals the end of the data.
 		/// </summary>
-		void rbhqa();
+		void SendEof();
 	}
 }

@@ -5,11 +5,11 @@ namespace wstin
 	/// <summary>
 	/// Event data with one value.
 	/// </summary>
-	internal class ztthi<T> : EventArgs
+	internal class ValueEventArgs<T> : EventArgs
 	{
 		private readonly T value;
 
-		public ztthi(T value)
+		public ValueEventArgs(T value)
 		{
 			this.value = value;
 		}
@@ -17,7 +17,7 @@ namespace wstin
 		/// <summary>
 		/// The value.
 		/// </summary>
-		public T lndek
+		public T Value
 		{
 			get
 			{

@@ -3,26 +3,26 @@ namespace wstin
 	/// <summary>
 	/// Login step.
 	/// </summary>
-	internal enum doaxb
+	internal enum LoginStep
 	{
 		/// <summary>
 		/// Not started.
 		/// </summary>
-		znstk = 0,
+		NotStarted = 0,
 
 		/// <summary>
 		/// Password expected.
 		/// </summary>
-		wouoq = 1,
+		PasswordExpected = 1,
 
 		/// <summary>
 		/// Second-factor code expected.
 		/// </summary>
-		dizph = 2,
+		CodeExpected = 2,
 
 		/// <summary>
 		/// Logged in.
 		/// </summary>
-		kxskc = 3,
+		LoggedIn = 3,
 	}
 }

@@ -11,7 +11,7 @@ namespace wstin
     /// Hosts a single FTP module. It screens accepted sockets, gathers the certificate chains for
     /// TLS, and keeps a map of live sessions by id that is guarded by syncRoot.
     /// </summary>
-    internal class eibil : Rebex.Net.Servers.Core.ServerModuleHost
+    internal class FtpModuleHost : Rebex.Net.Servers.Core.ServerModuleHost
     {
         private static int lastSessionId;
         private readonly Rebex.Net.Servers.Core.Server server;
@@ -25,8 +25,8 @@ namespace wstin
         private bool moduleBound;
 
         private Rebex.Net.Servers.FileServerSettings settings;
-        public Rebex.Net.Servers.FileServerSettings ahvhw { get => settings; private set => settings = value; }
-        public eibil(Rebex.Net.Servers.Core.Server server, Rebex.Net.Servers.Ftp.FtpModule ftpModule,
+        public Rebex.Net.Servers.FileServerSettings Settings { get => settings; private set => settings = value; }
+        public FtpModuleHost(Rebex.Net.Servers.Core.Server server, Rebex.Net.Servers.Ftp.FtpModule ftpModule,
                     Rebex.Net.SslMode sslMode)
             : base(server)
         {
@@ -36,7 +36,7 @@ namespace wstin
             this.sslMode = sslMode;
             serverType = server.GetType();
             sessions = new Dictionary<int, Rebex.Net.Servers.ServerSession>();
-            ahvhw = (Rebex.Net.Servers.FileServerSettings) server.Settings;
+            Settings = (Rebex.Net.Servers.FileServerSettings) server.Settings;
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace wstin
         /// protection is left at the enum's default value, or when control protection is optional
         /// but data protection is required.
         /// </summary>
-        public bool rmwgy
+        public bool RequiresCertificate
         {
             get
             {
@@ -62,9 +62,9 @@ namespace wstin
                 else
                 {
                     // explicit TLS (AUTH TLS)
-                    return (ahvhw.FtpControlProtection == default(Rebex.Net.Servers.FtpProtection))
-                           || (ahvhw.FtpControlProtection == Rebex.Net.Servers.FtpProtection.Optional
-                               && ahvhw.FtpDataProtection == Rebex.Net.Servers.FtpProtection.Required);
+                    return (Settings.FtpControlProtection == default(Rebex.Net.Servers.FtpProtection))
+                           || (Settings.FtpControlProtection == Rebex.Net.Servers.FtpProtection.Optional
+                               && Settings.FtpDataProtection == Rebex.Net.Servers.FtpProtection.Required);
                 }
             }
         }
@@ -130,7 +130,7 @@ namespace wstin
                         }
 
                         // send error and close
-                        var response = qpvnf.cwrmq("421", message, ahvhw.FtpEncoding);
+                        var response = qpvnf.cwrmq("421", message, Settings.FtpEncoding);
                         // The continuation closes the socket after the reply is sent, so the
                         // finally must not close it under the pending write.
                         closeSocket = false;
@@ -159,11 +159,11 @@ namespace wstin
                     }
                 }
                 // No reply is sent here, and the finally closes the socket.
-                if (rmwgy && chains.Count == 0)
+                if (RequiresCertificate && chains.Count == 0)
                 {
                     server.LogFormat(Rebex.LogLevel.Error,
                         "Rejecting FTP connection from {0} " + "(no server certificate, TLS_mode={1}, control_protection={2}, data_protection={3}).",
-                        remoteEndPoint, sslMode, ahvhw.FtpControlProtection, ahvhw.FtpDataProtection);
+                        remoteEndPoint, sslMode, Settings.FtpControlProtection, Settings.FtpDataProtection);
                     return;
                 }
 
@@ -217,7 +217,7 @@ namespace wstin
             }
         }
 
-        private void OnSessionClosed(object sender, ztthi<Exception> e)
+        private void OnSessionClosed(object sender, ValueEventArgs<Exception> e)
         {
             var connection = (FtpSession) sender;
             lock (syncRoot)
@@ -225,20 +225,20 @@ namespace wstin
                 // Remove fails when the session was already dropped, for example after a failed
                 // start. Returning then keeps the close from being logged and passed to OnSessionEnded
                 // twice.
-                if (!sessions.Remove(connection.iuvrk))
+                if (!sessions.Remove(connection.Id))
                     return;
             }
-            var session = (Rebex.Net.Servers.ServerSession) connection.ydwdp;
-            if (e.lndek != null)
+            var session = (Rebex.Net.Servers.ServerSession) connection.Session;
+            if (e.Value != null)
             {
-                server.LogError(session, serverType, e.lndek);
+                server.LogError(session, serverType, e.Value);
             }
-            server.Log(Rebex.LogLevel.Info, serverType, connection.iuvrk,
+            server.Log(Rebex.LogLevel.Info, serverType, connection.Id,
                 "Closed connection from {0}.", session.ClientEndPoint);
             server.OnSessionEnded(session);
         }
 
-        internal bool xyjli(Rebex.Net.Servers.ServerSession session, string userName,
+        internal bool AcceptUser(Rebex.Net.Servers.ServerSession session, string userName,
                            out Rebex.Net.Servers.ServerUser user, out string message)
         {
             Rebex.Net.SshAuthenticationMethod sshMethod;
@@ -249,7 +249,7 @@ namespace wstin
             return ((user != null) || ((methods & Rebex.Net.Servers.AuthenticationMethods.Password) != 0));
         }
 
-        internal Rebex.Net.Servers.ServerUser vwcma(Rebex.Net.Servers.ServerSession session, string userName,
+        internal Rebex.Net.Servers.ServerUser Authenticate(Rebex.Net.Servers.ServerSession session, string userName,
                                                   string password, out string message)
         {
             var partial = false;
@@ -275,20 +275,20 @@ namespace wstin
             return user;
         }
 
-        internal bool oavhg(Rebex.Net.Servers.ServerSession session, string userName,
+        internal bool ChangePassword(Rebex.Net.Servers.ServerSession session, string userName,
                  string oldPassword, string newPassword, out string message)
         {
             return server.ChangePassword(session, userName, oldPassword, newPassword, out message);
         }
 
-        internal bgest oolzj(Rebex.Net.Servers.ServerSession session, Rebex.Net.Servers.ServerUser user)
+        internal IUserContext CreateUserContext(Rebex.Net.Servers.ServerSession session, Rebex.Net.Servers.ServerUser user)
         {
-            return new ssarr(server, ftpModule, this, session, user);
+            return new FtpUserContext(server, ftpModule, this, session, user);
         }
 
-        internal hcvwl ffftd(Rebex.Net.Servers.ServerSession session,
+        internal hcvwl GetFileSystem(Rebex.Net.Servers.ServerSession session,
                            Rebex.Net.Servers.ServerUser user,
-                           bgest context)
+                           IUserContext context)
         {
             // when configured with users, try to find the customized
             // file system for the user

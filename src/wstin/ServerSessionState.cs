@@ -3,36 +3,36 @@ namespace wstin
 	/// <summary>
 	/// Session state as the server sees it.
 	/// </summary>
-	internal enum xyfar
+	internal enum ServerSessionState
 	{
 		/// <summary>
 		/// Starting.
 		/// </summary>
-		zkviv = 0,
+		Starting = 0,
 
 		/// <summary>
 		/// Running.
 		/// </summary>
-		iybsh = 1,
+		Running = 1,
 
 		/// <summary>
 		/// Closing.
 		/// </summary>
-		yyzpx = 2,
+		Closing = 2,
 
 		/// <summary>
 		/// Closed.
 		/// </summary>
-		knknu = 3,
+		Closed = 3,
 
 		/// <summary>
 		/// Negotiating TLS.
 		/// </summary>
-		prsbx = 4,
+		NegotiatingTls = 4,
 
 		/// <summary>
 		/// Authenticating.
 		/// </summary>
-		pqxyc = 5,
+		Authenticating = 5,
 	}
 }
