@@ -277,13 +277,13 @@ namespace wstin
 		/// <returns>Quoted value</returns>
 		public static string QuoteFtp(this string value)
 		{
-			if (lcxmk.qsbat(value)) // simple strings are returned as they are
+			if (ListingFormat.IsPlain(value)) // simple strings are returned as they are
 			{
 				return value;
 			}
 			
 			StringBuilder builder = new StringBuilder();
-			lcxmk.djuhp(builder, value, false);
+			ListingFormat.AppendEscaped(builder, value, false);
 			return builder.ToString();
 		}
 
@@ -296,13 +296,13 @@ namespace wstin
 		{
 			// A simple value that contains '"' still goes through quoting, so its quote characters
 			// get escaped.
-			if (lcxmk.qsbat(value) && value.IndexOf('"') < 0) // simple strings without quote characters are returned as they are
+			if (ListingFormat.IsPlain(value) && value.IndexOf('"') < 0) // simple strings without quote characters are returned as they are
 			{
 				return value;
 			}
 
 			StringBuilder builder = new StringBuilder();
-			lcxmk.djuhp(builder, value, true);
+			ListingFormat.AppendEscaped(builder, value, true);
 			return builder.ToString();
 		}
 
@@ -324,7 +324,7 @@ namespace wstin
 		/// <param name="directoryIndent">True if indent of directory name should be used.</param>
 		/// <param name="builder">Provided string buffer</param>
 		/// <returns>Returns the string representing the FTP server line.</returns>
-		public static string ToNameListLine(this nnzse fileInfo, bool directoryIndent, StringBuilder builder)
+		public static string ToNameListLine(this ItemInfo fileInfo, bool directoryIndent, StringBuilder builder)
 		{
 			// The shared builder is cleared first, so the returned string holds only this item.
 			builder.Length = 0;
@@ -335,7 +335,7 @@ namespace wstin
 				builder.Append(' ');
 			}
 			
-			lcxmk.djuhp(builder, fileInfo.qeyyf, false);
+			ListingFormat.AppendEscaped(builder, fileInfo.Name, false);
 			return builder.ToString();
 		}
 		
@@ -348,12 +348,12 @@ namespace wstin
 		/// <param name="directoryIndent">True if indent of directory name should be used.</param>
 		/// <param name="builder">Provided string buffer</param>
 		/// <returns>Returns the string representing the FTP server line.</returns>
-		public static string ToLsLine(this nnzse item, DateTime currentTime, IUserContext listingState, bool directoryIndent, StringBuilder builder)
+		public static string ToLsLine(this ItemInfo item, DateTime currentTime, IUserContext listingState, bool directoryIndent, StringBuilder builder)
 		{
 			builder.Length = 0;
 			if (directoryIndent) builder.Append(' ');
 			
-			lcxmk.ayzyq(builder, item, currentTime, false, listingState, 1);
+			ListingFormat.AppendLsLine(builder, item, currentTime, false, listingState, 1);
 			
 			return builder.ToString();
 		}
@@ -366,7 +366,7 @@ namespace wstin
 		/// <param name="directoryIndent">True if indent of directory name should be used.</param>
 		/// <param name="builder">Provided string buffer</param>
 		/// <returns>Returns the string representing the FTP server line.</returns>
-		public static string ToMlsxLine(this nnzse item, NamedMlsxFacts requestedFacts, bool directoryIndent, StringBuilder builder)
+		public static string ToMlsxLine(this ItemInfo item, NamedMlsxFacts requestedFacts, bool directoryIndent, StringBuilder builder)
 		{
 			builder.Length = 0;
 			if (directoryIndent)
@@ -384,7 +384,7 @@ namespace wstin
 		/// <param name="item">File object</param>
 		/// <param name="requestedFacts">File facts to compose the line from.</param>
 		/// <returns>Returns the string representing the FTP server line.</returns>
-		public static string ToMlstLine(this nnzse item, NamedMlsxFacts requestedFacts)
+		public static string ToMlstLine(this ItemInfo item, NamedMlsxFacts requestedFacts)
 		{
 			// MLST reply lines start with a space, so this one is always indented, unlike the MLSD
 			// form with its flag.
@@ -399,7 +399,7 @@ namespace wstin
 		/// <param name="item">File object.</param>
 		/// <param name="requestedFacts">File facts to compose the line from.</param>
 		/// <param name="builder">StringBuilder to write the line to.</param>
-		private static void WriteMlsdEntry(nnzse item, NamedMlsxFacts requestedFacts, StringBuilder builder)
+		private static void WriteMlsdEntry(ItemInfo item, NamedMlsxFacts requestedFacts, StringBuilder builder)
 		{
 			// Facts are written in SupportedFacts order, not in the order the client asked for
 			// them.
@@ -415,7 +415,7 @@ namespace wstin
 				switch (fact)
 				{
 					case NamedMlsxFacts.Type:
-						switch (item.lvoey)
+						switch (item.Type)
 						{
 							case ItemType.File:		 builder.Append("Type=file;"); break;						
 							case ItemType.Directory: builder.Append("Type=dir;");  break;
@@ -426,20 +426,20 @@ namespace wstin
 						break;
 					case NamedMlsxFacts.Modify:
 						// Times are converted to UTC because MLSx timestamps are UTC.
-						ucyyd.upnvc(builder, "{0}={1:yyyyMMddHHmmss};", tag, item.attzn.ToUniversalTime());
+						ucyyd.upnvc(builder, "{0}={1:yyyyMMddHHmmss};", tag, item.Modified.ToUniversalTime());
 						break;
 					case NamedMlsxFacts.Create:
-						ucyyd.upnvc(builder, "{0}={1:yyyyMMddHHmmss};", tag, item.fvqqr.ToUniversalTime());
+						ucyyd.upnvc(builder, "{0}={1:yyyyMMddHHmmss};", tag, item.Created.ToUniversalTime());
 						break;
 					case NamedMlsxFacts.Size:
 						// do not show size for directories
-						if (item.lvoey == ItemType.Directory)
+						if (item.Type == ItemType.Directory)
 							break;
 
-						ucyyd.upnvc(builder, "{0}={1};", tag, item.zbcyx);
+						ucyyd.upnvc(builder, "{0}={1};", tag, item.Length);
 						break;
 					case NamedMlsxFacts.EAttributes:
-						ucyyd.upnvc(builder, "{0}=0x{1:X8};", tag, (int)item.mfeco);
+						ucyyd.upnvc(builder, "{0}=0x{1:X8};", tag, (int)item.Attributes);
 						break;
 					default:
 						break;
@@ -449,13 +449,13 @@ namespace wstin
 			// requested.
 			builder.Append(' ');
 
-			if (lcxmk.qsbat(item.qeyyf))
+			if (ListingFormat.IsPlain(item.Name))
 			{
-				builder.Append(item.qeyyf);
+				builder.Append(item.Name);
 			}
 			else
 			{
-				lcxmk.djuhp(builder, item.qeyyf, false);
+				ListingFormat.AppendEscaped(builder, item.Name, false);
 			}
 		}
 

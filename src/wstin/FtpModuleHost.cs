@@ -286,7 +286,7 @@ namespace wstin
             return new FtpUserContext(server, ftpModule, this, session, user);
         }
 
-        internal hcvwl GetFileSystem(Rebex.Net.Servers.ServerSession session,
+        internal IpocFileSystem GetFileSystem(Rebex.Net.Servers.ServerSession session,
                            Rebex.Net.Servers.ServerUser user,
                            IUserContext context)
         {
@@ -305,7 +305,7 @@ namespace wstin
                 {
                     throw new Rebex.Net.Servers.Ftp.FtpSessionException("File system not available.", false);
                 }
-                if (fse.ilkhh("/") == null)
+                if (fse.GetItemInfo("/") == null)
                 {
                     throw new Rebex.Net.Servers.Ftp.FtpSessionException("Virtual root directory does not exist.", false);
                 }

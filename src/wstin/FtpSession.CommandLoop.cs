@@ -324,11 +324,11 @@ namespace wstin
 
                     await command.RunAsync(this).ConfigureAwait(false);
                 }
-                catch (yallo localFileException)
+                catch (VirtualFileSystemException localFileException)
                 {
                     // One error kind is mapped to a fixed message, and every other kind sends its
                     // own message text after the 550 code.
-                    var type = (localFileException.rieqm == ughkm.wgucs) ? "No such file or directory." : localFileException.Message;
+                    var type = (localFileException.ErrorCode == FileSystemErrorCode.PathNotFound) ? "No such file or directory." : localFileException.Message;
                     if (!await this.TrySendResponseAsync("550 " + type).ConfigureAwait(false))
                         break;
                 }

@@ -407,7 +407,7 @@ namespace wstin
 					qwjyg awaiter;
 					if (state != 0)
 					{
-						session.currentDirectory = session.pathSemantics.yrvid(session.currentDirectory, "..");
+						session.currentDirectory = session.pathSemantics.Resolve(session.currentDirectory, "..");
 						awaiter = brumx.hcsrp(session.SendReplyAsync("250 Directory changed to \"{0}\".", jlqah.fefgz(session.currentDirectory)), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
@@ -472,9 +472,9 @@ namespace wstin
 						// changes only when the target exists and is a directory, so a missing
 						// path or a file gets 550 and leaves it unchanged.
 						string path = session.ResolvePath(session.currentDirectory, argument);
-						nnzse directoryInfo = session.fileSystem.ilkhh(path);
+						ItemInfo directoryInfo = session.fileSystem.GetItemInfo(path);
 						int replyState;
-						if (directoryInfo == null || directoryInfo.lvoey != ItemType.Directory)
+						if (directoryInfo == null || directoryInfo.Type != ItemType.Directory)
 						{
 							awaiter = brumx.hcsrp(session.SendResponseAsync("550 No such directory."), false);
 							replyState = 1;
@@ -614,7 +614,7 @@ namespace wstin
 						{
 							if (state != 0)
 							{
-								session.fileSystem.gqmbe(path);
+								session.fileSystem.CreateDirectory(path);
 								awaiter = brumx.hcsrp(session.SendReplyAsync("257 \"{0}\" directory created.", jlqah.fefgz(path)), false);
 								awaiter = awaiter.zdpmc();
 								if (!awaiter.cxqrl)
@@ -633,14 +633,14 @@ namespace wstin
 							}
 							awaiter.dykzz();
 						}
-						catch (yallo error)
+						catch (VirtualFileSystemException error)
 						{
 							caughtError = error;
 							errorFlag = 1;
 						}
 						if (errorFlag == 1)
 						{
-							yallo failure = (yallo)caughtError;
+							VirtualFileSystemException failure = (VirtualFileSystemException)caughtError;
 							awaiter = brumx.hcsrp(session.SendReplyAsync("550 {0}", failure.Message), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
@@ -738,7 +738,7 @@ namespace wstin
 							{
 								if (state != 1)
 								{
-									session.fileSystem.uymhp(resolvedPath);
+									session.fileSystem.DeleteDirectory(resolvedPath);
 									awaiter = brumx.hcsrp(session.SendResponseAsync("250 Directory removed successfully."), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
@@ -757,24 +757,24 @@ namespace wstin
 								}
 								awaiter.dykzz();
 							}
-							catch (yallo error)
+							catch (VirtualFileSystemException error)
 							{
 								caughtError = error;
 								errorFlag = 1;
 							}
 							if (errorFlag == 1)
 							{
-								yallo failure = (yallo)caughtError;
-								ughkm code = failure.rieqm;
+								VirtualFileSystemException failure = (VirtualFileSystemException)caughtError;
+								FileSystemErrorCode code = failure.ErrorCode;
 								string reply;
 								// These three error codes share one "no such directory" reply, and
 								// a folder that is not empty gets its own reply. Any other error
 								// passes on the library message.
-								if (code == ughkm.cigkp || code == ughkm.vecqb || code == ughkm.cghsm)
+								if (code == FileSystemErrorCode.DirectoryNotFound || code == FileSystemErrorCode.NotADirectory || code == FileSystemErrorCode.InvalidPath)
 								{
 									reply = "550 No such directory.";
 								}
-								else if (code == ughkm.urmzl)
+								else if (code == FileSystemErrorCode.DirectoryNotEmpty)
 								{
 									reply = "550 Directory is not empty.";
 								}
@@ -856,7 +856,7 @@ namespace wstin
 					else
 					{
 						string path = session.ResolvePath(session.currentDirectory, argument);
-						nnzse directoryInfo = session.fileSystem.ilkhh(path);
+						ItemInfo directoryInfo = session.fileSystem.GetItemInfo(path);
 						if (directoryInfo == null)
 						{
 							awaiter = brumx.hcsrp(session.SendResponseAsync(NoSuchFileReply), false);
@@ -870,7 +870,7 @@ namespace wstin
 							}
 							awaiter.dykzz();
 						}
-						else if (directoryInfo.lvoey != 0 && directoryInfo.lvoey != ItemType.Directory)
+						else if (directoryInfo.Type != 0 && directoryInfo.Type != ItemType.Directory)
 						{
 							awaiter = brumx.hcsrp(session.SendResponseAsync("550 Unable to rename the specified item."), false);
 							awaiter = awaiter.zdpmc();
@@ -889,7 +889,7 @@ namespace wstin
 							// the destination step needs both.
 							session.renameFromItem = directoryInfo;
 							session.renameFromPath = path;
-							string kind = ((directoryInfo.lvoey == ItemType.Directory) ? "Directory" : "File");
+							string kind = ((directoryInfo.Type == ItemType.Directory) ? "Directory" : "File");
 							awaiter = brumx.hcsrp(session.SendReplyAsync("350 {0} exists, ready for destination name.", kind), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
@@ -980,10 +980,10 @@ namespace wstin
 							{
 								string path = session.ResolvePath(session.currentDirectory, argument);
 								// An existing target is never overwritten; it gets 553 instead.
-								if (session.fileSystem.ilkhh(path) == null)
+								if (session.fileSystem.GetItemInfo(path) == null)
 								{
-									session.fileSystem.ucxhv(session.renameFromPath, path);
-									string kind = ((session.renameFromItem.lvoey == ItemType.Directory) ? "Directory" : "File");
+									session.fileSystem.MoveItem(session.renameFromPath, path);
+									string kind = ((session.renameFromItem.Type == ItemType.Directory) ? "Directory" : "File");
 									awaiter = brumx.hcsrp(session.SendReplyAsync("250 {0} renamed successfully.", kind), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)

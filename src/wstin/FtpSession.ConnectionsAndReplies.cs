@@ -588,7 +588,7 @@ namespace wstin
                 return false;
             }
 
-            if (fileSystem.ilkhh("/") == null)
+            if (fileSystem.GetItemInfo("/") == null)
             {
                 LogError("Unable to {0}: virtual root directory does not exist.", listing ? "list directory" : "transfer file");
                 await SendResponseAsync("550 File system not available.").ConfigureAwait(false);

@@ -191,11 +191,11 @@ namespace wstin
 
 		private IUserContext userContext;
 
-		private hcvwl fileSystem;
+		private IpocFileSystem fileSystem;
 
-		private tpizt pathSemantics;
+		private PathSemanticsInfo pathSemantics;
 
-		private nnzse renameFromItem;
+		private ItemInfo renameFromItem;
 
 		private string renameFromPath;
 
@@ -410,8 +410,8 @@ namespace wstin
 		{
 			// The path is normalized first, using acceptWindowsPaths, and only then combined with the base
 			// directory by pathSemantics.
-			string normalized = lcxmk.fasti(path, pathSemantics, acceptWindowsPaths);
-			return pathSemantics.yrvid(directory, normalized);
+			string normalized = ListingFormat.NormalizePath(path, pathSemantics, acceptWindowsPaths);
+			return pathSemantics.Resolve(directory, normalized);
 		}
 
 		private ArraySegment<byte> GetBuffer(int size)
@@ -481,7 +481,7 @@ namespace wstin
 			return !sessionCancellation.IsCancellationRequested && (error == null ? timeouts.IsIdleTimedOut : ((timeouts.IsIdleTimedOut && jlqah.obdxm(error)) || jlqah.flbkp(error)));
 		}
 
-		private void CloseDirectory(fetxb directory, bool completed)
+		private void CloseDirectory(IpocDirectory directory, bool completed)
 		{
 			// A null directory is skipped. A failure while closing is passed to LogFailure instead of
 			// propagating, so the caller's cleanup goes on.
@@ -489,7 +489,7 @@ namespace wstin
 			{
 				if (directory != null)
 				{
-					directory.goejr(completed);
+					directory.Close(completed);
 				}
 			}
 			catch (Exception error)
@@ -498,7 +498,7 @@ namespace wstin
 			}
 		}
 
-		private void CloseFile(lftsb file, bool completed)
+		private void CloseFile(VirtualFileStream file, bool completed)
 		{
 			// Same rule for files: null is skipped and a closing error goes to LogFailure instead of
 			// being thrown.
@@ -506,7 +506,7 @@ namespace wstin
 			{
 				if (file != null)
 				{
-					file.goejr(completed);
+					file.Close(completed);
 				}
 			}
 			catch (Exception error)

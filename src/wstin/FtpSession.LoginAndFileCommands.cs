@@ -130,7 +130,7 @@ namespace wstin
 			int buildNumber = hcvdn.ocrwf().xouhg;
 			// CaseSensitive is reported as 1 or 0 from the logged-in user's file system settings,
 			// which are assigned at login.
-			await this.SendReplyAsync("200 Name=RebexFTP; Version=8.0.{0}.0; CaseSensitive={1};", buildNumber, this.pathSemantics.scxhy ? 1 : 0).ConfigureAwait(false);
+			await this.SendReplyAsync("200 Name=RebexFTP; Version=8.0.{0}.0; CaseSensitive={1};", buildNumber, this.pathSemantics.IsCaseSensitive ? 1 : 0).ConfigureAwait(false);
 		}
 
 		internal async Task UserAsync(string userName)
@@ -172,7 +172,7 @@ namespace wstin
 						this.login.LogIn(user);
 						this.userContext = this.host.CreateUserContext(this.serverSession, user);
 						this.fileSystem = this.host.GetFileSystem(this.serverSession, user, this.userContext);
-						this.pathSemantics = this.fileSystem.itozz();
+						this.pathSemantics = this.fileSystem.GetPathSemantics();
 						this.currentDirectory = this.userContext.GetHomePath();
 						message = (message ?? iynlj.lhuii("User '{0}' logged in.", userName));
 						await this.SendResponseAsync("230", message).ConfigureAwait(false);
@@ -229,7 +229,7 @@ namespace wstin
 				{
 					this.userContext = this.host.CreateUserContext(this.serverSession, serverUser);
 					this.fileSystem = this.host.GetFileSystem(this.serverSession, serverUser, this.userContext);
-					this.pathSemantics = this.fileSystem.itozz();
+					this.pathSemantics = this.fileSystem.GetPathSemantics();
 					this.currentDirectory = this.userContext.GetHomePath();
 					message = (message ?? iynlj.lhuii("User '{0}' logged in.", this.login.UserName));
 					FileServerUser fileServerUser = serverUser as FileServerUser;
@@ -312,10 +312,10 @@ namespace wstin
 		{
 			// Only files have a length to report; a folder or a missing item gets 550.
 			string fullPath = this.ResolvePath(this.currentDirectory, path);
-			nnzse item = this.fileSystem.ilkhh(fullPath);
-			if (item != null && item.lvoey == ItemType.File)
+			ItemInfo item = this.fileSystem.GetItemInfo(fullPath);
+			if (item != null && item.Type == ItemType.File)
 			{
-				await this.SendReplyAsync("213 {0}", item.zbcyx).ConfigureAwait(false);
+				await this.SendReplyAsync("213 {0}", item.Length).ConfigureAwait(false);
 			}
 			else
 			{
@@ -374,13 +374,13 @@ namespace wstin
 		{
 			// DELE removes files only; folders are removed with RMD.
 			string fullPath = this.ResolvePath(this.currentDirectory, path);
-			nnzse item = this.fileSystem.ilkhh(fullPath);
+			ItemInfo item = this.fileSystem.GetItemInfo(fullPath);
 			if (item == null)
 			{
 				await this.SendResponseAsync(NoSuchFileReply).ConfigureAwait(false);
 				return;
 			}
-			if (item.lvoey != ItemType.File)
+			if (item.Type != ItemType.File)
 			{
 				await this.SendResponseAsync("550 Not a file.").ConfigureAwait(false);
 				return;
@@ -394,7 +394,7 @@ namespace wstin
 			// Without an argument MLST describes the current folder. The facts written are the
 			// ones chosen by OPTS MLST.
 			string fullPath = iynlj.eazjd(path) ? this.currentDirectory : this.ResolvePath(this.currentDirectory, path);
-			nnzse item = this.fileSystem.ilkhh(fullPath);
+			ItemInfo item = this.fileSystem.GetItemInfo(fullPath);
 			if (item == null)
 			{
 				await this.SendResponseAsync(NoSuchFileReply).ConfigureAwait(false);
@@ -428,7 +428,7 @@ namespace wstin
 				return;
 			}
 			string fullPath = this.ResolvePath(this.currentDirectory, path);
-			nnzse item = this.fileSystem.ilkhh(fullPath);
+			ItemInfo item = this.fileSystem.GetItemInfo(fullPath);
 			if (item == null)
 			{
 				await this.SendResponseAsync(NoSuchFileReply).ConfigureAwait(false);
@@ -436,7 +436,7 @@ namespace wstin
 			}
 			if (timestamp == null)
 			{
-				await this.SendReplyAsync("213 {0:yyyyMMddHHmmss}", item.attzn.ToUniversalTime()).ConfigureAwait(false);
+				await this.SendReplyAsync("213 {0:yyyyMMddHHmmss}", item.Modified.ToUniversalTime()).ConfigureAwait(false);
 				return;
 			}
 			DateTime modified;
@@ -457,7 +457,7 @@ namespace wstin
 				return;
 			}
 			// Only the modification time is given; the other parts of the item stay unset.
-			this.fileSystem.SetItemInfo(fullPath, new nnzse(item.lvoey, item.qeyyf, null, null, modified, null));
+			this.fileSystem.SetItemInfo(fullPath, new ItemInfo(item.Type, item.Name, null, null, modified, null));
 			await this.SendReplyAsync("213 Modify={0:yyyyMMddHHmmss}; {1}", modified, jlqah.fefgz(fullPath)).ConfigureAwait(false);
 		}
 	}

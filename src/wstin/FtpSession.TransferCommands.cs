@@ -93,7 +93,7 @@ namespace wstin
 			// no data transfer, pathname parameter specified
 
 			string name = ResolvePath(currentDirectory, pathname);
-			nnzse found = fileSystem.ilkhh(name);
+			ItemInfo found = fileSystem.GetItemInfo(name);
 			if (found == null)
 			{
 				await SendResponseAsync(NoSuchFileReply).ConfigureAwait(false);
@@ -102,12 +102,12 @@ namespace wstin
 
 			// Exactly one of item and source is set: source for a directory, item for anything
 			// else.
-			nnzse item = null;
-			fetxb source = null;
+			ItemInfo item = null;
+			IpocDirectory source = null;
 			bool closeSource = true;
 			try
 			{
-				if (found.lvoey == ItemType.Directory)
+				if (found.Type == ItemType.Directory)
 				{
 					source = fileSystem.LoadDirectory(name);
 				}
@@ -141,8 +141,8 @@ namespace wstin
 		// LIST / MLSD / NLST
 		internal async Task ListAsync(string command, string pathname, ListingKind listType)
 		{
-			nnzse item = null;
-			fetxb source = null;
+			ItemInfo item = null;
+			IpocDirectory source = null;
 			Regex filter = null;
 			bool transferStarted = false;
 			try
@@ -178,7 +178,7 @@ namespace wstin
 						// directory, or to the root for a pattern such as "/*.txt".
 						if (string.IsNullOrEmpty(name))
 						{
-							name = (filter != null && path.Length > 0 && (path[0] == pathSemantics.rpquh || path[0] == pathSemantics.fummo)) ? ResolvePath(currentDirectory, path.Substring(0, 1)) : currentDirectory;
+							name = (filter != null && path.Length > 0 && (path[0] == pathSemantics.DirectorySeparator || path[0] == pathSemantics.AltDirectorySeparator)) ? ResolvePath(currentDirectory, path.Substring(0, 1)) : currentDirectory;
 						}
 						else
 						{
@@ -192,17 +192,17 @@ namespace wstin
 					}
 				}
 
-				nnzse found = fileSystem.ilkhh(name);
+				ItemInfo found = fileSystem.GetItemInfo(name);
 				// Only files and directories can be listed. A file is rejected for MLSD.
 				if (found == null
-					|| (found.lvoey != ItemType.Directory && found.lvoey != ItemType.File)
-					|| (found.lvoey == ItemType.File && listType == ListingKind.Mlsd))
+					|| (found.Type != ItemType.Directory && found.Type != ItemType.File)
+					|| (found.Type == ItemType.File && listType == ListingKind.Mlsd))
 				{
 					await SendResponseAsync("550 No such directory.").ConfigureAwait(false);
 					return;
 				}
 
-				if (found.lvoey == ItemType.Directory)
+				if (found.Type == ItemType.Directory)
 				{
 					source = fileSystem.LoadDirectory(name);
 				}
@@ -240,7 +240,7 @@ namespace wstin
 			}
 		}
 
-		private async Task<TransferResult> SendListingAsync(FtpChannel channel, ListingKind listType, fetxb source, nnzse item, Regex filter, FtpReply extraLines)
+		private async Task<TransferResult> SendListingAsync(FtpChannel channel, ListingKind listType, IpocDirectory source, ItemInfo item, Regex filter, FtpReply extraLines)
 		{
 			bool onControlChannel = channel == controlChannel;
 			bool completed = false;
@@ -269,12 +269,12 @@ namespace wstin
 					formatter.Add(extraLines[0]);
 				}
 
-				nnzse entry = source == null ? item : source.Read();
+				ItemInfo entry = source == null ? item : source.Read();
 				while (entry != null)
 				{
 					// The "." and ".." entries are never listed. The filter, when one is given,
 					// applies only to names that get past this check.
-					if (entry.qeyyf != "." && entry.qeyyf != ".." && (filter == null || filter.IsMatch(entry.qeyyf)))
+					if (entry.Name != "." && entry.Name != ".." && (filter == null || filter.IsMatch(entry.Name)))
 					{
 						switch (listType)
 						{
@@ -285,11 +285,11 @@ namespace wstin
 								formatter.Add(entry.ToMlsxLine(dataState.RequestedFacts, onControlChannel, entryBuilder));
 								break;
 							case ListingKind.Nlst:
-								if (lcxmk.qsbat(entry.qeyyf))
+								if (ListingFormat.IsPlain(entry.Name))
 								{
 									// On the control channel each entry line is indented by a
 									// space so that it cannot be read as a reply code line.
-									formatter.Add(onControlChannel ? string.Concat(" ", entry.qeyyf) : entry.qeyyf);
+									formatter.Add(onControlChannel ? string.Concat(" ", entry.Name) : entry.Name);
 								}
 								else
 								{
@@ -355,7 +355,7 @@ namespace wstin
 		// RETR
 		internal async Task RetrAsync(string pathname)
 		{
-			lftsb itemStream = null;
+			VirtualFileStream itemStream = null;
 			bool transferStarted = false;
 			try
 			{
@@ -367,8 +367,8 @@ namespace wstin
 
 				// open file in filesystem to read
 				string name = ResolvePath(currentDirectory, pathname);
-				nnzse found = fileSystem.ilkhh(name);
-				if (found == null || found.lvoey != ItemType.File)
+				ItemInfo found = fileSystem.GetItemInfo(name);
+				if (found == null || found.Type != ItemType.File)
 				{
 					await SendResponseAsync(NoSuchFileReply).ConfigureAwait(false);
 					return;
@@ -407,7 +407,7 @@ namespace wstin
 			}
 		}
 
-		private async Task<TransferResult> SendFileAsync(FtpChannel channel, lftsb itemStream)
+		private async Task<TransferResult> SendFileAsync(FtpChannel channel, VirtualFileStream itemStream)
 		{
 			bool completed = false;
 			try
@@ -454,7 +454,7 @@ namespace wstin
 		// STOR / APPE
 		internal async Task StorAsync(string command, string pathname, bool append)
 		{
-			lftsb itemStream = null;
+			VirtualFileStream itemStream = null;
 			bool transferStarted = false;
 			try
 			{
@@ -473,8 +473,8 @@ namespace wstin
 				}
 
 				string name = ResolvePath(currentDirectory, pathname);
-				nnzse found = fileSystem.ilkhh(name);
-				if (found != null && found.lvoey == ItemType.Directory)
+				ItemInfo found = fileSystem.GetItemInfo(name);
+				if (found != null && found.Type == ItemType.Directory)
 				{
 					FtpReply reply = GetReplyBuilder();
 					reply.AddFormat("550-Cannot store \"{0}\" file.", jlqah.fefgz(pathname));
@@ -523,7 +523,7 @@ namespace wstin
 		/// <summary>
 		/// Receives the data connection's bytes into the file until the client closes its side.
 		/// </summary>
-		private async Task<TransferResult> ReceiveFileAsync(FtpChannel channel, lftsb itemStream)
+		private async Task<TransferResult> ReceiveFileAsync(FtpChannel channel, VirtualFileStream itemStream)
 		{
 			bool completed = false;
 			try

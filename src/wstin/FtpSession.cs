@@ -144,7 +144,7 @@ namespace wstin
 		/// </summary>
 		private bool IsExpectedFailure(Exception error)
 		{
-			return error is Rebex.Net.Servers.Ftp.FtpSessionException || error is yallo || error is TlsException || error is SocketException || error is TimeoutException || jlqah.obdxm(error);
+			return error is Rebex.Net.Servers.Ftp.FtpSessionException || error is VirtualFileSystemException || error is TlsException || error is SocketException || error is TimeoutException || jlqah.obdxm(error);
 		}
 
 		/// <summary>

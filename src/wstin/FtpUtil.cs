@@ -33,7 +33,7 @@ namespace wstin
 		/// <param name="directory">Filesystem directory part.</param>
 		/// <param name="filter">Directory item name filter.</param>
 		/// <returns><c>true</c> if all globbing characters were in the last path part, <c>false</c> otherwise.</returns>
-		public static bool ParseGlobPath(tpizt host, string path, out string directory, out Regex filter)
+		public static bool ParseGlobPath(PathSemanticsInfo host, string path, out string directory, out Regex filter)
 		{
 			// store regex transformed from the filter string in 'filter'
 			filter = null;
@@ -84,17 +84,17 @@ namespace wstin
 		/// <param name="path">Path to split.</param>
 		/// <param name="directory">Directory part of the given path.</param>
 		/// <param name="fileName">Item name part of the given path.</param>
-		private static void SplitPath(tpizt host, string path, out string directory, out string fileName)
+		private static void SplitPath(PathSemanticsInfo host, string path, out string directory, out string fileName)
 		{
 			// find the last directory separator, if any
-			int separatorIndex = path.LastIndexOf(host.rpquh);
+			int separatorIndex = path.LastIndexOf(host.DirectorySeparator);
 
 			// if ambiguous, also search for an alternate slash
-			if (host.rpquh != host.fummo)
+			if (host.DirectorySeparator != host.AltDirectorySeparator)
 			{
 				// Both separators are searched, so "a\b/c" splits at the later '/' and gives
 				// directory "a\b" and name "c".
-				int altIndex = path.LastIndexOf(host.fummo);
+				int altIndex = path.LastIndexOf(host.AltDirectorySeparator);
 
 				// select the one closer to the end if two were found
 				if (altIndex > separatorIndex)

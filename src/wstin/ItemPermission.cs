@@ -3,7 +3,7 @@ using System;
 namespace wstin
 {
 	/// <summary>
-	/// Access requested from hcvwl.OpenFileStream.
+	/// Access requested from IpocFileSystem.OpenFileStream.
 	/// </summary>
 	[Flags]
 	internal enum ItemPermission

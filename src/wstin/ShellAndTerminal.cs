@@ -14,8 +14,8 @@ namespace wstin
 		private readonly string command;
 
 		private readonly IUserContext context;
-		private readonly hcvwl fileSystem;
-		private readonly tpizt pathHelper;
+		private readonly IpocFileSystem fileSystem;
+		private readonly PathSemanticsInfo pathHelper;
 
 		private readonly string hostName;
 		private readonly string shellName;
@@ -31,7 +31,7 @@ namespace wstin
 
 			this.context = session.mromp;
 			this.fileSystem = session.cbhub;
-			this.pathHelper = this.fileSystem.itozz();
+			this.pathHelper = this.fileSystem.GetPathSemantics();
 
 			this.hostName = context.bxbnf(krbtp.jzwfd, "localhost");
 			this.shellName = context.bxbnf(krbtp.tsoun, "Rebex Virtual Shell");
@@ -106,7 +106,7 @@ namespace wstin
 
 				dzgva("Disconnecting...");
 			}
-			catch (yallo ex)
+			catch (VirtualFileSystemException ex)
 			{
 				context.mzfzp(LogLevel.Debug, "Filesystem access error: {0}", new object[] { ex.Message });
 			}
@@ -329,17 +329,17 @@ namespace wstin
 				}
 				else
 				{
-					path = this.pathHelper.yrvid(this.session.gbfbo, args.jesqj[0]);
+					path = this.pathHelper.Resolve(this.session.gbfbo, args.jesqj[0]);
 				}
-				nnzse item = this.fileSystem.ilkhh(path);
-				if (item == null || item.lvoey != ItemType.Directory)
+				ItemInfo item = this.fileSystem.GetItemInfo(path);
+				if (item == null || item.Type != ItemType.Directory)
 				{
 					dzgva("cd: No such directory.");
 					return 1;
 				}
 				// Resolving "../name" from the found path gives the name as the item reports it,
 				// not as typed.
-				this.session.gbfbo = pathHelper.yrvid(path, "../" + item.qeyyf);
+				this.session.gbfbo = pathHelper.Resolve(path, "../" + item.Name);
 			}
 			catch (Exception ex)
 			{

@@ -1,7 +1,7 @@
 namespace wstin
 {
 	/// <summary>
-	/// How hcvwl.OpenFileStream opens a file.
+	/// How IpocFileSystem.OpenFileStream opens a file.
 	/// </summary>
 	internal enum VirtualFileMode
 	{

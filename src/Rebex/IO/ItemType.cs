@@ -6,7 +6,7 @@ namespace Rebex.IO
 	public enum ItemType
 	{
 		/// <summary>
-		/// A file (the default value: callers test "lvoey != 0" for "not a file").
+		/// A file (the default value: callers test "Type != 0" for "not a file").
 		/// </summary>
 		File = 0,
 

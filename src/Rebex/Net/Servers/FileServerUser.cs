@@ -76,7 +76,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Creates the file system of a session of this user: the root folder on the local disk.
 		/// </summary>
-		internal hcvwl CreateFileSystem(FileServer server, ServerSession session, IUserContext context)
+		internal IpocFileSystem CreateFileSystem(FileServer server, ServerSession session, IUserContext context)
 		{
 			return new LocalFileSystem(this.rootPath, server.Settings);
 		}

@@ -5,69 +5,69 @@ namespace wstin
 {
 	/// <summary>
 	/// File system containing only the root directory: every other path and every write operation
-	/// fails with wgucs (no such file or directory).
+	/// fails with PathNotFound (no such file or directory).
 	/// </summary>
-	internal class EmptyFileSystem : hcvwl
+	internal class EmptyFileSystem : IpocFileSystem
 	{
-		private static readonly tpizt Semantics = new tpizt('/', '/', true);
+		private static readonly PathSemanticsInfo Semantics = new PathSemanticsInfo('/', '/', true);
 
 		private static Exception CreateNotFoundException()
 		{
-			return new yallo(ughkm.wgucs);
+			return new VirtualFileSystemException(FileSystemErrorCode.PathNotFound);
 		}
 
-		fetxb hcvwl.LoadDirectory(string path)
+		IpocDirectory IpocFileSystem.LoadDirectory(string path)
 		{
 			throw CreateNotFoundException();
 		}
 
-		lftsb hcvwl.OpenFileStream(string path, VirtualFileMode mode, ItemPermission permissions)
+		VirtualFileStream IpocFileSystem.OpenFileStream(string path, VirtualFileMode mode, ItemPermission permissions)
 		{
 			throw CreateNotFoundException();
 		}
 
-		void hcvwl.gqmbe(string path)
+		void IpocFileSystem.CreateDirectory(string path)
 		{
 			throw CreateNotFoundException();
 		}
 
-		void hcvwl.DeleteFile(string path)
+		void IpocFileSystem.DeleteFile(string path)
 		{
 			throw CreateNotFoundException();
 		}
 
-		void hcvwl.uymhp(string path)
+		void IpocFileSystem.DeleteDirectory(string path)
 		{
 			throw CreateNotFoundException();
 		}
 
-		nnzse hcvwl.ilkhh(string path)
+		ItemInfo IpocFileSystem.GetItemInfo(string path)
 		{
 			// Only the exact string "/" matches; paths such as "" or "//" are reported as not
 			// found. Unlike other file systems this one throws instead of returning null.
 			if (path == "/")
 			{
-				return new nnzse(ItemType.Directory, ".", null, null, null, null);
+				return new ItemInfo(ItemType.Directory, ".", null, null, null, null);
 			}
 			throw CreateNotFoundException();
 		}
 
-		void hcvwl.SetItemInfo(string path, nnzse info)
+		void IpocFileSystem.SetItemInfo(string path, ItemInfo info)
 		{
 			throw CreateNotFoundException();
 		}
 
-		void hcvwl.ucxhv(string sourcePath, string targetPath)
+		void IpocFileSystem.MoveItem(string sourcePath, string targetPath)
 		{
 			throw CreateNotFoundException();
 		}
 
-		void hcvwl.CopyFile(string sourcePath, string targetPath)
+		void IpocFileSystem.CopyFile(string sourcePath, string targetPath)
 		{
 			throw CreateNotFoundException();
 		}
 
-		tpizt hcvwl.itozz()
+		PathSemanticsInfo IpocFileSystem.GetPathSemantics()
 		{
 			// Forward slash is used for every separator role.
 			return Semantics;
@@ -82,12 +82,12 @@ namespace Rebex.Net.Servers
 	/// <summary>
 	/// Wraps a directory so that reading and closing it run inside the impersonation callback.
 	/// </summary>
-	internal class ImpersonatedDirectory : fetxb, IItemPermissionInfo
+	internal class ImpersonatedDirectory : IpocDirectory, IItemPermissionInfo
 	{
-		readonly fetxb innerDirectory;
+		readonly IpocDirectory innerDirectory;
 		readonly Func<Func<object>, object> impersonateFunc;
 
-		public ImpersonatedDirectory(fetxb innerDirectory, Func<Func<object>, object> impersonateFunc)
+		public ImpersonatedDirectory(IpocDirectory innerDirectory, Func<Func<object>, object> impersonateFunc)
 		{
 			if (innerDirectory == null)
 				throw new ArgumentNullException(nameof(innerDirectory));
@@ -98,14 +98,14 @@ namespace Rebex.Net.Servers
 			this.impersonateFunc = impersonateFunc;
 		}
 
-		public nnzse Read()
+		public ItemInfo Read()
 		{
-			return (nnzse)impersonateFunc(() => innerDirectory.Read());
+			return (ItemInfo)impersonateFunc(() => innerDirectory.Read());
 		}
 
-		public void goejr(bool completed)
+		public void Close(bool completed)
 		{
-			impersonateFunc(() => { innerDirectory.goejr(completed); return null; });
+			impersonateFunc(() => { innerDirectory.Close(completed); return null; });
 		}
 	}
 
@@ -113,12 +113,12 @@ namespace Rebex.Net.Servers
 	/// Runs each file-system call through impersonateFunc, which receives the call as a delegate
 	/// and returns its result as an object.
 	/// </summary>
-	internal class ImpersonatedFileSystem : hcvwl
+	internal class ImpersonatedFileSystem : IpocFileSystem
 	{
-		readonly hcvwl innerFileSystem;
+		readonly IpocFileSystem innerFileSystem;
 		Func<Func<object>, object> impersonateFunc;
 
-		public ImpersonatedFileSystem(hcvwl innerFileSystem, Func<Func<object>, object> impersonateFunc)
+		public ImpersonatedFileSystem(IpocFileSystem innerFileSystem, Func<Func<object>, object> impersonateFunc)
 		{
 			// Unlike ImpersonatedDirectory, nulls are not checked here, so a null argument only
 			// fails later, on first use.
@@ -126,60 +126,60 @@ namespace Rebex.Net.Servers
 			this.impersonateFunc = impersonateFunc;
 		}
 
-		fetxb hcvwl.LoadDirectory(string path)
+		IpocDirectory IpocFileSystem.LoadDirectory(string path)
 		{
 			// The directory is loaded under impersonation, and the result is wrapped so that later
 			// reads are impersonated too.
-			return new ImpersonatedDirectory((fetxb)impersonateFunc(() => innerFileSystem.LoadDirectory(path)), impersonateFunc);
+			return new ImpersonatedDirectory((IpocDirectory)impersonateFunc(() => innerFileSystem.LoadDirectory(path)), impersonateFunc);
 		}
 
-		lftsb hcvwl.OpenFileStream(string path, VirtualFileMode mode, ItemPermission permissions)
+		VirtualFileStream IpocFileSystem.OpenFileStream(string path, VirtualFileMode mode, ItemPermission permissions)
 		{
 			// Only opening the stream is impersonated; later reads and writes on the stream run
 			// under the caller's identity.
-			return (lftsb)impersonateFunc(() => innerFileSystem.OpenFileStream(path, mode, permissions));
+			return (VirtualFileStream)impersonateFunc(() => innerFileSystem.OpenFileStream(path, mode, permissions));
 		}
 
-		void hcvwl.gqmbe(string path)
+		void IpocFileSystem.CreateDirectory(string path)
 		{
 			// Void operations return null so they fit the object-returning callback.
-			impersonateFunc(() => { innerFileSystem.gqmbe(path); return null; });
+			impersonateFunc(() => { innerFileSystem.CreateDirectory(path); return null; });
 		}
 
-		void hcvwl.DeleteFile(string path)
+		void IpocFileSystem.DeleteFile(string path)
 		{
 			impersonateFunc(() => { innerFileSystem.DeleteFile(path); return null; });
 		}
 
-		void hcvwl.uymhp(string path)
+		void IpocFileSystem.DeleteDirectory(string path)
 		{
-			impersonateFunc(() => { innerFileSystem.uymhp(path); return null; });
+			impersonateFunc(() => { innerFileSystem.DeleteDirectory(path); return null; });
 		}
 
-		nnzse hcvwl.ilkhh(string path)
+		ItemInfo IpocFileSystem.GetItemInfo(string path)
 		{
-			return (nnzse)impersonateFunc(() => innerFileSystem.ilkhh(path));
+			return (ItemInfo)impersonateFunc(() => innerFileSystem.GetItemInfo(path));
 		}
 
-		void hcvwl.SetItemInfo(string path, nnzse info)
+		void IpocFileSystem.SetItemInfo(string path, ItemInfo info)
 		{
 			impersonateFunc(() => { innerFileSystem.SetItemInfo(path, info); return null; });
 		}
 
-		void hcvwl.ucxhv(string sourcePath, string targetPath)
+		void IpocFileSystem.MoveItem(string sourcePath, string targetPath)
 		{
-			impersonateFunc(() => { innerFileSystem.ucxhv(sourcePath, targetPath); return null; });
+			impersonateFunc(() => { innerFileSystem.MoveItem(sourcePath, targetPath); return null; });
 		}
 
-		void hcvwl.CopyFile(string sourcePath, string targetPath)
+		void IpocFileSystem.CopyFile(string sourcePath, string targetPath)
 		{
 			impersonateFunc(() => { innerFileSystem.CopyFile(sourcePath, targetPath); return null; });
 		}
 
-		tpizt hcvwl.itozz()
+		PathSemanticsInfo IpocFileSystem.GetPathSemantics()
 		{
 			// Called directly, without impersonation.
-			return innerFileSystem.itozz();
+			return innerFileSystem.GetPathSemantics();
 		}
 	}
 }

@@ -10,15 +10,15 @@ namespace Rebex.Net.Servers
 
 	/// <summary>
 	/// Virtual file system over a local folder: the virtual root "/" is the folder, and no path
-	/// can reach above it. Failures are reported as yallo with the matching ughkm code.
+	/// can reach above it. Failures are reported as VirtualFileSystemException with the matching FileSystemErrorCode code.
 	/// </summary>
-	internal class LocalFileSystem : hcvwl
+	internal class LocalFileSystem : IpocFileSystem
 	{
 		private static readonly char[] InvalidNameChars = Path.GetInvalidFileNameChars();
 
 		private readonly string rootPath;
 		private readonly FileServerSettings settings;
-		private readonly tpizt semantics;
+		private readonly PathSemanticsInfo semantics;
 
 		/// <summary>
 		/// Creates a file system whose root is the existing folder rootPath.
@@ -40,21 +40,21 @@ namespace Rebex.Net.Servers
 			this.rootPath = fullPath;
 			this.settings = settings;
 			// Windows and macOS file systems ignore case by default.
-			this.semantics = new tpizt('/', '/', !(OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()));
+			this.semantics = new PathSemanticsInfo('/', '/', !(OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()));
 		}
 
-		fetxb hcvwl.LoadDirectory(string path)
+		IpocDirectory IpocFileSystem.LoadDirectory(string path)
 		{
 			string realPath = this.GetRealPath(path);
 			try
 			{
 				if (File.Exists(realPath))
 				{
-					throw new yallo(ughkm.vecqb);
+					throw new VirtualFileSystemException(FileSystemErrorCode.NotADirectory);
 				}
 				if (!Directory.Exists(realPath))
 				{
-					throw new yallo(ughkm.cigkp);
+					throw new VirtualFileSystemException(FileSystemErrorCode.DirectoryNotFound);
 				}
 				return new LocalDirectory(new DirectoryInfo(realPath).EnumerateFileSystemInfos().GetEnumerator(), this.settings.ShowHiddenItems);
 			}
@@ -64,7 +64,7 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		lftsb hcvwl.OpenFileStream(string path, VirtualFileMode mode, ItemPermission permissions)
+		VirtualFileStream IpocFileSystem.OpenFileStream(string path, VirtualFileMode mode, ItemPermission permissions)
 		{
 			FileMode fileMode;
 			switch (mode)
@@ -89,9 +89,9 @@ namespace Rebex.Net.Servers
 			{
 				if (Directory.Exists(realPath))
 				{
-					throw new yallo(ughkm.NotAFile);
+					throw new VirtualFileSystemException(FileSystemErrorCode.NotAFile);
 				}
-				return new lftsb(new FileStream(realPath, fileMode, access, this.settings.FileShareMode));
+				return new VirtualFileStream(new FileStream(realPath, fileMode, access, this.settings.FileShareMode));
 			}
 			catch (Exception error) when (IsFileSystemError(error))
 			{
@@ -99,19 +99,19 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		void hcvwl.gqmbe(string path)
+		void IpocFileSystem.CreateDirectory(string path)
 		{
 			string realPath = this.GetRealPath(path);
 			try
 			{
 				if (File.Exists(realPath) || Directory.Exists(realPath))
 				{
-					throw new yallo(ughkm.AlreadyExists);
+					throw new VirtualFileSystemException(FileSystemErrorCode.AlreadyExists);
 				}
 				// Only the last part is created; a missing parent is an error.
 				if (!Directory.Exists(Path.GetDirectoryName(realPath)))
 				{
-					throw new yallo(ughkm.cigkp);
+					throw new VirtualFileSystemException(FileSystemErrorCode.DirectoryNotFound);
 				}
 				Directory.CreateDirectory(realPath);
 			}
@@ -121,18 +121,18 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		void hcvwl.DeleteFile(string path)
+		void IpocFileSystem.DeleteFile(string path)
 		{
 			string realPath = this.GetRealPath(path);
 			try
 			{
 				if (Directory.Exists(realPath))
 				{
-					throw new yallo(ughkm.NotAFile);
+					throw new VirtualFileSystemException(FileSystemErrorCode.NotAFile);
 				}
 				if (!File.Exists(realPath))
 				{
-					throw new yallo(ughkm.wgucs);
+					throw new VirtualFileSystemException(FileSystemErrorCode.PathNotFound);
 				}
 				File.Delete(realPath);
 			}
@@ -142,29 +142,29 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		void hcvwl.uymhp(string path)
+		void IpocFileSystem.DeleteDirectory(string path)
 		{
 			string realPath = this.GetRealPath(path);
 			try
 			{
 				if (realPath == this.rootPath)
 				{
-					throw new yallo(ughkm.AccessDenied);
+					throw new VirtualFileSystemException(FileSystemErrorCode.AccessDenied);
 				}
 				if (File.Exists(realPath))
 				{
-					throw new yallo(ughkm.vecqb);
+					throw new VirtualFileSystemException(FileSystemErrorCode.NotADirectory);
 				}
 				if (!Directory.Exists(realPath))
 				{
-					throw new yallo(ughkm.cigkp);
+					throw new VirtualFileSystemException(FileSystemErrorCode.DirectoryNotFound);
 				}
 				// Hidden items count too, even when they are not listed.
 				using (IEnumerator<string> entries = Directory.EnumerateFileSystemEntries(realPath).GetEnumerator())
 				{
 					if (entries.MoveNext())
 					{
-						throw new yallo(ughkm.urmzl);
+						throw new VirtualFileSystemException(FileSystemErrorCode.DirectoryNotEmpty);
 					}
 				}
 				Directory.Delete(realPath, false);
@@ -175,7 +175,7 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		nnzse hcvwl.ilkhh(string path)
+		ItemInfo IpocFileSystem.GetItemInfo(string path)
 		{
 			string realPath;
 			if (!this.TryGetRealPath(path, out realPath))
@@ -206,7 +206,7 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		void hcvwl.SetItemInfo(string path, nnzse info)
+		void IpocFileSystem.SetItemInfo(string path, ItemInfo info)
 		{
 			if (info == null)
 				throw new ArgumentNullException(nameof(info));
@@ -215,7 +215,7 @@ namespace Rebex.Net.Servers
 			try
 			{
 				// Only the modification time is set; a time left at DateTime.MinValue is not set.
-				DateTime modified = info.attzn;
+				DateTime modified = info.Modified;
 				if (Directory.Exists(realPath))
 				{
 					if (modified != DateTime.MinValue)
@@ -232,7 +232,7 @@ namespace Rebex.Net.Servers
 				}
 				else
 				{
-					throw new yallo(ughkm.wgucs);
+					throw new VirtualFileSystemException(FileSystemErrorCode.PathNotFound);
 				}
 			}
 			catch (Exception error) when (IsFileSystemError(error))
@@ -241,7 +241,7 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		void hcvwl.ucxhv(string sourcePath, string targetPath)
+		void IpocFileSystem.MoveItem(string sourcePath, string targetPath)
 		{
 			string realSource = this.GetRealPath(sourcePath);
 			string realTarget = this.GetRealPath(targetPath);
@@ -249,15 +249,15 @@ namespace Rebex.Net.Servers
 			{
 				if (realSource == this.rootPath || realTarget == this.rootPath)
 				{
-					throw new yallo(ughkm.AccessDenied);
+					throw new VirtualFileSystemException(FileSystemErrorCode.AccessDenied);
 				}
 				if (File.Exists(realTarget) || Directory.Exists(realTarget))
 				{
-					throw new yallo(ughkm.AlreadyExists);
+					throw new VirtualFileSystemException(FileSystemErrorCode.AlreadyExists);
 				}
 				if (!Directory.Exists(Path.GetDirectoryName(realTarget)))
 				{
-					throw new yallo(ughkm.cigkp);
+					throw new VirtualFileSystemException(FileSystemErrorCode.DirectoryNotFound);
 				}
 
 				if (Directory.Exists(realSource))
@@ -270,7 +270,7 @@ namespace Rebex.Net.Servers
 				}
 				else
 				{
-					throw new yallo(ughkm.wgucs);
+					throw new VirtualFileSystemException(FileSystemErrorCode.PathNotFound);
 				}
 			}
 			catch (Exception error) when (IsFileSystemError(error))
@@ -279,7 +279,7 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		void hcvwl.CopyFile(string sourcePath, string targetPath)
+		void IpocFileSystem.CopyFile(string sourcePath, string targetPath)
 		{
 			string realSource = this.GetRealPath(sourcePath);
 			string realTarget = this.GetRealPath(targetPath);
@@ -287,15 +287,15 @@ namespace Rebex.Net.Servers
 			{
 				if (Directory.Exists(realSource))
 				{
-					throw new yallo(ughkm.NotAFile);
+					throw new VirtualFileSystemException(FileSystemErrorCode.NotAFile);
 				}
 				if (!File.Exists(realSource))
 				{
-					throw new yallo(ughkm.wgucs);
+					throw new VirtualFileSystemException(FileSystemErrorCode.PathNotFound);
 				}
 				if (File.Exists(realTarget) || Directory.Exists(realTarget))
 				{
-					throw new yallo(ughkm.AlreadyExists);
+					throw new VirtualFileSystemException(FileSystemErrorCode.AlreadyExists);
 				}
 				File.Copy(realSource, realTarget, false);
 			}
@@ -305,13 +305,13 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		tpizt hcvwl.itozz()
+		PathSemanticsInfo IpocFileSystem.GetPathSemantics()
 		{
 			return this.semantics;
 		}
 
 		/// <summary>
-		/// Maps a virtual path to the real path under the root, or throws yallo (cghsm) when it
+		/// Maps a virtual path to the real path under the root, or throws VirtualFileSystemException (InvalidPath) when it
 		/// cannot be mapped.
 		/// </summary>
 		private string GetRealPath(string path)
@@ -319,7 +319,7 @@ namespace Rebex.Net.Servers
 			string realPath;
 			if (!this.TryGetRealPath(path, out realPath))
 			{
-				throw new yallo(ughkm.cghsm);
+				throw new VirtualFileSystemException(FileSystemErrorCode.InvalidPath);
 			}
 			return realPath;
 		}
@@ -344,7 +344,7 @@ namespace Rebex.Net.Servers
 				path = path.Replace('\\', '/');
 			}
 
-			string virtualPath = this.semantics.yrvid("/", path);
+			string virtualPath = this.semantics.Resolve("/", path);
 			string[] parts = virtualPath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 			string result = this.rootPath;
 			foreach (string part in parts)
@@ -372,7 +372,7 @@ namespace Rebex.Net.Servers
 				fullPath = Path.TrimEndingDirectorySeparator(fullPath);
 			}
 
-			StringComparison comparison = this.semantics.scxhy ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+			StringComparison comparison = this.semantics.IsCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
 			string rootPrefix = Path.EndsInDirectorySeparator(this.rootPath) ? this.rootPath : this.rootPath + Path.DirectorySeparatorChar;
 			if (!string.Equals(fullPath, this.rootPath, comparison) && !fullPath.StartsWith(rootPrefix, comparison))
 			{
@@ -383,10 +383,10 @@ namespace Rebex.Net.Servers
 			return true;
 		}
 
-		private static nnzse CreateItem(FileSystemInfo info, string name)
+		private static ItemInfo CreateItem(FileSystemInfo info, string name)
 		{
 			FileInfo file = info as FileInfo;
-			return new nnzse(
+			return new ItemInfo(
 				file != null ? ItemType.File : ItemType.Directory,
 				name,
 				file != null ? file.Length : 0L,
@@ -405,38 +405,38 @@ namespace Rebex.Net.Servers
 		}
 
 		/// <summary>
-		/// Turns a System.IO failure into yallo; the message never shows the real path.
+		/// Turns a System.IO failure into VirtualFileSystemException; the message never shows the real path.
 		/// </summary>
-		private static yallo CreateError(Exception error)
+		private static VirtualFileSystemException CreateError(Exception error)
 		{
-			ughkm code;
+			FileSystemErrorCode code;
 			if (error is FileNotFoundException)
 			{
-				code = ughkm.wgucs;
+				code = FileSystemErrorCode.PathNotFound;
 			}
 			else if (error is DirectoryNotFoundException)
 			{
-				code = ughkm.cigkp;
+				code = FileSystemErrorCode.DirectoryNotFound;
 			}
 			else if (error is UnauthorizedAccessException || error is SecurityException)
 			{
-				code = ughkm.AccessDenied;
+				code = FileSystemErrorCode.AccessDenied;
 			}
 			else if (error is PathTooLongException || error is ArgumentException || error is NotSupportedException)
 			{
-				code = ughkm.cghsm;
+				code = FileSystemErrorCode.InvalidPath;
 			}
 			else
 			{
-				code = ughkm.OperationFailed;
+				code = FileSystemErrorCode.OperationFailed;
 			}
-			return new yallo(code, error);
+			return new VirtualFileSystemException(code, error);
 		}
 
 		/// <summary>
 		/// Directory read item by item from the enumeration of the real folder.
 		/// </summary>
-		private sealed class LocalDirectory : fetxb
+		private sealed class LocalDirectory : IpocDirectory
 		{
 			private readonly IEnumerator<FileSystemInfo> entries;
 			private readonly bool showHidden;
@@ -447,7 +447,7 @@ namespace Rebex.Net.Servers
 				this.showHidden = showHidden;
 			}
 
-			public nnzse Read()
+			public ItemInfo Read()
 			{
 				try
 				{
@@ -468,7 +468,7 @@ namespace Rebex.Net.Servers
 				}
 			}
 
-			public void goejr(bool completed)
+			public void Close(bool completed)
 			{
 				this.entries.Dispose();
 			}

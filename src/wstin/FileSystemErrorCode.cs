@@ -1,36 +1,36 @@
 namespace wstin
 {
 	/// <summary>
-	/// Error codes of yallo. The session maps some to fixed replies: wgucs to "550 No such file or
-	/// directory.", cigkp, vecqb and cghsm (RMD) to "550 No such directory.", urmzl (RMD) to
+	/// Error codes of VirtualFileSystemException. The session maps some to fixed replies: PathNotFound to "550 No such file or
+	/// directory.", DirectoryNotFound, NotADirectory and InvalidPath (RMD) to "550 No such directory.", DirectoryNotEmpty (RMD) to
 	/// "550 Directory is not empty.".
 	/// </summary>
-	internal enum ughkm
+	internal enum FileSystemErrorCode
 	{
 		/// <summary>
 		/// The item does not exist.
 		/// </summary>
-		wgucs,
+		PathNotFound,
 
 		/// <summary>
 		/// The directory does not exist.
 		/// </summary>
-		cigkp,
+		DirectoryNotFound,
 
 		/// <summary>
 		/// The item is not a directory.
 		/// </summary>
-		vecqb,
+		NotADirectory,
 
 		/// <summary>
 		/// The path is not valid in this file system.
 		/// </summary>
-		cghsm,
+		InvalidPath,
 
 		/// <summary>
 		/// The directory is not empty.
 		/// </summary>
-		urmzl,
+		DirectoryNotEmpty,
 
 		/// <summary>
 		/// The item is not a file.

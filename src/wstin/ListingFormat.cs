@@ -10,7 +10,7 @@ namespace wstin
 	/// Path and listing text helpers: client path normalisation, escaping of names in replies and
 	/// the Unix "ls -l" line of LIST.
 	/// </summary>
-	internal static class lcxmk
+	internal static class ListingFormat
 	{
 		/// <summary>
 		/// Items modified longer ago than this (or later than now) show the year instead of the
@@ -23,16 +23,16 @@ namespace wstin
 		/// accepted, each backslash becomes the file system's separator, so "a\b" gives "a/b".
 		/// A null or empty path is returned as it is.
 		/// </summary>
-		public static string fasti(string path, tpizt semantics, bool acceptWindowsPaths)
+		public static string NormalizePath(string path, PathSemanticsInfo semantics, bool acceptWindowsPaths)
 		{
 			if (string.IsNullOrEmpty(path))
 			{
 				return path;
 			}
 
-			if (acceptWindowsPaths && semantics.rpquh != '\\')
+			if (acceptWindowsPaths && semantics.DirectorySeparator != '\\')
 			{
-				path = path.Replace('\\', semantics.rpquh);
+				path = path.Replace('\\', semantics.DirectorySeparator);
 			}
 			return path;
 		}
@@ -41,7 +41,7 @@ namespace wstin
 		/// Returns true when the name can be written into a reply as it is, that is when it holds
 		/// no CR that would have to be escaped.
 		/// </summary>
-		public static bool qsbat(string name)
+		public static bool IsPlain(string name)
 		{
 			return name.IndexOf('\r') < 0;
 		}
@@ -50,7 +50,7 @@ namespace wstin
 		/// Appends the value escaped for a reply line: a CR becomes CR NUL. With quotes, each double
 		/// quote is doubled and the whole value is enclosed in double quotes, so a"b gives "a""b".
 		/// </summary>
-		public static void djuhp(StringBuilder builder, string value, bool quotes)
+		public static void AppendEscaped(StringBuilder builder, string value, bool quotes)
 		{
 			if (quotes)
 			{
@@ -89,16 +89,16 @@ namespace wstin
 		/// <param name="utc">Whether times are shown in UTC.</param>
 		/// <param name="context">Session context of the listing.</param>
 		/// <param name="links">Link count shown after the permissions.</param>
-		public static void ayzyq(StringBuilder builder, nnzse item, DateTime now, bool utc, IUserContext context, int links)
+		public static void AppendLsLine(StringBuilder builder, ItemInfo item, DateTime now, bool utc, IUserContext context, int links)
 		{
-			bool directory = item.lvoey == ItemType.Directory;
-			bool readOnly = (item.mfeco & FileAttributes.ReadOnly) != 0;
+			bool directory = item.Type == ItemType.Directory;
+			bool readOnly = (item.Attributes & FileAttributes.ReadOnly) != 0;
 
 			builder.Append(directory ? 'd' : '-');
 			builder.Append(readOnly ? "r-" : "rw");
 			builder.Append(directory ? "xr-xr-x" : "-r--r--");
 
-			DateTime time = item.attzn;
+			DateTime time = item.Modified;
 			if (utc)
 			{
 				time = time.ToUniversalTime();
@@ -119,15 +119,15 @@ namespace wstin
 				timeText = timeText.Insert(4, " ");
 			}
 
-			builder.AppendFormat(CultureInfo.InvariantCulture, " {0,3} {1,-8} {2,-8} {3,12} {4} ", links, "ftp", "ftp", directory ? 0L : item.zbcyx, timeText);
+			builder.AppendFormat(CultureInfo.InvariantCulture, " {0,3} {1,-8} {2,-8} {3,12} {4} ", links, "ftp", "ftp", directory ? 0L : item.Length, timeText);
 
-			if (qsbat(item.qeyyf))
+			if (IsPlain(item.Name))
 			{
-				builder.Append(item.qeyyf);
+				builder.Append(item.Name);
 			}
 			else
 			{
-				djuhp(builder, item.qeyyf, false);
+				AppendEscaped(builder, item.Name, false);
 			}
 		}
 	}

@@ -4,14 +4,14 @@ using System.IO;
 namespace wstin
 {
 	/// <summary>
-	/// Stream of a file opened by hcvwl.OpenFileStream; reads, writes and seeks go to the
+	/// Stream of a file opened by IpocFileSystem.OpenFileStream; reads, writes and seeks go to the
 	/// underlying stream, which it owns.
 	/// </summary>
-	internal class lftsb : Stream
+	internal class VirtualFileStream : Stream
 	{
 		private readonly Stream inner;
 
-		public lftsb(Stream inner)
+		public VirtualFileStream(Stream inner)
 		{
 			if (inner == null)
 				throw new ArgumentNullException(nameof(inner));
@@ -74,7 +74,7 @@ namespace wstin
 		/// Closes the file; completed tells whether the transfer finished. What was written so
 		/// far stays either way, so an interrupted upload can be resumed.
 		/// </summary>
-		public void goejr(bool completed)
+		public void Close(bool completed)
 		{
 			this.Dispose();
 		}

@@ -8,7 +8,7 @@ namespace wstin
 	/// Information about one file-system item: kind, name, size, times and attributes. Times are
 	/// local unless the creator passes UTC ones; readers convert with ToUniversalTime.
 	/// </summary>
-	internal class nnzse
+	internal class ItemInfo
 	{
 		private readonly ItemType type;
 		private readonly string name;
@@ -20,7 +20,7 @@ namespace wstin
 		/// <summary>
 		/// A null length, time or attribute set gives 0, DateTime.MinValue or none.
 		/// </summary>
-		public nnzse(ItemType type, string name, long? length, DateTime? created, DateTime? modified, FileAttributes? attributes)
+		public ItemInfo(ItemType type, string name, long? length, DateTime? created, DateTime? modified, FileAttributes? attributes)
 		{
 			this.type = type;
 			this.name = name;
@@ -33,7 +33,7 @@ namespace wstin
 		/// <summary>
 		/// Gets the kind of the item.
 		/// </summary>
-		public ItemType lvoey
+		public ItemType Type
 		{
 			get { return this.type; }
 		}
@@ -41,7 +41,7 @@ namespace wstin
 		/// <summary>
 		/// Gets the name of the item (the last part of its path).
 		/// </summary>
-		public string qeyyf
+		public string Name
 		{
 			get { return this.name; }
 		}
@@ -49,7 +49,7 @@ namespace wstin
 		/// <summary>
 		/// Gets the size of a file in bytes (0 for a directory).
 		/// </summary>
-		public long zbcyx
+		public long Length
 		{
 			get { return this.length; }
 		}
@@ -57,7 +57,7 @@ namespace wstin
 		/// <summary>
 		/// Gets the creation time.
 		/// </summary>
-		public DateTime fvqqr
+		public DateTime Created
 		{
 			get { return this.created; }
 		}
@@ -65,7 +65,7 @@ namespace wstin
 		/// <summary>
 		/// Gets the last modification time.
 		/// </summary>
-		public DateTime attzn
+		public DateTime Modified
 		{
 			get { return this.modified; }
 		}
@@ -73,7 +73,7 @@ namespace wstin
 		/// <summary>
 		/// Gets the attributes of the item.
 		/// </summary>
-		public FileAttributes mfeco
+		public FileAttributes Attributes
 		{
 			get { return this.attributes; }
 		}

@@ -8,13 +8,13 @@ namespace wstin
 	/// Path semantics of a virtual file system: separators, case sensitivity and the resolution
 	/// of a path against a directory.
 	/// </summary>
-	internal class tpizt
+	internal class PathSemanticsInfo
 	{
 		private readonly char separator;
 		private readonly char alternateSeparator;
 		private readonly bool caseSensitive;
 
-		public tpizt(char separator, char alternateSeparator, bool caseSensitive)
+		public PathSemanticsInfo(char separator, char alternateSeparator, bool caseSensitive)
 		{
 			this.separator = separator;
 			this.alternateSeparator = alternateSeparator;
@@ -24,15 +24,15 @@ namespace wstin
 		/// <summary>
 		/// Gets the directory separator.
 		/// </summary>
-		public char rpquh
+		public char DirectorySeparator
 		{
 			get { return this.separator; }
 		}
 
 		/// <summary>
-		/// Gets the alternate directory separator (equal to rpquh when there is none).
+		/// Gets the alternate directory separator (equal to DirectorySeparator when there is none).
 		/// </summary>
-		public char fummo
+		public char AltDirectorySeparator
 		{
 			get { return this.alternateSeparator; }
 		}
@@ -40,7 +40,7 @@ namespace wstin
 		/// <summary>
 		/// Gets whether names differing only in case are different items.
 		/// </summary>
-		public bool scxhy
+		public bool IsCaseSensitive
 		{
 			get { return this.caseSensitive; }
 		}
@@ -51,7 +51,7 @@ namespace wstin
 		/// from the root; ".." never goes above the root. For example ("/a/b", "../c") gives
 		/// "/a/c" and ("/", "../..") gives "/".
 		/// </summary>
-		public string yrvid(string directory, string path)
+		public string Resolve(string directory, string path)
 		{
 			List<string> parts = new List<string>();
 			if (string.IsNullOrEmpty(path) || (path[0] != this.separator && path[0] != this.alternateSeparator))
