@@ -66,7 +66,7 @@ namespace TinyFtpServer
 
         public override string ToString()
         {
-            return iynlj.lhuii("Name: {0}", this.Value);
+            return StringUtil.Format("Name: {0}", this.Value);
         }
     }
 }

@@ -75,7 +75,7 @@ namespace wstin
 			}
 		}
 
-		public mcjpu Log
+		public IObjectLogWriter Log
 		{
 			get
 			{
@@ -105,16 +105,16 @@ namespace wstin
 
 		private void LogCommand(string command)
 		{
-			if (oewzz.uhhti(this.Log, Rebex.LogLevel.Debug))
+			if (LogUtil.IsEnabled(this.Log, Rebex.LogLevel.Debug))
 			{
 				// With password hiding on, a PASS command is logged with a masked argument instead
 				// of the real password.
 				if (this.hidePassword && command.StartsWith("PASS ", StringComparison.OrdinalIgnoreCase))
 				{
-					jlqah.qfbwt(this.Log, "Command", "PASS **********");
+					FtpExtensions.LogDebugInArea(this.Log, "Command", "PASS **********");
 					return;
 				}
-				jlqah.qfbwt(this.Log, "Command", command);
+				FtpExtensions.LogDebugInArea(this.Log, "Command", command);
 			}
 		}
 
@@ -146,28 +146,28 @@ namespace wstin
 				}
 				catch (Exception ex)
 				{
-					if (jlqah.obdxm(ex))
+					if (FtpExtensions.IsCancellation(ex))
 					{
-						jlqah.ypgek(this.Log, "Reading from control connection was canceled.");
+						FtpExtensions.LogDebug(this.Log, "Reading from control connection was canceled.");
 						return ReadResult.FromStatus(ReadStatus.Aborted);
 					}
-					if (jlqah.flbkp(ex))
+					if (FtpExtensions.IsTimeout(ex))
 					{
-						jlqah.mbeac(this.Log, "Reading from control connection timed out.");
+						FtpExtensions.LogInfo(this.Log, "Reading from control connection timed out.");
 						return ReadResult.FromStatus(ReadStatus.Aborted);
 					}
-					if (oewzz.uhhti(this.Log, Rebex.LogLevel.Info))
+					if (LogUtil.IsEnabled(this.Log, Rebex.LogLevel.Info))
 					{
-						SocketException socketError = jlqah.eympo<SocketException>(ex);
+						SocketException socketError = FtpExtensions.FindException<SocketException>(ex);
 						// 10054 is the Windows socket code for a connection reset by the peer, and
 						// it is logged as a client-side close.
 						if (socketError != null && SocketUtil.GetErrorCode(socketError) == 10054)
 						{
-							jlqah.mbeac(this.Log, "Control connection was forcibly closed by the client.");
+							FtpExtensions.LogInfo(this.Log, "Control connection was forcibly closed by the client.");
 						}
 						else
 						{
-							jlqah.bybny(this.Log, Rebex.LogLevel.Info, "Reading from control connection failed: {0}", ex, true);
+							FtpExtensions.LogException(this.Log, Rebex.LogLevel.Info, "Reading from control connection failed: {0}", ex, true);
 						}
 					}
 					this.IsClosed = true;

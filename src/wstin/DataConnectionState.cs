@@ -74,7 +74,7 @@ namespace wstin
 		{
 			this.TransferType = TransferType.Binary;
 			this.TransferMode = TransferMode.Stream;
-			this.RequestedFacts = iuyzx.nwqcx;
+			this.RequestedFacts = MlstFacts.DefaultFacts;
 		}
 
 		public void StartTransfer(TransferKind kind, Task<TransferResult> task, string item)

@@ -38,7 +38,7 @@ namespace wstin
         private readonly IChannelOwner owner;
 
         private readonly AtomicFlag state;
-        private mcjpu logWriter;
+        private IObjectLogWriter logWriter;
         private long bytesSent;
         private long bytesReceived;
         private bool negotiating;
@@ -76,7 +76,7 @@ namespace wstin
         /// <summary>
         /// Gets or sets log writer.
         /// </summary>
-        public mcjpu Logger
+        public IObjectLogWriter Logger
         {
             get { return logWriter; }
             private set { logWriter = value; }
@@ -172,7 +172,7 @@ namespace wstin
         /// <param name="channelOwner">The owner notified about channel activity.</param>
         /// <param name="log">The log writer to use for this connection.</param>
         /// <param name="token">The connection lifecycle cancellation token.</param>
-        public FtpChannel(Socket socket, bool useTls, bool dataChannel, Rebex.Net.Servers.FileServerSettings serverSettings, TlsParameters tlsParameters, IChannelOwner channelOwner, mcjpu log, CancellationToken token)
+        public FtpChannel(Socket socket, bool useTls, bool dataChannel, Rebex.Net.Servers.FileServerSettings serverSettings, TlsParameters tlsParameters, IChannelOwner channelOwner, IObjectLogWriter log, CancellationToken token)
         {
             localEndPoint = (IPEndPoint)socket.LocalEndPoint;
             remoteEndPoint = (IPEndPoint)socket.RemoteEndPoint;
@@ -185,7 +185,7 @@ namespace wstin
             // Only data channels get a tag, so their log lines can be told apart from the command
             // channel's; the command channel logs through the writer it was given.
             string identifier = dataChannel ? string.Format("Data({0})", NextIdentifier()) : null;
-            Logger = dataChannel ? jlqah.akhqd(log, identifier, 0) : log;
+            Logger = dataChannel ? FtpExtensions.WithArea(log, identifier, 0) : log;
 
             // Zero timeouts on the raw socket mean "no limit"; time limits are applied per
             // operation through the cancellation token and the shutdown timeout instead.
@@ -204,7 +204,7 @@ namespace wstin
                 // This flag is the inverse of dataChannel, so the command and data channels of one
                 // session are configured differently.
                 tlsSocket.Parameters.IsControlChannel = !dataChannel;
-                tlsSocket.LogWriter = jlqah.akhqd(log, dataChannel ? identifier : "TLS", 10);
+                tlsSocket.LogWriter = FtpExtensions.WithArea(log, dataChannel ? identifier : "TLS", 10);
                 tlsSocket.ReceiveTimeout = 0;
                 tlsSocket.SendTimeout = 0;
                 tlsSocket.Timeout = 0;
@@ -258,7 +258,7 @@ namespace wstin
 
             // The handshake is raced against Cancellation so that cancelling the connection also abandons
             // a negotiation that hangs.
-            await dgjrp.txeja(tlsSocket.NegotiateAsync(), Cancellation).ConfigureAwait(false);
+            await BoundedWait.WithCancellation(tlsSocket.NegotiateAsync(), Cancellation).ConfigureAwait(false);
 
             IsNegotiating = false;
             IsSecure = true;
@@ -291,7 +291,7 @@ namespace wstin
             // check and then returns without I/O or owner notification.
             if (Cipher.Protocol == TlsProtocol.TLS13)
             {
-                await dgjrp.txeja(tlsSocket.SendNewSessionTicketAsync(), Cancellation).ConfigureAwait(false);
+                await BoundedWait.WithCancellation(tlsSocket.SendNewSessionTicketAsync(), Cancellation).ConfigureAwait(false);
 
                 PrepareNextOperation();
             }
@@ -311,8 +311,8 @@ namespace wstin
 
             // Payloads are logged only before TLS is in place, and only at Verbose level, so
             // decrypted secure traffic never reaches the log.
-            if (!IsSecure && received > 0 && oewzz.uhhti(Logger, LogLevel.Verbose))
-                jlqah.kauen(Logger, "Received data:", twdxk.xrgvu<byte>(buffer, 0, received));
+            if (!IsSecure && received > 0 && LogUtil.IsEnabled(Logger, LogLevel.Verbose))
+                FtpExtensions.LogVerboseData(Logger, "Received data:", twdxk.xrgvu<byte>(buffer, 0, received));
 
             // A zero result (remote end closed) still counts as an operation and notifies the
             // owner.
@@ -342,8 +342,8 @@ namespace wstin
                 if (sent == 0)
                     break;
 
-                if (!IsSecure && sent > 0 && oewzz.uhhti(Logger, LogLevel.Verbose))
-                    jlqah.kauen(Logger, "Sent data:", twdxk.xrgvu<byte>(buffer, 0, sent));
+                if (!IsSecure && sent > 0 && LogUtil.IsEnabled(Logger, LogLevel.Verbose))
+                    FtpExtensions.LogVerboseData(Logger, "Sent data:", twdxk.xrgvu<byte>(buffer, 0, sent));
 
                 BytesSent = BytesSent + sent;
                 buffer = twdxk.kstvp<byte>(buffer, sent);
@@ -372,8 +372,8 @@ namespace wstin
         private bool IsTimeout(Exception error)
         {
             // A cancellation counts as a timeout only when the owner's flag for this channel type
-            // is set; other errors are judged by flbkp alone.
-            return ((isDataChannel ? owner.IsDataTimedOut : owner.IsIdleTimedOut) && jlqah.obdxm(error)) || jlqah.flbkp(error);
+            // is set; other errors are judged by IsTimeout alone.
+            return ((isDataChannel ? owner.IsDataTimedOut : owner.IsIdleTimedOut) && FtpExtensions.IsCancellation(error)) || FtpExtensions.IsTimeout(error);
         }
 
         /// <summary>
@@ -387,7 +387,7 @@ namespace wstin
         /// <returns>The result of the shutdown.</returns>
         public async Task<TransferResult> ShutdownAsync(bool waitForConfirmation = true, CancellationToken? cancellationToken = null)
         {
-            jlqah.yieek(Logger, "Shutting down {0} connection.", isDataChannel ? "data" : "control");
+            FtpExtensions.LogDebug(Logger, "Shutting down {0} connection.", isDataChannel ? "data" : "control");
 
             // An explicit token overrides the lifecycle token, so shutdown can still run under a
             // fresh token after Cancellation has been cancelled.
@@ -398,16 +398,16 @@ namespace wstin
 
             try
             {
-                await dgjrp.hhldv(transport.ShutdownAsync(), remaining, token).ConfigureAwait(false);
+                await BoundedWait.WithTimeout(transport.ShutdownAsync(), remaining, token).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
                 if (IsTimeout(ex))
-                    jlqah.ypgek(Logger, "Unable to shutdown connection. Timed out.");
-                else if (jlqah.obdxm(ex))
-                    jlqah.ypgek(Logger, "Unable to shutdown connection. Canceled.");
+                    FtpExtensions.LogDebug(Logger, "Unable to shutdown connection. Timed out.");
+                else if (FtpExtensions.IsCancellation(ex))
+                    FtpExtensions.LogDebug(Logger, "Unable to shutdown connection. Canceled.");
                 else
-                    jlqah.bybny(Logger, LogLevel.Info, "Unable to shutdown connection. Failed: {0}", ex, true);
+                    FtpExtensions.LogException(Logger, LogLevel.Info, "Unable to shutdown connection. Failed: {0}", ex, true);
                 // If our side of the shutdown fails, the remote end is never waited for.
                 return TransferResult.Failed;
             }
@@ -417,7 +417,7 @@ namespace wstin
             if (!(waitForConfirmation && confirm))
                 return TransferResult.Success;
 
-            jlqah.ypgek(Logger, "Awaiting shutdown confirmation from remote end.");
+            FtpExtensions.LogDebug(Logger, "Awaiting shutdown confirmation from remote end.");
             try
             {
                 // wait for client to confirm the shutdown
@@ -432,14 +432,14 @@ namespace wstin
                     // confirmation being waited for.
                     if (received <= 0)
                     {
-                        jlqah.ypgek(Logger, "Shutdown confirmed by remote end.");
+                        FtpExtensions.LogDebug(Logger, "Shutdown confirmed by remote end.");
                         return TransferResult.Success;
                     }
                     // A data channel should be silent by now, so any bytes are reported as a
                     // distinct result; command-channel bytes are drained and discarded.
                     if (isDataChannel)
                     {
-                        jlqah.ypgek(Logger, "Received unexpected data while waiting for shutdown confirmation.");
+                        FtpExtensions.LogDebug(Logger, "Received unexpected data while waiting for shutdown confirmation.");
                         return TransferResult.UnexpectedData;
                     }
 
@@ -450,26 +450,26 @@ namespace wstin
                     // Anything at or under one millisecond is treated as used up.
                     if (remainingMs <= 1)
                     {
-                        jlqah.ypgek(Logger, "Shutdown not confirmed. Timed out.");
+                        FtpExtensions.LogDebug(Logger, "Shutdown not confirmed. Timed out.");
                         return TransferResult.Failed;
                     }
                     remaining = TimeSpan.FromMilliseconds(remainingMs);
                 }
-                jlqah.ypgek(Logger, "Shutdown not confirmed. Received too much data. Giving up.");
+                FtpExtensions.LogDebug(Logger, "Shutdown not confirmed. Received too much data. Giving up.");
                 return TransferResult.Failed;
             }
             catch (Exception ex)
             {
                 if (IsTimeout(ex))
-                    jlqah.ypgek(Logger, "Shutdown not confirmed. Timed out.");
-                else if (jlqah.obdxm(ex))
-                    jlqah.ypgek(Logger, "Shutdown not confirmed. Canceled.");
+                    FtpExtensions.LogDebug(Logger, "Shutdown not confirmed. Timed out.");
+                else if (FtpExtensions.IsCancellation(ex))
+                    FtpExtensions.LogDebug(Logger, "Shutdown not confirmed. Canceled.");
                 else
                 {
-                    jlqah.bybny(Logger, LogLevel.Info, "Shutdown not confirmed. Failed: {0}", ex, true);
-                    SocketException socketError = jlqah.eympo<SocketException>(ex);
+                    FtpExtensions.LogException(Logger, LogLevel.Info, "Shutdown not confirmed. Failed: {0}", ex, true);
+                    SocketException socketError = FtpExtensions.FindException<SocketException>(ex);
                     if (socketError != null)
-                        jlqah.ldlaq(Logger, LogLevel.Info, "Shutdown confirmation socket error code: 0x{0:X8} ({0}).", SocketUtil.GetErrorCode(socketError));
+                        FtpExtensions.Log(Logger, LogLevel.Info, "Shutdown confirmation socket error code: 0x{0:X8} ({0}).", SocketUtil.GetErrorCode(socketError));
                 }
                 return TransferResult.Failed;
             }
@@ -487,7 +487,7 @@ namespace wstin
                 return;
 
             // Close TLS tunnel
-            await dgjrp.jsosg(brumx.gjjgc(transport.DisposeAsync()), settings.transportDisposeTimeout).ConfigureAwait(false);
+            await BoundedWait.WithTimeout(TaskHelper.gjjgc(transport.DisposeAsync()), settings.transportDisposeTimeout).ConfigureAwait(false);
         }
     }
 }

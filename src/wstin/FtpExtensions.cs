@@ -14,14 +14,14 @@ namespace wstin
 	/// <summary>
 	/// Implementation of extensions.
 	/// </summary>
-	internal static class jlqah
+	internal static class FtpExtensions
 	{
 		/// <summary>
 		/// Gets the global server state of the specified instance.
 		/// </summary>
 		/// <param name="state">The FTP state to be mapped.</param>
 		/// <returns>Returns the global server state</returns>
-		public static ServerSessionState cbbdg(this FtpSessionState state)
+		public static ServerSessionState GetServerState(this FtpSessionState state)
 		{
 			switch (state.State)
 			{
@@ -52,7 +52,7 @@ namespace wstin
 		/// </summary>
 		/// <param name="type">Transfer type.</param>
 		/// <returns>String representing the transfer type.</returns>
-		public static string dvbdc(this TransferType type)
+		public static string ToTypeString(this TransferType type)
 		{
 			switch (type)
 			{
@@ -67,7 +67,7 @@ namespace wstin
 				default:
 					// Unmapped values are shown as hex, so for example 5 becomes "Unknown
 					// (0x0005).".
-					return iynlj.lhuii("Unknown (0x{0:X4}).", (int)type);
+					return StringUtil.Format("Unknown (0x{0:X4}).", (int)type);
 			}
 		}
 
@@ -87,11 +87,11 @@ namespace wstin
 				case TransferMode.Block:
 					return "Block";
 				default:
-					return iynlj.lhuii("Unknown (0x{0:X4}).", (int)modeType);
+					return StringUtil.Format("Unknown (0x{0:X4}).", (int)modeType);
 			}
 		}
 
-		public static string lysyc(this FtpProtection protection)
+		public static string ToProtectionString(this FtpProtection protection)
 		{
 			switch (protection)
 			{
@@ -102,7 +102,7 @@ namespace wstin
 				case FtpProtection.Required:
 					return "Required";
 				default:
-					return iynlj.lhuii("Unknown (0x{0:X4}).", (int)protection);
+					return StringUtil.Format("Unknown (0x{0:X4}).", (int)protection);
 			}
 		}
 
@@ -142,11 +142,11 @@ namespace wstin
 		/// </summary>
 		/// <param name="exception">Exception instance to check for timeout exceptions.</param>
 		/// <returns>True if there's at least one timeout exception in exceptions tree.</returns>
-		public static bool ptzoa(this Exception exception)
+		public static bool ContainsTimeout(this Exception exception)
 		{
 			for (; exception != null; exception = exception.InnerException)
 			{
-				if (flbkp(exception))
+				if (IsTimeout(exception))
 					return true;
 			}
 			return false;
@@ -157,11 +157,11 @@ namespace wstin
 		/// </summary>
 		/// <param name="exception">Exception instance to check for cancellation.</param>
 		/// <returns>True if there is at least one cancellation exception in the exceptions tree, false if there was not found any.</returns>
-		public static bool vkngu(this Exception exception)
+		public static bool ContainsCancellation(this Exception exception)
 		{
 			for (; exception != null; exception = exception.InnerException)
 			{
-				if (obdxm(exception))
+				if (IsCancellation(exception))
 					return true;
 			}
 			return false;
@@ -172,7 +172,7 @@ namespace wstin
 		/// </summary>
 		/// <param name="exception">Exception to check.</param>
 		/// <returns>True if the exception is TimeoutException, TlsException with NetworkSessionExceptionStatus.Timeout or SocketException with SocketError.TimedOut.</returns>
-		public static bool flbkp(this Exception exception)
+		public static bool IsTimeout(this Exception exception)
 		{
 			if (exception is TimeoutException)
 			{
@@ -204,7 +204,7 @@ namespace wstin
 		/// </summary>
 		/// <param name="exception">Exception to check.</param>
 		/// <returns>True if the exception is OperationCanceledException or TaskCanceledException</returns>
-		public static bool obdxm(this Exception exception)
+		public static bool IsCancellation(this Exception exception)
 		{
 			// TaskCanceledException derives from OperationCanceledException, so the second test
 			// alone already covers both.
@@ -217,7 +217,7 @@ namespace wstin
 		/// </summary>
 		/// <param name="exception">The exception to check.</param>
 		/// <returns>True if the exception was already handled, false if not.</returns>
-		public static bool yigqc(this Exception exception)
+		public static bool IsHandled(this Exception exception)
 		{
 			FtpSessionException ftpException = exception as FtpSessionException;
 
@@ -258,7 +258,7 @@ namespace wstin
 		/// <typeparam name="TException">Type of the exception to find.</typeparam>
 		/// <param name="exception">Exception to search.</param>
 		/// <returns>First occurence of TException exception in the exceptions tree inside the given exception, or null if this type of exception was not found.</returns>
-		public static TException eympo<TException>(this Exception exception)
+		public static TException FindException<TException>(this Exception exception)
 			where TException : Exception
 		{
 			for (; exception != null; exception = exception.InnerException)
@@ -312,7 +312,7 @@ namespace wstin
 		/// </summary>
 		/// <param name="path">Path to escape.</param>
 		/// <returns>The escaped path, without enclosing quotes.</returns>
-		public static string fefgz(this string path)
+		public static string EscapePath(this string path)
 		{
 			return path.Replace("\r", "\r\0").Replace("\"", "\"\"");
 		}
@@ -344,16 +344,16 @@ namespace wstin
 		/// </summary>
 		/// <param name="item">File object</param>
 		/// <param name="currentTime">Current time.</param>
-		/// <param name="listingState">Listing state.</param>
+		/// <param name="userContext">Listing state.</param>
 		/// <param name="directoryIndent">True if indent of directory name should be used.</param>
 		/// <param name="builder">Provided string buffer</param>
 		/// <returns>Returns the string representing the FTP server line.</returns>
-		public static string ToLsLine(this ItemInfo item, DateTime currentTime, IUserContext listingState, bool directoryIndent, StringBuilder builder)
+		public static string ToLsLine(this ItemInfo item, DateTime currentTime, IUserContext userContext, bool directoryIndent, StringBuilder builder)
 		{
 			builder.Length = 0;
 			if (directoryIndent) builder.Append(' ');
 			
-			ListingFormat.AppendLsLine(builder, item, currentTime, false, listingState, 1);
+			ListingFormat.AppendLsLine(builder, item, currentTime, false, userContext, 1);
 			
 			return builder.ToString();
 		}
@@ -403,15 +403,15 @@ namespace wstin
 		{
 			// Facts are written in SupportedFacts order, not in the order the client asked for
 			// them.
-			for (int i = 0; i < iuyzx.SupportedFacts.Length; i++)
+			for (int i = 0; i < MlstFacts.SupportedFacts.Length; i++)
 			{
-				var fact = iuyzx.SupportedFacts[i];
+				var fact = MlstFacts.SupportedFacts[i];
 
 				// fact has been requested
-				if (!iuyzx.HasFact(requestedFacts, fact))
+				if (!MlstFacts.HasFact(requestedFacts, fact))
 					continue;
 
-				string tag = iuyzx.GetFactTag(fact);
+				string tag = MlstFacts.GetFactTag(fact);
 				switch (fact)
 				{
 					case NamedMlsxFacts.Type:
@@ -426,20 +426,20 @@ namespace wstin
 						break;
 					case NamedMlsxFacts.Modify:
 						// Times are converted to UTC because MLSx timestamps are UTC.
-						ucyyd.upnvc(builder, "{0}={1:yyyyMMddHHmmss};", tag, item.Modified.ToUniversalTime());
+						StringBuilderUtil.AppendFormat(builder, "{0}={1:yyyyMMddHHmmss};", tag, item.Modified.ToUniversalTime());
 						break;
 					case NamedMlsxFacts.Create:
-						ucyyd.upnvc(builder, "{0}={1:yyyyMMddHHmmss};", tag, item.Created.ToUniversalTime());
+						StringBuilderUtil.AppendFormat(builder, "{0}={1:yyyyMMddHHmmss};", tag, item.Created.ToUniversalTime());
 						break;
 					case NamedMlsxFacts.Size:
 						// do not show size for directories
 						if (item.Type == ItemType.Directory)
 							break;
 
-						ucyyd.upnvc(builder, "{0}={1};", tag, item.Length);
+						StringBuilderUtil.AppendFormat(builder, "{0}={1};", tag, item.Length);
 						break;
 					case NamedMlsxFacts.EAttributes:
-						ucyyd.upnvc(builder, "{0}=0x{1:X8};", tag, (int)item.Attributes);
+						StringBuilderUtil.AppendFormat(builder, "{0}=0x{1:X8};", tag, (int)item.Attributes);
 						break;
 					default:
 						break;
@@ -482,7 +482,7 @@ namespace wstin
 			}
 			// '&&' binds tighter than '||', so this reads as: cancelled, or faulted with a
 			// cancellation somewhere in its chain.
-			return originalTask.IsCanceled || originalTask.IsFaulted && vkngu(originalTask.Exception);
+			return originalTask.IsCanceled || originalTask.IsFaulted && ContainsCancellation(originalTask.Exception);
 		}
 
 		/// <summary>
@@ -496,171 +496,171 @@ namespace wstin
 			}
 			// Task.Exception is an AggregateException; the chain walk follows only InnerException,
 			// the first inner of each aggregate.
-			return originalTask.IsFaulted && ptzoa(originalTask.Exception);
+			return originalTask.IsFaulted && ContainsTimeout(originalTask.Exception);
 		}
 
 		/// <summary>
 		/// All logging helpers swallow every exception, so a failing logger never breaks a session.
 		/// </summary>
-		public static void LogVerbose(this mcjpu logger, string message)
+		public static void LogVerbose(this IObjectLogWriter logger, string message)
 		{
 			try
 			{
-				logger.dqqnm(LogLevel.Verbose, "Info", message);
+				logger.Write(LogLevel.Verbose, "Info", message);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void LogVerbose(this mcjpu logger, string format, object arg)
+		public static void LogVerbose(this IObjectLogWriter logger, string format, object arg)
 		{
 			try
 			{
-				oewzz.wnncc(logger, LogLevel.Verbose, "Info", format, arg);
+				LogUtil.WriteFormat(logger, LogLevel.Verbose, "Info", format, arg);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void kauen(this mcjpu logger, string message, mqceo<byte> data)
+		public static void LogVerboseData(this IObjectLogWriter logger, string message, mqceo<byte> data)
 		{
 			try
 			{
-				oewzz.noyvl(logger, LogLevel.Verbose, "Info", message, data);
+				LogUtil.WriteData(logger, LogLevel.Verbose, "Info", message, data);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void ypgek(this mcjpu logger, string message)
+		public static void LogDebug(this IObjectLogWriter logger, string message)
 		{
 			try
 			{
-				logger.dqqnm(LogLevel.Debug, "Info", message);
+				logger.Write(LogLevel.Debug, "Info", message);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void yieek(this mcjpu logger, string format, object arg)
+		public static void LogDebug(this IObjectLogWriter logger, string format, object arg)
 		{
 			try
 			{
-				oewzz.wnncc(logger, LogLevel.Debug, "Info", format, arg);
+				LogUtil.WriteFormat(logger, LogLevel.Debug, "Info", format, arg);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void ncwqu(this mcjpu logger, string format, object arg1, object arg2)
+		public static void LogDebug(this IObjectLogWriter logger, string format, object arg1, object arg2)
 		{
 			try
 			{
-				oewzz.djnje(logger, LogLevel.Debug, "Info", format, arg1, arg2);
+				LogUtil.WriteFormat(logger, LogLevel.Debug, "Info", format, arg1, arg2);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void qfbwt(this mcjpu logger, string area, string message)
+		public static void LogDebugInArea(this IObjectLogWriter logger, string area, string message)
 		{
 			try
 			{
-				logger.dqqnm(LogLevel.Debug, area, message);
+				logger.Write(LogLevel.Debug, area, message);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void LogDebugInArea(this mcjpu logger, string area, string format, object arg)
+		public static void LogDebugInArea(this IObjectLogWriter logger, string area, string format, object arg)
 		{
 			try
 			{
-				oewzz.wnncc(logger, LogLevel.Debug, area, format, arg);
+				LogUtil.WriteFormat(logger, LogLevel.Debug, area, format, arg);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void mbeac(this mcjpu logger, string message)
+		public static void LogInfo(this IObjectLogWriter logger, string message)
 		{
 			try
 			{
-				logger.dqqnm(LogLevel.Info, "Info", message);
+				logger.Write(LogLevel.Info, "Info", message);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void rfgnx(this mcjpu logger, string format, object arg)
+		public static void LogInfo(this IObjectLogWriter logger, string format, object arg)
 		{
 			try
 			{
-				oewzz.wnncc(logger, LogLevel.Info, "Info", format, arg);
+				LogUtil.WriteFormat(logger, LogLevel.Info, "Info", format, arg);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void dyvnr(this mcjpu logger, string format, object arg1, object arg2)
+		public static void LogInfo(this IObjectLogWriter logger, string format, object arg1, object arg2)
 		{
 			try
 			{
-				oewzz.djnje(logger, LogLevel.Info, "Info", format, arg1, arg2);
+				LogUtil.WriteFormat(logger, LogLevel.Info, "Info", format, arg1, arg2);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void eiunm(this mcjpu logger, string message)
+		public static void LogError(this IObjectLogWriter logger, string message)
 		{
 			try
 			{
-				logger.dqqnm(LogLevel.Error, "Info", message);
+				logger.Write(LogLevel.Error, "Info", message);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void zbiwy(this mcjpu logger, string format, object arg)
+		public static void LogError(this IObjectLogWriter logger, string format, object arg)
 		{
 			try
 			{
-				oewzz.wnncc(logger, LogLevel.Error, "Info", format, arg);
+				LogUtil.WriteFormat(logger, LogLevel.Error, "Info", format, arg);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void Log(this mcjpu logger, LogLevel level, string message)
+		public static void Log(this IObjectLogWriter logger, LogLevel level, string message)
 		{
 			try
 			{
-				logger.dqqnm(level, "Info", message);
+				logger.Write(level, "Info", message);
 			}
 			catch (Exception)
 			{
 			}
 		}
 
-		public static void ldlaq(this mcjpu logger, LogLevel level, string format, object arg)
+		public static void Log(this IObjectLogWriter logger, LogLevel level, string format, object arg)
 		{
 			try
 			{
-				oewzz.wnncc(logger, level, "Info", format, arg);
+				LogUtil.WriteFormat(logger, level, "Info", format, arg);
 			}
 			catch (Exception)
 			{
@@ -670,18 +670,18 @@ namespace wstin
 		/// <summary>
 		/// Logs the exception; brief form is used unless the lowest level is enabled.
 		/// </summary>
-		public static void bybny(this mcjpu logger, LogLevel level, string format, Exception exception, bool brief = true)
+		public static void LogException(this IObjectLogWriter logger, LogLevel level, string format, Exception exception, bool brief = true)
 		{
 			try
 			{
-				if (oewzz.uhhti(logger, level))
+				if (LogUtil.IsEnabled(logger, level))
 				{
 					// At the lowest level (0) the full exception with its stack trace is logged
 					// even when brief was asked for.
-					string details = brief && !oewzz.uhhti(logger, (LogLevel)0)
+					string details = brief && !LogUtil.IsEnabled(logger, (LogLevel)0)
 						? ToShortString(GetMainException(exception))
 						: GetMainException(exception).ToString();
-					oewzz.wnncc(logger, level, "Info", format, details);
+					LogUtil.WriteFormat(logger, level, "Info", format, details);
 				}
 			}
 			catch (Exception)
@@ -692,19 +692,19 @@ namespace wstin
 		/// <summary>
 		/// Returns a logger writing to the given area, with levels lowered by the given shift.
 		/// </summary>
-		public static mcjpu akhqd(this mcjpu logger, string area, int levelShift = 0)
+		public static IObjectLogWriter WithArea(this IObjectLogWriter logger, string area, int levelShift = 0)
 		{
 			return new AreaLogWriter(logger, area, levelShift);
 		}
 
-		private class AreaLogWriter : mcjpu, ILogWriter, knkmb
+		private class AreaLogWriter : IObjectLogWriter, ILogWriter, IObjectLog
 		{
 			private readonly ILogWriter writer;
-			private readonly knkmb internalWriter;
+			private readonly IObjectLog internalWriter;
 			private readonly string area;
 			private readonly int levelShift;
 
-			public AreaLogWriter(mcjpu logger, string area, int levelShift)
+			public AreaLogWriter(IObjectLogWriter logger, string area, int levelShift)
 			{
 				writer = logger;
 				internalWriter = logger;
@@ -726,7 +726,7 @@ namespace wstin
 				}
 			}
 
-			LogLevel knkmb.Level
+			LogLevel IObjectLog.Level
 			{
 				get
 				{
@@ -757,14 +757,14 @@ namespace wstin
 				writer.Write(ShiftLevel(level), objectType, objectId, this.area, message, buffer, offset, length);
 			}
 
-			public void dqqnm(LogLevel level, string area, string message)
+			public void Write(LogLevel level, string area, string message)
 			{
-				internalWriter.dqqnm(ShiftLevel(level), this.area, message);
+				internalWriter.Write(ShiftLevel(level), this.area, message);
 			}
 
-			public void dpfef(LogLevel level, string area, string message, byte[] buffer, int offset, int length)
+			public void Write(LogLevel level, string area, string message, byte[] buffer, int offset, int length)
 			{
-				internalWriter.dpfef(ShiftLevel(level), this.area, message, buffer, offset, length);
+				internalWriter.Write(ShiftLevel(level), this.area, message, buffer, offset, length);
 			}
 		}
 	}

@@ -130,11 +130,11 @@ namespace wstin
                         }
 
                         // send error and close
-                        var response = qpvnf.cwrmq("421", message, Settings.FtpEncoding);
+                        var response = FtpUtil.EncodeResponse("421", message, Settings.FtpEncoding);
                         // The continuation closes the socket after the reply is sent, so the
                         // finally must not close it under the pending write.
                         closeSocket = false;
-                        brumx.flurz(brumx.nmotj(SocketUtil.SendAllAsync(socket, response), delegate(Task task) { socket.Close(); }));
+                        TaskHelper.Forget(TaskHelper.nmotj(SocketUtil.SendAllAsync(socket, response), delegate(Task task) { socket.Close(); }));
                     }
                     return;
                 }

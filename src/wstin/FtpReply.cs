@@ -32,22 +32,22 @@ namespace wstin
 
         public void AddFormat(string format, object arg0)
         {
-            Add(iynlj.lhuii(format, arg0));
+            Add(StringUtil.Format(format, arg0));
         }
 
         public void AddFormat(string format, object arg0, object arg1)
         {
-            Add(iynlj.alhad(format, arg0, arg1));
+            Add(StringUtil.Format(format, arg0, arg1));
         }
 
         public void AddFormat(string format, object arg0, object arg1, object arg2)
         {
-            Add(iynlj.hjnhy(format, arg0, arg1, arg2));
+            Add(StringUtil.Format(format, arg0, arg1, arg2));
         }
 
         public void AddFormat(string format, params object[] args)
         {
-            Add(iynlj.iokdl(format, args));
+            Add(StringUtil.Format(format, args));
         }
 
         public void Clear()

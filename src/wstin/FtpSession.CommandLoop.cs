@@ -136,10 +136,10 @@ namespace wstin
 
                 // On cancellation, or on socket errors matched below, no final reply is attempted,
                 // because the connection is already gone or being closed.
-                if (jlqah.vkngu(ex) || this.controlCancellation.IsCancellationRequested)
+                if (FtpExtensions.ContainsCancellation(ex) || this.controlCancellation.IsCancellationRequested)
                     return;
 
-                var socketException = jlqah.eympo<SocketException>(ex);
+                var socketException = FtpExtensions.FindException<SocketException>(ex);
                 if (socketException != null && SocketUtil.IsConnectionLost(socketException))
                     return;
 
@@ -197,15 +197,15 @@ namespace wstin
             {
                 case SslMode.Explicit:
                     this.LogDebug("Control connection TLS mode is '{0}'.", this.sslMode);
-                    this.LogDebug("Control connection protection mode is '{0}'.", jlqah.lysyc(this.controlProtection));
-                    this.LogDebug("Data connection protection mode is '{0}'.", jlqah.lysyc(this.dataProtection));
+                    this.LogDebug("Control connection protection mode is '{0}'.", FtpExtensions.ToProtectionString(this.controlProtection));
+                    this.LogDebug("Data connection protection mode is '{0}'.", FtpExtensions.ToProtectionString(this.dataProtection));
                     break;
                 case SslMode.None:
                     this.LogDebug("Control connection TLS mode is '{0}'.", this.sslMode);
                     break;
                 case SslMode.Implicit:
                     this.LogDebug("Control connection TLS mode is '{0}'.", this.sslMode);
-                    this.LogDebug("Data connection protection mode is '{0}'.", jlqah.lysyc(this.dataProtection));
+                    this.LogDebug("Data connection protection mode is '{0}'.", FtpExtensions.ToProtectionString(this.dataProtection));
                     // In implicit mode the control connection is secured at this point. A failure
                     // stops the session before it reaches Running.
                     if (!await this.SecureControlConnectionAsync().ConfigureAwait(false))
@@ -358,7 +358,7 @@ namespace wstin
                         break;
                     }
 
-                    this.LogFailure("An error occurred: {0}", ex, jlqah.yigqc(ex));
+                    this.LogFailure("An error occurred: {0}", ex, FtpExtensions.IsHandled(ex));
                     await this.TrySendResponseAsync(InternalErrorReply).ConfigureAwait(false);
                     break;
                 }

@@ -46,7 +46,7 @@ namespace wstin
 					{
 						// A session that is already logged in is refused with 501 rather than
 						// logged in a second time.
-						qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("501 Disconnect first to re-login."), false);
+						qwjyg awaiter = TaskHelper.hcsrp(session.SendResponseAsync("501 Disconnect first to re-login."), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -61,7 +61,7 @@ namespace wstin
 					{
 						// An account is accepted only in the one waiting state the check names;
 						// any other state gets 501 asking for the user name first.
-						qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("501 Unable to accept 'ACCT' in the current state. Send 'USER' first."), false);
+						qwjyg awaiter = TaskHelper.hcsrp(session.SendResponseAsync("501 Unable to accept 'ACCT' in the current state. Send 'USER' first."), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -109,7 +109,7 @@ namespace wstin
 								}
 								else
 								{
-									checkAwaiter = brumx.qkqeb<bool?>(session.login.CodeVerifier(argument), false);
+									checkAwaiter = TaskHelper.qkqeb<bool?>(session.login.CodeVerifier(argument), false);
 									checkAwaiter = checkAwaiter.bcmfr();
 									if (!checkAwaiter.wdcgj)
 									{
@@ -127,7 +127,7 @@ namespace wstin
 									// throws, the flag is still false and the finally block runs
 									// the undo step.
 									session.login.CompleteCode();
-									qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("230", session.login.SuccessMessage), false);
+									qwjyg awaiter = TaskHelper.hcsrp(session.SendResponseAsync("230", session.login.SuccessMessage), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
@@ -141,7 +141,7 @@ namespace wstin
 								}
 								else
 								{
-									qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("530", session.login.RejectionMessage), false);
+									qwjyg awaiter = TaskHelper.hcsrp(session.SendResponseAsync("530", session.login.RejectionMessage), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
@@ -221,12 +221,12 @@ namespace wstin
 						// L8 string.
 						if (string.IsNullOrEmpty(systemType))
 						{
-							awaiter = brumx.hcsrp(session.SendResponseAsync("215 UNIX Type: L8"), false);
+							awaiter = TaskHelper.hcsrp(session.SendResponseAsync("215 UNIX Type: L8"), false);
 							replyState = 0;
 						}
 						else
 						{
-							awaiter = brumx.hcsrp(session.SendReplyAsync("215 {0}", systemType), false);
+							awaiter = TaskHelper.hcsrp(session.SendReplyAsync("215 {0}", systemType), false);
 							replyState = 1;
 						}
 						awaiter = awaiter.zdpmc();
@@ -306,13 +306,13 @@ namespace wstin
 							case "UTF8":
 							case "UTF-8":
 								// An empty argument counts the same as ON.
-								if (iynlj.ergyh(argument, "ON") || argument == "")
+								if (StringUtil.EqualsIgnoreCase(argument, "ON") || argument == "")
 								{
 									session.commandReader.Encoding = session.responseWriter.Encoding = EncodingTools.UTF8;
-									awaiter = brumx.hcsrp(session.SendResponseAsync("200 Enabled UTF-8 encoding."), false);
+									awaiter = TaskHelper.hcsrp(session.SendResponseAsync("200 Enabled UTF-8 encoding."), false);
 									replyState = 0;
 								}
-								else if (iynlj.ergyh(argument, "OFF"))
+								else if (StringUtil.EqualsIgnoreCase(argument, "OFF"))
 								{
 									// OFF restores the configured server encoding. If that
 									// encoding is itself UTF-8, the reply is 202 and UTF-8 stays
@@ -320,26 +320,26 @@ namespace wstin
 									session.commandReader.Encoding = session.responseWriter.Encoding = session.settings.FtpEncoding;
 									if (EncodingTools.IsUtf8(session.commandReader.Encoding))
 									{
-										awaiter = brumx.hcsrp(session.SendResponseAsync("202 Cannot disable UTF-8 encoding."), false);
+										awaiter = TaskHelper.hcsrp(session.SendResponseAsync("202 Cannot disable UTF-8 encoding."), false);
 										replyState = 1;
 									}
 									else
 									{
-										awaiter = brumx.hcsrp(session.SendResponseAsync("200 Disabled UTF-8 encoding."), false);
+										awaiter = TaskHelper.hcsrp(session.SendResponseAsync("200 Disabled UTF-8 encoding."), false);
 										replyState = 2;
 									}
 								}
 								else
 								{
-									awaiter = brumx.hcsrp(session.SendReplyAsync("501 Invalid options for '{0}'.", option), false);
+									awaiter = TaskHelper.hcsrp(session.SendReplyAsync("501 Invalid options for '{0}'.", option), false);
 									replyState = 3;
 								}
 								break;
 							case "MLST":
 								// The reply echoes the option set as it stands after parsing, not
 								// the raw argument.
-								session.dataState.RequestedFacts = iuyzx.pnogi(argument);
-								awaiter = brumx.hcsrp(session.SendReplyAsync("200 {0}", iuyzx.krrfc(session.dataState.RequestedFacts)), false);
+								session.dataState.RequestedFacts = MlstFacts.ParseFacts(argument);
+								awaiter = TaskHelper.hcsrp(session.SendReplyAsync("200 {0}", MlstFacts.GetOptionsResponse(session.dataState.RequestedFacts)), false);
 								replyState = 4;
 								break;
 							default:
@@ -348,12 +348,12 @@ namespace wstin
 								// implemented".
 								if (option.Length == 0)
 								{
-									awaiter = brumx.hcsrp(session.SendResponseAsync("501 Invalid number of arguments."), false);
+									awaiter = TaskHelper.hcsrp(session.SendResponseAsync("501 Invalid number of arguments."), false);
 									replyState = 5;
 								}
 								else
 								{
-									awaiter = brumx.hcsrp(session.SendReplyAsync("500 'OPTS {0}' not implemented.", option), false);
+									awaiter = TaskHelper.hcsrp(session.SendReplyAsync("500 'OPTS {0}' not implemented.", option), false);
 									replyState = 6;
 								}
 								break;
@@ -408,7 +408,7 @@ namespace wstin
 					if (state != 0)
 					{
 						session.currentDirectory = session.pathSemantics.Resolve(session.currentDirectory, "..");
-						awaiter = brumx.hcsrp(session.SendReplyAsync("250 Directory changed to \"{0}\".", jlqah.fefgz(session.currentDirectory)), false);
+						awaiter = TaskHelper.hcsrp(session.SendReplyAsync("250 Directory changed to \"{0}\".", FtpExtensions.EscapePath(session.currentDirectory)), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -476,13 +476,13 @@ namespace wstin
 						int replyState;
 						if (directoryInfo == null || directoryInfo.Type != ItemType.Directory)
 						{
-							awaiter = brumx.hcsrp(session.SendResponseAsync("550 No such directory."), false);
+							awaiter = TaskHelper.hcsrp(session.SendResponseAsync("550 No such directory."), false);
 							replyState = 1;
 						}
 						else
 						{
 							session.currentDirectory = path;
-							awaiter = brumx.hcsrp(session.SendReplyAsync("250 Directory changed to \"{0}\".", jlqah.fefgz(path)), false);
+							awaiter = TaskHelper.hcsrp(session.SendReplyAsync("250 Directory changed to \"{0}\".", FtpExtensions.EscapePath(path)), false);
 							replyState = 0;
 						}
 						awaiter = awaiter.zdpmc();
@@ -534,7 +534,7 @@ namespace wstin
 					qwjyg awaiter;
 					if (state != 0)
 					{
-						awaiter = brumx.hcsrp(session.SendReplyAsync("257 \"{0}\" is current directory.", jlqah.fefgz(session.currentDirectory)), false);
+						awaiter = TaskHelper.hcsrp(session.SendReplyAsync("257 \"{0}\" is current directory.", FtpExtensions.EscapePath(session.currentDirectory)), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -615,7 +615,7 @@ namespace wstin
 							if (state != 0)
 							{
 								session.fileSystem.CreateDirectory(path);
-								awaiter = brumx.hcsrp(session.SendReplyAsync("257 \"{0}\" directory created.", jlqah.fefgz(path)), false);
+								awaiter = TaskHelper.hcsrp(session.SendReplyAsync("257 \"{0}\" directory created.", FtpExtensions.EscapePath(path)), false);
 								awaiter = awaiter.zdpmc();
 								if (!awaiter.cxqrl)
 								{
@@ -641,7 +641,7 @@ namespace wstin
 						if (errorFlag == 1)
 						{
 							VirtualFileSystemException failure = (VirtualFileSystemException)caughtError;
-							awaiter = brumx.hcsrp(session.SendReplyAsync("550 {0}", failure.Message), false);
+							awaiter = TaskHelper.hcsrp(session.SendReplyAsync("550 {0}", failure.Message), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
@@ -717,7 +717,7 @@ namespace wstin
 						// The root is refused before the file system is asked to remove it.
 						if (state != 1 && resolvedPath == "/")
 						{
-							awaiter = brumx.hcsrp(session.SendResponseAsync("550 Cannot remove root directory."), false);
+							awaiter = TaskHelper.hcsrp(session.SendResponseAsync("550 Cannot remove root directory."), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
@@ -739,7 +739,7 @@ namespace wstin
 								if (state != 1)
 								{
 									session.fileSystem.DeleteDirectory(resolvedPath);
-									awaiter = brumx.hcsrp(session.SendResponseAsync("250 Directory removed successfully."), false);
+									awaiter = TaskHelper.hcsrp(session.SendResponseAsync("250 Directory removed successfully."), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
@@ -782,7 +782,7 @@ namespace wstin
 								{
 									reply = "550 " + failure.Message;
 								}
-								awaiter = brumx.hcsrp(session.SendResponseAsync(reply), false);
+								awaiter = TaskHelper.hcsrp(session.SendResponseAsync(reply), false);
 								awaiter = awaiter.zdpmc();
 								if (!awaiter.cxqrl)
 								{
@@ -859,7 +859,7 @@ namespace wstin
 						ItemInfo directoryInfo = session.fileSystem.GetItemInfo(path);
 						if (directoryInfo == null)
 						{
-							awaiter = brumx.hcsrp(session.SendResponseAsync(NoSuchFileReply), false);
+							awaiter = TaskHelper.hcsrp(session.SendResponseAsync(NoSuchFileReply), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
@@ -872,7 +872,7 @@ namespace wstin
 						}
 						else if (directoryInfo.Type != 0 && directoryInfo.Type != ItemType.Directory)
 						{
-							awaiter = brumx.hcsrp(session.SendResponseAsync("550 Unable to rename the specified item."), false);
+							awaiter = TaskHelper.hcsrp(session.SendResponseAsync("550 Unable to rename the specified item."), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
@@ -890,7 +890,7 @@ namespace wstin
 							session.renameFromItem = directoryInfo;
 							session.renameFromPath = path;
 							string kind = ((directoryInfo.Type == ItemType.Directory) ? "Directory" : "File");
-							awaiter = brumx.hcsrp(session.SendReplyAsync("350 {0} exists, ready for destination name.", kind), false);
+							awaiter = TaskHelper.hcsrp(session.SendReplyAsync("350 {0} exists, ready for destination name.", kind), false);
 							awaiter = awaiter.zdpmc();
 							if (!awaiter.cxqrl)
 							{
@@ -954,7 +954,7 @@ namespace wstin
 					}
 					else if (state != 1 && state != 2 && (session.renameFromItem == null || session.renameFromPath == null))
 					{
-						awaiter = brumx.hcsrp(session.SendResponseAsync(ExpectedRnfrReply), false);
+						awaiter = TaskHelper.hcsrp(session.SendResponseAsync(ExpectedRnfrReply), false);
 						awaiter = awaiter.zdpmc();
 						if (!awaiter.cxqrl)
 						{
@@ -984,7 +984,7 @@ namespace wstin
 								{
 									session.fileSystem.MoveItem(session.renameFromPath, path);
 									string kind = ((session.renameFromItem.Type == ItemType.Directory) ? "Directory" : "File");
-									awaiter = brumx.hcsrp(session.SendReplyAsync("250 {0} renamed successfully.", kind), false);
+									awaiter = TaskHelper.hcsrp(session.SendReplyAsync("250 {0} renamed successfully.", kind), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{
@@ -997,7 +997,7 @@ namespace wstin
 								}
 								else
 								{
-									awaiter = brumx.hcsrp(session.SendResponseAsync("553 Target already exists."), false);
+									awaiter = TaskHelper.hcsrp(session.SendResponseAsync("553 Target already exists."), false);
 									awaiter = awaiter.zdpmc();
 									if (!awaiter.cxqrl)
 									{

@@ -266,7 +266,7 @@ namespace wstin
             {
                 // Without a configured message, the default line is written as it stands. A
                 // configured message is wrapped as a 220 reply.
-                if (iynlj.eazjd(welcomeMessage))
+                if (StringUtil.eazjd(welcomeMessage))
                 {
                     await responseWriter.WriteLineAsync(ReadyReply).ConfigureAwait(false);
                 }
@@ -297,7 +297,7 @@ namespace wstin
 
                 try
                 {
-                    await dgjrp.txeja(connectionTask, cancellationToken).ConfigureAwait(false);
+                    await BoundedWait.WithCancellation(connectionTask, cancellationToken).ConfigureAwait(false);
                     socket = connectionTask.Result;
                 }
                 finally
@@ -310,7 +310,7 @@ namespace wstin
                     // continuation and does not leak.
                     if (socket == null)
                     {
-                        brumx.flurz(connectionTask.ContinueWith<object>(CloseCompletedSocket));
+                        TaskHelper.Forget(connectionTask.ContinueWith<object>(CloseCompletedSocket));
                     }
                 }
 
@@ -348,7 +348,7 @@ namespace wstin
                 // This is set after the optional bind, so that the error message below can tell a
                 // bind failure from a connect failure.
                 bound = true;
-                await dgjrp.txeja(socket.ConnectAsync(ep), cancellationToken).ConfigureAwait(false);
+                await BoundedWait.WithCancellation(socket.ConnectAsync(ep), cancellationToken).ConfigureAwait(false);
                 socket.NoDelay = true;
                 return socket;
             }
@@ -362,8 +362,8 @@ namespace wstin
                 {
                 }
                 var msg = bound
-                    ? iynlj.lhuii("Unable to establish data connection to {0}.", ep)
-                    : iynlj.lhuii("Unable to bind socket for data connection to {0}.", ep);
+                    ? StringUtil.Format("Unable to establish data connection to {0}.", ep)
+                    : StringUtil.Format("Unable to bind socket for data connection to {0}.", ep);
                 LogOperationFailure(ex, msg, LogLevel.Info, true);
 
                 return null;
@@ -416,7 +416,7 @@ namespace wstin
                 {
                 }
 
-                LogError(iynlj.alhad("Rejecting data connection from {0} (only {1} is allowed).", ep.Address,
+                LogError(StringUtil.Format("Rejecting data connection from {0} (only {1} is allowed).", ep.Address,
                     trustedAddress));
 
                 var reply = new FtpReply();
@@ -478,7 +478,7 @@ namespace wstin
                 {
                     // Cancellation-type failures give "timed out" or "canceled". Any other failure
                     // is logged and reported as failed.
-                    if (jlqah.obdxm(error) || timedOut)
+                    if (FtpExtensions.IsCancellation(error) || timedOut)
                     {
                         await SendResponseAsync(timedOut ? "426 Transfer timed out." : "426 Transfer canceled.").ConfigureAwait(false);
                     }
@@ -530,7 +530,7 @@ namespace wstin
                 // Cancelling the data token stops only the current transfer; the session remains
                 // open.
                 dataCancellation.Cancel();
-                await dgjrp.jsosg(task, settings.taskWaitTimeout).ConfigureAwait(false);
+                await BoundedWait.WithTimeout(task, settings.taskWaitTimeout).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

@@ -139,7 +139,7 @@ namespace wstin
 
 		private readonly TlsParameters tlsParameters;
 
-		private readonly myaob log;
+		private readonly ObjectLogWriter log;
 
 		private readonly string welcomeMessage;
 
@@ -470,15 +470,15 @@ namespace wstin
 		{
 			// Returns false whenever shutdown has been requested, whatever the error. With no
 			// error, the IsDataTimedOut option decides alone. With an error, it reports when IsDataTimedOut is set
-			// and jlqah.obdxm accepts the error, or whenever jlqah.flbkp accepts it, even with
+			// and FtpExtensions.IsCancellation accepts the error, or whenever FtpExtensions.IsTimeout accepts it, even with
 			// IsDataTimedOut off.
-			return sessionCancellation.IsCancellationRequested ? false : (error == null ? timeouts.IsDataTimedOut : ((timeouts.IsDataTimedOut && jlqah.obdxm(error)) || jlqah.flbkp(error)));
+			return sessionCancellation.IsCancellationRequested ? false : (error == null ? timeouts.IsDataTimedOut : ((timeouts.IsDataTimedOut && FtpExtensions.IsCancellation(error)) || FtpExtensions.IsTimeout(error)));
 		}
 
 		private bool IsIdleTimeout(Exception error)
 		{
 			// Same rule as IsDataTimeout, but driven by the IsIdleTimedOut option instead of IsDataTimedOut.
-			return !sessionCancellation.IsCancellationRequested && (error == null ? timeouts.IsIdleTimedOut : ((timeouts.IsIdleTimedOut && jlqah.obdxm(error)) || jlqah.flbkp(error)));
+			return !sessionCancellation.IsCancellationRequested && (error == null ? timeouts.IsIdleTimedOut : ((timeouts.IsIdleTimedOut && FtpExtensions.IsCancellation(error)) || FtpExtensions.IsTimeout(error)));
 		}
 
 		private void CloseDirectory(IpocDirectory directory, bool completed)
@@ -541,38 +541,38 @@ namespace wstin
 
 		private Task SendReplyAsync(string format, object arg0)
 		{
-			// Formats the reply through iynlj and then sends the resulting line with SendResponseAsync. The
+			// Formats the reply through StringUtil and then sends the resulting line with SendResponseAsync. The
 			// two- and three-argument forms SendReplyAsync and SendReplyAsync follow the same path.
-			return SendResponseAsync(iynlj.lhuii(format, arg0));
+			return SendResponseAsync(StringUtil.Format(format, arg0));
 		}
 
 		private Task SendReplyAsync(string format, object arg0, object arg1)
 		{
-			return SendResponseAsync(iynlj.alhad(format, arg0, arg1));
+			return SendResponseAsync(StringUtil.Format(format, arg0, arg1));
 		}
 
 		private Task SendReplyAsync(string format, object arg0, object arg1, object arg2)
 		{
-			return SendResponseAsync(iynlj.hjnhy(format, arg0, arg1, arg2));
+			return SendResponseAsync(StringUtil.Format(format, arg0, arg1, arg2));
 		}
 
 		private Task<bool> TrySendResponseAsync(string format, object arg0)
 		{
 			// Formats the reply, then takes its bool result from the single-argument TrySendResponseAsync.
-			return TrySendResponseAsync(iynlj.lhuii(format, arg0));
+			return TrySendResponseAsync(StringUtil.Format(format, arg0));
 		}
 
 		/// <summary>
-		/// 125 is sent only when jlqah.mhzjo accepts dataState.PendingConnection and its Result has a non-null
+		/// 125 is sent only when FtpExtensions.mhzjo accepts dataState.PendingConnection and its Result has a non-null
 		/// Channel. Otherwise 150 is sent. Because the condition short-circuits, Result is read only
 		/// after mhzjo has returned true. Either reply goes through TrySendResponseAsync, so the
 		/// outcome comes back as a bool.
 		/// </summary>
 		private Task<bool> SendOpeningDataReplyAsync()
 		{
-			return !jlqah.mhzjo(dataState.PendingConnection) || dataState.PendingConnection.Result.Channel == null
-				? TrySendResponseAsync("150 Opening '{0}' data connection.", jlqah.dvbdc(dataState.TransferType))
-				: TrySendResponseAsync("125 Data connection already open; starting '{0}' transfer.", jlqah.dvbdc(dataState.TransferType));
+			return !FtpExtensions.mhzjo(dataState.PendingConnection) || dataState.PendingConnection.Result.Channel == null
+				? TrySendResponseAsync("150 Opening '{0}' data connection.", FtpExtensions.ToTypeString(dataState.TransferType))
+				: TrySendResponseAsync("125 Data connection already open; starting '{0}' transfer.", FtpExtensions.ToTypeString(dataState.TransferType));
 		}
 
 		/// <summary>

@@ -16,7 +16,7 @@ namespace wstin
 		/// </summary>
 		internal async Task SiteAsync(string arguments)
 		{
-			if (!iynlj.eazjd(arguments) && !iynlj.ergyh(arguments, "HELP"))
+			if (!StringUtil.eazjd(arguments) && !StringUtil.EqualsIgnoreCase(arguments, "HELP"))
 			{
 				FtpCommand siteCommand = new FtpCommand(arguments, true);
 				// An unrecognized SITE verb gets a 502 reply and is never executed.
@@ -39,7 +39,7 @@ namespace wstin
 			// With no argument, the whole SITE command table is listed as a 214 multi-line reply,
 			// one " NAME - description" line per entry. Names are padded to four characters so the
 			// descriptions line up.
-			if (iynlj.eazjd(arguments))
+			if (StringUtil.eazjd(arguments))
 			{
 				// The shared reply buffer is cleared first so lines from an earlier multi-line
 				// reply are not sent again.
@@ -52,7 +52,7 @@ namespace wstin
 					while (enumerator.MoveNext())
 					{
 						KeyValuePair<string, FtpCommandDefinition> keyValuePair = enumerator.Current;
-						this.outputMessage.Add(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.HelpText));
+						this.outputMessage.Add(StringUtil.Format(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.HelpText));
 					}
 				}
 				finally
@@ -95,11 +95,11 @@ namespace wstin
 			{
 				// A message returned by the password handler takes precedence over the default
 				// text, for both success (200) and failure (550).
-				message = (message ?? iynlj.lhuii("Password changed for '{0}'.", this.login.UserName));
+				message = (message ?? StringUtil.Format("Password changed for '{0}'.", this.login.UserName));
 				await this.SendResponseAsync("200", message).ConfigureAwait(false);
 				return;
 			}
-			message = (message ?? iynlj.lhuii("Cannot change password for '{0}'.", this.login.UserName));
+			message = (message ?? StringUtil.Format("Cannot change password for '{0}'.", this.login.UserName));
 			await this.SendResponseAsync("550", message).ConfigureAwait(false);
 		}
 
@@ -127,7 +127,7 @@ namespace wstin
 				await this.SendResponseAsync(NotLoggedInReply).ConfigureAwait(false);
 				return;
 			}
-			int buildNumber = hcvdn.ocrwf().xouhg;
+			int buildNumber = BuildVersion.GetCurrent().BuildNumber;
 			// CaseSensitive is reported as 1 or 0 from the logged-in user's file system settings,
 			// which are assigned at login.
 			await this.SendReplyAsync("200 Name=RebexFTP; Version=8.0.{0}.0; CaseSensitive={1};", buildNumber, this.pathSemantics.IsCaseSensitive ? 1 : 0).ConfigureAwait(false);
@@ -174,13 +174,13 @@ namespace wstin
 						this.fileSystem = this.host.GetFileSystem(this.serverSession, user, this.userContext);
 						this.pathSemantics = this.fileSystem.GetPathSemantics();
 						this.currentDirectory = this.userContext.GetHomePath();
-						message = (message ?? iynlj.lhuii("User '{0}' logged in.", userName));
+						message = (message ?? StringUtil.Format("User '{0}' logged in.", userName));
 						await this.SendResponseAsync("230", message).ConfigureAwait(false);
 					}
 					else
 					{
 						this.login.ExpectPassword(userName);
-						message = (message ?? iynlj.lhuii("Password required for '{0}'.", userName));
+						message = (message ?? StringUtil.Format("Password required for '{0}'.", userName));
 						await this.SendResponseAsync("331", message).ConfigureAwait(false);
 					}
 					succeeded = true;
@@ -231,7 +231,7 @@ namespace wstin
 					this.fileSystem = this.host.GetFileSystem(this.serverSession, serverUser, this.userContext);
 					this.pathSemantics = this.fileSystem.GetPathSemantics();
 					this.currentDirectory = this.userContext.GetHomePath();
-					message = (message ?? iynlj.lhuii("User '{0}' logged in.", this.login.UserName));
+					message = (message ?? StringUtil.Format("User '{0}' logged in.", this.login.UserName));
 					FileServerUser fileServerUser = serverUser as FileServerUser;
 					if (fileServerUser != null)
 					{
@@ -326,7 +326,7 @@ namespace wstin
 		internal async Task StruAsync(string argument)
 		{
 			// Only file structure is supported, as the 500 reply states.
-			if (!iynlj.ergyh(argument, "F"))
+			if (!StringUtil.EqualsIgnoreCase(argument, "F"))
 			{
 				await this.SendResponseAsync("500 Unknown 'FILE STRUCTURE' requested. Only 'F' is supported.").ConfigureAwait(false);
 			}
@@ -359,7 +359,7 @@ namespace wstin
 		internal async Task ModeAsync(string argument)
 		{
 			// Only stream mode is supported; any other mode leaves the current one unchanged.
-			if (!iynlj.ergyh(argument, "S"))
+			if (!StringUtil.EqualsIgnoreCase(argument, "S"))
 			{
 				await this.SendResponseAsync("504 Unknown 'TRANSFER MODE' requested. Only 'S' is supported.").ConfigureAwait(false);
 			}
@@ -393,7 +393,7 @@ namespace wstin
 		{
 			// Without an argument MLST describes the current folder. The facts written are the
 			// ones chosen by OPTS MLST.
-			string fullPath = iynlj.eazjd(path) ? this.currentDirectory : this.ResolvePath(this.currentDirectory, path);
+			string fullPath = StringUtil.eazjd(path) ? this.currentDirectory : this.ResolvePath(this.currentDirectory, path);
 			ItemInfo item = this.fileSystem.GetItemInfo(fullPath);
 			if (item == null)
 			{
@@ -401,8 +401,8 @@ namespace wstin
 				return;
 			}
 			this.outputMessage.Clear();
-			this.outputMessage.AddFormat("250-Listing {0}", jlqah.fefgz(fullPath));
-			this.outputMessage.Add(jlqah.ToMlstLine(item, this.dataState.RequestedFacts));
+			this.outputMessage.AddFormat("250-Listing {0}", FtpExtensions.EscapePath(fullPath));
+			this.outputMessage.Add(FtpExtensions.ToMlstLine(item, this.dataState.RequestedFacts));
 			this.outputMessage.Add("250 End.");
 			await this.SendResponseAsync(this.outputMessage).ConfigureAwait(false);
 		}
@@ -417,7 +417,7 @@ namespace wstin
 			string path = argument;
 			// A leading 14-digit token followed by a space is the time to set.
 			int separator = argument.IndexOf(' ');
-			if (separator >= 14 && iynlj.schtl(argument, 0, 14))
+			if (separator >= 14 && StringUtil.AreDigits(argument, 0, 14))
 			{
 				timestamp = argument.Substring(0, separator);
 				path = argument.Substring(separator + 1);
@@ -443,7 +443,7 @@ namespace wstin
 			bool parsed;
 			try
 			{
-				parsed = qpvnf.ParseTimestamp(timestamp, out modified);
+				parsed = FtpUtil.ParseTimestamp(timestamp, out modified);
 			}
 			catch (ArgumentOutOfRangeException)
 			{
@@ -458,7 +458,7 @@ namespace wstin
 			}
 			// Only the modification time is given; the other parts of the item stay unset.
 			this.fileSystem.SetItemInfo(fullPath, new ItemInfo(item.Type, item.Name, null, null, modified, null));
-			await this.SendReplyAsync("213 Modify={0:yyyyMMddHHmmss}; {1}", modified, jlqah.fefgz(fullPath)).ConfigureAwait(false);
+			await this.SendReplyAsync("213 Modify={0:yyyyMMddHHmmss}; {1}", modified, FtpExtensions.EscapePath(fullPath)).ConfigureAwait(false);
 		}
 	}
 }

@@ -41,10 +41,10 @@ namespace wstin
                 {
                     if (!await CompleteTransferAsync().ConfigureAwait(false))
                     {
-                        // The pending read is cancelled and handed to brumx.flurz so it is not
+                        // The pending read is cancelled and handed to TaskHelper.Forget so it is not
                         // left running after this method returns null.
                         controlCancellation.Cancel();
-                        brumx.flurz(readTask);
+                        TaskHelper.Forget(readTask);
                         return null;
                     }
                 }
@@ -158,15 +158,15 @@ namespace wstin
                         }
 
                         // A single task is awaited directly, and several tasks are combined
-                        // through pbzrs.yizld. In both cases dgjrp.jsosg bounds the wait with
+                        // through pbzrs.yizld. In both cases BoundedWait.WithTimeout bounds the wait with
                         // settings.taskWaitTimeout.
                         if (tasks.Count == 1)
                         {
-                            waitTask = dgjrp.jsosg(tasks[0], settings.taskWaitTimeout);
+                            waitTask = BoundedWait.WithTimeout(tasks[0], settings.taskWaitTimeout);
                         }
                         else if (tasks.Count > 0)
                         {
-                            waitTask = dgjrp.jsosg(pbzrs.yizld(tasks), settings.taskWaitTimeout);
+                            waitTask = BoundedWait.WithTimeout(pbzrs.yizld(tasks), settings.taskWaitTimeout);
                         }
                     }
                     catch (Exception error)
@@ -242,7 +242,7 @@ namespace wstin
 
                             if (!handled && waitTask.IsFaulted)
                             {
-                                if (error is TimeoutException || jlqah.ptzoa(waitTask.Exception))
+                                if (error is TimeoutException || FtpExtensions.ContainsTimeout(waitTask.Exception))
                                 {
                                     LogDebug("Waiting for session to stop timed out.");
                                     handled = true;

@@ -76,9 +76,9 @@ namespace wstin
 				outputMessage.Clear();
 
 				outputMessage.Add("211-Server status:");
-				outputMessage.AddFormat(" MLST: {0}", iuyzx.grpam(dataState.RequestedFacts));
-				outputMessage.AddFormat(" TYPE: {0}", jlqah.dvbdc(dataState.TransferType));
-				outputMessage.AddFormat(" MODE: {0}", jlqah.ToModeString(dataState.TransferMode));
+				outputMessage.AddFormat(" MLST: {0}", MlstFacts.FormatFacts(dataState.RequestedFacts));
+				outputMessage.AddFormat(" TYPE: {0}", FtpExtensions.ToTypeString(dataState.TransferType));
+				outputMessage.AddFormat(" MODE: {0}", FtpExtensions.ToModeString(dataState.TransferMode));
 				outputMessage.AddFormat(" REST: {0}", dataState.RestartOffset);
 				outputMessage.Add(" PBSZ: 0");
 				// PROT is reported as 'P' when data is protected and 'C' otherwise.
@@ -172,7 +172,7 @@ namespace wstin
 						path = space < 0 ? string.Empty : path.Substring(space + 1).TrimStart();
 					}
 
-					if (qpvnf.ParseGlobPath(pathSemantics, path, out name, out filter))
+					if (FtpUtil.ParseGlobPath(pathSemantics, path, out name, out filter))
 					{
 						// When the parsed name is empty, the listing falls back to the current
 						// directory, or to the root for a pattern such as "/*.txt".
@@ -256,7 +256,7 @@ namespace wstin
 
 				if (!onControlChannel)
 				{
-					jlqah.ypgek(channel.Logger, "Data transfer started.");
+					FtpExtensions.LogDebug(channel.Logger, "Data transfer started.");
 				}
 
 				ResponseWriter writer = onControlChannel ? responseWriter : new ResponseWriter(channel, responseWriter.Encoding);
@@ -412,7 +412,7 @@ namespace wstin
 			bool completed = false;
 			try
 			{
-				jlqah.ypgek(channel.Logger, "Data transfer started.");
+				FtpExtensions.LogDebug(channel.Logger, "Data transfer started.");
 
 				long bytesSinceReport = 0L;
 				// Progress is logged at most once per 60000 clock ticks, and only when debug
@@ -427,17 +427,17 @@ namespace wstin
 					await channel.SendAsync(twdxk.xptwg(buffer, bytesRead)).ConfigureAwait(false);
 
 					bytesSinceReport += bytesRead;
-					if (oewzz.uhhti(channel.Logger, LogLevel.Debug) && xsyjy.vphkw > nextReport)
+					if (LogUtil.IsEnabled(channel.Logger, LogLevel.Debug) && xsyjy.vphkw > nextReport)
 					{
 						// The first number is the bytes sent since the last report; the total
 						// comes from the channel's own counter.
-						jlqah.ncwqu(channel.Logger, "...{0} bytes transferred (total: {1})...", bytesSinceReport, channel.BytesSent);
+						FtpExtensions.LogDebug(channel.Logger, "...{0} bytes transferred (total: {1})...", bytesSinceReport, channel.BytesSent);
 						bytesSinceReport = 0L;
 						nextReport += 60000L;
 					}
 				}
 
-				jlqah.rfgnx(channel.Logger, "Total bytes transferred: {0}.", channel.BytesSent);
+				FtpExtensions.LogInfo(channel.Logger, "Total bytes transferred: {0}.", channel.BytesSent);
 
 				TransferResult result = await channel.ShutdownAsync(true).ConfigureAwait(false);
 				completed = true;
@@ -477,8 +477,8 @@ namespace wstin
 				if (found != null && found.Type == ItemType.Directory)
 				{
 					FtpReply reply = GetReplyBuilder();
-					reply.AddFormat("550-Cannot store \"{0}\" file.", jlqah.fefgz(pathname));
-					reply.AddFormat("550 Directory \"{0}\" already exists.", jlqah.fefgz(name));
+					reply.AddFormat("550-Cannot store \"{0}\" file.", FtpExtensions.EscapePath(pathname));
+					reply.AddFormat("550 Directory \"{0}\" already exists.", FtpExtensions.EscapePath(name));
 					await SendResponseAsync(reply).ConfigureAwait(false);
 					return;
 				}
@@ -528,7 +528,7 @@ namespace wstin
 			bool completed = false;
 			try
 			{
-				jlqah.ypgek(channel.Logger, "Data transfer started.");
+				FtpExtensions.LogDebug(channel.Logger, "Data transfer started.");
 
 				long bytesSinceReport = 0L;
 				long nextReport = xsyjy.vphkw + 60000L;
@@ -541,16 +541,16 @@ namespace wstin
 					itemStream.Write(buffer.Array, buffer.Offset, bytesReceived);
 
 					bytesSinceReport += bytesReceived;
-					if (oewzz.uhhti(channel.Logger, LogLevel.Debug) && xsyjy.vphkw > nextReport)
+					if (LogUtil.IsEnabled(channel.Logger, LogLevel.Debug) && xsyjy.vphkw > nextReport)
 					{
-						jlqah.ncwqu(channel.Logger, "...{0} bytes transferred (total: {1})...", bytesSinceReport, channel.BytesReceived);
+						FtpExtensions.LogDebug(channel.Logger, "...{0} bytes transferred (total: {1})...", bytesSinceReport, channel.BytesReceived);
 						bytesSinceReport = 0L;
 						nextReport += 60000L;
 					}
 				}
 
 				itemStream.Flush();
-				jlqah.rfgnx(channel.Logger, "Total bytes transferred: {0}.", channel.BytesReceived);
+				FtpExtensions.LogInfo(channel.Logger, "Total bytes transferred: {0}.", channel.BytesReceived);
 
 				TransferResult result = await channel.ShutdownAsync(true).ConfigureAwait(false);
 				completed = true;

@@ -53,7 +53,7 @@ namespace wstin
 			this.welcomeMessage = welcomeMessage;
 			this.acceptWindowsPaths = this.settings.AcceptWindowsPaths;
 			this.sessionState = new FtpSessionState();
-			this.log = new myaob(KnownTypeFilter.SessionType, sessionId, (ILogWriter)null);
+			this.log = new ObjectLogWriter(KnownTypeFilter.SessionType, sessionId, (ILogWriter)null);
 			this.login = new LoginState();
 			this.dataState = new DataConnectionState();
 			this.startTime = DateTime.UtcNow;
@@ -98,7 +98,7 @@ namespace wstin
 				// Only set for TLS 1.3 or higher.
 				if (this.tlsParameters.Version >= TlsVersion.TLS13)
 				{
-					this.tlsParameters.TicketSettings = new jibji(100, 50, 3600);
+					this.tlsParameters.TicketSettings = new SessionTicketSettings(100, 50, 3600);
 				}
 			}
 			// The control channel is built after TLS parameters are settled; when TLS is not used
@@ -108,7 +108,7 @@ namespace wstin
 			this.responseWriter = new ResponseWriter(this.controlChannel, this.settings.FtpEncoding);
 			// The log name uses the remote endpoint of the control connection, so it must follow
 			// creation of that connection.
-			this.ClientName = iynlj.lhuii("FTP({0})", this.controlChannel.RemoteEndPoint);
+			this.ClientName = StringUtil.Format("FTP({0})", this.controlChannel.RemoteEndPoint);
 		}
 
 		/// <summary>
@@ -144,7 +144,7 @@ namespace wstin
 		/// </summary>
 		private bool IsExpectedFailure(Exception error)
 		{
-			return error is Rebex.Net.Servers.Ftp.FtpSessionException || error is VirtualFileSystemException || error is TlsException || error is SocketException || error is TimeoutException || jlqah.obdxm(error);
+			return error is Rebex.Net.Servers.Ftp.FtpSessionException || error is VirtualFileSystemException || error is TlsException || error is SocketException || error is TimeoutException || FtpExtensions.IsCancellation(error);
 		}
 
 		/// <summary>
@@ -174,7 +174,7 @@ namespace wstin
 
 		private static Rebex.Net.Servers.Ftp.FtpSessionException CreateSessionException(string format, params object[] args)
 		{
-			return new Rebex.Net.Servers.Ftp.FtpSessionException(iynlj.iokdl(format, args), false);
+			return new Rebex.Net.Servers.Ftp.FtpSessionException(StringUtil.Format(format, args), false);
 		}
 
 		/// <summary>
@@ -188,7 +188,7 @@ namespace wstin
 				this.LogDebug(operation + " Timed out.");
 				return;
 			}
-			if (jlqah.obdxm(error))
+			if (FtpExtensions.IsCancellation(error))
 			{
 				this.LogDebug(operation + " Canceled.");
 				return;
@@ -216,7 +216,7 @@ namespace wstin
 				// The completion task is stored before the run loop starts, so other code can wait
 				// on it even if the loop ends at once.
 				this.completionTask = taskCompletionSource.Task;
-				brumx.flurz(this.RunAsync(taskCompletionSource));
+				TaskHelper.Forget(this.RunAsync(taskCompletionSource));
 			}
 		}
 
@@ -225,7 +225,7 @@ namespace wstin
 		/// </summary>
 		public void Dispose()
 		{
-			brumx.flurz(this.CloseSessionAsync(true));
+			TaskHelper.Forget(this.CloseSessionAsync(true));
 		}
 
 		private bool TrySetState(Rebex.Net.Servers.Ftp.FtpState state)
@@ -293,11 +293,11 @@ namespace wstin
 		{
 			get
 			{
-				return this.log.fokzg;
+				return this.log.InnerWriter;
 			}
 			set
 			{
-				this.log.fokzg = value;
+				this.log.InnerWriter = value;
 			}
 		}
 
@@ -305,7 +305,7 @@ namespace wstin
 		{
 			get
 			{
-				return jlqah.cbbdg(this.sessionState);
+				return FtpExtensions.GetServerState(this.sessionState);
 			}
 		}
 
@@ -474,32 +474,32 @@ namespace wstin
 
 		internal void LogDebug(string message)
 		{
-			jlqah.ypgek(this.log, message);
+			FtpExtensions.LogDebug(this.log, message);
 		}
 
 		internal void LogDebug(string format, object arg0)
 		{
-			jlqah.yieek(this.log, format, arg0);
+			FtpExtensions.LogDebug(this.log, format, arg0);
 		}
 
 		internal void LogDebug(string format, object arg0, object arg1)
 		{
-			jlqah.ncwqu(this.log, format, arg0, arg1);
+			FtpExtensions.LogDebug(this.log, format, arg0, arg1);
 		}
 
 		internal void LogInfo(string message)
 		{
-			jlqah.mbeac(this.log, message);
+			FtpExtensions.LogInfo(this.log, message);
 		}
 
 		internal void LogInfo(string format, object arg0)
 		{
-			jlqah.rfgnx(this.log, format, arg0);
+			FtpExtensions.LogInfo(this.log, format, arg0);
 		}
 
 		internal void LogInfo(string format, object arg0, object arg1)
 		{
-			jlqah.dyvnr(this.log, format, arg0, arg1);
+			FtpExtensions.LogInfo(this.log, format, arg0, arg1);
 		}
 
 		internal void LogFailure(string message, Exception error, bool detailed = true)
@@ -509,17 +509,17 @@ namespace wstin
 
 		internal void LogError(string message)
 		{
-			jlqah.eiunm(this.log, message);
+			FtpExtensions.LogError(this.log, message);
 		}
 
 		internal void LogError(string format, object arg0)
 		{
-			jlqah.zbiwy(this.log, format, arg0);
+			FtpExtensions.LogError(this.log, format, arg0);
 		}
 
 		internal void LogException(LogLevel level, string message, Exception error, bool detailed = true)
 		{
-			jlqah.bybny(this.log, level, message, error, detailed);
+			FtpExtensions.LogException(this.log, level, message, error, detailed);
 		}
 
 		private void OnTimerError(string message, Exception error)
@@ -550,7 +550,7 @@ namespace wstin
 						session.outputMessage.Add(" MFMT");
 						// The MLST line is built from the current list of facts, so it changes
 						// when that list changes.
-						session.outputMessage.AddFormat(" MLST {0}", iuyzx.grpam(session.dataState.RequestedFacts));
+						session.outputMessage.AddFormat(" MLST {0}", MlstFacts.FormatFacts(session.dataState.RequestedFacts));
 						session.outputMessage.Add(" PASV");
 						session.outputMessage.Add(" PBSZ");
 						session.outputMessage.Add(" PORT");
@@ -560,7 +560,7 @@ namespace wstin
 						session.outputMessage.Add(" TVFS");
 						session.outputMessage.Add(" UTF8");
 						session.outputMessage.Add("211 End.");
-						awaiter = brumx.hcsrp(session.SendResponseAsync(session.outputMessage), false).zdpmc();
+						awaiter = TaskHelper.hcsrp(session.SendResponseAsync(session.outputMessage), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
 							this.state = 0;
@@ -613,7 +613,7 @@ namespace wstin
 					qwjyg awaiter;
 					if (state != 0)
 					{
-						awaiter = brumx.hcsrp(session.SendReplyAsync("500 Command '{0}' not understood.", this.command), false).zdpmc();
+						awaiter = TaskHelper.hcsrp(session.SendReplyAsync("500 Command '{0}' not understood.", this.command), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
 							this.state = 0;
@@ -668,7 +668,7 @@ namespace wstin
 					qwjyg awaiter;
 					if (state != 0)
 					{
-						awaiter = brumx.hcsrp(session.SendResponseAsync("200 NOOP OK."), false).zdpmc();
+						awaiter = TaskHelper.hcsrp(session.SendResponseAsync("200 NOOP OK."), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
 							this.state = 0;
@@ -737,7 +737,7 @@ namespace wstin
 						}
 						else if (session.dataState.TransferTask != null)
 						{
-							fznqr<bool> checkAwaiter = brumx.qkqeb<bool>(session.CompleteTransferAsync(), false).bcmfr();
+							fznqr<bool> checkAwaiter = TaskHelper.qkqeb<bool>(session.CompleteTransferAsync(), false).bcmfr();
 							if (!checkAwaiter.wdcgj)
 							{
 								this.state = 0;
@@ -749,7 +749,7 @@ namespace wstin
 						}
 						if (proceed)
 						{
-							qwjyg awaiter = brumx.hcsrp(session.SendResponseAsync("221 Closing session."), false).zdpmc();
+							qwjyg awaiter = TaskHelper.hcsrp(session.SendResponseAsync("221 Closing session."), false).zdpmc();
 							if (!awaiter.cxqrl)
 							{
 								this.state = 1;
@@ -859,7 +859,7 @@ namespace wstin
 						}
 						// This close step runs whether or not the abort steps succeeded; it sits
 						// outside the inner try so it is never skipped.
-						closeAwaiter = brumx.hcsrp(session.CloseDataChannelAsync(), false).zdpmc();
+						closeAwaiter = TaskHelper.hcsrp(session.CloseDataChannelAsync(), false).zdpmc();
 						if (!closeAwaiter.cxqrl)
 						{
 							this.state = 6;
@@ -894,19 +894,19 @@ namespace wstin
 				switch (step)
 				{
 				case 0:
-					return brumx.hcsrp(session.DiscardPendingDataConnectionAsync(false), false).zdpmc();
+					return TaskHelper.hcsrp(session.DiscardPendingDataConnectionAsync(false), false).zdpmc();
 				case 1:
-					return brumx.hcsrp(session.AbortTransferAsync(false), false).zdpmc();
+					return TaskHelper.hcsrp(session.AbortTransferAsync(false), false).zdpmc();
 				case 2:
-					return brumx.hcsrp(session.CloseCurrentDataConnectionAsync(false), false).zdpmc();
+					return TaskHelper.hcsrp(session.CloseCurrentDataConnectionAsync(false), false).zdpmc();
 				case 3:
 					// Sends the shared two-line reply built in the static constructor: 426 for the
 					// interrupted transfer, then 226 for the abort itself.
-					return brumx.hcsrp(session.SendResponseAsync(FtpSession.transferAbortedResponse), false).zdpmc();
+					return TaskHelper.hcsrp(session.SendResponseAsync(FtpSession.transferAbortedResponse), false).zdpmc();
 				case 4:
-					return brumx.hcsrp(session.SendResponseAsync("226 ABOR OK."), false).zdpmc();
+					return TaskHelper.hcsrp(session.SendResponseAsync("226 ABOR OK."), false).zdpmc();
 				default:
-					return brumx.hcsrp(session.SendResponseAsync("226 Nothing to abort."), false).zdpmc();
+					return TaskHelper.hcsrp(session.SendResponseAsync("226 Nothing to abort."), false).zdpmc();
 				}
 			}
 
@@ -964,7 +964,7 @@ namespace wstin
 						// With no argument, every known command is listed with its name padded to
 						// four characters; with an argument, only that command is described, or
 						// 502 is sent when it is not known.
-						if (iynlj.eazjd(this.argument))
+						if (StringUtil.eazjd(this.argument))
 						{
 							session.outputMessage.Add("214-Supported commands:");
 							Dictionary<string, FtpCommandDefinition>.Enumerator enumerator = FtpCommandTable.Commands.GetEnumerator();
@@ -973,7 +973,7 @@ namespace wstin
 								while (enumerator.MoveNext())
 								{
 									KeyValuePair<string, FtpCommandDefinition> keyValuePair = enumerator.Current;
-									session.outputMessage.Add(iynlj.alhad(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.HelpText));
+									session.outputMessage.Add(StringUtil.Format(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.HelpText));
 								}
 							}
 							finally
@@ -999,7 +999,7 @@ namespace wstin
 								session.outputMessage.AddFormat("502 Command '{0}' not implemented.", command.Verb);
 							}
 						}
-						awaiter = brumx.hcsrp(session.SendResponseAsync(session.outputMessage), false).zdpmc();
+						awaiter = TaskHelper.hcsrp(session.SendResponseAsync(session.outputMessage), false).zdpmc();
 						if (!awaiter.cxqrl)
 						{
 							this.state = 0;

@@ -11,7 +11,7 @@ namespace wstin
 	/// <summary>
 	/// Defines helper methods.
 	/// </summary>
-	internal static class qpvnf
+	internal static class FtpUtil
 	{
 		// carriage return, line feed, space and dash bytes
 		public const byte CR = 13;
@@ -140,7 +140,7 @@ namespace wstin
 			}
 
 			// check the first 14 characters before parsing them
-			if (!iynlj.schtl(value, 0, 14))
+			if (!StringUtil.AreDigits(value, 0, 14))
 			{
 				// The digit check runs first so that int.Parse below cannot throw on non-digit
 				// input.
@@ -174,7 +174,7 @@ namespace wstin
 		/// <param name="value">EPRT argument to be parsed.</param>
 		/// <param name="address">IP address.</param>
 		/// <param name="port">Port number.</param>
-		public static bool wyezh(string value, out IPAddress address, out int port)
+		public static bool ParseExtendedAddress(string value, out IPAddress address, out int port)
 		{
 			address = IPAddress.Any;
 			port = 0;
@@ -185,7 +185,7 @@ namespace wstin
 
 			// general check
 			if (parts.Length != 5
-				|| !iynlj.dzmfq(parts[1]))
+				|| !StringUtil.IsDigits(parts[1]))
 			{
 				return false;
 			}
@@ -238,7 +238,7 @@ namespace wstin
 		/// <param name="value">PORT argument to be parsed.</param>
 		/// <param name="address">IP address.</param>
 		/// <param name="port">Port number.</param>
-		public static bool dfbms(string value, out IPAddress address, out int port)
+		public static bool ParsePortAddress(string value, out IPAddress address, out int port)
 		{
 			address = IPAddress.Any;
 			port = 0;
@@ -247,7 +247,7 @@ namespace wstin
 			string[] parts = value.Split(',');
 
 			// there must be exactly 6 strings in the array and each must be valid
-			if (parts.Length != 6 || parts.Any(p => !iynlj.dzmfq(p)))
+			if (parts.Length != 6 || parts.Any(p => !StringUtil.IsDigits(p)))
 			{
 				return false;
 			}
@@ -258,7 +258,7 @@ namespace wstin
 				int number;
 				// Each port byte must be 0-255; a larger value would spill into the high byte when
 				// shifted.
-				if (!iynlj.ylqid(parts[i], out number) || number > 255)
+				if (!StringUtil.TryParseInt(parts[i], out number) || number > 255)
 				{
 					return false;
 				}
@@ -274,7 +274,7 @@ namespace wstin
 			for (int i = 3; i >= 0; i--)
 			{
 				int number;
-				if (!iynlj.ylqid(parts[i], out number) || number > 255)
+				if (!StringUtil.TryParseInt(parts[i], out number) || number > 255)
 				{
 					return false;
 				}
@@ -294,10 +294,10 @@ namespace wstin
 		/// <param name="text">Detail text of the response.</param>
 		/// <param name="encoding">Encoding.</param>
 		/// <returns>Response encoded.</returns>
-		public static ArraySegment<byte> cwrmq(string code, string text, Encoding encoding)
+		public static ArraySegment<byte> EncodeResponse(string code, string text, Encoding encoding)
 		{
 			ArraySegment<byte>[] segments;
-			return wptdv(code, text, encoding, EmptySegment, false, out segments);
+			return EncodeResponse(code, text, encoding, EmptySegment, false, out segments);
 		}
 
 		/// <summary>
@@ -310,7 +310,7 @@ namespace wstin
 		/// <param name="fillSegments">Boolean value to specify whether segments should be filled with response lines.</param>
 		/// <param name="segments">Response lines without their line endings.</param>
 		/// <returns>Response encoded.</returns>
-		public static ArraySegment<byte> wptdv(string code, string text, Encoding encoding, ArraySegment<byte> buffer, bool fillSegments, out ArraySegment<byte>[] segments)
+		public static ArraySegment<byte> EncodeResponse(string code, string text, Encoding encoding, ArraySegment<byte> buffer, bool fillSegments, out ArraySegment<byte>[] segments)
 		{
 			segments = null;
 

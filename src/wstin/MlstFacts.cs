@@ -7,7 +7,7 @@ namespace wstin
 	/// <summary>
 	/// Contains MLST/MLSD and OPTS MLST fact mappings and helper functions.
 	/// </summary>
-	internal static class iuyzx
+	internal static class MlstFacts
 	{
 		/// <summary>
 		/// Checks whether the original mlst bits contain the test fact.
@@ -27,7 +27,7 @@ namespace wstin
 		/// </summary>
 		/// <param name="mlstOption">FTP MLST option to parse.</param>
 		/// <returns>Returns the MLST bits enumeration.</returns>
-		public static NamedMlsxFacts pnogi(string mlstOption)
+		public static NamedMlsxFacts ParseFacts(string mlstOption)
 		{
 			NamedMlsxFacts mlstBits = NamedMlsxFacts.None;
 			string[] lines = mlstOption.Split(';');
@@ -51,7 +51,7 @@ namespace wstin
 		/// </summary>
 		/// <param name="facts">MLST bits to convert to MLST option string.</param>
 		/// <returns>Returns string representation of an FTP response to MLST option.</returns>
-		public static string grpam(NamedMlsxFacts facts)
+		public static string FormatFacts(NamedMlsxFacts facts)
 		{
 			StringBuilder sb = new StringBuilder();
 			// Every fact is listed; the ones that are enabled get a '*' mark, as in
@@ -71,7 +71,7 @@ namespace wstin
 		/// <summary>
 		///  Default facts bearing MLST bits on listing files for newly connected client.
 		/// </summary>
-		public static readonly NamedMlsxFacts nwqcx = NamedMlsxFacts.Type | NamedMlsxFacts.Modify | NamedMlsxFacts.Create | NamedMlsxFacts.Size;
+		public static readonly NamedMlsxFacts DefaultFacts = NamedMlsxFacts.Type | NamedMlsxFacts.Modify | NamedMlsxFacts.Create | NamedMlsxFacts.Size;
 
 		/// <summary>
 		/// MLST facts the FtpServer is able to report.
@@ -102,7 +102,7 @@ namespace wstin
 			{NamedMlsxFacts.Size, "Size"},
 		};
 
-		public static string krrfc(NamedMlsxFacts availableFacts)
+		public static string GetOptionsResponse(NamedMlsxFacts availableFacts)
 		{
 			var builder = new StringBuilder("MLST OPTS");
 			// no requested facts - write no optional space

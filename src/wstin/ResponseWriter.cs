@@ -27,13 +27,13 @@ namespace wstin
 
         private void LogResponse(string line)
         {
-            jlqah.qfbwt(channel.Logger, "Response", line);
+            FtpExtensions.LogDebugInArea(channel.Logger, "Response", line);
         }
 
         public async Task WriteLineAsync(string line)
         {
             LogResponse(line);
-            await brumx.hcsrp(SendLineAsync(line), false);
+            await TaskHelper.hcsrp(SendLineAsync(line), false);
         }
 
         private async Task SendLineAsync(string line)
@@ -45,14 +45,14 @@ namespace wstin
 
             var length = WriteLineToBuffer(line);
 
-            await brumx.hcsrp(channel.SendAsync(twdxk.xptwg(buffer, length)), false);
+            await TaskHelper.hcsrp(channel.SendAsync(twdxk.xptwg(buffer, length)), false);
         }
 
         public async Task WriteResponseAsync(string code, string text)
         {
             // Lines are split out for logging only when debug logging is on.
-            var logEnabled = oewzz.uhhti(channel.Logger, Rebex.LogLevel.Debug);
-            var data = qpvnf.wptdv(
+            var logEnabled = LogUtil.IsEnabled(channel.Logger, Rebex.LogLevel.Debug);
+            var data = FtpUtil.EncodeResponse(
                 code, text, Encoding, buffer, logEnabled, out var lines);
             if (logEnabled)
             {
@@ -62,7 +62,7 @@ namespace wstin
                 }
             }
 
-            await brumx.hcsrp(channel.SendAsync(data), false);
+            await TaskHelper.hcsrp(channel.SendAsync(data), false);
         }
 
         public async Task WriteReplyAsync(FtpReply lines, bool isListing = false)
@@ -79,7 +79,7 @@ namespace wstin
                 if (used + maxSize > buffer.Count && used > 0)
                 {
                     // flush what has been buffered so far
-                    await brumx.hcsrp(channel.SendAsync(twdxk.xptwg(buffer, used)), false);
+                    await TaskHelper.hcsrp(channel.SendAsync(twdxk.xptwg(buffer, used)), false);
                     used = 0;
                 }
 
@@ -94,7 +94,7 @@ namespace wstin
 
             if (used > 0)
             {
-                await brumx.hcsrp(channel.SendAsync(twdxk.xptwg(buffer, used)), false);
+                await TaskHelper.hcsrp(channel.SendAsync(twdxk.xptwg(buffer, used)), false);
             }
         }
 

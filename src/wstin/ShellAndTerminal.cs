@@ -40,7 +40,7 @@ namespace wstin
 			String helpHint = (session.ephcm("help")) ? "\nFor a list of supported commands, type 'help'." : "";
 
 			krbtp messageId = (session.rcake) ? (krbtp)5 : (krbtp)7;
-			welcomeMessage = context.bxbnf(messageId, iynlj.alhad("Welcome to {0}!{1}", shellName, helpHint));
+			welcomeMessage = context.bxbnf(messageId, StringUtil.Format("Welcome to {0}!{1}", shellName, helpHint));
 			// Configuring an empty message turns the welcome message off completely.
 			if (welcomeMessage == String.Empty) { welcomeMessage = null; } // disable custom message
 

@@ -106,7 +106,7 @@ namespace wstin
 			}
 			try
 			{
-				return new Uri(iynlj.hjnhy("http{0}://{1}:{2}/", secure ? "s" : "", host, (object)port));
+				return new Uri(StringUtil.Format("http{0}://{1}:{2}/", secure ? "s" : "", host, (object)port));
 			}
 			catch (UriFormatException)
 			{
@@ -189,7 +189,7 @@ namespace wstin
 			// returns a socket that is not a TlsSocket, or null for a plain connection.
 			if (mopet)
 			{
-				if (oewzz.uhhti(znjkr, LogLevel.Debug))
+				if (LogUtil.IsEnabled(znjkr, LogLevel.Debug))
 				{
 					fmdfs(LogLevel.Debug, "HTTP", "Creating TlsSocket.");
 				}

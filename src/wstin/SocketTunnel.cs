@@ -88,7 +88,7 @@ namespace wstin
 		{
 			if(this.debugLog != null && this.debugLog.Level <= level)
 			{
-				this.debugLog.Write(level, typeof(TunnelingModule), this.sessionId, "Tunnel", iynlj.viaen(message, args));
+				this.debugLog.Write(level, typeof(TunnelingModule), this.sessionId, "Tunnel", StringUtil.viaen(message, args));
 			}
 		}
 

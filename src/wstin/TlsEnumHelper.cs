@@ -28,15 +28,15 @@ namespace wstin
             switch (size)
             {
                 case 1:
-                    return iynlj.lhuii("0x{0:X2}", value);
+                    return StringUtil.Format("0x{0:X2}", value);
                 case 2:
-                    return iynlj.lhuii("0x{0:X4}", value);
+                    return StringUtil.Format("0x{0:X4}", value);
                 case 3:
-                    return iynlj.lhuii("0x{0:X6}", value);
+                    return StringUtil.Format("0x{0:X6}", value);
                 case 4:
-                    return iynlj.lhuii("0x{0:X8}", value);
+                    return StringUtil.Format("0x{0:X8}", value);
                 default:
-                    return iynlj.lhuii("0x{0:X4}", value);
+                    return StringUtil.Format("0x{0:X4}", value);
             }
         }
 
@@ -199,7 +199,7 @@ namespace wstin
                 case tqdln.eoedx:
                     return;
                 default:
-                    throw new Tls13SemanticException(iynlj.lhuii("The value is not defined (0x{0:X}).", group));
+                    throw new Tls13SemanticException(StringUtil.Format("The value is not defined (0x{0:X}).", group));
             }
         }
 
@@ -291,7 +291,7 @@ namespace wstin
                 case AlertDescription.NoApplicationProtocol:
                     return;
                 default:
-                    throw new Tls13SemanticException(iynlj.lhuii("The value is not defined (0x{0:X}).", description));
+                    throw new Tls13SemanticException(StringUtil.Format("The value is not defined (0x{0:X}).", description));
             }
         }
 
@@ -313,7 +313,7 @@ namespace wstin
             {
                 return;
             }
-            throw new Tls13SemanticException(iynlj.lhuii("The value is not defined (0x{0:X}).", level));
+            throw new Tls13SemanticException(StringUtil.Format("The value is not defined (0x{0:X}).", level));
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ namespace wstin
         {
             if (!IsContentTypeDefined(contentType))
             {
-                throw new Tls13SemanticException(iynlj.lhuii("The value is not defined (0x{0:X}).", contentType));
+                throw new Tls13SemanticException(StringUtil.Format("The value is not defined (0x{0:X}).", contentType));
             }
         }
 
@@ -394,7 +394,7 @@ namespace wstin
                 case tistg.onzqf:
                     return;
                 default:
-                    throw new Tls13SemanticException(iynlj.lhuii("The value is not defined (0x{0:X}).", scheme));
+                    throw new Tls13SemanticException(StringUtil.Format("The value is not defined (0x{0:X}).", scheme));
             }
         }
 
@@ -427,7 +427,7 @@ namespace wstin
                 case uzmgv.dahqq:
                     return;
                 default:
-                    throw new Tls13SemanticException(iynlj.lhuii("The value is not defined (0x{0:X}).", handshakeType));
+                    throw new Tls13SemanticException(StringUtil.Format("The value is not defined (0x{0:X}).", handshakeType));
             }
         }
 
@@ -457,7 +457,7 @@ namespace wstin
             {
                 return;
             }
-            throw new Tls13SemanticException(iynlj.lhuii("The value is not defined (0x{0:X}).", request));
+            throw new Tls13SemanticException(StringUtil.Format("The value is not defined (0x{0:X}).", request));
         }
 
         /// <summary>
@@ -470,7 +470,7 @@ namespace wstin
             {
                 return;
             }
-            throw new Tls13SemanticException(iynlj.lhuii("The value is not defined (0x{0:X}).", cipherSuite));
+            throw new Tls13SemanticException(StringUtil.Format("The value is not defined (0x{0:X}).", cipherSuite));
         }
 
         /// <summary>
@@ -695,7 +695,7 @@ namespace wstin
                     return "TLS 1.3";
                 default:
                     // Keeps the "TLS" prefix even for unknown values, for example "TLS 0x0305".
-                    return iynlj.lhuii("TLS {0}", ToHex((ushort)version));
+                    return StringUtil.Format("TLS {0}", ToHex((ushort)version));
             }
         }
 
@@ -726,7 +726,7 @@ namespace wstin
             if (mode != PskKeyExchangeMode.psk_dhe_ke)
             {
                 // Same four-digit width as GetPskKeyExchangeModeId, prefixed with "Unknown".
-                return iynlj.lhuii("Unknown {0}", ToHex((byte)mode));
+                return StringUtil.Format("Unknown {0}", ToHex((byte)mode));
             }
             return "PSK with (EC)DHE";
         }
@@ -947,7 +947,7 @@ namespace wstin
                 default:
                     // An alert is one byte, so two hex digits are used; a value of 7 gives
                     // "Unknown 0x07".
-                    return iynlj.lhuii("Unknown {0}", ToHex((byte)description, 1));
+                    return StringUtil.Format("Unknown {0}", ToHex((byte)description, 1));
             }
         }
 
@@ -1045,7 +1045,7 @@ namespace wstin
             }
             // Reached only for a non-null group with no case above, so Value cannot throw. For
             // example, 29 gives "Unknown 0x001D".
-            return iynlj.lhuii("Unknown {0}", ToHex((ushort)group.Value, 2));
+            return StringUtil.Format("Unknown {0}", ToHex((ushort)group.Value, 2));
         }
 
         /// <summary>

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace wstin
 {
 	/// <summary>
-	/// Awaiter over a task with a result, made by <see cref="brumx.qkqeb{T}"/>; usable with await
+	/// Awaiter over a task with a result, made by <see cref="TaskHelper.qkqeb{T}"/>; usable with await
 	/// and with <see cref="jbwfi"/>.
 	/// </summary>
 	internal struct fznqr<T> : ICriticalNotifyCompletion

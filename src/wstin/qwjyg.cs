@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace wstin
 {
 	/// <summary>
-	/// Awaiter over a task, made by <see cref="brumx.hcsrp"/>; usable with await and with
+	/// Awaiter over a task, made by <see cref="TaskHelper.hcsrp"/>; usable with await and with
 	/// <see cref="jbwfi"/>.
 	/// </summary>
 	internal struct qwjyg : ICriticalNotifyCompletion

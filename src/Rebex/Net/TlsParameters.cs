@@ -14,7 +14,7 @@ namespace Rebex.Net
 		private TlsOptions options;
 		private int sessionCacheSize;
 		private bool serverFlag;
-		private jibji ticketSettings;
+		private SessionTicketSettings ticketSettings;
 		private bool controlChannel;
 		private CertificateChain[] certificates;
 
@@ -78,7 +78,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// Gets or sets the TLS 1.3 ticket settings (kept, not applied: SslStream issues its own tickets).
 		/// </summary>
-		internal jibji TicketSettings
+		internal SessionTicketSettings TicketSettings
 		{
 			get { return this.ticketSettings; }
 			set { this.ticketSettings = value; }

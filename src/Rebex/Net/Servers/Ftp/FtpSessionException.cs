@@ -75,7 +75,7 @@ namespace Rebex.Net.Servers.Ftp
 				default:
 					// Unlisted statuses are reported by number as four hex digits, for example
 					// 0x001F for 31.
-					return iynlj.lhuii("Unknown reason 0x{0:X4}.", (int)status);
+					return StringUtil.Format("Unknown reason 0x{0:X4}.", (int)status);
 			}
 		}
 	}

@@ -5,13 +5,13 @@ namespace wstin
 	/// <summary>
 	/// Version of this build.
 	/// </summary>
-	internal sealed class hcvdn
+	internal sealed class BuildVersion
 	{
-		private static readonly hcvdn current = new hcvdn(typeof(hcvdn).Assembly.GetName().Version);
+		private static readonly BuildVersion current = new BuildVersion(typeof(BuildVersion).Assembly.GetName().Version);
 
 		private readonly int build;
 
-		private hcvdn(Version version)
+		private BuildVersion(Version version)
 		{
 			this.build = (version == null || version.Build < 0) ? 0 : version.Build;
 		}
@@ -19,7 +19,7 @@ namespace wstin
 		/// <summary>
 		/// The version of this assembly.
 		/// </summary>
-		public static hcvdn ocrwf()
+		public static BuildVersion GetCurrent()
 		{
 			return current;
 		}
@@ -27,7 +27,7 @@ namespace wstin
 		/// <summary>
 		/// Build number.
 		/// </summary>
-		public int xouhg
+		public int BuildNumber
 		{
 			get
 			{

@@ -5,7 +5,7 @@ namespace wstin
 	/// <summary>
 	/// A log that is both a public log writer and a log bound to one object.
 	/// </summary>
-	internal interface mcjpu : ILogWriter, knkmb
+	internal interface IObjectLogWriter : ILogWriter, IObjectLog
 	{
 	}
 }

@@ -8,30 +8,30 @@ namespace wstin
 	/// Bounded waits for a task. The task itself runs on when the wait ends early; its exception
 	/// is then observed.
 	/// </summary>
-	internal static class dgjrp
+	internal static class BoundedWait
 	{
 		/// <summary>
 		/// Waits for the task; throws TimeoutException when the time runs out first.
 		/// </summary>
-		public static Task jsosg(Task task, TimeSpan timeout)
+		public static Task WithTimeout(Task task, TimeSpan timeout)
 		{
-			return hhldv(task, timeout, CancellationToken.None);
+			return WithTimeout(task, timeout, CancellationToken.None);
 		}
 
 		/// <summary>
 		/// Waits for the task; throws OperationCanceledException when the token is canceled
 		/// first.
 		/// </summary>
-		public static Task txeja(Task task, CancellationToken token)
+		public static Task WithCancellation(Task task, CancellationToken token)
 		{
-			return hhldv(task, Timeout.InfiniteTimeSpan, token);
+			return WithTimeout(task, Timeout.InfiniteTimeSpan, token);
 		}
 
 		/// <summary>
 		/// Waits for the task; throws TimeoutException or OperationCanceledException when the
 		/// time runs out or the token is canceled first.
 		/// </summary>
-		public static async Task hhldv(Task task, TimeSpan timeout, CancellationToken token)
+		public static async Task WithTimeout(Task task, TimeSpan timeout, CancellationToken token)
 		{
 			try
 			{
@@ -39,7 +39,7 @@ namespace wstin
 			}
 			catch (Exception) when (!task.IsCompleted)
 			{
-				brumx.flurz(task);
+				TaskHelper.Forget(task);
 				throw;
 			}
 		}

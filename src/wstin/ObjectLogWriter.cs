@@ -7,7 +7,7 @@ namespace wstin
 	/// The log of one object (a session): forwards to the inner writer with this object's type
 	/// and id. Without an inner writer nothing is logged.
 	/// </summary>
-	internal sealed class myaob : mcjpu
+	internal sealed class ObjectLogWriter : IObjectLogWriter
 	{
 		/// <summary>
 		/// Above every defined level, so nothing counts as enabled.
@@ -20,7 +20,7 @@ namespace wstin
 
 		private ILogWriter writer;
 
-		public myaob(Type objectType, int objectId, ILogWriter writer)
+		public ObjectLogWriter(Type objectType, int objectId, ILogWriter writer)
 		{
 			this.objectType = objectType;
 			this.objectId = objectId;
@@ -30,7 +30,7 @@ namespace wstin
 		/// <summary>
 		/// The inner writer; null turns logging off.
 		/// </summary>
-		public ILogWriter fokzg
+		public ILogWriter InnerWriter
 		{
 			get
 			{
@@ -59,7 +59,7 @@ namespace wstin
 			}
 		}
 
-		LogLevel knkmb.Level
+		LogLevel IObjectLog.Level
 		{
 			get
 			{
@@ -86,7 +86,7 @@ namespace wstin
 			}
 		}
 
-		public void dqqnm(LogLevel level, string area, string message)
+		public void Write(LogLevel level, string area, string message)
 		{
 			ILogWriter current = this.writer;
 			if (current != null && level >= current.Level)
@@ -95,7 +95,7 @@ namespace wstin
 			}
 		}
 
-		public void dpfef(LogLevel level, string area, string message, byte[] buffer, int offset, int length)
+		public void Write(LogLevel level, string area, string message, byte[] buffer, int offset, int length)
 		{
 			ILogWriter current = this.writer;
 			if (current != null && level >= current.Level)

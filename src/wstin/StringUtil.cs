@@ -6,24 +6,24 @@ namespace wstin
 	/// <summary>
 	/// String helpers; formatting uses the invariant culture.
 	/// </summary>
-	internal static class iynlj
+	internal static class StringUtil
 	{
-		public static string lhuii(string format, object arg0)
+		public static string Format(string format, object arg0)
 		{
 			return string.Format(CultureInfo.InvariantCulture, format, arg0);
 		}
 
-		public static string alhad(string format, object arg0, object arg1)
+		public static string Format(string format, object arg0, object arg1)
 		{
 			return string.Format(CultureInfo.InvariantCulture, format, arg0, arg1);
 		}
 
-		public static string hjnhy(string format, object arg0, object arg1, object arg2)
+		public static string Format(string format, object arg0, object arg1, object arg2)
 		{
 			return string.Format(CultureInfo.InvariantCulture, format, arg0, arg1, arg2);
 		}
 
-		public static string iokdl(string format, params object[] args)
+		public static string Format(string format, params object[] args)
 		{
 			return string.Format(CultureInfo.InvariantCulture, format, args);
 		}
@@ -39,7 +39,7 @@ namespace wstin
 		/// <summary>
 		/// Whether the strings are equal, ignoring case (ordinal).
 		/// </summary>
-		public static bool ergyh(string a, string b)
+		public static bool EqualsIgnoreCase(string a, string b)
 		{
 			return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 		}
@@ -47,7 +47,7 @@ namespace wstin
 		/// <summary>
 		/// Whether the string holds count ASCII digits from the index on.
 		/// </summary>
-		public static bool schtl(string value, int index, int count)
+		public static bool AreDigits(string value, int index, int count)
 		{
 			if (value == null || index < 0 || count < 0 || index > value.Length - count)
 			{
@@ -66,15 +66,15 @@ namespace wstin
 		/// <summary>
 		/// Whether the string is non-empty and all ASCII digits.
 		/// </summary>
-		public static bool dzmfq(string value)
+		public static bool IsDigits(string value)
 		{
-			return !string.IsNullOrEmpty(value) && schtl(value, 0, value.Length);
+			return !string.IsNullOrEmpty(value) && AreDigits(value, 0, value.Length);
 		}
 
 		/// <summary>
 		/// Parses an integer in the invariant culture.
 		/// </summary>
-		public static bool ylqid(string value, out int result)
+		public static bool TryParseInt(string value, out int result)
 		{
 			return int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out result);
 		}

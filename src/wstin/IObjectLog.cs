@@ -5,7 +5,7 @@ namespace wstin
 	/// <summary>
 	/// A log bound to one object: messages carry only level, area and text.
 	/// </summary>
-	internal interface knkmb
+	internal interface IObjectLog
 	{
 		/// <summary>
 		/// The lowest level written.
@@ -15,11 +15,11 @@ namespace wstin
 		/// <summary>
 		/// Writes a message.
 		/// </summary>
-		void dqqnm(LogLevel level, string area, string message);
+		void Write(LogLevel level, string area, string message);
 
 		/// <summary>
 		/// Writes a message together with a block of data.
 		/// </summary>
-		void dpfef(LogLevel level, string area, string message, byte[] buffer, int offset, int length);
+		void Write(LogLevel level, string area, string message, byte[] buffer, int offset, int length);
 	}
 }

@@ -7,7 +7,7 @@ namespace wstin
 	/// <summary>
 	/// Task helpers: awaiters for the decompiled state machines, fire-and-forget, continuations.
 	/// </summary>
-	internal static class brumx
+	internal static class TaskHelper
 	{
 		/// <summary>
 		/// Awaiter over a task (ConfigureAwait).
@@ -29,7 +29,7 @@ namespace wstin
 		/// Lets a task run on without waiting for it; its exception, if any, is observed so it
 		/// never surfaces as an unobserved task exception.
 		/// </summary>
-		public static void flurz(Task task)
+		public static void Forget(Task task)
 		{
 			if (task == null)
 			{
