@@ -102,7 +102,7 @@ namespace wstin
 			}
 			if (port <= 0 || port > 65535)
 			{
-				throw irsco.qepjb("port", (object)port, "Port is out of range of valid values.");
+				throw ErrorHelper.CreateArgumentOutOfRange("port", (object)port, "Port is out of range of valid values.");
 			}
 			try
 			{
