@@ -102,11 +102,11 @@ namespace wstin
 			}
 			if (port <= 0 || port > 65535)
 			{
-				throw ErrorHelper.CreateArgumentOutOfRange("port", (object)port, "Port is out of range of valid values.");
+				throw ErrorHelper.CreateArgumentOutOfRange("port", port, "Port is out of range of valid values.");
 			}
 			try
 			{
-				return new Uri(StringUtil.Format("http{0}://{1}:{2}/", secure ? "s" : "", host, (object)port));
+				return new Uri(StringUtil.Format("http{0}://{1}:{2}/", secure ? "s" : "", host, port));
 			}
 			catch (UriFormatException)
 			{
