@@ -100,7 +100,7 @@ namespace wstin
 			{
 				throw new ArgumentException("Hostname cannot be empty.", "host");
 			}
-			if (port <= 0 || port > 65535)
+			if (port <= 0 || port > IPEndPoint.MaxPort)
 			{
 				throw ErrorHelper.CreateArgumentOutOfRange("port", port, "Port is out of range of valid values.");
 			}
