@@ -442,7 +442,7 @@ namespace wstin
 			column = 1;
 			row = 0;
 			this.session = session;
-			terminalStream = new Terminal.TerminalStream(this);
+			terminalStream = new TerminalStream(this);
 		}
 
 		private void WriteRaw(byte[] buffer, int offset, int count)
@@ -1042,7 +1042,7 @@ namespace wstin
 
 				try
 				{
-					this.channel.Close(default(int?));
+					this.channel.Close(null);
 				}
 				catch (System.Exception e)
 				{
