@@ -890,8 +890,8 @@ namespace wstin
 					// packets are handed to HandlePacket in arrival order.
 					this.receiveBuffer.pwrfd = this.receiveBuffer.sxawg + length;
 					bool success = this.HandlePacket(this.receiveBuffer);
-					// HandlePacket may consume less than the packet; the new offset is kept and the rest
-					// is offered together with the next packet.
+					// HandlePacket may consume less than the packet; the new offset is kept and the
+					// rest is offered together with the next packet.
 					int consumed = this.receiveBuffer.pwrfd;
 					this.receiveBuffer.sxawg = consumed;
 

@@ -185,16 +185,17 @@ namespace wstin
 				}
 				socket.Connect(ehbiq, xpdim);
 			}
-			// Here cipher is set on every path: the negotiated cipher, a fallback value when CreateTlsSocketAsync
-			// returns a socket that is not a TlsSocket, or null for a plain connection.
+			// Here cipher is set on every path: the negotiated cipher, a fallback value when
+			// CreateTlsSocketAsync returns a socket that is not a TlsSocket, or null for a plain
+			// connection.
 			if (mopet)
 			{
 				if (LogUtil.IsEnabled(znjkr, LogLevel.Debug))
 				{
 					fmdfs(LogLevel.Debug, "HTTP", "Creating TlsSocket.");
 				}
-				// CreateTlsSocketAsync is virtual and may return a socket that is not a TlsSocket. The check
-				// below covers that case.
+				// CreateTlsSocketAsync is virtual and may return a socket that is not a TlsSocket.
+				// The check below covers that case.
 				socket = await CreateTlsSocketAsync(socket).ConfigureAwait(false);
 				TlsSocket tlsSocket = socket as TlsSocket;
 				if (tlsSocket != null)
@@ -315,9 +316,9 @@ namespace wstin
 
 		protected override void qnzau(SspiAuthentication authentication)
 		{
-			// Channel binding needs the UseChannelBinding flag set, authentication settings present, a TLS
-			// connection and xsyjy.tirqv. If any one is missing, authentication goes ahead
-			// unbound.
+			// Channel binding needs the UseChannelBinding flag set, authentication settings
+			// present, a TLS connection and xsyjy.tirqv. If any one is missing, authentication goes
+			// ahead unbound.
 			if (!UseChannelBinding || AuthenticationSettings == null)
 			{
 				return;

@@ -68,7 +68,8 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// Initializes a new instance of the <see cref="SocketTunnel"/> class using the specified parameters.
+		/// Initializes a new instance of the <see cref="SocketTunnel"/> class using the specified
+		/// parameters.
 		/// </summary>
 		/// <param name="id">Tunnel ID.</param>
 		/// <param name="socket">Socket that will be tunneled.</param>

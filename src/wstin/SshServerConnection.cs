@@ -116,8 +116,8 @@ namespace wstin
 		internal override efzin nuasl()
 		{
 			kfrnp handler = new kfrnp(this, provider, null);
-			// The handler is created with the current CustomText value, so a later change to CustomText does
-			// not reach a handler that already exists.
+			// The handler is created with the current CustomText value, so a later change to
+			// CustomText does not reach a handler that already exists.
 			handler.fxoqa(customText);
 			return handler;
 		}
