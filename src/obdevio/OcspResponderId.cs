@@ -27,9 +27,9 @@ namespace obdevio
 		/// 0x10001 yields the name type and 0x10002 the key-hash type, the same types the two
 		/// constructors create. Other tags give null.
 		/// </summary>
-		public static isgga CreateComponent(gemlk expectedTag, bool constructed, int tagNumber)
+		public static IDerSerializable CreateComponent(GeneralTag tag, bool constructed, int index)
 		{
-			switch (tagNumber)
+			switch (index)
 			{
 				case 0x10001:
 					return new eqgne();

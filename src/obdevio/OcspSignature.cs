@@ -7,7 +7,7 @@ namespace obdevio
 	/// <summary>
 	/// Signature block: the algorithm, the signature value, and an optional list of certificates.
 	/// </summary>
-	internal class OcspSignature : isgga
+	internal class OcspSignature : IDerSerializable
 	{
 		private AlgorithmIdentifier signatureAlgorithm;
 		private idwgo signature;
@@ -18,14 +18,14 @@ namespace obdevio
 		}
 
 
-		void isgga.esyhp(gemlk expectedTag, bool constructed, int tagNumber)
+		void IDerSerializable.OnAddComponent(GeneralTag tag, bool constructed, int index)
 		{
-			chbrz.gquip(gemlk.tjvym, expectedTag, constructed);
+			DerDecoder.UpdateTag(GeneralTag.Sequence, tag, constructed);
 		}
 
-		isgga isgga.aollj(gemlk expectedTag, bool constructed, int tagNumber)
+		IDerSerializable IDerSerializable.CreateInnerComponent(GeneralTag tag, bool constructed, int index)
 		{
-			switch (tagNumber)
+			switch (index)
 			{
 				case 0:
 					signatureAlgorithm = new AlgorithmIdentifier();
@@ -42,7 +42,7 @@ namespace obdevio
 			return null;
 		}
 
-		void isgga.mlhej()
+		void IDerSerializable.OnComponentsRead()
 		{
 			// The algorithm and the signature are required. The certificate list is optional.
 			if (signatureAlgorithm == null)
@@ -55,20 +55,20 @@ namespace obdevio
 			}
 		}
 
-		void isgga.tqmhm(byte[] buffer, int offset, int count)
+		void IDerSerializable.OnComponentValue(byte[] data, int start, int length)
 		{
 		}
 
-		void isgga.gaubp(wxngg writer)
+		void IDerSerializable.Encode(DerSerializer serializer)
 		{
 			// An absent or empty certificate list is left out rather than written empty.
 			if (certificates == null || certificates.Count == 0)
 			{
-				writer.ihukg(signatureAlgorithm, signature);
+				serializer.WriteAll(signatureAlgorithm, signature);
 			}
 			else
 			{
-				writer.ihukg(signatureAlgorithm, signature, new ftrmn(certificates, 0));
+				serializer.WriteAll(signatureAlgorithm, signature, new ftrmn(certificates, 0));
 			}
 		}
 	}

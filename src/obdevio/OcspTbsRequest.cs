@@ -9,7 +9,7 @@ namespace obdevio
 	/// Request body: an optional version, an optional requestor name, the required list of single
 	/// requests, and optional extensions.
 	/// </summary>
-	internal class OcspTbsRequest : isgga
+	internal class OcspTbsRequest : IDerSerializable
 	{
 		private const int DefaultVersion = 0;
 
@@ -28,7 +28,7 @@ namespace obdevio
 			get
 			{
 				if (requestExtensions != null) return requestExtensions;
-				// Created on first access so callers can add extensions. gaubp leaves out an empty
+				// Created on first access so callers can add extensions. Encode leaves out an empty
 				// collection, so reading this alone does not change the encoding.
 				return requestExtensions = OcspExtensionCollection.Create();
 			}
@@ -59,14 +59,14 @@ namespace obdevio
 		}
 
 
-		void isgga.esyhp(gemlk expectedTag, bool constructed, int tagNumber)
+		void IDerSerializable.OnAddComponent(GeneralTag tag, bool constructed, int index)
 		{
-			chbrz.gquip(gemlk.tjvym, expectedTag, constructed);
+			DerDecoder.UpdateTag(GeneralTag.Sequence, tag, constructed);
 		}
 
-		isgga isgga.aollj(gemlk expectedTag, bool constructed, int tagNumber)
+		IDerSerializable IDerSerializable.CreateInnerComponent(GeneralTag tag, bool constructed, int index)
 		{
-			switch (tagNumber)
+			switch (index)
 			{
 				case 0x10000:
 					version = new rdinh();
@@ -87,7 +87,7 @@ namespace obdevio
 			return null;
 		}
 
-		void isgga.mlhej()
+		void IDerSerializable.OnComponentsRead()
 		{
 			if (requestList == null)
 			{
@@ -101,13 +101,13 @@ namespace obdevio
 			}
 		}
 
-		void isgga.tqmhm(byte[] buffer, int offset, int count)
+		void IDerSerializable.OnComponentValue(byte[] data, int start, int length)
 		{
 		}
 
-		void isgga.gaubp(wxngg writer)
+		void IDerSerializable.Encode(DerSerializer serializer)
 		{
-			var list = new List<isgga>();
+			var list = new List<IDerSerializable>();
 			// The version is written only when it is non-zero, so a version 0 request encodes
 			// without it.
 			if (version != null && version.cbufq() != 0)
@@ -126,7 +126,7 @@ namespace obdevio
 			{
 				list.Add(new ftrmn(requestExtensions, 2));
 			}
-			writer.ijdpx(list);
+			serializer.ijdpx(list);
 		}
 	}
 }
