@@ -45,8 +45,7 @@ namespace obdevio
 			requestList = new OcspSingleRequestCollection();
 			// A null certIds throws here. Each ID becomes one single request, kept in the given
 			// order.
-			var items = certIds;
-			foreach (var item in items)
+			foreach (var item in certIds)
 			{
 				requestList.Add(new OcspSingleRequest(item));
 			}
@@ -110,7 +109,7 @@ namespace obdevio
 			var list = new List<IDerSerializable>();
 			// The version is written only when it is non-zero, so a version 0 request encodes
 			// without it.
-			if (version != null && version.cbufq() != 0)
+			if (version != null && version.cbufq() != DefaultVersion)
 			{
 				list.Add(new ftrmn(version, 0));
 			}
