@@ -81,7 +81,7 @@ namespace obdevio
 			if (hashAlgorithm == null)
 				hashAlgorithm = AlgorithmIdentifier.Create(HashingAlgorithmId.SHA256, true);
 			if (certHash == null)
-				throw new System.Security.Cryptography.CryptographicException("ESSCertIDv2 does not contain a hash.");
+				throw new CryptographicException("ESSCertIDv2 does not contain a hash.");
 		}
 
 		void IDerSerializable.Encode(DerSerializer serializer)

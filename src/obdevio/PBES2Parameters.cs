@@ -87,9 +87,9 @@ namespace obdevio
 			// These checks run after decoding. A sequence with fewer than two components is
 			// therefore rejected here, not while it is being read.
 			if (keyDerivationAlgorithm == null)
-				throw new System.Security.Cryptography.CryptographicException("Key derivation algorithm not found in PBES2Parameters.");
+				throw new CryptographicException("Key derivation algorithm not found in PBES2Parameters.");
 			if (encryptionAlgorithm == null)
-				throw new System.Security.Cryptography.CryptographicException("Key encryption algorithm not found in PBES2Parameters.");
+				throw new CryptographicException("Key encryption algorithm not found in PBES2Parameters.");
 		}
 
 		void IDerSerializable.Encode(DerSerializer serializer)

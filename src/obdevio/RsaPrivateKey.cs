@@ -195,7 +195,7 @@ namespace obdevio
 		void IDerSerializable.OnComponentsRead()
 		{
 			if (!isValid)
-				throw new System.Security.Cryptography.CryptographicException("Invalid RsaPrivateKey.");
+				throw new CryptographicException("Invalid RsaPrivateKey.");
 		}
 
 		public void Encode(DerSerializer serializer)

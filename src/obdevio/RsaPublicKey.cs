@@ -76,7 +76,7 @@ namespace obdevio
 		void IDerSerializable.OnComponentsRead()
 		{
 			if (!isValid)
-				throw new System.Security.Cryptography.CryptographicException("Invalid RsaPublicKey.");
+				throw new CryptographicException("Invalid RsaPublicKey.");
 		}
 
 		public void Encode(DerSerializer serializer)
