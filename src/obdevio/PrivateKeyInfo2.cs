@@ -12,8 +12,8 @@ namespace obdevio
 	internal class PrivateKeyInfo2 : IDerSerializable
 	{
 		/// <summary>
-		/// Only the first four component tags are stored; later components still raise oidCount,
-		/// which is all the classification needs beyond index 2.
+		/// Only the first four component tags are stored; later components still raise
+		/// componentCount, which is all the classification needs beyond index 2.
 		/// </summary>
 		private GeneralTag[] tags = new GeneralTag[4];
 		private int componentCount;

@@ -96,8 +96,6 @@ namespace obdevio
 
 			byte[] qInv = PrivateKeyInfo.ReadString(privateKey);
 
-			// D mod (P - 1);
-			// D mod (Q - 1);
 			this.version = new DerInteger(0);
 			this.modulus = new DerInteger(modulus, false);
 			this.publicExponent = new DerInteger(exponent, false);
