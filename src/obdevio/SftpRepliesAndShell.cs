@@ -324,8 +324,8 @@ namespace obdevio
                 {
                     // Values are clamped into 0..4294967295 so the cast to uint cannot wrap. A
                     // negative time becomes 0, and 5000000000 becomes 4294967295.
-                    writer.bppwx((uint)Math.Min(4294967295L, Math.Max(0L, accessSeconds)));
-                    writer.bppwx((uint)Math.Min(4294967295L, Math.Max(0L, modifySeconds)));
+                    writer.bppwx((uint)Math.Min(uint.MaxValue, Math.Max(0L, accessSeconds)));
+                    writer.bppwx((uint)Math.Min(uint.MaxValue, Math.Max(0L, modifySeconds)));
                 }
             }
             else
@@ -493,7 +493,7 @@ namespace obdevio
     internal class VirtualShellSubsystem : ISubsystem, lmkan
     {
         /// <summary>
-        /// These constants match the 1000 ms wait used in Shutdown.
+        /// How long Shutdown waits for the main process to exit after asking it to stop.
         /// </summary>
         private const int StopWaitMilliseconds = 1000;
 
@@ -855,7 +855,7 @@ namespace obdevio
                 child.wmokb();
             }
             mainProcess.wmokb();
-            bool exited = mainProcess.gfnbi(1000);
+            bool exited = mainProcess.gfnbi(StopWaitMilliseconds);
             inputPipe.egzyw();
             lock (syncRoot)
             {
@@ -955,7 +955,7 @@ namespace obdevio
             {
                 childProcess = process;
                 process.gazqg();
-                process.gfnbi(-1);
+                process.gfnbi(Timeout.Infinite);
                 return process.jipet;
             }
             finally

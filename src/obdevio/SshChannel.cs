@@ -423,7 +423,7 @@ namespace obdevio
 					remoteWindow += windowIncrement;
 					// The peer window must stay within 32 bits; a larger total is a protocol
 					// error.
-					if (remoteWindow > 4294967295L)
+					if (remoteWindow > uint.MaxValue)
 					{
 						throw new SshException(true, znfqx.snapp, "Remote window size overflow.");
 					}
