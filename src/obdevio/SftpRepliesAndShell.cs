@@ -122,8 +122,7 @@ namespace obdevio
             {
                 if (index < count)
                 {
-                    SftpNameEntry item = new SftpNameEntry(reader, version);
-                    entries.Add(item);
+                    entries.Add(new SftpNameEntry(reader, version));
                     index++;
                     continue;
                 }

@@ -451,7 +451,7 @@ namespace obdevio
 					}
 					// Data beyond the window granted to the peer is a protocol error and closes
 					// the session.
-					if ((long)length > localWindow)
+					if (length > localWindow)
 					{
 						throw new SshException(true, znfqx.snapp, "Received too much data, exceeding the local window size.");
 					}

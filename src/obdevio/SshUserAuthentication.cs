@@ -129,8 +129,7 @@ namespace obdevio
 			{
 				if (banner != null)
 				{
-					diimh bannerMessage = new diimh(banner);
-					sshSession.iseau(bannerMessage);
+					sshSession.iseau(new diimh(banner));
 				}
 				bannerSent = true;
 			}
