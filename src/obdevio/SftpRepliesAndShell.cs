@@ -975,8 +975,8 @@ namespace obdevio
     }
 
     /// <summary>
-    /// Base for authentication methods. The constants are the standard SSH authentication method
-    /// names.
+    /// Base for the SSH user authentication service. The constants are the standard SSH
+    /// authentication method names.
     /// </summary>
     internal abstract class SshUserAuthenticationBase
     {
