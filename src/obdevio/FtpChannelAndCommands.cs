@@ -415,7 +415,7 @@ namespace obdevio
             }
         }
 
-        public Task ExecuteAsync(gsoqf session)
+        public Task ExecuteAsync(FtpSessionHandler session)
         {
             // Guards against default(FtpCommand), which has no handler to run.
             if (definition == null)
@@ -428,7 +428,7 @@ namespace obdevio
     internal class FtpCommandDefinition
     {
         public string Name { get; private set; }
-        public Func<gsoqf, string, string, Task> Handler { get; private set; }
+        public Func<FtpSessionHandler, string, string, Task> Handler { get; private set; }
         public string Description { get; private set; }
         public bool RequiresUser { get; private set; }
         public bool AllowedDuringDataTransfer { get; private set; }
@@ -438,7 +438,7 @@ namespace obdevio
         /// By default a command needs a logged-in user, is refused during a data transfer and does
         /// not end the session.
         /// </summary>
-        public FtpCommandDefinition(string name, Func<gsoqf, string, string, Task> command, string description,
+        public FtpCommandDefinition(string name, Func<FtpSessionHandler, string, string, Task> command, string description,
             bool requiresUser = true, bool allowedDuringDataTransfer = false, bool isFinal = false)
         {
             this.Name = name;

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace obdevio
 {
-    internal partial class gsoqf : hjjmp, IDisposable, hetrp, Rebex.Net.Protocols.Ssh.IOutgoingChannel
+    internal partial class FtpSessionHandler : hjjmp, IDisposable, hetrp, Rebex.Net.Protocols.Ssh.IOutgoingChannel
 	{
 		private async Task ProcessRest(string argument)
 		{

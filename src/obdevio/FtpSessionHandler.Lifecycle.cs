@@ -14,20 +14,20 @@ using Rebex.Net.Servers;
 
 namespace obdevio
 {
-    internal partial class gsoqf : hjjmp, IDisposable, hetrp, Rebex.Net.Protocols.Ssh.IOutgoingChannel
+    internal partial class FtpSessionHandler : hjjmp, IDisposable, hetrp, Rebex.Net.Protocols.Ssh.IOutgoingChannel
 	{
-        private struct tdxjs
+        private struct DataConnectionResult
         {
-            public static implicit operator gsoqf.tdxjs(drofv channel)
+            public static implicit operator FtpSessionHandler.DataConnectionResult(drofv channel)
             {
-                return new gsoqf.tdxjs
+                return new FtpSessionHandler.DataConnectionResult
                 {
                     ttjkd = channel
                 };
             }
-            public static implicit operator gsoqf.tdxjs(cvrzp error)
+            public static implicit operator FtpSessionHandler.DataConnectionResult(cvrzp error)
             {
-                return new gsoqf.tdxjs
+                return new FtpSessionHandler.DataConnectionResult
                 {
                     djgmr = error
                 };
@@ -36,17 +36,17 @@ namespace obdevio
             public cvrzp djgmr;
         }
         private readonly cvrzp asldu = new cvrzp();
-        [lwlxo(typeof(gsoqf.it))]
-        private Task<gsoqf.tdxjs> cbrob(Socket socket, bool secure, CancellationToken cancellationToken)
+        [lwlxo(typeof(FtpSessionHandler.CreateDataConnectionStateMachine))]
+        private Task<FtpSessionHandler.DataConnectionResult> cbrob(Socket socket, bool secure, CancellationToken cancellationToken)
         {
-            gsoqf.it stateMachine = default(gsoqf.it);
-            stateMachine.skjfn = zdtqd<gsoqf.tdxjs>.tuskc();
+            FtpSessionHandler.CreateDataConnectionStateMachine stateMachine = default(FtpSessionHandler.CreateDataConnectionStateMachine);
+            stateMachine.skjfn = zdtqd<FtpSessionHandler.DataConnectionResult>.tuskc();
             stateMachine.zunmm = this;
             stateMachine.uoayd = socket;
             stateMachine.qqigd = secure;
             stateMachine.pvgau = cancellationToken;
             stateMachine.qghmf = -1;
-            stateMachine.skjfn.lltmb<gsoqf.it>(ref stateMachine);
+            stateMachine.skjfn.lltmb<FtpSessionHandler.CreateDataConnectionStateMachine>(ref stateMachine);
             return stateMachine.skjfn.vtwdr;
         }
         private bool cemya(Exception exception)
@@ -91,11 +91,11 @@ namespace obdevio
         }
         private static gzrvt ghnbg(string format, params object[] args)
         {
-            return gsoqf.jlzhr(zwsqb.joqrh(format, args));
+            return FtpSessionHandler.jlzhr(zwsqb.joqrh(format, args));
         }
         private static void hjqla(Action action)
         {
-            gsoqf.honrg(action, gsoqf.tuvoz);
+            FtpSessionHandler.honrg(action, FtpSessionHandler.tuvoz);
         }
         private static void honrg(Action action, Action<System.Exception> errorHandler)
         {
@@ -108,7 +108,7 @@ namespace obdevio
                 errorHandler.Invoke(obj);
             }
         }
-        public gsoqf(bcigm host, int sessionId, System.Net.Sockets.Socket socket, Rebex.Net.SslMode mode, Rebex.Security.Certificates.CertificateChain[] certificates, string welcomeMessage)
+        public FtpSessionHandler(bcigm host, int sessionId, System.Net.Sockets.Socket socket, Rebex.Net.SslMode mode, Rebex.Security.Certificates.CertificateChain[] certificates, string welcomeMessage)
         {
             this.zdwzh = host;
             this.jiscm = sessionId;
@@ -157,45 +157,45 @@ namespace obdevio
             this.taeic = session;
             this.dpvts = session;
         }
-        [lwlxo(typeof(gsoqf.ja))]
+        [lwlxo(typeof(FtpSessionHandler.ja))]
         private Task vqkml(TaskCompletionSource<object> completion)
         {
-            gsoqf.ja stateMachine = default(gsoqf.ja);
+            FtpSessionHandler.ja stateMachine = default(FtpSessionHandler.ja);
             stateMachine.pylfl = kvihs.llpnj();
             stateMachine.yezhg = this;
             stateMachine.psxgr = completion;
             stateMachine.oaien = -1;
-            stateMachine.pylfl.wqiax<gsoqf.ja>(ref stateMachine);
+            stateMachine.pylfl.wqiax<FtpSessionHandler.ja>(ref stateMachine);
             return stateMachine.pylfl.obgmu;
         }
-        [lwlxo(typeof(gsoqf.iw))]
+        [lwlxo(typeof(FtpSessionHandler.iw))]
         private Task<bool> sskco()
         {
-            gsoqf.iw stateMachine = default(gsoqf.iw);
+            FtpSessionHandler.iw stateMachine = default(FtpSessionHandler.iw);
             stateMachine.vppkq = zdtqd<bool>.tuskc();
             stateMachine.czxnf = this;
             stateMachine.bsnbr = -1;
-            stateMachine.vppkq.lltmb<gsoqf.iw>(ref stateMachine);
+            stateMachine.vppkq.lltmb<FtpSessionHandler.iw>(ref stateMachine);
             return stateMachine.vppkq.vtwdr;
         }
-        [lwlxo(typeof(gsoqf.jb))]
+        [lwlxo(typeof(FtpSessionHandler.jb))]
         private Task grebh()
         {
-            gsoqf.jb stateMachine = default(gsoqf.jb);
+            FtpSessionHandler.jb stateMachine = default(FtpSessionHandler.jb);
             stateMachine.rezxj = kvihs.llpnj();
             stateMachine.fedvw = this;
             stateMachine.amjfz = -1;
-            stateMachine.rezxj.wqiax<gsoqf.jb>(ref stateMachine);
+            stateMachine.rezxj.wqiax<FtpSessionHandler.jb>(ref stateMachine);
             return stateMachine.rezxj.obgmu;
         }
-        [lwlxo(typeof(gsoqf.jc))]
+        [lwlxo(typeof(FtpSessionHandler.jc))]
         private Task<string> uaoqv()
         {
-            gsoqf.jc stateMachine = default(gsoqf.jc);
+            FtpSessionHandler.jc stateMachine = default(FtpSessionHandler.jc);
             stateMachine.ttvvl = zdtqd<string>.tuskc();
             stateMachine.ilyog = this;
             stateMachine.xovsd = -1;
-            stateMachine.ttvvl.lltmb<gsoqf.jc>(ref stateMachine);
+            stateMachine.ttvvl.lltmb<FtpSessionHandler.jc>(ref stateMachine);
             return stateMachine.ttvvl.vtwdr;
         }
         /// <summary>
@@ -234,14 +234,14 @@ namespace obdevio
         {
             xheww.wrsif(this.wvkbg(), new Action<Task>(this.nxdde));
         }
-        [lwlxo(typeof(gsoqf.ha))]
+        [lwlxo(typeof(FtpSessionHandler.CloseSessionStateMachine))]
         private Task wvkbg()
         {
-            gsoqf.ha stateMachine = default(gsoqf.ha);
+            FtpSessionHandler.CloseSessionStateMachine stateMachine = default(FtpSessionHandler.CloseSessionStateMachine);
             stateMachine.qclev = kvihs.llpnj();
             stateMachine.bwoyj = this;
             stateMachine.tebzz = -1;
-            stateMachine.qclev.wqiax<gsoqf.ha>(ref stateMachine);
+            stateMachine.qclev.wqiax<FtpSessionHandler.CloseSessionStateMachine>(ref stateMachine);
             return stateMachine.qclev.obgmu;
         }
         private bool aylbt(Rebex.Net.Servers.Ftp.FtpState state)
@@ -289,7 +289,7 @@ namespace obdevio
         DateTime hjjmp.tchdv => this.chdvd;
         hetrp[] hjjmp.pskbx()
         {
-            return new gsoqf[1]
+            return new FtpSessionHandler[1]
             {
                 this
             };
@@ -345,7 +345,7 @@ namespace obdevio
                 eventHandler.Invoke(this, new vplae<System.Exception>(exception));
             }
         }
-        string hetrp.bsyqb => gsoqf.poxcr;
+        string hetrp.bsyqb => FtpSessionHandler.poxcr;
         DateTime hetrp.pwmdz => this.chdvd;
         long hetrp.thbji => this.fbufr.qxbkt;
         long hetrp.xydyz => this.fbufr.ysypr;
@@ -428,33 +428,33 @@ namespace obdevio
         /// These are the fixed replies for data-connection failures. The abort reply sends 426
         /// first, then 226, in that order.
         /// </summary>
-        static gsoqf()
+        static FtpSessionHandler()
         {
             cvrzp cvrzp = new cvrzp();
             cvrzp.qxbak("425 Cannot open data connection.");
-            gsoqf.inwce = cvrzp;
+            FtpSessionHandler.inwce = cvrzp;
             cvrzp cvrzp2 = new cvrzp();
             cvrzp2.qxbak("425 Attempt to open data connection timed out.");
-            gsoqf.cjaud = cvrzp2;
+            FtpSessionHandler.cjaud = cvrzp2;
             cvrzp cvrzp3 = new cvrzp();
             cvrzp3.qxbak("425 Attempt to secure data connection timed out.");
-            gsoqf.vmcpb = cvrzp3;
+            FtpSessionHandler.vmcpb = cvrzp3;
             cvrzp cvrzp4 = new cvrzp();
             cvrzp4.qxbak("425 Cannot secure data connection.");
-            gsoqf.wwvcr = cvrzp4;
+            FtpSessionHandler.wwvcr = cvrzp4;
             cvrzp cvrzp5 = new cvrzp();
             cvrzp5.qxbak("425 Cannot secure data connection - TLS session resumption required.");
-            gsoqf.xntaz = cvrzp5;
+            FtpSessionHandler.xntaz = cvrzp5;
             cvrzp cvrzp6 = new cvrzp();
             cvrzp6.qxbak("425 Cannot secure data connection - TLS session resumption failed.");
-            gsoqf.yqpii = cvrzp6;
+            FtpSessionHandler.yqpii = cvrzp6;
             cvrzp cvrzp7 = new cvrzp();
             cvrzp7.qxbak("426 Transfer aborted.");
             cvrzp7.qxbak("226 'ABOR' OK.");
-            gsoqf.hmeza = cvrzp7;
+            FtpSessionHandler.hmeza = cvrzp7;
             // tuvoz is a handler that ignores errors. hjqla runs an action and discards any
             // exception it throws.
-            gsoqf.tuvoz = new Action<System.Exception>(gsoqf.rxwvp.dvyno.rzfor);
+            FtpSessionHandler.tuvoz = new Action<System.Exception>(FtpSessionHandler.rxwvp.dvyno.rzfor);
         }
         /// <summary>
         /// Cancellation and timeout are logged as plain messages at lower levels. Any other
@@ -526,7 +526,7 @@ namespace obdevio
         {
             public edmfs tvswj;
             public bool hooju;
-            public gsoqf ioxpq;
+            public FtpSessionHandler ioxpq;
             internal void bfhbp()
             {
                 this.tvswj.olqvx(this.hooju);
@@ -540,7 +540,7 @@ namespace obdevio
         {
             public zgwxm addgu;
             public bool eewqy;
-            public gsoqf gjkzt;
+            public FtpSessionHandler gjkzt;
             internal void kkdga()
             {
                 this.addgu.olqvx(this.eewqy);
@@ -553,7 +553,7 @@ namespace obdevio
         [Serializable]
         private sealed class rxwvp
         {
-            public static readonly gsoqf.rxwvp dvyno = new gsoqf.rxwvp();
+            public static readonly FtpSessionHandler.rxwvp dvyno = new FtpSessionHandler.rxwvp();
             internal void rzfor(System.Exception exception)
             {
             }
@@ -598,17 +598,17 @@ namespace obdevio
         /// klmnw.aekkl, and failures are logged through skvup and not rethrown.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
-        private struct gx : njeeu
+        private struct AbortTransferStateMachine : njeeu
         {
             public int hkeia;
             public kvihs zenoi;
-            public gsoqf qfdhc;
+            public FtpSessionHandler qfdhc;
             public bool cvkuj;
             private egtua mgqfn;
             void njeeu.xzibe()
             {
                 int state = this.hkeia;
-                gsoqf session = this.qfdhc;
+                FtpSessionHandler session = this.qfdhc;
                 try
                 {
                     egtua awaiter;
@@ -629,7 +629,7 @@ namespace obdevio
                             {
                                 this.hkeia = 0;
                                 this.mgqfn = awaiter;
-                                this.zenoi.bjqro<egtua, gsoqf.gx>(ref awaiter, ref this);
+                                this.zenoi.bjqro<egtua, FtpSessionHandler.AbortTransferStateMachine>(ref awaiter, ref this);
                                 return;
                             }
                             awaiter.mflqe();
@@ -663,11 +663,11 @@ namespace obdevio
         /// by the token fcelj. Whatever the outcome, igokn(false) runs once the attempt finishes.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
-        private struct gy : njeeu
+        private struct GetDataSocketStateMachine : njeeu
         {
             public int mufqo;
             public zdtqd<System.Net.Sockets.Socket> xstbg;
-            public gsoqf xkqpf;
+            public FtpSessionHandler xkqpf;
             public CancellationToken fcelj;
             private Task<System.Net.Sockets.Socket> cemcw;
             private System.Net.Sockets.Socket nvhvm;
@@ -675,7 +675,7 @@ namespace obdevio
             void njeeu.xzibe()
             {
                 int state = this.mufqo;
-                gsoqf session = this.xkqpf;
+                FtpSessionHandler session = this.xkqpf;
                 System.Net.Sockets.Socket result;
                 try
                 {
@@ -697,7 +697,7 @@ namespace obdevio
                                     state = 0;
                                     this.mufqo = 0;
                                     this.whcyq = awaiter;
-                                    this.xstbg.qbskn<blnua<System.Net.Sockets.Socket>, gsoqf.gy>(ref awaiter, ref this);
+                                    this.xstbg.qbskn<blnua<System.Net.Sockets.Socket>, FtpSessionHandler.GetDataSocketStateMachine>(ref awaiter, ref this);
                                     return;
                                 }
                             }
@@ -720,7 +720,7 @@ namespace obdevio
                                 session.igokn(false);
                                 if (this.nvhvm == null)
                                 {
-                                    xheww.gzfui(xheww.pacie<System.Net.Sockets.Socket, object>(this.cemcw, new Func<Task<System.Net.Sockets.Socket>, object>(gsoqf.jdccp)));
+                                    xheww.gzfui(xheww.pacie<System.Net.Sockets.Socket, object>(this.cemcw, new Func<Task<System.Net.Sockets.Socket>, object>(FtpSessionHandler.jdccp)));
                                 }
                             }
                         }
@@ -762,23 +762,23 @@ namespace obdevio
         /// swallowed, and igokn(fqbai) always runs at the end.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
-        private struct gz : njeeu
+        private struct DiscardPendingDataConnectionStateMachine : njeeu
         {
             public int vzajl;
             public kvihs axzmj;
-            public gsoqf frdiu;
+            public FtpSessionHandler frdiu;
             public bool fqbai;
-            private blnua<gsoqf.tdxjs> xwqgs;
+            private blnua<FtpSessionHandler.DataConnectionResult> xwqgs;
             private egtua qlcnx;
             void njeeu.xzibe()
             {
                 int state = this.vzajl;
-                gsoqf session = this.frdiu;
+                FtpSessionHandler session = this.frdiu;
                 try
                 {
                     try
                     {
-                        Task<gsoqf.tdxjs> task = null;
+                        Task<FtpSessionHandler.DataConnectionResult> task = null;
                         bool pending = true;
                         if (state != 0 && state != 1)
                         {
@@ -818,27 +818,27 @@ namespace obdevio
                                 egtua closeAwaiter;
                                 if (state != 1)
                                 {
-                                    blnua<gsoqf.tdxjs> awaiter;
+                                    blnua<FtpSessionHandler.DataConnectionResult> awaiter;
                                     if (state == 0)
                                     {
                                         awaiter = this.xwqgs;
-                                        this.xwqgs = default(blnua<gsoqf.tdxjs>);
+                                        this.xwqgs = default(blnua<FtpSessionHandler.DataConnectionResult>);
                                         state = -1;
                                         this.vzajl = -1;
                                     }
                                     else
                                     {
-                                        awaiter = xheww.jfhgr<gsoqf.tdxjs>(task, false).dgasj();
+                                        awaiter = xheww.jfhgr<FtpSessionHandler.DataConnectionResult>(task, false).dgasj();
                                         if (!awaiter.izdip)
                                         {
                                             state = 0;
                                             this.vzajl = 0;
                                             this.xwqgs = awaiter;
-                                            this.axzmj.bjqro<blnua<gsoqf.tdxjs>, gsoqf.gz>(ref awaiter, ref this);
+                                            this.axzmj.bjqro<blnua<FtpSessionHandler.DataConnectionResult>, FtpSessionHandler.DiscardPendingDataConnectionStateMachine>(ref awaiter, ref this);
                                             return;
                                         }
                                     }
-                                    gsoqf.tdxjs result = awaiter.nocsi();
+                                    FtpSessionHandler.DataConnectionResult result = awaiter.nocsi();
                                     // The result may carry an error reply in place of a channel;
                                     // only a real channel is closed.
                                     if (result.ttjkd != null)
@@ -849,7 +849,7 @@ namespace obdevio
                                             state = 1;
                                             this.vzajl = 1;
                                             this.qlcnx = closeAwaiter;
-                                            this.axzmj.bjqro<egtua, gsoqf.gz>(ref closeAwaiter, ref this);
+                                            this.axzmj.bjqro<egtua, FtpSessionHandler.DiscardPendingDataConnectionStateMachine>(ref closeAwaiter, ref this);
                                             return;
                                         }
                                         closeAwaiter.mflqe();
@@ -899,16 +899,16 @@ namespace obdevio
         /// connection, then abort any transfer.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
-        private struct ha : njeeu
+        private struct CloseSessionStateMachine : njeeu
         {
             public int tebzz;
             public kvihs qclev;
-            public gsoqf bwoyj;
+            public FtpSessionHandler bwoyj;
             private egtua fkqgk;
             void njeeu.xzibe()
             {
                 int state = this.tebzz;
-                gsoqf session = this.bwoyj;
+                FtpSessionHandler session = this.bwoyj;
                 try
                 {
                     if ((state >= 0 && state <= 4) || session.aylbt(Rebex.Net.Servers.Ftp.FtpState.Closing))
@@ -933,7 +933,7 @@ namespace obdevio
                                             state = 0;
                                             this.tebzz = 0;
                                             this.fkqgk = awaiter;
-                                            this.qclev.bjqro<egtua, gsoqf.ha>(ref awaiter, ref this);
+                                            this.qclev.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
                                             return;
                                         }
                                         awaiter.mflqe();
@@ -962,7 +962,7 @@ namespace obdevio
                                         state = 1;
                                         this.tebzz = 1;
                                         this.fkqgk = awaiter;
-                                        this.qclev.bjqro<egtua, gsoqf.ha>(ref awaiter, ref this);
+                                        this.qclev.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
                                         return;
                                     }
                                 }
@@ -985,7 +985,7 @@ namespace obdevio
                                         state = 2;
                                         this.tebzz = 2;
                                         this.fkqgk = awaiter;
-                                        this.qclev.bjqro<egtua, gsoqf.ha>(ref awaiter, ref this);
+                                        this.qclev.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
                                         return;
                                     }
                                 }
@@ -1010,7 +1010,7 @@ namespace obdevio
                                             state = 3;
                                             this.tebzz = 3;
                                             this.fkqgk = awaiter;
-                                            this.qclev.bjqro<egtua, gsoqf.ha>(ref awaiter, ref this);
+                                            this.qclev.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
                                             return;
                                         }
                                         awaiter.mflqe();
@@ -1035,7 +1035,7 @@ namespace obdevio
                                         state = 4;
                                         this.tebzz = 4;
                                         this.fkqgk = awaiter;
-                                        this.qclev.bjqro<egtua, gsoqf.ha>(ref awaiter, ref this);
+                                        this.qclev.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
                                         return;
                                     }
                                     awaiter.mflqe();
@@ -1087,16 +1087,16 @@ namespace obdevio
         /// Closes the control connection; a failure is logged through prvyq and not rethrown.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
-        private struct hb : njeeu
+        private struct CloseControlConnectionStateMachine : njeeu
         {
             public int lrurw;
             public kvihs xatvg;
-            public gsoqf pkhkd;
+            public FtpSessionHandler pkhkd;
             private egtua qgjym;
             void njeeu.xzibe()
             {
                 int num = this.lrurw;
-                gsoqf _this2 = this.pkhkd;
+                FtpSessionHandler _this2 = this.pkhkd;
                 try
                 {
                     egtua egtua;
@@ -1111,7 +1111,7 @@ namespace obdevio
                             int num2 = num = 0;
                             this.lrurw = num2;
                             this.qgjym = awaiter;
-                            this.xatvg.bjqro<egtua, gsoqf.hb>(ref awaiter, ref this);
+                            this.xatvg.bjqro<egtua, FtpSessionHandler.CloseControlConnectionStateMachine>(ref awaiter, ref this);
                             return;
                         }
                     }
@@ -1142,11 +1142,11 @@ namespace obdevio
             }
         }
         [StructLayout(LayoutKind.Auto)]
-        private partial struct hc : njeeu
+        private partial struct CloseCurrentDataConnectionStateMachine : njeeu
         {
             public int iebtc;
             public kvihs skond;
-            public gsoqf ufebo;
+            public FtpSessionHandler ufebo;
             public bool infov;
             private egtua wztgt;
         }

@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 
 namespace obdevio
 {
-	internal partial class gsoqf : hjjmp, IDisposable, hetrp, IOutgoingChannel
+	internal partial class FtpSessionHandler : hjjmp, IDisposable, hetrp, IOutgoingChannel
 	{
 		/// <summary>
 		/// Each nested struct is a resumable state machine. -1 means running or not yet started, -2
@@ -21,20 +21,20 @@ namespace obdevio
 		/// state field before handing the awaiter over, or a resume would land in the wrong branch.
 		/// </summary>
 		[StructLayout(LayoutKind.Auto)]
-		private struct ik : njeeu
+		private struct SystStateMachine : njeeu
 		{
 			public int pjpts;
 
 			public kvihs hhjqx;
 
-			public gsoqf murmt;
+			public FtpSessionHandler murmt;
 
 			private egtua qohjw;
 
 			void njeeu.xzibe()
 			{
 				int state = pjpts;
-				gsoqf session = murmt;
+				FtpSessionHandler session = murmt;
 				try
 				{
 					egtua awaitable;
@@ -79,7 +79,7 @@ namespace obdevio
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct il : njeeu
+		private struct TypeStateMachine : njeeu
 		{
 			public int vgcsg;
 
@@ -87,14 +87,14 @@ namespace obdevio
 
 			public string quify;
 
-			public gsoqf lsqvm;
+			public FtpSessionHandler lsqvm;
 
 			private egtua azmvg;
 
 			void njeeu.xzibe()
 			{
 				int state = vgcsg;
-				gsoqf session = lsqvm;
+				FtpSessionHandler session = lsqvm;
 				try
 				{
 					egtua awaitable;
@@ -155,13 +155,13 @@ namespace obdevio
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct im : njeeu
+		private struct UnknownCommandStateMachine : njeeu
 		{
 			public int zmgms;
 
 			public kvihs xrvxu;
 
-			public gsoqf ukzwv;
+			public FtpSessionHandler ukzwv;
 
 			public string mkzyt;
 
@@ -170,7 +170,7 @@ namespace obdevio
 			void njeeu.xzibe()
 			{
 				int state = zmgms;
-				gsoqf session = ukzwv;
+				FtpSessionHandler session = ukzwv;
 				try
 				{
 					egtua awaitable;
@@ -214,13 +214,13 @@ namespace obdevio
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct io : njeeu
+		private struct UserStateMachine : njeeu
 		{
 			public int dszyh;
 
 			public kvihs affxg;
 
-			public gsoqf buneu;
+			public FtpSessionHandler buneu;
 
 			public string emsoe;
 
@@ -229,7 +229,7 @@ namespace obdevio
 			void njeeu.xzibe()
 			{
 				int state = dszyh;
-				gsoqf session = buneu;
+				FtpSessionHandler session = buneu;
 				try
 				{
 					egtua awaitable;
@@ -331,31 +331,31 @@ namespace obdevio
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct ip : njeeu
+		private struct OpenDataChannelStateMachine : njeeu
 		{
 			public int xxzix;
 
 			public zdtqd<drofv> rhxtt;
 
-			public gsoqf hglgi;
+			public FtpSessionHandler hglgi;
 
-			private tdxjs lwsrf;
+			private DataConnectionResult lwsrf;
 
-			private blnua<tdxjs> tsaxi;
+			private blnua<DataConnectionResult> tsaxi;
 
 			private egtua taxsd;
 
 			void njeeu.xzibe()
 			{
 				int state = xxzix;
-				gsoqf session = hglgi;
+				FtpSessionHandler session = hglgi;
 				drofv result;
 				try
 				{
 					try
 					{
-						blnua<tdxjs> connectAwaitable;
-						blnua<tdxjs> connectAwaiter;
+						blnua<DataConnectionResult> connectAwaitable;
+						blnua<DataConnectionResult> connectAwaiter;
 						egtua awaitable;
 						egtua awaiter;
 						if (state != 1)
@@ -363,7 +363,7 @@ namespace obdevio
 							if (state == 0)
 							{
 								connectAwaiter = tsaxi;
-								tsaxi = default(blnua<tdxjs>);
+								tsaxi = default(blnua<DataConnectionResult>);
 								state = (xxzix = -1);
 							}
 							else
@@ -371,7 +371,7 @@ namespace obdevio
 								// A pending connection can be consumed only once. The field is
 								// cleared before awaiting, so a second call without a new pending
 								// connection throws.
-								Task<tdxjs> pending = session.bzrza;
+								Task<DataConnectionResult> pending = session.bzrza;
 								if (pending == null)
 								{
 									throw new gzrvt("No pending data connection to establish.", true);
@@ -443,13 +443,13 @@ namespace obdevio
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct iq : njeeu
+		private struct CompleteTransferStateMachine : njeeu
 		{
 			public int ruqtv;
 
 			public zdtqd<bool> vovdy;
 
-			public gsoqf bbdjw;
+			public FtpSessionHandler bbdjw;
 
 			public bool mhcpp;
 
@@ -469,7 +469,7 @@ namespace obdevio
 			{
 				Task<ebaga> task = null;
 				int state = ruqtv;
-				gsoqf session = bbdjw;
+				FtpSessionHandler session = bbdjw;
 				bool result;
 				try
 				{
@@ -675,7 +675,7 @@ namespace obdevio
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct ir : njeeu
+		private struct ConnectActiveSocketStateMachine : njeeu
 		{
 			public int eocar;
 
@@ -683,7 +683,7 @@ namespace obdevio
 
 			public IPEndPoint zqoop;
 
-			public gsoqf rpxvk;
+			public FtpSessionHandler rpxvk;
 
 			public CancellationToken juhbp;
 
@@ -696,7 +696,7 @@ namespace obdevio
 			void njeeu.xzibe()
 			{
 				int state = eocar;
-				gsoqf session = rpxvk;
+				FtpSessionHandler session = rpxvk;
 				Socket result;
 				try
 				{
@@ -755,7 +755,7 @@ namespace obdevio
 					{
 						// Every failure closes the socket and yields a null result instead of
 						// throwing. Callers must therefore check for null, not catch.
-						gsoqf.hjqla(new Action(jwspv.sytro));
+						FtpSessionHandler.hjqla(new Action(jwspv.sytro));
 						if (ubglb.tmiqs(ex))
 						{
 							session.lipzf("Attempt to establish data connection was canceled.");
@@ -794,13 +794,13 @@ namespace obdevio
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct it : njeeu
+		private struct CreateDataConnectionStateMachine : njeeu
 		{
 			public int qghmf;
 
-			public zdtqd<tdxjs> skjfn;
+			public zdtqd<DataConnectionResult> skjfn;
 
-			public gsoqf zunmm;
+			public FtpSessionHandler zunmm;
 
 			public Socket uoayd;
 
@@ -814,17 +814,17 @@ namespace obdevio
 
 			private int shxhy;
 
-			private tdxjs ihvzb;
+			private DataConnectionResult ihvzb;
 
 			private egtua qfsfp;
 
 			void njeeu.xzibe()
 			{
 				int state = qghmf;
-				gsoqf session = zunmm;
+				FtpSessionHandler session = zunmm;
 				egtua awaitable;
 				egtua awaiter;
-				tdxjs result;
+				DataConnectionResult result;
 				try
 				{
 					if (state < 0)
@@ -966,7 +966,7 @@ namespace obdevio
 						else
 						{
 							vdlji = null;
-							ihvzb = default(tdxjs);
+							ihvzb = default(DataConnectionResult);
 							result = session.jvgec;
 						}
 					}
@@ -989,20 +989,20 @@ namespace obdevio
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private partial struct iu : njeeu
+		private partial struct CloseDataChannelStateMachine : njeeu
 		{
 			public int mrfai;
 
 			public kvihs yrbzr;
 
-			public gsoqf wshqk;
+			public FtpSessionHandler wshqk;
 
 			private egtua smkkc;
 
 			void njeeu.xzibe()
 			{
 				int state = mrfai;
-				gsoqf session = wshqk;
+				FtpSessionHandler session = wshqk;
 				try
 				{
 					try

@@ -9,14 +9,14 @@ using Rebex.Net.Servers;
 
 namespace obdevio
 {
-	internal partial class gsoqf : hjjmp, IDisposable, hetrp, IOutgoingChannel
+	internal partial class FtpSessionHandler : hjjmp, IDisposable, hetrp, IOutgoingChannel
 	{
-		private partial struct ht : njeeu
+		private partial struct PasvStateMachine : njeeu
 		{
 			void njeeu.xzibe()
 			{
 				int state = this.qsrax;
-				gsoqf owner = this.qldhx;
+				FtpSessionHandler owner = this.qldhx;
 				try
 				{
 					egtua reply = default(egtua);
@@ -45,7 +45,7 @@ namespace obdevio
 								{
 									this.qsrax = 0;
 									this.kgrot = awaiter;
-									this.npxpr.bjqro<egtua, gsoqf.ht>(ref awaiter, ref this);
+									this.npxpr.bjqro<egtua, FtpSessionHandler.PasvStateMachine>(ref awaiter, ref this);
 									return;
 								}
 							}
@@ -62,7 +62,7 @@ namespace obdevio
 							{
 								this.qsrax = 1;
 								this.ypfyj = check;
-								this.npxpr.bjqro<blnua<bool>, gsoqf.ht>(ref check, ref this);
+								this.npxpr.bjqro<blnua<bool>, FtpSessionHandler.PasvStateMachine>(ref check, ref this);
 								return;
 							}
 						}
@@ -164,7 +164,7 @@ namespace obdevio
 										{
 											this.qsrax = 3;
 											this.kgrot = awaiter;
-											this.npxpr.bjqro<egtua, gsoqf.ht>(ref awaiter, ref this);
+											this.npxpr.bjqro<egtua, FtpSessionHandler.PasvStateMachine>(ref awaiter, ref this);
 											return;
 										}
 										awaiter.mflqe();
@@ -185,7 +185,7 @@ namespace obdevio
 								{
 									this.qsrax = 2;
 									this.kgrot = awaiter;
-									this.npxpr.bjqro<egtua, gsoqf.ht>(ref awaiter, ref this);
+									this.npxpr.bjqro<egtua, FtpSessionHandler.PasvStateMachine>(ref awaiter, ref this);
 									return;
 								}
 								awaiter.mflqe();
@@ -219,7 +219,7 @@ namespace obdevio
 							{
 								this.qsrax = 4;
 								this.kgrot = awaiter;
-								this.npxpr.bjqro<egtua, gsoqf.ht>(ref awaiter, ref this);
+								this.npxpr.bjqro<egtua, FtpSessionHandler.PasvStateMachine>(ref awaiter, ref this);
 								return;
 							}
 						}
@@ -255,12 +255,12 @@ namespace obdevio
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct hu : njeeu
+		private struct PbszStateMachine : njeeu
 		{
 			void njeeu.xzibe()
 			{
 				int state = this.uhrba;
-				gsoqf owner = this.gnqud;
+				FtpSessionHandler owner = this.gnqud;
 				try
 				{
 					egtua awaiter;
@@ -293,7 +293,7 @@ namespace obdevio
 						{
 							this.uhrba = 0;
 							this.pendingReply = awaiter;
-							this.kmefe.bjqro<egtua, gsoqf.hu>(ref awaiter, ref this);
+							this.kmefe.bjqro<egtua, FtpSessionHandler.PbszStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -325,7 +325,7 @@ namespace obdevio
 
 			public kvihs kmefe;
 
-			public gsoqf gnqud;
+			public FtpSessionHandler gnqud;
 
 			public string hkirn;
 
@@ -333,12 +333,12 @@ namespace obdevio
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct hv : njeeu
+		private struct PortStateMachine : njeeu
 		{
 			void njeeu.xzibe()
 			{
 				int state = this.syucl;
-				gsoqf owner = this.ihrgp;
+				FtpSessionHandler owner = this.ihrgp;
 				try
 				{
 					egtua reply = default(egtua);
@@ -365,7 +365,7 @@ namespace obdevio
 								{
 									this.syucl = 0;
 									this.pendingReply = awaiter;
-									this.cxyyc.bjqro<egtua, gsoqf.hv>(ref awaiter, ref this);
+									this.cxyyc.bjqro<egtua, FtpSessionHandler.PortStateMachine>(ref awaiter, ref this);
 									return;
 								}
 							}
@@ -382,7 +382,7 @@ namespace obdevio
 							{
 								this.syucl = 1;
 								this.pendingCheck = check;
-								this.cxyyc.bjqro<blnua<bool>, gsoqf.hv>(ref check, ref this);
+								this.cxyyc.bjqro<blnua<bool>, FtpSessionHandler.PortStateMachine>(ref check, ref this);
 								return;
 							}
 						}
@@ -436,7 +436,7 @@ namespace obdevio
 										{
 											this.syucl = 3;
 											this.pendingReply = awaiter;
-											this.cxyyc.bjqro<egtua, gsoqf.hv>(ref awaiter, ref this);
+											this.cxyyc.bjqro<egtua, FtpSessionHandler.PortStateMachine>(ref awaiter, ref this);
 											return;
 										}
 										awaiter.mflqe();
@@ -450,7 +450,7 @@ namespace obdevio
 								{
 									this.syucl = 2;
 									this.pendingReply = awaiter;
-									this.cxyyc.bjqro<egtua, gsoqf.hv>(ref awaiter, ref this);
+									this.cxyyc.bjqro<egtua, FtpSessionHandler.PortStateMachine>(ref awaiter, ref this);
 									return;
 								}
 								awaiter.mflqe();
@@ -467,7 +467,7 @@ namespace obdevio
 							{
 								this.syucl = 4;
 								this.pendingReply = awaiter;
-								this.cxyyc.bjqro<egtua, gsoqf.hv>(ref awaiter, ref this);
+								this.cxyyc.bjqro<egtua, FtpSessionHandler.PortStateMachine>(ref awaiter, ref this);
 								return;
 							}
 						}
@@ -507,7 +507,7 @@ namespace obdevio
 
 			public kvihs cxyyc;
 
-			public gsoqf ihrgp;
+			public FtpSessionHandler ihrgp;
 
 			public string bvebu;
 
@@ -525,12 +525,12 @@ namespace obdevio
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct hw : njeeu
+		private struct ProtStateMachine : njeeu
 		{
 			void njeeu.xzibe()
 			{
 				int state = this.pkoiq;
-				gsoqf owner = this.swuqw;
+				FtpSessionHandler owner = this.swuqw;
 				try
 				{
 					egtua awaiter;
@@ -588,7 +588,7 @@ namespace obdevio
 						{
 							this.pkoiq = 0;
 							this.pendingReply = awaiter;
-							this.zzizw.bjqro<egtua, gsoqf.hw>(ref awaiter, ref this);
+							this.zzizw.bjqro<egtua, FtpSessionHandler.ProtStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -620,7 +620,7 @@ namespace obdevio
 
 			public kvihs zzizw;
 
-			public gsoqf swuqw;
+			public FtpSessionHandler swuqw;
 
 			public string jlcwz;
 
@@ -630,12 +630,12 @@ namespace obdevio
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct hx : njeeu
+		private struct PwdStateMachine : njeeu
 		{
 			void njeeu.xzibe()
 			{
 				int state = this.rupkg;
-				gsoqf owner = this.psmyp;
+				FtpSessionHandler owner = this.psmyp;
 				try
 				{
 					egtua awaiter;
@@ -649,7 +649,7 @@ namespace obdevio
 						{
 							this.rupkg = 0;
 							this.pendingReply = awaiter;
-							this.olcua.bjqro<egtua, gsoqf.hx>(ref awaiter, ref this);
+							this.olcua.bjqro<egtua, FtpSessionHandler.PwdStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -681,18 +681,18 @@ namespace obdevio
 
 			public kvihs olcua;
 
-			public gsoqf psmyp;
+			public FtpSessionHandler psmyp;
 
 			private egtua pendingReply;
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct hy : njeeu
+		private struct QuitStateMachine : njeeu
 		{
 			void njeeu.xzibe()
 			{
 				int state = this.ncpqb;
-				gsoqf owner = this.dsmwg;
+				FtpSessionHandler owner = this.dsmwg;
 				try
 				{
 					bool close = true;
@@ -709,7 +709,7 @@ namespace obdevio
 							{
 								this.ncpqb = 0;
 								this.pendingCheck = check;
-								this.cvbiv.bjqro<blnua<bool>, gsoqf.hy>(ref check, ref this);
+								this.cvbiv.bjqro<blnua<bool>, FtpSessionHandler.QuitStateMachine>(ref check, ref this);
 								return;
 							}
 						}
@@ -734,7 +734,7 @@ namespace obdevio
 							{
 								this.ncpqb = 1;
 								this.pendingReply = awaiter;
-								this.cvbiv.bjqro<egtua, gsoqf.hy>(ref awaiter, ref this);
+								this.cvbiv.bjqro<egtua, FtpSessionHandler.QuitStateMachine>(ref awaiter, ref this);
 								return;
 							}
 						}
@@ -767,7 +767,7 @@ namespace obdevio
 
 			public kvihs cvbiv;
 
-			public gsoqf dsmwg;
+			public FtpSessionHandler dsmwg;
 
 			private blnua<bool> pendingCheck;
 
@@ -783,7 +783,7 @@ namespace obdevio
 
 			public string hwujy;
 
-			public gsoqf huzdj;
+			public FtpSessionHandler huzdj;
 
 			private egtua seovp;
 		}

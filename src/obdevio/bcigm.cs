@@ -61,7 +61,7 @@ namespace obdevio
         {
             int num = -1;
             EndPoint remoteEndPoint;
-            gsoqf context;
+            FtpSessionHandler context;
             ServerSession ftpSession;
             try
             {
@@ -115,7 +115,7 @@ namespace obdevio
                 // The id is taken only after every rejection check, so rejected connections use no
                 // id.
                 num = Interlocked.Increment(ref bcigm.sessionCounter);
-                context = new gsoqf(this, num, socket, this.sslMode, certificateChainList.ToArray(), message);
+                context = new FtpSessionHandler(this, num, socket, this.sslMode, certificateChainList.ToArray(), message);
                 ftpSession = new ServerSession(context);
                 context.ecudv(ftpSession);
                 lock (this.syncRoot)
@@ -149,7 +149,7 @@ namespace obdevio
 
         private void OnSessionClosed(object sender, vplae<Exception> e)
         {
-            gsoqf context = (gsoqf)sender;
+            FtpSessionHandler context = (FtpSessionHandler)sender;
             lock (this.syncRoot)
             {
                 // The session is removed under the lock and the rest runs only when it was still

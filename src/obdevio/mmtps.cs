@@ -76,7 +76,7 @@ internal static class mmtps {
 	/// Dictionary.Add throws on a repeated name, so registering a command twice fails at type
 	/// initialization.
 	/// </summary>
-	private static void AddCommand(Dictionary<string, tlfhq> commands, string name, Func<gsoqf, string, string, Task> handler, string description, bool supportedInAuthenticated = true, bool supportedInUnauthenticated = false, bool endsSession = false) {
+	private static void AddCommand(Dictionary<string, tlfhq> commands, string name, Func<FtpSessionHandler, string, string, Task> handler, string description, bool supportedInAuthenticated = true, bool supportedInUnauthenticated = false, bool endsSession = false) {
 		commands.Add(name, new tlfhq(name, handler, description, supportedInAuthenticated, supportedInUnauthenticated, endsSession));
 	}
 }

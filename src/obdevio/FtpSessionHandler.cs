@@ -10,7 +10,7 @@ using Rebex.Security.Certificates;
 
 namespace obdevio
 {
-	internal partial class gsoqf : hjjmp, IDisposable, hetrp, IOutgoingChannel
+	internal partial class FtpSessionHandler : hjjmp, IDisposable, hetrp, IOutgoingChannel
 	{
 		public bool zlnke
 		{
@@ -177,7 +177,7 @@ namespace obdevio
 
 		private void DisposeListing(edmfs listing, bool option)
 		{
-			gsoqf.iagej closure = new gsoqf.iagej();
+			FtpSessionHandler.iagej closure = new FtpSessionHandler.iagej();
 			closure.tvswj = listing;
 			closure.hooju = option;
 			closure.ioxpq = this;
@@ -191,7 +191,7 @@ namespace obdevio
 
 		private void DisposeHandle(zgwxm handle, bool option)
 		{
-			gsoqf.zkdaw closure = new gsoqf.zkdaw();
+			FtpSessionHandler.zkdaw closure = new FtpSessionHandler.zkdaw();
 			closure.addgu = handle;
 			closure.eewqy = option;
 			closure.gjkzt = this;
@@ -204,7 +204,7 @@ namespace obdevio
 
 		private void CloseListener(bool keepReference = false)
 		{
-			gsoqf.fjidg closure = new gsoqf.fjidg();
+			FtpSessionHandler.fjidg closure = new FtpSessionHandler.fjidg();
 			closure.ndpro = this.listenerSocket;
 			bool flag = closure.ndpro == null;
 			if (!flag)
@@ -242,7 +242,7 @@ namespace obdevio
 
 		private Task<bool> SendOpeningDataReply()
 		{
-			Task<gsoqf.tdxjs> task = this.dataConnectTask;
+			Task<FtpSessionHandler.DataConnectionResult> task = this.dataConnectTask;
 			// Reply 125 is used only when the connect task has finished and produced a connection;
 			// otherwise reply 150 announces that the connection is being opened.
 			bool flag = ubglb.dtprr(task) && this.dataConnectTask.Result.ttjkd != null;
@@ -270,10 +270,10 @@ namespace obdevio
 			return null;
 		}
 
-		private Task<gsoqf.tdxjs> ConnectDataAsync(coqri connectType, bool option, IPEndPoint endPoint = null)
+		private Task<FtpSessionHandler.DataConnectionResult> ConnectDataAsync(coqri connectType, bool option, IPEndPoint endPoint = null)
 		{
 			CancellationToken token = this.ltrjm();
-			Task<gsoqf.tdxjs> result;
+			Task<FtpSessionHandler.DataConnectionResult> result;
 			// Only two connect types are accepted; any other value throws.
 			if (connectType != coqri.mnoxa)
 			{
@@ -407,7 +407,7 @@ namespace obdevio
 
 		private Task<ebaga> transferTask;
 
-		private Task<gsoqf.tdxjs> dataConnectTask;
+		private Task<FtpSessionHandler.DataConnectionResult> dataConnectTask;
 
 		private ArraySegment<byte> buffer;
 
