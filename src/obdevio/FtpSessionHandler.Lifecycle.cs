@@ -454,7 +454,7 @@ namespace obdevio
             FtpSessionHandler.hmeza = cvrzp7;
             // tuvoz is a handler that ignores errors. hjqla runs an action and discards any
             // exception it throws.
-            FtpSessionHandler.tuvoz = new Action<System.Exception>(FtpSessionHandler.rxwvp.dvyno.rzfor);
+            FtpSessionHandler.tuvoz = new Action<System.Exception>(FtpSessionHandler.ErrorIgnorer.Instance.Ignore);
         }
         /// <summary>
         /// Cancellation and timeout are logged as plain messages at lower levels. Any other
@@ -522,74 +522,74 @@ namespace obdevio
                 this.kampy("An error occurred while waiting for main session task completion: {0}", exception, true);
             }
         }
-        private sealed class iagej
+        private sealed class DirectoryCloser
         {
-            public edmfs tvswj;
-            public bool hooju;
-            public FtpSessionHandler ioxpq;
-            internal void bfhbp()
+            public edmfs directory;
+            public bool completed;
+            public FtpSessionHandler session;
+            internal void Close()
             {
-                this.tvswj.olqvx(this.hooju);
+                this.directory.olqvx(this.completed);
             }
-            internal void kncmm(System.Exception exception)
+            internal void LogError(System.Exception exception)
             {
-                this.ioxpq.kampy("An error occurred while closing directory: {0}", exception, true);
+                this.session.kampy("An error occurred while closing directory: {0}", exception, true);
             }
         }
-        private sealed class zkdaw
+        private sealed class FileCloser
         {
-            public zgwxm addgu;
-            public bool eewqy;
-            public FtpSessionHandler gjkzt;
-            internal void kkdga()
+            public zgwxm file;
+            public bool completed;
+            public FtpSessionHandler session;
+            internal void Close()
             {
-                this.addgu.olqvx(this.eewqy);
+                this.file.olqvx(this.completed);
             }
-            internal void pdkwr(System.Exception exception)
+            internal void LogError(System.Exception exception)
             {
-                this.gjkzt.kampy("An error occurred while closing file: {0}", exception, true);
+                this.session.kampy("An error occurred while closing file: {0}", exception, true);
             }
         }
         [Serializable]
-        private sealed class rxwvp
+        private sealed class ErrorIgnorer
         {
-            public static readonly FtpSessionHandler.rxwvp dvyno = new FtpSessionHandler.rxwvp();
-            internal void rzfor(System.Exception exception)
+            public static readonly FtpSessionHandler.ErrorIgnorer Instance = new FtpSessionHandler.ErrorIgnorer();
+            internal void Ignore(System.Exception exception)
             {
             }
         }
-        private sealed class fjidg
+        private sealed class ListenerCloser
         {
-            public System.Net.Sockets.Socket ndpro;
-            internal void fhvvp()
+            public System.Net.Sockets.Socket listener;
+            internal void Close()
             {
-                this.ndpro.Close();
+                this.listener.Close();
             }
         }
-        private sealed class nxqka
+        private sealed class SocketConnector
         {
-            public System.Net.Sockets.Socket hjpmn;
-            public IPEndPoint cnymo;
-            internal void ixdtf(AsyncCallback callback)
+            public System.Net.Sockets.Socket socket;
+            public IPEndPoint endPoint;
+            internal void BeginConnect(AsyncCallback callback)
             {
-                this.hjpmn.BeginConnect(this.cnymo, callback, null);
+                this.socket.BeginConnect(this.endPoint, callback, null);
             }
-            internal qnfwx vnovu(IAsyncResult asyncResult)
+            internal qnfwx EndConnect(IAsyncResult asyncResult)
             {
-                this.hjpmn.EndConnect(asyncResult);
+                this.socket.EndConnect(asyncResult);
                 return qnfwx.wignj;
             }
-            internal void sytro()
+            internal void Close()
             {
-                this.hjpmn.Close();
+                this.socket.Close();
             }
         }
-        private sealed class cnyco
+        private sealed class SocketCloser
         {
-            public System.Net.Sockets.Socket ijipj;
-            internal void plbzj()
+            public System.Net.Sockets.Socket socket;
+            internal void Close()
             {
-                this.ijipj.Close();
+                this.socket.Close();
             }
         }
         /// <summary>

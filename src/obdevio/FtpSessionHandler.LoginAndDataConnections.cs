@@ -687,7 +687,7 @@ namespace obdevio
 
 			public CancellationToken juhbp;
 
-			private nxqka jwspv;
+			private SocketConnector jwspv;
 
 			private bool otalf;
 
@@ -702,10 +702,10 @@ namespace obdevio
 				{
 					if (state != 0)
 					{
-						jwspv = new nxqka();
-						jwspv.cnymo = zqoop;
+						jwspv = new SocketConnector();
+						jwspv.endPoint = zqoop;
 						otalf = false;
-						jwspv.hjpmn = new Socket(jwspv.cnymo.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+						jwspv.socket = new Socket(jwspv.endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 					}
 					try
 					{
@@ -722,15 +722,15 @@ namespace obdevio
 								// ReuseAddress is set because several data connections in a row
 								// bind the same low local port. Without it, a second bind could
 								// fail while the previous connection still holds that port.
-								jwspv.hjpmn.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-								jwspv.hjpmn.Bind(new IPEndPoint(session.fbufr.buwbq.Address, session.fbufr.buwbq.Port - 1));
+								jwspv.socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+								jwspv.socket.Bind(new IPEndPoint(session.fbufr.buwbq.Address, session.fbufr.buwbq.Port - 1));
 							}
 							// This is set only after a successful bind, so the failure log below
 							// can tell a bind error from a connect error.
 							otalf = true;
 							// The connect is cancellable through juhbp. Cancellation surfaces as
 							// an exception and is handled in the catch below.
-							connectAwaitable = xheww.jfhgr(ukqfe.mojpf(pcbzm.fhchz(new Action<AsyncCallback>(jwspv.ixdtf), new Func<IAsyncResult, qnfwx>(jwspv.vnovu)), juhbp), false);
+							connectAwaitable = xheww.jfhgr(ukqfe.mojpf(pcbzm.fhchz(new Action<AsyncCallback>(jwspv.BeginConnect), new Func<IAsyncResult, qnfwx>(jwspv.EndConnect)), juhbp), false);
 							connectAwaiter = connectAwaitable.dgasj();
 							if (!connectAwaiter.izdip)
 							{
@@ -748,14 +748,14 @@ namespace obdevio
 						}
 						connectAwaiter.nocsi();
 						// Nagle is turned off on the connected data socket.
-						jwspv.hjpmn.NoDelay = true;
-						result = jwspv.hjpmn;
+						jwspv.socket.NoDelay = true;
+						result = jwspv.socket;
 					}
 					catch (Exception ex)
 					{
 						// Every failure closes the socket and yields a null result instead of
 						// throwing. Callers must therefore check for null, not catch.
-						FtpSessionHandler.hjqla(new Action(jwspv.sytro));
+						FtpSessionHandler.hjqla(new Action(jwspv.Close));
 						if (ubglb.tmiqs(ex))
 						{
 							session.lipzf("Attempt to establish data connection was canceled.");
@@ -764,11 +764,11 @@ namespace obdevio
 						{
 							if (otalf)
 							{
-								session.lsble("Cannot open data connection to {0} due to: {1}", jwspv.cnymo, ubglb.qknlb(ex));
+								session.lsble("Cannot open data connection to {0} due to: {1}", jwspv.endPoint, ubglb.qknlb(ex));
 							}
 							else
 							{
-								session.lsble("Cannot bind socket for data connection to {0} due to: {1}", jwspv.cnymo, ubglb.qknlb(ex));
+								session.lsble("Cannot bind socket for data connection to {0} due to: {1}", jwspv.endPoint, ubglb.qknlb(ex));
 							}
 						}
 						result = null;

@@ -177,36 +177,36 @@ namespace obdevio
 
 		private void DisposeListing(edmfs listing, bool option)
 		{
-			FtpSessionHandler.iagej closure = new FtpSessionHandler.iagej();
-			closure.tvswj = listing;
-			closure.hooju = option;
-			closure.ioxpq = this;
+			FtpSessionHandler.DirectoryCloser closure = new FtpSessionHandler.DirectoryCloser();
+			closure.directory = listing;
+			closure.completed = option;
+			closure.session = this;
 			// A null listing or handle is a no-op.
-			bool flag = closure.tvswj == null;
+			bool flag = closure.directory == null;
 			if (!flag)
 			{
-				this.honrg(new Action(closure.bfhbp), new Action<Exception>(closure.kncmm));
+				this.honrg(new Action(closure.Close), new Action<Exception>(closure.LogError));
 			}
 		}
 
 		private void DisposeHandle(zgwxm handle, bool option)
 		{
-			FtpSessionHandler.zkdaw closure = new FtpSessionHandler.zkdaw();
-			closure.addgu = handle;
-			closure.eewqy = option;
-			closure.gjkzt = this;
-			bool flag = closure.addgu == null;
+			FtpSessionHandler.FileCloser closure = new FtpSessionHandler.FileCloser();
+			closure.file = handle;
+			closure.completed = option;
+			closure.session = this;
+			bool flag = closure.file == null;
 			if (!flag)
 			{
-				this.honrg(new Action(closure.kkdga), new Action<Exception>(closure.pdkwr));
+				this.honrg(new Action(closure.Close), new Action<Exception>(closure.LogError));
 			}
 		}
 
 		private void CloseListener(bool keepReference = false)
 		{
-			FtpSessionHandler.fjidg closure = new FtpSessionHandler.fjidg();
-			closure.ndpro = this.listenerSocket;
-			bool flag = closure.ndpro == null;
+			FtpSessionHandler.ListenerCloser closure = new FtpSessionHandler.ListenerCloser();
+			closure.listener = this.listenerSocket;
+			bool flag = closure.listener == null;
 			if (!flag)
 			{
 				// With keepReference the field still points to the socket after closing, so later
@@ -216,7 +216,7 @@ namespace obdevio
 				{
 					this.listenerSocket = null;
 				}
-				this.hjqla(new Action(closure.fhvvp));
+				this.hjqla(new Action(closure.Close));
 			}
 		}
 
