@@ -126,7 +126,7 @@ namespace obdevio
 			{
 				iwrtz = fullPath;
 				await xheww.dgvyf(btvqs("350 Continue with 'RNTO'."), false);
-				aylbt(Rebex.Net.Servers.Ftp.FtpState.WaitingForRNTO);
+				TrySetState(Rebex.Net.Servers.Ftp.FtpState.WaitingForRNTO);
 			}
 			else
 			{
@@ -166,7 +166,7 @@ namespace obdevio
 				finally
 				{
 					iwrtz = null;
-					aylbt(Rebex.Net.Servers.Ftp.FtpState.Running);
+					TrySetState(Rebex.Net.Servers.Ftp.FtpState.Running);
 				}
 			}
 		}
@@ -176,11 +176,11 @@ namespace obdevio
 			string text = argument?.Trim();
 			if (zwsqb.yutwd(argument) || ubglb.dvhul(argument, "HELP"))
 			{
-				asldu.odrft();
-				asldu.qxbak("214-Supported SITE commands:");
-				asldu.qxbak(" HELP");
-				asldu.qxbak("214 End.");
-				await xheww.dgvyf(jkxbz(asldu, false), false);
+				outputMessage.odrft();
+				outputMessage.qxbak("214-Supported SITE commands:");
+				outputMessage.qxbak(" HELP");
+				outputMessage.qxbak("214 End.");
+				await xheww.dgvyf(jkxbz(outputMessage, false), false);
 			}
 			else
 			{

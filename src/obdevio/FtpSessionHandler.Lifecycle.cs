@@ -35,9 +35,9 @@ namespace obdevio
             public drofv ttjkd;
             public cvrzp djgmr;
         }
-        private readonly cvrzp asldu = new cvrzp();
+        private readonly cvrzp outputMessage = new cvrzp();
         [lwlxo(typeof(FtpSessionHandler.CreateDataConnectionStateMachine))]
-        private Task<FtpSessionHandler.DataConnectionResult> cbrob(Socket socket, bool secure, CancellationToken cancellationToken)
+        private Task<FtpSessionHandler.DataConnectionResult> CreateDataConnectionAsync(Socket socket, bool secure, CancellationToken cancellationToken)
         {
             FtpSessionHandler.CreateDataConnectionStateMachine stateMachine = default(FtpSessionHandler.CreateDataConnectionStateMachine);
             stateMachine.skjfn = zdtqd<FtpSessionHandler.DataConnectionResult>.tuskc();
@@ -49,7 +49,7 @@ namespace obdevio
             stateMachine.skjfn.lltmb<FtpSessionHandler.CreateDataConnectionStateMachine>(ref stateMachine);
             return stateMachine.skjfn.vtwdr;
         }
-        private bool cemya(Exception exception)
+        private bool IsExpectedFailure(Exception exception)
         {
             // Decides whether an exception counts as an expected connection-level failure: gzrvt,
             // xydla, TLS, socket and timeout exceptions, plus anything ubglb.tmiqs accepts. Any
@@ -62,7 +62,7 @@ namespace obdevio
         /// cancellation still flows through, but an earlier per-transfer cancel does not poison the
         /// next attempt.
         /// </summary>
-        private CancellationToken ltrjm()
+        private CancellationToken GetDataCancellationToken()
         {
             // Only a source that was already cancelled is replaced. While it is live, the same
             // token is shared by every caller until someone cancels it.
@@ -80,24 +80,24 @@ namespace obdevio
         /// Zeroes the dyrdy counter and calls bhztn on the timeout tracker gbbae; both are reset
         /// together.
         /// </summary>
-        private void sebux()
+        private void ClearRestartAndTiming()
         {
             this.dyrdy = 0L;
             this.gbbae.bhztn();
         }
-        private static gzrvt jlzhr(string message)
+        private static gzrvt CreateSessionException(string message)
         {
             return new gzrvt(message, false);
         }
-        private static gzrvt ghnbg(string format, params object[] args)
+        private static gzrvt CreateSessionException(string format, params object[] args)
         {
-            return FtpSessionHandler.jlzhr(zwsqb.joqrh(format, args));
+            return FtpSessionHandler.CreateSessionException(zwsqb.joqrh(format, args));
         }
-        private static void hjqla(Action action)
+        private static void RunIgnoringErrors(Action action)
         {
-            FtpSessionHandler.honrg(action, FtpSessionHandler.tuvoz);
+            FtpSessionHandler.RunWithErrorHandler(action, FtpSessionHandler.tuvoz);
         }
-        private static void honrg(Action action, Action<System.Exception> errorHandler)
+        private static void RunWithErrorHandler(Action action, Action<System.Exception> errorHandler)
         {
             try
             {
@@ -137,8 +137,8 @@ namespace obdevio
             });
             // Control and data timeouts are passed in whole milliseconds; the cast drops any
             // fraction of a millisecond, so 1.9 ms becomes 1. Timeout events go to lqplv, and
-            // errors raised by the tracker are logged through mjkza.
-            this.gbbae = new slavr(new Action<xrrbk>(this.lqplv), (long)this.klmnw.FtpControlConnectionTimeout.TotalMilliseconds, (long)this.klmnw.FtpDataConnectionTimeout.TotalMilliseconds, new Action<string, System.Exception>(this.mjkza));
+            // errors raised by the tracker are logged through OnTimerError.
+            this.gbbae = new slavr(new Action<xrrbk>(this.lqplv), (long)this.klmnw.FtpControlConnectionTimeout.TotalMilliseconds, (long)this.klmnw.FtpDataConnectionTimeout.TotalMilliseconds, new Action<string, System.Exception>(this.OnTimerError));
             // With implicit TLS the control socket closes itself automatically. Otherwise it does
             // so only when jbedo is false.
             bool autoclose = this.vxhmu == Rebex.Net.SslMode.Implicit || !this.jbedo;
@@ -150,15 +150,15 @@ namespace obdevio
             this.RemoteSoftwareIdentifier = zwsqb.ilcsh("FTP({0})", this.fbufr.ioavq);
         }
         /// <summary>
-        /// The same session object is stored both as taeic and as the public dpvts property.
+        /// The same session object is stored both as taeic and as the public Session property.
         /// </summary>
-        internal void ecudv(Rebex.Net.Servers.ServerSession session)
+        internal void BindSession(Rebex.Net.Servers.ServerSession session)
         {
             this.taeic = session;
-            this.dpvts = session;
+            this.Session = session;
         }
         [lwlxo(typeof(FtpSessionHandler.ja))]
-        private Task vqkml(TaskCompletionSource<object> completion)
+        private Task RunAsync(TaskCompletionSource<object> completion)
         {
             FtpSessionHandler.ja stateMachine = default(FtpSessionHandler.ja);
             stateMachine.pylfl = kvihs.llpnj();
@@ -169,7 +169,7 @@ namespace obdevio
             return stateMachine.pylfl.obgmu;
         }
         [lwlxo(typeof(FtpSessionHandler.iw))]
-        private Task<bool> sskco()
+        private Task<bool> InitializeAsync()
         {
             FtpSessionHandler.iw stateMachine = default(FtpSessionHandler.iw);
             stateMachine.vppkq = zdtqd<bool>.tuskc();
@@ -179,7 +179,7 @@ namespace obdevio
             return stateMachine.vppkq.vtwdr;
         }
         [lwlxo(typeof(FtpSessionHandler.jb))]
-        private Task grebh()
+        private Task ProcessCommandsAsync()
         {
             FtpSessionHandler.jb stateMachine = default(FtpSessionHandler.jb);
             stateMachine.rezxj = kvihs.llpnj();
@@ -189,7 +189,7 @@ namespace obdevio
             return stateMachine.rezxj.obgmu;
         }
         [lwlxo(typeof(FtpSessionHandler.jc))]
-        private Task<string> uaoqv()
+        private Task<string> ReadCommandAsync()
         {
             FtpSessionHandler.jc stateMachine = default(FtpSessionHandler.jc);
             stateMachine.ttvvl = zdtqd<string>.tuskc();
@@ -202,11 +202,11 @@ namespace obdevio
         /// Starts the session exactly once. The state change to Starting is the guard, and a failed
         /// change is reported as either already-closed or already-started.
         /// </summary>
-        public void jtehe()
+        public void Start()
         {
             // If the state change fails because the session has already closed, that message wins
             // over "already started".
-            if (!this.aylbt(Rebex.Net.Servers.Ftp.FtpState.Starting))
+            if (!this.TrySetState(Rebex.Net.Servers.Ftp.FtpState.Starting))
             {
                 if (this.cpihj.cllcu)
                 {
@@ -214,28 +214,28 @@ namespace obdevio
                 }
                 throw new InvalidOperationException("Session was already started.");
             }
-            this.lipzf("Starting session.");
+            this.LogDebug("Starting session.");
             // The completion source's task is kept in putar so that closing can wait for the main
             // session task to finish.
             TaskCompletionSource<object> taskCompletionSource = new TaskCompletionSource<object>();
             this.putar = taskCompletionSource.Task;
-            // vqkml runs without being awaited. A fault is only logged through rfhsw, so jtehe
+            // RunAsync runs without being awaited. A fault is only logged through LogStartFault, so Start
             // returns before the session loop ends.
-            xheww.wrsif(this.vqkml(taskCompletionSource), new Action<Task>(this.rfhsw));
+            xheww.wrsif(this.RunAsync(taskCompletionSource), new Action<Task>(this.LogStartFault));
             // klakd on gbbae is called only after the main task has been launched.
             this.gbbae.klakd();
-            this.lipzf("Session started.");
+            this.LogDebug("Session started.");
         }
         /// <summary>
         /// Dispose also runs without being awaited; faults in the close sequence are only logged
-        /// through nxdde. A second call finds the state change to Closing refused and does nothing.
+        /// through LogCloseFault. A second call finds the state change to Closing refused and does nothing.
         /// </summary>
         public void Dispose()
         {
-            xheww.wrsif(this.wvkbg(), new Action<Task>(this.nxdde));
+            xheww.wrsif(this.CloseSessionAsync(), new Action<Task>(this.LogCloseFault));
         }
         [lwlxo(typeof(FtpSessionHandler.CloseSessionStateMachine))]
-        private Task wvkbg()
+        private Task CloseSessionAsync()
         {
             FtpSessionHandler.CloseSessionStateMachine stateMachine = default(FtpSessionHandler.CloseSessionStateMachine);
             stateMachine.qclev = kvihs.llpnj();
@@ -244,12 +244,12 @@ namespace obdevio
             stateMachine.qclev.wqiax<FtpSessionHandler.CloseSessionStateMachine>(ref stateMachine);
             return stateMachine.qclev.obgmu;
         }
-        private bool aylbt(Rebex.Net.Servers.Ftp.FtpState state)
+        private bool TrySetState(Rebex.Net.Servers.Ftp.FtpState state)
         {
             return this.cpihj.ttluy(state);
         }
-        public int vekfz => this.jiscm;
-        public object dpvts
+        public int Id => this.jiscm;
+        public object Session
         {
             get
             {
@@ -261,8 +261,8 @@ namespace obdevio
             }
         }
         object hjjmp.dxulb => this.mlvvl;
-        public EndPoint unmbt => this.fbufr.buwbq;
-        public EndPoint fdlfy => this.fbufr.ioavq;
+        public EndPoint LocalEndPoint => this.fbufr.buwbq;
+        public EndPoint RemoteEndPoint => this.fbufr.ioavq;
         public string RemoteSoftwareIdentifier
         {
             get
@@ -274,7 +274,7 @@ namespace obdevio
                 this.oketi = value;
             }
         }
-        public ILogWriter vvqgu
+        public ILogWriter LogWriter
         {
             get
             {
@@ -302,7 +302,7 @@ namespace obdevio
         /// The add and remove accessors use a lock-free compare-and-swap loop. They retry until no
         /// other thread has changed cjjny between the read and the swap.
         /// </summary>
-        public event EventHandler<vplae<Exception>> wcznm
+        public event EventHandler<vplae<Exception>> Closed
         {
             add
             {
@@ -337,7 +337,7 @@ namespace obdevio
         /// The handler is read into a local first, so a concurrent unsubscribe cannot null it
         /// between the check and the call.
         /// </summary>
-        private void tbwxc(System.Exception exception)
+        private void OnClosed(System.Exception exception)
         {
             var eventHandler = this.cjjny;
             if (eventHandler != null)
@@ -376,51 +376,51 @@ namespace obdevio
         {
             throw new NotSupportedException();
         }
-        internal void jrklz(string message)
+        internal void LogVerbose(string message)
         {
             ubglb.wgiup(this.neskm, message);
         }
-        internal void mdjhe(string format, object arg)
+        internal void LogVerbose(string format, object arg)
         {
             ubglb.qtdqf(this.neskm, format, arg);
         }
-        internal void lipzf(string message)
+        internal void LogDebug(string message)
         {
             ubglb.oepjz(this.neskm, message);
         }
-        internal void rmhro(string format, object arg)
+        internal void LogDebug(string format, object arg)
         {
             ubglb.kjgcm(this.neskm, format, arg);
         }
-        internal void hyxkm(string format, object arg0, object arg1)
+        internal void LogDebug(string format, object arg0, object arg1)
         {
             ubglb.tcpha(this.neskm, format, arg0, arg1);
         }
-        internal void roggq(string message)
+        internal void LogInfo(string message)
         {
             ubglb.hvkqc(this.neskm, message);
         }
-        internal void ybkcp(string format, object arg)
+        internal void LogInfo(string format, object arg)
         {
             ubglb.qkyii(this.neskm, format, arg);
         }
-        internal void lsble(string format, object arg0, object arg1)
+        internal void LogInfo(string format, object arg0, object arg1)
         {
             ubglb.lvyhh(this.neskm, format, arg0, arg1);
         }
-        internal void kampy(string format, System.Exception exception, bool details = true)
+        internal void LogFailure(string format, System.Exception exception, bool details = true)
         {
-            this.ynjox(Rebex.LogLevel.Info, format, exception, details);
+            this.LogException(Rebex.LogLevel.Info, format, exception, details);
         }
-        internal void hpdvt(string message)
+        internal void LogError(string message)
         {
             ubglb.ssamu(this.neskm, message);
         }
-        internal void wyhxe(string format, object arg)
+        internal void LogError(string format, object arg)
         {
             ubglb.qdkur(this.neskm, format, arg);
         }
-        internal void ynjox(Rebex.LogLevel level, string format, System.Exception exception, bool details = true)
+        internal void LogException(Rebex.LogLevel level, string format, System.Exception exception, bool details = true)
         {
             ubglb.crefr(this.neskm, level, format, exception, details);
         }
@@ -452,7 +452,7 @@ namespace obdevio
             cvrzp7.qxbak("426 Transfer aborted.");
             cvrzp7.qxbak("226 'ABOR' OK.");
             FtpSessionHandler.hmeza = cvrzp7;
-            // tuvoz is a handler that ignores errors. hjqla runs an action and discards any
+            // tuvoz is a handler that ignores errors. RunIgnoringErrors runs an action and discards any
             // exception it throws.
             FtpSessionHandler.tuvoz = new Action<System.Exception>(FtpSessionHandler.ErrorIgnorer.Instance.Ignore);
         }
@@ -460,66 +460,66 @@ namespace obdevio
         /// Cancellation and timeout are logged as plain messages at lower levels. Any other
         /// exception is logged with its details.
         /// </summary>
-        private void skvup(System.Exception exception)
+        private void LogTransferError(System.Exception exception)
         {
             if (ubglb.apjwu(exception))
             {
-                this.lipzf("Data transfer was canceled.");
+                this.LogDebug("Data transfer was canceled.");
                 return;
             }
             if (ubglb.amtyr(exception))
             {
-                this.roggq("Data transfer timed out.");
+                this.LogInfo("Data transfer timed out.");
                 return;
             }
-            this.kampy("Data transfer failed: {0}", exception, true);
+            this.LogFailure("Data transfer failed: {0}", exception, true);
         }
-        private void prvyq(System.Exception exception)
+        private void LogControlCloseError(System.Exception exception)
         {
-            this.kampy("An error occurred while closing control connection: {0}", exception, true);
+            this.LogFailure("An error occurred while closing control connection: {0}", exception, true);
         }
-        private void okxnq(System.Exception exception)
+        private void LogDataCloseError(System.Exception exception)
         {
-            this.kampy("An error occurred while closing data connection: {0}", exception, true);
+            this.LogFailure("An error occurred while closing data connection: {0}", exception, true);
         }
         /// <summary>
-        /// Logs the same text as okxnq.
+        /// Logs the same text as LogDataCloseError.
         /// </summary>
-        private void hwahw(System.Exception exception)
+        private void LogDiscardCloseError(System.Exception exception)
         {
-            this.kampy("An error occurred while closing data connection: {0}", exception, true);
+            this.LogFailure("An error occurred while closing data connection: {0}", exception, true);
         }
-        private void mjkza(string format, System.Exception exception)
+        private void OnTimerError(string format, System.Exception exception)
         {
-            this.kampy(format, exception, true);
+            this.LogFailure(format, exception, true);
         }
-        private void rfhsw(Task task)
+        private void LogStartFault(Task task)
         {
             if (task.IsFaulted)
             {
-                this.ybkcp("An error occurred while starting session: {0}", task.Exception);
+                this.LogInfo("An error occurred while starting session: {0}", task.Exception);
             }
         }
-        private void nxdde(Task task)
+        private void LogCloseFault(Task task)
         {
             if (task.IsFaulted)
             {
-                this.ybkcp("An error occurred while closing session: {0}", task.Exception);
+                this.LogInfo("An error occurred while closing session: {0}", task.Exception);
             }
         }
         /// <summary>
         /// A timeout while waiting for the main task is logged as an ordinary message, not as an
         /// error.
         /// </summary>
-        private void zhbwv(System.Exception exception)
+        private void LogWaitError(System.Exception exception)
         {
             if (exception is TimeoutException)
             {
-                this.lipzf("Waiting for main session task timed out.");
+                this.LogDebug("Waiting for main session task timed out.");
             }
             else
             {
-                this.kampy("An error occurred while waiting for main session task completion: {0}", exception, true);
+                this.LogFailure("An error occurred while waiting for main session task completion: {0}", exception, true);
             }
         }
         private sealed class DirectoryCloser
@@ -533,7 +533,7 @@ namespace obdevio
             }
             internal void LogError(System.Exception exception)
             {
-                this.session.kampy("An error occurred while closing directory: {0}", exception, true);
+                this.session.LogFailure("An error occurred while closing directory: {0}", exception, true);
             }
         }
         private sealed class FileCloser
@@ -547,7 +547,7 @@ namespace obdevio
             }
             internal void LogError(System.Exception exception)
             {
-                this.session.kampy("An error occurred while closing file: {0}", exception, true);
+                this.session.LogFailure("An error occurred while closing file: {0}", exception, true);
             }
         }
         [Serializable]
@@ -595,7 +595,7 @@ namespace obdevio
         /// <summary>
         /// This state machine cancels and waits for a pending transfer held in mmuyo. When cvkuj is
         /// false it first clears the field so no one else picks up the task. Waiting is capped by
-        /// klmnw.aekkl, and failures are logged through skvup and not rethrown.
+        /// klmnw.aekkl, and failures are logged through LogTransferError and not rethrown.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         private struct AbortTransferStateMachine : njeeu
@@ -624,7 +624,7 @@ namespace obdevio
                             // Cancelling phhwx stops only the current transfer; the session
                             // remains open.
                             session.phhwx.Cancel();
-                            awaiter = xheww.dgvyf(ubglb.ygjuc(ukqfe.xvdsu<ebaga>(task, session.klmnw.aekkl), new Action<Exception>(session.skvup)), false).digmv();
+                            awaiter = xheww.dgvyf(ubglb.ygjuc(ukqfe.xvdsu<ebaga>(task, session.klmnw.aekkl), new Action<Exception>(session.LogTransferError)), false).digmv();
                             if (!awaiter.zleao)
                             {
                                 this.hkeia = 0;
@@ -732,11 +732,11 @@ namespace obdevio
                     {
                         if (ex is TaskCanceledException)
                         {
-                            session.lipzf("Attempt to establish data connection was canceled.");
+                            session.LogDebug("Attempt to establish data connection was canceled.");
                         }
                         else
                         {
-                            session.kampy("Cannot accept data connection due to: {0}", ex, true);
+                            session.LogFailure("Cannot accept data connection due to: {0}", ex, true);
                         }
                         result = null;
                     }
@@ -798,11 +798,11 @@ namespace obdevio
                                 {
                                     if (task.IsCompleted)
                                     {
-                                        session.lipzf("Discarding data connection.");
+                                        session.LogDebug("Discarding data connection.");
                                     }
                                     else
                                     {
-                                        session.lipzf("Cancelling attempt to establish data connection.");
+                                        session.LogDebug("Cancelling attempt to establish data connection.");
                                         session.phhwx.Cancel();
                                     }
                                 }
@@ -843,7 +843,7 @@ namespace obdevio
                                     // only a real channel is closed.
                                     if (result.ttjkd != null)
                                     {
-                                        closeAwaiter = xheww.dgvyf(ubglb.ygjuc(result.ttjkd.ssmiv(), new Action<Exception>(session.hwahw)), false).digmv();
+                                        closeAwaiter = xheww.dgvyf(ubglb.ygjuc(result.ttjkd.ssmiv(), new Action<Exception>(session.LogDiscardCloseError)), false).digmv();
                                         if (!closeAwaiter.zleao)
                                         {
                                             state = 1;
@@ -911,7 +911,7 @@ namespace obdevio
                 FtpSessionHandler session = this.bwoyj;
                 try
                 {
-                    if ((state >= 0 && state <= 4) || session.aylbt(Rebex.Net.Servers.Ftp.FtpState.Closing))
+                    if ((state >= 0 && state <= 4) || session.TrySetState(Rebex.Net.Servers.Ftp.FtpState.Closing))
                     {
                         int resumePoint = (state >= 0 && state <= 4) ? state : -1;
                         try
@@ -921,13 +921,13 @@ namespace obdevio
                             {
                                 if (resumePoint < 0)
                                 {
-                                    session.lipzf("Closing session.");
+                                    session.LogDebug("Closing session.");
                                     // Cancelling the root source first unblocks the main task, so
                                     // the wait that follows can finish before its timeout.
                                     session.ecovo.Cancel();
                                     if (session.putar != null)
                                     {
-                                        awaiter = xheww.dgvyf(ubglb.ygjuc(ukqfe.pnztg(session.putar, session.klmnw.wbosq), new Action<Exception>(session.zhbwv)), false).digmv();
+                                        awaiter = xheww.dgvyf(ubglb.ygjuc(ukqfe.pnztg(session.putar, session.klmnw.wbosq), new Action<Exception>(session.LogWaitError)), false).digmv();
                                         if (!awaiter.zleao)
                                         {
                                             state = 0;
@@ -1061,9 +1061,9 @@ namespace obdevio
                             // txsfz exception is reported to listeners.
                             if (state < 0)
                             {
-                                session.aylbt(Rebex.Net.Servers.Ftp.FtpState.Closed);
-                                session.lipzf("Session closed.");
-                                session.tbwxc(session.txsfz);
+                                session.TrySetState(Rebex.Net.Servers.Ftp.FtpState.Closed);
+                                session.LogDebug("Session closed.");
+                                session.OnClosed(session.txsfz);
                             }
                         }
                     }
@@ -1084,7 +1084,7 @@ namespace obdevio
             }
         }
         /// <summary>
-        /// Closes the control connection; a failure is logged through prvyq and not rethrown.
+        /// Closes the control connection; a failure is logged through LogControlCloseError and not rethrown.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         private struct CloseControlConnectionStateMachine : njeeu
@@ -1103,8 +1103,8 @@ namespace obdevio
                     egtua awaiter;
                     if (num != 0)
                     {
-                        _this2.lipzf("Closing control connection.");
-                        egtua = xheww.dgvyf(ubglb.ygjuc(_this2.fbufr.ssmiv(), new Action<Exception>(_this2.prvyq)), false).digmv();
+                        _this2.LogDebug("Closing control connection.");
+                        egtua = xheww.dgvyf(ubglb.ygjuc(_this2.fbufr.ssmiv(), new Action<Exception>(_this2.LogControlCloseError)), false).digmv();
                         if (!egtua.zleao)
                         {
                             awaiter = egtua;

@@ -244,14 +244,14 @@ namespace obdevio
 					}
 					else
 					{
-						// The checks run in order: already logged in, then the kytnw/gmbny
+						// The checks run in order: already logged in, then the kytnw/IsControlSecure
 						// condition with reply sxffm, then a missing name, then authentication.
-						if (session.zlnke)
+						if (session.IsLoggedIn)
 						{
 							awaitState = 0;
 							awaitable = xheww.dgvyf(session.btvqs("501 Disconnect first to re-login."), false);
 						}
-						else if (session.kytnw && !session.gmbny)
+						else if (session.kytnw && !session.IsControlSecure)
 						{
 							awaitState = 1;
 							awaitable = xheww.dgvyf(session.btvqs(sxffm), false);
@@ -310,7 +310,7 @@ namespace obdevio
 					// sent.
 					if (awaitState == 4)
 					{
-						session.aylbt(FtpState.WaitingForPassword);
+						session.TrySetState(FtpState.WaitingForPassword);
 					}
 				}
 				catch (Exception exception)
@@ -596,7 +596,7 @@ namespace obdevio
 									}
 									else
 									{
-										session.kampy("Data transfer failed: {0}", etrrz, true);
+										session.LogFailure("Data transfer failed: {0}", etrrz, true);
 										awaitState = 7;
 										awaitable = xheww.dgvyf(session.btvqs("426 Transfer failed."), false);
 									}
@@ -642,7 +642,7 @@ namespace obdevio
 						}
 						catch (Exception failure)
 						{
-							session.kampy("Failed to send final data transfer response: {0}", failure, true);
+							session.LogFailure("Failed to send final data transfer response: {0}", failure, true);
 							result = false;
 						}
 						finally
@@ -755,20 +755,20 @@ namespace obdevio
 					{
 						// Every failure closes the socket and yields a null result instead of
 						// throwing. Callers must therefore check for null, not catch.
-						FtpSessionHandler.hjqla(new Action(jwspv.Close));
+						FtpSessionHandler.RunIgnoringErrors(new Action(jwspv.Close));
 						if (ubglb.tmiqs(ex))
 						{
-							session.lipzf("Attempt to establish data connection was canceled.");
+							session.LogDebug("Attempt to establish data connection was canceled.");
 						}
 						else if (pixba.jgahj(session.neskm, LogLevel.Info))
 						{
 							if (otalf)
 							{
-								session.lsble("Cannot open data connection to {0} due to: {1}", jwspv.endPoint, ubglb.qknlb(ex));
+								session.LogInfo("Cannot open data connection to {0} due to: {1}", jwspv.endPoint, ubglb.qknlb(ex));
 							}
 							else
 							{
-								session.lsble("Cannot bind socket for data connection to {0} due to: {1}", jwspv.endPoint, ubglb.qknlb(ex));
+								session.LogInfo("Cannot bind socket for data connection to {0} due to: {1}", jwspv.endPoint, ubglb.qknlb(ex));
 							}
 						}
 						result = null;
@@ -878,7 +878,7 @@ namespace obdevio
 										TlsSession tlsSession = session.jvgec.fvzjt;
 										if (tlsSession == null)
 										{
-											session.roggq("Closing data connection (TLS session resumption required - either invalid or none resumption data received).");
+											session.LogInfo("Closing data connection (TLS session resumption required - either invalid or none resumption data received).");
 											ihvzb = xntaz;
 											accepted = false;
 										}
@@ -886,14 +886,14 @@ namespace obdevio
 										{
 											if (tlsSession.iwwqn.rvedq(null)?.liroy?.myktu != session.fbufr.juiby)
 											{
-												session.roggq("Closing data connection (TLS session resumed with unexpected PSK session ticket).");
+												session.LogInfo("Closing data connection (TLS session resumed with unexpected PSK session ticket).");
 												ihvzb = yqpii;
 												accepted = false;
 											}
 										}
 										else if (tlsSession.kqgce != null && session.fbufr.fvzjt?.kqgce != null && !tlsSession.kqgce.Equals(session.fbufr.fvzjt.kqgce, StringComparison.Ordinal))
 										{
-											session.roggq("Closing data connection (TLS session resumption required - either invalid or none resumption data received).");
+											session.LogInfo("Closing data connection (TLS session resumption required - either invalid or none resumption data received).");
 											ihvzb = xntaz;
 											accepted = false;
 										}
@@ -911,11 +911,11 @@ namespace obdevio
 								{
 									if (ex is TaskCanceledException)
 									{
-										session.lipzf("Attempt to secure data connection was canceled.");
+										session.LogDebug("Attempt to secure data connection was canceled.");
 									}
 									else
 									{
-										session.kampy("Cannot secure data connection due to: {0}", ex, true);
+										session.LogFailure("Cannot secure data connection due to: {0}", ex, true);
 									}
 									// The failure reply chosen depends on ccvdh(), which separates
 									// the timed-out case from other failures.
@@ -1014,7 +1014,7 @@ namespace obdevio
 							if (state != 0)
 							{
 								// yngoa(false) is awaited before myfrl(false), in that order.
-								// sebux() runs once both are done, or after a failure, but never
+								// ClearRestartAndTiming() runs once both are done, or after a failure, but never
 								// while suspended.
 								awaitable = xheww.dgvyf(session.yngoa(false), false);
 								awaiter = awaitable.digmv();
@@ -1055,7 +1055,7 @@ namespace obdevio
 					{
 						if (state < 0)
 						{
-							session.sebux();
+							session.ClearRestartAndTiming();
 						}
 					}
 				}

@@ -142,13 +142,13 @@ namespace obdevio
 							if (listen)
 							{
 								owner.snliw = new Socket(owner.fbufr.buwbq.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-								owner.rmhro("{0}::binding.", this.ymwrn);
+								owner.LogDebug("{0}::binding.", this.ymwrn);
 								// The listening socket is bound inside the configured data port
 								// range, or any port when none is set, on the address the control
 								// connection arrived on.
 								if ((owner.klmnw.FtpDataPortRange ?? PortRange.Any).hpecj(owner.snliw, owner.fbufr.buwbq.Address))
 								{
-									owner.hyxkm("{0}::listening({1}).", this.ymwrn, owner.snliw.LocalEndPoint);
+									owner.LogDebug("{0}::listening({1}).", this.ymwrn, owner.snliw.LocalEndPoint);
 									// A backlog of one is enough, since a single data connection
 									// is expected per passive request.
 									owner.snliw.Listen(1);

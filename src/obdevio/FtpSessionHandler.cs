@@ -12,7 +12,7 @@ namespace obdevio
 {
 	internal partial class FtpSessionHandler : hjjmp, IDisposable, hetrp, IOutgoingChannel
 	{
-		public bool zlnke
+		public bool IsLoggedIn
 		{
 			get
 			{
@@ -20,7 +20,7 @@ namespace obdevio
 			}
 		}
 
-		public bool gmbny
+		public bool IsControlSecure
 		{
 			get
 			{
@@ -151,13 +151,13 @@ namespace obdevio
 					// The flag is set before cancelling so code reacting to the cancellation can
 					// tell a timeout apart from other cancellation.
 					this.dataTimedOut = true;
-					this.roggq("Data connection timed out.");
+					this.LogInfo("Data connection timed out.");
 					this.dataCancellation.Cancel();
 				}
 				else
 				{
 					this.controlTimedOut = true;
-					this.roggq("Control connection timed out.");
+					this.LogInfo("Control connection timed out.");
 					this.controlCancellation.Cancel();
 				}
 			}
@@ -185,7 +185,7 @@ namespace obdevio
 			bool flag = closure.directory == null;
 			if (!flag)
 			{
-				this.honrg(new Action(closure.Close), new Action<Exception>(closure.LogError));
+				this.RunWithErrorHandler(new Action(closure.Close), new Action<Exception>(closure.LogError));
 			}
 		}
 
@@ -198,7 +198,7 @@ namespace obdevio
 			bool flag = closure.file == null;
 			if (!flag)
 			{
-				this.honrg(new Action(closure.Close), new Action<Exception>(closure.LogError));
+				this.RunWithErrorHandler(new Action(closure.Close), new Action<Exception>(closure.LogError));
 			}
 		}
 
@@ -216,7 +216,7 @@ namespace obdevio
 				{
 					this.listenerSocket = null;
 				}
-				this.hjqla(new Action(closure.Close));
+				this.RunIgnoringErrors(new Action(closure.Close));
 			}
 		}
 
@@ -272,14 +272,14 @@ namespace obdevio
 
 		private Task<FtpSessionHandler.DataConnectionResult> ConnectDataAsync(coqri connectType, bool option, IPEndPoint endPoint = null)
 		{
-			CancellationToken token = this.ltrjm();
+			CancellationToken token = this.GetDataCancellationToken();
 			Task<FtpSessionHandler.DataConnectionResult> result;
 			// Only two connect types are accepted; any other value throws.
 			if (connectType != coqri.mnoxa)
 			{
 				if (connectType != coqri.aypps)
 				{
-					throw this.jlzhr("Unexpected connect type.");
+					throw this.CreateSessionException("Unexpected connect type.");
 				}
 				result = this.cybvq(endPoint, option, token);
 			}

@@ -117,7 +117,7 @@ namespace obdevio
                 num = Interlocked.Increment(ref bcigm.sessionCounter);
                 context = new FtpSessionHandler(this, num, socket, this.sslMode, certificateChainList.ToArray(), message);
                 ftpSession = new ServerSession(context);
-                context.ecudv(ftpSession);
+                context.BindSession(ftpSession);
                 lock (this.syncRoot)
                     this.sessions.Add(num, ftpSession);
             }
@@ -133,11 +133,11 @@ namespace obdevio
             try
             {
                 this.server.zlkzm(LogLevel.Info, this.serverType, num, "Started on connection from {0}.", remoteEndPoint);
-                context.vvqgu = this.server.LogWriter;
+                context.LogWriter = this.server.LogWriter;
                 // The close handler is attached before the session starts so an early close is
                 // still seen.
-                context.wcznm += new EventHandler<vplae<Exception>>(this.OnSessionClosed);
-                context.jtehe();
+                context.Closed += new EventHandler<vplae<Exception>>(this.OnSessionClosed);
+                context.Start();
             }
             catch (Exception ex)
             {
@@ -154,13 +154,13 @@ namespace obdevio
             {
                 // The session is removed under the lock and the rest runs only when it was still
                 // registered, so closing twice reports and releases only once.
-                if (!this.sessions.Remove(context.vekfz))
+                if (!this.sessions.Remove(context.Id))
                     return;
             }
-            ServerSession session = (ServerSession)context.dpvts;
+            ServerSession session = (ServerSession)context.Session;
             if (e.qznlz != null)
                 this.server.uqojr(session, this.serverType, e.qznlz);
-            this.server.zlkzm(LogLevel.Info, this.serverType, context.vekfz, "Closed connection from {0}.", session.ClientEndPoint);
+            this.server.zlkzm(LogLevel.Info, this.serverType, context.Id, "Closed connection from {0}.", session.ClientEndPoint);
             this.server.ekdjr(session);
         }
 
