@@ -147,7 +147,7 @@ namespace obdevio
             this.fbufr = new drofv(socket, autoclose, this.klmnw, false, this.gbbae, this.neskm, this.ojagk.Token);
             this.esjcu = new kpmfo(this.fbufr, this.klmnw.FtpEncoding, this.klmnw.hotde);
             this.cwwrh = new zpfsw(this.fbufr, this.klmnw.FtpEncoding);
-            this.RemoteSoftwareIdentifier = zwsqb.ilcsh("FTP({0})", this.fbufr.ioavq);
+            this.ClientName = zwsqb.ilcsh("FTP({0})", this.fbufr.ioavq);
         }
         /// <summary>
         /// The same session object is stored both as taeic and as the public Session property.
@@ -263,7 +263,7 @@ namespace obdevio
         object hjjmp.dxulb => this.mlvvl;
         public EndPoint LocalEndPoint => this.fbufr.buwbq;
         public EndPoint RemoteEndPoint => this.fbufr.ioavq;
-        public string RemoteSoftwareIdentifier
+        public string ClientName
         {
             get
             {

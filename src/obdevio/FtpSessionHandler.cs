@@ -24,7 +24,7 @@ namespace obdevio
 		{
 			get
 			{
-				return this.controlConnection.ntpep;
+				return this.controlChannel.ntpep;
 			}
 		}
 
@@ -98,11 +98,11 @@ namespace obdevio
 			return result;
 		}
 
-		internal CertificateChain RemoteCertificate
+		internal CertificateChain ControlCertificate
 		{
 			get
 			{
-				return this.controlConnection.ujwpm;
+				return this.controlChannel.ujwpm;
 			}
 		}
 
@@ -142,8 +142,8 @@ namespace obdevio
 		{
 			// Timeouts arriving once the status flag is set are ignored, so neither flag is raised
 			// and no token is cancelled.
-			bool cllcu = this.status.cllcu;
-			if (!cllcu)
+			bool closing = this.sessionState.cllcu;
+			if (!closing)
 			{
 				bool flag = kind == xrrbk.vaufu;
 				if (flag)
@@ -170,16 +170,16 @@ namespace obdevio
 			return this.dataTimedOut && !this.sessionCancellation.IsCancellationRequested;
 		}
 
-		private bool IsControlTimeout()
+		private bool IsIdleTimeout()
 		{
 			return this.controlTimedOut && !this.sessionCancellation.IsCancellationRequested;
 		}
 
-		private void DisposeListing(edmfs listing, bool option)
+		private void CloseDirectory(edmfs directory, bool completed)
 		{
 			FtpSessionHandler.DirectoryCloser closure = new FtpSessionHandler.DirectoryCloser();
-			closure.directory = listing;
-			closure.completed = option;
+			closure.directory = directory;
+			closure.completed = completed;
 			closure.session = this;
 			// A null listing or handle is a no-op.
 			bool flag = closure.directory == null;
@@ -189,11 +189,11 @@ namespace obdevio
 			}
 		}
 
-		private void DisposeHandle(zgwxm handle, bool option)
+		private void CloseFile(zgwxm file, bool completed)
 		{
 			FtpSessionHandler.FileCloser closure = new FtpSessionHandler.FileCloser();
-			closure.file = handle;
-			closure.completed = option;
+			closure.file = file;
+			closure.completed = completed;
 			closure.session = this;
 			bool flag = closure.file == null;
 			if (!flag)
@@ -202,45 +202,45 @@ namespace obdevio
 			}
 		}
 
-		private void CloseListener(bool keepReference = false)
+		private void ReleasePassiveListener(bool keepField = false)
 		{
 			FtpSessionHandler.ListenerCloser closure = new FtpSessionHandler.ListenerCloser();
-			closure.listener = this.listenerSocket;
+			closure.listener = this.passiveListener;
 			bool flag = closure.listener == null;
 			if (!flag)
 			{
 				// With keepReference the field still points to the socket after closing, so later
 				// code can tell a listener had been set up.
-				bool flag2 = !keepReference;
+				bool flag2 = !keepField;
 				if (flag2)
 				{
-					this.listenerSocket = null;
+					this.passiveListener = null;
 				}
 				this.RunIgnoringErrors(new Action(closure.Close));
 			}
 		}
 
-		private Task SendReplyFormat(string format, object arg0)
+		private Task SendReplyAsync(string format, object arg0)
 		{
 			return this.btvqs(zwsqb.ilcsh(format, arg0));
 		}
 
-		private Task SendReplyFormat(string format, object arg0, object arg1)
+		private Task SendReplyAsync(string format, object arg0, object arg1)
 		{
 			return this.btvqs(zwsqb.ptruf(format, arg0, arg1));
 		}
 
-		private Task SendReplyFormat(string format, object arg0, object arg1, object arg2)
+		private Task SendReplyAsync(string format, object arg0, object arg1, object arg2)
 		{
 			return this.btvqs(zwsqb.ajsfp(format, arg0, arg1, arg2));
 		}
 
-		private Task<bool> TrySendReplyFormat(string format, object arg0)
+		private Task<bool> TrySendResponseAsync(string format, object arg0)
 		{
 			return this.kitxe(zwsqb.ilcsh(format, arg0));
 		}
 
-		private Task<bool> SendOpeningDataReply()
+		private Task<bool> SendOpeningDataReplyAsync()
 		{
 			Task<FtpSessionHandler.DataConnectionResult> task = this.dataConnectTask;
 			// Reply 125 is used only when the connect task has finished and produced a connection;
@@ -249,16 +249,16 @@ namespace obdevio
 			Task<bool> reply;
 			if (flag)
 			{
-				reply = this.TrySendReplyFormat("125 Data connection already open; starting '{0}' transfer.", ubglb.kxflj(this.transferType));
+				reply = this.TrySendResponseAsync("125 Data connection already open; starting '{0}' transfer.", ubglb.kxflj(this.transferType));
 			}
 			else
 			{
-				reply = this.TrySendReplyFormat("150 Opening '{0}' data connection.", ubglb.kxflj(this.transferType));
+				reply = this.TrySendResponseAsync("150 Opening '{0}' data connection.", ubglb.kxflj(this.transferType));
 			}
 			return reply;
 		}
 
-		private static object CloseSocket(Task<Socket> socketTask)
+		private static object CloseCompletedSocket(Task<Socket> socketTask)
 		{
 			// A faulted or cancelled connect task has no socket to close; reading Result then
 			// would throw.
@@ -270,7 +270,7 @@ namespace obdevio
 			return null;
 		}
 
-		private Task<FtpSessionHandler.DataConnectionResult> ConnectDataAsync(coqri connectType, bool option, IPEndPoint endPoint = null)
+		private Task<FtpSessionHandler.DataConnectionResult> StartDataConnection(coqri connectType, bool protect, IPEndPoint endPoint = null)
 		{
 			CancellationToken token = this.GetDataCancellationToken();
 			Task<FtpSessionHandler.DataConnectionResult> result;
@@ -281,11 +281,11 @@ namespace obdevio
 				{
 					throw this.CreateSessionException("Unexpected connect type.");
 				}
-				result = this.cybvq(endPoint, option, token);
+				result = this.cybvq(endPoint, protect, token);
 			}
 			else
 			{
-				result = this.qfwnb(option, token);
+				result = this.qfwnb(protect, token);
 			}
 			return result;
 		}
@@ -305,19 +305,19 @@ namespace obdevio
 
 		private const int LargeBlockSize = 65536;
 
-		private static readonly cvrzp presetReply1;
+		private static readonly cvrzp cannotOpenDataResponse;
 
-		private static readonly cvrzp presetReply2;
+		private static readonly cvrzp openDataTimedOutResponse;
 
-		private static readonly cvrzp presetReply3;
+		private static readonly cvrzp secureDataTimedOutResponse;
 
-		private static readonly cvrzp presetReply4;
+		private static readonly cvrzp cannotSecureDataResponse;
 
-		private static readonly cvrzp presetReply5;
+		private static readonly cvrzp resumptionRequiredResponse;
 
-		private static readonly cvrzp presetReply6;
+		private static readonly cvrzp resumptionFailedResponse;
 
-		private static readonly cvrzp presetReply7;
+		private static readonly cvrzp transferAbortedResponse;
 
 		private const string WelcomeResponse = "220 Rebex FTP Server ready.";
 
@@ -355,17 +355,17 @@ namespace obdevio
 
 		private static Action<Exception> ignoreErrorHandler;
 
-		private readonly bcigm owner;
+		private readonly bcigm host;
 
 		private readonly FileServerSettings settings;
 
-		private readonly int sessionNumber;
+		private readonly int sessionId;
 
-		private readonly drofv controlConnection;
+		private readonly drofv controlChannel;
 
-		private readonly kpmfo serverContext;
+		private readonly kpmfo commandReader;
 
-		private readonly zpfsw endpointInfo;
+		private readonly zpfsw responseWriter;
 
 		private readonly SslMode sslMode;
 
@@ -373,13 +373,13 @@ namespace obdevio
 
 		private readonly CertificateChain[] certificates;
 
-		private readonly ajcby context;
+		private readonly ajcby log;
 
-		private readonly string sessionName;
+		private readonly string welcomeMessage;
 
 		private readonly DateTime startTime;
 
-		private readonly slavr monitor;
+		private readonly slavr timeouts;
 
 		private readonly CancellationTokenSource sessionCancellation;
 
@@ -387,13 +387,13 @@ namespace obdevio
 
 		private CancellationTokenSource dataCancellation;
 
-		private Task processingTask;
+		private Task completionTask;
 
 		private ServerSession serverSession;
 
-		private elzuf status;
+		private elzuf sessionState;
 
-		private string pendingText;
+		private string clientName;
 
 		private Exception lastError;
 
@@ -401,7 +401,7 @@ namespace obdevio
 
 		private bool dataTimedOut;
 
-		private Socket listenerSocket;
+		private Socket passiveListener;
 
 		private drofv dataConnection;
 
@@ -415,11 +415,11 @@ namespace obdevio
 
 		private ServerUser user;
 
-		private aowlt account;
+		private aowlt userContext;
 
 		private uxsfh fileSystem;
 
-		private bsiec directoryHandler;
+		private bsiec pathSemantics;
 
 		private string currentDirectory;
 
@@ -438,10 +438,10 @@ namespace obdevio
 
 		private jrjmf[] features;
 
-		private object syncRoot;
+		private object boundSession;
 
 		private string tag;
 
-		private EventHandler<vplae<Exception>> errorOccurred;
+		private EventHandler<vplae<Exception>> closedHandler;
 	}
 }
