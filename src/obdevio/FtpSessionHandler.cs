@@ -301,9 +301,9 @@ namespace obdevio
 		/// <summary>
 		/// Transfer block sizes in bytes: 4 KiB and 64 KiB.
 		/// </summary>
-		private const int SmallBlockSize = 4096;
+		private const int SmallBufferSize = 4096;
 
-		private const int LargeBlockSize = 65536;
+		private const int LargeBufferSize = 65536;
 
 		private static readonly cvrzp cannotOpenDataResponse;
 
@@ -319,39 +319,39 @@ namespace obdevio
 
 		private static readonly cvrzp transferAbortedResponse;
 
-		private const string WelcomeResponse = "220 Rebex FTP Server ready.";
+		private const string ReadyReply = "220 Rebex FTP Server ready.";
 
-		private const string CannotOpenDataConnectionResponse = "425 Cannot open data connection.";
+		private const string CannotOpenDataReply = "425 Cannot open data connection.";
 
-		private const string DataConnectionOpenTimedOutResponse = "425 Attempt to open data connection timed out.";
+		private const string OpenDataTimedOutReply = "425 Attempt to open data connection timed out.";
 
-		private const string DataConnectionSecureTimedOutResponse = "425 Attempt to secure data connection timed out.";
+		private const string SecureDataTimedOutReply = "425 Attempt to secure data connection timed out.";
 
-		private const string CannotSecureDataConnectionResponse = "425 Cannot secure data connection.";
+		private const string CannotSecureDataReply = "425 Cannot secure data connection.";
 
-		private const string TlsResumptionRequiredResponse = "425 Cannot secure data connection - TLS session resumption required.";
+		private const string ResumptionRequiredReply = "425 Cannot secure data connection - TLS session resumption required.";
 
-		private const string TlsResumptionFailedResponse = "425 Cannot secure data connection - TLS session resumption failed.";
+		private const string ResumptionFailedReply = "425 Cannot secure data connection - TLS session resumption failed.";
 
-		private const string CommandTooLongResponse = "500 Command too long.";
+		private const string CommandTooLongReply = "500 Command too long.";
 
-		private const string InvalidArgumentResponse = "501 Invalid argument.";
+		private const string InvalidArgumentReply = "501 Invalid argument.";
 
-		private const string SendEpsvInsteadResponse = "501 Command not allowed in the current state. Send 'EPSV' instead.";
+		private const string SendEpsvInsteadReply = "501 Command not allowed in the current state. Send 'EPSV' instead.";
 
-		private const string RntoExpectedResponse = "503 'RNTO' command expected.";
+		private const string ExpectedRntoReply = "503 'RNTO' command expected.";
 
-		private const string RnfrRequiredResponse = "503 Must be preceded with successful 'RNFR' first.";
+		private const string ExpectedRnfrReply = "503 Must be preceded with successful 'RNFR' first.";
 
-		private const string AuthRequiredResponse = "503 Send 'AUTH' first.";
+		private const string ExpectedAuthReply = "503 Send 'AUTH' first.";
 
-		private const string CommandAfterRestResponse = "503 Cannot process '{0}' command after 'REST'. Canceling 'REST' settings. Send '{0}' again now.";
+		private const string CommandAfterRestReply = "503 Cannot process '{0}' command after 'REST'. Canceling 'REST' settings. Send '{0}' again now.";
 
-		private const string NotLoggedInResponse = "530 Not logged in.";
+		private const string NotLoggedInReply = "530 Not logged in.";
 
-		private const string InternalErrorResponse = "550 Internal server error.";
+		private const string InternalErrorReply = "550 Internal server error.";
 
-		private const string OperationTimedOutResponse = "550 Operation timed out.";
+		private const string OperationTimedOutReply = "550 Operation timed out.";
 
 		private static Action<Exception> ignoreErrorHandler;
 
