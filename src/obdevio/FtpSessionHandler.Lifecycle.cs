@@ -238,11 +238,11 @@ namespace obdevio
         private Task CloseSessionAsync()
         {
             FtpSessionHandler.CloseSessionStateMachine stateMachine = default(FtpSessionHandler.CloseSessionStateMachine);
-            stateMachine.qclev = kvihs.llpnj();
-            stateMachine.bwoyj = this;
-            stateMachine.tebzz = -1;
-            stateMachine.qclev.wqiax<FtpSessionHandler.CloseSessionStateMachine>(ref stateMachine);
-            return stateMachine.qclev.obgmu;
+            stateMachine.builder = kvihs.llpnj();
+            stateMachine.owner = this;
+            stateMachine.state = -1;
+            stateMachine.builder.wqiax<FtpSessionHandler.CloseSessionStateMachine>(ref stateMachine);
+            return stateMachine.builder.obgmu;
         }
         private bool TrySetState(Rebex.Net.Servers.Ftp.FtpState state)
         {
@@ -593,22 +593,22 @@ namespace obdevio
             }
         }
         /// <summary>
-        /// This state machine cancels and waits for a pending transfer held in mmuyo. When cvkuj is
+        /// This state machine cancels and waits for a pending transfer held in mmuyo. When keep is
         /// false it first clears the field so no one else picks up the task. Waiting is capped by
         /// klmnw.aekkl, and failures are logged through LogTransferError and not rethrown.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         private struct AbortTransferStateMachine : njeeu
         {
-            public int hkeia;
-            public kvihs zenoi;
-            public FtpSessionHandler qfdhc;
-            public bool cvkuj;
-            private egtua mgqfn;
+            public int state;
+            public kvihs builder;
+            public FtpSessionHandler owner;
+            public bool keep;
+            private egtua pendingAwaiter;
             void njeeu.xzibe()
             {
-                int state = this.hkeia;
-                FtpSessionHandler session = this.qfdhc;
+                int state = this.state;
+                FtpSessionHandler session = this.owner;
                 try
                 {
                     egtua awaiter;
@@ -617,7 +617,7 @@ namespace obdevio
                         Task<ebaga> task = session.mmuyo;
                         if (task != null)
                         {
-                            if (!this.cvkuj)
+                            if (!this.keep)
                             {
                                 session.mmuyo = null;
                             }
@@ -627,9 +627,9 @@ namespace obdevio
                             awaiter = xheww.dgvyf(ubglb.ygjuc(ukqfe.xvdsu<ebaga>(task, session.klmnw.aekkl), new Action<Exception>(session.LogTransferError)), false).digmv();
                             if (!awaiter.zleao)
                             {
-                                this.hkeia = 0;
-                                this.mgqfn = awaiter;
-                                this.zenoi.bjqro<egtua, FtpSessionHandler.AbortTransferStateMachine>(ref awaiter, ref this);
+                                this.state = 0;
+                                this.pendingAwaiter = awaiter;
+                                this.builder.bjqro<egtua, FtpSessionHandler.AbortTransferStateMachine>(ref awaiter, ref this);
                                 return;
                             }
                             awaiter.mflqe();
@@ -637,45 +637,45 @@ namespace obdevio
                     }
                     else
                     {
-                        awaiter = this.mgqfn;
-                        this.mgqfn = default(egtua);
-                        this.hkeia = -1;
+                        awaiter = this.pendingAwaiter;
+                        this.pendingAwaiter = default(egtua);
+                        this.state = -1;
                         awaiter.mflqe();
                     }
                 }
                 catch (System.Exception exception)
                 {
-                    this.hkeia = -2;
-                    this.zenoi.ecaro(exception);
+                    this.state = -2;
+                    this.builder.ecaro(exception);
                     return;
                 }
-                this.hkeia = -2;
-                this.zenoi.cikrj();
+                this.state = -2;
+                this.builder.cikrj();
             }
             [DebuggerHidden]
             void njeeu.udsqy(njeeu stateMachine)
             {
-                this.zenoi.lfbka(stateMachine);
+                this.builder.lfbka(stateMachine);
             }
         }
         /// <summary>
         /// This state machine waits for an incoming data connection on the snliw listener, bounded
-        /// by the token fcelj. Whatever the outcome, igokn(false) runs once the attempt finishes.
+        /// by the token cancellationToken. Whatever the outcome, igokn(false) runs once the attempt finishes.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         private struct GetDataSocketStateMachine : njeeu
         {
-            public int mufqo;
-            public zdtqd<System.Net.Sockets.Socket> xstbg;
-            public FtpSessionHandler xkqpf;
-            public CancellationToken fcelj;
-            private Task<System.Net.Sockets.Socket> cemcw;
-            private System.Net.Sockets.Socket nvhvm;
-            private blnua<System.Net.Sockets.Socket> whcyq;
+            public int state;
+            public zdtqd<System.Net.Sockets.Socket> builder;
+            public FtpSessionHandler owner;
+            public CancellationToken cancellationToken;
+            private Task<System.Net.Sockets.Socket> connectionTask;
+            private System.Net.Sockets.Socket socket;
+            private blnua<System.Net.Sockets.Socket> pendingAwaiter;
             void njeeu.xzibe()
             {
-                int state = this.mufqo;
-                FtpSessionHandler session = this.xkqpf;
+                int state = this.state;
+                FtpSessionHandler session = this.owner;
                 System.Net.Sockets.Socket result;
                 try
                 {
@@ -683,32 +683,32 @@ namespace obdevio
                     {
                         if (state != 0)
                         {
-                            this.cemcw = udsnu.dgntk(session.snliw);
-                            this.nvhvm = null;
+                            this.connectionTask = udsnu.dgntk(session.snliw);
+                            this.socket = null;
                         }
                         try
                         {
                             blnua<System.Net.Sockets.Socket> awaiter;
                             if (state != 0)
                             {
-                                awaiter = xheww.jfhgr<System.Net.Sockets.Socket>(ukqfe.mojpf<System.Net.Sockets.Socket>(this.cemcw, this.fcelj), false).dgasj();
+                                awaiter = xheww.jfhgr<System.Net.Sockets.Socket>(ukqfe.mojpf<System.Net.Sockets.Socket>(this.connectionTask, this.cancellationToken), false).dgasj();
                                 if (!awaiter.izdip)
                                 {
                                     state = 0;
-                                    this.mufqo = 0;
-                                    this.whcyq = awaiter;
-                                    this.xstbg.qbskn<blnua<System.Net.Sockets.Socket>, FtpSessionHandler.GetDataSocketStateMachine>(ref awaiter, ref this);
+                                    this.state = 0;
+                                    this.pendingAwaiter = awaiter;
+                                    this.builder.qbskn<blnua<System.Net.Sockets.Socket>, FtpSessionHandler.GetDataSocketStateMachine>(ref awaiter, ref this);
                                     return;
                                 }
                             }
                             else
                             {
-                                awaiter = this.whcyq;
-                                this.whcyq = default(blnua<System.Net.Sockets.Socket>);
+                                awaiter = this.pendingAwaiter;
+                                this.pendingAwaiter = default(blnua<System.Net.Sockets.Socket>);
                                 state = -1;
-                                this.mufqo = -1;
+                                this.state = -1;
                             }
-                            this.nvhvm = awaiter.nocsi();
+                            this.socket = awaiter.nocsi();
                         }
                         finally
                         {
@@ -718,15 +718,15 @@ namespace obdevio
                             if (state < 0)
                             {
                                 session.igokn(false);
-                                if (this.nvhvm == null)
+                                if (this.socket == null)
                                 {
-                                    xheww.gzfui(xheww.pacie<System.Net.Sockets.Socket, object>(this.cemcw, new Func<Task<System.Net.Sockets.Socket>, object>(FtpSessionHandler.jdccp)));
+                                    xheww.gzfui(xheww.pacie<System.Net.Sockets.Socket, object>(this.connectionTask, new Func<Task<System.Net.Sockets.Socket>, object>(FtpSessionHandler.jdccp)));
                                 }
                             }
                         }
                         // Nagle's algorithm is turned off on the data socket.
-                        this.nvhvm.NoDelay = true;
-                        result = this.nvhvm;
+                        this.socket.NoDelay = true;
+                        result = this.socket;
                     }
                     catch (System.Exception ex)
                     {
@@ -743,37 +743,37 @@ namespace obdevio
                 }
                 catch (System.Exception exception)
                 {
-                    this.mufqo = -2;
-                    this.xstbg.gtxnv(exception);
+                    this.state = -2;
+                    this.builder.gtxnv(exception);
                     return;
                 }
-                this.mufqo = -2;
-                this.xstbg.pysru(result);
+                this.state = -2;
+                this.builder.pysru(result);
             }
             [DebuggerHidden]
             void njeeu.udsqy(njeeu stateMachine)
             {
-                this.xstbg.ocyib(stateMachine);
+                this.builder.ocyib(stateMachine);
             }
         }
         /// <summary>
         /// This state machine discards the data connection in bzrza. If establishing it is still
         /// under way, it cancels phhwx; if a connection was already made, it closes it. Errors are
-        /// swallowed, and igokn(fqbai) always runs at the end.
+        /// swallowed, and igokn(immediate) always runs at the end.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         private struct DiscardPendingDataConnectionStateMachine : njeeu
         {
-            public int vzajl;
-            public kvihs axzmj;
-            public FtpSessionHandler frdiu;
-            public bool fqbai;
-            private blnua<FtpSessionHandler.DataConnectionResult> xwqgs;
-            private egtua qlcnx;
+            public int state;
+            public kvihs builder;
+            public FtpSessionHandler owner;
+            public bool immediate;
+            private blnua<FtpSessionHandler.DataConnectionResult> pendingConnection;
+            private egtua pendingAwaiter;
             void njeeu.xzibe()
             {
-                int state = this.vzajl;
-                FtpSessionHandler session = this.frdiu;
+                int state = this.state;
+                FtpSessionHandler session = this.owner;
                 try
                 {
                     try
@@ -789,8 +789,8 @@ namespace obdevio
                             }
                             else
                             {
-                                // The field is cleared only when fqbai is false.
-                                if (!this.fqbai)
+                                // The field is cleared only when immediate is false.
+                                if (!this.immediate)
                                 {
                                     session.bzrza = null;
                                 }
@@ -821,10 +821,10 @@ namespace obdevio
                                     blnua<FtpSessionHandler.DataConnectionResult> awaiter;
                                     if (state == 0)
                                     {
-                                        awaiter = this.xwqgs;
-                                        this.xwqgs = default(blnua<FtpSessionHandler.DataConnectionResult>);
+                                        awaiter = this.pendingConnection;
+                                        this.pendingConnection = default(blnua<FtpSessionHandler.DataConnectionResult>);
                                         state = -1;
-                                        this.vzajl = -1;
+                                        this.state = -1;
                                     }
                                     else
                                     {
@@ -832,9 +832,9 @@ namespace obdevio
                                         if (!awaiter.izdip)
                                         {
                                             state = 0;
-                                            this.vzajl = 0;
-                                            this.xwqgs = awaiter;
-                                            this.axzmj.bjqro<blnua<FtpSessionHandler.DataConnectionResult>, FtpSessionHandler.DiscardPendingDataConnectionStateMachine>(ref awaiter, ref this);
+                                            this.state = 0;
+                                            this.pendingConnection = awaiter;
+                                            this.builder.bjqro<blnua<FtpSessionHandler.DataConnectionResult>, FtpSessionHandler.DiscardPendingDataConnectionStateMachine>(ref awaiter, ref this);
                                             return;
                                         }
                                     }
@@ -847,9 +847,9 @@ namespace obdevio
                                         if (!closeAwaiter.zleao)
                                         {
                                             state = 1;
-                                            this.vzajl = 1;
-                                            this.qlcnx = closeAwaiter;
-                                            this.axzmj.bjqro<egtua, FtpSessionHandler.DiscardPendingDataConnectionStateMachine>(ref closeAwaiter, ref this);
+                                            this.state = 1;
+                                            this.pendingAwaiter = closeAwaiter;
+                                            this.builder.bjqro<egtua, FtpSessionHandler.DiscardPendingDataConnectionStateMachine>(ref closeAwaiter, ref this);
                                             return;
                                         }
                                         closeAwaiter.mflqe();
@@ -857,10 +857,10 @@ namespace obdevio
                                 }
                                 else
                                 {
-                                    closeAwaiter = this.qlcnx;
-                                    this.qlcnx = default(egtua);
+                                    closeAwaiter = this.pendingAwaiter;
+                                    this.pendingAwaiter = default(egtua);
                                     state = -1;
-                                    this.vzajl = -1;
+                                    this.state = -1;
                                     closeAwaiter.mflqe();
                                 }
                             }
@@ -873,23 +873,23 @@ namespace obdevio
                     {
                         if (state < 0)
                         {
-                            session.igokn(this.fqbai);
+                            session.igokn(this.immediate);
                         }
                     }
                 }
                 catch (System.Exception exception)
                 {
-                    this.vzajl = -2;
-                    this.axzmj.ecaro(exception);
+                    this.state = -2;
+                    this.builder.ecaro(exception);
                     return;
                 }
-                this.vzajl = -2;
-                this.axzmj.cikrj();
+                this.state = -2;
+                this.builder.cikrj();
             }
             [DebuggerHidden]
             void njeeu.udsqy(njeeu stateMachine)
             {
-                this.axzmj.lfbka(stateMachine);
+                this.builder.lfbka(stateMachine);
             }
         }
         /// <summary>
@@ -901,14 +901,14 @@ namespace obdevio
         [StructLayout(LayoutKind.Auto)]
         private struct CloseSessionStateMachine : njeeu
         {
-            public int tebzz;
-            public kvihs qclev;
-            public FtpSessionHandler bwoyj;
-            private egtua fkqgk;
+            public int state;
+            public kvihs builder;
+            public FtpSessionHandler owner;
+            private egtua pendingAwaiter;
             void njeeu.xzibe()
             {
-                int state = this.tebzz;
-                FtpSessionHandler session = this.bwoyj;
+                int state = this.state;
+                FtpSessionHandler session = this.owner;
                 try
                 {
                     if ((state >= 0 && state <= 4) || session.TrySetState(Rebex.Net.Servers.Ftp.FtpState.Closing))
@@ -931,9 +931,9 @@ namespace obdevio
                                         if (!awaiter.zleao)
                                         {
                                             state = 0;
-                                            this.tebzz = 0;
-                                            this.fkqgk = awaiter;
-                                            this.qclev.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
+                                            this.state = 0;
+                                            this.pendingAwaiter = awaiter;
+                                            this.builder.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
                                             return;
                                         }
                                         awaiter.mflqe();
@@ -941,10 +941,10 @@ namespace obdevio
                                 }
                                 else
                                 {
-                                    awaiter = this.fkqgk;
-                                    this.fkqgk = default(egtua);
+                                    awaiter = this.pendingAwaiter;
+                                    this.pendingAwaiter = default(egtua);
                                     state = -1;
-                                    this.tebzz = -1;
+                                    this.state = -1;
                                     awaiter.mflqe();
                                 }
                             }
@@ -960,18 +960,18 @@ namespace obdevio
                                     if (!awaiter.zleao)
                                     {
                                         state = 1;
-                                        this.tebzz = 1;
-                                        this.fkqgk = awaiter;
-                                        this.qclev.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
+                                        this.state = 1;
+                                        this.pendingAwaiter = awaiter;
+                                        this.builder.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
                                         return;
                                     }
                                 }
                                 else
                                 {
-                                    awaiter = this.fkqgk;
-                                    this.fkqgk = default(egtua);
+                                    awaiter = this.pendingAwaiter;
+                                    this.pendingAwaiter = default(egtua);
                                     state = -1;
-                                    this.tebzz = -1;
+                                    this.state = -1;
                                 }
                                 awaiter.mflqe();
                             }
@@ -983,18 +983,18 @@ namespace obdevio
                                     if (!awaiter.zleao)
                                     {
                                         state = 2;
-                                        this.tebzz = 2;
-                                        this.fkqgk = awaiter;
-                                        this.qclev.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
+                                        this.state = 2;
+                                        this.pendingAwaiter = awaiter;
+                                        this.builder.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
                                         return;
                                     }
                                 }
                                 else
                                 {
-                                    awaiter = this.fkqgk;
-                                    this.fkqgk = default(egtua);
+                                    awaiter = this.pendingAwaiter;
+                                    this.pendingAwaiter = default(egtua);
                                     state = -1;
-                                    this.tebzz = -1;
+                                    this.state = -1;
                                 }
                                 awaiter.mflqe();
                             }
@@ -1008,9 +1008,9 @@ namespace obdevio
                                         if (!awaiter.zleao)
                                         {
                                             state = 3;
-                                            this.tebzz = 3;
-                                            this.fkqgk = awaiter;
-                                            this.qclev.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
+                                            this.state = 3;
+                                            this.pendingAwaiter = awaiter;
+                                            this.builder.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
                                             return;
                                         }
                                         awaiter.mflqe();
@@ -1018,10 +1018,10 @@ namespace obdevio
                                 }
                                 else
                                 {
-                                    awaiter = this.fkqgk;
-                                    this.fkqgk = default(egtua);
+                                    awaiter = this.pendingAwaiter;
+                                    this.pendingAwaiter = default(egtua);
                                     state = -1;
-                                    this.tebzz = -1;
+                                    this.state = -1;
                                     awaiter.mflqe();
                                 }
                             }
@@ -1033,9 +1033,9 @@ namespace obdevio
                                     if (!awaiter.zleao)
                                     {
                                         state = 4;
-                                        this.tebzz = 4;
-                                        this.fkqgk = awaiter;
-                                        this.qclev.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
+                                        this.state = 4;
+                                        this.pendingAwaiter = awaiter;
+                                        this.builder.bjqro<egtua, FtpSessionHandler.CloseSessionStateMachine>(ref awaiter, ref this);
                                         return;
                                     }
                                     awaiter.mflqe();
@@ -1043,10 +1043,10 @@ namespace obdevio
                             }
                             else
                             {
-                                awaiter = this.fkqgk;
-                                this.fkqgk = default(egtua);
+                                awaiter = this.pendingAwaiter;
+                                this.pendingAwaiter = default(egtua);
                                 state = -1;
-                                this.tebzz = -1;
+                                this.state = -1;
                                 awaiter.mflqe();
                             }
                             // The token sources are disposed only after every step that might
@@ -1070,17 +1070,17 @@ namespace obdevio
                 }
                 catch (System.Exception exception)
                 {
-                    this.tebzz = -2;
-                    this.qclev.ecaro(exception);
+                    this.state = -2;
+                    this.builder.ecaro(exception);
                     return;
                 }
-                this.tebzz = -2;
-                this.qclev.cikrj();
+                this.state = -2;
+                this.builder.cikrj();
             }
             [DebuggerHidden]
             void njeeu.udsqy(njeeu stateMachine)
             {
-                this.qclev.lfbka(stateMachine);
+                this.builder.lfbka(stateMachine);
             }
         }
         /// <summary>
@@ -1089,66 +1089,66 @@ namespace obdevio
         [StructLayout(LayoutKind.Auto)]
         private struct CloseControlConnectionStateMachine : njeeu
         {
-            public int lrurw;
-            public kvihs xatvg;
-            public FtpSessionHandler pkhkd;
-            private egtua qgjym;
+            public int state;
+            public kvihs builder;
+            public FtpSessionHandler owner;
+            private egtua pendingAwaiter;
             void njeeu.xzibe()
             {
-                int num = this.lrurw;
-                FtpSessionHandler _this2 = this.pkhkd;
+                int num = this.state;
+                FtpSessionHandler session = this.owner;
                 try
                 {
                     egtua egtua;
                     egtua awaiter;
                     if (num != 0)
                     {
-                        _this2.LogDebug("Closing control connection.");
-                        egtua = xheww.dgvyf(ubglb.ygjuc(_this2.fbufr.ssmiv(), new Action<Exception>(_this2.LogControlCloseError)), false).digmv();
+                        session.LogDebug("Closing control connection.");
+                        egtua = xheww.dgvyf(ubglb.ygjuc(session.fbufr.ssmiv(), new Action<Exception>(session.LogControlCloseError)), false).digmv();
                         if (!egtua.zleao)
                         {
                             awaiter = egtua;
                             int num2 = num = 0;
-                            this.lrurw = num2;
-                            this.qgjym = awaiter;
-                            this.xatvg.bjqro<egtua, FtpSessionHandler.CloseControlConnectionStateMachine>(ref awaiter, ref this);
+                            this.state = num2;
+                            this.pendingAwaiter = awaiter;
+                            this.builder.bjqro<egtua, FtpSessionHandler.CloseControlConnectionStateMachine>(ref awaiter, ref this);
                             return;
                         }
                     }
                     else
                     {
-                        egtua = this.qgjym;
-                        this.qgjym = default(egtua);
+                        egtua = this.pendingAwaiter;
+                        this.pendingAwaiter = default(egtua);
                         int num3;
                         int num2 = num3 = -1;
                         num = num3;
-                        this.lrurw = num3;
+                        this.state = num3;
                     }
                     egtua.mflqe();
                 }
                 catch (System.Exception exception)
                 {
-                    this.lrurw = -2;
-                    this.xatvg.ecaro(exception);
+                    this.state = -2;
+                    this.builder.ecaro(exception);
                     return;
                 }
-                this.lrurw = -2;
-                this.xatvg.cikrj();
+                this.state = -2;
+                this.builder.cikrj();
             }
             [DebuggerHidden]
             void njeeu.udsqy(njeeu stateMachine)
             {
-                this.xatvg.lfbka(stateMachine);
+                this.builder.lfbka(stateMachine);
             }
         }
         [StructLayout(LayoutKind.Auto)]
         private partial struct CloseCurrentDataConnectionStateMachine : njeeu
         {
-            public int iebtc;
-            public kvihs skond;
-            public FtpSessionHandler ufebo;
-            public bool infov;
-            private egtua wztgt;
+            public int state;
+            public kvihs builder;
+            public FtpSessionHandler owner;
+            public bool immediate;
+            private egtua pendingAwaiter;
         }
     }
 }

@@ -777,15 +777,15 @@ namespace obdevio
 		[StructLayout(LayoutKind.Auto)]
 		private partial struct hz : njeeu
 		{
-			public int suueq;
+			public int state;
 
-			public kvihs vxgdb;
+			public kvihs builder;
 
 			public string hwujy;
 
-			public FtpSessionHandler huzdj;
+			public FtpSessionHandler owner;
 
-			private egtua seovp;
+			private egtua pendingAwaiter;
 		}
 	}
 }
