@@ -23,18 +23,18 @@ namespace obdevio
 		[StructLayout(LayoutKind.Auto)]
 		private struct SystStateMachine : njeeu
 		{
-			public int pjpts;
+			public int state;
 
-			public kvihs hhjqx;
+			public kvihs builder;
 
-			public FtpSessionHandler murmt;
+			public FtpSessionHandler owner;
 
-			private egtua qohjw;
+			private egtua pendingAwaiter;
 
 			void njeeu.xzibe()
 			{
-				int state = pjpts;
-				FtpSessionHandler session = murmt;
+				int state = this.state;
+				FtpSessionHandler session = owner;
 				try
 				{
 					egtua awaitable;
@@ -47,63 +47,63 @@ namespace obdevio
 						awaiter = awaitable.digmv();
 						if (!awaiter.zleao)
 						{
-							state = (pjpts = 0);
-							qohjw = awaiter;
-							hhjqx.bjqro(ref awaiter, ref this);
+							state = (this.state = 0);
+							pendingAwaiter = awaiter;
+							builder.bjqro(ref awaiter, ref this);
 							return;
 						}
 					}
 					else
 					{
-						awaiter = qohjw;
-						qohjw = default(egtua);
-						state = (pjpts = -1);
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(egtua);
+						state = (this.state = -1);
 					}
 					awaiter.mflqe();
 				}
 				catch (Exception exception)
 				{
-					pjpts = -2;
-					hhjqx.ecaro(exception);
+					this.state = -2;
+					builder.ecaro(exception);
 					return;
 				}
-				pjpts = -2;
-				hhjqx.cikrj();
+				this.state = -2;
+				builder.cikrj();
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu njjcxy)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				hhjqx.lfbka(njjcxy);
+				builder.lfbka(stateMachine);
 			}
 		}
 
 		[StructLayout(LayoutKind.Auto)]
 		private struct TypeStateMachine : njeeu
 		{
-			public int vgcsg;
+			public int state;
 
-			public kvihs idbpa;
+			public kvihs builder;
 
-			public string quify;
+			public string argument;
 
-			public FtpSessionHandler lsqvm;
+			public FtpSessionHandler owner;
 
-			private egtua azmvg;
+			private egtua pendingAwaiter;
 
 			void njeeu.xzibe()
 			{
-				int state = vgcsg;
-				FtpSessionHandler session = lsqvm;
+				int state = this.state;
+				FtpSessionHandler session = owner;
 				try
 				{
 					egtua awaitable;
 					egtua awaiter;
 					if (state == 0 || state == 1)
 					{
-						awaiter = azmvg;
-						azmvg = default(egtua);
-						state = (vgcsg = -1);
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(egtua);
+						state = (this.state = -1);
 					}
 					else
 					{
@@ -111,7 +111,7 @@ namespace obdevio
 						// reply and the current transfer type unchanged.
 						string reply = "500 Unknown 'REPRESENTATION TYPE' requested. Only 'A' and 'I' are supported.";
 						int awaitState = 0;
-						switch (quify.ToUpperInvariant())
+						switch (argument.ToUpperInvariant())
 						{
 						case "A":
 						case "A N":
@@ -129,9 +129,9 @@ namespace obdevio
 						awaiter = awaitable.digmv();
 						if (!awaiter.zleao)
 						{
-							state = (vgcsg = awaitState);
-							azmvg = awaiter;
-							idbpa.bjqro(ref awaiter, ref this);
+							state = (this.state = awaitState);
+							pendingAwaiter = awaiter;
+							builder.bjqro(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -139,38 +139,38 @@ namespace obdevio
 				}
 				catch (Exception exception)
 				{
-					vgcsg = -2;
-					idbpa.ecaro(exception);
+					this.state = -2;
+					builder.ecaro(exception);
 					return;
 				}
-				vgcsg = -2;
-				idbpa.cikrj();
+				this.state = -2;
+				builder.cikrj();
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu njjcxy)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				idbpa.lfbka(njjcxy);
+				builder.lfbka(stateMachine);
 			}
 		}
 
 		[StructLayout(LayoutKind.Auto)]
 		private struct UnknownCommandStateMachine : njeeu
 		{
-			public int zmgms;
+			public int state;
 
-			public kvihs xrvxu;
+			public kvihs builder;
 
-			public FtpSessionHandler ukzwv;
+			public FtpSessionHandler owner;
 
-			public string mkzyt;
+			public string command;
 
-			private egtua kkoct;
+			private egtua pendingAwaiter;
 
 			void njeeu.xzibe()
 			{
-				int state = zmgms;
-				FtpSessionHandler session = ukzwv;
+				int state = this.state;
+				FtpSessionHandler session = owner;
 				try
 				{
 					egtua awaitable;
@@ -178,58 +178,58 @@ namespace obdevio
 					if (state != 0)
 					{
 						// The unknown command text is echoed back inside the 500 reply.
-						awaitable = xheww.dgvyf(session.bunrx("500 '{0}' command not understood.", mkzyt), false);
+						awaitable = xheww.dgvyf(session.bunrx("500 '{0}' command not understood.", command), false);
 						awaiter = awaitable.digmv();
 						if (!awaiter.zleao)
 						{
-							state = (zmgms = 0);
-							kkoct = awaiter;
-							xrvxu.bjqro(ref awaiter, ref this);
+							state = (this.state = 0);
+							pendingAwaiter = awaiter;
+							builder.bjqro(ref awaiter, ref this);
 							return;
 						}
 					}
 					else
 					{
-						awaiter = kkoct;
-						kkoct = default(egtua);
-						state = (zmgms = -1);
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(egtua);
+						state = (this.state = -1);
 					}
 					awaiter.mflqe();
 				}
 				catch (Exception exception)
 				{
-					zmgms = -2;
-					xrvxu.ecaro(exception);
+					this.state = -2;
+					builder.ecaro(exception);
 					return;
 				}
-				zmgms = -2;
-				xrvxu.cikrj();
+				this.state = -2;
+				builder.cikrj();
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu njjcxy)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				xrvxu.lfbka(njjcxy);
+				builder.lfbka(stateMachine);
 			}
 		}
 
 		[StructLayout(LayoutKind.Auto)]
 		private struct UserStateMachine : njeeu
 		{
-			public int dszyh;
+			public int state;
 
-			public kvihs affxg;
+			public kvihs builder;
 
-			public FtpSessionHandler buneu;
+			public FtpSessionHandler owner;
 
-			public string emsoe;
+			public string userName;
 
-			private egtua fvyqy;
+			private egtua pendingAwaiter;
 
 			void njeeu.xzibe()
 			{
-				int state = dszyh;
-				FtpSessionHandler session = buneu;
+				int state = this.state;
+				FtpSessionHandler session = owner;
 				try
 				{
 					egtua awaitable;
@@ -238,9 +238,9 @@ namespace obdevio
 					if (state >= 0 && state <= 5)
 					{
 						awaitState = state;
-						awaiter = fvyqy;
-						fvyqy = default(egtua);
-						state = (dszyh = -1);
+						awaiter = pendingAwaiter;
+						pendingAwaiter = default(egtua);
+						state = (this.state = -1);
 					}
 					else
 					{
@@ -256,7 +256,7 @@ namespace obdevio
 							awaitState = 1;
 							awaitable = xheww.dgvyf(session.btvqs(sxffm), false);
 						}
-						else if (string.IsNullOrEmpty(emsoe))
+						else if (string.IsNullOrEmpty(userName))
 						{
 							awaitState = 2;
 							awaitable = xheww.dgvyf(session.btvqs("501 User name not specified."), false);
@@ -267,7 +267,7 @@ namespace obdevio
 							string message;
 							// A successful check with a null user means a password is still
 							// needed. A non-null user logs in at once, with no password step.
-							if (session.zdwzh.ajzei(session.taeic, emsoe, out user, out message))
+							if (session.zdwzh.ajzei(session.taeic, userName, out user, out message))
 							{
 								if (user != null)
 								{
@@ -277,14 +277,14 @@ namespace obdevio
 									session.hycwy = session.zsmsb.zdbgs();
 									// A message supplied by the authentication check takes
 									// precedence over the default text.
-									message = message ?? zwsqb.ilcsh("User '{0}' logged in.", emsoe);
+									message = message ?? zwsqb.ilcsh("User '{0}' logged in.", userName);
 									awaitState = 3;
 									awaitable = xheww.dgvyf(session.qoliu("230", message), false);
 								}
 								else
 								{
-									session.notrt = emsoe;
-									message = message ?? zwsqb.ilcsh("Password required for '{0}'.", emsoe);
+									session.notrt = userName;
+									message = message ?? zwsqb.ilcsh("Password required for '{0}'.", userName);
 									awaitState = 4;
 									awaitable = xheww.dgvyf(session.qoliu("331", message), false);
 								}
@@ -299,9 +299,9 @@ namespace obdevio
 						awaiter = awaitable.digmv();
 						if (!awaiter.zleao)
 						{
-							state = (dszyh = awaitState);
-							fvyqy = awaiter;
-							affxg.bjqro(ref awaiter, ref this);
+							state = (this.state = awaitState);
+							pendingAwaiter = awaiter;
+							builder.bjqro(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -315,18 +315,18 @@ namespace obdevio
 				}
 				catch (Exception exception)
 				{
-					dszyh = -2;
-					affxg.ecaro(exception);
+					this.state = -2;
+					builder.ecaro(exception);
 					return;
 				}
-				dszyh = -2;
-				affxg.cikrj();
+				this.state = -2;
+				builder.cikrj();
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu njjcxy)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				affxg.lfbka(njjcxy);
+				builder.lfbka(stateMachine);
 			}
 		}
 

@@ -248,9 +248,9 @@ namespace obdevio
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu p0)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				this.npxpr.lfbka(p0);
+				this.npxpr.lfbka(stateMachine);
 			}
 		}
 
@@ -259,8 +259,8 @@ namespace obdevio
 		{
 			void njeeu.xzibe()
 			{
-				int state = this.uhrba;
-				FtpSessionHandler owner = this.gnqud;
+				int state = this.state;
+				FtpSessionHandler owner = this.owner;
 				try
 				{
 					egtua awaiter;
@@ -280,7 +280,7 @@ namespace obdevio
 								reply = xheww.dgvyf(owner.btvqs(sxffm), false);
 							}
 						}
-						else if (this.hkirn == "0")
+						else if (this.argument == "0")
 						{
 							reply = xheww.dgvyf(owner.btvqs("200 'PBSZ' OK."), false);
 						}
@@ -291,9 +291,9 @@ namespace obdevio
 						awaiter = reply.digmv();
 						if (!awaiter.zleao)
 						{
-							this.uhrba = 0;
+							this.state = 0;
 							this.pendingReply = awaiter;
-							this.kmefe.bjqro<egtua, FtpSessionHandler.PbszStateMachine>(ref awaiter, ref this);
+							this.builder.bjqro<egtua, FtpSessionHandler.PbszStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -301,33 +301,33 @@ namespace obdevio
 					{
 						awaiter = this.pendingReply;
 						this.pendingReply = default(egtua);
-						this.uhrba = -1;
+						this.state = -1;
 					}
 					awaiter.mflqe();
 				}
 				catch (Exception exception)
 				{
-					this.uhrba = -2;
-					this.kmefe.ecaro(exception);
+					this.state = -2;
+					this.builder.ecaro(exception);
 					return;
 				}
-				this.uhrba = -2;
-				this.kmefe.cikrj();
+				this.state = -2;
+				this.builder.cikrj();
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu p0)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				this.kmefe.lfbka(p0);
+				this.builder.lfbka(stateMachine);
 			}
 
-			public int uhrba;
+			public int state;
 
-			public kvihs kmefe;
+			public kvihs builder;
 
-			public FtpSessionHandler gnqud;
+			public FtpSessionHandler owner;
 
-			public string hkirn;
+			public string argument;
 
 			private egtua pendingReply;
 		}
@@ -337,8 +337,8 @@ namespace obdevio
 		{
 			void njeeu.xzibe()
 			{
-				int state = this.syucl;
-				FtpSessionHandler owner = this.ihrgp;
+				int state = this.state;
+				FtpSessionHandler owner = this.owner;
 				try
 				{
 					egtua reply = default(egtua);
@@ -348,7 +348,7 @@ namespace obdevio
 					{
 						awaiter = this.pendingReply;
 						this.pendingReply = default(egtua);
-						this.syucl = -1;
+						this.state = -1;
 						awaiter.mflqe();
 						connect = state == 3;
 					}
@@ -363,9 +363,9 @@ namespace obdevio
 								awaiter = reply.digmv();
 								if (!awaiter.zleao)
 								{
-									this.syucl = 0;
+									this.state = 0;
 									this.pendingReply = awaiter;
-									this.cxyyc.bjqro<egtua, FtpSessionHandler.PortStateMachine>(ref awaiter, ref this);
+									this.builder.bjqro<egtua, FtpSessionHandler.PortStateMachine>(ref awaiter, ref this);
 									return;
 								}
 							}
@@ -373,16 +373,16 @@ namespace obdevio
 							{
 								awaiter = this.pendingReply;
 								this.pendingReply = default(egtua);
-								this.syucl = -1;
+								this.state = -1;
 							}
 							awaiter.mflqe();
 							blnua<bool> pending = xheww.jfhgr<bool>(owner.hopgz(), false);
 							check = pending.dgasj();
 							if (!check.izdip)
 							{
-								this.syucl = 1;
+								this.state = 1;
 								this.pendingCheck = check;
-								this.cxyyc.bjqro<blnua<bool>, FtpSessionHandler.PortStateMachine>(ref check, ref this);
+								this.builder.bjqro<blnua<bool>, FtpSessionHandler.PortStateMachine>(ref check, ref this);
 								return;
 							}
 						}
@@ -390,14 +390,14 @@ namespace obdevio
 						{
 							check = this.pendingCheck;
 							this.pendingCheck = default(blnua<bool>);
-							this.syucl = -1;
+							this.state = -1;
 						}
 						if (check.nocsi())
 						{
 							if (owner.dyrdy > 0L)
 							{
 								owner.dyrdy = 0L;
-								reply = xheww.dgvyf(owner.bunrx(xobco, this.bvebu), false);
+								reply = xheww.dgvyf(owner.bunrx(xobco, this.command), false);
 							}
 							else if (owner.usyhc)
 							{
@@ -406,16 +406,16 @@ namespace obdevio
 							else
 							{
 								bool parsed;
-								// tyfkl picks which parser reads the host and port argument;
+								// extended picks which parser reads the host and port argument;
 								// either one fills the target address and port that line 445 later
 								// connects to.
-								if (this.tyfkl)
+								if (this.extended)
 								{
-									parsed = otmgf.ihfnd(this.ydfjy, out this.targetAddress, out this.targetPort);
+									parsed = otmgf.ihfnd(this.argument, out this.targetAddress, out this.targetPort);
 								}
 								else
 								{
-									parsed = otmgf.edjpe(this.ydfjy, out this.targetAddress, out this.targetPort);
+									parsed = otmgf.edjpe(this.argument, out this.targetAddress, out this.targetPort);
 								}
 								if (!parsed)
 								{
@@ -434,9 +434,9 @@ namespace obdevio
 										awaiter = reply.digmv();
 										if (!awaiter.zleao)
 										{
-											this.syucl = 3;
+											this.state = 3;
 											this.pendingReply = awaiter;
-											this.cxyyc.bjqro<egtua, FtpSessionHandler.PortStateMachine>(ref awaiter, ref this);
+											this.builder.bjqro<egtua, FtpSessionHandler.PortStateMachine>(ref awaiter, ref this);
 											return;
 										}
 										awaiter.mflqe();
@@ -448,9 +448,9 @@ namespace obdevio
 								awaiter = reply.digmv();
 								if (!awaiter.zleao)
 								{
-									this.syucl = 2;
+									this.state = 2;
 									this.pendingReply = awaiter;
-									this.cxyyc.bjqro<egtua, FtpSessionHandler.PortStateMachine>(ref awaiter, ref this);
+									this.builder.bjqro<egtua, FtpSessionHandler.PortStateMachine>(ref awaiter, ref this);
 									return;
 								}
 								awaiter.mflqe();
@@ -461,13 +461,13 @@ namespace obdevio
 					{
 						if (state != 4)
 						{
-							reply = xheww.dgvyf(owner.bunrx("200 '{0}' OK.", this.bvebu), false);
+							reply = xheww.dgvyf(owner.bunrx("200 '{0}' OK.", this.command), false);
 							awaiter = reply.digmv();
 							if (!awaiter.zleao)
 							{
-								this.syucl = 4;
+								this.state = 4;
 								this.pendingReply = awaiter;
-								this.cxyyc.bjqro<egtua, FtpSessionHandler.PortStateMachine>(ref awaiter, ref this);
+								this.builder.bjqro<egtua, FtpSessionHandler.PortStateMachine>(ref awaiter, ref this);
 								return;
 							}
 						}
@@ -475,7 +475,7 @@ namespace obdevio
 						{
 							awaiter = this.pendingReply;
 							this.pendingReply = default(egtua);
-							this.syucl = -1;
+							this.state = -1;
 						}
 						awaiter.mflqe();
 						// The active data channel targets the address and port parsed from the
@@ -485,35 +485,35 @@ namespace obdevio
 				}
 				catch (Exception exception)
 				{
-					this.syucl = -2;
+					this.state = -2;
 					// The parsed address is cleared on both completion and failure, so the struct
 					// never keeps a reference to it.
 					this.targetAddress = null;
-					this.cxyyc.ecaro(exception);
+					this.builder.ecaro(exception);
 					return;
 				}
-				this.syucl = -2;
+				this.state = -2;
 				this.targetAddress = null;
-				this.cxyyc.cikrj();
+				this.builder.cikrj();
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu p0)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				this.cxyyc.lfbka(p0);
+				this.builder.lfbka(stateMachine);
 			}
 
-			public int syucl;
+			public int state;
 
-			public kvihs cxyyc;
+			public kvihs builder;
 
-			public FtpSessionHandler ihrgp;
+			public FtpSessionHandler owner;
 
-			public string bvebu;
+			public string command;
 
-			public bool tyfkl;
+			public bool extended;
 
-			public string ydfjy;
+			public string argument;
 
 			private IPAddress targetAddress;
 
@@ -529,8 +529,8 @@ namespace obdevio
 		{
 			void njeeu.xzibe()
 			{
-				int state = this.pkoiq;
-				FtpSessionHandler owner = this.swuqw;
+				int state = this.state;
+				FtpSessionHandler owner = this.owner;
 				try
 				{
 					egtua awaiter;
@@ -552,14 +552,14 @@ namespace obdevio
 						{
 							// The level letter is matched without regard to case. "C" clears quige
 							// and "P" sets it, unless the configured TLS mode forbids that choice.
-							switch (this.jlcwz.ToUpperInvariant())
+							switch (this.argument.ToUpperInvariant())
 							{
 							case "C":
 								// Clear data transfers are refused only when the TLS mode still
 								// has its default value; Disallow refuses only "P".
 								if (owner.klmnw.FtpDataTransferTlsMode == default(FtpTlsMode))
 								{
-									reply = xheww.dgvyf(owner.oooes("534 '{0} {1}' not allowed.", this.gdsbx, this.jlcwz), false);
+									reply = xheww.dgvyf(owner.oooes("534 '{0} {1}' not allowed.", this.command, this.argument), false);
 								}
 								else
 								{
@@ -570,7 +570,7 @@ namespace obdevio
 							case "P":
 								if (owner.klmnw.FtpDataTransferTlsMode == FtpTlsMode.Disallow)
 								{
-									reply = xheww.dgvyf(owner.oooes("534 '{0} {1}' not allowed.", this.gdsbx, this.jlcwz), false);
+									reply = xheww.dgvyf(owner.oooes("534 '{0} {1}' not allowed.", this.command, this.argument), false);
 								}
 								else
 								{
@@ -579,16 +579,16 @@ namespace obdevio
 								}
 								break;
 							default:
-								reply = xheww.dgvyf(owner.bunrx("504 Protection level '{0}' not supported.", this.jlcwz), false);
+								reply = xheww.dgvyf(owner.bunrx("504 Protection level '{0}' not supported.", this.argument), false);
 								break;
 							}
 						}
 						awaiter = reply.digmv();
 						if (!awaiter.zleao)
 						{
-							this.pkoiq = 0;
+							this.state = 0;
 							this.pendingReply = awaiter;
-							this.zzizw.bjqro<egtua, FtpSessionHandler.ProtStateMachine>(ref awaiter, ref this);
+							this.builder.bjqro<egtua, FtpSessionHandler.ProtStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -596,35 +596,35 @@ namespace obdevio
 					{
 						awaiter = this.pendingReply;
 						this.pendingReply = default(egtua);
-						this.pkoiq = -1;
+						this.state = -1;
 					}
 					awaiter.mflqe();
 				}
 				catch (Exception exception)
 				{
-					this.pkoiq = -2;
-					this.zzizw.ecaro(exception);
+					this.state = -2;
+					this.builder.ecaro(exception);
 					return;
 				}
-				this.pkoiq = -2;
-				this.zzizw.cikrj();
+				this.state = -2;
+				this.builder.cikrj();
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu p0)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				this.zzizw.lfbka(p0);
+				this.builder.lfbka(stateMachine);
 			}
 
-			public int pkoiq;
+			public int state;
 
-			public kvihs zzizw;
+			public kvihs builder;
 
-			public FtpSessionHandler swuqw;
+			public FtpSessionHandler owner;
 
-			public string jlcwz;
+			public string argument;
 
-			public string gdsbx;
+			public string command;
 
 			private egtua pendingReply;
 		}
@@ -634,8 +634,8 @@ namespace obdevio
 		{
 			void njeeu.xzibe()
 			{
-				int state = this.rupkg;
-				FtpSessionHandler owner = this.psmyp;
+				int state = this.state;
+				FtpSessionHandler owner = this.owner;
 				try
 				{
 					egtua awaiter;
@@ -647,9 +647,9 @@ namespace obdevio
 						awaiter = awaiter.digmv();
 						if (!awaiter.zleao)
 						{
-							this.rupkg = 0;
+							this.state = 0;
 							this.pendingReply = awaiter;
-							this.olcua.bjqro<egtua, FtpSessionHandler.PwdStateMachine>(ref awaiter, ref this);
+							this.builder.bjqro<egtua, FtpSessionHandler.PwdStateMachine>(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -657,31 +657,31 @@ namespace obdevio
 					{
 						awaiter = this.pendingReply;
 						this.pendingReply = default(egtua);
-						this.rupkg = -1;
+						this.state = -1;
 					}
 					awaiter.mflqe();
 				}
 				catch (Exception exception)
 				{
-					this.rupkg = -2;
-					this.olcua.ecaro(exception);
+					this.state = -2;
+					this.builder.ecaro(exception);
 					return;
 				}
-				this.rupkg = -2;
-				this.olcua.cikrj();
+				this.state = -2;
+				this.builder.cikrj();
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu p0)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				this.olcua.lfbka(p0);
+				this.builder.lfbka(stateMachine);
 			}
 
-			public int rupkg;
+			public int state;
 
-			public kvihs olcua;
+			public kvihs builder;
 
-			public FtpSessionHandler psmyp;
+			public FtpSessionHandler owner;
 
 			private egtua pendingReply;
 		}
@@ -691,8 +691,8 @@ namespace obdevio
 		{
 			void njeeu.xzibe()
 			{
-				int state = this.ncpqb;
-				FtpSessionHandler owner = this.dsmwg;
+				int state = this.state;
+				FtpSessionHandler owner = this.owner;
 				try
 				{
 					bool close = true;
@@ -707,9 +707,9 @@ namespace obdevio
 							check = pending.dgasj();
 							if (!check.izdip)
 							{
-								this.ncpqb = 0;
+								this.state = 0;
 								this.pendingCheck = check;
-								this.cvbiv.bjqro<blnua<bool>, FtpSessionHandler.QuitStateMachine>(ref check, ref this);
+								this.builder.bjqro<blnua<bool>, FtpSessionHandler.QuitStateMachine>(ref check, ref this);
 								return;
 							}
 						}
@@ -717,7 +717,7 @@ namespace obdevio
 						{
 							check = this.pendingCheck;
 							this.pendingCheck = default(blnua<bool>);
-							this.ncpqb = -1;
+							this.state = -1;
 						}
 						close = check.nocsi();
 					}
@@ -732,9 +732,9 @@ namespace obdevio
 							awaiter = reply.digmv();
 							if (!awaiter.zleao)
 							{
-								this.ncpqb = 1;
+								this.state = 1;
 								this.pendingReply = awaiter;
-								this.cvbiv.bjqro<egtua, FtpSessionHandler.QuitStateMachine>(ref awaiter, ref this);
+								this.builder.bjqro<egtua, FtpSessionHandler.QuitStateMachine>(ref awaiter, ref this);
 								return;
 							}
 						}
@@ -742,32 +742,32 @@ namespace obdevio
 						{
 							awaiter = this.pendingReply;
 							this.pendingReply = default(egtua);
-							this.ncpqb = -1;
+							this.state = -1;
 						}
 						awaiter.mflqe();
 					}
 				}
 				catch (Exception exception)
 				{
-					this.ncpqb = -2;
-					this.cvbiv.ecaro(exception);
+					this.state = -2;
+					this.builder.ecaro(exception);
 					return;
 				}
-				this.ncpqb = -2;
-				this.cvbiv.cikrj();
+				this.state = -2;
+				this.builder.cikrj();
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu p0)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				this.cvbiv.lfbka(p0);
+				this.builder.lfbka(stateMachine);
 			}
 
-			public int ncpqb;
+			public int state;
 
-			public kvihs cvbiv;
+			public kvihs builder;
 
-			public FtpSessionHandler dsmwg;
+			public FtpSessionHandler owner;
 
 			private blnua<bool> pendingCheck;
 
