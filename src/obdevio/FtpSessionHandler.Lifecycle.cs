@@ -22,32 +22,32 @@ namespace obdevio
             {
                 return new FtpSessionHandler.DataConnectionResult
                 {
-                    ttjkd = channel
+                    Channel = channel
                 };
             }
             public static implicit operator FtpSessionHandler.DataConnectionResult(cvrzp error)
             {
                 return new FtpSessionHandler.DataConnectionResult
                 {
-                    djgmr = error
+                    Error = error
                 };
             }
-            public drofv ttjkd;
-            public cvrzp djgmr;
+            public drofv Channel;
+            public cvrzp Error;
         }
         private readonly cvrzp outputMessage = new cvrzp();
         [lwlxo(typeof(FtpSessionHandler.CreateDataConnectionStateMachine))]
         private Task<FtpSessionHandler.DataConnectionResult> CreateDataConnectionAsync(Socket socket, bool secure, CancellationToken cancellationToken)
         {
             FtpSessionHandler.CreateDataConnectionStateMachine stateMachine = default(FtpSessionHandler.CreateDataConnectionStateMachine);
-            stateMachine.skjfn = zdtqd<FtpSessionHandler.DataConnectionResult>.tuskc();
-            stateMachine.zunmm = this;
-            stateMachine.uoayd = socket;
-            stateMachine.qqigd = secure;
-            stateMachine.pvgau = cancellationToken;
-            stateMachine.qghmf = -1;
-            stateMachine.skjfn.lltmb<FtpSessionHandler.CreateDataConnectionStateMachine>(ref stateMachine);
-            return stateMachine.skjfn.vtwdr;
+            stateMachine.builder = zdtqd<FtpSessionHandler.DataConnectionResult>.tuskc();
+            stateMachine.owner = this;
+            stateMachine.socket = socket;
+            stateMachine.secure = secure;
+            stateMachine.cancellationToken = cancellationToken;
+            stateMachine.state = -1;
+            stateMachine.builder.lltmb<FtpSessionHandler.CreateDataConnectionStateMachine>(ref stateMachine);
+            return stateMachine.builder.vtwdr;
         }
         private bool IsExpectedFailure(Exception exception)
         {
@@ -841,9 +841,9 @@ namespace obdevio
                                     FtpSessionHandler.DataConnectionResult result = awaiter.nocsi();
                                     // The result may carry an error reply in place of a channel;
                                     // only a real channel is closed.
-                                    if (result.ttjkd != null)
+                                    if (result.Channel != null)
                                     {
-                                        closeAwaiter = xheww.dgvyf(ubglb.ygjuc(result.ttjkd.ssmiv(), new Action<Exception>(session.LogDiscardCloseError)), false).digmv();
+                                        closeAwaiter = xheww.dgvyf(ubglb.ygjuc(result.Channel.ssmiv(), new Action<Exception>(session.LogDiscardCloseError)), false).digmv();
                                         if (!closeAwaiter.zleao)
                                         {
                                             state = 1;

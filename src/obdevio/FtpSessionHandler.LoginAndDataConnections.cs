@@ -333,22 +333,22 @@ namespace obdevio
 		[StructLayout(LayoutKind.Auto)]
 		private struct OpenDataChannelStateMachine : njeeu
 		{
-			public int xxzix;
+			public int state;
 
-			public zdtqd<drofv> rhxtt;
+			public zdtqd<drofv> builder;
 
-			public FtpSessionHandler hglgi;
+			public FtpSessionHandler owner;
 
-			private DataConnectionResult lwsrf;
+			private DataConnectionResult connectResult;
 
-			private blnua<DataConnectionResult> tsaxi;
+			private blnua<DataConnectionResult> pendingConnection;
 
-			private egtua taxsd;
+			private egtua pendingAwaiter;
 
 			void njeeu.xzibe()
 			{
-				int state = xxzix;
-				FtpSessionHandler session = hglgi;
+				int state = this.state;
+				FtpSessionHandler session = owner;
 				drofv result;
 				try
 				{
@@ -362,9 +362,9 @@ namespace obdevio
 						{
 							if (state == 0)
 							{
-								connectAwaiter = tsaxi;
-								tsaxi = default(blnua<DataConnectionResult>);
-								state = (xxzix = -1);
+								connectAwaiter = pendingConnection;
+								pendingConnection = default(blnua<DataConnectionResult>);
+								state = (this.state = -1);
 							}
 							else
 							{
@@ -383,24 +383,24 @@ namespace obdevio
 								connectAwaiter = connectAwaitable.dgasj();
 								if (!connectAwaiter.izdip)
 								{
-									state = (xxzix = 0);
-									tsaxi = connectAwaiter;
-									rhxtt.qbskn(ref connectAwaiter, ref this);
+									state = (this.state = 0);
+									pendingConnection = connectAwaiter;
+									builder.qbskn(ref connectAwaiter, ref this);
 									return;
 								}
 							}
-							lwsrf = connectAwaiter.nocsi();
+							connectResult = connectAwaiter.nocsi();
 							// If the connection step produced a failure reply, that reply is sent
 							// to the client before the result is returned.
-							if (lwsrf.djgmr != null)
+							if (connectResult.Error != null)
 							{
-								awaitable = xheww.dgvyf(session.jkxbz(lwsrf.djgmr, false), false);
+								awaitable = xheww.dgvyf(session.jkxbz(connectResult.Error, false), false);
 								awaiter = awaitable.digmv();
 								if (!awaiter.zleao)
 								{
-									state = (xxzix = 1);
-									taxsd = awaiter;
-									rhxtt.qbskn(ref awaiter, ref this);
+									state = (this.state = 1);
+									pendingAwaiter = awaiter;
+									builder.qbskn(ref awaiter, ref this);
 									return;
 								}
 								awaiter.mflqe();
@@ -408,12 +408,12 @@ namespace obdevio
 						}
 						else
 						{
-							awaiter = taxsd;
-							taxsd = default(egtua);
-							state = (xxzix = -1);
+							awaiter = pendingAwaiter;
+							pendingAwaiter = default(egtua);
+							state = (this.state = -1);
 							awaiter.mflqe();
 						}
-						result = lwsrf.ttjkd;
+						result = connectResult.Channel;
 					}
 					finally
 					{
@@ -427,49 +427,49 @@ namespace obdevio
 				}
 				catch (Exception exception)
 				{
-					xxzix = -2;
-					rhxtt.gtxnv(exception);
+					this.state = -2;
+					builder.gtxnv(exception);
 					return;
 				}
-				xxzix = -2;
-				rhxtt.pysru(result);
+				this.state = -2;
+				builder.pysru(result);
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu njjcxy)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				rhxtt.ocyib(njjcxy);
+				builder.ocyib(stateMachine);
 			}
 		}
 
 		[StructLayout(LayoutKind.Auto)]
 		private struct CompleteTransferStateMachine : njeeu
 		{
-			public int ruqtv;
+			public int state;
 
-			public zdtqd<bool> vovdy;
+			public zdtqd<bool> builder;
 
-			public FtpSessionHandler bbdjw;
+			public FtpSessionHandler owner;
 
-			public bool mhcpp;
+			public bool keep;
 
-			private ebaga ytxvs;
+			private ebaga status;
 
-			private Exception etrrz;
+			private Exception error;
 
-			private object ugnet;
+			private object caughtException;
 
 			private int lhaqi;
 
-			private blnua<ebaga> lqapb;
+			private blnua<ebaga> pendingStatus;
 
-			private egtua ioeij;
+			private egtua pendingAwaiter;
 
 			void njeeu.xzibe()
 			{
 				Task<ebaga> task = null;
-				int state = ruqtv;
-				FtpSessionHandler session = bbdjw;
+				int state = this.state;
+				FtpSessionHandler session = owner;
 				bool result;
 				try
 				{
@@ -483,15 +483,15 @@ namespace obdevio
 						}
 						else
 						{
-							// When mhcpp is set, the finished transfer task stays stored on the
+							// When keep is set, the finished transfer task stays stored on the
 							// session. Otherwise it is taken and cleared.
-							if (!mhcpp)
+							if (!keep)
 							{
 								session.mmuyo = null;
 							}
-							ytxvs = ebaga.tqmoy;
-							etrrz = null;
-							ugnet = null;
+							status = ebaga.tqmoy;
+							error = null;
+							caughtException = null;
 							lhaqi = 0;
 						}
 					}
@@ -521,28 +521,28 @@ namespace obdevio
 											statusAwaiter = statusAwaitable.dgasj();
 											if (!statusAwaiter.izdip)
 											{
-												state = (ruqtv = 0);
-												lqapb = statusAwaiter;
-												vovdy.qbskn(ref statusAwaiter, ref this);
+												state = (this.state = 0);
+												pendingStatus = statusAwaiter;
+												builder.qbskn(ref statusAwaiter, ref this);
 												return;
 											}
 										}
 										else
 										{
-											statusAwaiter = lqapb;
-											lqapb = default(blnua<ebaga>);
-											state = (ruqtv = -1);
+											statusAwaiter = pendingStatus;
+											pendingStatus = default(blnua<ebaga>);
+											state = (this.state = -1);
 										}
-										ytxvs = statusAwaiter.nocsi();
+										status = statusAwaiter.nocsi();
 									}
 									catch (Exception ex)
 									{
-										etrrz = ex;
+										error = ex;
 									}
 								}
 								catch (Exception ex2)
 								{
-									ugnet = ex2;
+									caughtException = ex2;
 								}
 								// tthlq() is always awaited after the transfer, whether it
 								// succeeded or not, before any reply is sent. Exceptions captured
@@ -551,37 +551,37 @@ namespace obdevio
 								awaiter = awaitable.digmv();
 								if (!awaiter.zleao)
 								{
-									state = (ruqtv = 1);
-									ioeij = awaiter;
-									vovdy.qbskn(ref awaiter, ref this);
+									state = (this.state = 1);
+									pendingAwaiter = awaiter;
+									builder.qbskn(ref awaiter, ref this);
 									return;
 								}
 							}
 							else
 							{
-								awaiter = ioeij;
-								ioeij = default(egtua);
-								state = (ruqtv = -1);
+								awaiter = pendingAwaiter;
+								pendingAwaiter = default(egtua);
+								state = (this.state = -1);
 							}
 							awaiter.mflqe();
-							Exception captured = ugnet as Exception;
+							Exception captured = caughtException as Exception;
 							if (captured != null)
 							{
 								throw captured;
 							}
-							ugnet = null;
+							caughtException = null;
 						}
 						try
 						{
 							if (state < 2)
 							{
 								int awaitState;
-								if (etrrz != null)
+								if (error != null)
 								{
 									// Cancellation-type failures give "timed out" or "canceled"
 									// depending on ccvdh(). Any other failure is logged and
 									// reported as failed.
-									if (ubglb.apjwu(etrrz))
+									if (ubglb.apjwu(error))
 									{
 										if (session.ccvdh())
 										{
@@ -596,7 +596,7 @@ namespace obdevio
 									}
 									else
 									{
-										session.LogFailure("Data transfer failed: {0}", etrrz, true);
+										session.LogFailure("Data transfer failed: {0}", error, true);
 										awaitState = 7;
 										awaitable = xheww.dgvyf(session.btvqs("426 Transfer failed."), false);
 									}
@@ -606,7 +606,7 @@ namespace obdevio
 									// A transfer that succeeded but had trouble shutting down the
 									// data connection is still reported with 226. Only the text
 									// differs.
-									switch (ytxvs)
+									switch (status)
 									{
 									case ebaga.ccogm:
 										awaitState = 3;
@@ -625,17 +625,17 @@ namespace obdevio
 								awaiter = awaitable.digmv();
 								if (!awaiter.zleao)
 								{
-									state = (ruqtv = awaitState);
-									ioeij = awaiter;
-									vovdy.qbskn(ref awaiter, ref this);
+									state = (this.state = awaitState);
+									pendingAwaiter = awaiter;
+									builder.qbskn(ref awaiter, ref this);
 									return;
 								}
 							}
 							else
 							{
-								awaiter = ioeij;
-								ioeij = default(egtua);
-								state = (ruqtv = -1);
+								awaiter = pendingAwaiter;
+								pendingAwaiter = default(egtua);
+								state = (this.state = -1);
 							}
 							awaiter.mflqe();
 							result = true;
@@ -657,55 +657,55 @@ namespace obdevio
 				}
 				catch (Exception exception)
 				{
-					ruqtv = -2;
-					etrrz = null;
-					vovdy.gtxnv(exception);
+					this.state = -2;
+					error = null;
+					builder.gtxnv(exception);
 					return;
 				}
-				ruqtv = -2;
-				etrrz = null;
-				vovdy.pysru(result);
+				this.state = -2;
+				error = null;
+				builder.pysru(result);
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu njjcxy)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				vovdy.ocyib(njjcxy);
+				builder.ocyib(stateMachine);
 			}
 		}
 
 		[StructLayout(LayoutKind.Auto)]
 		private struct ConnectActiveSocketStateMachine : njeeu
 		{
-			public int eocar;
+			public int state;
 
-			public zdtqd<Socket> cwngz;
+			public zdtqd<Socket> builder;
 
-			public IPEndPoint zqoop;
+			public IPEndPoint endPoint;
 
-			public FtpSessionHandler rpxvk;
+			public FtpSessionHandler owner;
 
-			public CancellationToken juhbp;
+			public CancellationToken cancellationToken;
 
-			private SocketConnector jwspv;
+			private SocketConnector connector;
 
-			private bool otalf;
+			private bool bound;
 
-			private blnua<qnfwx> kucpt;
+			private blnua<qnfwx> pendingAwaiter;
 
 			void njeeu.xzibe()
 			{
-				int state = eocar;
-				FtpSessionHandler session = rpxvk;
+				int state = this.state;
+				FtpSessionHandler session = owner;
 				Socket result;
 				try
 				{
 					if (state != 0)
 					{
-						jwspv = new SocketConnector();
-						jwspv.endPoint = zqoop;
-						otalf = false;
-						jwspv.socket = new Socket(jwspv.endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+						connector = new SocketConnector();
+						connector.endPoint = endPoint;
+						bound = false;
+						connector.socket = new Socket(connector.endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 					}
 					try
 					{
@@ -722,53 +722,53 @@ namespace obdevio
 								// ReuseAddress is set because several data connections in a row
 								// bind the same low local port. Without it, a second bind could
 								// fail while the previous connection still holds that port.
-								jwspv.socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-								jwspv.socket.Bind(new IPEndPoint(session.fbufr.buwbq.Address, session.fbufr.buwbq.Port - 1));
+								connector.socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+								connector.socket.Bind(new IPEndPoint(session.fbufr.buwbq.Address, session.fbufr.buwbq.Port - 1));
 							}
 							// This is set only after a successful bind, so the failure log below
 							// can tell a bind error from a connect error.
-							otalf = true;
-							// The connect is cancellable through juhbp. Cancellation surfaces as
+							bound = true;
+							// The connect is cancellable through cancellationToken. Cancellation surfaces as
 							// an exception and is handled in the catch below.
-							connectAwaitable = xheww.jfhgr(ukqfe.mojpf(pcbzm.fhchz(new Action<AsyncCallback>(jwspv.BeginConnect), new Func<IAsyncResult, qnfwx>(jwspv.EndConnect)), juhbp), false);
+							connectAwaitable = xheww.jfhgr(ukqfe.mojpf(pcbzm.fhchz(new Action<AsyncCallback>(connector.BeginConnect), new Func<IAsyncResult, qnfwx>(connector.EndConnect)), cancellationToken), false);
 							connectAwaiter = connectAwaitable.dgasj();
 							if (!connectAwaiter.izdip)
 							{
-								state = (eocar = 0);
-								kucpt = connectAwaiter;
-								cwngz.qbskn(ref connectAwaiter, ref this);
+								state = (this.state = 0);
+								pendingAwaiter = connectAwaiter;
+								builder.qbskn(ref connectAwaiter, ref this);
 								return;
 							}
 						}
 						else
 						{
-							connectAwaiter = kucpt;
-							kucpt = default(blnua<qnfwx>);
-							state = (eocar = -1);
+							connectAwaiter = pendingAwaiter;
+							pendingAwaiter = default(blnua<qnfwx>);
+							state = (this.state = -1);
 						}
 						connectAwaiter.nocsi();
 						// Nagle is turned off on the connected data socket.
-						jwspv.socket.NoDelay = true;
-						result = jwspv.socket;
+						connector.socket.NoDelay = true;
+						result = connector.socket;
 					}
 					catch (Exception ex)
 					{
 						// Every failure closes the socket and yields a null result instead of
 						// throwing. Callers must therefore check for null, not catch.
-						FtpSessionHandler.RunIgnoringErrors(new Action(jwspv.Close));
+						FtpSessionHandler.RunIgnoringErrors(new Action(connector.Close));
 						if (ubglb.tmiqs(ex))
 						{
 							session.LogDebug("Attempt to establish data connection was canceled.");
 						}
 						else if (pixba.jgahj(session.neskm, LogLevel.Info))
 						{
-							if (otalf)
+							if (bound)
 							{
-								session.LogInfo("Cannot open data connection to {0} due to: {1}", jwspv.endPoint, ubglb.qknlb(ex));
+								session.LogInfo("Cannot open data connection to {0} due to: {1}", connector.endPoint, ubglb.qknlb(ex));
 							}
 							else
 							{
-								session.LogInfo("Cannot bind socket for data connection to {0} due to: {1}", jwspv.endPoint, ubglb.qknlb(ex));
+								session.LogInfo("Cannot bind socket for data connection to {0} due to: {1}", connector.endPoint, ubglb.qknlb(ex));
 							}
 						}
 						result = null;
@@ -776,52 +776,52 @@ namespace obdevio
 				}
 				catch (Exception exception)
 				{
-					eocar = -2;
-					jwspv = null;
-					cwngz.gtxnv(exception);
+					this.state = -2;
+					connector = null;
+					builder.gtxnv(exception);
 					return;
 				}
-				eocar = -2;
-				jwspv = null;
-				cwngz.pysru(result);
+				this.state = -2;
+				connector = null;
+				builder.pysru(result);
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu njjcxy)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				cwngz.ocyib(njjcxy);
+				builder.ocyib(stateMachine);
 			}
 		}
 
 		[StructLayout(LayoutKind.Auto)]
 		private struct CreateDataConnectionStateMachine : njeeu
 		{
-			public int qghmf;
+			public int state;
 
-			public zdtqd<DataConnectionResult> skjfn;
+			public zdtqd<DataConnectionResult> builder;
 
-			public FtpSessionHandler zunmm;
+			public FtpSessionHandler owner;
 
-			public Socket uoayd;
+			public Socket socket;
 
-			public bool qqigd;
+			public bool secure;
 
-			public CancellationToken pvgau;
+			public CancellationToken cancellationToken;
 
-			private bool dqrze;
+			private bool secured;
 
-			private object vdlji;
+			private object caughtException;
 
 			private int shxhy;
 
-			private DataConnectionResult ihvzb;
+			private DataConnectionResult failureResult;
 
-			private egtua qfsfp;
+			private egtua pendingAwaiter;
 
 			void njeeu.xzibe()
 			{
-				int state = qghmf;
-				FtpSessionHandler session = zunmm;
+				int state = this.state;
+				FtpSessionHandler session = owner;
 				egtua awaitable;
 				egtua awaiter;
 				DataConnectionResult result;
@@ -829,11 +829,11 @@ namespace obdevio
 				{
 					if (state < 0)
 					{
-						session.jvgec = new drofv(uoayd, qqigd, session.klmnw, true, session.gbbae, session.neskm, pvgau);
+						session.jvgec = new drofv(socket, secure, session.klmnw, true, session.gbbae, session.neskm, cancellationToken);
 					}
-					// Without qqigd the wrapped connection is returned as is, with no TLS
+					// Without secure the wrapped connection is returned as is, with no TLS
 					// handshake.
-					if (!qqigd)
+					if (!secure)
 					{
 						result = session.jvgec;
 					}
@@ -841,8 +841,8 @@ namespace obdevio
 					{
 						if (state < 0)
 						{
-							dqrze = false;
-							vdlji = null;
+							secured = false;
+							caughtException = null;
 							shxhy = 0;
 						}
 						if (state != 1)
@@ -857,17 +857,17 @@ namespace obdevio
 										awaiter = awaitable.digmv();
 										if (!awaiter.zleao)
 										{
-											state = (qghmf = 0);
-											qfsfp = awaiter;
-											skjfn.qbskn(ref awaiter, ref this);
+											state = (this.state = 0);
+											pendingAwaiter = awaiter;
+											builder.qbskn(ref awaiter, ref this);
 											return;
 										}
 									}
 									else
 									{
-										awaiter = qfsfp;
-										qfsfp = default(egtua);
-										state = (qghmf = -1);
+										awaiter = pendingAwaiter;
+										pendingAwaiter = default(egtua);
+										state = (this.state = -1);
 									}
 									awaiter.mflqe();
 									bool accepted = true;
@@ -879,7 +879,7 @@ namespace obdevio
 										if (tlsSession == null)
 										{
 											session.LogInfo("Closing data connection (TLS session resumption required - either invalid or none resumption data received).");
-											ihvzb = xntaz;
+											failureResult = xntaz;
 											accepted = false;
 										}
 										else if (session.fbufr.xesyg?.Protocol == TlsProtocol.TLS13)
@@ -887,20 +887,20 @@ namespace obdevio
 											if (tlsSession.iwwqn.rvedq(null)?.liroy?.myktu != session.fbufr.juiby)
 											{
 												session.LogInfo("Closing data connection (TLS session resumed with unexpected PSK session ticket).");
-												ihvzb = yqpii;
+												failureResult = yqpii;
 												accepted = false;
 											}
 										}
 										else if (tlsSession.kqgce != null && session.fbufr.fvzjt?.kqgce != null && !tlsSession.kqgce.Equals(session.fbufr.fvzjt.kqgce, StringComparison.Ordinal))
 										{
 											session.LogInfo("Closing data connection (TLS session resumption required - either invalid or none resumption data received).");
-											ihvzb = xntaz;
+											failureResult = xntaz;
 											accepted = false;
 										}
 									}
 									if (accepted)
 									{
-										dqrze = true;
+										secured = true;
 									}
 									else
 									{
@@ -920,26 +920,26 @@ namespace obdevio
 									// The failure reply chosen depends on ccvdh(), which separates
 									// the timed-out case from other failures.
 									cvrzp failure = (session.ccvdh() ? vmcpb : wwvcr);
-									ihvzb = failure;
+									failureResult = failure;
 									shxhy = 1;
 								}
 							}
 							catch (Exception ex2)
 							{
-								vdlji = ex2;
+								caughtException = ex2;
 							}
 							// A refused or failed handshake closes the data connection before the
 							// result is returned. An exception caught in the outer handler is held
-							// in vdlji and rethrown only after this close finishes.
-							if (!dqrze)
+							// in caughtException and rethrown only after this close finishes.
+							if (!secured)
 							{
 								awaitable = xheww.dgvyf(session.myfrl(false), false);
 								awaiter = awaitable.digmv();
 								if (!awaiter.zleao)
 								{
-									state = (qghmf = 1);
-									qfsfp = awaiter;
-									skjfn.qbskn(ref awaiter, ref this);
+									state = (this.state = 1);
+									pendingAwaiter = awaiter;
+									builder.qbskn(ref awaiter, ref this);
 									return;
 								}
 								awaiter.mflqe();
@@ -947,12 +947,12 @@ namespace obdevio
 						}
 						else
 						{
-							awaiter = qfsfp;
-							qfsfp = default(egtua);
-							state = (qghmf = -1);
+							awaiter = pendingAwaiter;
+							pendingAwaiter = default(egtua);
+							state = (this.state = -1);
 							awaiter.mflqe();
 						}
-						Exception captured = vdlji as Exception;
+						Exception captured = caughtException as Exception;
 						if (captured != null)
 						{
 							throw captured;
@@ -961,48 +961,48 @@ namespace obdevio
 						// case the prepared failure reply is returned instead of the connection.
 						if (shxhy == 1)
 						{
-							result = ihvzb;
+							result = failureResult;
 						}
 						else
 						{
-							vdlji = null;
-							ihvzb = default(DataConnectionResult);
+							caughtException = null;
+							failureResult = default(DataConnectionResult);
 							result = session.jvgec;
 						}
 					}
 				}
 				catch (Exception exception)
 				{
-					qghmf = -2;
-					skjfn.gtxnv(exception);
+					this.state = -2;
+					builder.gtxnv(exception);
 					return;
 				}
-				qghmf = -2;
-				skjfn.pysru(result);
+				this.state = -2;
+				builder.pysru(result);
 			}
 
 			[DebuggerHidden]
-			void njeeu.udsqy(njeeu njjcxy)
+			void njeeu.udsqy(njeeu stateMachine)
 			{
-				skjfn.ocyib(njjcxy);
+				builder.ocyib(stateMachine);
 			}
 		}
 
 		[StructLayout(LayoutKind.Auto)]
 		private partial struct CloseDataChannelStateMachine : njeeu
 		{
-			public int mrfai;
+			public int state;
 
-			public kvihs yrbzr;
+			public kvihs builder;
 
-			public FtpSessionHandler wshqk;
+			public FtpSessionHandler owner;
 
-			private egtua smkkc;
+			private egtua pendingAwaiter;
 
 			void njeeu.xzibe()
 			{
-				int state = mrfai;
-				FtpSessionHandler session = wshqk;
+				int state = this.state;
+				FtpSessionHandler session = owner;
 				try
 				{
 					try
@@ -1020,34 +1020,34 @@ namespace obdevio
 								awaiter = awaitable.digmv();
 								if (!awaiter.zleao)
 								{
-									state = (mrfai = 0);
-									smkkc = awaiter;
-									yrbzr.bjqro(ref awaiter, ref this);
+									state = (this.state = 0);
+									pendingAwaiter = awaiter;
+									builder.bjqro(ref awaiter, ref this);
 									return;
 								}
 							}
 							else
 							{
-								awaiter = smkkc;
-								smkkc = default(egtua);
-								state = (mrfai = -1);
+								awaiter = pendingAwaiter;
+								pendingAwaiter = default(egtua);
+								state = (this.state = -1);
 							}
 							awaiter.mflqe();
 							awaitable = xheww.dgvyf(session.myfrl(false), false);
 							awaiter = awaitable.digmv();
 							if (!awaiter.zleao)
 							{
-								state = (mrfai = 1);
-								smkkc = awaiter;
-								yrbzr.bjqro(ref awaiter, ref this);
+								state = (this.state = 1);
+								pendingAwaiter = awaiter;
+								builder.bjqro(ref awaiter, ref this);
 								return;
 							}
 						}
 						else
 						{
-							awaiter = smkkc;
-							smkkc = default(egtua);
-							state = (mrfai = -1);
+							awaiter = pendingAwaiter;
+							pendingAwaiter = default(egtua);
+							state = (this.state = -1);
 						}
 						awaiter.mflqe();
 					}
@@ -1061,12 +1061,12 @@ namespace obdevio
 				}
 				catch (Exception exception)
 				{
-					mrfai = -2;
-					yrbzr.ecaro(exception);
+					this.state = -2;
+					builder.ecaro(exception);
 					return;
 				}
-				mrfai = -2;
-				yrbzr.cikrj();
+				this.state = -2;
+				builder.cikrj();
 			}
 		}
 	}

@@ -245,7 +245,7 @@ namespace obdevio
 			Task<FtpSessionHandler.DataConnectionResult> task = this.dataConnectTask;
 			// Reply 125 is used only when the connect task has finished and produced a connection;
 			// otherwise reply 150 announces that the connection is being opened.
-			bool flag = ubglb.dtprr(task) && this.dataConnectTask.Result.ttjkd != null;
+			bool flag = ubglb.dtprr(task) && this.dataConnectTask.Result.Channel != null;
 			Task<bool> reply;
 			if (flag)
 			{
