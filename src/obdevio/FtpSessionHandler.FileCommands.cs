@@ -5,7 +5,7 @@ namespace obdevio
 {
     internal partial class FtpSessionHandler : hjjmp, IDisposable, hetrp, Rebex.Net.Protocols.Ssh.IOutgoingChannel
 	{
-		private async Task ProcessRest(string argument)
+		private async Task RestAsync(string argument)
 		{
 			// The parsed offset stays set for the next transfer command. A value that fails to
 			// parse sends the error reply instead of 350.
@@ -19,7 +19,7 @@ namespace obdevio
 			}
 		}
 
-		private async Task ProcessRetrieve(string path)
+		private async Task RetrAsync(string path)
 		{
 			zgwxm stream = null;
 			bool started = false;
@@ -68,7 +68,7 @@ namespace obdevio
 			}
 		}
 
-		private async Task ProcessRemoveDirectory(string path)
+		private async Task RmdAsync(string path)
 		{
 			string fullPath = hycwy.qrlfp(qnqjn, path);
 			kbagv item = zsmsb.kpldq(fullPath);
@@ -112,7 +112,7 @@ namespace obdevio
 			}
 		}
 
-		private async Task ProcessRenameFrom(string path)
+		private async Task RnfrAsync(string path)
 		{
 			// RNFR is accepted only in the Running state, so a second RNFR while waiting for RNTO
 			// fails here.
@@ -134,7 +134,7 @@ namespace obdevio
 			}
 		}
 
-		private async Task ProcessRenameTo(string path)
+		private async Task RntoAsync(string path)
 		{
 			if (iwrtz == null)
 			{
@@ -171,7 +171,7 @@ namespace obdevio
 			}
 		}
 
-		private async Task ProcessSite(string argument)
+		private async Task SiteAsync(string argument)
 		{
 			string text = argument?.Trim();
 			if (zwsqb.yutwd(argument) || ubglb.dvhul(argument, "HELP"))
@@ -189,7 +189,7 @@ namespace obdevio
 			}
 		}
 
-		private async Task ProcessSize(string path)
+		private async Task SizeAsync(string path)
 		{
 			string text = hycwy.qrlfp(qnqjn, path);
 			kbagv item = zsmsb.kpldq(text);
@@ -206,7 +206,7 @@ namespace obdevio
 			}
 		}
 
-		private async Task ProcessStore(bool append, string command, string path)
+		private async Task StorAsync(bool append, string command, string path)
 		{
 			zgwxm stream = null;
 			bool started = false;
@@ -271,7 +271,7 @@ namespace obdevio
 			}
 		}
 
-		private async Task ProcessStructure(string argument)
+		private async Task StruAsync(string argument)
 		{
 			// Only file structure is supported, as the 500 reply states.
 			if (!ubglb.dvhul(argument, "F"))
