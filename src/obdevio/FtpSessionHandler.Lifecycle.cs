@@ -108,13 +108,13 @@ namespace obdevio
                 errorHandler.Invoke(obj);
             }
         }
-        public FtpSessionHandler(bcigm host, int sessionId, System.Net.Sockets.Socket socket, Rebex.Net.SslMode mode, Rebex.Security.Certificates.CertificateChain[] certificates, string welcomeMessage)
+        public FtpSessionHandler(FtpModuleHost host, int sessionId, System.Net.Sockets.Socket socket, Rebex.Net.SslMode mode, Rebex.Security.Certificates.CertificateChain[] certificates, string welcomeMessage)
         {
             this.zdwzh = host;
             this.jiscm = sessionId;
             this.vxhmu = mode;
             this.oyoqg = certificates;
-            this.klmnw = host.afdhe;
+            this.klmnw = host.Settings;
             this.qkrdq = welcomeMessage;
             this.cpihj = new elzuf();
             this.neskm = new ajcby(qsjor.uugzd, new int?(sessionId));

@@ -355,7 +355,7 @@ namespace obdevio
 
 		private static Action<Exception> ignoreErrorHandler;
 
-		private readonly bcigm host;
+		private readonly FtpModuleHost host;
 
 		private readonly FileServerSettings settings;
 

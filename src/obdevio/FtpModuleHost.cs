@@ -12,38 +12,38 @@ using Rebex.Security.Certificates;
 
 namespace obdevio
 {
-    internal class bcigm : ServerModuleHost
+    internal class FtpModuleHost : ServerModuleHost
     {
         /// <summary>
         /// This counter is shared by every host in the process and is only incremented, so session
         /// ids stay unique across them.
         /// </summary>
-        private static int sessionCounter;
+        private static int lastSessionId;
         private readonly Server server;
         private readonly Type serverType;
-        private readonly FtpModule module;
+        private readonly FtpModule ftpModule;
         private readonly SslMode sslMode;
         private readonly object syncRoot;
         private readonly Dictionary<int, ServerSession> sessions;
         private bool moduleBound;
         private FileServerSettings settings;
 
-        public FileServerSettings afdhe
+        public FileServerSettings Settings
         {
             get => this.settings;
             private set => this.settings = value;
         }
 
-        public bcigm(Server server, FtpModule module, SslMode mode)
+        public FtpModuleHost(Server server, FtpModule module, SslMode mode)
           : base(server)
         {
             this.syncRoot = new object();
             this.server = server;
-            this.module = module;
+            this.ftpModule = module;
             this.sslMode = mode;
             this.serverType = server.GetType();
             this.sessions = new Dictionary<int, ServerSession>();
-            this.afdhe = (FileServerSettings)server.Settings;
+            this.Settings = (FileServerSettings)server.Settings;
         }
 
         protected internal override void Add(ServerModule module)
@@ -59,10 +59,10 @@ namespace obdevio
 
         protected internal override void OnAccepted(Socket socket)
         {
-            int num = -1;
+            int sessionId = -1;
             EndPoint remoteEndPoint;
-            FtpSessionHandler context;
-            ServerSession ftpSession;
+            FtpSessionHandler connection;
+            ServerSession session;
             try
             {
                 remoteEndPoint = socket.RemoteEndPoint;
@@ -74,9 +74,9 @@ namespace obdevio
                     socket.Close();
                     return;
                 }
-                object user;
+                object context;
                 string message;
-                if (!this.server.azwzv(remoteEndPoint, socket.LocalEndPoint, out user, out message))
+                if (!this.server.azwzv(remoteEndPoint, socket.LocalEndPoint, out context, out message))
                 {
                     // A rejection with no message just closes the socket; when a message is
                     // present a 421 reply is sent first and the socket closed after the send,
@@ -92,7 +92,7 @@ namespace obdevio
                         // on one line.
                         if (this.server.LogWriter != null && pixba.asrmn(this.server.LogWriter, LogLevel.Debug))
                             this.server.gljvn(LogLevel.Debug, "Rejecting FTP connection from {0} ({1}).", remoteEndPoint, message.Replace("\r\n", " ").Replace("\n", " "));
-                        socket.dwrzu(otmgf.mlwpn("421", message, this.afdhe.FtpEncoding)).ContinueWith(
+                        socket.dwrzu(otmgf.mlwpn("421", message, this.Settings.FtpEncoding)).ContinueWith(
                         task => socket.Close());
                     }
                     return;
@@ -114,12 +114,12 @@ namespace obdevio
                 }
                 // The id is taken only after every rejection check, so rejected connections use no
                 // id.
-                num = Interlocked.Increment(ref bcigm.sessionCounter);
-                context = new FtpSessionHandler(this, num, socket, this.sslMode, certificateChainList.ToArray(), message);
-                ftpSession = new ServerSession(context);
-                context.BindSession(ftpSession);
+                sessionId = Interlocked.Increment(ref FtpModuleHost.lastSessionId);
+                connection = new FtpSessionHandler(this, sessionId, socket, this.sslMode, certificateChainList.ToArray(), message);
+                session = new ServerSession(connection);
+                connection.BindSession(session);
                 lock (this.syncRoot)
-                    this.sessions.Add(num, ftpSession);
+                    this.sessions.Add(sessionId, session);
             }
             catch (Exception ex)
             {
@@ -127,44 +127,44 @@ namespace obdevio
                 // key does nothing.
                 this.server.jmxkl(LogLevel.Info, "Error while initializing session: {0}", ex);
                 lock (this.syncRoot)
-                    this.sessions.Remove(num);
+                    this.sessions.Remove(sessionId);
                 return;
             }
             try
             {
-                this.server.zlkzm(LogLevel.Info, this.serverType, num, "Started on connection from {0}.", remoteEndPoint);
-                context.LogWriter = this.server.LogWriter;
+                this.server.zlkzm(LogLevel.Info, this.serverType, sessionId, "Started on connection from {0}.", remoteEndPoint);
+                connection.LogWriter = this.server.LogWriter;
                 // The close handler is attached before the session starts so an early close is
                 // still seen.
-                context.Closed += new EventHandler<vplae<Exception>>(this.OnSessionClosed);
-                context.Start();
+                connection.Closed += new EventHandler<vplae<Exception>>(this.OnSessionClosed);
+                connection.Start();
             }
             catch (Exception ex)
             {
                 lock (this.syncRoot)
-                    this.sessions.Remove(num);
-                this.server.uqojr(ftpSession, this.serverType, ex);
+                    this.sessions.Remove(sessionId);
+                this.server.uqojr(session, this.serverType, ex);
             }
         }
 
         private void OnSessionClosed(object sender, vplae<Exception> e)
         {
-            FtpSessionHandler context = (FtpSessionHandler)sender;
+            FtpSessionHandler connection = (FtpSessionHandler)sender;
             lock (this.syncRoot)
             {
                 // The session is removed under the lock and the rest runs only when it was still
                 // registered, so closing twice reports and releases only once.
-                if (!this.sessions.Remove(context.Id))
+                if (!this.sessions.Remove(connection.Id))
                     return;
             }
-            ServerSession session = (ServerSession)context.Session;
+            ServerSession session = (ServerSession)connection.Session;
             if (e.qznlz != null)
                 this.server.uqojr(session, this.serverType, e.qznlz);
-            this.server.zlkzm(LogLevel.Info, this.serverType, context.Id, "Closed connection from {0}.", session.ClientEndPoint);
+            this.server.zlkzm(LogLevel.Info, this.serverType, connection.Id, "Closed connection from {0}.", session.ClientEndPoint);
             this.server.ekdjr(session);
         }
 
-        internal bool ajzei(ServerSession session, string userName, out ServerUser user, out string message)
+        internal bool AcceptUser(ServerSession session, string userName, out ServerUser user, out string message)
         {
             SshAuthenticationMethod authMethod;
             AuthenticationMethods authenticationMethods = this.server.lliki(session, userName, out user, out authMethod, out message);
@@ -172,12 +172,12 @@ namespace obdevio
             return user != null || authenticationMethods.HasFlag(AuthenticationMethods.Password);
         }
 
-        internal ServerUser nvrnl(ServerSession session, string userName, string password, out string message)
+        internal ServerUser Authenticate(ServerSession session, string userName, string password, out string message)
         {
-            bool flag = false;
-            ServerUser serverUser = this.server.usvnh(session, userName, password, null, ref flag, out message);
+            bool partial = false;
+            ServerUser serverUser = this.server.usvnh(session, userName, password, null, ref partial, out message);
             // A login that needs more steps is refused because FTP supports only one.
-            if (serverUser != null & flag)
+            if (serverUser != null & partial)
             {
                 this.server.zlkzm(LogLevel.Info, this.serverType, session.Id, "Partial authentication not supported for FTP.", userName);
                 serverUser = null;
@@ -189,19 +189,19 @@ namespace obdevio
             return serverUser;
         }
 
-        internal aowlt chbmt(ServerSession session, ServerUser user) => new dzqdr(this.server, this.module, this, session, user);
+        internal aowlt CreateUserContext(ServerSession session, ServerUser user) => new dzqdr(this.server, this.ftpModule, this, session, user);
 
         /// <summary>
         /// Users that are not file-server users, or a server that is not a file server, get the
         /// pjpir fallback.
         /// </summary>
-        internal uxsfh atvxs(ServerSession session, ServerUser user, aowlt sessionContext) => user is FileServerUser fileServerUser && this.server is FileServer fileServer ? fileServerUser.sgsrk(fileServer, session, sessionContext) : (uxsfh)new pjpir();
+        internal uxsfh GetFileSystem(ServerSession session, ServerUser user, aowlt sessionContext) => user is FileServerUser fileServerUser && this.server is FileServer fileServer ? fileServerUser.sgsrk(fileServer, session, sessionContext) : (uxsfh)new pjpir();
 
         /// <summary>
         /// Returns a copy taken under the lock so callers can close sessions while the dictionary
         /// changes.
         /// </summary>
-        internal override IEnumerable<ServerSession> ufnzg()
+        internal override IEnumerable<ServerSession> GetSessions()
         {
             lock (this.syncRoot)
             {
@@ -211,9 +211,9 @@ namespace obdevio
             }
         }
 
-        internal override void grlkl()
+        internal override void CloseAllSessions()
         {
-            foreach (ServerSession session in this.ufnzg())
+            foreach (ServerSession session in this.GetSessions())
                 session.Close();
         }
     }
