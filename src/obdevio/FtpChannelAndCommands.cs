@@ -382,7 +382,7 @@ namespace obdevio
         /// </summary>
         public bool IsUninitialized {get {return definition == null;}}
 
-        public bool IsUnknown { get { return definition == mmtps.eahav; } }
+        public bool IsUnknown { get { return definition == FtpCommandTable.UnknownCommand; } }
 
         /// <summary>
         /// Splits at the first space only, so "STOR a b.txt" gives name STOR and arguments "a
@@ -404,14 +404,14 @@ namespace obdevio
             }
 
             // find command
-            if (mmtps.xxeuj.TryGetValue(Name, out definition))
+            if (FtpCommandTable.Commands.TryGetValue(Name, out definition))
             {
                 Name = definition.Name;
             }
             else
             {
                 Name = Name.ToUpperInvariant();
-                definition = mmtps.eahav;
+                definition = FtpCommandTable.UnknownCommand;
             }
         }
 

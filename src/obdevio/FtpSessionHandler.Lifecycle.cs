@@ -145,7 +145,7 @@ namespace obdevio
             // The control connection gets ojagk's token rather than phhwx's, so cancelling a
             // single data transfer never tears down the control channel.
             this.fbufr = new drofv(socket, autoclose, this.klmnw, false, this.gbbae, this.neskm, this.ojagk.Token);
-            this.esjcu = new kpmfo(this.fbufr, this.klmnw.FtpEncoding, this.klmnw.hotde);
+            this.esjcu = new CommandReader(this.fbufr, this.klmnw.FtpEncoding, this.klmnw.hotde);
             this.cwwrh = new zpfsw(this.fbufr, this.klmnw.FtpEncoding);
             this.ClientName = zwsqb.ilcsh("FTP({0})", this.fbufr.ioavq);
         }

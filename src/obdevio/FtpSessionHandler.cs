@@ -363,7 +363,7 @@ namespace obdevio
 
 		private readonly drofv controlChannel;
 
-		private readonly kpmfo commandReader;
+		private readonly CommandReader commandReader;
 
 		private readonly zpfsw responseWriter;
 

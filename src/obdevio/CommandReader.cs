@@ -8,7 +8,7 @@ namespace obdevio {
 /// Reads CRLF-terminated command lines from the control connection through a fixed 2048-byte
 /// buffer.
 /// </summary>
-internal class kpmfo {
+internal class CommandReader {
 	private const int BufferSize = 2048;
 
 	private readonly drofv controlChannel;
@@ -21,7 +21,7 @@ internal class kpmfo {
 
 	private Encoding encoding;
 
-	public Encoding qtjan {
+	public Encoding Encoding {
 		get {
 			return encoding;
 		}
@@ -30,31 +30,31 @@ internal class kpmfo {
 		}
 	}
 
-	public zzmsh tngof => controlChannel.vzunw;
+	public zzmsh Log => controlChannel.vzunw;
 
-	public kpmfo(drofv channel, Encoding encoding, bool maskPassword) {
+	public CommandReader(drofv channel, Encoding encoding, bool maskPassword) {
 		controlChannel = channel;
-		qtjan = encoding;
+		Encoding = encoding;
 		buffer = new ArraySegment<byte>(new byte[BufferSize]);
 		this.maskPassword = maskPassword;
 	}
 
 	private void LogCommand(string line) {
-		if (pixba.jgahj(tngof, Rebex.LogLevel.Debug)) {
+		if (pixba.jgahj(Log, Rebex.LogLevel.Debug)) {
 			// Password lines are logged with a fixed mask so that the password text never reaches
 			// the log.
 			if (maskPassword && line.StartsWith("PASS ", StringComparison.OrdinalIgnoreCase)) {
-				ubglb.zwbmn(tngof, "Command", "PASS **********");
+				ubglb.zwbmn(Log, "Command", "PASS **********");
 			} else {
-				ubglb.zwbmn(tngof, "Command", line);
+				ubglb.zwbmn(Log, "Command", line);
 			}
 		}
 	}
 
 	[lwlxo(typeof(ReadLineStateMachine))]
-	public Task<hpwtd> hraql() {
+	public Task<ReadResult> ReadCommandAsync() {
 		ReadLineStateMachine stateMachine = default(ReadLineStateMachine);
-		stateMachine.builder = zdtqd<hpwtd>.tuskc();
+		stateMachine.builder = zdtqd<ReadResult>.tuskc();
 		stateMachine.owner = this;
 		stateMachine.state = -1;
 		stateMachine.builder.lltmb(ref stateMachine);
@@ -75,7 +75,7 @@ internal class kpmfo {
 		}
 		// The line is always decoded from offset 0, since any earlier line has already been
 		// shifted out.
-		string text = qtjan.GetString(buffer.Array, 0, lineEnd - 1).Replace("\r\0", "\r");
+		string text = Encoding.GetString(buffer.Array, 0, lineEnd - 1).Replace("\r\0", "\r");
 		int nextStart;
 		// Leftover bytes after the line move to the front of the buffer for the next call.
 		if ((nextStart = lineEnd + 1) < bufferedLength) {
@@ -93,18 +93,18 @@ internal class kpmfo {
 	/// </summary>
 	private int ReadCompleted(Task<int> task) {
 		if (ubglb.wbskk(task)) {
-			ubglb.oepjz(tngof, "Reading from control connection canceled.");
+			ubglb.oepjz(Log, "Reading from control connection canceled.");
 		} else if (ubglb.yokxs(task)) {
-			ubglb.hvkqc(tngof, "Reading from control connection timed out.");
+			ubglb.hvkqc(Log, "Reading from control connection timed out.");
 		} else if (task.IsFaulted) {
-			if (pixba.jgahj(tngof, Rebex.LogLevel.Info)) {
+			if (pixba.jgahj(Log, Rebex.LogLevel.Info)) {
 				SocketException socketError = ubglb.fllrk<SocketException>(task.Exception);
 				// Code 10054 is a connection reset, logged as a client disconnect and not as an
 				// error.
 				if (socketError != null && tgwdc.xyekw(socketError) == 10054) {
-					ubglb.hvkqc(tngof, "Control connection was forcibly closed by the client.");
+					ubglb.hvkqc(Log, "Control connection was forcibly closed by the client.");
 				} else {
-					ubglb.crefr(tngof, Rebex.LogLevel.Info, "Reading from control connection failed: {0}", task.Exception, true);
+					ubglb.crefr(Log, Rebex.LogLevel.Info, "Reading from control connection failed: {0}", task.Exception, true);
 				}
 			}
 		} else {
@@ -113,27 +113,27 @@ internal class kpmfo {
 		return 0;
 	}
 
-	public struct hpwtd {
-		public wfqvn kwzqp;
+	public struct ReadResult {
+		public ReadStatus Status;
 
-		public string mqgcd;
+		public string Command;
 
-		public hpwtd(string command) {
-			kwzqp = wfqvn.tcjtn;
-			mqgcd = command;
+		public ReadResult(string command) {
+			Status = ReadStatus.Success;
+			Command = command;
 		}
 
-		public static hpwtd ukusj(wfqvn status) {
-			return new hpwtd { kwzqp = status };
+		public static ReadResult FromStatus(ReadStatus status) {
+			return new ReadResult { Status = status };
 		}
 	}
 
 	private struct ReadLineStateMachine : njeeu {
 		public int state;
 
-		public zdtqd<hpwtd> builder;
+		public zdtqd<ReadResult> builder;
 
-		public kpmfo owner;
+		public CommandReader owner;
 
 		private int readOffset;
 
@@ -141,8 +141,8 @@ internal class kpmfo {
 
 		void njeeu.xzibe() {
 			bool resuming = state == 0;
-			kpmfo channel = owner;
-			hpwtd result;
+			CommandReader channel = owner;
+			ReadResult result;
 			try {
 				string line = null;
 				// A line already held from an earlier read is returned before any new read is
@@ -160,13 +160,13 @@ internal class kpmfo {
 					} else {
 						if (line != null) {
 							channel.LogCommand(line);
-							result = new hpwtd(line);
+							result = new ReadResult(line);
 							break;
 						}
 						// A full buffer with no line ending gives a distinct status and does not
 						// wait forever.
 						if (channel.bufferedLength >= BufferSize) {
-							result = hpwtd.ukusj(wfqvn.igjum);
+							result = ReadResult.FromStatus(ReadStatus.LineTooLong);
 							break;
 						}
 						readOffset = channel.bufferedLength;
@@ -180,7 +180,7 @@ internal class kpmfo {
 					}
 					int read = awaiter.nocsi();
 					if (read == 0) {
-						result = hpwtd.ukusj(wfqvn.yvjbx);
+						result = ReadResult.FromStatus(ReadStatus.EndOfStream);
 						break;
 					}
 					channel.bufferedLength += read;
@@ -202,10 +202,10 @@ internal class kpmfo {
 		}
 	}
 
-	public enum wfqvn {
-		tcjtn = 0,
-		yvjbx = 1,
-		igjum = 2
+	public enum ReadStatus {
+		Success = 0,
+		EndOfStream = 1,
+		LineTooLong = 2
 	}
 }
 }
