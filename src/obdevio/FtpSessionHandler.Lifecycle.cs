@@ -117,7 +117,7 @@ namespace obdevio
             this.klmnw = host.Settings;
             this.qkrdq = welcomeMessage;
             this.cpihj = new elzuf();
-            this.neskm = new ajcby(qsjor.uugzd, new int?(sessionId));
+            this.neskm = new ajcby(KnownTypeFilter.SessionType, new int?(sessionId));
             this.chdvd = DateTime.UtcNow;
             this.mxyeg = this.klmnw.FtpExplicitMode;
             this.qnqjn = "/";

@@ -1,7 +1,7 @@
 using System;
 
 namespace obdevio {
-internal static class qsjor {
+internal static class KnownTypeFilter {
 	/// <summary>
 	/// Kept out of renaming so that the type name FtpSession stays stable wherever it is used.
 	/// </summary>
@@ -9,6 +9,6 @@ internal static class qsjor {
 	private class FtpSession {
 	}
 
-	public static readonly Type uugzd = typeof(FtpSession);
+	public static readonly Type SessionType = typeof(FtpSession);
 }
 }

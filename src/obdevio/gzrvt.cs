@@ -9,9 +9,9 @@ internal class gzrvt : Exception {
 
 	private bool sessionUsable;
 
-	private bool flag;
+	private bool handled;
 
-	public mzmtr rvead {
+	public mzmtr Status {
 		get {
 			return status;
 		}
@@ -20,7 +20,7 @@ internal class gzrvt : Exception {
 		}
 	}
 
-	public bool utoql {
+	public bool IsSessionUsable {
 		get {
 			return sessionUsable;
 		}
@@ -29,12 +29,12 @@ internal class gzrvt : Exception {
 		}
 	}
 
-	public bool ckaza {
+	public bool Handled {
 		get {
-			return flag;
+			return handled;
 		}
 		set {
-			flag = value;
+			handled = value;
 		}
 	}
 
@@ -43,8 +43,8 @@ internal class gzrvt : Exception {
 	/// inner exception.
 	/// </summary>
 	public gzrvt(gzrvt inner)
-		: this(inner.rvead, inner.Message, inner, inner.utoql) {
-		ckaza = inner.ckaza;
+		: this(inner.Status, inner.Message, inner, inner.IsSessionUsable) {
+		Handled = inner.Handled;
 	}
 
 	public gzrvt(string message, bool sessionUsable = false)
@@ -56,7 +56,7 @@ internal class gzrvt : Exception {
 	}
 
 	public gzrvt(mzmtr status, bool sessionUsable = false)
-		: this(status, aiuuh.bqxgl(status), null, sessionUsable) {
+		: this(status, FtpSessionErrorReasonExtensions.GetMessage(status), null, sessionUsable) {
 	}
 
 	public gzrvt(mzmtr status, string message, bool sessionUsable = false)
@@ -64,13 +64,13 @@ internal class gzrvt : Exception {
 	}
 
 	public gzrvt(mzmtr status, Exception inner, bool sessionUsable = false)
-		: this(status, aiuuh.bqxgl(status), inner, sessionUsable) {
+		: this(status, FtpSessionErrorReasonExtensions.GetMessage(status), inner, sessionUsable) {
 	}
 
 	public gzrvt(mzmtr status, string message, Exception inner, bool sessionUsable = false)
 		: base(message, inner) {
-		rvead = status;
-		utoql = sessionUsable;
+		Status = status;
+		IsSessionUsable = sessionUsable;
 	}
 }
 }

@@ -187,7 +187,7 @@ namespace obdevio
         public static bool yrbij(this Exception error)
         {
             gzrvt ex = error as gzrvt;
-            return ex != null && ex.ckaza;
+            return ex != null && ex.Handled;
         }
 
         /// <summary>

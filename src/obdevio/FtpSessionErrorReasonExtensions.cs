@@ -2,8 +2,8 @@ using Rebex.Net;
 using System.Net.Sockets;
 
 namespace obdevio {
-internal static class aiuuh {
-	public static string bqxgl(this mzmtr status) {
+internal static class FtpSessionErrorReasonExtensions {
+	public static string GetMessage(this mzmtr status) {
 		switch (status) {
 		case mzmtr.sibwl:
 			return "Internal server error.";
