@@ -122,7 +122,7 @@ namespace obdevio
             this.mxyeg = this.klmnw.FtpExplicitMode;
             this.qnqjn = "/";
             this.pgvdr = uenck.lzgnf;
-            this.qghzr = hmlex.funot;
+            this.qghzr = MlstFacts.DefaultFacts;
             // The cancellation chain is ecovo → ojagk → phhwx. Cancelling ecovo when the session
             // closes reaches both children. Cancelling phhwx for one transfer leaves ojagk and the
             // control connection untouched.

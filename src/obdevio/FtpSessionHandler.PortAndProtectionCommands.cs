@@ -411,11 +411,11 @@ namespace obdevio
 								// connects to.
 								if (this.extended)
 								{
-									parsed = otmgf.ihfnd(this.argument, out this.targetAddress, out this.targetPort);
+									parsed = FtpUtil.ParseExtendedAddress(this.argument, out this.targetAddress, out this.targetPort);
 								}
 								else
 								{
-									parsed = otmgf.edjpe(this.argument, out this.targetAddress, out this.targetPort);
+									parsed = FtpUtil.ParsePortAddress(this.argument, out this.targetAddress, out this.targetPort);
 								}
 								if (!parsed)
 								{

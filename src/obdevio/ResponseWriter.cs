@@ -88,7 +88,7 @@ namespace obdevio
 			if (isListing)
 				Log("...directory listing...");
 
-			ArraySegment<byte>[] segments = otmgf.nlnhy(value, prefix, Encoding);
+			ArraySegment<byte>[] segments = FtpUtil.EncodeResponseLines(value, prefix, Encoding);
 			foreach (ArraySegment<byte> segment in segments)
 			{
 				// The Debug-level check avoids decoding every segment when it would not be logged;

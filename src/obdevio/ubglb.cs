@@ -270,21 +270,21 @@ namespace obdevio
                     case jrjmf.zkfgx:
                         // Times are converted to UTC and written as yyyyMMddHHmmss, e.g.
                         // 20240102030405.
-                        stringBuilder.Append(zwsqb.ptruf("{0}={1:yyyyMMddHHmmss};", hmlex.gslzn(facts[i]), item.uqmtz.ToUniversalTime()));
+                        stringBuilder.Append(zwsqb.ptruf("{0}={1:yyyyMMddHHmmss};", MlstFacts.GetFactTag(facts[i]), item.uqmtz.ToUniversalTime()));
                         break;
                     case jrjmf.qkxsv:
-                        stringBuilder.Append(zwsqb.ptruf("{0}={1:yyyyMMddHHmmss};", hmlex.gslzn(facts[i]), item.ossku.ToUniversalTime()));
+                        stringBuilder.Append(zwsqb.ptruf("{0}={1:yyyyMMddHHmmss};", MlstFacts.GetFactTag(facts[i]), item.ossku.ToUniversalTime()));
                         break;
                     case jrjmf.twcui:
                         // Size is left out for directories; continue moves to the next fact
                         // without appending anything.
                         if (item.svhxq == Rebex.IO.ItemType.Directory)
                             continue;
-                        stringBuilder.Append(zwsqb.ptruf("{0}={1};", hmlex.gslzn(facts[i]), item.sjxeh));
+                        stringBuilder.Append(zwsqb.ptruf("{0}={1};", MlstFacts.GetFactTag(facts[i]), item.sjxeh));
                         break;
                     case jrjmf.kujww:
                         // Attributes are written as eight hex digits, e.g. 0x00000020.
-                        stringBuilder.Append(zwsqb.ptruf("{0}=0x{1:X8};", hmlex.gslzn(facts[i]), (int)item.hucye));
+                        stringBuilder.Append(zwsqb.ptruf("{0}=0x{1:X8};", MlstFacts.GetFactTag(facts[i]), (int)item.hucye));
                         break;
                 }
             }

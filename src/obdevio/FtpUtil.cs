@@ -6,14 +6,14 @@ using System.Text;
 using System.Text.RegularExpressions;
 
 namespace obdevio {
-internal static class otmgf {
-	public const byte higaa = 13;
+internal static class FtpUtil {
+	public const byte CR = 13;
 
-	public const byte vmoib = 10;
+	public const byte LF = 10;
 
-	public const byte arfyc = 32;
+	public const byte Space = 32;
 
-	public const byte zoabh = 45;
+	public const byte Dash = 45;
 
 	private static readonly char[] wildcardChars = new char[] { '*', '?' };
 
@@ -21,7 +21,7 @@ internal static class otmgf {
 	/// Returns false with a null regex when the mask has no wildcards. For example, "*.t?t" becomes
 	/// ^.*\.t.t$, matched without regard to case.
 	/// </summary>
-	public static bool jjjok(string mask, out Regex regex) {
+	public static bool TryCreateWildcardRegex(string mask, out Regex regex) {
 		if (mask.IndexOfAny(wildcardChars) >= 0) {
 			string pattern = Regex.Escape(mask).Replace("\\*", ".*").Replace("\\?", ".");
 			regex = new Regex("^" + pattern + "$", RegexOptions.IgnoreCase);
@@ -34,7 +34,7 @@ internal static class otmgf {
 	/// <summary>
 	/// Expects yyyyMMddHHmmss, such as "20240131235959"; shorter input throws.
 	/// </summary>
-	public static DateTime cvnxf(string value) {
+	public static DateTime ParseTimestamp(string value) {
 		return new DateTime(int.Parse(value.Substring(0, 4)), int.Parse(value.Substring(4, 2)), int.Parse(value.Substring(6, 2)), int.Parse(value.Substring(8, 2)), int.Parse(value.Substring(10, 2)), int.Parse(value.Substring(12, 2)), DateTimeKind.Utc);
 	}
 
@@ -42,7 +42,7 @@ internal static class otmgf {
 	/// EPRT form |family|address|port|; the family must agree with the address kind: 1 for IPv4, 2
 	/// for IPv6.
 	/// </summary>
-	public static bool ihfnd(string argument, out IPAddress address, out int port) {
+	public static bool ParseExtendedAddress(string argument, out IPAddress address, out int port) {
 		address = IPAddress.Any;
 		port = 0;
 		string[] parts = argument.Split('|');
@@ -78,7 +78,7 @@ internal static class otmgf {
 	/// <summary>
 	/// PORT form h1,h2,h3,h4,p1,p2; for example 192,168,0,5,4,1 gives port 4*256+1 = 1025.
 	/// </summary>
-	public static bool edjpe(string argument, out IPAddress address, out int port) {
+	public static bool ParsePortAddress(string argument, out IPAddress address, out int port) {
 		address = IPAddress.Any;
 		port = 0;
 		string[] parts = argument.Split(',');
@@ -106,12 +106,12 @@ internal static class otmgf {
 		return true;
 	}
 
-	public static ArraySegment<byte> mlwpn(string code, string message, Encoding encoding) {
+	public static ArraySegment<byte> EncodeResponse(string code, string message, Encoding encoding) {
 		ArraySegment<byte>[] lines;
 		return BuildResponse(code, message, encoding, out lines);
 	}
 
-	public static ArraySegment<byte>[] nlnhy(string code, string message, Encoding encoding) {
+	public static ArraySegment<byte>[] EncodeResponseLines(string code, string message, Encoding encoding) {
 		ArraySegment<byte>[] lines;
 		BuildResponse(code, message, encoding, out lines);
 		return lines;

@@ -4,12 +4,12 @@ using System.Text;
 
 namespace obdevio
 {
-    internal static class hmlex
+    internal static class MlstFacts
     {
         /// <summary>
         /// These are the facts shown by default; Win32.ea is known but not in this set.
         /// </summary>
-        public static readonly jrjmf[] funot = new jrjmf[4]
+        public static readonly jrjmf[] DefaultFacts = new jrjmf[4]
         {
       jrjmf.emtrs,
       jrjmf.zkfgx,
@@ -67,26 +67,26 @@ namespace obdevio
         /// Splits on ';', ignoring case. Unknown or empty names are dropped silently, so
         /// "type;size;;foo" gives Type and Size.
         /// </summary>
-        public static jrjmf[] mennj(string value)
+        public static jrjmf[] ParseFacts(string value)
         {
-            List<jrjmf> footprintsList = new List<jrjmf>();
+            List<jrjmf> facts = new List<jrjmf>();
             foreach (string key in value.Split(new char[1] { ';' }))
             {
                 jrjmf fact;
-                if (hmlex.factsByName.TryGetValue(key, out fact))
-                    footprintsList.Add(fact);
+                if (MlstFacts.factsByName.TryGetValue(key, out fact))
+                    facts.Add(fact);
             }
-            return footprintsList.ToArray();
+            return facts.ToArray();
         }
 
         /// <summary>
         /// Lists every known fact and marks the enabled ones with '*', e.g. "Type*;Modify;...".
         /// Order follows the dictionary's enumeration.
         /// </summary>
-        public static string nxnao(jrjmf[] facts)
+        public static string FormatFacts(jrjmf[] facts)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            foreach (KeyValuePair<string, jrjmf> keyValuePair in hmlex.factsByName)
+            foreach (KeyValuePair<string, jrjmf> keyValuePair in MlstFacts.factsByName)
             {
                 stringBuilder.Append(keyValuePair.Key);
                 if (Array.IndexOf<jrjmf>(facts, keyValuePair.Value) >= 0)
@@ -96,7 +96,7 @@ namespace obdevio
             return stringBuilder.ToString();
         }
 
-        public static string anbbv(jrjmf[] facts)
+        public static string GetOptionsResponse(jrjmf[] facts)
         {
             StringBuilder stringBuilder = new StringBuilder("MLST OPTS");
             // With no facts the reply is just "MLST OPTS", with no trailing space.
@@ -104,17 +104,17 @@ namespace obdevio
                 stringBuilder.Append(' ');
             foreach (jrjmf fact in facts)
             {
-                stringBuilder.Append(gslzn(fact));
+                stringBuilder.Append(GetFactTag(fact));
                 stringBuilder.Append(';');
             }
             return stringBuilder.ToString();
         }
 
-        public static string gslzn(jrjmf fact)
+        public static string GetFactTag(jrjmf fact)
         {
             string str;
             // An unmapped fact gives "Unknown." followed by four hex digits, never null.
-            return !hmlex.namesByFact.TryGetValue(fact, out str) ? zwsqb.ilcsh("Unknown.{0:X4}", (int)fact) : str;
+            return !MlstFacts.namesByFact.TryGetValue(fact, out str) ? zwsqb.ilcsh("Unknown.{0:X4}", (int)fact) : str;
         }
     }
 }
