@@ -44,9 +44,9 @@ internal class CommandReader {
 			// Password lines are logged with a fixed mask so that the password text never reaches
 			// the log.
 			if (maskPassword && line.StartsWith("PASS ", StringComparison.OrdinalIgnoreCase)) {
-				ubglb.zwbmn(Log, "Command", "PASS **********");
+				FtpExtensions.LogDebugInArea(Log, "Command", "PASS **********");
 			} else {
-				ubglb.zwbmn(Log, "Command", line);
+				FtpExtensions.LogDebugInArea(Log, "Command", line);
 			}
 		}
 	}
@@ -92,19 +92,19 @@ internal class CommandReader {
 	/// stream.
 	/// </summary>
 	private int ReadCompleted(Task<int> task) {
-		if (ubglb.wbskk(task)) {
-			ubglb.oepjz(Log, "Reading from control connection canceled.");
-		} else if (ubglb.yokxs(task)) {
-			ubglb.hvkqc(Log, "Reading from control connection timed out.");
+		if (FtpExtensions.WasCancelled(task)) {
+			FtpExtensions.LogDebug(Log, "Reading from control connection canceled.");
+		} else if (FtpExtensions.TimedOut(task)) {
+			FtpExtensions.LogInfo(Log, "Reading from control connection timed out.");
 		} else if (task.IsFaulted) {
 			if (pixba.jgahj(Log, Rebex.LogLevel.Info)) {
-				SocketException socketError = ubglb.fllrk<SocketException>(task.Exception);
+				SocketException socketError = FtpExtensions.FindException<SocketException>(task.Exception);
 				// Code 10054 is a connection reset, logged as a client disconnect and not as an
 				// error.
 				if (socketError != null && tgwdc.xyekw(socketError) == 10054) {
-					ubglb.hvkqc(Log, "Control connection was forcibly closed by the client.");
+					FtpExtensions.LogInfo(Log, "Control connection was forcibly closed by the client.");
 				} else {
-					ubglb.crefr(Log, Rebex.LogLevel.Info, "Reading from control connection failed: {0}", task.Exception, true);
+					FtpExtensions.LogException(Log, Rebex.LogLevel.Info, "Reading from control connection failed: {0}", task.Exception, true);
 				}
 			}
 		} else {
@@ -170,7 +170,7 @@ internal class CommandReader {
 							break;
 						}
 						readOffset = channel.bufferedLength;
-						awaiter = xheww.jfhgr<int>(xheww.pacie<int, int>(channel.controlChannel.vnlql(ubglb.gjygp(channel.buffer, readOffset)), new Func<Task<int>, int>(channel.ReadCompleted)), false).dgasj();
+						awaiter = xheww.jfhgr<int>(xheww.pacie<int, int>(channel.controlChannel.vnlql(FtpExtensions.Skip(channel.buffer, readOffset)), new Func<Task<int>, int>(channel.ReadCompleted)), false).dgasj();
 						if (!awaiter.izdip) {
 							state = 0;
 							pendingAwaiter = awaiter;

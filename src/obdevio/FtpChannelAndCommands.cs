@@ -115,7 +115,7 @@ namespace obdevio
             // Only data channels get a numbered logger name; the control channel keeps the logger
             // it was given.
             var name = isDataChannel ? string.Format("Data({0})", GetNextId()) : null;
-            Logger = isDataChannel ? ubglb.zaenn(logger, name, 0) : logger;
+            Logger = isDataChannel ? FtpExtensions.WithArea(logger, name, 0) : logger;
 
             // Socket-level timeouts are disabled; timeouts are enforced instead through the
             // cancellation token and the shutdown budget.
@@ -131,7 +131,7 @@ namespace obdevio
                 tlsSocket.Parameters.aluqz = true;
                 tlsSocket.Parameters.Entity = TlsConnectionEnd.Server;
                 tlsSocket.Parameters.pkdxy = 0;
-                tlsSocket.LogWriter = ubglb.zaenn(logger, isDataChannel ? name : "TLS", 10);
+                tlsSocket.LogWriter = FtpExtensions.WithArea(logger, isDataChannel ? name : "TLS", 10);
                 tlsSocket.lwqnx = 0;
                 tlsSocket.fpdiu = 0;
                 tlsSocket.Timeout = 0;
@@ -209,7 +209,7 @@ namespace obdevio
             // the verbose log.
             if (!IsSecure && received > 0 && pixba.jgahj(Logger, LogLevel.Verbose))
             {
-                ubglb.twzrf(Logger, "Received data:", ubglb.tmyeh(buffer, 0, received));
+                FtpExtensions.LogVerboseData(Logger, "Received data:", FtpExtensions.Slice(buffer, 0, received));
             }
 
             // Counted even when zero bytes arrive, which leaves the total unchanged but still
@@ -234,13 +234,13 @@ namespace obdevio
 
                 if (!IsSecure && sent > 0 && pixba.jgahj(Logger, LogLevel.Verbose))
                 {
-                    ubglb.twzrf(Logger, "Sent data:", ubglb.tmyeh(buffer, 0, sent));
+                    FtpExtensions.LogVerboseData(Logger, "Sent data:", FtpExtensions.Slice(buffer, 0, sent));
                 }
 
                 BytesSent += sent;
                 // Advance past the bytes already written; the loop repeats until the whole segment
                 // is sent.
-                buffer = ubglb.gjygp(buffer, sent);
+                buffer = FtpExtensions.Skip(buffer, sent);
 
                 notifier.lirkn((xrrbk)(isDataChannel ? 1 : 0));
             }
@@ -248,7 +248,7 @@ namespace obdevio
 
         public async Task<ebaga> ShutdownAsync(ArraySegment<byte> buffer)
         {
-            ubglb.kjgcm(Logger, "Shutting down {0} connection.", isDataChannel ? "data" : "control");
+            FtpExtensions.LogDebug(Logger, "Shutting down {0} connection.", isDataChannel ? "data" : "control");
 
             int start = Environment.TickCount;
 
@@ -257,18 +257,18 @@ namespace obdevio
             ebaga result = await xheww.dpjrt<ebaga>(
                 ukqfe.xgtwy(stream.ShutdownAsync(), settings.faywn, Cancellation), task =>
                 {
-                    if (ubglb.wbskk(task))
+                    if (FtpExtensions.WasCancelled(task))
                     {
-                        ubglb.oepjz(Logger, "Shutdown canceled.");
+                        FtpExtensions.LogDebug(Logger, "Shutdown canceled.");
                     }
-                    else if (ubglb.yokxs(task))
+                    else if (FtpExtensions.TimedOut(task))
                     {
-                        ubglb.oepjz(Logger, "Shutdown timed out.");
+                        FtpExtensions.LogDebug(Logger, "Shutdown timed out.");
                         return ebaga.yhduv;
                     }
                     else if (task.IsFaulted)
                     {
-                        ubglb.crefr(Logger, LogLevel.Debug, "Shutdown failed: {0}",
+                        FtpExtensions.LogException(Logger, LogLevel.Debug, "Shutdown failed: {0}",
                             task.Exception, true);
                     }
                     else
@@ -298,7 +298,7 @@ namespace obdevio
                     {
                         if (lastAttempt)
                         {
-                            ubglb.oepjz(Logger, "Shutdown timed out.");
+                            FtpExtensions.LogDebug(Logger, "Shutdown timed out.");
                             return ebaga.yhduv;
                         }
 
@@ -306,29 +306,29 @@ namespace obdevio
                         lastAttempt = true;
                     }
 
-                    ubglb.oepjz(Logger, "Awaiting shutdown confirmation from remote end.");
+                    FtpExtensions.LogDebug(Logger, "Awaiting shutdown confirmation from remote end.");
 
                     int read = await xheww.pacie<int, int>(rxtdm.jsqkl(stream, buffer, remaining, Cancellation),
                         task =>
                         {
-                            if (ubglb.wbskk(task))
+                            if (FtpExtensions.WasCancelled(task))
                             {
-                                ubglb.oepjz(Logger, "Shutdown canceled.");
+                                FtpExtensions.LogDebug(Logger, "Shutdown canceled.");
                             }
-                            else if (ubglb.yokxs(task))
+                            else if (FtpExtensions.TimedOut(task))
                             {
-                                ubglb.oepjz(Logger, "Shutdown timed out.");
+                                FtpExtensions.LogDebug(Logger, "Shutdown timed out.");
                                 result = ebaga.yhduv;
                                 return 0;
                             }
                             else if (task.IsFaulted)
                             {
-                                ubglb.crefr(Logger, LogLevel.Debug, "Shutdown failed: {0}",
+                                FtpExtensions.LogException(Logger, LogLevel.Debug, "Shutdown failed: {0}",
                                     task.Exception, true);
                             }
                             else
                             {
-                                ubglb.oepjz(Logger, "Shutdown confirmed by remote end.");
+                                FtpExtensions.LogDebug(Logger, "Shutdown confirmed by remote end.");
                                 return task.Result;
                             }
 

@@ -92,7 +92,7 @@ namespace obdevio
                         // on one line.
                         if (this.server.LogWriter != null && pixba.asrmn(this.server.LogWriter, LogLevel.Debug))
                             this.server.gljvn(LogLevel.Debug, "Rejecting FTP connection from {0} ({1}).", remoteEndPoint, message.Replace("\r\n", " ").Replace("\n", " "));
-                        socket.dwrzu(FtpUtil.EncodeResponse("421", message, this.Settings.FtpEncoding)).ContinueWith(
+                        socket.SendAllAsync(FtpUtil.EncodeResponse("421", message, this.Settings.FtpEncoding)).ContinueWith(
                         task => socket.Close());
                     }
                     return;

@@ -89,11 +89,11 @@ namespace obdevio
 				cvrzp response = new cvrzp();
 				response.pqpau("250-\"{0}\" is current directory.", new object[1]
 				{
-					ubglb.qyyvz(qnqjn)
+					FtpExtensions.EscapePath(qnqjn)
 				});
 				response.pqpau("250 \"{0}\" removed.", new object[1]
 				{
-					ubglb.qyyvz(fullPath)
+					FtpExtensions.EscapePath(fullPath)
 				});
 				await xheww.dgvyf(jkxbz(response, false), false);
 			}
@@ -102,7 +102,7 @@ namespace obdevio
 				cvrzp response = new cvrzp();
 				response.pqpau("550-\"{0}\" is current directory.", new object[1]
 				{
-					ubglb.qyyvz(qnqjn)
+					FtpExtensions.EscapePath(qnqjn)
 				});
 				// A directory that is not empty gets its own message; any other failure reports
 				// the exception text.
@@ -174,7 +174,7 @@ namespace obdevio
 		private async Task SiteAsync(string argument)
 		{
 			string text = argument?.Trim();
-			if (zwsqb.yutwd(argument) || ubglb.dvhul(argument, "HELP"))
+			if (zwsqb.yutwd(argument) || FtpExtensions.EqualsIgnoreCase(argument, "HELP"))
 			{
 				outputMessage.odrft();
 				outputMessage.qxbak("214-Supported SITE commands:");
@@ -230,11 +230,11 @@ namespace obdevio
 					cvrzp response = new cvrzp();
 					response.pqpau("550-Cannot store \"{0}\" file.", new object[1]
 					{
-						ubglb.qyyvz(path)
+						FtpExtensions.EscapePath(path)
 					});
 					response.pqpau("550 Directory \"{0}\" already exists.", new object[1]
 					{
-						ubglb.qyyvz(item.azmtj)
+						FtpExtensions.EscapePath(item.azmtj)
 					});
 					await xheww.dgvyf(jkxbz(response, false), false);
 					return;
@@ -274,7 +274,7 @@ namespace obdevio
 		private async Task StruAsync(string argument)
 		{
 			// Only file structure is supported, as the 500 reply states.
-			if (!ubglb.dvhul(argument, "F"))
+			if (!FtpExtensions.EqualsIgnoreCase(argument, "F"))
 			{
 				await xheww.dgvyf(btvqs("500 Unknown 'FILE STRUCTURE' requested. Only 'F' is supported."), false);
 			}

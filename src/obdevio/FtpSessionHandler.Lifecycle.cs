@@ -52,9 +52,9 @@ namespace obdevio
         private bool IsExpectedFailure(Exception exception)
         {
             // Decides whether an exception counts as an expected connection-level failure: gzrvt,
-            // xydla, TLS, socket and timeout exceptions, plus anything ubglb.tmiqs accepts. Any
+            // xydla, TLS, socket and timeout exceptions, plus anything FtpExtensions.IsCancellation accepts. Any
             // other exception type returns false.
-            return exception is gzrvt || exception is xydla || exception is Rebex.Net.TlsException || exception is SocketException || exception is TimeoutException || ubglb.tmiqs(exception);
+            return exception is gzrvt || exception is xydla || exception is Rebex.Net.TlsException || exception is SocketException || exception is TimeoutException || FtpExtensions.IsCancellation(exception);
         }
         /// <summary>
         /// Returns a token for the next data-connection attempt. A cancelled phhwx cannot be reset,
@@ -285,7 +285,7 @@ namespace obdevio
                 this.neskm.fslwa = value;
             }
         }
-        xitfa hjjmp.bvzci => ubglb.pznnv(this.cpihj);
+        xitfa hjjmp.bvzci => FtpExtensions.GetServerState(this.cpihj);
         DateTime hjjmp.tchdv => this.chdvd;
         hetrp[] hjjmp.pskbx()
         {
@@ -378,35 +378,35 @@ namespace obdevio
         }
         internal void LogVerbose(string message)
         {
-            ubglb.wgiup(this.neskm, message);
+            FtpExtensions.LogVerbose(this.neskm, message);
         }
         internal void LogVerbose(string format, object arg)
         {
-            ubglb.qtdqf(this.neskm, format, arg);
+            FtpExtensions.LogVerbose(this.neskm, format, arg);
         }
         internal void LogDebug(string message)
         {
-            ubglb.oepjz(this.neskm, message);
+            FtpExtensions.LogDebug(this.neskm, message);
         }
         internal void LogDebug(string format, object arg)
         {
-            ubglb.kjgcm(this.neskm, format, arg);
+            FtpExtensions.LogDebug(this.neskm, format, arg);
         }
         internal void LogDebug(string format, object arg0, object arg1)
         {
-            ubglb.tcpha(this.neskm, format, arg0, arg1);
+            FtpExtensions.LogDebug(this.neskm, format, arg0, arg1);
         }
         internal void LogInfo(string message)
         {
-            ubglb.hvkqc(this.neskm, message);
+            FtpExtensions.LogInfo(this.neskm, message);
         }
         internal void LogInfo(string format, object arg)
         {
-            ubglb.qkyii(this.neskm, format, arg);
+            FtpExtensions.LogInfo(this.neskm, format, arg);
         }
         internal void LogInfo(string format, object arg0, object arg1)
         {
-            ubglb.lvyhh(this.neskm, format, arg0, arg1);
+            FtpExtensions.LogInfo(this.neskm, format, arg0, arg1);
         }
         internal void LogFailure(string format, System.Exception exception, bool details = true)
         {
@@ -414,15 +414,15 @@ namespace obdevio
         }
         internal void LogError(string message)
         {
-            ubglb.ssamu(this.neskm, message);
+            FtpExtensions.LogError(this.neskm, message);
         }
         internal void LogError(string format, object arg)
         {
-            ubglb.qdkur(this.neskm, format, arg);
+            FtpExtensions.LogError(this.neskm, format, arg);
         }
         internal void LogException(Rebex.LogLevel level, string format, System.Exception exception, bool details = true)
         {
-            ubglb.crefr(this.neskm, level, format, exception, details);
+            FtpExtensions.LogException(this.neskm, level, format, exception, details);
         }
         /// <summary>
         /// These are the fixed replies for data-connection failures. The abort reply sends 426
@@ -462,12 +462,12 @@ namespace obdevio
         /// </summary>
         private void LogTransferError(System.Exception exception)
         {
-            if (ubglb.apjwu(exception))
+            if (FtpExtensions.ContainsCancellation(exception))
             {
                 this.LogDebug("Data transfer was canceled.");
                 return;
             }
-            if (ubglb.amtyr(exception))
+            if (FtpExtensions.ContainsTimeout(exception))
             {
                 this.LogInfo("Data transfer timed out.");
                 return;
@@ -624,7 +624,7 @@ namespace obdevio
                             // Cancelling phhwx stops only the current transfer; the session
                             // remains open.
                             session.phhwx.Cancel();
-                            awaiter = xheww.dgvyf(ubglb.ygjuc(ukqfe.xvdsu<ebaga>(task, session.klmnw.aekkl), new Action<Exception>(session.LogTransferError)), false).digmv();
+                            awaiter = xheww.dgvyf(FtpExtensions.CatchException(ukqfe.xvdsu<ebaga>(task, session.klmnw.aekkl), new Action<Exception>(session.LogTransferError)), false).digmv();
                             if (!awaiter.zleao)
                             {
                                 this.state = 0;
@@ -843,7 +843,7 @@ namespace obdevio
                                     // only a real channel is closed.
                                     if (result.Channel != null)
                                     {
-                                        closeAwaiter = xheww.dgvyf(ubglb.ygjuc(result.Channel.ssmiv(), new Action<Exception>(session.LogDiscardCloseError)), false).digmv();
+                                        closeAwaiter = xheww.dgvyf(FtpExtensions.CatchException(result.Channel.ssmiv(), new Action<Exception>(session.LogDiscardCloseError)), false).digmv();
                                         if (!closeAwaiter.zleao)
                                         {
                                             state = 1;
@@ -927,7 +927,7 @@ namespace obdevio
                                     session.ecovo.Cancel();
                                     if (session.putar != null)
                                     {
-                                        awaiter = xheww.dgvyf(ubglb.ygjuc(ukqfe.pnztg(session.putar, session.klmnw.wbosq), new Action<Exception>(session.LogWaitError)), false).digmv();
+                                        awaiter = xheww.dgvyf(FtpExtensions.CatchException(ukqfe.pnztg(session.putar, session.klmnw.wbosq), new Action<Exception>(session.LogWaitError)), false).digmv();
                                         if (!awaiter.zleao)
                                         {
                                             state = 0;
@@ -1104,7 +1104,7 @@ namespace obdevio
                     if (num != 0)
                     {
                         session.LogDebug("Closing control connection.");
-                        egtua = xheww.dgvyf(ubglb.ygjuc(session.fbufr.ssmiv(), new Action<Exception>(session.LogControlCloseError)), false).digmv();
+                        egtua = xheww.dgvyf(FtpExtensions.CatchException(session.fbufr.ssmiv(), new Action<Exception>(session.LogControlCloseError)), false).digmv();
                         if (!egtua.zleao)
                         {
                             awaiter = egtua;

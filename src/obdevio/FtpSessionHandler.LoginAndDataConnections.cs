@@ -581,7 +581,7 @@ namespace obdevio
 									// Cancellation-type failures give "timed out" or "canceled"
 									// depending on ccvdh(). Any other failure is logged and
 									// reported as failed.
-									if (ubglb.apjwu(error))
+									if (FtpExtensions.ContainsCancellation(error))
 									{
 										if (session.ccvdh())
 										{
@@ -756,7 +756,7 @@ namespace obdevio
 						// Every failure closes the socket and yields a null result instead of
 						// throwing. Callers must therefore check for null, not catch.
 						FtpSessionHandler.RunIgnoringErrors(new Action(connector.Close));
-						if (ubglb.tmiqs(ex))
+						if (FtpExtensions.IsCancellation(ex))
 						{
 							session.LogDebug("Attempt to establish data connection was canceled.");
 						}
@@ -764,11 +764,11 @@ namespace obdevio
 						{
 							if (bound)
 							{
-								session.LogInfo("Cannot open data connection to {0} due to: {1}", connector.endPoint, ubglb.qknlb(ex));
+								session.LogInfo("Cannot open data connection to {0} due to: {1}", connector.endPoint, FtpExtensions.ToShortString(ex));
 							}
 							else
 							{
-								session.LogInfo("Cannot bind socket for data connection to {0} due to: {1}", connector.endPoint, ubglb.qknlb(ex));
+								session.LogInfo("Cannot bind socket for data connection to {0} due to: {1}", connector.endPoint, FtpExtensions.ToShortString(ex));
 							}
 						}
 						result = null;

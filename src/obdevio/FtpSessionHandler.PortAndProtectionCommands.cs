@@ -641,9 +641,9 @@ namespace obdevio
 					egtua awaiter;
 					if (state != 0)
 					{
-						// The current directory is formatted by ubglb.qyyvz before it is placed
+						// The current directory is formatted by FtpExtensions.EscapePath before it is placed
 						// between the double quotes of the 257 reply.
-						awaiter = xheww.dgvyf(owner.bunrx("257 \"{0}\" is current directory.", ubglb.qyyvz(owner.qnqjn)), false);
+						awaiter = xheww.dgvyf(owner.bunrx("257 \"{0}\" is current directory.", FtpExtensions.EscapePath(owner.qnqjn)), false);
 						awaiter = awaiter.digmv();
 						if (!awaiter.zleao)
 						{

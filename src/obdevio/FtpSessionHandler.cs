@@ -245,15 +245,15 @@ namespace obdevio
 			Task<FtpSessionHandler.DataConnectionResult> task = this.dataConnectTask;
 			// Reply 125 is used only when the connect task has finished and produced a connection;
 			// otherwise reply 150 announces that the connection is being opened.
-			bool flag = ubglb.dtprr(task) && this.dataConnectTask.Result.Channel != null;
+			bool flag = FtpExtensions.IsCompletedSuccessfully(task) && this.dataConnectTask.Result.Channel != null;
 			Task<bool> reply;
 			if (flag)
 			{
-				reply = this.TrySendResponseAsync("125 Data connection already open; starting '{0}' transfer.", ubglb.kxflj(this.transferType));
+				reply = this.TrySendResponseAsync("125 Data connection already open; starting '{0}' transfer.", FtpExtensions.ToTypeString(this.transferType));
 			}
 			else
 			{
-				reply = this.TrySendResponseAsync("150 Opening '{0}' data connection.", ubglb.kxflj(this.transferType));
+				reply = this.TrySendResponseAsync("150 Opening '{0}' data connection.", FtpExtensions.ToTypeString(this.transferType));
 			}
 			return reply;
 		}

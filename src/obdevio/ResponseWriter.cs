@@ -52,7 +52,7 @@ namespace obdevio
 
 		void Log(string message )
 		{
-			ubglb.zwbmn(channel.vzunw, "Response", message);
+			FtpExtensions.LogDebugInArea(channel.vzunw, "Response", message);
 		}
 
 		/// <summary>
@@ -74,7 +74,7 @@ namespace obdevio
 			int size = Encoding.GetMaxByteCount(value.Length + 2);
 			EnsureCapacity(size);
 			int length = EncodeLine(value, 0);
-			await channel.umekt(ubglb.wuepp(buffer, length)).ConfigureAwait(false);
+			await channel.umekt(FtpExtensions.Take(buffer, length)).ConfigureAwait(false);
 		}
 
 		/// <summary>
@@ -120,7 +120,7 @@ namespace obdevio
 				{
 					if (length > 0)
 					{
-						await channel.umekt(ubglb.wuepp(buffer, length)).ConfigureAwait(false);
+						await channel.umekt(FtpExtensions.Take(buffer, length)).ConfigureAwait(false);
 						length = 0;
 					}
 
@@ -138,7 +138,7 @@ namespace obdevio
 
 			// Lines left over after the loop are sent here; an empty list sends nothing.
 			if (length > 0)
-				await channel.umekt(ubglb.wuepp(buffer, length)).ConfigureAwait(false);
+				await channel.umekt(FtpExtensions.Take(buffer, length)).ConfigureAwait(false);
 		}
 
 		int EncodeLine(string value, int offset=0 )

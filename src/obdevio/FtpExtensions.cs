@@ -8,9 +8,9 @@ using System.Text;
 
 namespace obdevio
 {
-    static class ubglb
+    static class FtpExtensions
     {
-        public static xitfa pznnv(this elzuf connection)
+        public static xitfa GetServerState(this elzuf connection)
         {
             // Initializing and Starting both map to the same value, and WaitingForRNTO maps like
             // Running, so callers cannot tell those states apart from the result.
@@ -47,7 +47,7 @@ namespace obdevio
             }
         }
 
-        public static string kxflj(this uenck type)
+        public static string ToTypeString(this uenck type)
         {
             switch (type)
             {
@@ -70,7 +70,7 @@ namespace obdevio
             }
         }
 
-        public static string fzjgp(this Rebex.Net.Servers.FtpTlsMode mode)
+        public static string ToTlsModeString(this Rebex.Net.Servers.FtpTlsMode mode)
         {
             switch (mode)
             {
@@ -89,13 +89,13 @@ namespace obdevio
             }
         }
 
-        public static bool dvhul(this string value, string other) => value.Equals(other, StringComparison.OrdinalIgnoreCase);
+        public static bool EqualsIgnoreCase(this string value, string other) => value.Equals(other, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
         /// Sends until the whole segment has gone out, resending only the remainder after a partial
         /// send.
         /// </summary>
-        public static async Task dwrzu(this Socket socket, ArraySegment<byte> buffer)
+        public static async Task SendAllAsync(this Socket socket, ArraySegment<byte> buffer)
         {
             while (buffer.Count > 0)
             {
@@ -104,7 +104,7 @@ namespace obdevio
                 // cannot make this spin forever.
                 if (sent <= 0 || sent == buffer.Count)
                     break;
-                buffer = buffer.gjygp(sent);
+                buffer = buffer.Skip(sent);
             }
         }
 
@@ -112,7 +112,7 @@ namespace obdevio
         /// Joins the message chain from outer to inner with " --&gt; ", skipping any exception
         /// whose message text was already seen, so repeated wrapping shows each message once.
         /// </summary>
-        public static string qknlb(this Exception error)
+        public static string ToShortString(this Exception error)
         {
             StringBuilder stringBuilder = new StringBuilder();
             HashSet<string> hashSet = new HashSet<string>();
@@ -135,11 +135,11 @@ namespace obdevio
         /// True if this exception or any inner exception is a timeout, walking only the single
         /// InnerException chain and not every member of an aggregate.
         /// </summary>
-        public static bool amtyr(this Exception error)
+        public static bool ContainsTimeout(this Exception error)
         {
             while (error != null)
             {
-                if (enbbl(error))
+                if (IsTimeout(error))
                     return true;
                 error = error.InnerException;
             }
@@ -150,11 +150,11 @@ namespace obdevio
         /// True if this exception or any inner exception is a cancellation, following the
         /// InnerException chain.
         /// </summary>
-        public static bool apjwu(this Exception error)
+        public static bool ContainsCancellation(this Exception error)
         {
             while (error != null)
             {
-                if (tmiqs(error))
+                if (IsCancellation(error))
                     return true;
                 error = error.InnerException;
             }
@@ -165,7 +165,7 @@ namespace obdevio
         /// Counts as a timeout when it is a TimeoutException, a TLS error with timeout status, or a
         /// socket error of TimedOut.
         /// </summary>
-        public static bool enbbl(this Exception error)
+        public static bool IsTimeout(this Exception error)
         {
             if (error is TimeoutException)
                 return true;
@@ -182,9 +182,9 @@ namespace obdevio
         /// TaskCanceledException derives from OperationCanceledException, so the second test alone
         /// would match both.
         /// </summary>
-        public static bool tmiqs(this Exception error) => error is TaskCanceledException || error is OperationCanceledException;
+        public static bool IsCancellation(this Exception error) => error is TaskCanceledException || error is OperationCanceledException;
 
-        public static bool yrbij(this Exception error)
+        public static bool IsHandled(this Exception error)
         {
             gzrvt ex = error as gzrvt;
             return ex != null && ex.Handled;
@@ -194,7 +194,7 @@ namespace obdevio
         /// Unwraps AggregateExceptions only while each holds exactly one inner exception; an
         /// aggregate with several inners is returned as is, so none of them is lost.
         /// </summary>
-        public static Exception ihafc(this Exception error)
+        public static Exception GetMainException(this Exception error)
         {
             while (error != null && error.InnerException != null)
             {
@@ -210,7 +210,7 @@ namespace obdevio
         /// Matches the exact runtime type only; derived types are skipped, and null is returned
         /// when none match.
         /// </summary>
-        public static TException fllrk<TException>(this Exception error) where TException : Exception
+        public static TException FindException<TException>(this Exception error) where TException : Exception
         {
             while (error != null)
             {
@@ -225,19 +225,19 @@ namespace obdevio
         /// Puts a NUL after every CR so a name containing CR cannot end a reply line early; "a\rb"
         /// becomes "a\r\0b".
         /// </summary>
-        public static string wflew(this string value) => value.Replace("\r", "\r\0");
+        public static string EscapeCarriageReturns(this string value) => value.Replace("\r", "\r\0");
 
         /// <summary>
         /// Doubles quote marks after the CR escaping, so a name such as x"y becomes x""y inside a
         /// quoted reply.
         /// </summary>
-        public static string qyyvz(this string value) => value.wflew().Replace("\"", "\"\"");
+        public static string EscapePath(this string value) => value.EscapeCarriageReturns().Replace("\"", "\"\"");
 
-        public static string mtypr(this kbagv item, DateTime time, aowlt sessionContext) => idhzc.biajk(item, time, false, sessionContext, 1);
+        public static string ToLsLine(this kbagv item, DateTime time, aowlt sessionContext) => idhzc.biajk(item, time, false, sessionContext, 1);
 
-        public static string ufeqg(this kbagv item, jrjmf[] facts) => FormatFacts(item, facts, true);
+        public static string ToMlstLine(this kbagv item, jrjmf[] facts) => FormatFacts(item, facts, true);
 
-        public static string bdciz(this kbagv item, jrjmf[] facts) => FormatFacts(item, facts, false);
+        public static string ToMlsxLine(this kbagv item, jrjmf[] facts) => FormatFacts(item, facts, false);
 
         /// <summary>
         /// Builds a fact line such as "Type=file;Size=10; name". The leading-space form begins with
@@ -291,7 +291,7 @@ namespace obdevio
             // The single space separates the facts from the name, which is CR-escaped like other
             // reply text.
             stringBuilder.Append(' ');
-            stringBuilder.Append(item.azmtj.wflew());
+            stringBuilder.Append((string)item.azmtj.wflew());
             return stringBuilder.ToString();
         }
 
@@ -299,7 +299,7 @@ namespace obdevio
         /// Arguments are checked here, outside the async method, so null throws at once instead of
         /// being stored in the returned task.
         /// </summary>
-        public static Task ygjuc(this Task originalTask, Action<Exception> exceptionalAction)
+        public static Task CatchException(this Task originalTask, Action<Exception> exceptionalAction)
         {
             if (originalTask == null)
                 throw new ArgumentNullException(nameof(originalTask));
@@ -322,7 +322,7 @@ namespace obdevio
             }
         }
 
-        public static Task lxysd(this Task originalTask, Action<Task, Exception> exceptionalAction)
+        public static Task CatchException(this Task originalTask, Action<Task, Exception> exceptionalAction)
         {
             if (originalTask == null)
                 throw new ArgumentNullException(nameof(originalTask));
@@ -343,7 +343,7 @@ namespace obdevio
             }
         }
 
-        public static bool dtprr(this Task originalTask)
+        public static bool IsCompletedSuccessfully(this Task originalTask)
         {
             if (originalTask == null)
                 throw new ArgumentNullException(nameof(originalTask));
@@ -351,40 +351,40 @@ namespace obdevio
             return originalTask.IsCompleted && !originalTask.IsFaulted && !originalTask.IsCanceled;
         }
 
-        public static bool wbskk(this Task originalTask)
+        public static bool WasCancelled(this Task originalTask)
         {
             if (originalTask == null)
                 throw new ArgumentNullException(nameof(originalTask));
             // A faulted task counts as cancelled when any exception in its chain is a
             // cancellation.
-            return originalTask.IsCanceled || originalTask.IsFaulted && originalTask.Exception.apjwu();
+            return originalTask.IsCanceled || originalTask.IsFaulted && originalTask.Exception.ContainsCancellation();
         }
 
-        public static bool yokxs(this Task originalTask)
+        public static bool TimedOut(this Task originalTask)
         {
             if (originalTask == null)
                 throw new ArgumentNullException(nameof(originalTask));
-            return originalTask.IsFaulted && originalTask.Exception.amtyr();
+            return originalTask.IsFaulted && originalTask.Exception.ContainsTimeout();
         }
 
         /// <summary>
         /// Keeps the start and sets a new length; count is not checked against the original length.
         /// </summary>
-        public static ArraySegment<byte> wuepp(this ArraySegment<byte> segment, int count) => new ArraySegment<byte>(segment.Array, segment.Offset, count);
+        public static ArraySegment<byte> Take(this ArraySegment<byte> segment, int count) => new ArraySegment<byte>(segment.Array, segment.Offset, count);
 
         /// <summary>
         /// Skips offset bytes from the front, e.g. offset 10 and count 100 with offset 4 give
         /// offset 14 and count 96.
         /// </summary>
-        public static ArraySegment<byte> gjygp(this ArraySegment<byte> segment, int offset) => new ArraySegment<byte>(segment.Array, segment.Offset + offset, segment.Count - offset);
+        public static ArraySegment<byte> Skip(this ArraySegment<byte> segment, int offset) => new ArraySegment<byte>(segment.Array, segment.Offset + offset, segment.Count - offset);
 
-        public static ArraySegment<byte> tmyeh(this ArraySegment<byte> segment, int offset, int count) => new ArraySegment<byte>(segment.Array, segment.Offset + offset, count);
+        public static ArraySegment<byte> Slice(this ArraySegment<byte> segment, int offset, int count) => new ArraySegment<byte>(segment.Array, segment.Offset + offset, count);
 
         /// <summary>
         /// Each of these helpers swallows every exception, so a failing logger can never break the
         /// caller.
         /// </summary>
-        public static void wgiup(this zzmsh logger, string message)
+        public static void LogVerbose(this zzmsh logger, string message)
         {
             try
             {
@@ -395,7 +395,7 @@ namespace obdevio
             }
         }
 
-        public static void qtdqf(this zzmsh logger, string format, object arg)
+        public static void LogVerbose(this zzmsh logger, string format, object arg)
         {
             try
             {
@@ -406,7 +406,7 @@ namespace obdevio
             }
         }
 
-        public static void twzrf(this zzmsh logger, string message, auupa<byte> data)
+        public static void LogVerboseData(this zzmsh logger, string message, auupa<byte> data)
         {
             try
             {
@@ -417,7 +417,7 @@ namespace obdevio
             }
         }
 
-        public static void oepjz(this zzmsh logger, string message)
+        public static void LogDebug(this zzmsh logger, string message)
         {
             try
             {
@@ -428,7 +428,7 @@ namespace obdevio
             }
         }
 
-        public static void kjgcm(this zzmsh logger, string format, object arg)
+        public static void LogDebug(this zzmsh logger, string format, object arg)
         {
             try
             {
@@ -439,7 +439,7 @@ namespace obdevio
             }
         }
 
-        public static void tcpha(this zzmsh logger, string format, object arg0, object arg1)
+        public static void LogDebug(this zzmsh logger, string format, object arg0, object arg1)
         {
             try
             {
@@ -450,7 +450,7 @@ namespace obdevio
             }
         }
 
-        public static void zwbmn(this zzmsh logger, string area, string message)
+        public static void LogDebugInArea(this zzmsh logger, string area, string message)
         {
             try
             {
@@ -461,7 +461,7 @@ namespace obdevio
             }
         }
 
-        public static void iikuo(this zzmsh logger, string area, string format, object arg)
+        public static void LogDebugInArea(this zzmsh logger, string area, string format, object arg)
         {
             try
             {
@@ -472,7 +472,7 @@ namespace obdevio
             }
         }
 
-        public static void hvkqc(this zzmsh logger, string message)
+        public static void LogInfo(this zzmsh logger, string message)
         {
             try
             {
@@ -483,7 +483,7 @@ namespace obdevio
             }
         }
 
-        public static void qkyii(this zzmsh logger, string format, object arg)
+        public static void LogInfo(this zzmsh logger, string format, object arg)
         {
             try
             {
@@ -494,7 +494,7 @@ namespace obdevio
             }
         }
 
-        public static void lvyhh(this zzmsh logger, string format, object arg0, object arg1)
+        public static void LogInfo(this zzmsh logger, string format, object arg0, object arg1)
         {
             try
             {
@@ -505,7 +505,7 @@ namespace obdevio
             }
         }
 
-        public static void ssamu(this zzmsh logger, string message)
+        public static void LogError(this zzmsh logger, string message)
         {
             try
             {
@@ -516,7 +516,7 @@ namespace obdevio
             }
         }
 
-        public static void qdkur(this zzmsh logger, string format, object arg)
+        public static void LogError(this zzmsh logger, string format, object arg)
         {
             try
             {
@@ -527,7 +527,7 @@ namespace obdevio
             }
         }
 
-        public static void dkktb(this zzmsh logger, LogLevel level, string message)
+        public static void Log(this zzmsh logger, LogLevel level, string message)
         {
             try
             {
@@ -538,7 +538,7 @@ namespace obdevio
             }
         }
 
-        public static void exgzb(this zzmsh logger, LogLevel level, string format, object arg)
+        public static void Log(this zzmsh logger, LogLevel level, string format, object arg)
         {
             try
             {
@@ -549,7 +549,7 @@ namespace obdevio
             }
         }
 
-        public static void crefr(this zzmsh logger, LogLevel level, string format, Exception error, bool shortForm = true)
+        public static void LogException(this zzmsh logger, LogLevel level, string format, Exception error, bool shortForm = true)
         {
             try
             {
@@ -559,27 +559,27 @@ namespace obdevio
                     return;
                 // The short one-line chain is used unless Verbose is enabled or shortForm is
                 // false, in which case the full ToString with stack traces is logged.
-                pixba.rhdju(logger, level, "Info", format, shortForm && !pixba.jgahj(logger, LogLevel.Verbose) ? error.ihafc().qknlb() : error.ihafc().ToString());
+                pixba.rhdju(logger, level, "Info", format, shortForm && !pixba.jgahj(logger, LogLevel.Verbose) ? error.GetMainException().ToShortString() : error.GetMainException().ToString());
             }
             catch (Exception)
             {
             }
         }
 
-        public static zzmsh zaenn(this zzmsh logger, string area, int suppressLevel = 0) => new AreaLogger(logger, area, suppressLevel);
+        public static zzmsh WithArea(this zzmsh logger, string area, int suppressLevel = 0) => new AreaLogWriter(logger, area, suppressLevel);
 
         /// <summary>
         /// Forwards every write under a fixed area name, ignoring the area that callers pass in,
         /// and lowers each level by suppressLevel.
         /// </summary>
-        private class AreaLogger : zzmsh, ILogWriter, rxcgq
+        private class AreaLogWriter : zzmsh, ILogWriter, rxcgq
         {
             private readonly ILogWriter innerWriter;
             private readonly rxcgq innerLogger;
             private readonly string areaName;
             private readonly int levelShift;
 
-            public AreaLogger(zzmsh inner, string area, int suppressLevel)
+            public AreaLogWriter(zzmsh inner, string area, int suppressLevel)
             {
                 this.innerWriter = inner;
                 this.innerLogger = inner;
