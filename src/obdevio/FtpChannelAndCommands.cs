@@ -180,7 +180,7 @@ namespace obdevio
             notifier.lirkn((xrrbk)(isDataChannel ? 1 : 0));
         }
 
-        public async Task RefreshTlsAsync()
+        public async Task SendSessionTicketAsync()
         {
             if (isDataChannel)
                 throw new gzrvt("Method call not intended for data channel.", true);
@@ -364,17 +364,17 @@ namespace obdevio
 
     internal struct FtpCommand
     {
-        public string Name;
-        public string Arguments;
+        public string Verb;
+        public string Argument;
         private FtpCommandDefinition definition;
 
-        public string Description {get {return definition.Description;}}
+        public string HelpText {get {return definition.HelpText;}}
 
-        public bool RequiresUser {get {return definition.RequiresUser;}}
+        public bool RequiresLogin {get {return definition.RequiresLogin;}}
 
-        public bool AllowedDuringDataTransfer {get {return definition.AllowedDuringDataTransfer;}}
+        public bool AllowedDuringTransfer {get {return definition.AllowedDuringTransfer;}}
 
-        public bool IsFinal {get {return definition.IsFinal;}}
+        public bool ClosesSession {get {return definition.ClosesSession;}}
 
         /// <summary>
         /// True only for a default-constructed struct, whose definition is null; the string
@@ -394,34 +394,34 @@ namespace obdevio
             int argsStart = command.IndexOf(' ');
             if (argsStart >= 0)
             {
-                Name = command.Substring(0, argsStart);
-                Arguments = argsStart + 1 < command.Length ? command.Substring(argsStart + 1) : string.Empty;
+                Verb = command.Substring(0, argsStart);
+                Argument = argsStart + 1 < command.Length ? command.Substring(argsStart + 1) : string.Empty;
             }
             else
             {
-                Name = command;
-                Arguments = string.Empty;
+                Verb = command;
+                Argument = string.Empty;
             }
 
             // find command
-            if (FtpCommandTable.Commands.TryGetValue(Name, out definition))
+            if (FtpCommandTable.Commands.TryGetValue(Verb, out definition))
             {
-                Name = definition.Name;
+                Verb = definition.Name;
             }
             else
             {
-                Name = Name.ToUpperInvariant();
+                Verb = Verb.ToUpperInvariant();
                 definition = FtpCommandTable.UnknownCommand;
             }
         }
 
-        public Task ExecuteAsync(FtpSessionHandler session)
+        public Task RunAsync(FtpSessionHandler session)
         {
             // Guards against default(FtpCommand), which has no handler to run.
             if (definition == null)
                 throw new InvalidOperationException("Command was not initialized.");
 
-            return definition.Handler(session, Name, Arguments);
+            return definition.Handler(session, Verb, Argument);
         }
     }
 
@@ -429,24 +429,24 @@ namespace obdevio
     {
         public string Name { get; private set; }
         public Func<FtpSessionHandler, string, string, Task> Handler { get; private set; }
-        public string Description { get; private set; }
-        public bool RequiresUser { get; private set; }
-        public bool AllowedDuringDataTransfer { get; private set; }
-        public bool IsFinal { get; private set; }
+        public string HelpText { get; private set; }
+        public bool RequiresLogin { get; private set; }
+        public bool AllowedDuringTransfer { get; private set; }
+        public bool ClosesSession { get; private set; }
 
         /// <summary>
         /// By default a command needs a logged-in user, is refused during a data transfer and does
         /// not end the session.
         /// </summary>
-        public FtpCommandDefinition(string name, Func<FtpSessionHandler, string, string, Task> command, string description,
-            bool requiresUser = true, bool allowedDuringDataTransfer = false, bool isFinal = false)
+        public FtpCommandDefinition(string name, Func<FtpSessionHandler, string, string, Task> handler, string helpText,
+            bool requiresLogin = true, bool allowedDuringTransfer = false, bool closesSession = false)
         {
             this.Name = name;
-            this.Handler = command;
-            this.Description = description;
-            this.RequiresUser = requiresUser;
-            this.AllowedDuringDataTransfer = allowedDuringDataTransfer;
-            this.IsFinal = isFinal;
+            this.Handler = handler;
+            this.HelpText = helpText;
+            this.RequiresLogin = requiresLogin;
+            this.AllowedDuringTransfer = allowedDuringTransfer;
+            this.ClosesSession = closesSession;
         }
     }
 }
