@@ -50,7 +50,7 @@ namespace obdevio
 		{
 		}
 
-		void Log(string message )
+		void LogResponse(string message )
 		{
 			FtpExtensions.LogDebugInArea(channel.vzunw, "Response", message);
 		}
@@ -58,43 +58,43 @@ namespace obdevio
 		/// <summary>
 		/// Writes an FTP response into the underlying channel.
 		/// </summary>
-		/// <param name="response">The value to write.</param>
-		public async Task WriteResponseAsync(string response)
+		/// <param name="line">The value to write.</param>
+		public async Task WriteLineAsync(string line)
 		{
 			// The response is logged before it is sent, so it appears in the log even if the write
 			// fails.
-			Log(response);
-			await WriteLineAsync(response).ConfigureAwait(false);
+			LogResponse(line);
+			await SendLineAsync(line).ConfigureAwait(false);
 		}
 
-		async Task WriteLineAsync(string value )
+		async Task SendLineAsync(string line )
 		{
 			// The worst-case byte count for the text plus CRLF is reserved, so encoding never
 			// overruns the buffer; for UTF-8, 12 characters give (12 + 1) * 3 = 39 bytes.
-			int size = Encoding.GetMaxByteCount(value.Length + 2);
-			EnsureCapacity(size);
-			int length = EncodeLine(value, 0);
+			int size = Encoding.GetMaxByteCount(line.Length + 2);
+			EnsureBufferSize(size);
+			int length = WriteLineToBuffer(line, 0);
 			await channel.umekt(FtpExtensions.Take(buffer, length)).ConfigureAwait(false);
 		}
 
 		/// <summary>
 		/// Writes a multi-line text into the underlying channel.
 		/// </summary>
-		/// <param name="value">The text to write.</param>
-		/// <param name="prefix">The second value used to build the lines.</param>
+		/// <param name="code">The text to write.</param>
+		/// <param name="text">The second value used to build the lines.</param>
 		/// <param name="isListing">True to log a placeholder instead of the content.</param>
-		public async Task WriteMultilineAsync(string value,string prefix,bool isListing = false)
+		public async Task WriteResponseAsync(string code,string text,bool isListing = false)
 		{
 			if (isListing)
-				Log("...directory listing...");
+				LogResponse("...directory listing...");
 
-			ArraySegment<byte>[] segments = FtpUtil.EncodeResponseLines(value, prefix, Encoding);
+			ArraySegment<byte>[] segments = FtpUtil.EncodeResponseLines(code, text, Encoding);
 			foreach (ArraySegment<byte> segment in segments)
 			{
 				// The Debug-level check avoids decoding every segment when it would not be logged;
 				// Count - 2 drops the trailing CRLF from the logged text.
 				if (!isListing && pixba.jgahj(channel.vzunw, Rebex.LogLevel.Debug))
-					Log(Encoding.GetString(segment.Array, segment.Offset, segment.Count - 2));
+					LogResponse(Encoding.GetString(segment.Array, segment.Offset, segment.Count - 2));
 
 				await channel.umekt(segment).ConfigureAwait(false);
 			}
@@ -103,17 +103,17 @@ namespace obdevio
 		/// <summary>
 		/// Writes a directory listing into the underlying channel.
 		/// </summary>
-		/// <param name="list">The value to write.</param>
+		/// <param name="lines">The value to write.</param>
 		/// <param name="isListing">True to log a placeholder instead of the content.</param>
-		public async Task WriteListingAsync(FtpListCollection list,bool isListing=false)
+		public async Task WriteReplyAsync(FtpListCollection lines,bool isListing=false)
 		{
 			if (isListing)
-				Log("...directory listing...");
+				LogResponse("...directory listing...");
 
 			int length = 0;
-			for (int i = 0; i < list.Count; i++)
+			for (int i = 0; i < lines.Count; i++)
 			{
-				int size = Encoding.GetMaxByteCount(list[i].Length + 2);
+				int size = Encoding.GetMaxByteCount(lines[i].Length + 2);
 				// A line that would not fit is never split: the pending lines are sent first and
 				// the line starts a fresh buffer.
 				if (length + size > buffer.Count)
@@ -126,14 +126,14 @@ namespace obdevio
 
 					// Growing replaces the array, which is only done after the pending bytes are
 					// sent and length is 0, so nothing queued is lost.
-					EnsureCapacity(size);
+					EnsureBufferSize(size);
 				}
 
 				// The offset advances by the encoded bytes including CRLF, keeping lines back to
 				// back in one write.
-				length += EncodeLine(list[i], length);
+				length += WriteLineToBuffer(lines[i], length);
 				if (!isListing)
-					Log(list[i]);
+					LogResponse(lines[i]);
 			}
 
 			// Lines left over after the loop are sent here; an empty list sends nothing.
@@ -141,7 +141,7 @@ namespace obdevio
 				await channel.umekt(FtpExtensions.Take(buffer, length)).ConfigureAwait(false);
 		}
 
-		int EncodeLine(string value, int offset=0 )
+		int WriteLineToBuffer(string value, int offset=0 )
 		{
 			int b = Encoding.GetBytes(value, 0, value.Length, buffer.Array, offset);
 			// CR and LF are written as raw bytes 13 and 10 whatever the encoding, and the return
@@ -152,7 +152,7 @@ namespace obdevio
 			return b + 2;
 		}
 
-		private void EnsureCapacity(int size)
+		private void EnsureBufferSize(int size)
 		{
 			if ( buffer.Count >= size )
 				return;
