@@ -16,7 +16,7 @@ namespace wstin
     internal partial class FtpSession
     {
         /// <summary>
-        /// Closes the control connection (CloseControlConnection).
+        /// Closes the control connection.
         /// </summary>
         private async Task CloseControlConnectionAsync(bool immediate)
         {
@@ -47,7 +47,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Closes the current data connection (CloseCurrentDataConnection).
+        /// Closes the current data connection.
         /// </summary>
         private async Task CloseCurrentDataConnectionAsync(bool immediate = false)
         {
@@ -77,8 +77,8 @@ namespace wstin
         }
 
         /// <summary>
-        /// Takes over the pending data connection (GetDataConnection). Returns null when it could
-        /// not be established; the failure reply has been sent then.
+        /// Takes over the pending data connection. Returns null when it could not be established;
+        /// the failure reply has been sent then.
         /// </summary>
         private async Task<FtpChannel> OpenDataChannelAsync()
         {
@@ -116,7 +116,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Discards the pending data connection (CloseDataConnection).
+        /// Discards the pending data connection.
         /// </summary>
         private async Task DiscardPendingDataConnectionAsync(bool immediate = false)
         {
@@ -258,7 +258,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Sends the 220 greeting (SendWelcomeMessage); false when it could not be sent.
+        /// Sends the 220 greeting; false when it could not be sent.
         /// </summary>
         private async Task<bool> SendWelcomeMessageAsync()
         {
@@ -285,8 +285,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Accepts one connection on the passive listener (EstablishPassiveConnection); null on
-        /// failure or cancellation.
+        /// Accepts one connection on the passive listener; null on failure or cancellation.
         /// </summary>
         private async Task<Socket> GetDataSocketAsync(CancellationToken cancellationToken)
         {
@@ -325,7 +324,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Connects to the client's data port (ConnectActiveSocket); null on failure.
+        /// Connects to the client's data port; null on failure.
         /// </summary>
         private async Task<Socket> ConnectActiveSocketAsync(IPEndPoint ep, CancellationToken cancellationToken)
         {
@@ -371,7 +370,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Opens an active data connection (EstablishActiveConnection).
+        /// Opens an active data connection.
         /// </summary>
         private async Task<DataConnectionResult> EstablishActiveConnectionAsync(IPEndPoint ep, bool protect, CancellationToken cancellationToken)
         {
@@ -388,7 +387,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Accepts a passive data connection (EstablishPassiveConnection).
+        /// Accepts a passive data connection.
         /// </summary>
         private async Task<DataConnectionResult> EstablishPassiveConnectionAsync(bool protect, CancellationToken cancellationToken)
         {
