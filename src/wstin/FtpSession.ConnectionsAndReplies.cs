@@ -465,7 +465,8 @@ namespace wstin
                 error = ex;
             }
 
-            // Read before CloseDataChannelAsync, which ends the transfer timing and with it the timed-out flag.
+            // Read before CloseDataChannelAsync, which ends the transfer timing and with it the
+            // timed-out flag.
             var timedOut = error != null && IsDataTimeout(error);
 
             // The data channel is always closed before any reply is sent.
@@ -508,8 +509,9 @@ namespace wstin
         }
 
         /// <summary>
-        /// Cancels the running transfer and waits for it to end, at most settings.taskWaitTimeout. Failures are
-        /// logged, never thrown. Unless keep is set, the transfer is taken off the session first.
+        /// Cancels the running transfer and waits for it to end, at most settings.taskWaitTimeout.
+        /// Failures are logged, never thrown. Unless keep is set, the transfer is taken off the
+        /// session first.
         /// </summary>
         private async Task AbortTransferAsync(bool keep = false)
         {

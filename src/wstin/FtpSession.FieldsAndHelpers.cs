@@ -408,8 +408,8 @@ namespace wstin
 
 		private string ResolvePath(string directory, string path)
 		{
-			// The path is normalized first, using acceptWindowsPaths, and only then combined with the base
-			// directory by pathSemantics.
+			// The path is normalized first, using acceptWindowsPaths, and only then combined with
+			// the base directory by pathSemantics.
 			string normalized = ListingFormat.NormalizePath(path, pathSemantics, acceptWindowsPaths);
 			return pathSemantics.Resolve(directory, normalized);
 		}
@@ -469,22 +469,23 @@ namespace wstin
 		private bool IsDataTimeout(Exception error)
 		{
 			// Returns false whenever shutdown has been requested, whatever the error. With no
-			// error, the IsDataTimedOut option decides alone. With an error, it reports when IsDataTimedOut is set
-			// and FtpExtensions.IsCancellation accepts the error, or whenever FtpExtensions.IsTimeout accepts it, even with
-			// IsDataTimedOut off.
+			// error, the IsDataTimedOut option decides alone. With an error, it reports when
+			// IsDataTimedOut is set and FtpExtensions.IsCancellation accepts the error, or whenever
+			// FtpExtensions.IsTimeout accepts it, even with IsDataTimedOut off.
 			return sessionCancellation.IsCancellationRequested ? false : (error == null ? timeouts.IsDataTimedOut : ((timeouts.IsDataTimedOut && FtpExtensions.IsCancellation(error)) || FtpExtensions.IsTimeout(error)));
 		}
 
 		private bool IsIdleTimeout(Exception error)
 		{
-			// Same rule as IsDataTimeout, but driven by the IsIdleTimedOut option instead of IsDataTimedOut.
+			// Same rule as IsDataTimeout, but driven by the IsIdleTimedOut option instead of
+			// IsDataTimedOut.
 			return !sessionCancellation.IsCancellationRequested && (error == null ? timeouts.IsIdleTimedOut : ((timeouts.IsIdleTimedOut && FtpExtensions.IsCancellation(error)) || FtpExtensions.IsTimeout(error)));
 		}
 
 		private void CloseDirectory(IpocDirectory directory, bool completed)
 		{
-			// A null directory is skipped. A failure while closing is passed to LogFailure instead of
-			// propagating, so the caller's cleanup goes on.
+			// A null directory is skipped. A failure while closing is passed to LogFailure instead
+			// of propagating, so the caller's cleanup goes on.
 			try
 			{
 				if (directory != null)
@@ -500,8 +501,8 @@ namespace wstin
 
 		private void CloseFile(VirtualFileStream file, bool completed)
 		{
-			// Same rule for files: null is skipped and a closing error goes to LogFailure instead of
-			// being thrown.
+			// Same rule for files: null is skipped and a closing error goes to LogFailure instead
+			// of being thrown.
 			try
 			{
 				if (file != null)
@@ -541,8 +542,8 @@ namespace wstin
 
 		private Task SendReplyAsync(string format, object arg0)
 		{
-			// Formats the reply through StringUtil and then sends the resulting line with SendResponseAsync. The
-			// two- and three-argument forms SendReplyAsync and SendReplyAsync follow the same path.
+			// Formats the reply through StringUtil and then sends the resulting line with
+			// SendResponseAsync. The two- and three-argument overloads below follow the same path.
 			return SendResponseAsync(StringUtil.Format(format, arg0));
 		}
 
@@ -558,7 +559,8 @@ namespace wstin
 
 		private Task<bool> TrySendResponseAsync(string format, object arg0)
 		{
-			// Formats the reply, then takes its bool result from the single-argument TrySendResponseAsync.
+			// Formats the reply, then takes its bool result from the single-argument
+			// TrySendResponseAsync.
 			return TrySendResponseAsync(StringUtil.Format(format, arg0));
 		}
 

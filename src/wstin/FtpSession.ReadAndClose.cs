@@ -41,8 +41,8 @@ namespace wstin
                 {
                     if (!await CompleteTransferAsync().ConfigureAwait(false))
                     {
-                        // The pending read is cancelled and handed to TaskHelper.Forget so it is not
-                        // left running after this method returns null.
+                        // The pending read is cancelled and handed to TaskHelper.Forget so it is
+                        // not left running after this method returns null.
                         controlCancellation.Cancel();
                         TaskHelper.Forget(readTask);
                         return null;
@@ -57,8 +57,8 @@ namespace wstin
                 case CommandReader.ReadStatus.Success:
                     return result.Command;
 
-                // This status is acted on only when IsIdleTimeout(null) returns true. Otherwise it is
-                // treated the same as a lost connection.
+                // This status is acted on only when IsIdleTimeout(null) returns true. Otherwise it
+                // is treated the same as a lost connection.
                 case CommandReader.ReadStatus.Aborted:
                     if (!IsIdleTimeout(null))
                     {
@@ -75,7 +75,8 @@ namespace wstin
                     CancellationTokenSource previous = controlCancellation;
                     controlCancellation = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[] { sessionCancellation.Token });
                     controlChannel.Cancellation = controlCancellation.Token;
-                    // The old source is disposed only after controlChannel.Cancellation points at the new token.
+                    // The old source is disposed only after controlChannel.Cancellation points at
+                    // the new token.
                     previous.Dispose();
 
                     await TrySendResponseAsync("421 Closing session due to inactivity.").ConfigureAwait(false);

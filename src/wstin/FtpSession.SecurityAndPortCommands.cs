@@ -94,8 +94,8 @@ namespace wstin
             }
             else
             {
-              // Unless the setting at settings.FtpAllowForeignDataConnections allows it, the data connection may only go back
-              // to the same address the control connection came from.
+              // Unless settings.FtpAllowForeignDataConnections allows it, the data connection may
+              // only go back to the same address the control connection came from.
               if (!settings.FtpAllowForeignDataConnections && !address.Equals (controlChannel.RemoteEndPoint.Address)) {
                 await TaskHelper.hcsrp(SendResponseAsync("425 Connections to other hosts not allowed."), false);
               }
