@@ -11,7 +11,7 @@ namespace wstin
 
     internal partial class FtpSession :
         IServerSession,
-        System.IDisposable,
+        IDisposable,
         IChannelInfo,
         IOutgoingChannel
     {
@@ -47,7 +47,7 @@ namespace wstin
                             if (sslSession == null)
                             {
                                 this.LogInfo("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
-                                return wstin.FtpSession.resumptionRequiredResponse;
+                                return resumptionRequiredResponse;
                             }
                             // The protocol of the control connection decides how resumption is
                             // verified. With TLS 1.3 the PSK session ticket must match, and with
@@ -61,7 +61,7 @@ namespace wstin
                                 if (sessionTicket?.Id != this.controlChannel.SessionTicketId)
                                 {
                                     this.LogInfo("Closing data connection - TLS session resumed with unexpected PSK session ticket.");
-                                    return wstin.FtpSession.resumptionRequiredResponse;
+                                    return resumptionRequiredResponse;
                                 }
                             }
                             else
@@ -78,7 +78,7 @@ namespace wstin
                                     if (controlSessionId != null && !dataSessionId.Equals(controlSessionId, StringComparison.Ordinal))
                                     {
                                         this.LogInfo("Closing data connection - TLS session resumption required (either none or invalid or expired resumption data received).");
-                                        return wstin.FtpSession.resumptionRequiredResponse;
+                                        return resumptionRequiredResponse;
                                     }
                                 }
                             }
@@ -91,7 +91,7 @@ namespace wstin
                         this.LogOperationFailure(ex, "Unable to secure data connection.", LogLevel.Info, true);
                         // The exception picks which failure marker is returned, so the caller can
                         // tell the two kinds of failure apart.
-                        return this.IsDataTimeout(ex) ? wstin.FtpSession.secureDataTimedOutResponse : wstin.FtpSession.cannotSecureDataResponse;
+                        return this.IsDataTimeout(ex) ? secureDataTimedOutResponse : cannotSecureDataResponse;
                     }
                 }
                 finally
@@ -319,7 +319,7 @@ namespace wstin
                             return;
                         default:
                             // This shouldn't have happened.
-                            throw FtpSession.CreateSessionException("Unexpected state (0x{0:X4}).", (int)this.sessionState.State);
+                            throw CreateSessionException("Unexpected state (0x{0:X4}).", (int)this.sessionState.State);
                     }
 
                     await command.RunAsync(this).ConfigureAwait(false);

@@ -129,7 +129,7 @@ namespace wstin
 
 		private readonly ResponseWriter responseWriter;
 
-		private readonly Rebex.Net.SslMode sslMode;
+		private readonly SslMode sslMode;
 
 		private readonly FtpProtection controlProtection;
 

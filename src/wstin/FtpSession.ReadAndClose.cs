@@ -1,3 +1,4 @@
+using Rebex;
 using Rebex.Net.Servers.Ftp;
 using System;
 using System.Collections.Generic;
@@ -287,7 +288,7 @@ namespace wstin
                     catch (Exception error)
                     {
                         LogException(
-                            Rebex.LogLevel.Debug,
+                            LogLevel.Debug,
                             "Unable to dispose CancellationTokenSource for data channel: {0}",
                             error,
                             true);
@@ -300,7 +301,7 @@ namespace wstin
                     catch (Exception error)
                     {
                         LogException(
-                            Rebex.LogLevel.Debug,
+                            LogLevel.Debug,
                             "Unable to dispose CancellationTokenSource for control channel: {0}",
                             error,
                             true);
@@ -315,7 +316,7 @@ namespace wstin
                     catch (Exception error)
                     {
                         LogException(
-                            Rebex.LogLevel.Debug,
+                            LogLevel.Debug,
                             "Unable to dispose CancellationTokenSource for session: {0}",
                             error,
                             true);

@@ -178,7 +178,7 @@ namespace wstin
           }
         }
 
-        passiveListener = new System.Net.Sockets.Socket (controlChannel.LocalEndPoint.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+        passiveListener = new Socket (controlChannel.LocalEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
         LogDebug("{0}::binding.", command);
 
         PortRange portRange = settings.FtpDataPortRange ?? PortRange.Any;

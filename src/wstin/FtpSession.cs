@@ -72,18 +72,18 @@ namespace wstin
 			switch (this.sslMode)
 			{
 			case SslMode.None:
-				this.controlProtection = Rebex.Net.Servers.FtpProtection.Disabled;
-				this.dataProtection = Rebex.Net.Servers.FtpProtection.Disabled;
+				this.controlProtection = FtpProtection.Disabled;
+				this.dataProtection = FtpProtection.Disabled;
 				break;
 			case SslMode.Implicit:
-				this.controlProtection = Rebex.Net.Servers.FtpProtection.Required;
+				this.controlProtection = FtpProtection.Required;
 				this.dataProtection = this.settings.FtpDataProtection;
 				useTls = true;
 				break;
 			case SslMode.Explicit:
 				this.controlProtection = this.settings.FtpControlProtection;
 				this.dataProtection = this.settings.FtpDataProtection;
-				useTls = this.controlProtection != Rebex.Net.Servers.FtpProtection.Disabled;
+				useTls = this.controlProtection != FtpProtection.Disabled;
 				break;
 			}
 			if (useTls)
@@ -135,7 +135,7 @@ namespace wstin
 			{
 				return this.EstablishActiveConnectionAsync(endPoint, protect, token);
 			}
-			throw FtpSession.CreateSessionException("Unexpected connect type.", new object[0]);
+			throw CreateSessionException("Unexpected connect type.", new object[0]);
 		}
 
 		/// <summary>
@@ -144,7 +144,7 @@ namespace wstin
 		/// </summary>
 		private bool IsExpectedFailure(Exception error)
 		{
-			return error is Rebex.Net.Servers.Ftp.FtpSessionException || error is VirtualFileSystemException || error is TlsException || error is SocketException || error is TimeoutException || FtpExtensions.IsCancellation(error);
+			return error is FtpSessionException || error is VirtualFileSystemException || error is TlsException || error is SocketException || error is TimeoutException || FtpExtensions.IsCancellation(error);
 		}
 
 		/// <summary>
@@ -172,9 +172,9 @@ namespace wstin
 			this.timeouts.EndTransfer();
 		}
 
-		private static Rebex.Net.Servers.Ftp.FtpSessionException CreateSessionException(string format, params object[] args)
+		private static FtpSessionException CreateSessionException(string format, params object[] args)
 		{
-			return new Rebex.Net.Servers.Ftp.FtpSessionException(StringUtil.Format(format, args), false);
+			return new FtpSessionException(StringUtil.Format(format, args), false);
 		}
 
 		/// <summary>
@@ -202,7 +202,7 @@ namespace wstin
 		/// </summary>
 		public void Start()
 		{
-			if (!this.TrySetState(Rebex.Net.Servers.Ftp.FtpState.Starting))
+			if (!this.TrySetState(FtpState.Starting))
 			{
 				if (this.sessionState.IsClosingOrClosed)
 				{
@@ -228,7 +228,7 @@ namespace wstin
 			TaskHelper.Forget(this.CloseSessionAsync(true));
 		}
 
-		private bool TrySetState(Rebex.Net.Servers.Ftp.FtpState state)
+		private bool TrySetState(FtpState state)
 		{
 			return this.sessionState.TrySetState(state);
 		}
@@ -432,7 +432,7 @@ namespace wstin
 		{
 			get
 			{
-				return this.sessionState.State == Rebex.Net.Servers.Ftp.FtpState.Closing;
+				return this.sessionState.State == FtpState.Closing;
 			}
 		}
 
