@@ -101,7 +101,7 @@ namespace wstin
                 }
             }
 
-            return (DataConnectionResult)this.dataState.DataChannel;
+            return this.dataState.DataChannel;
         }
 
         /// <summary>

@@ -84,7 +84,7 @@ namespace wstin
 			}
 			// The split is on single spaces and exactly two parts are required. Passwords
 			// containing spaces, or a double space between them, get a 501.
-			string[] passwords = arguments.Split(new char[] { ' ' });
+			string[] passwords = arguments.Split(' ');
 			if (passwords.Length != 2)
 			{
 				await this.SendResponseAsync("501 Invalid arguments. Usage: PSWD <SP> <old_password> <SP> <new_password>").ConfigureAwait(false);
@@ -95,11 +95,11 @@ namespace wstin
 			{
 				// A message returned by the password handler takes precedence over the default
 				// text, for both success (200) and failure (550).
-				message = (message ?? StringUtil.Format("Password changed for '{0}'.", this.login.UserName));
+				message = message ?? StringUtil.Format("Password changed for '{0}'.", this.login.UserName);
 				await this.SendResponseAsync("200", message).ConfigureAwait(false);
 				return;
 			}
-			message = (message ?? StringUtil.Format("Cannot change password for '{0}'.", this.login.UserName));
+			message = message ?? StringUtil.Format("Cannot change password for '{0}'.", this.login.UserName);
 			await this.SendResponseAsync("550", message).ConfigureAwait(false);
 		}
 
@@ -159,7 +159,7 @@ namespace wstin
 				string message;
 				if (!this.host.AcceptUser(this.serverSession, userName, out user, out message))
 				{
-					message = (message ?? "Authentication rejected");
+					message = message ?? "Authentication rejected";
 					await this.SendResponseAsync("530", message).ConfigureAwait(false);
 				}
 				else
@@ -174,13 +174,13 @@ namespace wstin
 						this.fileSystem = this.host.GetFileSystem(this.serverSession, user, this.userContext);
 						this.pathSemantics = this.fileSystem.GetPathSemantics();
 						this.currentDirectory = this.userContext.GetHomePath();
-						message = (message ?? StringUtil.Format("User '{0}' logged in.", userName));
+						message = message ?? StringUtil.Format("User '{0}' logged in.", userName);
 						await this.SendResponseAsync("230", message).ConfigureAwait(false);
 					}
 					else
 					{
 						this.login.ExpectPassword(userName);
-						message = (message ?? StringUtil.Format("Password required for '{0}'.", userName));
+						message = message ?? StringUtil.Format("Password required for '{0}'.", userName);
 						await this.SendResponseAsync("331", message).ConfigureAwait(false);
 					}
 					succeeded = true;
@@ -222,7 +222,7 @@ namespace wstin
 				ServerUser serverUser = this.host.Authenticate(this.serverSession, this.login.UserName, password, out message);
 				if (serverUser == null)
 				{
-					message = (message ?? "Authentication rejected");
+					message = message ?? "Authentication rejected";
 					await this.SendResponseAsync("530", message).ConfigureAwait(false);
 				}
 				else
@@ -231,7 +231,7 @@ namespace wstin
 					this.fileSystem = this.host.GetFileSystem(this.serverSession, serverUser, this.userContext);
 					this.pathSemantics = this.fileSystem.GetPathSemantics();
 					this.currentDirectory = this.userContext.GetHomePath();
-					message = (message ?? StringUtil.Format("User '{0}' logged in.", this.login.UserName));
+					message = message ?? StringUtil.Format("User '{0}' logged in.", this.login.UserName);
 					FileServerUser fileServerUser = serverUser as FileServerUser;
 					if (fileServerUser != null)
 					{

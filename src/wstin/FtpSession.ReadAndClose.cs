@@ -74,7 +74,7 @@ namespace wstin
                     // old one may already be cancelled and would abort the write. It is linked to
                     // the session token so that closing the session still cancels it.
                     CancellationTokenSource previous = controlCancellation;
-                    controlCancellation = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[] { sessionCancellation.Token });
+                    controlCancellation = CancellationTokenSource.CreateLinkedTokenSource(sessionCancellation.Token);
                     controlChannel.Cancellation = controlCancellation.Token;
                     // The old source is disposed only after controlChannel.Cancellation points at
                     // the new token.

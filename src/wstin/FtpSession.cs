@@ -53,7 +53,7 @@ namespace wstin
 			this.welcomeMessage = welcomeMessage;
 			this.acceptWindowsPaths = this.settings.AcceptWindowsPaths;
 			this.sessionState = new FtpSessionState();
-			this.log = new ObjectLogWriter(KnownTypeFilter.SessionType, sessionId, (ILogWriter)null);
+			this.log = new ObjectLogWriter(KnownTypeFilter.SessionType, sessionId, null);
 			this.login = new LoginState();
 			this.dataState = new DataConnectionState();
 			this.startTime = DateTime.UtcNow;
@@ -135,7 +135,7 @@ namespace wstin
 			{
 				return this.EstablishActiveConnectionAsync(endPoint, protect, token);
 			}
-			throw CreateSessionException("Unexpected connect type.", new object[0]);
+			throw CreateSessionException("Unexpected connect type.");
 		}
 
 		/// <summary>
@@ -330,7 +330,7 @@ namespace wstin
 		/// </summary>
 		IChannelInfo[] IServerSession.GetChannels()
 		{
-			return new FtpSession[]
+			return new IChannelInfo[]
 			{
 				this
 			};
