@@ -45,19 +45,9 @@ namespace wstin
 				// reply are not sent again.
 				this.outputMessage.Clear();
 				this.outputMessage.Add("214-Supported SITE commands:");
-				Dictionary<string, FtpCommandDefinition> dictionary = FtpCommandTable.SiteCommands;
-				Dictionary<string, FtpCommandDefinition>.Enumerator enumerator = dictionary.GetEnumerator();
-				try
+				foreach (KeyValuePair<string, FtpCommandDefinition> keyValuePair in FtpCommandTable.SiteCommands)
 				{
-					while (enumerator.MoveNext())
-					{
-						KeyValuePair<string, FtpCommandDefinition> keyValuePair = enumerator.Current;
-						this.outputMessage.Add(StringUtil.Format(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.HelpText));
-					}
-				}
-				finally
-				{
-					enumerator.Dispose();
+					this.outputMessage.Add(StringUtil.Format(" {0} - {1}", keyValuePair.Key.PadRight(4), keyValuePair.Value.HelpText));
 				}
 				this.outputMessage.Add("214 End.");
 				await this.SendResponseAsync(this.outputMessage).ConfigureAwait(false);
