@@ -870,7 +870,7 @@ namespace wstin
 							}
 							awaiter.dykzz();
 						}
-						else if (directoryInfo.Type != 0 && directoryInfo.Type != ItemType.Directory)
+						else if (directoryInfo.Type != ItemType.File && directoryInfo.Type != ItemType.Directory)
 						{
 							awaiter = TaskHelper.hcsrp(session.SendResponseAsync("550 Unable to rename the specified item."), false);
 							awaiter = awaiter.zdpmc();
