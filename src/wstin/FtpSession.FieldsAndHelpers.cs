@@ -472,7 +472,7 @@ namespace wstin
 			// error, the IsDataTimedOut option decides alone. With an error, it reports when
 			// IsDataTimedOut is set and FtpExtensions.IsCancellation accepts the error, or whenever
 			// FtpExtensions.IsTimeout accepts it, even with IsDataTimedOut off.
-			return sessionCancellation.IsCancellationRequested ? false : (error == null ? timeouts.IsDataTimedOut : ((timeouts.IsDataTimedOut && FtpExtensions.IsCancellation(error)) || FtpExtensions.IsTimeout(error)));
+			return !sessionCancellation.IsCancellationRequested && (error == null ? timeouts.IsDataTimedOut : ((timeouts.IsDataTimedOut && FtpExtensions.IsCancellation(error)) || FtpExtensions.IsTimeout(error)));
 		}
 
 		private bool IsIdleTimeout(Exception error)
