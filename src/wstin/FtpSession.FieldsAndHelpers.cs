@@ -205,8 +205,6 @@ namespace wstin
 
 		private string currentDirectory;
 
-		private EventHandler<ValueEventArgs<Exception>> closedHandler;
-
 		internal CertificateChain ControlCertificate => controlChannel.ClientCertificate;
 	}
 }

@@ -342,42 +342,16 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// Handlers are added and removed with a compare-and-swap loop, so concurrent subscribers
-		/// never lose each other's changes without a lock.
+		/// Raised once, when the session has closed. The argument holds the unexpected error that
+		/// ended the session, or null.
 		/// </summary>
-		public event EventHandler<ValueEventArgs<Exception>> Closed
-		{
-			add
-			{
-				EventHandler<ValueEventArgs<Exception>> eventHandler = this.closedHandler;
-				EventHandler<ValueEventArgs<Exception>> eventHandler2;
-				do
-				{
-					eventHandler2 = eventHandler;
-					EventHandler<ValueEventArgs<Exception>> value2 = (EventHandler<ValueEventArgs<Exception>>)Delegate.Combine(eventHandler2, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<ValueEventArgs<Exception>>>(ref this.closedHandler, value2, eventHandler2);
-				}
-				while (eventHandler != eventHandler2);
-			}
-			remove
-			{
-				EventHandler<ValueEventArgs<Exception>> eventHandler = this.closedHandler;
-				EventHandler<ValueEventArgs<Exception>> eventHandler2;
-				do
-				{
-					eventHandler2 = eventHandler;
-					EventHandler<ValueEventArgs<Exception>> value2 = (EventHandler<ValueEventArgs<Exception>>)Delegate.Remove(eventHandler2, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<ValueEventArgs<Exception>>>(ref this.closedHandler, value2, eventHandler2);
-				}
-				while (eventHandler != eventHandler2);
-			}
-		}
+		public event EventHandler<ValueEventArgs<Exception>> Closed;
 
 		private void OnClosed(Exception error)
 		{
 			// The handler list is copied into a local first, so a concurrent removal between the
 			// null check and the call cannot cause a null reference.
-			EventHandler<ValueEventArgs<Exception>> eventHandler = this.closedHandler;
+			EventHandler<ValueEventArgs<Exception>> eventHandler = this.Closed;
 			if (eventHandler == null)
 			{
 				return;
