@@ -125,7 +125,7 @@ namespace wstin
                         // be written. Flattening them keeps the log entry on one line.
                         if (server.IsLogEnabled(Rebex.LogLevel.Debug))
                         {
-                            server.LogFormat(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0} ({1}).", remoteEndPoint,
+                            server.Log(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0} ({1}).", remoteEndPoint,
                                 message.Replace("\r\n", " ").Replace("\n", " "));
                         }
 
@@ -161,7 +161,7 @@ namespace wstin
                 // No reply is sent here, and the finally closes the socket.
                 if (RequiresCertificate && chains.Count == 0)
                 {
-                    server.LogFormat(Rebex.LogLevel.Error,
+                    server.Log(Rebex.LogLevel.Error,
                         "Rejecting FTP connection from {0} " + "(no server certificate, TLS_mode={1}, control_protection={2}, data_protection={3}).",
                         remoteEndPoint, sslMode, Settings.FtpControlProtection, Settings.FtpDataProtection);
                     return;

@@ -231,14 +231,6 @@ namespace Rebex.Net.Servers.Core
 		}
 
 		/// <summary>
-		/// Writes a server message to the log.
-		/// </summary>
-		internal void LogFormat(LogLevel level, string format, params object[] args)
-		{
-			this.Log(level, this.GetType(), 0, format, args);
-		}
-
-		/// <summary>
 		/// Writes a message of the object of the given type and id (e.g. a session) to the log.
 		/// </summary>
 		internal void Log(LogLevel level, Type objectType, int objectId, string format, params object[] args)
