@@ -119,7 +119,7 @@ namespace Rebex.Net.Servers.Core
 			return result;
 		}
 
-		internal override void closeAllSessions()
+		internal override void CloseAllSessions()
 		{
 			foreach (ServerSession session in GetSessions())
 				session.Close();
@@ -507,7 +507,7 @@ namespace Rebex.Net.Servers.Core
 				string error;
 				// Rejected connections are closed before any id is reserved, so they never appear
 				// in the session table.
-				if (!server.canAcceptNewSession(clientEP, socket.LocalEndPoint, out context, out error))
+				if (!server.CanAcceptNewSession(clientEP, socket.LocalEndPoint, out context, out error))
 				{
 					// The level check avoids building the reason string when debug logging is off;
 					// line breaks are flattened so the reason stays on one log line.
@@ -602,7 +602,7 @@ namespace Rebex.Net.Servers.Core
 
 					server.LogError(session, serverType, exception);
 				}
-				server.OnConnectionCancelled(session);
+				server.OnSessionEnded(session);
 			}
 		}
 
@@ -633,7 +633,7 @@ namespace Rebex.Net.Servers.Core
 			}
 
 			server.Log(LogLevel.Info, serverType, id, "Closed connection from {0}.", session.ClientEndPoint);
-			server.OnConnectionCancelled(session);
+			server.OnSessionEnded(session);
 		}
 
 		private SessionProvider newSessionProvider(Socket socket, int connectionId)
