@@ -28,11 +28,6 @@ namespace Rebex
 			return encoding != null && encoding.CodePage == 65001;
 		}
 
-		public static bool IsSingleByte(Encoding encoding)
-		{
-			return encoding.IsSingleByte;
-		}
-
 		/// <summary>
 		/// Whether a multi-byte encoding can be used: commands are split at CR LF bytes, so CR
 		/// and LF must encode as the single bytes 13 and 10 (UTF-8 yes, UTF-16 no).

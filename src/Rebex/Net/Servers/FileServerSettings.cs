@@ -337,7 +337,7 @@ namespace Rebex.Net.Servers
 			}
 			// Single-byte encodings are always accepted; multi-byte ones only when EncodingTools
 			// supports them.
-			if (!EncodingTools.IsSingleByte(value) && !EncodingTools.IsMultiByteSupported(value))
+			if (!value.IsSingleByte && !EncodingTools.IsMultiByteSupported(value))
 			{
 				throw new NotSupportedException("Specified charset is not supported.");
 			}
