@@ -502,7 +502,7 @@ namespace Rebex.Net.Servers
 		/// e.g. 60 s gives 60000 ms. -1 becomes -1000 and 0 stays 0, so callers must treat negative
 		/// results as unlimited.
 		/// </summary>
-		internal long FtpMaxIdleMilliseconds => (this.FtpMaxIdleDuration ?? this.MaxIdleDuration) * 0x3e8;
+		internal long FtpMaxIdleMilliseconds => (this.FtpMaxIdleDuration ?? this.MaxIdleDuration) * 1000;
 
 		/// <summary>
 		/// Gets or sets the maximum time (in seconds) to wait for the client to send a
@@ -525,7 +525,7 @@ namespace Rebex.Net.Servers
 		/// For example 30 s becomes 30000 ms; -1 becomes -1000, so a negative result has to be read
 		/// as unlimited.
 		/// </summary>
-		internal long FtpDataTransferMaxIdleMilliseconds => this.ftpDataTransferMaxIdleDuration * 0x3e8;
+		internal long FtpDataTransferMaxIdleMilliseconds => this.ftpDataTransferMaxIdleDuration * 1000;
 
 		/// <summary>
 		/// Gets or sets the maximum time (in seconds) for which the server will wait on 
@@ -721,8 +721,7 @@ namespace Rebex.Net.Servers
 			this.sftpWritePermissions = 128;
 			this.sftpDirectoryPermissions = 320;
 			this.FileSystemErrorLogLevel = LogLevel.Verbose;
-			DiffieHellmanParameters parameters;
-			parameters = default(DiffieHellmanParameters);
+			DiffieHellmanParameters parameters = default(DiffieHellmanParameters);
 			// The array holds pairs: the prime at even indexes and its generator at the following
 			// odd index, so its length must be even.
 			byte[][] groups = DiffieHellmanGroups.Parameters;
