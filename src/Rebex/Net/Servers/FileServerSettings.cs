@@ -628,7 +628,8 @@ namespace Rebex.Net.Servers
 		public Func<ServerSession, IPEndPoint, Task<IPEndPoint>> FtpGetServerEndPoint { get; set; }
 
 		/// <summary>
-		/// How long closing a session waits for its running tasks.
+		/// How long the session waits for its running tasks to end (on close and when a transfer
+		/// is cancelled).
 		/// </summary>
 		internal readonly TimeSpan taskWaitTimeout = TimeSpan.FromSeconds(20d);
 
