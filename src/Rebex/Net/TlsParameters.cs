@@ -54,8 +54,8 @@ namespace Rebex.Net
 			set { this.options = value; }
 		}
 
-		// SessionCacheSize, wjhzf, TicketSettings and IsControlChannel tune the former TLS engine; SslStream has no counterpart,
-		// so they are kept and copied but change nothing.
+		// SessionCacheSize, wjhzf, TicketSettings and IsControlChannel tune the former TLS engine;
+		// SslStream has no counterpart, so they are kept and copied but change nothing.
 
 		/// <summary>
 		/// Gets or sets an engine setting that SslStream does not offer (kept, not applied).

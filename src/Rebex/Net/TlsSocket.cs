@@ -61,8 +61,8 @@ namespace Rebex.Net
 			set { this.logWriter = value; }
 		}
 
-		// ReceiveTimeout, SendTimeout and Timeout (milliseconds) are accepted and ignored: SslStream has no
-		// per-operation timeouts; callers limit operations through cancellation instead.
+		// ReceiveTimeout, SendTimeout and Timeout (milliseconds) are accepted and ignored: SslStream
+		// has no per-operation timeouts; callers limit operations through cancellation instead.
 
 		/// <summary>
 		/// Gets or sets the receive timeout in milliseconds (ignored).

@@ -10,7 +10,8 @@ namespace Rebex.Net.Servers
 
 	/// <summary>
 	/// Virtual file system over a local folder: the virtual root "/" is the folder, and no path
-	/// can reach above it. Failures are reported as VirtualFileSystemException with the matching FileSystemErrorCode code.
+	/// can reach above it. Failures are reported as VirtualFileSystemException with the matching
+	/// FileSystemErrorCode.
 	/// </summary>
 	internal class LocalFileSystem : IpocFileSystem
 	{
@@ -311,8 +312,8 @@ namespace Rebex.Net.Servers
 		}
 
 		/// <summary>
-		/// Maps a virtual path to the real path under the root, or throws VirtualFileSystemException (InvalidPath) when it
-		/// cannot be mapped.
+		/// Maps a virtual path to the real path under the root, or throws VirtualFileSystemException
+		/// (InvalidPath) when it cannot be mapped.
 		/// </summary>
 		private string GetRealPath(string path)
 		{
@@ -405,7 +406,8 @@ namespace Rebex.Net.Servers
 		}
 
 		/// <summary>
-		/// Turns a System.IO failure into VirtualFileSystemException; the message never shows the real path.
+		/// Turns a System.IO failure into VirtualFileSystemException; the message never shows the
+		/// real path.
 		/// </summary>
 		private static VirtualFileSystemException CreateError(Exception error)
 		{

@@ -194,8 +194,8 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// <summary>
 		/// Decides who signed the response. If the first embedded certificate qualifies as a
 		/// delegated signer, its checks give the result. Otherwise the response must be signed by
-		/// issuer itself. A zero status means success. BasicResponse is dereferenced without a null check,
-		/// so the response must have a body.
+		/// issuer itself. A zero status means success. BasicResponse is dereferenced without a null
+		/// check, so the response must have a body.
 		/// </summary>
 		internal ValidationStatus ValidateSignature(Certificate issuer, DateTime? validationTime, bool checkEffectiveDate, rxcgq logger)
 		{
