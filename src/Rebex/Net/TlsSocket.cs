@@ -292,9 +292,9 @@ namespace Rebex.Net
 		/// </summary>
 		private static TlsException Wrap(Exception error, string message)
 		{
-			if (error is TlsException)
+			if (error is TlsException tlsError)
 			{
-				return (TlsException)error;
+				return tlsError;
 			}
 			NetworkSessionExceptionStatus status = NetworkSessionExceptionStatus.ProtocolError;
 			for (Exception inner = error; inner != null; inner = inner.InnerException)

@@ -106,7 +106,7 @@ namespace Rebex.Net
 		{
 			// Ordinal order on the upper-cased names; null or any other type counts as smaller, so
 			// this instance sorts after it and the method returns 1.
-			return obj is TlsSymmetricCipherSuite != false ? String.Compare(Name, ((TlsSymmetricCipherSuite)obj).Name, StringComparison.Ordinal) : 1;
+			return obj is TlsSymmetricCipherSuite other ? String.Compare(Name, other.Name, StringComparison.Ordinal) : 1;
 		}
 
 		/// <summary>
