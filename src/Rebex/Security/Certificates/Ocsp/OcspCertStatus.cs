@@ -6,7 +6,7 @@ namespace Rebex.Security.Certificates.Ocsp
 	/// <summary>
 	/// An OCSP response status for a specific certificate.
 	/// </summary>
-	internal class OcspCertStatus : obdevio.isgga
+	internal class OcspCertStatus : obdevio.IDerSerializable
 	{
 		/// <summary>
 		/// Holds the selected alternative index and its content. The factories below use 0 for
@@ -52,7 +52,7 @@ namespace Rebex.Security.Certificates.Ocsp
 		}
 
 
-		private OcspCertStatus(obdevio.isgga inner, int tag, obdevio.gemlk type)
+		private OcspCertStatus(obdevio.IDerSerializable inner, int tag, obdevio.GeneralTag type)
 		{
 			choice = new obdevio.eiwhy(inner, tag, type);
 		}
@@ -63,19 +63,19 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// other tag yields null. Only the revoked alternative carries a RevokedInfo.
 		/// </summary>
 		internal static OcspCertStatus CreateFromTag(
-			obdevio.gemlk expectedTag, bool constructed, int tagNumber
+			obdevio.GeneralTag tag, bool constructed, int index
 		)
 		{
-			switch (tagNumber)
+			switch (index)
 			{
 				case 0x10000:
-					return new OcspCertStatus(new obdevio.luzwm(), 0, obdevio.gemlk.pmigj);
+					return new OcspCertStatus(new obdevio.luzwm(), 0, obdevio.GeneralTag.pmigj);
 
 				case 0x10001:
-					return new OcspCertStatus(new RevokedInfo(), 1, obdevio.gemlk.tjvym);
+					return new OcspCertStatus(new RevokedInfo(), 1, obdevio.GeneralTag.Sequence);
 
 				case 0x10002:
-					return new OcspCertStatus(new obdevio.luzwm(), 2, obdevio.gemlk.pmigj);
+					return new OcspCertStatus(new obdevio.luzwm(), 2, obdevio.GeneralTag.pmigj);
 
 				default:
 					return null;
@@ -88,7 +88,7 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// <returns>The new instance.</returns>
 		public static OcspCertStatus CreateGoodStatus()
 		{
-			return new OcspCertStatus(new obdevio.luzwm(), 0, obdevio.gemlk.pmigj);
+			return new OcspCertStatus(new obdevio.luzwm(), 0, obdevio.GeneralTag.pmigj);
 		}
 
 		/// <summary>
@@ -99,7 +99,7 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// <returns>The new instance.</returns>
 		public static OcspCertStatus CreateRevokedStatus(RevocationReason revocationReason, DateTime revocationTime)
 		{
-			return new OcspCertStatus(new RevokedInfo(revocationReason, revocationTime), 1, obdevio.gemlk.tjvym);
+			return new OcspCertStatus(new RevokedInfo(revocationReason, revocationTime), 1, obdevio.GeneralTag.Sequence);
 		}
 
 		/// <summary>
@@ -108,7 +108,7 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// <returns>The new instance.</returns>
 		public static OcspCertStatus CreateUnknownStatus()
 		{
-			return new OcspCertStatus(new obdevio.luzwm(), 2, obdevio.gemlk.pmigj);
+			return new OcspCertStatus(new obdevio.luzwm(), 2, obdevio.GeneralTag.pmigj);
 		}
 
 
@@ -116,29 +116,29 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// Parser callbacks go to the choice, so the selected alternative is the one that receives
 		/// the content.
 		/// </summary>
-		void obdevio.isgga.esyhp(obdevio.gemlk expectedTag, bool constructed, int tagNumber)
+		void obdevio.IDerSerializable.OnAddComponent(obdevio.GeneralTag tag, bool constructed, int index)
 		{
-			choice.esyhp(expectedTag, constructed, tagNumber);
+			choice.OnAddComponent(tag, constructed, index);
 		}
 
-		obdevio.isgga obdevio.isgga.aollj(obdevio.gemlk expectedTag, bool constructed, int tagNumber)
+		obdevio.IDerSerializable obdevio.IDerSerializable.CreateInnerComponent(obdevio.GeneralTag tag, bool constructed, int index)
 		{
-			return choice.aollj(expectedTag, constructed, tagNumber);
+			return choice.CreateInnerComponent(tag, constructed, index);
 		}
 
-		void obdevio.isgga.mlhej()
+		void obdevio.IDerSerializable.OnComponentsRead()
 		{
-			choice.mlhej();
+			choice.OnComponentsRead();
 		}
 
-		void obdevio.isgga.tqmhm(byte[] buffer, int offset, int count)
+		void obdevio.IDerSerializable.OnComponentValue(byte[] data, int start, int length)
 		{
-			choice.tqmhm(buffer, offset, count);
+			choice.OnComponentValue(data, start, length);
 		}
 
-		void obdevio.isgga.gaubp(obdevio.wxngg writer)
+		void obdevio.IDerSerializable.Encode(obdevio.DerSerializer serializer)
 		{
-			writer.sfnlh(choice);
+			serializer.sfnlh(choice);
 		}
 	}
 }

@@ -7,10 +7,10 @@ namespace Rebex.Security.Certificates.Ocsp
 	/// <summary>
 	/// List of OCSP extensions (<see cref="OcspExtension"/> class). Useful for lookup operations.
 	/// </summary>
-	internal class OcspExtensionCollection : CryptographicCollection<OcspExtension>, obdevio.isgga
+	internal class OcspExtensionCollection : CryptographicCollection<OcspExtension>, obdevio.IDerSerializable
 	{
 		internal OcspExtensionCollection()
-			: base(obdevio.gemlk.tjvym)
+			: base(obdevio.GeneralTag.Sequence)
 		{
 		}
 
@@ -35,10 +35,10 @@ namespace Rebex.Security.Certificates.Ocsp
 		}
 
 
-		obdevio.isgga obdevio.isgga.aollj(obdevio.gemlk expectedTag, bool constructed, int tagNumber)
+		obdevio.IDerSerializable obdevio.IDerSerializable.CreateInnerComponent(obdevio.GeneralTag tag, bool constructed, int index)
 		{
 			var item = new OcspExtension();
-			ektbm.Add(item);
+			InnerList.Add(item);
 			return item;
 		}
 
@@ -52,7 +52,7 @@ namespace Rebex.Security.Certificates.Ocsp
 				if (oid == null) throw new ArgumentNullException("oid");
 				// Only the first match is returned. Later extensions with the same OID cannot be
 				// reached through this indexer.
-				return ektbm.FirstOrDefault(p => p.Oid == oid);
+				return InnerList.FirstOrDefault(p => p.Oid == oid);
 			}
 		}
 	}

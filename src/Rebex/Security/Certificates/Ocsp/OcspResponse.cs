@@ -11,7 +11,7 @@ namespace Rebex.Security.Certificates.Ocsp
 	/// <summary>
 	/// A validated OCSP response from a responder.
 	/// </summary>
-	internal class OcspResponse : obdevio.isgga
+	internal class OcspResponse : obdevio.IDerSerializable
 	{
 		private OcspResponseStatus responseStatus;
 		private obdevio.oumqw statusValue;
@@ -102,14 +102,14 @@ namespace Rebex.Security.Certificates.Ocsp
 		}
 
 
-		void obdevio.isgga.esyhp(obdevio.gemlk expectedTag, bool constructed, int tagNumber)
+		void obdevio.IDerSerializable.OnAddComponent(obdevio.GeneralTag tag, bool constructed, int index)
 		{
-			obdevio.chbrz.gquip(obdevio.gemlk.tjvym, expectedTag, constructed);
+			obdevio.DerDecoder.UpdateTag(obdevio.GeneralTag.Sequence, tag, constructed);
 		}
 
-		obdevio.isgga obdevio.isgga.aollj(obdevio.gemlk expectedTag, bool constructed, int tagNumber)
+		obdevio.IDerSerializable obdevio.IDerSerializable.CreateInnerComponent(obdevio.GeneralTag tag, bool constructed, int index)
 		{
-			switch (tagNumber)
+			switch (index)
 			{
 				case 0:
 					statusValue = new obdevio.oumqw();
@@ -122,7 +122,7 @@ namespace Rebex.Security.Certificates.Ocsp
 			return null;
 		}
 
-		void obdevio.isgga.mlhej()
+		void obdevio.IDerSerializable.OnComponentsRead()
 		{
 			if (statusValue == null)
 			{
@@ -138,19 +138,19 @@ namespace Rebex.Security.Certificates.Ocsp
 			}
 		}
 
-		void obdevio.isgga.tqmhm(byte[] buffer, int offset, int count)
+		void obdevio.IDerSerializable.OnComponentValue(byte[] data, int start, int length)
 		{
 		}
 
-		void obdevio.isgga.gaubp(obdevio.wxngg writer)
+		void obdevio.IDerSerializable.Encode(obdevio.DerSerializer serializer)
 		{
 			if (responseBytes == null)
 			{
-				writer.ihukg(statusValue);
+				serializer.WriteAll(statusValue);
 			}
 			else
 			{
-				writer.ihukg(statusValue, new obdevio.ftrmn(responseBytes, 0));
+				serializer.WriteAll(statusValue, new obdevio.ftrmn(responseBytes, 0));
 			}
 		}
 
@@ -162,7 +162,7 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// </returns>
 		public byte[] Encode()
 		{
-			return wxngg.gbmca(this);
+			return DerSerializer.gbmca(this);
 		}
 
 
@@ -175,7 +175,7 @@ namespace Rebex.Security.Certificates.Ocsp
 			try
 			{
 				var instance = new OcspResponse();
-				using (var target = new chbrz(instance))
+				using (var target = new DerDecoder(instance))
 				{
 					input.CopyTo(target);
 				}

@@ -5,7 +5,7 @@ namespace Rebex.Security.Certificates.Ocsp
 	/// <summary>
 	/// An OCSP request for a specific certificate.
 	/// </summary>
-	internal class OcspSingleRequest : obdevio.isgga
+	internal class OcspSingleRequest : obdevio.IDerSerializable
 	{
 		private OcspCertId requestCertId;
 		private OcspExtensionCollection requestExtensions;
@@ -32,7 +32,7 @@ namespace Rebex.Security.Certificates.Ocsp
 			get
 			{
 				if (requestExtensions != null) return requestExtensions;
-				// Created on first access. gaubp leaves out an empty collection, so merely reading
+				// Created on first access. Encode leaves out an empty collection, so merely reading
 				// this property does not change the encoding.
 				return requestExtensions = OcspExtensionCollection.Create();
 			}
@@ -54,14 +54,14 @@ namespace Rebex.Security.Certificates.Ocsp
 		}
 
 
-		void obdevio.isgga.esyhp(obdevio.gemlk expectedTag, bool constructed, int tagNumber)
+		void obdevio.IDerSerializable.OnAddComponent(obdevio.GeneralTag tag, bool constructed, int index)
 		{
-			obdevio.chbrz.gquip(obdevio.gemlk.tjvym, expectedTag, constructed);
+			obdevio.DerDecoder.UpdateTag(obdevio.GeneralTag.Sequence, tag, constructed);
 		}
 
-		obdevio.isgga obdevio.isgga.aollj(obdevio.gemlk expectedTag, bool constructed, int tagNumber)
+		obdevio.IDerSerializable obdevio.IDerSerializable.CreateInnerComponent(obdevio.GeneralTag tag, bool constructed, int index)
 		{
-			switch (tagNumber)
+			switch (index)
 			{
 				case 0:
 					requestCertId = new OcspCertId();
@@ -74,7 +74,7 @@ namespace Rebex.Security.Certificates.Ocsp
 			return null;
 		}
 
-		void obdevio.isgga.mlhej()
+		void obdevio.IDerSerializable.OnComponentsRead()
 		{
 			if (requestCertId == null)
 			{
@@ -87,20 +87,20 @@ namespace Rebex.Security.Certificates.Ocsp
 			}
 		}
 
-		void obdevio.isgga.tqmhm(byte[] buffer, int offset, int count)
+		void obdevio.IDerSerializable.OnComponentValue(byte[] data, int start, int length)
 		{
 		}
 
-		void obdevio.isgga.gaubp(obdevio.wxngg writer)
+		void obdevio.IDerSerializable.Encode(obdevio.DerSerializer serializer)
 		{
 			// Extensions are written only when there is at least one.
 			if (requestExtensions == null || requestExtensions.Count == 0)
 			{
-				writer.ihukg(requestCertId);
+				serializer.WriteAll(requestCertId);
 			}
 			else
 			{
-				writer.ihukg(requestCertId, new obdevio.ftrmn(requestExtensions, 0));
+				serializer.WriteAll(requestCertId, new obdevio.ftrmn(requestExtensions, 0));
 			}
 		}
 	}

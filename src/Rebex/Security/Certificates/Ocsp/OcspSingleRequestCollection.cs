@@ -6,13 +6,13 @@ namespace Rebex.Security.Certificates.Ocsp
 	/// <summary>
 	/// List of OCSP single requests (<see cref="OcspSingleRequest"/>). Used internally.
 	/// </summary>
-	internal class OcspSingleRequestCollection : CryptographicCollection<OcspSingleRequest>, obdevio.isgga
+	internal class OcspSingleRequestCollection : CryptographicCollection<OcspSingleRequest>, obdevio.IDerSerializable
 	{
 		/// <summary>
 		/// Creates an empty collection.
 		/// </summary>
 		public OcspSingleRequestCollection()
-			: base(obdevio.gemlk.tjvym)
+			: base(obdevio.GeneralTag.Sequence)
 		{
 		}
 
@@ -20,10 +20,10 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// Every child element, whatever its tag, becomes a new OcspSingleRequest. It is appended
 		/// to the list and returned so the parser fills it.
 		/// </summary>
-		obdevio.isgga obdevio.isgga.aollj(obdevio.gemlk expectedTag, bool constructed, int tagNumber)
+		obdevio.IDerSerializable obdevio.IDerSerializable.CreateInnerComponent(obdevio.GeneralTag tag, bool constructed, int index)
 		{
 			var item = new OcspSingleRequest();
-			ektbm.Add(item);
+			InnerList.Add(item);
 			return item;
 		}
 	}

@@ -6,13 +6,13 @@ namespace Rebex.Security.Certificates.Ocsp
 	/// <summary>
 	/// List of OCSP single responses (<see cref="OcspSingleResponse"/>). Used internally.
 	/// </summary>
-	internal class OcspSingleResponseCollection : CryptographicCollection<OcspSingleResponse>, obdevio.isgga
+	internal class OcspSingleResponseCollection : CryptographicCollection<OcspSingleResponse>, obdevio.IDerSerializable
 	{
 		/// <summary>
 		/// Creates an empty collection.
 		/// </summary>
 		public OcspSingleResponseCollection()
-			: base(obdevio.gemlk.tjvym)
+			: base(obdevio.GeneralTag.Sequence)
 		{
 		}
 
@@ -20,10 +20,10 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// Every child element, whatever its tag, becomes a new OcspSingleResponse. It is appended
 		/// to the list and returned so the parser fills it.
 		/// </summary>
-		obdevio.isgga obdevio.isgga.aollj(obdevio.gemlk expectedTag, bool constructed, int tagNumber)
+		obdevio.IDerSerializable obdevio.IDerSerializable.CreateInnerComponent(obdevio.GeneralTag tag, bool constructed, int index)
 		{
 			var item = new OcspSingleResponse();
-			ektbm.Add(item);
+			InnerList.Add(item);
 			return item;
 		}
 	}

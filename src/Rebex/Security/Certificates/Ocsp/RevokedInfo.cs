@@ -7,7 +7,7 @@ namespace Rebex.Security.Certificates.Ocsp
 	/// <summary>
 	/// OCSP information about a revoked certificate.
 	/// </summary>
-	internal class RevokedInfo : obdevio.isgga
+	internal class RevokedInfo : obdevio.IDerSerializable
 	{
 		private obdevio.kubyd timeValue;
 		private RevocationReason reason;
@@ -51,7 +51,7 @@ namespace Rebex.Security.Certificates.Ocsp
 		/// <param name="revocationTime">The revocation time.</param>
 		public RevokedInfo(RevocationReason revocationReason, DateTime revocationTime)
 		{
-			timeValue = new obdevio.kubyd(revocationTime, obdevio.gemlk.zkbvn);
+			timeValue = new obdevio.kubyd(revocationTime, obdevio.GeneralTag.zkbvn);
 			reason = revocationReason;
 			// Unspecified is represented by leaving the reason out of the encoding rather than
 			// writing it.
@@ -62,14 +62,14 @@ namespace Rebex.Security.Certificates.Ocsp
 		}
 
 
-		void obdevio.isgga.esyhp(obdevio.gemlk expectedTag, bool constructed, int tagNumber)
+		void obdevio.IDerSerializable.OnAddComponent(obdevio.GeneralTag tag, bool constructed, int index)
 		{
-			obdevio.chbrz.gquip(obdevio.gemlk.tjvym, expectedTag, constructed);
+			obdevio.DerDecoder.UpdateTag(obdevio.GeneralTag.Sequence, tag, constructed);
 		}
 
-		obdevio.isgga obdevio.isgga.aollj(obdevio.gemlk expectedTag, bool constructed, int tagNumber)
+		obdevio.IDerSerializable obdevio.IDerSerializable.CreateInnerComponent(obdevio.GeneralTag tag, bool constructed, int index)
 		{
-			switch (tagNumber)
+			switch (index)
 			{
 				case 0:
 					timeValue = new obdevio.kubyd();
@@ -84,7 +84,7 @@ namespace Rebex.Security.Certificates.Ocsp
 			return null;
 		}
 
-		void obdevio.isgga.mlhej()
+		void obdevio.IDerSerializable.OnComponentsRead()
 		{
 			if (reasonValue != null)
 			{
@@ -94,20 +94,20 @@ namespace Rebex.Security.Certificates.Ocsp
 			}
 		}
 
-		void obdevio.isgga.tqmhm(byte[] buffer, int offset, int count)
+		void obdevio.IDerSerializable.OnComponentValue(byte[] data, int start, int length)
 		{
 		}
 
-		void obdevio.isgga.gaubp(obdevio.wxngg writer)
+		void obdevio.IDerSerializable.Encode(obdevio.DerSerializer serializer)
 		{
 			// Writes the time alone, or the time followed by the wrapped reason.
 			if (reasonValue == null)
 			{
-				writer.ihukg(timeValue);
+				serializer.WriteAll(timeValue);
 			}
 			else
 			{
-				writer.ihukg(timeValue, new obdevio.ftrmn(reasonValue, 0));
+				serializer.WriteAll(timeValue, new obdevio.ftrmn(reasonValue, 0));
 			}
 		}
 	}
