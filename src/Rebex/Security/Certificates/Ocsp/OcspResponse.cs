@@ -232,9 +232,8 @@ namespace Rebex.Security.Certificates.Ocsp
 				if (signerCertificates.Count > 1 && !hjpcn.hqdoh(issuer.GetPublicKey(), signerCertificates[1].GetPublicKey()))
 				{
 					var certificateChain = new CertificateChain(signerCertificates.ToArray());
-					var certificateChain2 = certificateChain;
 					// The chain is validated without revocation checking.
-					var validationResult = certificateChain2.Validate(ValidationOptions.SkipRevocationCheck);
+					var validationResult = certificateChain.Validate(ValidationOptions.SkipRevocationCheck);
 					if (!validationResult.Valid)
 					{
 						pixba.jcltf(logger, LogLevel.Debug, "OCSP", "Ignoring delegated OCSP signer - chain is not valid (0x{0:X8} - {1}).", new object[]
