@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Threading;
 using Rebex;
 using Rebex.Net;
@@ -131,6 +132,6 @@ internal static class Program
 
 	private static bool TryParsePort(string text, out int port)
 	{
-		return int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out port) && port <= 65535;
+		return int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out port) && port <= IPEndPoint.MaxPort;
 	}
 }
