@@ -9,10 +9,10 @@ namespace Merged
 	/// Has one state, so all comparisons report equal: ==, &gt;=, &lt;= true; !=, &lt;, &gt; false.
 	/// </summary>
 	[System.Diagnostics.DebuggerStepThrough()]
-	internal struct Unit : System.IEquatable<global::Merged.Unit>, System.IComparable<global::Merged.Unit>
+	internal struct Unit : System.IEquatable<Unit>, System.IComparable<Unit>
 	{
 		
-		public static readonly global::Merged.Unit Default;
+		public static readonly Unit Default;
 		
 		private const string UnitName = "Unit";
 		
@@ -28,50 +28,50 @@ namespace Merged
 		{
 			// Only null or a non-Unit object gives false here; every Unit instance equals every
 			// other.
-			return (obj is global::Merged.Unit);
+			return (obj is Unit);
 		}
 		
-		public bool Equals(global::Merged.Unit other)
+		public bool Equals(Unit other)
 		{
 			return true;
 		}
 		
-		public int CompareTo(global::Merged.Unit other)
+		public int CompareTo(Unit other)
 		{
 			return 0;
 		}
 		
 		public override string ToString()
 		{
-			return Unit.UnitName;
+			return UnitName;
 		}
 		
-		public static bool operator ==(global::Merged.Unit lhs, global::Merged.Unit rhs)
+		public static bool operator ==(Unit lhs, Unit rhs)
 		{
 			return true;
 		}
 		
-		public static bool operator !=(global::Merged.Unit lhs, global::Merged.Unit rhs)
+		public static bool operator !=(Unit lhs, Unit rhs)
 		{
 			return false;
 		}
 		
-		public static bool operator >(global::Merged.Unit lhs, global::Merged.Unit rhs)
+		public static bool operator >(Unit lhs, Unit rhs)
 		{
 			return false;
 		}
 		
-		public static bool operator >=(global::Merged.Unit lhs, global::Merged.Unit rhs)
+		public static bool operator >=(Unit lhs, Unit rhs)
 		{
 			return true;
 		}
 		
-		public static bool operator <(global::Merged.Unit lhs, global::Merged.Unit rhs)
+		public static bool operator <(Unit lhs, Unit rhs)
 		{
 			return false;
 		}
 		
-		public static bool operator <=(global::Merged.Unit lhs, global::Merged.Unit rhs)
+		public static bool operator <=(Unit lhs, Unit rhs)
 		{
 			return true;
 		}
