@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography.X509Certificates;
 using wstin;
 
 namespace TinyFtpServer
@@ -41,7 +40,7 @@ namespace TinyFtpServer
 
         public override bool Equals(object obj)
         {
-            return obj != null && obj is Name && this.Equals((Name)obj);
+            return obj is Name other && this.Equals(other);
         }
 
         public override int GetHashCode()
