@@ -445,8 +445,8 @@ namespace RebexTinyFtpServer
 		{
 			if (portRange.BindAndBacklog(socket, localAddress))
 			{
-				// 2147483647 is int.MaxValue, asking for the largest backlog the system allows.
-				socket.Listen(2147483647);
+				// Asks for the largest backlog the system allows.
+				socket.Listen(int.MaxValue);
 				return true;
 			}
 			return false;
@@ -456,7 +456,7 @@ namespace RebexTinyFtpServer
 		{
 			if (PortRange.BindExclusively(socket, localAddress, port))
 			{
-				socket.Listen(2147483647);
+				socket.Listen(int.MaxValue);
 				return true;
 			}
 			return false;
@@ -719,7 +719,7 @@ namespace RebexTinyFtpServer
 
 		private readonly AtomicFlag disposed;
 
-		public PassiveListenerPool(PortRange range, int cachedSegmentLength = 8)
+		public PassiveListenerPool(PortRange range, int cachedSegmentLength = DefaultCachedSegmentLength)
 		{
 			if (range == null)
 			{
