@@ -466,7 +466,7 @@ namespace RebexTinyFtpServer
 		{
 			if (this.disposed.IsSet)
 			{
-				throw new ObjectDisposedException(base.GetType().FullName);
+				throw new ObjectDisposedException(this.GetType().FullName);
 			}
 		}
 
@@ -739,7 +739,7 @@ namespace RebexTinyFtpServer
 		{
 			if (this.disposed.IsSet)
 			{
-				throw new ObjectDisposedException(base.GetType().FullName);
+				throw new ObjectDisposedException(this.GetType().FullName);
 			}
 		}
 
