@@ -8,7 +8,7 @@ using Xunit;
 namespace Security.Tests
 {
 	/// <summary>
-	/// Issue 3: the settings' Diffie-Hellman cache, its published groups and its generation.
+	/// The settings' Diffie-Hellman cache, its published groups and its generation.
 	/// </summary>
 	public class DiffieHellmanCacheTests
 	{

@@ -6,7 +6,7 @@ using Xunit;
 namespace Security.Tests
 {
 	/// <summary>
-	/// Issue 4: the directory commands act on the real files under the user's root folder.
+	/// The directory commands act on the real files under the user's root folder.
 	/// </summary>
 	public class DirectoryTests
 	{

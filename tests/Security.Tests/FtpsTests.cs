@@ -6,7 +6,7 @@ using Xunit;
 namespace Security.Tests
 {
 	/// <summary>
-	/// Issue 6: explicit and implicit FTPS over SslStream, with protected data connections.
+	/// Explicit and implicit FTPS over SslStream, with protected data connections.
 	/// </summary>
 	public class FtpsTests
 	{

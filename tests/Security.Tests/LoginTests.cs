@@ -6,7 +6,7 @@ using Xunit;
 namespace Security.Tests
 {
 	/// <summary>
-	/// Issue 2: the greeting, login, and the commands that need no folder or data connection.
+	/// The greeting, login, and the commands that need no folder or data connection.
 	/// </summary>
 	public class LoginTests
 	{

@@ -9,7 +9,7 @@ using Xunit;
 namespace Security.Tests
 {
 	/// <summary>
-	/// Issue 2: the start as the README runs it, on a free port and a root folder made for the try.
+	/// The start as the README runs it, on a free port and a root folder made for the try.
 	/// </summary>
 	public class StartTests
 	{

@@ -8,7 +8,7 @@ using Xunit;
 namespace Security.Tests
 {
 	/// <summary>
-	/// Issue 5: data connections, listings and transfers.
+	/// Data connections, listings and transfers.
 	/// </summary>
 	public class TransferTests
 	{
