@@ -103,7 +103,7 @@ namespace Security.Tests
 			DiffieHellmanParametersCache cache = NewCache();
 			DiffieHellmanParameters generated = cache.GetDiffieHellmanParameters(512);
 			BigInteger p = new BigInteger(generated.P, true, true);
-			Assert.Equal(512, (int)p.GetBitLength());
+			Assert.Equal(512, p.GetBitLength());
 			Assert.True(IsProbablePrime(p));
 			Assert.True(IsProbablePrime((p - 1) / 2));
 			Assert.Equal(new byte[] { 2 }, generated.G);
