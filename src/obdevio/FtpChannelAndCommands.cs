@@ -159,15 +159,15 @@ namespace obdevio
         public async Task SecureAsync(CertificateChain[] certificates)
         {
             if (tlsSocket == null)
-                throw new gzrvt("Channel was not configured for TLS.", isDataChannel);
+                throw new FtpSessionException("Channel was not configured for TLS.", isDataChannel);
 
             if (IsSecure)
-                throw new gzrvt("Channel is already secured with TLS.", isDataChannel);
+                throw new FtpSessionException("Channel is already secured with TLS.", isDataChannel);
 
             // Checked before negotiation so the handshake never starts without a server
             // certificate; a null array throws here instead of this message.
             if (certificates.Length == 0)
-                throw new gzrvt("No certificate specified.", isDataChannel);
+                throw new FtpSessionException("No certificate specified.", isDataChannel);
 
             tlsSocket.Parameters.hhkey = certificates;
             await ukqfe.zvpxy(tlsSocket.NegotiateAsync(), Cancellation).ConfigureAwait(false);
@@ -183,13 +183,13 @@ namespace obdevio
         public async Task SendSessionTicketAsync()
         {
             if (isDataChannel)
-                throw new gzrvt("Method call not intended for data channel.", true);
+                throw new FtpSessionException("Method call not intended for data channel.", true);
 
             if (tlsSocket == null)
-                throw new gzrvt("Channel was not configured for TLS.", isDataChannel);
+                throw new FtpSessionException("Channel was not configured for TLS.", isDataChannel);
 
             if (!IsSecure)
-                throw new gzrvt("Channel is not secured with TLS yet.", isDataChannel);
+                throw new FtpSessionException("Channel is not secured with TLS yet.", isDataChannel);
 
             // Only TLS 1.3 sessions are refreshed; for older protocols the call does nothing.
             if (Cipher.Protocol == TlsProtocol.TLS13)

@@ -186,7 +186,7 @@ namespace obdevio
 
         public static bool IsHandled(this Exception error)
         {
-            gzrvt ex = error as gzrvt;
+            FtpSessionException ex = error as FtpSessionException;
             return ex != null && ex.Handled;
         }
 

@@ -118,7 +118,7 @@ namespace obdevio
 			// fails here.
 			if (cpihj.pqugc != Rebex.Net.Servers.Ftp.FtpState.Running)
 			{
-				throw new gzrvt(zwsqb.ilcsh("Unexpected session state '{0}'.", cpihj), true);
+				throw new FtpSessionException(zwsqb.ilcsh("Unexpected session state '{0}'.", cpihj), true);
 			}
 			string fullPath = hycwy.qrlfp(qnqjn, path);
 			kbagv item = zsmsb.kpldq(fullPath);
@@ -147,7 +147,7 @@ namespace obdevio
 				if (cpihj.pqugc != Rebex.Net.Servers.Ftp.FtpState.WaitingForRNTO)
 				{
 					iwrtz = null;
-					throw new gzrvt(zwsqb.ilcsh("Unexpected session state '{0}'.", cpihj), true);
+					throw new FtpSessionException(zwsqb.ilcsh("Unexpected session state '{0}'.", cpihj), true);
 				}
 				try
 				{

@@ -51,10 +51,10 @@ namespace obdevio
         }
         private bool IsExpectedFailure(Exception exception)
         {
-            // Decides whether an exception counts as an expected connection-level failure: gzrvt,
-            // xydla, TLS, socket and timeout exceptions, plus anything FtpExtensions.IsCancellation accepts. Any
-            // other exception type returns false.
-            return exception is gzrvt || exception is xydla || exception is Rebex.Net.TlsException || exception is SocketException || exception is TimeoutException || FtpExtensions.IsCancellation(exception);
+            // Decides whether an exception counts as an expected connection-level failure:
+            // FtpSessionException, xydla, TLS, socket and timeout exceptions, plus anything
+            // FtpExtensions.IsCancellation accepts. Any other exception type returns false.
+            return exception is FtpSessionException || exception is xydla || exception is Rebex.Net.TlsException || exception is SocketException || exception is TimeoutException || FtpExtensions.IsCancellation(exception);
         }
         /// <summary>
         /// Returns a token for the next data-connection attempt. A cancelled phhwx cannot be reset,
@@ -85,11 +85,11 @@ namespace obdevio
             this.dyrdy = 0L;
             this.gbbae.bhztn();
         }
-        private static gzrvt CreateSessionException(string message)
+        private static FtpSessionException CreateSessionException(string message)
         {
-            return new gzrvt(message, false);
+            return new FtpSessionException(message, false);
         }
-        private static gzrvt CreateSessionException(string format, params object[] args)
+        private static FtpSessionException CreateSessionException(string format, params object[] args)
         {
             return FtpSessionHandler.CreateSessionException(zwsqb.joqrh(format, args));
         }

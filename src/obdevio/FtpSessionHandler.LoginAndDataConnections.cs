@@ -374,7 +374,7 @@ namespace obdevio
 								Task<DataConnectionResult> pending = session.bzrza;
 								if (pending == null)
 								{
-									throw new gzrvt("No pending data connection to establish.", true);
+									throw new FtpSessionException("No pending data connection to establish.", true);
 								}
 								session.bzrza = null;
 								session.iayzn = false;

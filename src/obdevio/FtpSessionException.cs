@@ -4,7 +4,7 @@ namespace obdevio {
 /// <summary>
 /// Exception carrying a status code and whether the session can continue after it.
 /// </summary>
-internal class gzrvt : Exception {
+internal class FtpSessionException : Exception {
 	private mzmtr status;
 
 	private bool sessionUsable;
@@ -42,32 +42,32 @@ internal class gzrvt : Exception {
 	/// Copies status, message, usability and flag from an existing instance and keeps it as the
 	/// inner exception.
 	/// </summary>
-	public gzrvt(gzrvt inner)
+	public FtpSessionException(FtpSessionException inner)
 		: this(inner.Status, inner.Message, inner, inner.IsSessionUsable) {
 		Handled = inner.Handled;
 	}
 
-	public gzrvt(string message, bool sessionUsable = false)
+	public FtpSessionException(string message, bool sessionUsable = false)
 		: this(mzmtr.sibwl, message, null, sessionUsable) {
 	}
 
-	public gzrvt(string message, Exception inner, bool sessionUsable = false)
+	public FtpSessionException(string message, Exception inner, bool sessionUsable = false)
 		: this(mzmtr.sibwl, message, inner, sessionUsable) {
 	}
 
-	public gzrvt(mzmtr status, bool sessionUsable = false)
+	public FtpSessionException(mzmtr status, bool sessionUsable = false)
 		: this(status, FtpSessionErrorReasonExtensions.GetMessage(status), null, sessionUsable) {
 	}
 
-	public gzrvt(mzmtr status, string message, bool sessionUsable = false)
+	public FtpSessionException(mzmtr status, string message, bool sessionUsable = false)
 		: this(status, message, null, sessionUsable) {
 	}
 
-	public gzrvt(mzmtr status, Exception inner, bool sessionUsable = false)
+	public FtpSessionException(mzmtr status, Exception inner, bool sessionUsable = false)
 		: this(status, FtpSessionErrorReasonExtensions.GetMessage(status), inner, sessionUsable) {
 	}
 
-	public gzrvt(mzmtr status, string message, Exception inner, bool sessionUsable = false)
+	public FtpSessionException(mzmtr status, string message, Exception inner, bool sessionUsable = false)
 		: base(message, inner) {
 		Status = status;
 		IsSessionUsable = sessionUsable;
