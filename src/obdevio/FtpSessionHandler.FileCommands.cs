@@ -9,13 +9,13 @@ namespace obdevio
 		{
 			// The parsed offset stays set for the next transfer command. A value that fails to
 			// parse sends the error reply instead of 350.
-			if (long.TryParse(argument.Trim(), out dyrdy))
+			if (long.TryParse(argument.Trim(), out restartOffset))
 			{
 				await xheww.dgvyf(btvqs("350 Continue with data transfer."), false);
 			}
 			else
 			{
-				await xheww.dgvyf(btvqs(pazkc), false);
+				await xheww.dgvyf(btvqs(InvalidArgumentReply), false);
 			}
 		}
 
@@ -29,19 +29,19 @@ namespace obdevio
 				{
 					return;
 				}
-				string text = hycwy.qrlfp(qnqjn, path);
-				kbagv item = zsmsb.kpldq(text);
+				string text = pathSemantics.qrlfp(currentDirectory, path);
+				kbagv item = fileSystem.kpldq(text);
 				if (item == null || item.svhxq != Rebex.IO.ItemType.File)
 				{
 					await xheww.dgvyf(btvqs("550 No such file."), false);
 					return;
 				}
-				stream = zsmsb.seach(text, voiix.xwedo, bvybj.usefu);
+				stream = fileSystem.seach(text, voiix.xwedo, bvybj.usefu);
 				// Resume the download from the offset set by REST. With no offset or zero, the
 				// file is read from the start.
-				if (dyrdy > 0L)
+				if (restartOffset > 0L)
 				{
-					stream.mwrdg(ptvum.lsikd, dyrdy);
+					stream.mwrdg(ptvum.lsikd, restartOffset);
 				}
 				if (!(await xheww.jfhgr<bool>(ggqox(), false)))
 				{
@@ -51,7 +51,7 @@ namespace obdevio
 				if (channel != null)
 				{
 					// Once the transfer is handed off, the stream is no longer released here.
-					mmuyo = brdad(channel, stream);
+					transferTask = brdad(channel, stream);
 					started = true;
 				}
 			}
@@ -70,8 +70,8 @@ namespace obdevio
 
 		private async Task RmdAsync(string path)
 		{
-			string fullPath = hycwy.qrlfp(qnqjn, path);
-			kbagv item = zsmsb.kpldq(fullPath);
+			string fullPath = pathSemantics.qrlfp(currentDirectory, path);
+			kbagv item = fileSystem.kpldq(fullPath);
 			if (item == null || item.svhxq != Rebex.IO.ItemType.Directory)
 			{
 				await xheww.dgvyf(btvqs("550 No such directory."), false);
@@ -85,11 +85,11 @@ namespace obdevio
 			}
 			try
 			{
-				zsmsb.qejwt(fullPath);
+				fileSystem.qejwt(fullPath);
 				cvrzp response = new cvrzp();
 				response.pqpau("250-\"{0}\" is current directory.", new object[1]
 				{
-					FtpExtensions.EscapePath(qnqjn)
+					FtpExtensions.EscapePath(currentDirectory)
 				});
 				response.pqpau("250 \"{0}\" removed.", new object[1]
 				{
@@ -102,7 +102,7 @@ namespace obdevio
 				cvrzp response = new cvrzp();
 				response.pqpau("550-\"{0}\" is current directory.", new object[1]
 				{
-					FtpExtensions.EscapePath(qnqjn)
+					FtpExtensions.EscapePath(currentDirectory)
 				});
 				// A directory that is not empty gets its own message; any other failure reports
 				// the exception text.
@@ -116,12 +116,12 @@ namespace obdevio
 		{
 			// RNFR is accepted only in the Running state, so a second RNFR while waiting for RNTO
 			// fails here.
-			if (cpihj.pqugc != Rebex.Net.Servers.Ftp.FtpState.Running)
+			if (sessionState.pqugc != Rebex.Net.Servers.Ftp.FtpState.Running)
 			{
-				throw new FtpSessionException(zwsqb.ilcsh("Unexpected session state '{0}'.", cpihj), true);
+				throw new FtpSessionException(zwsqb.ilcsh("Unexpected session state '{0}'.", sessionState), true);
 			}
-			string fullPath = hycwy.qrlfp(qnqjn, path);
-			kbagv item = zsmsb.kpldq(fullPath);
+			string fullPath = pathSemantics.qrlfp(currentDirectory, path);
+			kbagv item = fileSystem.kpldq(fullPath);
 			if (item != null && item.svhxq == Rebex.IO.ItemType.File)
 			{
 				iwrtz = fullPath;
@@ -138,24 +138,24 @@ namespace obdevio
 		{
 			if (iwrtz == null)
 			{
-				await xheww.dgvyf(btvqs(gnxcr), false);
+				await xheww.dgvyf(btvqs(ExpectedRnfrReply), false);
 			}
 			else
 			{
 				// A filename is held but the session is not waiting for RNTO; the held name is
 				// cleared before the error so a later RNTO cannot reuse it.
-				if (cpihj.pqugc != Rebex.Net.Servers.Ftp.FtpState.WaitingForRNTO)
+				if (sessionState.pqugc != Rebex.Net.Servers.Ftp.FtpState.WaitingForRNTO)
 				{
 					iwrtz = null;
-					throw new FtpSessionException(zwsqb.ilcsh("Unexpected session state '{0}'.", cpihj), true);
+					throw new FtpSessionException(zwsqb.ilcsh("Unexpected session state '{0}'.", sessionState), true);
 				}
 				try
 				{
-					string text = hycwy.qrlfp(qnqjn, path);
+					string text = pathSemantics.qrlfp(currentDirectory, path);
 					// Renaming never overwrites; an existing target gets 553.
-					if (zsmsb.kpldq(text) == null)
+					if (fileSystem.kpldq(text) == null)
 					{
-						zsmsb.ipwdt(iwrtz, text);
+						fileSystem.ipwdt(iwrtz, text);
 						await xheww.dgvyf(btvqs("250 Item renamed successfully."), false);
 					}
 					else
@@ -191,8 +191,8 @@ namespace obdevio
 
 		private async Task SizeAsync(string path)
 		{
-			string text = hycwy.qrlfp(qnqjn, path);
-			kbagv item = zsmsb.kpldq(text);
+			string text = pathSemantics.qrlfp(currentDirectory, path);
+			kbagv item = fileSystem.kpldq(text);
 			if (item != null && item.svhxq == Rebex.IO.ItemType.File)
 			{
 				await xheww.dgvyf(bunrx("213 {0}", new object[1]
@@ -218,13 +218,13 @@ namespace obdevio
 				}
 				// Append always writes at the end, so a pending REST offset conflicts with it and
 				// is refused before any file is opened.
-				if (dyrdy > 0L && append)
+				if (restartOffset > 0L && append)
 				{
 					await xheww.dgvyf(bunrx("501 Command '{0}' not allowed with 'REST'.", command), false);
 					return;
 				}
-				string text = hycwy.qrlfp(qnqjn, path);
-				kbagv item = zsmsb.kpldq(text);
+				string text = pathSemantics.qrlfp(currentDirectory, path);
+				kbagv item = fileSystem.kpldq(text);
 				if (item != null && item.svhxq == Rebex.IO.ItemType.Directory)
 				{
 					cvrzp response = new cvrzp();
@@ -241,14 +241,14 @@ namespace obdevio
 				}
 				// Append and resumed stores open the existing file; a plain store uses the other
 				// open mode. A nonzero REST offset decides between them.
-				stream = (append ? zsmsb.seach(text, voiix.frcnv, bvybj.ajhks) : ((dyrdy > 0L) ? zsmsb.seach(text, voiix.frcnv, bvybj.ajhks) : zsmsb.seach(text, voiix.gnsis, bvybj.ajhks)));
+				stream = (append ? fileSystem.seach(text, voiix.frcnv, bvybj.ajhks) : ((restartOffset > 0L) ? fileSystem.seach(text, voiix.frcnv, bvybj.ajhks) : fileSystem.seach(text, voiix.gnsis, bvybj.ajhks)));
 				if (append)
 				{
 					stream.mwrdg(ptvum.duqtt, 0L);
 				}
-				else if (dyrdy > 0L)
+				else if (restartOffset > 0L)
 				{
-					stream.mwrdg(ptvum.lsikd, dyrdy);
+					stream.mwrdg(ptvum.lsikd, restartOffset);
 				}
 				if (!(await xheww.jfhgr<bool>(ggqox(), false)))
 				{
@@ -257,7 +257,7 @@ namespace obdevio
 				drofv channel = await xheww.jfhgr<drofv>(lgohj(), false);
 				if (channel != null)
 				{
-					mmuyo = ymogd(channel, stream);
+					transferTask = ymogd(channel, stream);
 					started = true;
 				}
 			}

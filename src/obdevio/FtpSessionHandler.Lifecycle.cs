@@ -57,8 +57,8 @@ namespace obdevio
             return exception is FtpSessionException || exception is xydla || exception is Rebex.Net.TlsException || exception is SocketException || exception is TimeoutException || FtpExtensions.IsCancellation(exception);
         }
         /// <summary>
-        /// Returns a token for the next data-connection attempt. A cancelled phhwx cannot be reset,
-        /// so it is disposed and replaced by a fresh source linked to ojagk. Session-wide
+        /// Returns a token for the next data-connection attempt. A cancelled dataCancellation cannot be reset,
+        /// so it is disposed and replaced by a fresh source linked to controlCancellation. Session-wide
         /// cancellation still flows through, but an earlier per-transfer cancel does not poison the
         /// next attempt.
         /// </summary>
@@ -66,24 +66,24 @@ namespace obdevio
         {
             // Only a source that was already cancelled is replaced. While it is live, the same
             // token is shared by every caller until someone cancels it.
-            if (this.phhwx.IsCancellationRequested)
+            if (this.dataCancellation.IsCancellationRequested)
             {
-                this.phhwx.Dispose();
-                this.phhwx = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[1]
+                this.dataCancellation.Dispose();
+                this.dataCancellation = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[1]
                 {
-                    this.ojagk.Token
+                    this.controlCancellation.Token
                 });
             }
-            return this.phhwx.Token;
+            return this.dataCancellation.Token;
         }
         /// <summary>
-        /// Zeroes the dyrdy counter and calls bhztn on the timeout tracker gbbae; both are reset
+        /// Zeroes the restartOffset counter and calls bhztn on the timeout tracker timeouts; both are reset
         /// together.
         /// </summary>
         private void ClearRestartAndTiming()
         {
-            this.dyrdy = 0L;
-            this.gbbae.bhztn();
+            this.restartOffset = 0L;
+            this.timeouts.bhztn();
         }
         private static FtpSessionException CreateSessionException(string message)
         {
@@ -95,7 +95,7 @@ namespace obdevio
         }
         private static void RunIgnoringErrors(Action action)
         {
-            FtpSessionHandler.RunWithErrorHandler(action, FtpSessionHandler.tuvoz);
+            FtpSessionHandler.RunWithErrorHandler(action, FtpSessionHandler.ignoreErrorHandler);
         }
         private static void RunWithErrorHandler(Action action, Action<System.Exception> errorHandler)
         {
@@ -110,51 +110,51 @@ namespace obdevio
         }
         public FtpSessionHandler(FtpModuleHost host, int sessionId, System.Net.Sockets.Socket socket, Rebex.Net.SslMode mode, Rebex.Security.Certificates.CertificateChain[] certificates, string welcomeMessage)
         {
-            this.zdwzh = host;
-            this.jiscm = sessionId;
-            this.vxhmu = mode;
-            this.oyoqg = certificates;
-            this.klmnw = host.Settings;
-            this.qkrdq = welcomeMessage;
-            this.cpihj = new elzuf();
-            this.neskm = new ajcby(KnownTypeFilter.SessionType, new int?(sessionId));
-            this.chdvd = DateTime.UtcNow;
-            this.mxyeg = this.klmnw.FtpExplicitMode;
-            this.qnqjn = "/";
-            this.pgvdr = uenck.lzgnf;
-            this.qghzr = MlstFacts.DefaultFacts;
-            // The cancellation chain is ecovo → ojagk → phhwx. Cancelling ecovo when the session
-            // closes reaches both children. Cancelling phhwx for one transfer leaves ojagk and the
+            this.host = host;
+            this.sessionId = sessionId;
+            this.sslMode = mode;
+            this.certificates = certificates;
+            this.settings = host.Settings;
+            this.welcomeMessage = welcomeMessage;
+            this.sessionState = new elzuf();
+            this.log = new ajcby(KnownTypeFilter.SessionType, new int?(sessionId));
+            this.startTime = DateTime.UtcNow;
+            this.tlsMode = this.settings.FtpExplicitMode;
+            this.currentDirectory = "/";
+            this.transferType = uenck.lzgnf;
+            this.features = MlstFacts.DefaultFacts;
+            // The cancellation chain is sessionCancellation → controlCancellation → dataCancellation. Cancelling sessionCancellation when the session
+            // closes reaches both children. Cancelling dataCancellation for one transfer leaves controlCancellation and the
             // control connection untouched.
-            this.ecovo = new CancellationTokenSource();
-            this.ojagk = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[1]
+            this.sessionCancellation = new CancellationTokenSource();
+            this.controlCancellation = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[1]
             {
-                this.ecovo.Token
+                this.sessionCancellation.Token
             });
-            this.phhwx = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[1]
+            this.dataCancellation = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[1]
             {
-                this.ojagk.Token
+                this.controlCancellation.Token
             });
             // Control and data timeouts are passed in whole milliseconds; the cast drops any
             // fraction of a millisecond, so 1.9 ms becomes 1. Timeout events go to lqplv, and
             // errors raised by the tracker are logged through OnTimerError.
-            this.gbbae = new slavr(new Action<xrrbk>(this.lqplv), (long)this.klmnw.FtpControlConnectionTimeout.TotalMilliseconds, (long)this.klmnw.FtpDataConnectionTimeout.TotalMilliseconds, new Action<string, System.Exception>(this.OnTimerError));
+            this.timeouts = new slavr(new Action<xrrbk>(this.lqplv), (long)this.settings.FtpControlConnectionTimeout.TotalMilliseconds, (long)this.settings.FtpDataConnectionTimeout.TotalMilliseconds, new Action<string, System.Exception>(this.OnTimerError));
             // With implicit TLS the control socket closes itself automatically. Otherwise it does
             // so only when jbedo is false.
-            bool autoclose = this.vxhmu == Rebex.Net.SslMode.Implicit || !this.jbedo;
-            // The control connection gets ojagk's token rather than phhwx's, so cancelling a
+            bool autoclose = this.sslMode == Rebex.Net.SslMode.Implicit || !this.jbedo;
+            // The control connection gets controlCancellation's token rather than dataCancellation's, so cancelling a
             // single data transfer never tears down the control channel.
-            this.fbufr = new drofv(socket, autoclose, this.klmnw, false, this.gbbae, this.neskm, this.ojagk.Token);
-            this.esjcu = new CommandReader(this.fbufr, this.klmnw.FtpEncoding, this.klmnw.hotde);
-            this.cwwrh = new zpfsw(this.fbufr, this.klmnw.FtpEncoding);
-            this.ClientName = zwsqb.ilcsh("FTP({0})", this.fbufr.ioavq);
+            this.controlChannel = new drofv(socket, autoclose, this.settings, false, this.timeouts, this.log, this.controlCancellation.Token);
+            this.commandReader = new CommandReader(this.controlChannel, this.settings.FtpEncoding, this.settings.hotde);
+            this.responseWriter = new zpfsw(this.controlChannel, this.settings.FtpEncoding);
+            this.ClientName = zwsqb.ilcsh("FTP({0})", this.controlChannel.ioavq);
         }
         /// <summary>
-        /// The same session object is stored both as taeic and as the public Session property.
+        /// The same session object is stored both as serverSession and as the public Session property.
         /// </summary>
         internal void BindSession(Rebex.Net.Servers.ServerSession session)
         {
-            this.taeic = session;
+            this.serverSession = session;
             this.Session = session;
         }
         [lwlxo(typeof(FtpSessionHandler.ja))]
@@ -208,22 +208,22 @@ namespace obdevio
             // over "already started".
             if (!this.TrySetState(Rebex.Net.Servers.Ftp.FtpState.Starting))
             {
-                if (this.cpihj.cllcu)
+                if (this.sessionState.cllcu)
                 {
                     throw new InvalidOperationException("Session was already closed.");
                 }
                 throw new InvalidOperationException("Session was already started.");
             }
             this.LogDebug("Starting session.");
-            // The completion source's task is kept in putar so that closing can wait for the main
+            // The completion source's task is kept in completionTask so that closing can wait for the main
             // session task to finish.
             TaskCompletionSource<object> taskCompletionSource = new TaskCompletionSource<object>();
-            this.putar = taskCompletionSource.Task;
+            this.completionTask = taskCompletionSource.Task;
             // RunAsync runs without being awaited. A fault is only logged through LogStartFault, so Start
             // returns before the session loop ends.
             xheww.wrsif(this.RunAsync(taskCompletionSource), new Action<Task>(this.LogStartFault));
-            // klakd on gbbae is called only after the main task has been launched.
-            this.gbbae.klakd();
+            // klakd on timeouts is called only after the main task has been launched.
+            this.timeouts.klakd();
             this.LogDebug("Session started.");
         }
         /// <summary>
@@ -246,47 +246,47 @@ namespace obdevio
         }
         private bool TrySetState(Rebex.Net.Servers.Ftp.FtpState state)
         {
-            return this.cpihj.ttluy(state);
+            return this.sessionState.ttluy(state);
         }
-        public int Id => this.jiscm;
+        public int Id => this.sessionId;
         public object Session
         {
             get
             {
-                return this.cvuvb;
+                return this.boundSession;
             }
             set
             {
-                this.cvuvb = value;
+                this.boundSession = value;
             }
         }
-        object hjjmp.dxulb => this.mlvvl;
-        public EndPoint LocalEndPoint => this.fbufr.buwbq;
-        public EndPoint RemoteEndPoint => this.fbufr.ioavq;
+        object hjjmp.dxulb => this.user;
+        public EndPoint LocalEndPoint => this.controlChannel.buwbq;
+        public EndPoint RemoteEndPoint => this.controlChannel.ioavq;
         public string ClientName
         {
             get
             {
-                return this.oketi;
+                return this.clientName;
             }
             set
             {
-                this.oketi = value;
+                this.clientName = value;
             }
         }
         public ILogWriter LogWriter
         {
             get
             {
-                return this.neskm.fslwa;
+                return this.log.fslwa;
             }
             set
             {
-                this.neskm.fslwa = value;
+                this.log.fslwa = value;
             }
         }
-        xitfa hjjmp.bvzci => FtpExtensions.GetServerState(this.cpihj);
-        DateTime hjjmp.tchdv => this.chdvd;
+        xitfa hjjmp.bvzci => FtpExtensions.GetServerState(this.sessionState);
+        DateTime hjjmp.tchdv => this.startTime;
         hetrp[] hjjmp.pskbx()
         {
             return new FtpSessionHandler[1]
@@ -300,18 +300,18 @@ namespace obdevio
         }
         /// <summary>
         /// The add and remove accessors use a lock-free compare-and-swap loop. They retry until no
-        /// other thread has changed cjjny between the read and the swap.
+        /// other thread has changed closedHandler between the read and the swap.
         /// </summary>
         public event EventHandler<vplae<Exception>> Closed
         {
             add
             {
-                EventHandler<vplae<System.Exception>> value2 = this.cjjny;
+                EventHandler<vplae<System.Exception>> value2 = this.closedHandler;
                 while (true)
                 {
                     var value3 = value2;
                     var value4 = (EventHandler<vplae<System.Exception>>)Delegate.Combine(value3, value);
-                    value2 = Interlocked.CompareExchange(ref this.cjjny, value4, value3);
+                    value2 = Interlocked.CompareExchange(ref this.closedHandler, value4, value3);
                     if (object.ReferenceEquals(value2, value3))
                     {
                         break;
@@ -320,12 +320,12 @@ namespace obdevio
             }
             remove
             {
-                EventHandler<vplae<System.Exception>> value2 = this.cjjny;
+                EventHandler<vplae<System.Exception>> value2 = this.closedHandler;
                 while (true)
                 {
                     var value3 = value2;
                     var value4 = (EventHandler<vplae<System.Exception>>)Delegate.Remove(value3, value);
-                    value2 = Interlocked.CompareExchange(ref this.cjjny, value4, value3);
+                    value2 = Interlocked.CompareExchange(ref this.closedHandler, value4, value3);
                     if (object.ReferenceEquals(value2, value3))
                     {
                         break;
@@ -339,23 +339,23 @@ namespace obdevio
         /// </summary>
         private void OnClosed(System.Exception exception)
         {
-            var eventHandler = this.cjjny;
+            var eventHandler = this.closedHandler;
             if (eventHandler != null)
             {
                 eventHandler.Invoke(this, new vplae<System.Exception>(exception));
             }
         }
-        string hetrp.bsyqb => FtpSessionHandler.poxcr;
-        DateTime hetrp.pwmdz => this.chdvd;
-        long hetrp.thbji => this.fbufr.qxbkt;
-        long hetrp.xydyz => this.fbufr.ysypr;
+        string hetrp.bsyqb => FtpSessionHandler.ProtocolName;
+        DateTime hetrp.pwmdz => this.startTime;
+        long hetrp.thbji => this.controlChannel.qxbkt;
+        long hetrp.xydyz => this.controlChannel.ysypr;
         /// <summary>
         /// This session serves only FTP; the SSH channel members exist to satisfy the interface and
         /// all throw NotSupportedException.
         /// </summary>
         Rebex.Net.Protocols.Ssh.ISubsystem hetrp.gdzzb => throw new NotSupportedException();
-        bool Rebex.Net.Protocols.Ssh.IOutgoingChannel.Closing => this.cpihj.pqugc == Rebex.Net.Servers.Ftp.FtpState.Closing;
-        int Rebex.Net.Protocols.Ssh.IOutgoingChannel.Id => this.jiscm;
+        bool Rebex.Net.Protocols.Ssh.IOutgoingChannel.Closing => this.sessionState.pqugc == Rebex.Net.Servers.Ftp.FtpState.Closing;
+        int Rebex.Net.Protocols.Ssh.IOutgoingChannel.Id => this.sessionId;
         int Rebex.Net.Protocols.Ssh.IOutgoingChannel.Send(byte[] buffer, int offset, int count)
         {
             throw new NotSupportedException();
@@ -378,35 +378,35 @@ namespace obdevio
         }
         internal void LogVerbose(string message)
         {
-            FtpExtensions.LogVerbose(this.neskm, message);
+            FtpExtensions.LogVerbose(this.log, message);
         }
         internal void LogVerbose(string format, object arg)
         {
-            FtpExtensions.LogVerbose(this.neskm, format, arg);
+            FtpExtensions.LogVerbose(this.log, format, arg);
         }
         internal void LogDebug(string message)
         {
-            FtpExtensions.LogDebug(this.neskm, message);
+            FtpExtensions.LogDebug(this.log, message);
         }
         internal void LogDebug(string format, object arg)
         {
-            FtpExtensions.LogDebug(this.neskm, format, arg);
+            FtpExtensions.LogDebug(this.log, format, arg);
         }
         internal void LogDebug(string format, object arg0, object arg1)
         {
-            FtpExtensions.LogDebug(this.neskm, format, arg0, arg1);
+            FtpExtensions.LogDebug(this.log, format, arg0, arg1);
         }
         internal void LogInfo(string message)
         {
-            FtpExtensions.LogInfo(this.neskm, message);
+            FtpExtensions.LogInfo(this.log, message);
         }
         internal void LogInfo(string format, object arg)
         {
-            FtpExtensions.LogInfo(this.neskm, format, arg);
+            FtpExtensions.LogInfo(this.log, format, arg);
         }
         internal void LogInfo(string format, object arg0, object arg1)
         {
-            FtpExtensions.LogInfo(this.neskm, format, arg0, arg1);
+            FtpExtensions.LogInfo(this.log, format, arg0, arg1);
         }
         internal void LogFailure(string format, System.Exception exception, bool details = true)
         {
@@ -414,15 +414,15 @@ namespace obdevio
         }
         internal void LogError(string message)
         {
-            FtpExtensions.LogError(this.neskm, message);
+            FtpExtensions.LogError(this.log, message);
         }
         internal void LogError(string format, object arg)
         {
-            FtpExtensions.LogError(this.neskm, format, arg);
+            FtpExtensions.LogError(this.log, format, arg);
         }
         internal void LogException(Rebex.LogLevel level, string format, System.Exception exception, bool details = true)
         {
-            FtpExtensions.LogException(this.neskm, level, format, exception, details);
+            FtpExtensions.LogException(this.log, level, format, exception, details);
         }
         /// <summary>
         /// These are the fixed replies for data-connection failures. The abort reply sends 426
@@ -432,29 +432,29 @@ namespace obdevio
         {
             cvrzp cvrzp = new cvrzp();
             cvrzp.qxbak("425 Cannot open data connection.");
-            FtpSessionHandler.inwce = cvrzp;
+            FtpSessionHandler.cannotOpenDataResponse = cvrzp;
             cvrzp cvrzp2 = new cvrzp();
             cvrzp2.qxbak("425 Attempt to open data connection timed out.");
-            FtpSessionHandler.cjaud = cvrzp2;
+            FtpSessionHandler.openDataTimedOutResponse = cvrzp2;
             cvrzp cvrzp3 = new cvrzp();
             cvrzp3.qxbak("425 Attempt to secure data connection timed out.");
-            FtpSessionHandler.vmcpb = cvrzp3;
+            FtpSessionHandler.secureDataTimedOutResponse = cvrzp3;
             cvrzp cvrzp4 = new cvrzp();
             cvrzp4.qxbak("425 Cannot secure data connection.");
-            FtpSessionHandler.wwvcr = cvrzp4;
+            FtpSessionHandler.cannotSecureDataResponse = cvrzp4;
             cvrzp cvrzp5 = new cvrzp();
             cvrzp5.qxbak("425 Cannot secure data connection - TLS session resumption required.");
-            FtpSessionHandler.xntaz = cvrzp5;
+            FtpSessionHandler.resumptionRequiredResponse = cvrzp5;
             cvrzp cvrzp6 = new cvrzp();
             cvrzp6.qxbak("425 Cannot secure data connection - TLS session resumption failed.");
-            FtpSessionHandler.yqpii = cvrzp6;
+            FtpSessionHandler.resumptionFailedResponse = cvrzp6;
             cvrzp cvrzp7 = new cvrzp();
             cvrzp7.qxbak("426 Transfer aborted.");
             cvrzp7.qxbak("226 'ABOR' OK.");
-            FtpSessionHandler.hmeza = cvrzp7;
-            // tuvoz is a handler that ignores errors. RunIgnoringErrors runs an action and discards any
+            FtpSessionHandler.transferAbortedResponse = cvrzp7;
+            // ignoreErrorHandler is a handler that ignores errors. RunIgnoringErrors runs an action and discards any
             // exception it throws.
-            FtpSessionHandler.tuvoz = new Action<System.Exception>(FtpSessionHandler.ErrorIgnorer.Instance.Ignore);
+            FtpSessionHandler.ignoreErrorHandler = new Action<System.Exception>(FtpSessionHandler.ErrorIgnorer.Instance.Ignore);
         }
         /// <summary>
         /// Cancellation and timeout are logged as plain messages at lower levels. Any other
@@ -593,9 +593,9 @@ namespace obdevio
             }
         }
         /// <summary>
-        /// This state machine cancels and waits for a pending transfer held in mmuyo. When keep is
+        /// This state machine cancels and waits for a pending transfer held in transferTask. When keep is
         /// false it first clears the field so no one else picks up the task. Waiting is capped by
-        /// klmnw.aekkl, and failures are logged through LogTransferError and not rethrown.
+        /// settings.aekkl, and failures are logged through LogTransferError and not rethrown.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         private struct AbortTransferStateMachine : njeeu
@@ -614,17 +614,17 @@ namespace obdevio
                     egtua awaiter;
                     if (state != 0)
                     {
-                        Task<ebaga> task = session.mmuyo;
+                        Task<ebaga> task = session.transferTask;
                         if (task != null)
                         {
                             if (!this.keep)
                             {
-                                session.mmuyo = null;
+                                session.transferTask = null;
                             }
-                            // Cancelling phhwx stops only the current transfer; the session
+                            // Cancelling dataCancellation stops only the current transfer; the session
                             // remains open.
-                            session.phhwx.Cancel();
-                            awaiter = xheww.dgvyf(FtpExtensions.CatchException(ukqfe.xvdsu<ebaga>(task, session.klmnw.aekkl), new Action<Exception>(session.LogTransferError)), false).digmv();
+                            session.dataCancellation.Cancel();
+                            awaiter = xheww.dgvyf(FtpExtensions.CatchException(ukqfe.xvdsu<ebaga>(task, session.settings.aekkl), new Action<Exception>(session.LogTransferError)), false).digmv();
                             if (!awaiter.zleao)
                             {
                                 this.state = 0;
@@ -659,7 +659,7 @@ namespace obdevio
             }
         }
         /// <summary>
-        /// This state machine waits for an incoming data connection on the snliw listener, bounded
+        /// This state machine waits for an incoming data connection on the passiveListener listener, bounded
         /// by the token cancellationToken. Whatever the outcome, igokn(false) runs once the attempt finishes.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
@@ -683,7 +683,7 @@ namespace obdevio
                     {
                         if (state != 0)
                         {
-                            this.connectionTask = udsnu.dgntk(session.snliw);
+                            this.connectionTask = udsnu.dgntk(session.passiveListener);
                             this.socket = null;
                         }
                         try
@@ -757,8 +757,8 @@ namespace obdevio
             }
         }
         /// <summary>
-        /// This state machine discards the data connection in bzrza. If establishing it is still
-        /// under way, it cancels phhwx; if a connection was already made, it closes it. Errors are
+        /// This state machine discards the data connection in dataConnectTask. If establishing it is still
+        /// under way, it cancels dataCancellation; if a connection was already made, it closes it. Errors are
         /// swallowed, and igokn(immediate) always runs at the end.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
@@ -782,7 +782,7 @@ namespace obdevio
                         bool pending = true;
                         if (state != 0 && state != 1)
                         {
-                            task = session.bzrza;
+                            task = session.dataConnectTask;
                             if (task == null)
                             {
                                 pending = false;
@@ -792,7 +792,7 @@ namespace obdevio
                                 // The field is cleared only when immediate is false.
                                 if (!this.immediate)
                                 {
-                                    session.bzrza = null;
+                                    session.dataConnectTask = null;
                                 }
                                 try
                                 {
@@ -803,7 +803,7 @@ namespace obdevio
                                     else
                                     {
                                         session.LogDebug("Cancelling attempt to establish data connection.");
-                                        session.phhwx.Cancel();
+                                        session.dataCancellation.Cancel();
                                     }
                                 }
                                 catch (System.Exception)
@@ -924,10 +924,10 @@ namespace obdevio
                                     session.LogDebug("Closing session.");
                                     // Cancelling the root source first unblocks the main task, so
                                     // the wait that follows can finish before its timeout.
-                                    session.ecovo.Cancel();
-                                    if (session.putar != null)
+                                    session.sessionCancellation.Cancel();
+                                    if (session.completionTask != null)
                                     {
-                                        awaiter = xheww.dgvyf(FtpExtensions.CatchException(ukqfe.pnztg(session.putar, session.klmnw.wbosq), new Action<Exception>(session.LogWaitError)), false).digmv();
+                                        awaiter = xheww.dgvyf(FtpExtensions.CatchException(ukqfe.pnztg(session.completionTask, session.settings.wbosq), new Action<Exception>(session.LogWaitError)), false).digmv();
                                         if (!awaiter.zleao)
                                         {
                                             state = 0;
@@ -955,7 +955,7 @@ namespace obdevio
                                     // The timeout tracker is disposed before the connections
                                     // close, so a timeout cannot fire against a session that is
                                     // half torn down.
-                                    session.gbbae.Dispose();
+                                    session.timeouts.Dispose();
                                     awaiter = xheww.dgvyf(session.myfrl(true), false).digmv();
                                     if (!awaiter.zleao)
                                     {
@@ -1002,7 +1002,7 @@ namespace obdevio
                             {
                                 if (resumePoint <= 2)
                                 {
-                                    if (session.bzrza != null)
+                                    if (session.dataConnectTask != null)
                                     {
                                         awaiter = xheww.dgvyf(session.yngoa(true), false).digmv();
                                         if (!awaiter.zleao)
@@ -1027,7 +1027,7 @@ namespace obdevio
                             }
                             if (resumePoint <= 3)
                             {
-                                if (session.mmuyo != null)
+                                if (session.transferTask != null)
                                 {
                                     awaiter = xheww.dgvyf(session.uysfj(true), false).digmv();
                                     if (!awaiter.zleao)
@@ -1051,19 +1051,19 @@ namespace obdevio
                             }
                             // The token sources are disposed only after every step that might
                             // cancel them has finished, child sources included.
-                            session.ecovo.Dispose();
-                            session.ojagk.Dispose();
-                            session.phhwx.Dispose();
+                            session.sessionCancellation.Dispose();
+                            session.controlCancellation.Dispose();
+                            session.dataCancellation.Dispose();
                         }
                         finally
                         {
                             // Even if an earlier step threw, the session is marked Closed and the
-                            // txsfz exception is reported to listeners.
+                            // lastError exception is reported to listeners.
                             if (state < 0)
                             {
                                 session.TrySetState(Rebex.Net.Servers.Ftp.FtpState.Closed);
                                 session.LogDebug("Session closed.");
-                                session.OnClosed(session.txsfz);
+                                session.OnClosed(session.lastError);
                             }
                         }
                     }
@@ -1104,7 +1104,7 @@ namespace obdevio
                     if (num != 0)
                     {
                         session.LogDebug("Closing control connection.");
-                        egtua = xheww.dgvyf(FtpExtensions.CatchException(session.fbufr.ssmiv(), new Action<Exception>(session.LogControlCloseError)), false).digmv();
+                        egtua = xheww.dgvyf(FtpExtensions.CatchException(session.controlChannel.ssmiv(), new Action<Exception>(session.LogControlCloseError)), false).digmv();
                         if (!egtua.zleao)
                         {
                             awaiter = egtua;

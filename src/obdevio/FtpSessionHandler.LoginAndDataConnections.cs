@@ -115,12 +115,12 @@ namespace obdevio
 						{
 						case "A":
 						case "A N":
-							session.pgvdr = uenck.lbiuz;
+							session.transferType = uenck.lbiuz;
 							reply = "200 'TYPE' OK.";
 							awaitState = 1;
 							break;
 						case "I":
-							session.pgvdr = uenck.lzgnf;
+							session.transferType = uenck.lzgnf;
 							reply = "200 'TYPE' OK.";
 							awaitState = 1;
 							break;
@@ -245,7 +245,7 @@ namespace obdevio
 					else
 					{
 						// The checks run in order: already logged in, then the kytnw/IsControlSecure
-						// condition with reply sxffm, then a missing name, then authentication.
+						// condition with reply ExpectedAuthReply, then a missing name, then authentication.
 						if (session.IsLoggedIn)
 						{
 							awaitState = 0;
@@ -254,7 +254,7 @@ namespace obdevio
 						else if (session.kytnw && !session.IsControlSecure)
 						{
 							awaitState = 1;
-							awaitable = xheww.dgvyf(session.btvqs(sxffm), false);
+							awaitable = xheww.dgvyf(session.btvqs(ExpectedAuthReply), false);
 						}
 						else if (string.IsNullOrEmpty(userName))
 						{
@@ -267,14 +267,14 @@ namespace obdevio
 							string message;
 							// A successful check with a null user means a password is still
 							// needed. A non-null user logs in at once, with no password step.
-							if (session.zdwzh.ajzei(session.taeic, userName, out user, out message))
+							if (session.host.ajzei(session.serverSession, userName, out user, out message))
 							{
 								if (user != null)
 								{
-									session.mlvvl = user;
-									session.hnrqb = session.zdwzh.chbmt(session.taeic, session.mlvvl);
-									session.zsmsb = session.zdwzh.atvxs(session.taeic, session.mlvvl, session.hnrqb);
-									session.hycwy = session.zsmsb.zdbgs();
+									session.user = user;
+									session.userContext = session.host.chbmt(session.serverSession, session.user);
+									session.fileSystem = session.host.atvxs(session.serverSession, session.user, session.userContext);
+									session.pathSemantics = session.fileSystem.zdbgs();
 									// A message supplied by the authentication check takes
 									// precedence over the default text.
 									message = message ?? zwsqb.ilcsh("User '{0}' logged in.", userName);
@@ -371,14 +371,14 @@ namespace obdevio
 								// A pending connection can be consumed only once. The field is
 								// cleared before awaiting, so a second call without a new pending
 								// connection throws.
-								Task<DataConnectionResult> pending = session.bzrza;
+								Task<DataConnectionResult> pending = session.dataConnectTask;
 								if (pending == null)
 								{
 									throw new FtpSessionException("No pending data connection to establish.", true);
 								}
-								session.bzrza = null;
+								session.dataConnectTask = null;
 								session.iayzn = false;
-								session.gbbae.ekkui();
+								session.timeouts.ekkui();
 								connectAwaitable = xheww.jfhgr(pending, false);
 								connectAwaiter = connectAwaitable.dgasj();
 								if (!connectAwaiter.izdip)
@@ -476,7 +476,7 @@ namespace obdevio
 					bool hasTransfer = true;
 					if (state < 0)
 					{
-						task = session.mmuyo;
+						task = session.transferTask;
 						if (task == null)
 						{
 							hasTransfer = false;
@@ -487,7 +487,7 @@ namespace obdevio
 							// session. Otherwise it is taken and cleared.
 							if (!keep)
 							{
-								session.mmuyo = null;
+								session.transferTask = null;
 							}
 							status = ebaga.tqmoy;
 							error = null;
@@ -717,13 +717,13 @@ namespace obdevio
 							// control address with port one lower before connecting. For example,
 							// control port 21 gives local data port 20. Ports of 1024 and above
 							// leave binding to the OS.
-							if (session.fbufr.buwbq.Port < 1024)
+							if (session.controlChannel.buwbq.Port < 1024)
 							{
 								// ReuseAddress is set because several data connections in a row
 								// bind the same low local port. Without it, a second bind could
 								// fail while the previous connection still holds that port.
 								connector.socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-								connector.socket.Bind(new IPEndPoint(session.fbufr.buwbq.Address, session.fbufr.buwbq.Port - 1));
+								connector.socket.Bind(new IPEndPoint(session.controlChannel.buwbq.Address, session.controlChannel.buwbq.Port - 1));
 							}
 							// This is set only after a successful bind, so the failure log below
 							// can tell a bind error from a connect error.
@@ -760,7 +760,7 @@ namespace obdevio
 						{
 							session.LogDebug("Attempt to establish data connection was canceled.");
 						}
-						else if (pixba.jgahj(session.neskm, LogLevel.Info))
+						else if (pixba.jgahj(session.log, LogLevel.Info))
 						{
 							if (bound)
 							{
@@ -829,13 +829,13 @@ namespace obdevio
 				{
 					if (state < 0)
 					{
-						session.jvgec = new drofv(socket, secure, session.klmnw, true, session.gbbae, session.neskm, cancellationToken);
+						session.dataConnection = new drofv(socket, secure, session.settings, true, session.timeouts, session.log, cancellationToken);
 					}
 					// Without secure the wrapped connection is returned as is, with no TLS
 					// handshake.
 					if (!secure)
 					{
-						result = session.jvgec;
+						result = session.dataConnection;
 					}
 					else
 					{
@@ -853,7 +853,7 @@ namespace obdevio
 								{
 									if (state != 0)
 									{
-										awaitable = xheww.dgvyf(session.jvgec.ibdlj(session.oyoqg), false);
+										awaitable = xheww.dgvyf(session.dataConnection.ibdlj(session.certificates), false);
 										awaiter = awaitable.digmv();
 										if (!awaiter.zleao)
 										{
@@ -873,28 +873,28 @@ namespace obdevio
 									bool accepted = true;
 									// When resumption is required, a data connection without a
 									// resumed session is refused.
-									if (session.klmnw.FtpDataRequireResumedSession)
+									if (session.settings.FtpDataRequireResumedSession)
 									{
-										TlsSession tlsSession = session.jvgec.fvzjt;
+										TlsSession tlsSession = session.dataConnection.fvzjt;
 										if (tlsSession == null)
 										{
 											session.LogInfo("Closing data connection (TLS session resumption required - either invalid or none resumption data received).");
-											failureResult = xntaz;
+											failureResult = resumptionRequiredResponse;
 											accepted = false;
 										}
-										else if (session.fbufr.xesyg?.Protocol == TlsProtocol.TLS13)
+										else if (session.controlChannel.xesyg?.Protocol == TlsProtocol.TLS13)
 										{
-											if (tlsSession.iwwqn.rvedq(null)?.liroy?.myktu != session.fbufr.juiby)
+											if (tlsSession.iwwqn.rvedq(null)?.liroy?.myktu != session.controlChannel.juiby)
 											{
 												session.LogInfo("Closing data connection (TLS session resumed with unexpected PSK session ticket).");
-												failureResult = yqpii;
+												failureResult = resumptionFailedResponse;
 												accepted = false;
 											}
 										}
-										else if (tlsSession.kqgce != null && session.fbufr.fvzjt?.kqgce != null && !tlsSession.kqgce.Equals(session.fbufr.fvzjt.kqgce, StringComparison.Ordinal))
+										else if (tlsSession.kqgce != null && session.controlChannel.fvzjt?.kqgce != null && !tlsSession.kqgce.Equals(session.controlChannel.fvzjt.kqgce, StringComparison.Ordinal))
 										{
 											session.LogInfo("Closing data connection (TLS session resumption required - either invalid or none resumption data received).");
-											failureResult = xntaz;
+											failureResult = resumptionRequiredResponse;
 											accepted = false;
 										}
 									}
@@ -919,7 +919,7 @@ namespace obdevio
 									}
 									// The failure reply chosen depends on ccvdh(), which separates
 									// the timed-out case from other failures.
-									cvrzp failure = (session.ccvdh() ? vmcpb : wwvcr);
+									cvrzp failure = (session.ccvdh() ? secureDataTimedOutResponse : cannotSecureDataResponse);
 									failureResult = failure;
 									shxhy = 1;
 								}
@@ -967,7 +967,7 @@ namespace obdevio
 						{
 							caughtException = null;
 							failureResult = default(DataConnectionResult);
-							result = session.jvgec;
+							result = session.dataConnection;
 						}
 					}
 				}

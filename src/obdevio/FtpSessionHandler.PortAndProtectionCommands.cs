@@ -75,25 +75,25 @@ namespace obdevio
 						if (check.nocsi())
 						{
 							bool listen = false;
-							// A positive dyrdy is reset to zero and the command is refused with
-							// xobco, so the next data request is judged on its own.
-							if (owner.dyrdy > 0L)
+							// A positive restartOffset is reset to zero and the command is refused with
+							// CommandAfterRestReply, so the next data request is judged on its own.
+							if (owner.restartOffset > 0L)
 							{
-								owner.dyrdy = 0L;
-								reply = xheww.dgvyf(owner.bunrx(xobco, this.ymwrn), false);
+								owner.restartOffset = 0L;
+								reply = xheww.dgvyf(owner.bunrx(CommandAfterRestReply, this.ymwrn), false);
 							}
 							else if (owner.usyhc && !this.djoug)
 							{
-								reply = xheww.dgvyf(owner.btvqs(ggupf), false);
+								reply = xheww.dgvyf(owner.btvqs(SendEpsvInsteadReply), false);
 							}
 							else
 							{
 								string text = this.xpsim.Trim();
-								// When djoug is false, any argument at all is refused with pazkc;
+								// When djoug is false, any argument at all is refused with InvalidArgumentReply;
 								// only the extended form reads the protocol argument.
 								if (!this.djoug && text.Length > 0)
 								{
-									reply = xheww.dgvyf(owner.btvqs(pazkc), false);
+									reply = xheww.dgvyf(owner.btvqs(InvalidArgumentReply), false);
 								}
 								else
 								{
@@ -107,7 +107,7 @@ namespace obdevio
 										listen = true;
 										break;
 									case "1":
-										if (owner.fbufr.buwbq.AddressFamily == AddressFamily.InterNetwork)
+										if (owner.controlChannel.buwbq.AddressFamily == AddressFamily.InterNetwork)
 										{
 											listen = true;
 										}
@@ -117,7 +117,7 @@ namespace obdevio
 										}
 										break;
 									case "2":
-										if (owner.fbufr.buwbq.AddressFamily == AddressFamily.InterNetworkV6)
+										if (owner.controlChannel.buwbq.AddressFamily == AddressFamily.InterNetworkV6)
 										{
 											listen = true;
 										}
@@ -129,7 +129,7 @@ namespace obdevio
 									case "ALL":
 										// Once usyhc is set, later passive requests without the
 										// extended flag and all active-mode requests are refused
-										// with ggupf, as the earlier branches show.
+										// with SendEpsvInsteadReply, as the earlier branches show.
 										owner.usyhc = true;
 										reply = xheww.dgvyf(owner.btvqs("200 'EPSV' OK."), false);
 										break;
@@ -141,24 +141,24 @@ namespace obdevio
 							}
 							if (listen)
 							{
-								owner.snliw = new Socket(owner.fbufr.buwbq.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+								owner.passiveListener = new Socket(owner.controlChannel.buwbq.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 								owner.LogDebug("{0}::binding.", this.ymwrn);
 								// The listening socket is bound inside the configured data port
 								// range, or any port when none is set, on the address the control
 								// connection arrived on.
-								if ((owner.klmnw.FtpDataPortRange ?? PortRange.Any).hpecj(owner.snliw, owner.fbufr.buwbq.Address))
+								if ((owner.settings.FtpDataPortRange ?? PortRange.Any).hpecj(owner.passiveListener, owner.controlChannel.buwbq.Address))
 								{
-									owner.LogDebug("{0}::listening({1}).", this.ymwrn, owner.snliw.LocalEndPoint);
+									owner.LogDebug("{0}::listening({1}).", this.ymwrn, owner.passiveListener.LocalEndPoint);
 									// A backlog of one is enough, since a single data connection
 									// is expected per passive request.
-									owner.snliw.Listen(1);
+									owner.passiveListener.Listen(1);
 									announce = true;
 									// When ntpep is set, the reply from afsxh is sent before the
 									// passive-mode reply, and the announce flag keeps the
 									// single-reply path at line 162 from also sending a reply.
-									if (owner.fbufr.ntpep)
+									if (owner.controlChannel.ntpep)
 									{
-										reply = xheww.dgvyf(owner.fbufr.afsxh(), false);
+										reply = xheww.dgvyf(owner.controlChannel.afsxh(), false);
 										awaiter = reply.digmv();
 										if (!awaiter.zleao)
 										{
@@ -198,7 +198,7 @@ namespace obdevio
 						{
 							// Only the local port goes into the reply; it is taken after the bind
 							// so a port range picked by hpecj is what the client sees.
-							int port = ((IPEndPoint)owner.snliw.LocalEndPoint).Port;
+							int port = ((IPEndPoint)owner.passiveListener.LocalEndPoint).Port;
 							if (this.djoug)
 							{
 								reply = xheww.dgvyf(owner.bunrx("229 Entering Extended Passive Mode (|||{0}|)", port), false);
@@ -208,7 +208,7 @@ namespace obdevio
 								// A configured public address replaces the control connection's
 								// local address in the 227 reply, so a server behind address
 								// translation can hand out a reachable address.
-								IPAddress ipaddress = owner.klmnw.FtpServerPublicIP ?? owner.fbufr.buwbq.Address;
+								IPAddress ipaddress = owner.settings.FtpServerPublicIP ?? owner.controlChannel.buwbq.Address;
 								// The 227 form carries the port as two bytes, high then low, so
 								// port 50000 is sent as 195,80 (195*256 + 80). The address dots
 								// become commas, which only reads right for an IPv4 address.
@@ -232,7 +232,7 @@ namespace obdevio
 						awaiter.mflqe();
 						// The data channel is set up only after the passive reply has gone out,
 						// using the protection flag quige chosen by PROT.
-						owner.bzrza = owner.gfdhw(coqri.mnoxa, owner.quige, null);
+						owner.dataConnectTask = owner.gfdhw(coqri.mnoxa, owner.quige, null);
 					}
 				}
 				catch (Exception exception)
@@ -268,8 +268,8 @@ namespace obdevio
 					{
 						egtua reply;
 						// Before the control channel is secured, grdfq is false, and the command
-						// is refused: with 502 when jbedo is set, otherwise with sxffm.
-						if (!owner.fbufr.grdfq)
+						// is refused: with 502 when jbedo is set, otherwise with ExpectedAuthReply.
+						if (!owner.controlChannel.grdfq)
 						{
 							if (owner.jbedo)
 							{
@@ -277,7 +277,7 @@ namespace obdevio
 							}
 							else
 							{
-								reply = xheww.dgvyf(owner.btvqs(sxffm), false);
+								reply = xheww.dgvyf(owner.btvqs(ExpectedAuthReply), false);
 							}
 						}
 						else if (this.argument == "0")
@@ -394,14 +394,14 @@ namespace obdevio
 						}
 						if (check.nocsi())
 						{
-							if (owner.dyrdy > 0L)
+							if (owner.restartOffset > 0L)
 							{
-								owner.dyrdy = 0L;
-								reply = xheww.dgvyf(owner.bunrx(xobco, this.command), false);
+								owner.restartOffset = 0L;
+								reply = xheww.dgvyf(owner.bunrx(CommandAfterRestReply, this.command), false);
 							}
 							else if (owner.usyhc)
 							{
-								reply = xheww.dgvyf(owner.btvqs(ggupf), false);
+								reply = xheww.dgvyf(owner.btvqs(SendEpsvInsteadReply), false);
 							}
 							else
 							{
@@ -419,18 +419,18 @@ namespace obdevio
 								}
 								if (!parsed)
 								{
-									reply = xheww.dgvyf(owner.btvqs(pazkc), false);
+									reply = xheww.dgvyf(owner.btvqs(InvalidArgumentReply), false);
 								}
-								else if (!owner.klmnw.gibzx && !this.targetAddress.Equals(owner.fbufr.ioavq.Address))
+								else if (!owner.settings.gibzx && !this.targetAddress.Equals(owner.controlChannel.ioavq.Address))
 								{
 									reply = xheww.dgvyf(owner.btvqs("425 Connections to other hosts not allowed."), false);
 								}
 								else
 								{
 									connect = true;
-									if (owner.fbufr.ntpep)
+									if (owner.controlChannel.ntpep)
 									{
-										reply = xheww.dgvyf(owner.fbufr.afsxh(), false);
+										reply = xheww.dgvyf(owner.controlChannel.afsxh(), false);
 										awaiter = reply.digmv();
 										if (!awaiter.zleao)
 										{
@@ -480,7 +480,7 @@ namespace obdevio
 						awaiter.mflqe();
 						// The active data channel targets the address and port parsed from the
 						// command, and is set up only after the 200 reply.
-						owner.bzrza = owner.gfdhw(coqri.aypps, owner.quige, new IPEndPoint(this.targetAddress, this.targetPort));
+						owner.dataConnectTask = owner.gfdhw(coqri.aypps, owner.quige, new IPEndPoint(this.targetAddress, this.targetPort));
 					}
 				}
 				catch (Exception exception)
@@ -537,7 +537,7 @@ namespace obdevio
 					if (state != 0)
 					{
 						egtua reply;
-						if (!owner.fbufr.grdfq)
+						if (!owner.controlChannel.grdfq)
 						{
 							if (owner.jbedo)
 							{
@@ -545,7 +545,7 @@ namespace obdevio
 							}
 							else
 							{
-								reply = xheww.dgvyf(owner.btvqs(sxffm), false);
+								reply = xheww.dgvyf(owner.btvqs(ExpectedAuthReply), false);
 							}
 						}
 						else
@@ -557,7 +557,7 @@ namespace obdevio
 							case "C":
 								// Clear data transfers are refused only when the TLS mode still
 								// has its default value; Disallow refuses only "P".
-								if (owner.klmnw.FtpDataTransferTlsMode == default(FtpTlsMode))
+								if (owner.settings.FtpDataTransferTlsMode == default(FtpTlsMode))
 								{
 									reply = xheww.dgvyf(owner.oooes("534 '{0} {1}' not allowed.", this.command, this.argument), false);
 								}
@@ -568,7 +568,7 @@ namespace obdevio
 								}
 								break;
 							case "P":
-								if (owner.klmnw.FtpDataTransferTlsMode == FtpTlsMode.Disallow)
+								if (owner.settings.FtpDataTransferTlsMode == FtpTlsMode.Disallow)
 								{
 									reply = xheww.dgvyf(owner.oooes("534 '{0} {1}' not allowed.", this.command, this.argument), false);
 								}
@@ -643,7 +643,7 @@ namespace obdevio
 					{
 						// The current directory is formatted by FtpExtensions.EscapePath before it is placed
 						// between the double quotes of the 257 reply.
-						awaiter = xheww.dgvyf(owner.bunrx("257 \"{0}\" is current directory.", FtpExtensions.EscapePath(owner.qnqjn)), false);
+						awaiter = xheww.dgvyf(owner.bunrx("257 \"{0}\" is current directory.", FtpExtensions.EscapePath(owner.currentDirectory)), false);
 						awaiter = awaiter.digmv();
 						if (!awaiter.zleao)
 						{
@@ -696,9 +696,9 @@ namespace obdevio
 				try
 				{
 					bool close = true;
-					// The gxipz check runs only when mmuyo is set. Without it the session closes
+					// The gxipz check runs only when transferTask is set. Without it the session closes
 					// at once with 221. When the check returns false, no 221 is sent.
-					if (state != 1 && (state == 0 || owner.mmuyo != null))
+					if (state != 1 && (state == 0 || owner.transferTask != null))
 					{
 						blnua<bool> check;
 						if (state != 0)
