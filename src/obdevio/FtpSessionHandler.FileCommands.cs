@@ -62,7 +62,7 @@ namespace obdevio
 				// reply, so one is always sent.
 				if (!started)
 				{
-					wuklv(stream, started);
+					CloseFile(stream, started);
 					await xheww.dgvyf(tthlq(), false);
 				}
 			}
@@ -106,7 +106,7 @@ namespace obdevio
 				});
 				// A directory that is not empty gets its own message; any other failure reports
 				// the exception text.
-				string value = lhogf(fullPath) ? "550 Directory is not empty." : ("550 " + ex.Message);
+				string value = HasDirectoryEntries(fullPath) ? "550 Directory is not empty." : ("550 " + ex.Message);
 				response.qxbak(value);
 				await xheww.dgvyf(jkxbz(response, false), false);
 			}
@@ -185,7 +185,7 @@ namespace obdevio
 			else
 			{
 				// The name is echoed in upper case, so "site foo" is reported as 'FOO'.
-				await xheww.dgvyf(bunrx("502 '{0}' command not implemented.", text.ToUpperInvariant()), false);
+				await xheww.dgvyf(SendReplyAsync("502 '{0}' command not implemented.", text.ToUpperInvariant()), false);
 			}
 		}
 
@@ -195,7 +195,7 @@ namespace obdevio
 			kbagv item = fileSystem.kpldq(text);
 			if (item != null && item.svhxq == Rebex.IO.ItemType.File)
 			{
-				await xheww.dgvyf(bunrx("213 {0}", new object[1]
+				await xheww.dgvyf(SendReplyAsync("213 {0}", new object[1]
 				{
 					item.sjxeh
 				}), false);
@@ -220,7 +220,7 @@ namespace obdevio
 				// is refused before any file is opened.
 				if (restartOffset > 0L && append)
 				{
-					await xheww.dgvyf(bunrx("501 Command '{0}' not allowed with 'REST'.", command), false);
+					await xheww.dgvyf(SendReplyAsync("501 Command '{0}' not allowed with 'REST'.", command), false);
 					return;
 				}
 				string text = pathSemantics.qrlfp(currentDirectory, path);
@@ -265,7 +265,7 @@ namespace obdevio
 			{
 				if (!started)
 				{
-					wuklv(stream, started);
+					CloseFile(stream, started);
 					await xheww.dgvyf(tthlq(), false);
 				}
 			}

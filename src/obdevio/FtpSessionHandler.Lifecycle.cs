@@ -136,12 +136,12 @@ namespace obdevio
                 this.controlCancellation.Token
             });
             // Control and data timeouts are passed in whole milliseconds; the cast drops any
-            // fraction of a millisecond, so 1.9 ms becomes 1. Timeout events go to lqplv, and
+            // fraction of a millisecond, so 1.9 ms becomes 1. Timeout events go to OnTimeout, and
             // errors raised by the tracker are logged through OnTimerError.
-            this.timeouts = new slavr(new Action<xrrbk>(this.lqplv), (long)this.settings.FtpControlConnectionTimeout.TotalMilliseconds, (long)this.settings.FtpDataConnectionTimeout.TotalMilliseconds, new Action<string, System.Exception>(this.OnTimerError));
+            this.timeouts = new slavr(new Action<xrrbk>(this.OnTimeout), (long)this.settings.FtpControlConnectionTimeout.TotalMilliseconds, (long)this.settings.FtpDataConnectionTimeout.TotalMilliseconds, new Action<string, System.Exception>(this.OnTimerError));
             // With implicit TLS the control socket closes itself automatically. Otherwise it does
-            // so only when jbedo is false.
-            bool autoclose = this.sslMode == Rebex.Net.SslMode.Implicit || !this.jbedo;
+            // so only when TlsUnavailable is false.
+            bool autoclose = this.sslMode == Rebex.Net.SslMode.Implicit || !this.TlsUnavailable;
             // The control connection gets controlCancellation's token rather than dataCancellation's, so cancelling a
             // single data transfer never tears down the control channel.
             this.controlChannel = new drofv(socket, autoclose, this.settings, false, this.timeouts, this.log, this.controlCancellation.Token);
@@ -660,7 +660,7 @@ namespace obdevio
         }
         /// <summary>
         /// This state machine waits for an incoming data connection on the passiveListener listener, bounded
-        /// by the token cancellationToken. Whatever the outcome, igokn(false) runs once the attempt finishes.
+        /// by the token cancellationToken. Whatever the outcome, ReleasePassiveListener(false) runs once the attempt finishes.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         private struct GetDataSocketStateMachine : njeeu
@@ -713,14 +713,14 @@ namespace obdevio
                         finally
                         {
                             // If no socket was obtained, a continuation attached to the accept
-                            // task handles a socket that arrives late, via jdccp, so it does not
+                            // task handles a socket that arrives late, via CloseCompletedSocket, so it does not
                             // leak.
                             if (state < 0)
                             {
-                                session.igokn(false);
+                                session.ReleasePassiveListener(false);
                                 if (this.socket == null)
                                 {
-                                    xheww.gzfui(xheww.pacie<System.Net.Sockets.Socket, object>(this.connectionTask, new Func<Task<System.Net.Sockets.Socket>, object>(FtpSessionHandler.jdccp)));
+                                    xheww.gzfui(xheww.pacie<System.Net.Sockets.Socket, object>(this.connectionTask, new Func<Task<System.Net.Sockets.Socket>, object>(FtpSessionHandler.CloseCompletedSocket)));
                                 }
                             }
                         }
@@ -759,7 +759,7 @@ namespace obdevio
         /// <summary>
         /// This state machine discards the data connection in dataConnectTask. If establishing it is still
         /// under way, it cancels dataCancellation; if a connection was already made, it closes it. Errors are
-        /// swallowed, and igokn(immediate) always runs at the end.
+        /// swallowed, and ReleasePassiveListener(immediate) always runs at the end.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         private struct DiscardPendingDataConnectionStateMachine : njeeu
@@ -873,7 +873,7 @@ namespace obdevio
                     {
                         if (state < 0)
                         {
-                            session.igokn(this.immediate);
+                            session.ReleasePassiveListener(this.immediate);
                         }
                     }
                 }

@@ -43,7 +43,7 @@ namespace obdevio
 					{
 						// Replies to the system-type command with the runtime platform enum name,
 						// formatted into a 215 reply.
-						awaitable = xheww.dgvyf(session.bunrx("215 {0}", Environment.OSVersion.Platform), false);
+						awaitable = xheww.dgvyf(session.SendReplyAsync("215 {0}", Environment.OSVersion.Platform), false);
 						awaiter = awaitable.digmv();
 						if (!awaiter.zleao)
 						{
@@ -178,7 +178,7 @@ namespace obdevio
 					if (state != 0)
 					{
 						// The unknown command text is echoed back inside the 500 reply.
-						awaitable = xheww.dgvyf(session.bunrx("500 '{0}' command not understood.", command), false);
+						awaitable = xheww.dgvyf(session.SendReplyAsync("500 '{0}' command not understood.", command), false);
 						awaiter = awaitable.digmv();
 						if (!awaiter.zleao)
 						{
@@ -244,14 +244,14 @@ namespace obdevio
 					}
 					else
 					{
-						// The checks run in order: already logged in, then the kytnw/IsControlSecure
+						// The checks run in order: already logged in, then the TlsRequired/IsControlSecure
 						// condition with reply ExpectedAuthReply, then a missing name, then authentication.
 						if (session.IsLoggedIn)
 						{
 							awaitState = 0;
 							awaitable = xheww.dgvyf(session.btvqs("501 Disconnect first to re-login."), false);
 						}
-						else if (session.kytnw && !session.IsControlSecure)
+						else if (session.TlsRequired && !session.IsControlSecure)
 						{
 							awaitState = 1;
 							awaitable = xheww.dgvyf(session.btvqs(ExpectedAuthReply), false);
@@ -421,7 +421,7 @@ namespace obdevio
 						// not when it suspends at an await.
 						if (state < 0)
 						{
-							session.igokn(false);
+							session.ReleasePassiveListener(false);
 						}
 					}
 				}
@@ -579,11 +579,11 @@ namespace obdevio
 								if (error != null)
 								{
 									// Cancellation-type failures give "timed out" or "canceled"
-									// depending on ccvdh(). Any other failure is logged and
+									// depending on IsDataTimeout(). Any other failure is logged and
 									// reported as failed.
 									if (FtpExtensions.ContainsCancellation(error))
 									{
-										if (session.ccvdh())
+										if (session.IsDataTimeout())
 										{
 											awaitState = 5;
 											awaitable = xheww.dgvyf(session.btvqs("426 Transfer timed out."), false);
@@ -917,9 +917,9 @@ namespace obdevio
 									{
 										session.LogFailure("Cannot secure data connection due to: {0}", ex, true);
 									}
-									// The failure reply chosen depends on ccvdh(), which separates
+									// The failure reply chosen depends on IsDataTimeout(), which separates
 									// the timed-out case from other failures.
-									cvrzp failure = (session.ccvdh() ? secureDataTimedOutResponse : cannotSecureDataResponse);
+									cvrzp failure = (session.IsDataTimeout() ? secureDataTimedOutResponse : cannotSecureDataResponse);
 									failureResult = failure;
 									shxhy = 1;
 								}

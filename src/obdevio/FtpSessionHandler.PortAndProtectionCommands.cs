@@ -80,7 +80,7 @@ namespace obdevio
 							if (owner.restartOffset > 0L)
 							{
 								owner.restartOffset = 0L;
-								reply = xheww.dgvyf(owner.bunrx(CommandAfterRestReply, this.ymwrn), false);
+								reply = xheww.dgvyf(owner.SendReplyAsync(CommandAfterRestReply, this.ymwrn), false);
 							}
 							else if (owner.usyhc && !this.djoug)
 							{
@@ -172,9 +172,9 @@ namespace obdevio
 								}
 								else
 								{
-									// When binding fails, igokn runs before the 550 reply is sent,
+									// When binding fails, ReleasePassiveListener runs before the 550 reply is sent,
 									// and no data channel is created.
-									owner.igokn(false);
+									owner.ReleasePassiveListener(false);
 									reply = xheww.dgvyf(owner.btvqs("550 No free port available."), false);
 								}
 							}
@@ -201,7 +201,7 @@ namespace obdevio
 							int port = ((IPEndPoint)owner.passiveListener.LocalEndPoint).Port;
 							if (this.djoug)
 							{
-								reply = xheww.dgvyf(owner.bunrx("229 Entering Extended Passive Mode (|||{0}|)", port), false);
+								reply = xheww.dgvyf(owner.SendReplyAsync("229 Entering Extended Passive Mode (|||{0}|)", port), false);
 							}
 							else
 							{
@@ -212,7 +212,7 @@ namespace obdevio
 								// The 227 form carries the port as two bytes, high then low, so
 								// port 50000 is sent as 195,80 (195*256 + 80). The address dots
 								// become commas, which only reads right for an IPv4 address.
-								reply = xheww.dgvyf(owner.ipfwz("227 Entering Passive Mode ({0},{1},{2})", ipaddress.ToString().Replace('.', ','), port / 256, port % 256), false);
+								reply = xheww.dgvyf(owner.SendReplyAsync("227 Entering Passive Mode ({0},{1},{2})", ipaddress.ToString().Replace('.', ','), port / 256, port % 256), false);
 							}
 							awaiter = reply.digmv();
 							if (!awaiter.zleao)
@@ -232,7 +232,7 @@ namespace obdevio
 						awaiter.mflqe();
 						// The data channel is set up only after the passive reply has gone out,
 						// using the protection flag quige chosen by PROT.
-						owner.dataConnectTask = owner.gfdhw(coqri.mnoxa, owner.quige, null);
+						owner.dataConnectTask = owner.StartDataConnection(coqri.mnoxa, owner.quige, null);
 					}
 				}
 				catch (Exception exception)
@@ -268,10 +268,10 @@ namespace obdevio
 					{
 						egtua reply;
 						// Before the control channel is secured, grdfq is false, and the command
-						// is refused: with 502 when jbedo is set, otherwise with ExpectedAuthReply.
+						// is refused: with 502 when TlsUnavailable is set, otherwise with ExpectedAuthReply.
 						if (!owner.controlChannel.grdfq)
 						{
-							if (owner.jbedo)
+							if (owner.TlsUnavailable)
 							{
 								reply = xheww.dgvyf(owner.btvqs("502 'PBSZ' command disabled."), false);
 							}
@@ -397,7 +397,7 @@ namespace obdevio
 							if (owner.restartOffset > 0L)
 							{
 								owner.restartOffset = 0L;
-								reply = xheww.dgvyf(owner.bunrx(CommandAfterRestReply, this.command), false);
+								reply = xheww.dgvyf(owner.SendReplyAsync(CommandAfterRestReply, this.command), false);
 							}
 							else if (owner.usyhc)
 							{
@@ -461,7 +461,7 @@ namespace obdevio
 					{
 						if (state != 4)
 						{
-							reply = xheww.dgvyf(owner.bunrx("200 '{0}' OK.", this.command), false);
+							reply = xheww.dgvyf(owner.SendReplyAsync("200 '{0}' OK.", this.command), false);
 							awaiter = reply.digmv();
 							if (!awaiter.zleao)
 							{
@@ -480,7 +480,7 @@ namespace obdevio
 						awaiter.mflqe();
 						// The active data channel targets the address and port parsed from the
 						// command, and is set up only after the 200 reply.
-						owner.dataConnectTask = owner.gfdhw(coqri.aypps, owner.quige, new IPEndPoint(this.targetAddress, this.targetPort));
+						owner.dataConnectTask = owner.StartDataConnection(coqri.aypps, owner.quige, new IPEndPoint(this.targetAddress, this.targetPort));
 					}
 				}
 				catch (Exception exception)
@@ -539,7 +539,7 @@ namespace obdevio
 						egtua reply;
 						if (!owner.controlChannel.grdfq)
 						{
-							if (owner.jbedo)
+							if (owner.TlsUnavailable)
 							{
 								reply = xheww.dgvyf(owner.btvqs("502 'PROT' command disabled."), false);
 							}
@@ -559,7 +559,7 @@ namespace obdevio
 								// has its default value; Disallow refuses only "P".
 								if (owner.settings.FtpDataTransferTlsMode == default(FtpTlsMode))
 								{
-									reply = xheww.dgvyf(owner.oooes("534 '{0} {1}' not allowed.", this.command, this.argument), false);
+									reply = xheww.dgvyf(owner.SendReplyAsync("534 '{0} {1}' not allowed.", this.command, this.argument), false);
 								}
 								else
 								{
@@ -570,7 +570,7 @@ namespace obdevio
 							case "P":
 								if (owner.settings.FtpDataTransferTlsMode == FtpTlsMode.Disallow)
 								{
-									reply = xheww.dgvyf(owner.oooes("534 '{0} {1}' not allowed.", this.command, this.argument), false);
+									reply = xheww.dgvyf(owner.SendReplyAsync("534 '{0} {1}' not allowed.", this.command, this.argument), false);
 								}
 								else
 								{
@@ -579,7 +579,7 @@ namespace obdevio
 								}
 								break;
 							default:
-								reply = xheww.dgvyf(owner.bunrx("504 Protection level '{0}' not supported.", this.argument), false);
+								reply = xheww.dgvyf(owner.SendReplyAsync("504 Protection level '{0}' not supported.", this.argument), false);
 								break;
 							}
 						}
@@ -643,7 +643,7 @@ namespace obdevio
 					{
 						// The current directory is formatted by FtpExtensions.EscapePath before it is placed
 						// between the double quotes of the 257 reply.
-						awaiter = xheww.dgvyf(owner.bunrx("257 \"{0}\" is current directory.", FtpExtensions.EscapePath(owner.currentDirectory)), false);
+						awaiter = xheww.dgvyf(owner.SendReplyAsync("257 \"{0}\" is current directory.", FtpExtensions.EscapePath(owner.currentDirectory)), false);
 						awaiter = awaiter.digmv();
 						if (!awaiter.zleao)
 						{
