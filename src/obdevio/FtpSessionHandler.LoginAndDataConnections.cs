@@ -267,13 +267,13 @@ namespace obdevio
 							string message;
 							// A successful check with a null user means a password is still
 							// needed. A non-null user logs in at once, with no password step.
-							if (session.host.ajzei(session.serverSession, userName, out user, out message))
+							if (session.host.AcceptUser(session.serverSession, userName, out user, out message))
 							{
 								if (user != null)
 								{
 									session.user = user;
-									session.userContext = session.host.chbmt(session.serverSession, session.user);
-									session.fileSystem = session.host.atvxs(session.serverSession, session.user, session.userContext);
+									session.userContext = session.host.CreateUserContext(session.serverSession, session.user);
+									session.fileSystem = session.host.GetFileSystem(session.serverSession, session.user, session.userContext);
 									session.pathSemantics = session.fileSystem.zdbgs();
 									// A message supplied by the authentication check takes
 									// precedence over the default text.
