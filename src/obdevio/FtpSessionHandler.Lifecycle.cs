@@ -57,10 +57,10 @@ namespace obdevio
             return exception is FtpSessionException || exception is xydla || exception is Rebex.Net.TlsException || exception is SocketException || exception is TimeoutException || FtpExtensions.IsCancellation(exception);
         }
         /// <summary>
-        /// Returns a token for the next data-connection attempt. A cancelled dataCancellation cannot be reset,
-        /// so it is disposed and replaced by a fresh source linked to controlCancellation. Session-wide
-        /// cancellation still flows through, but an earlier per-transfer cancel does not poison the
-        /// next attempt.
+        /// Returns a token for the next data-connection attempt. A cancelled dataCancellation
+        /// cannot be reset, so it is disposed and replaced by a fresh source linked to
+        /// controlCancellation. Session-wide cancellation still flows through, but an earlier
+        /// per-transfer cancel does not poison the next attempt.
         /// </summary>
         private CancellationToken GetDataCancellationToken()
         {
@@ -77,7 +77,7 @@ namespace obdevio
             return this.dataCancellation.Token;
         }
         /// <summary>
-        /// Zeroes the restartOffset counter and calls bhztn on the timeout tracker timeouts; both are reset
+        /// Zeroes restartOffset and calls bhztn on the timeout tracker timeouts; both are reset
         /// together.
         /// </summary>
         private void ClearRestartAndTiming()
@@ -123,9 +123,10 @@ namespace obdevio
             this.currentDirectory = "/";
             this.transferType = uenck.lzgnf;
             this.features = MlstFacts.DefaultFacts;
-            // The cancellation chain is sessionCancellation → controlCancellation → dataCancellation. Cancelling sessionCancellation when the session
-            // closes reaches both children. Cancelling dataCancellation for one transfer leaves controlCancellation and the
-            // control connection untouched.
+            // The cancellation chain is sessionCancellation → controlCancellation →
+            // dataCancellation. Cancelling sessionCancellation when the session closes reaches both
+            // children. Cancelling dataCancellation for one transfer leaves controlCancellation and
+            // the control connection untouched.
             this.sessionCancellation = new CancellationTokenSource();
             this.controlCancellation = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[1]
             {
@@ -142,15 +143,17 @@ namespace obdevio
             // With implicit TLS the control socket closes itself automatically. Otherwise it does
             // so only when TlsUnavailable is false.
             bool autoclose = this.sslMode == Rebex.Net.SslMode.Implicit || !this.TlsUnavailable;
-            // The control connection gets controlCancellation's token rather than dataCancellation's, so cancelling a
-            // single data transfer never tears down the control channel.
+            // The control connection gets controlCancellation's token rather than
+            // dataCancellation's, so cancelling a single data transfer never tears down the control
+            // channel.
             this.controlChannel = new drofv(socket, autoclose, this.settings, false, this.timeouts, this.log, this.controlCancellation.Token);
             this.commandReader = new CommandReader(this.controlChannel, this.settings.FtpEncoding, this.settings.hotde);
             this.responseWriter = new zpfsw(this.controlChannel, this.settings.FtpEncoding);
             this.ClientName = zwsqb.ilcsh("FTP({0})", this.controlChannel.ioavq);
         }
         /// <summary>
-        /// The same session object is stored both as serverSession and as the public Session property.
+        /// The same session object is stored both as serverSession and as the public Session
+        /// property.
         /// </summary>
         internal void BindSession(Rebex.Net.Servers.ServerSession session)
         {
@@ -215,12 +218,12 @@ namespace obdevio
                 throw new InvalidOperationException("Session was already started.");
             }
             this.LogDebug("Starting session.");
-            // The completion source's task is kept in completionTask so that closing can wait for the main
-            // session task to finish.
+            // The completion source's task is kept in completionTask so that closing can wait for
+            // the main session task to finish.
             TaskCompletionSource<object> taskCompletionSource = new TaskCompletionSource<object>();
             this.completionTask = taskCompletionSource.Task;
-            // RunAsync runs without being awaited. A fault is only logged through LogStartFault, so Start
-            // returns before the session loop ends.
+            // RunAsync runs without being awaited. A fault is only logged through LogStartFault, so
+            // Start returns before the session loop ends.
             xheww.wrsif(this.RunAsync(taskCompletionSource), new Action<Task>(this.LogStartFault));
             // klakd on timeouts is called only after the main task has been launched.
             this.timeouts.klakd();
@@ -228,7 +231,8 @@ namespace obdevio
         }
         /// <summary>
         /// Dispose also runs without being awaited; faults in the close sequence are only logged
-        /// through LogCloseFault. A second call finds the state change to Closing refused and does nothing.
+        /// through LogCloseFault. A second call finds the state change to Closing refused and does
+        /// nothing.
         /// </summary>
         public void Dispose()
         {
@@ -452,8 +456,8 @@ namespace obdevio
             cvrzp7.qxbak("426 Transfer aborted.");
             cvrzp7.qxbak("226 'ABOR' OK.");
             FtpSessionHandler.transferAbortedResponse = cvrzp7;
-            // ignoreErrorHandler is a handler that ignores errors. RunIgnoringErrors runs an action and discards any
-            // exception it throws.
+            // ignoreErrorHandler is a handler that ignores errors. RunIgnoringErrors runs an action
+            // and discards any exception it throws.
             FtpSessionHandler.ignoreErrorHandler = new Action<System.Exception>(FtpSessionHandler.ErrorIgnorer.Instance.Ignore);
         }
         /// <summary>
@@ -593,9 +597,10 @@ namespace obdevio
             }
         }
         /// <summary>
-        /// This state machine cancels and waits for a pending transfer held in transferTask. When keep is
-        /// false it first clears the field so no one else picks up the task. Waiting is capped by
-        /// settings.aekkl, and failures are logged through LogTransferError and not rethrown.
+        /// This state machine cancels and waits for a pending transfer held in transferTask. When
+        /// keep is false it first clears the field so no one else picks up the task. Waiting is
+        /// capped by settings.aekkl, and failures are logged through LogTransferError and not
+        /// rethrown.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         private struct AbortTransferStateMachine : njeeu
@@ -621,8 +626,8 @@ namespace obdevio
                             {
                                 session.transferTask = null;
                             }
-                            // Cancelling dataCancellation stops only the current transfer; the session
-                            // remains open.
+                            // Cancelling dataCancellation stops only the current transfer; the
+                            // session remains open.
                             session.dataCancellation.Cancel();
                             awaiter = xheww.dgvyf(FtpExtensions.CatchException(ukqfe.xvdsu<ebaga>(task, session.settings.aekkl), new Action<Exception>(session.LogTransferError)), false).digmv();
                             if (!awaiter.zleao)
@@ -659,8 +664,9 @@ namespace obdevio
             }
         }
         /// <summary>
-        /// This state machine waits for an incoming data connection on the passiveListener listener, bounded
-        /// by the token cancellationToken. Whatever the outcome, ReleasePassiveListener(false) runs once the attempt finishes.
+        /// This state machine waits for an incoming data connection on passiveListener, bounded by
+        /// the token cancellationToken. Whatever the outcome, ReleasePassiveListener(false) runs
+        /// once the attempt finishes.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         private struct GetDataSocketStateMachine : njeeu
@@ -712,9 +718,9 @@ namespace obdevio
                         }
                         finally
                         {
-                            // If no socket was obtained, a continuation attached to the accept
-                            // task handles a socket that arrives late, via CloseCompletedSocket, so it does not
-                            // leak.
+                            // If no socket was obtained, a continuation attached to the accept task
+                            // handles a socket that arrives late, via CloseCompletedSocket, so it
+                            // does not leak.
                             if (state < 0)
                             {
                                 session.ReleasePassiveListener(false);
@@ -757,9 +763,10 @@ namespace obdevio
             }
         }
         /// <summary>
-        /// This state machine discards the data connection in dataConnectTask. If establishing it is still
-        /// under way, it cancels dataCancellation; if a connection was already made, it closes it. Errors are
-        /// swallowed, and ReleasePassiveListener(immediate) always runs at the end.
+        /// This state machine discards the data connection in dataConnectTask. If establishing it
+        /// is still under way, it cancels dataCancellation; if a connection was already made, it
+        /// closes it. Errors are swallowed, and ReleasePassiveListener(immediate) always runs at
+        /// the end.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         private struct DiscardPendingDataConnectionStateMachine : njeeu
@@ -1084,7 +1091,8 @@ namespace obdevio
             }
         }
         /// <summary>
-        /// Closes the control connection; a failure is logged through LogControlCloseError and not rethrown.
+        /// Closes the control connection; a failure is logged through LogControlCloseError and not
+        /// rethrown.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         private struct CloseControlConnectionStateMachine : njeeu

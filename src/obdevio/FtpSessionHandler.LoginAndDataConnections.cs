@@ -244,8 +244,9 @@ namespace obdevio
 					}
 					else
 					{
-						// The checks run in order: already logged in, then the TlsRequired/IsControlSecure
-						// condition with reply ExpectedAuthReply, then a missing name, then authentication.
+						// The checks run in order: already logged in, then the
+						// TlsRequired/IsControlSecure condition with reply ExpectedAuthReply, then
+						// a missing name, then authentication.
 						if (session.IsLoggedIn)
 						{
 							awaitState = 0;
@@ -728,8 +729,8 @@ namespace obdevio
 							// This is set only after a successful bind, so the failure log below
 							// can tell a bind error from a connect error.
 							bound = true;
-							// The connect is cancellable through cancellationToken. Cancellation surfaces as
-							// an exception and is handled in the catch below.
+							// The connect is cancellable through cancellationToken. Cancellation
+							// surfaces as an exception and is handled in the catch below.
 							connectAwaitable = xheww.jfhgr(ukqfe.mojpf(pcbzm.fhchz(new Action<AsyncCallback>(connector.BeginConnect), new Func<IAsyncResult, qnfwx>(connector.EndConnect)), cancellationToken), false);
 							connectAwaiter = connectAwaitable.dgasj();
 							if (!connectAwaiter.izdip)
@@ -917,8 +918,8 @@ namespace obdevio
 									{
 										session.LogFailure("Cannot secure data connection due to: {0}", ex, true);
 									}
-									// The failure reply chosen depends on IsDataTimeout(), which separates
-									// the timed-out case from other failures.
+									// The failure reply chosen depends on IsDataTimeout(), which
+									// separates the timed-out case from other failures.
 									cvrzp failure = (session.IsDataTimeout() ? secureDataTimedOutResponse : cannotSecureDataResponse);
 									failureResult = failure;
 									shxhy = 1;
@@ -1014,8 +1015,8 @@ namespace obdevio
 							if (state != 0)
 							{
 								// yngoa(false) is awaited before myfrl(false), in that order.
-								// ClearRestartAndTiming() runs once both are done, or after a failure, but never
-								// while suspended.
+								// ClearRestartAndTiming() runs once both are done, or after a
+								// failure, but never while suspended.
 								awaitable = xheww.dgvyf(session.yngoa(false), false);
 								awaiter = awaitable.digmv();
 								if (!awaiter.zleao)

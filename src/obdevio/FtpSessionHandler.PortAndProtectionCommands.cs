@@ -75,8 +75,9 @@ namespace obdevio
 						if (check.nocsi())
 						{
 							bool listen = false;
-							// A positive restartOffset is reset to zero and the command is refused with
-							// CommandAfterRestReply, so the next data request is judged on its own.
+							// A positive restartOffset is reset to zero and the command is refused
+							// with CommandAfterRestReply, so the next data request is judged on its
+							// own.
 							if (owner.restartOffset > 0L)
 							{
 								owner.restartOffset = 0L;
@@ -89,8 +90,9 @@ namespace obdevio
 							else
 							{
 								string text = this.xpsim.Trim();
-								// When djoug is false, any argument at all is refused with InvalidArgumentReply;
-								// only the extended form reads the protocol argument.
+								// When djoug is false, any argument at all is refused with
+								// InvalidArgumentReply; only the extended form reads the protocol
+								// argument.
 								if (!this.djoug && text.Length > 0)
 								{
 									reply = xheww.dgvyf(owner.btvqs(InvalidArgumentReply), false);
@@ -172,8 +174,8 @@ namespace obdevio
 								}
 								else
 								{
-									// When binding fails, ReleasePassiveListener runs before the 550 reply is sent,
-									// and no data channel is created.
+									// When binding fails, ReleasePassiveListener runs before the
+									// 550 reply is sent, and no data channel is created.
 									owner.ReleasePassiveListener(false);
 									reply = xheww.dgvyf(owner.btvqs("550 No free port available."), false);
 								}
@@ -267,8 +269,9 @@ namespace obdevio
 					if (state != 0)
 					{
 						egtua reply;
-						// Before the control channel is secured, grdfq is false, and the command
-						// is refused: with 502 when TlsUnavailable is set, otherwise with ExpectedAuthReply.
+						// Before the control channel is secured, grdfq is false, and the command is
+						// refused: with 502 when TlsUnavailable is set, otherwise with
+						// ExpectedAuthReply.
 						if (!owner.controlChannel.grdfq)
 						{
 							if (owner.TlsUnavailable)
@@ -641,8 +644,8 @@ namespace obdevio
 					egtua awaiter;
 					if (state != 0)
 					{
-						// The current directory is formatted by FtpExtensions.EscapePath before it is placed
-						// between the double quotes of the 257 reply.
+						// The current directory is formatted by FtpExtensions.EscapePath before it
+						// is placed between the double quotes of the 257 reply.
 						awaiter = xheww.dgvyf(owner.SendReplyAsync("257 \"{0}\" is current directory.", FtpExtensions.EscapePath(owner.currentDirectory)), false);
 						awaiter = awaiter.digmv();
 						if (!awaiter.zleao)
@@ -696,8 +699,8 @@ namespace obdevio
 				try
 				{
 					bool close = true;
-					// The gxipz check runs only when transferTask is set. Without it the session closes
-					// at once with 221. When the check returns false, no 221 is sent.
+					// The gxipz check runs only when transferTask is set. Without it the session
+					// closes at once with 221. When the check returns false, no 221 is sent.
 					if (state != 1 && (state == 0 || owner.transferTask != null))
 					{
 						blnua<bool> check;
