@@ -7,17 +7,16 @@ namespace obdevio {
 /// Static table of every FTP command the server accepts, built once and then read-only.
 /// </summary>
 internal static class FtpCommandTable {
-	public static readonly gskmi<string, tlfhq> Commands;
-	public static readonly tlfhq UnknownCommand;
+	public static readonly gskmi<string, FtpCommandDefinition> Commands;
+	public static readonly FtpCommandDefinition UnknownCommand;
 	static FtpCommandTable() {
 		// Keys ignore case, so "retr", "Retr" and "RETR" all resolve to the same entry.
-		Dictionary<string, tlfhq> commands = new Dictionary<string, tlfhq>(StringComparer.OrdinalIgnoreCase);
-		// ABOR and NOOP are allowed both before and after login, so a client can abort or keep
-		// alive at any time.
+		Dictionary<string, FtpCommandDefinition> commands = new Dictionary<string, FtpCommandDefinition>(StringComparer.OrdinalIgnoreCase);
+		// ABOR and NOOP are also allowed during a data transfer.
 		Add(commands, "ABOR", (session, command, argument) => session.jprlv(), "Abort current data transfer.", requiresLogin: true, allowedDuringTransfer: true);
 		Add(commands, "APPE", (session, command, argument) => session.miqkd(command, argument, true), "Append file.");
-		// Commands passing supportedInAuthenticated false can only be used before login, such as
-		// AUTH, USER and PASS.
+		// Commands passing requiresLogin false can be used before login, such as AUTH, USER and
+		// PASS.
 		Add(commands, "AUTH", (session, command, argument) => session.pejfp(argument), "Authorize with TLS.", requiresLogin: false);
 		Add(commands, "CDUP", (session, command, argument) => session.fkipz(argument), "Change working directory to its parent.");
 		Add(commands, "CLNT", (session, command, argument) => session.lqjpl(argument), "Client software identification.", requiresLogin: false);
@@ -66,18 +65,18 @@ internal static class FtpCommandTable {
 		Add(commands, "XRMD", (session, command, argument) => session.bxnkv(argument), "Legacy alias for 'RMD'.");
 		// Wrapping happens after every entry is added, so the table never changes after this
 		// point.
-		Commands = new gskmi<string, tlfhq>(commands);
+		Commands = new gskmi<string, FtpCommandDefinition>(commands);
 		// Fallback entry with an empty name and no permitted state, used for commands not in the
 		// table.
-		UnknownCommand = new tlfhq("", (session, command, argument) => session.sbknf(command), "", false, false, false);
+		UnknownCommand = new FtpCommandDefinition("", (session, command, argument) => session.sbknf(command), "", false, false, false);
 	}
 
 	/// <summary>
 	/// Dictionary.Add throws on a repeated name, so registering a command twice fails at type
 	/// initialization.
 	/// </summary>
-	private static void Add(Dictionary<string, tlfhq> commands, string name, Func<FtpSessionHandler, string, string, Task> handler, string description, bool requiresLogin = true, bool allowedDuringTransfer = false, bool closesSession = false) {
-		commands.Add(name, new tlfhq(name, handler, description, requiresLogin, allowedDuringTransfer, closesSession));
+	private static void Add(Dictionary<string, FtpCommandDefinition> commands, string name, Func<FtpSessionHandler, string, string, Task> handler, string description, bool requiresLogin = true, bool allowedDuringTransfer = false, bool closesSession = false) {
+		commands.Add(name, new FtpCommandDefinition(name, handler, description, requiresLogin, allowedDuringTransfer, closesSession));
 	}
 }
 }
