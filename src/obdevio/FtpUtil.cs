@@ -69,7 +69,7 @@ internal static class FtpUtil {
 		if (!int.TryParse(parts[3], out port)) {
 			return false;
 		}
-		if (port <= 0 || port > 65535) {
+		if (port <= 0 || port > IPEndPoint.MaxPort) {
 			return false;
 		}
 		return true;
@@ -82,7 +82,7 @@ internal static class FtpUtil {
 		address = IPAddress.Any;
 		port = 0;
 		string[] parts = argument.Split(',');
-		if (parts.Length != 6 || Enumerable.Any(parts, (string part) => !zwsqb.mjkpz(part))) {
+		if (parts.Length != 6 || parts.Any(part => !zwsqb.mjkpz(part))) {
 			return false;
 		}
 		for (int i = 4; i < 6; i++) {
@@ -127,10 +127,10 @@ internal static class FtpUtil {
 		int lineCount = 1;
 		int totalLength = prefix.Length + 1;
 		for (int i = 0; i < bytes.Length; i++) {
-			if (bytes[i] == 10) {
+			if (bytes[i] == LF) {
 				// Counts the CR that will be added in front of each bare LF, so the buffer size is
 				// exact.
-				if (i == 0 || bytes[i - 1] != 13) {
+				if (i == 0 || bytes[i - 1] != CR) {
 					totalLength++;
 				}
 				totalLength++;
@@ -147,29 +147,29 @@ internal static class FtpUtil {
 		int lineStart = 0;
 		byte[] buffer = new byte[totalLength];
 		prefix.CopyTo(buffer, 0);
-		buffer[prefix.Length] = ((lineCount == 1) ? ((byte)32) : ((byte)45));
+		buffer[prefix.Length] = lineCount == 1 ? Space : Dash;
 		int position = prefix.Length + 1;
 		int j = 0;
 		int currentLine = 1;
 		for (; j < bytes.Length; j++) {
-			if (bytes[j] == 10) {
-				if (buffer[position - 1] != 13) {
-					buffer[position++] = 13;
+			if (bytes[j] == LF) {
+				if (buffer[position - 1] != CR) {
+					buffer[position++] = CR;
 				}
-				buffer[position++] = 10;
+				buffer[position++] = LF;
 				lines[lineIndex++] = new ArraySegment<byte>(buffer, lineStart, position - lineStart);
 				lineStart = position;
 				if (++currentLine == lineCount) {
 					prefix.CopyTo(buffer, position);
 					position += prefix.Length;
 				}
-				buffer[position++] = 32;
+				buffer[position++] = Space;
 			} else {
 				buffer[position++] = bytes[j];
 			}
 		}
-		buffer[position++] = 13;
-		buffer[position++] = 10;
+		buffer[position++] = CR;
+		buffer[position++] = LF;
 		lines[lineIndex++] = new ArraySegment<byte>(buffer, lineStart, position - lineStart);
 		return new ArraySegment<byte>(buffer);
 	}
