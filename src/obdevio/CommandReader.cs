@@ -68,8 +68,8 @@ internal class CommandReader {
 	private string TryExtractLine(int start, int count) {
 		int lineEnd = start - 1;
 		do {
-			lineEnd = Array.IndexOf(buffer.Array, (byte)10, lineEnd + 1, start + count - lineEnd - 1);
-		} while (lineEnd >= 0 && (lineEnd == 0 || buffer.Array[lineEnd - 1] != 13));
+			lineEnd = Array.IndexOf(buffer.Array, FtpUtil.LF, lineEnd + 1, start + count - lineEnd - 1);
+		} while (lineEnd >= 0 && (lineEnd == 0 || buffer.Array[lineEnd - 1] != FtpUtil.CR));
 		if (lineEnd < 0) {
 			return null;
 		}
@@ -99,9 +99,8 @@ internal class CommandReader {
 		} else if (task.IsFaulted) {
 			if (pixba.jgahj(Log, Rebex.LogLevel.Info)) {
 				SocketException socketError = FtpExtensions.FindException<SocketException>(task.Exception);
-				// Code 10054 is a connection reset, logged as a client disconnect and not as an
-				// error.
-				if (socketError != null && tgwdc.xyekw(socketError) == 10054) {
+				// A connection reset is logged as a client disconnect and not as an error.
+				if (socketError != null && socketError.SocketErrorCode == SocketError.ConnectionReset) {
 					FtpExtensions.LogInfo(Log, "Control connection was forcibly closed by the client.");
 				} else {
 					FtpExtensions.LogException(Log, Rebex.LogLevel.Info, "Reading from control connection failed: {0}", task.Exception, true);
