@@ -80,8 +80,8 @@ namespace obdevio
 		/// <summary>
 		/// Writes a multi-line text into the underlying channel.
 		/// </summary>
-		/// <param name="code">The text to write.</param>
-		/// <param name="text">The second value used to build the lines.</param>
+		/// <param name="code">The reply code.</param>
+		/// <param name="text">The reply text; each line of it becomes a reply line.</param>
 		/// <param name="isListing">True to log a placeholder instead of the content.</param>
 		public async Task WriteResponseAsync(string code,string text,bool isListing = false)
 		{
@@ -103,7 +103,7 @@ namespace obdevio
 		/// <summary>
 		/// Writes a directory listing into the underlying channel.
 		/// </summary>
-		/// <param name="lines">The value to write.</param>
+		/// <param name="lines">The lines to write.</param>
 		/// <param name="isListing">True to log a placeholder instead of the content.</param>
 		public async Task WriteReplyAsync(FtpListCollection lines,bool isListing=false)
 		{
@@ -146,8 +146,8 @@ namespace obdevio
 			int b = Encoding.GetBytes(value, 0, value.Length, buffer.Array, offset);
 			// CR and LF are written as raw bytes 13 and 10 whatever the encoding, and the return
 			// value counts them.
-			buffer.Array[offset+b  ] = 13;
-			buffer.Array[offset+b+1] = 10;
+			buffer.Array[offset+b  ] = FtpUtil.CR;
+			buffer.Array[offset+b+1] = FtpUtil.LF;
 
 			return b + 2;
 		}
