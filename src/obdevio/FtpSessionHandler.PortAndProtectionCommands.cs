@@ -157,7 +157,7 @@ namespace obdevio
 									announce = true;
 									// When ntpep is set, the reply from afsxh is sent before the
 									// passive-mode reply, and the announce flag keeps the
-									// single-reply path at line 162 from also sending a reply.
+									// single-reply path below from also sending a reply.
 									if (owner.controlChannel.ntpep)
 									{
 										reply = xheww.dgvyf(owner.controlChannel.afsxh(), false);
@@ -410,8 +410,8 @@ namespace obdevio
 							{
 								bool parsed;
 								// extended picks which parser reads the host and port argument;
-								// either one fills the target address and port that line 445 later
-								// connects to.
+								// either one fills the target address and port that the connect
+								// below uses.
 								if (this.extended)
 								{
 									parsed = FtpUtil.ParseExtendedAddress(this.argument, out this.targetAddress, out this.targetPort);
