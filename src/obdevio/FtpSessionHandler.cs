@@ -64,8 +64,7 @@ namespace obdevio
 				{
 					// Listings may include the self and parent pseudo-entries, which must not make
 					// a directory count as non-empty.
-					bool flag = entry.azmtj != "." && entry.azmtj != "..";
-					if (flag)
+					if (entry.azmtj != "." && entry.azmtj != "..")
 					{
 						// The early return still runs the finally block, so the listing is
 						// disposed on this path too.
@@ -81,8 +80,7 @@ namespace obdevio
 			}
 			finally
 			{
-				bool flag = listing != null;
-				if (flag)
+				if (listing != null)
 				{
 					try
 					{
@@ -112,8 +110,7 @@ namespace obdevio
 		/// </summary>
 		private ArraySegment<byte> GetBuffer(int size)
 		{
-			bool flag = this.buffer.Count < size;
-			if (flag)
+			if (this.buffer.Count < size)
 			{
 				this.buffer = new ArraySegment<byte>(new byte[size]);
 			}
@@ -126,8 +123,7 @@ namespace obdevio
 		/// </summary>
 		private cvrzp GetReplyBuilder()
 		{
-			bool flag = this.replyBuilder == null;
-			if (flag)
+			if (this.replyBuilder == null)
 			{
 				this.replyBuilder = new cvrzp();
 			}
@@ -142,11 +138,9 @@ namespace obdevio
 		{
 			// Timeouts arriving once the status flag is set are ignored, so neither flag is raised
 			// and no token is cancelled.
-			bool closing = this.sessionState.cllcu;
-			if (!closing)
+			if (!this.sessionState.cllcu)
 			{
-				bool flag = kind == xrrbk.vaufu;
-				if (flag)
+				if (kind == xrrbk.vaufu)
 				{
 					// The flag is set before cancelling so code reacting to the cancellation can
 					// tell a timeout apart from other cancellation.
@@ -182,10 +176,9 @@ namespace obdevio
 			closure.completed = completed;
 			closure.session = this;
 			// A null listing or handle is a no-op.
-			bool flag = closure.directory == null;
-			if (!flag)
+			if (closure.directory != null)
 			{
-				this.RunWithErrorHandler(new Action(closure.Close), new Action<Exception>(closure.LogError));
+				this.RunWithErrorHandler(closure.Close, closure.LogError);
 			}
 		}
 
@@ -195,10 +188,9 @@ namespace obdevio
 			closure.file = file;
 			closure.completed = completed;
 			closure.session = this;
-			bool flag = closure.file == null;
-			if (!flag)
+			if (closure.file != null)
 			{
-				this.RunWithErrorHandler(new Action(closure.Close), new Action<Exception>(closure.LogError));
+				this.RunWithErrorHandler(closure.Close, closure.LogError);
 			}
 		}
 
@@ -206,17 +198,15 @@ namespace obdevio
 		{
 			FtpSessionHandler.ListenerCloser closure = new FtpSessionHandler.ListenerCloser();
 			closure.listener = this.passiveListener;
-			bool flag = closure.listener == null;
-			if (!flag)
+			if (closure.listener != null)
 			{
-				// With keepReference the field still points to the socket after closing, so later
-				// code can tell a listener had been set up.
-				bool flag2 = !keepField;
-				if (flag2)
+				// With keepField the field still points to the socket after closing, so later code
+				// can tell a listener had been set up.
+				if (!keepField)
 				{
 					this.passiveListener = null;
 				}
-				this.RunIgnoringErrors(new Action(closure.Close));
+				this.RunIgnoringErrors(closure.Close);
 			}
 		}
 
@@ -242,12 +232,10 @@ namespace obdevio
 
 		private Task<bool> SendOpeningDataReplyAsync()
 		{
-			Task<FtpSessionHandler.DataConnectionResult> task = this.dataConnectTask;
 			// Reply 125 is used only when the connect task has finished and produced a connection;
 			// otherwise reply 150 announces that the connection is being opened.
-			bool flag = FtpExtensions.IsCompletedSuccessfully(task) && this.dataConnectTask.Result.Channel != null;
 			Task<bool> reply;
-			if (flag)
+			if (FtpExtensions.IsCompletedSuccessfully(this.dataConnectTask) && this.dataConnectTask.Result.Channel != null)
 			{
 				reply = this.TrySendResponseAsync("125 Data connection already open; starting '{0}' transfer.", FtpExtensions.ToTypeString(this.transferType));
 			}
@@ -262,8 +250,7 @@ namespace obdevio
 		{
 			// A faulted or cancelled connect task has no socket to close; reading Result then
 			// would throw.
-			bool flag = !socketTask.IsFaulted && !socketTask.IsCanceled;
-			if (flag)
+			if (!socketTask.IsFaulted && !socketTask.IsCanceled)
 			{
 				socketTask.Result.Close();
 			}
