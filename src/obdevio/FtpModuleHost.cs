@@ -136,7 +136,7 @@ namespace obdevio
                 connection.LogWriter = this.server.LogWriter;
                 // The close handler is attached before the session starts so an early close is
                 // still seen.
-                connection.Closed += new EventHandler<vplae<Exception>>(this.OnSessionClosed);
+                connection.Closed += this.OnSessionClosed;
                 connection.Start();
             }
             catch (Exception ex)

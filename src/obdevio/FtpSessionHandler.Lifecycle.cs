@@ -69,10 +69,7 @@ namespace obdevio
             if (this.dataCancellation.IsCancellationRequested)
             {
                 this.dataCancellation.Dispose();
-                this.dataCancellation = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[1]
-                {
-                    this.controlCancellation.Token
-                });
+                this.dataCancellation = CancellationTokenSource.CreateLinkedTokenSource(this.controlCancellation.Token);
             }
             return this.dataCancellation.Token;
         }
@@ -101,11 +98,11 @@ namespace obdevio
         {
             try
             {
-                action.Invoke();
+                action();
             }
             catch (System.Exception obj)
             {
-                errorHandler.Invoke(obj);
+                errorHandler(obj);
             }
         }
         public FtpSessionHandler(FtpModuleHost host, int sessionId, System.Net.Sockets.Socket socket, Rebex.Net.SslMode mode, Rebex.Security.Certificates.CertificateChain[] certificates, string welcomeMessage)
@@ -128,14 +125,8 @@ namespace obdevio
             // children. Cancelling dataCancellation for one transfer leaves controlCancellation and
             // the control connection untouched.
             this.sessionCancellation = new CancellationTokenSource();
-            this.controlCancellation = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[1]
-            {
-                this.sessionCancellation.Token
-            });
-            this.dataCancellation = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[1]
-            {
-                this.controlCancellation.Token
-            });
+            this.controlCancellation = CancellationTokenSource.CreateLinkedTokenSource(this.sessionCancellation.Token);
+            this.dataCancellation = CancellationTokenSource.CreateLinkedTokenSource(this.controlCancellation.Token);
             // Control and data timeouts are passed in whole milliseconds; the cast drops any
             // fraction of a millisecond, so 1.9 ms becomes 1. Timeout events go to OnTimeout, and
             // errors raised by the tracker are logged through OnTimerError.
@@ -346,7 +337,7 @@ namespace obdevio
             var eventHandler = this.closedHandler;
             if (eventHandler != null)
             {
-                eventHandler.Invoke(this, new vplae<System.Exception>(exception));
+                eventHandler(this, new vplae<System.Exception>(exception));
             }
         }
         string hetrp.bsyqb => FtpSessionHandler.ProtocolName;
@@ -458,7 +449,7 @@ namespace obdevio
             FtpSessionHandler.transferAbortedResponse = cvrzp7;
             // ignoreErrorHandler is a handler that ignores errors. RunIgnoringErrors runs an action
             // and discards any exception it throws.
-            FtpSessionHandler.ignoreErrorHandler = new Action<System.Exception>(FtpSessionHandler.ErrorIgnorer.Instance.Ignore);
+            FtpSessionHandler.ignoreErrorHandler = FtpSessionHandler.ErrorIgnorer.Instance.Ignore;
         }
         /// <summary>
         /// Cancellation and timeout are logged as plain messages at lower levels. Any other
@@ -629,7 +620,7 @@ namespace obdevio
                             // Cancelling dataCancellation stops only the current transfer; the
                             // session remains open.
                             session.dataCancellation.Cancel();
-                            awaiter = xheww.dgvyf(FtpExtensions.CatchException(ukqfe.xvdsu<ebaga>(task, session.settings.aekkl), new Action<Exception>(session.LogTransferError)), false).digmv();
+                            awaiter = xheww.dgvyf(FtpExtensions.CatchException(ukqfe.xvdsu<ebaga>(task, session.settings.aekkl), session.LogTransferError), false).digmv();
                             if (!awaiter.zleao)
                             {
                                 this.state = 0;
@@ -850,7 +841,7 @@ namespace obdevio
                                     // only a real channel is closed.
                                     if (result.Channel != null)
                                     {
-                                        closeAwaiter = xheww.dgvyf(FtpExtensions.CatchException(result.Channel.ssmiv(), new Action<Exception>(session.LogDiscardCloseError)), false).digmv();
+                                        closeAwaiter = xheww.dgvyf(FtpExtensions.CatchException(result.Channel.ssmiv(), session.LogDiscardCloseError), false).digmv();
                                         if (!closeAwaiter.zleao)
                                         {
                                             state = 1;
@@ -934,7 +925,7 @@ namespace obdevio
                                     session.sessionCancellation.Cancel();
                                     if (session.completionTask != null)
                                     {
-                                        awaiter = xheww.dgvyf(FtpExtensions.CatchException(ukqfe.pnztg(session.completionTask, session.settings.wbosq), new Action<Exception>(session.LogWaitError)), false).digmv();
+                                        awaiter = xheww.dgvyf(FtpExtensions.CatchException(ukqfe.pnztg(session.completionTask, session.settings.wbosq), session.LogWaitError), false).digmv();
                                         if (!awaiter.zleao)
                                         {
                                             state = 0;
@@ -1112,12 +1103,11 @@ namespace obdevio
                     if (num != 0)
                     {
                         session.LogDebug("Closing control connection.");
-                        egtua = xheww.dgvyf(FtpExtensions.CatchException(session.controlChannel.ssmiv(), new Action<Exception>(session.LogControlCloseError)), false).digmv();
+                        egtua = xheww.dgvyf(FtpExtensions.CatchException(session.controlChannel.ssmiv(), session.LogControlCloseError), false).digmv();
                         if (!egtua.zleao)
                         {
                             awaiter = egtua;
-                            int num2 = num = 0;
-                            this.state = num2;
+                            this.state = num = 0;
                             this.pendingAwaiter = awaiter;
                             this.builder.bjqro<egtua, FtpSessionHandler.CloseControlConnectionStateMachine>(ref awaiter, ref this);
                             return;
@@ -1127,10 +1117,7 @@ namespace obdevio
                     {
                         egtua = this.pendingAwaiter;
                         this.pendingAwaiter = default(egtua);
-                        int num3;
-                        int num2 = num3 = -1;
-                        num = num3;
-                        this.state = num3;
+                        this.state = num = -1;
                     }
                     egtua.mflqe();
                 }

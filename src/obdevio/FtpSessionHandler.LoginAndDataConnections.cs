@@ -756,7 +756,7 @@ namespace obdevio
 					{
 						// Every failure closes the socket and yields a null result instead of
 						// throwing. Callers must therefore check for null, not catch.
-						FtpSessionHandler.RunIgnoringErrors(new Action(connector.Close));
+						FtpSessionHandler.RunIgnoringErrors(connector.Close);
 						if (FtpExtensions.IsCancellation(ex))
 						{
 							session.LogDebug("Attempt to establish data connection was canceled.");
