@@ -70,7 +70,7 @@ namespace obdevio
         public static jrjmf[] ParseFacts(string value)
         {
             List<jrjmf> facts = new List<jrjmf>();
-            foreach (string key in value.Split(new char[1] { ';' }))
+            foreach (string key in value.Split(';'))
             {
                 jrjmf fact;
                 if (MlstFacts.factsByName.TryGetValue(key, out fact))
@@ -89,7 +89,7 @@ namespace obdevio
             foreach (KeyValuePair<string, jrjmf> keyValuePair in MlstFacts.factsByName)
             {
                 stringBuilder.Append(keyValuePair.Key);
-                if (Array.IndexOf<jrjmf>(facts, keyValuePair.Value) >= 0)
+                if (Array.IndexOf(facts, keyValuePair.Value) >= 0)
                     stringBuilder.Append('*');
                 stringBuilder.Append(';');
             }
