@@ -43,7 +43,7 @@ namespace obdevio
                 default:
                     // Any state not listed here throws rather than mapping to a default, so a new
                     // library state fails loudly instead of being misreported.
-                    throw gwkla.efrmp("state", connection, "Unknown state.");
+                    throw ErrorHelper.CreateArgumentOutOfRange("state", connection, "Unknown state.");
             }
         }
 
