@@ -10,11 +10,11 @@ namespace obdevio
 {
     static class FtpExtensions
     {
-        public static xitfa GetServerState(this elzuf connection)
+        public static xitfa GetServerState(this elzuf state)
         {
             // Initializing and Starting both map to the same value, and WaitingForRNTO maps like
             // Running, so callers cannot tell those states apart from the result.
-            switch (connection.pqugc)
+            switch (state.pqugc)
             {
                 case Rebex.Net.Servers.Ftp.FtpState.Initializing:
                     return xitfa.jyeel;
@@ -43,7 +43,7 @@ namespace obdevio
                 default:
                     // Any state not listed here throws rather than mapping to a default, so a new
                     // library state fails loudly instead of being misreported.
-                    throw ErrorHelper.CreateArgumentOutOfRange("state", connection, "Unknown state.");
+                    throw ErrorHelper.CreateArgumentOutOfRange("state", state, "Unknown state.");
             }
         }
 
