@@ -291,7 +291,7 @@ namespace obdevio
             // The single space separates the facts from the name, which is CR-escaped like other
             // reply text.
             stringBuilder.Append(' ');
-            stringBuilder.Append((string)item.azmtj.wflew());
+            stringBuilder.Append(item.azmtj.EscapeCarriageReturns());
             return stringBuilder.ToString();
         }
 
