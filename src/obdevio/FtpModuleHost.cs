@@ -123,8 +123,8 @@ namespace obdevio
             }
             catch (Exception ex)
             {
-                // num is still -1 if the failure came before the id was taken; Remove on a missing
-                // key does nothing.
+                // sessionId is still -1 if the failure came before the id was taken; Remove on a
+                // missing key does nothing.
                 this.server.jmxkl(LogLevel.Info, "Error while initializing session: {0}", ex);
                 lock (this.syncRoot)
                     this.sessions.Remove(sessionId);
