@@ -421,7 +421,7 @@ namespace wstin
             try
             {
                 // wait for client to confirm the shutdown
-                long start = xsyjy.vphkw;
+                long start = Environment.TickCount64;
 
                 // Capped at 64 reads so a command-channel peer that keeps sending cannot hold the
                 // shutdown open forever, even within the time limit.
@@ -443,7 +443,7 @@ namespace wstin
                         return TransferResult.UnexpectedData;
                     }
 
-                    var elapsed = xsyjy.vphkw - start;
+                    var elapsed = Environment.TickCount64 - start;
                     // The budget is measured from the first read, not refreshed per read. For
                     // example, with a 5000 ms timeout and 4200 ms gone, the next read gets 800 ms.
                     var remainingMs = timeout.TotalMilliseconds - elapsed;

@@ -418,7 +418,7 @@ namespace wstin
 				// Progress is logged at most once per 60000 clock ticks, and only when debug
 				// logging is enabled. nextReport moves forward by a fixed step, so after a long
 				// pause several later checks may fire in quick succession.
-				long nextReport = xsyjy.vphkw + 60000L;
+				long nextReport = Environment.TickCount64 + 60000L;
 				ArraySegment<byte> buffer = GetBuffer(LargeBufferSize);
 
 				int bytesRead;
@@ -427,7 +427,7 @@ namespace wstin
 					await channel.SendAsync(twdxk.xptwg(buffer, bytesRead)).ConfigureAwait(false);
 
 					bytesSinceReport += bytesRead;
-					if (LogUtil.IsEnabled(channel.Logger, LogLevel.Debug) && xsyjy.vphkw > nextReport)
+					if (LogUtil.IsEnabled(channel.Logger, LogLevel.Debug) && Environment.TickCount64 > nextReport)
 					{
 						// The first number is the bytes sent since the last report; the total
 						// comes from the channel's own counter.
@@ -531,7 +531,7 @@ namespace wstin
 				FtpExtensions.LogDebug(channel.Logger, "Data transfer started.");
 
 				long bytesSinceReport = 0L;
-				long nextReport = xsyjy.vphkw + 60000L;
+				long nextReport = Environment.TickCount64 + 60000L;
 				ArraySegment<byte> buffer = GetBuffer(LargeBufferSize);
 
 				// A read of zero means the client has closed its side: the upload is complete.
@@ -541,7 +541,7 @@ namespace wstin
 					itemStream.Write(buffer.Array, buffer.Offset, bytesReceived);
 
 					bytesSinceReport += bytesReceived;
-					if (LogUtil.IsEnabled(channel.Logger, LogLevel.Debug) && xsyjy.vphkw > nextReport)
+					if (LogUtil.IsEnabled(channel.Logger, LogLevel.Debug) && Environment.TickCount64 > nextReport)
 					{
 						FtpExtensions.LogDebug(channel.Logger, "...{0} bytes transferred (total: {1})...", bytesSinceReport, channel.BytesReceived);
 						bytesSinceReport = 0L;

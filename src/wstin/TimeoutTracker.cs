@@ -38,10 +38,10 @@ namespace wstin
         {
             _timer = new Timer(OnTimer, null, Timeout.Infinite, Timeout.Infinite);
             _startTime = DateTime.UtcNow;
-            // Activity is stored as ticks from xsyjy.vphkw. LastActivity converts them back to wall-clock
-            // time relative to this start pair. For example, a last activity 5000 after
-            // _startTicks gives _startTime plus 5 seconds.
-            _startTicks = xsyjy.vphkw;
+            // Activity is stored as ticks from Environment.TickCount64. LastActivity converts them
+            // back to wall-clock time relative to this start pair. For example, a last activity
+            // 5000 after _startTicks gives _startTime plus 5 seconds.
+            _startTicks = Environment.TickCount64;
 
             _idleTimeout = idleTimeout;
             _dataTimeout = dataTimeout;
@@ -64,7 +64,7 @@ namespace wstin
 
         public void Start()
         {
-            _lastControlActivity = _lastDataActivity = xsyjy.vphkw;
+            _lastControlActivity = _lastDataActivity = Environment.TickCount64;
             Reschedule();
         }
 
@@ -73,7 +73,7 @@ namespace wstin
         /// </summary>
         public void StartTransfer()
         {
-            _lastDataActivity = xsyjy.vphkw;
+            _lastDataActivity = Environment.TickCount64;
             _transferActive.TrySet();
             _dataTimedOut = false;
 
@@ -106,7 +106,7 @@ namespace wstin
         {
             if (_transferActive.IsSet)
             {
-                var elapsed = xsyjy.vphkw - _lastDataActivity;
+                var elapsed = Environment.TickCount64 - _lastDataActivity;
 
                 if (_dataTimeout > 0)
                 {
@@ -117,7 +117,7 @@ namespace wstin
             }
             else
             {
-                var elapsed = xsyjy.vphkw - Math.Max(_lastControlActivity, _lastDataActivity);
+                var elapsed = Environment.TickCount64 - Math.Max(_lastControlActivity, _lastDataActivity);
 
                 if (_idleTimeout > 0)
                 {
@@ -178,11 +178,11 @@ namespace wstin
         {
             if (channel == ChannelKind.Data)
             {
-                _lastDataActivity = xsyjy.vphkw;
+                _lastDataActivity = Environment.TickCount64;
             }
             else
             {
-                _lastControlActivity = xsyjy.vphkw;
+                _lastControlActivity = Environment.TickCount64;
             }
         }
 
