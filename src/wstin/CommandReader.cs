@@ -142,7 +142,7 @@ namespace wstin
 				int received;
 				try
 				{
-					received = await this.channel.ReceiveAsync(twdxk.kstvp<byte>(this.buffer, offset)).ConfigureAwait(false);
+					received = await this.channel.ReceiveAsync(this.buffer.Slice(offset)).ConfigureAwait(false);
 				}
 				catch (Exception ex)
 				{

@@ -312,7 +312,7 @@ namespace wstin
             // Payloads are logged only before TLS is in place, and only at Verbose level, so
             // decrypted secure traffic never reaches the log.
             if (!IsSecure && received > 0 && LogUtil.IsEnabled(Logger, LogLevel.Verbose))
-                FtpExtensions.LogVerboseData(Logger, "Received data:", twdxk.xrgvu<byte>(buffer, 0, received));
+                FtpExtensions.LogVerboseData(Logger, "Received data:", buffer.Slice(0, received));
 
             // A zero result (remote end closed) still counts as an operation and notifies the
             // owner.
@@ -343,10 +343,10 @@ namespace wstin
                     break;
 
                 if (!IsSecure && sent > 0 && LogUtil.IsEnabled(Logger, LogLevel.Verbose))
-                    FtpExtensions.LogVerboseData(Logger, "Sent data:", twdxk.xrgvu<byte>(buffer, 0, sent));
+                    FtpExtensions.LogVerboseData(Logger, "Sent data:", buffer.Slice(0, sent));
 
                 BytesSent = BytesSent + sent;
-                buffer = twdxk.kstvp<byte>(buffer, sent);
+                buffer = buffer.Slice(sent);
                 PrepareNextOperation();
             }
         }

@@ -524,7 +524,7 @@ namespace wstin
 			}
 		}
 
-		public static void LogVerboseData(this IObjectLogWriter logger, string message, mqceo<byte> data)
+		public static void LogVerboseData(this IObjectLogWriter logger, string message, ArraySegment<byte> data)
 		{
 			try
 			{

@@ -424,7 +424,7 @@ namespace wstin
 				int bytesRead;
 				while ((bytesRead = itemStream.Read(buffer.Array, buffer.Offset, buffer.Count)) > 0)
 				{
-					await channel.SendAsync(twdxk.xptwg(buffer, bytesRead)).ConfigureAwait(false);
+					await channel.SendAsync(buffer.Slice(0, bytesRead)).ConfigureAwait(false);
 
 					bytesSinceReport += bytesRead;
 					if (LogUtil.IsEnabled(channel.Logger, LogLevel.Debug) && Environment.TickCount64 > nextReport)

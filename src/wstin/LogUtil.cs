@@ -1,3 +1,4 @@
+using System;
 using Rebex;
 
 namespace wstin
@@ -40,7 +41,7 @@ namespace wstin
 		/// <summary>
 		/// Writes a message with a block of data if the level is enabled.
 		/// </summary>
-		public static void WriteData(IObjectLog log, LogLevel level, string area, string message, mqceo<byte> data)
+		public static void WriteData(IObjectLog log, LogLevel level, string area, string message, ArraySegment<byte> data)
 		{
 			if (IsEnabled(log, level))
 			{

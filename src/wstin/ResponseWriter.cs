@@ -45,7 +45,7 @@ namespace wstin
 
             var length = WriteLineToBuffer(line);
 
-            await TaskHelper.hcsrp(channel.SendAsync(twdxk.xptwg(buffer, length)), false);
+            await TaskHelper.hcsrp(channel.SendAsync(buffer.Slice(0, length)), false);
         }
 
         public async Task WriteResponseAsync(string code, string text)
@@ -79,7 +79,7 @@ namespace wstin
                 if (used + maxSize > buffer.Count && used > 0)
                 {
                     // flush what has been buffered so far
-                    await TaskHelper.hcsrp(channel.SendAsync(twdxk.xptwg(buffer, used)), false);
+                    await TaskHelper.hcsrp(channel.SendAsync(buffer.Slice(0, used)), false);
                     used = 0;
                 }
 
@@ -94,7 +94,7 @@ namespace wstin
 
             if (used > 0)
             {
-                await TaskHelper.hcsrp(channel.SendAsync(twdxk.xptwg(buffer, used)), false);
+                await TaskHelper.hcsrp(channel.SendAsync(buffer.Slice(0, used)), false);
             }
         }
 
