@@ -36,7 +36,7 @@ namespace wstin
             {
                 // Waits for whichever finishes first: the incoming command or the running
                 // transfer.
-                await pbzrs.sxsio(readTask, transfer).ConfigureAwait(false);
+                await Task.WhenAny(readTask, transfer).ConfigureAwait(false);
 
                 if (transfer.IsCompleted)
                 {
@@ -150,17 +150,17 @@ namespace wstin
                         if (dataState.PendingConnection != null)
                         {
                             firstTransferTask = dataState.PendingConnection;
-                            tasks.Add(firstTransferTask ?? pbzrs.slyxa);
+                            tasks.Add(firstTransferTask ?? Task.CompletedTask);
                         }
 
                         if (dataState.TransferTask != null)
                         {
                             secondTransferTask = dataState.TransferTask;
-                            tasks.Add(secondTransferTask ?? pbzrs.slyxa);
+                            tasks.Add(secondTransferTask ?? Task.CompletedTask);
                         }
 
                         // A single task is awaited directly, and several tasks are combined
-                        // through pbzrs.yizld. In both cases BoundedWait.WithTimeout bounds the wait with
+                        // through Task.WhenAll. In both cases BoundedWait.WithTimeout bounds the wait with
                         // settings.taskWaitTimeout.
                         if (tasks.Count == 1)
                         {
@@ -168,7 +168,7 @@ namespace wstin
                         }
                         else if (tasks.Count > 0)
                         {
-                            waitTask = BoundedWait.WithTimeout(pbzrs.yizld(tasks), settings.taskWaitTimeout);
+                            waitTask = BoundedWait.WithTimeout(Task.WhenAll(tasks), settings.taskWaitTimeout);
                         }
                     }
                     catch (Exception error)
