@@ -266,7 +266,7 @@ namespace wstin
             {
                 // Without a configured message, the default line is written as it stands. A
                 // configured message is wrapped as a 220 reply.
-                if (StringUtil.eazjd(welcomeMessage))
+                if (string.IsNullOrEmpty(welcomeMessage))
                 {
                     await responseWriter.WriteLineAsync(ReadyReply).ConfigureAwait(false);
                 }

@@ -16,7 +16,7 @@ namespace wstin
 		/// </summary>
 		internal async Task SiteAsync(string arguments)
 		{
-			if (!StringUtil.eazjd(arguments) && !StringUtil.EqualsIgnoreCase(arguments, "HELP"))
+			if (!string.IsNullOrEmpty(arguments) && !StringUtil.EqualsIgnoreCase(arguments, "HELP"))
 			{
 				FtpCommand siteCommand = new FtpCommand(arguments, true);
 				// An unrecognized SITE verb gets a 502 reply and is never executed.
@@ -39,7 +39,7 @@ namespace wstin
 			// With no argument, the whole SITE command table is listed as a 214 multi-line reply,
 			// one " NAME - description" line per entry. Names are padded to four characters so the
 			// descriptions line up.
-			if (StringUtil.eazjd(arguments))
+			if (string.IsNullOrEmpty(arguments))
 			{
 				// The shared reply buffer is cleared first so lines from an earlier multi-line
 				// reply are not sent again.
@@ -383,7 +383,7 @@ namespace wstin
 		{
 			// Without an argument MLST describes the current folder. The facts written are the
 			// ones chosen by OPTS MLST.
-			string fullPath = StringUtil.eazjd(path) ? this.currentDirectory : this.ResolvePath(this.currentDirectory, path);
+			string fullPath = string.IsNullOrEmpty(path) ? this.currentDirectory : this.ResolvePath(this.currentDirectory, path);
 			ItemInfo item = this.fileSystem.GetItemInfo(fullPath);
 			if (item == null)
 			{

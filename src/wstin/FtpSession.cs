@@ -938,7 +938,7 @@ namespace wstin
 						// With no argument, every known command is listed with its name padded to
 						// four characters; with an argument, only that command is described, or
 						// 502 is sent when it is not known.
-						if (StringUtil.eazjd(this.argument))
+						if (string.IsNullOrEmpty(this.argument))
 						{
 							session.outputMessage.Add("214-Supported commands:");
 							Dictionary<string, FtpCommandDefinition>.Enumerator enumerator = FtpCommandTable.Commands.GetEnumerator();

@@ -29,14 +29,6 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// Whether the string is null or empty.
-		/// </summary>
-		public static bool eazjd(string value)
-		{
-			return string.IsNullOrEmpty(value);
-		}
-
-		/// <summary>
 		/// Whether the strings are equal, ignoring case (ordinal).
 		/// </summary>
 		public static bool EqualsIgnoreCase(string a, string b)
