@@ -460,18 +460,6 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// Checks whether the task completed without fault or cancellation.
-		/// </summary>
-		public static bool mhzjo(this Task originalTask)
-		{
-			if (originalTask == null)
-			{
-				throw new ArgumentNullException("originalTask");
-			}
-			return originalTask.IsCompleted && !originalTask.IsFaulted && !originalTask.IsCanceled;
-		}
-
-		/// <summary>
 		/// Checks whether the task was cancelled or failed because of a cancellation.
 		/// </summary>
 		public static bool WasCancelled(this Task originalTask)

@@ -563,14 +563,14 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// 125 is sent only when FtpExtensions.mhzjo accepts dataState.PendingConnection and its Result has a non-null
-		/// Channel. Otherwise 150 is sent. Because the condition short-circuits, Result is read only
-		/// after mhzjo has returned true. Either reply goes through TrySendResponseAsync, so the
-		/// outcome comes back as a bool.
+		/// 125 is sent only when dataState.PendingConnection.IsCompletedSuccessfully is true and
+		/// its Result has a non-null Channel. Otherwise 150 is sent. Because the condition
+		/// short-circuits, Result is read only after IsCompletedSuccessfully has returned true.
+		/// Either reply goes through TrySendResponseAsync, so the outcome comes back as a bool.
 		/// </summary>
 		private Task<bool> SendOpeningDataReplyAsync()
 		{
-			return !FtpExtensions.mhzjo(dataState.PendingConnection) || dataState.PendingConnection.Result.Channel == null
+			return !dataState.PendingConnection.IsCompletedSuccessfully || dataState.PendingConnection.Result.Channel == null
 				? TrySendResponseAsync("150 Opening '{0}' data connection.", FtpExtensions.ToTypeString(dataState.TransferType))
 				: TrySendResponseAsync("125 Data connection already open; starting '{0}' transfer.", FtpExtensions.ToTypeString(dataState.TransferType));
 		}
