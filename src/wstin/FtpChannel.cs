@@ -487,7 +487,7 @@ namespace wstin
                 return;
 
             // Close TLS tunnel
-            await BoundedWait.WithTimeout(TaskHelper.gjjgc(transport.DisposeAsync()), settings.transportDisposeTimeout).ConfigureAwait(false);
+            await BoundedWait.WithTimeout(transport.DisposeAsync().AsTask(), settings.transportDisposeTimeout).ConfigureAwait(false);
         }
     }
 }

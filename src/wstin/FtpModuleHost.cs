@@ -134,7 +134,11 @@ namespace wstin
                         // The continuation closes the socket after the reply is sent, so the
                         // finally must not close it under the pending write.
                         closeSocket = false;
-                        TaskHelper.Forget(TaskHelper.nmotj(SocketUtil.SendAllAsync(socket, response), delegate(Task task) { socket.Close(); }));
+                        TaskHelper.Forget(SocketUtil.SendAllAsync(socket, response).ContinueWith(
+                            delegate(Task task) { socket.Close(); },
+                            CancellationToken.None,
+                            TaskContinuationOptions.None,
+                            TaskScheduler.Default));
                     }
                     return;
                 }

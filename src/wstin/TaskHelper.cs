@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace wstin
 {
 	/// <summary>
-	/// Task helpers: awaiters for the decompiled state machines, fire-and-forget, continuations.
+	/// Task helpers: awaiters for the decompiled state machines, fire-and-forget.
 	/// </summary>
 	internal static class TaskHelper
 	{
@@ -48,22 +48,6 @@ namespace wstin
 				CancellationToken.None,
 				TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously,
 				TaskScheduler.Default);
-		}
-
-		/// <summary>
-		/// Runs the action after the task, whatever its outcome; returns the continuation's task.
-		/// </summary>
-		public static Task nmotj(Task task, Action<Task> continuation)
-		{
-			return task.ContinueWith(continuation, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
-		}
-
-		/// <summary>
-		/// Converts a value task to a task.
-		/// </summary>
-		public static Task gjjgc(ValueTask task)
-		{
-			return task.AsTask();
 		}
 	}
 }
