@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Diagnostics;
 using Rebex;
 using Rebex.IO;
@@ -18,9 +19,9 @@ namespace wstin
 
 			public string argument;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 
-			private fznqr<bool?> pendingCheck;
+			private ConfiguredTaskAwaitable<bool?>.ConfiguredTaskAwaiter pendingCheck;
 
 			private bool loginCompleted;
 
@@ -37,40 +38,38 @@ namespace wstin
 					// session state stays as it was.
 					if (state == 0 || state == 1)
 					{
-						qwjyg awaiter = pendingAwaiter;
-						pendingAwaiter = default(qwjyg);
+						ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter = pendingAwaiter;
+						pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						state = -1;
-						awaiter.dykzz();
+						awaiter.GetResult();
 					}
 					else if (state < 0 && session.login.IsLoggedIn)
 					{
 						// A session that is already logged in is refused with 501 rather than
 						// logged in a second time.
-						qwjyg awaiter = TaskHelper.hcsrp(session.SendResponseAsync("501 Disconnect first to re-login."), false);
-						awaiter = awaiter.zdpmc();
-						if (!awaiter.cxqrl)
+						ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter = session.SendResponseAsync("501 Disconnect first to re-login.").ConfigureAwait(false).GetAwaiter();
+						if (!awaiter.IsCompleted)
 						{
 							state = 0;
 							pendingAwaiter = awaiter;
 							builder.acqnx(ref awaiter, ref this);
 							return;
 						}
-						awaiter.dykzz();
+						awaiter.GetResult();
 					}
 					else if (state < 0 && session.login.Step != LoginStep.CodeExpected)
 					{
 						// An account is accepted only in the one waiting state the check names;
 						// any other state gets 501 asking for the user name first.
-						qwjyg awaiter = TaskHelper.hcsrp(session.SendResponseAsync("501 Unable to accept 'ACCT' in the current state. Send 'USER' first."), false);
-						awaiter = awaiter.zdpmc();
-						if (!awaiter.cxqrl)
+						ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter = session.SendResponseAsync("501 Unable to accept 'ACCT' in the current state. Send 'USER' first.").ConfigureAwait(false).GetAwaiter();
+						if (!awaiter.IsCompleted)
 						{
 							state = 1;
 							pendingAwaiter = awaiter;
 							builder.acqnx(ref awaiter, ref this);
 							return;
 						}
-						awaiter.dykzz();
+						awaiter.GetResult();
 					}
 					else
 					{
@@ -89,10 +88,10 @@ namespace wstin
 								// successful login, 4 a refusal. The flag is set only after the
 								// 230 reply has been sent.
 								bool loggedIn = state == 3;
-								qwjyg awaiter = pendingAwaiter;
-								pendingAwaiter = default(qwjyg);
+								ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter = pendingAwaiter;
+								pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 								state = -1;
-								awaiter.dykzz();
+								awaiter.GetResult();
 								if (loggedIn)
 								{
 									loginCompleted = true;
@@ -100,18 +99,17 @@ namespace wstin
 							}
 							else
 							{
-								fznqr<bool?> checkAwaiter;
+								ConfiguredTaskAwaitable<bool?>.ConfiguredTaskAwaiter checkAwaiter;
 								if (state == 2)
 								{
 									checkAwaiter = pendingCheck;
-									pendingCheck = default(fznqr<bool?>);
+									pendingCheck = default(ConfiguredTaskAwaitable<bool?>.ConfiguredTaskAwaiter);
 									state = -1;
 								}
 								else
 								{
-									checkAwaiter = TaskHelper.qkqeb<bool?>(session.login.CodeVerifier(argument), false);
-									checkAwaiter = checkAwaiter.bcmfr();
-									if (!checkAwaiter.wdcgj)
+									checkAwaiter = session.login.CodeVerifier(argument).ConfigureAwait(false).GetAwaiter();
+									if (!checkAwaiter.IsCompleted)
 									{
 										state = 2;
 										pendingCheck = checkAwaiter;
@@ -121,36 +119,34 @@ namespace wstin
 								}
 								// A null or false result counts as failure, so only an explicit
 								// true logs the user in.
-								if (checkAwaiter.dczig() == true)
+								if (checkAwaiter.GetResult() == true)
 								{
 									// The login is completed before 230 is sent. If sending
 									// throws, the flag is still false and the finally block runs
 									// the undo step.
 									session.login.CompleteCode();
-									qwjyg awaiter = TaskHelper.hcsrp(session.SendResponseAsync("230", session.login.SuccessMessage), false);
-									awaiter = awaiter.zdpmc();
-									if (!awaiter.cxqrl)
+									ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter = session.SendResponseAsync("230", session.login.SuccessMessage).ConfigureAwait(false).GetAwaiter();
+									if (!awaiter.IsCompleted)
 									{
 										state = 3;
 										pendingAwaiter = awaiter;
 										builder.acqnx(ref awaiter, ref this);
 										return;
 									}
-									awaiter.dykzz();
+									awaiter.GetResult();
 									loginCompleted = true;
 								}
 								else
 								{
-									qwjyg awaiter = TaskHelper.hcsrp(session.SendResponseAsync("530", session.login.RejectionMessage), false);
-									awaiter = awaiter.zdpmc();
-									if (!awaiter.cxqrl)
+									ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter = session.SendResponseAsync("530", session.login.RejectionMessage).ConfigureAwait(false).GetAwaiter();
+									if (!awaiter.IsCompleted)
 									{
 										state = 4;
 										pendingAwaiter = awaiter;
 										builder.acqnx(ref awaiter, ref this);
 										return;
 									}
-									awaiter.dykzz();
+									awaiter.GetResult();
 								}
 							}
 						}
@@ -196,7 +192,7 @@ namespace wstin
 
 			public FtpSession session;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 
 			/// <summary>
 			/// SYST reply. State 0 or 1 means a reply was already pending and is only finished
@@ -206,11 +202,11 @@ namespace wstin
 			{
 				try
 				{
-					qwjyg awaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 					if (state == 0 || state == 1)
 					{
 						awaiter = pendingAwaiter;
-						pendingAwaiter = default(qwjyg);
+						pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						state = -1;
 					}
 					else
@@ -221,16 +217,15 @@ namespace wstin
 						// L8 string.
 						if (string.IsNullOrEmpty(systemType))
 						{
-							awaiter = TaskHelper.hcsrp(session.SendResponseAsync("215 UNIX Type: L8"), false);
+							awaiter = session.SendResponseAsync("215 UNIX Type: L8").ConfigureAwait(false).GetAwaiter();
 							replyState = 0;
 						}
 						else
 						{
-							awaiter = TaskHelper.hcsrp(session.SendReplyAsync("215 {0}", systemType), false);
+							awaiter = session.SendReplyAsync("215 {0}", systemType).ConfigureAwait(false).GetAwaiter();
 							replyState = 1;
 						}
-						awaiter = awaiter.zdpmc();
-						if (!awaiter.cxqrl)
+						if (!awaiter.IsCompleted)
 						{
 							state = replyState;
 							pendingAwaiter = awaiter;
@@ -238,7 +233,7 @@ namespace wstin
 							return;
 						}
 					}
-					awaiter.dykzz();
+					awaiter.GetResult();
 				}
 				catch (Exception ex)
 				{
@@ -267,7 +262,7 @@ namespace wstin
 
 			public FtpSession session;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 
 			/// <summary>
 			/// OPTS handler. Any non-negative state resumes a pending reply. The option name is
@@ -278,11 +273,11 @@ namespace wstin
 			{
 				try
 				{
-					qwjyg awaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 					if (state >= 0)
 					{
 						awaiter = pendingAwaiter;
-						pendingAwaiter = default(qwjyg);
+						pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						state = -1;
 					}
 					else
@@ -309,7 +304,7 @@ namespace wstin
 								if (StringUtil.EqualsIgnoreCase(argument, "ON") || argument == "")
 								{
 									session.commandReader.Encoding = session.responseWriter.Encoding = EncodingTools.UTF8;
-									awaiter = TaskHelper.hcsrp(session.SendResponseAsync("200 Enabled UTF-8 encoding."), false);
+									awaiter = session.SendResponseAsync("200 Enabled UTF-8 encoding.").ConfigureAwait(false).GetAwaiter();
 									replyState = 0;
 								}
 								else if (StringUtil.EqualsIgnoreCase(argument, "OFF"))
@@ -320,18 +315,18 @@ namespace wstin
 									session.commandReader.Encoding = session.responseWriter.Encoding = session.settings.FtpEncoding;
 									if (EncodingTools.IsUtf8(session.commandReader.Encoding))
 									{
-										awaiter = TaskHelper.hcsrp(session.SendResponseAsync("202 Cannot disable UTF-8 encoding."), false);
+										awaiter = session.SendResponseAsync("202 Cannot disable UTF-8 encoding.").ConfigureAwait(false).GetAwaiter();
 										replyState = 1;
 									}
 									else
 									{
-										awaiter = TaskHelper.hcsrp(session.SendResponseAsync("200 Disabled UTF-8 encoding."), false);
+										awaiter = session.SendResponseAsync("200 Disabled UTF-8 encoding.").ConfigureAwait(false).GetAwaiter();
 										replyState = 2;
 									}
 								}
 								else
 								{
-									awaiter = TaskHelper.hcsrp(session.SendReplyAsync("501 Invalid options for '{0}'.", option), false);
+									awaiter = session.SendReplyAsync("501 Invalid options for '{0}'.", option).ConfigureAwait(false).GetAwaiter();
 									replyState = 3;
 								}
 								break;
@@ -339,7 +334,7 @@ namespace wstin
 								// The reply echoes the option set as it stands after parsing, not
 								// the raw argument.
 								session.dataState.RequestedFacts = MlstFacts.ParseFacts(argument);
-								awaiter = TaskHelper.hcsrp(session.SendReplyAsync("200 {0}", MlstFacts.GetOptionsResponse(session.dataState.RequestedFacts)), false);
+								awaiter = session.SendReplyAsync("200 {0}", MlstFacts.GetOptionsResponse(session.dataState.RequestedFacts)).ConfigureAwait(false).GetAwaiter();
 								replyState = 4;
 								break;
 							default:
@@ -348,18 +343,17 @@ namespace wstin
 								// implemented".
 								if (option.Length == 0)
 								{
-									awaiter = TaskHelper.hcsrp(session.SendResponseAsync("501 Invalid number of arguments."), false);
+									awaiter = session.SendResponseAsync("501 Invalid number of arguments.").ConfigureAwait(false).GetAwaiter();
 									replyState = 5;
 								}
 								else
 								{
-									awaiter = TaskHelper.hcsrp(session.SendReplyAsync("500 'OPTS {0}' not implemented.", option), false);
+									awaiter = session.SendReplyAsync("500 'OPTS {0}' not implemented.", option).ConfigureAwait(false).GetAwaiter();
 									replyState = 6;
 								}
 								break;
 						}
-						awaiter = awaiter.zdpmc();
-						if (!awaiter.cxqrl)
+						if (!awaiter.IsCompleted)
 						{
 							state = replyState;
 							pendingAwaiter = awaiter;
@@ -367,7 +361,7 @@ namespace wstin
 							return;
 						}
 					}
-					awaiter.dykzz();
+					awaiter.GetResult();
 				}
 				catch (Exception ex)
 				{
@@ -394,7 +388,7 @@ namespace wstin
 
 			public FtpSession session;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 
 			/// <summary>
 			/// Changes to the parent folder. The state starts non-zero, 0 means the reply is
@@ -404,13 +398,12 @@ namespace wstin
 			{
 				try
 				{
-					qwjyg awaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 					if (state != 0)
 					{
 						session.currentDirectory = session.pathSemantics.Resolve(session.currentDirectory, "..");
-						awaiter = TaskHelper.hcsrp(session.SendReplyAsync("250 Directory changed to \"{0}\".", FtpExtensions.EscapePath(session.currentDirectory)), false);
-						awaiter = awaiter.zdpmc();
-						if (!awaiter.cxqrl)
+						awaiter = session.SendReplyAsync("250 Directory changed to \"{0}\".", FtpExtensions.EscapePath(session.currentDirectory)).ConfigureAwait(false).GetAwaiter();
+						if (!awaiter.IsCompleted)
 						{
 							state = 0;
 							pendingAwaiter = awaiter;
@@ -421,10 +414,10 @@ namespace wstin
 					else
 					{
 						awaiter = pendingAwaiter;
-						pendingAwaiter = default(qwjyg);
+						pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						state = -1;
 					}
-					awaiter.dykzz();
+					awaiter.GetResult();
 				}
 				catch (Exception ex)
 				{
@@ -453,17 +446,17 @@ namespace wstin
 
 			public string argument;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 
 			void iddvb.zmets()
 			{
 				try
 				{
-					qwjyg awaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 					if (state == 0 || state == 1)
 					{
 						awaiter = pendingAwaiter;
-						pendingAwaiter = default(qwjyg);
+						pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						state = -1;
 					}
 					else
@@ -476,17 +469,16 @@ namespace wstin
 						int replyState;
 						if (directoryInfo == null || directoryInfo.Type != ItemType.Directory)
 						{
-							awaiter = TaskHelper.hcsrp(session.SendResponseAsync("550 No such directory."), false);
+							awaiter = session.SendResponseAsync("550 No such directory.").ConfigureAwait(false).GetAwaiter();
 							replyState = 1;
 						}
 						else
 						{
 							session.currentDirectory = path;
-							awaiter = TaskHelper.hcsrp(session.SendReplyAsync("250 Directory changed to \"{0}\".", FtpExtensions.EscapePath(path)), false);
+							awaiter = session.SendReplyAsync("250 Directory changed to \"{0}\".", FtpExtensions.EscapePath(path)).ConfigureAwait(false).GetAwaiter();
 							replyState = 0;
 						}
-						awaiter = awaiter.zdpmc();
-						if (!awaiter.cxqrl)
+						if (!awaiter.IsCompleted)
 						{
 							state = replyState;
 							pendingAwaiter = awaiter;
@@ -494,7 +486,7 @@ namespace wstin
 							return;
 						}
 					}
-					awaiter.dykzz();
+					awaiter.GetResult();
 				}
 				catch (Exception ex)
 				{
@@ -521,7 +513,7 @@ namespace wstin
 
 			public FtpSession session;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 
 			/// <summary>
 			/// PWD: reports the current folder inside quotes, formatted the same way as the
@@ -531,12 +523,11 @@ namespace wstin
 			{
 				try
 				{
-					qwjyg awaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 					if (state != 0)
 					{
-						awaiter = TaskHelper.hcsrp(session.SendReplyAsync("257 \"{0}\" is current directory.", FtpExtensions.EscapePath(session.currentDirectory)), false);
-						awaiter = awaiter.zdpmc();
-						if (!awaiter.cxqrl)
+						awaiter = session.SendReplyAsync("257 \"{0}\" is current directory.", FtpExtensions.EscapePath(session.currentDirectory)).ConfigureAwait(false).GetAwaiter();
+						if (!awaiter.IsCompleted)
 						{
 							state = 0;
 							pendingAwaiter = awaiter;
@@ -547,10 +538,10 @@ namespace wstin
 					else
 					{
 						awaiter = pendingAwaiter;
-						pendingAwaiter = default(qwjyg);
+						pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						state = -1;
 					}
-					awaiter.dykzz();
+					awaiter.GetResult();
 				}
 				catch (Exception ex)
 				{
@@ -583,7 +574,7 @@ namespace wstin
 
 			private int errorFlag;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 
 			/// <summary>
 			/// Creates a folder. State 0 resumes the 257 reply and 1 resumes the 550 reply. The
@@ -594,13 +585,13 @@ namespace wstin
 			{
 				try
 				{
-					qwjyg awaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 					if (state == 1)
 					{
 						awaiter = pendingAwaiter;
-						pendingAwaiter = default(qwjyg);
+						pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						state = -1;
-						awaiter.dykzz();
+						awaiter.GetResult();
 					}
 					else
 					{
@@ -615,9 +606,8 @@ namespace wstin
 							if (state != 0)
 							{
 								session.fileSystem.CreateDirectory(path);
-								awaiter = TaskHelper.hcsrp(session.SendReplyAsync("257 \"{0}\" directory created.", FtpExtensions.EscapePath(path)), false);
-								awaiter = awaiter.zdpmc();
-								if (!awaiter.cxqrl)
+								awaiter = session.SendReplyAsync("257 \"{0}\" directory created.", FtpExtensions.EscapePath(path)).ConfigureAwait(false).GetAwaiter();
+								if (!awaiter.IsCompleted)
 								{
 									state = 0;
 									pendingAwaiter = awaiter;
@@ -628,10 +618,10 @@ namespace wstin
 							else
 							{
 								awaiter = pendingAwaiter;
-								pendingAwaiter = default(qwjyg);
+								pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 								state = -1;
 							}
-							awaiter.dykzz();
+							awaiter.GetResult();
 						}
 						catch (VirtualFileSystemException error)
 						{
@@ -641,16 +631,15 @@ namespace wstin
 						if (errorFlag == 1)
 						{
 							VirtualFileSystemException failure = (VirtualFileSystemException)caughtError;
-							awaiter = TaskHelper.hcsrp(session.SendReplyAsync("550 {0}", failure.Message), false);
-							awaiter = awaiter.zdpmc();
-							if (!awaiter.cxqrl)
+							awaiter = session.SendReplyAsync("550 {0}", failure.Message).ConfigureAwait(false).GetAwaiter();
+							if (!awaiter.IsCompleted)
 							{
 								state = 1;
 								pendingAwaiter = awaiter;
 								builder.acqnx(ref awaiter, ref this);
 								return;
 							}
-							awaiter.dykzz();
+							awaiter.GetResult();
 						}
 					}
 					// The captured error is released so the finished state machine does not keep
@@ -686,7 +675,7 @@ namespace wstin
 
 			private string resolvedPath;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 
 			private object caughtError;
 
@@ -700,13 +689,13 @@ namespace wstin
 			{
 				try
 				{
-					qwjyg awaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 					if (state == 0 || state == 2)
 					{
 						awaiter = pendingAwaiter;
-						pendingAwaiter = default(qwjyg);
+						pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						state = -1;
-						awaiter.dykzz();
+						awaiter.GetResult();
 					}
 					else
 					{
@@ -717,16 +706,15 @@ namespace wstin
 						// The root is refused before the file system is asked to remove it.
 						if (state != 1 && resolvedPath == "/")
 						{
-							awaiter = TaskHelper.hcsrp(session.SendResponseAsync("550 Cannot remove root directory."), false);
-							awaiter = awaiter.zdpmc();
-							if (!awaiter.cxqrl)
+							awaiter = session.SendResponseAsync("550 Cannot remove root directory.").ConfigureAwait(false).GetAwaiter();
+							if (!awaiter.IsCompleted)
 							{
 								state = 0;
 								pendingAwaiter = awaiter;
 								builder.acqnx(ref awaiter, ref this);
 								return;
 							}
-							awaiter.dykzz();
+							awaiter.GetResult();
 						}
 						else
 						{
@@ -739,9 +727,8 @@ namespace wstin
 								if (state != 1)
 								{
 									session.fileSystem.DeleteDirectory(resolvedPath);
-									awaiter = TaskHelper.hcsrp(session.SendResponseAsync("250 Directory removed successfully."), false);
-									awaiter = awaiter.zdpmc();
-									if (!awaiter.cxqrl)
+									awaiter = session.SendResponseAsync("250 Directory removed successfully.").ConfigureAwait(false).GetAwaiter();
+									if (!awaiter.IsCompleted)
 									{
 										state = 1;
 										pendingAwaiter = awaiter;
@@ -752,10 +739,10 @@ namespace wstin
 								else
 								{
 									awaiter = pendingAwaiter;
-									pendingAwaiter = default(qwjyg);
+									pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 									state = -1;
 								}
-								awaiter.dykzz();
+								awaiter.GetResult();
 							}
 							catch (VirtualFileSystemException error)
 							{
@@ -782,16 +769,15 @@ namespace wstin
 								{
 									reply = "550 " + failure.Message;
 								}
-								awaiter = TaskHelper.hcsrp(session.SendResponseAsync(reply), false);
-								awaiter = awaiter.zdpmc();
-								if (!awaiter.cxqrl)
+								awaiter = session.SendResponseAsync(reply).ConfigureAwait(false).GetAwaiter();
+								if (!awaiter.IsCompleted)
 								{
 									state = 2;
 									pendingAwaiter = awaiter;
 									builder.acqnx(ref awaiter, ref this);
 									return;
 								}
-								awaiter.dykzz();
+								awaiter.GetResult();
 							}
 						}
 					}
@@ -826,7 +812,7 @@ namespace wstin
 
 			public string argument;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 
 			/// <summary>
 			/// First half of a rename. State 1 resumes after 350 and then switches the session to
@@ -837,20 +823,20 @@ namespace wstin
 			{
 				try
 				{
-					qwjyg awaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 					if (state == 0 || state == 2)
 					{
 						awaiter = pendingAwaiter;
-						pendingAwaiter = default(qwjyg);
+						pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						state = -1;
-						awaiter.dykzz();
+						awaiter.GetResult();
 					}
 					else if (state == 1)
 					{
 						awaiter = pendingAwaiter;
-						pendingAwaiter = default(qwjyg);
+						pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						state = -1;
-						awaiter.dykzz();
+						awaiter.GetResult();
 						session.TrySetState(FtpState.WaitingForRNTO);
 					}
 					else
@@ -859,29 +845,27 @@ namespace wstin
 						ItemInfo directoryInfo = session.fileSystem.GetItemInfo(path);
 						if (directoryInfo == null)
 						{
-							awaiter = TaskHelper.hcsrp(session.SendResponseAsync(NoSuchFileReply), false);
-							awaiter = awaiter.zdpmc();
-							if (!awaiter.cxqrl)
+							awaiter = session.SendResponseAsync(NoSuchFileReply).ConfigureAwait(false).GetAwaiter();
+							if (!awaiter.IsCompleted)
 							{
 								state = 2;
 								pendingAwaiter = awaiter;
 								builder.acqnx(ref awaiter, ref this);
 								return;
 							}
-							awaiter.dykzz();
+							awaiter.GetResult();
 						}
 						else if (directoryInfo.Type != ItemType.File && directoryInfo.Type != ItemType.Directory)
 						{
-							awaiter = TaskHelper.hcsrp(session.SendResponseAsync("550 Unable to rename the specified item."), false);
-							awaiter = awaiter.zdpmc();
-							if (!awaiter.cxqrl)
+							awaiter = session.SendResponseAsync("550 Unable to rename the specified item.").ConfigureAwait(false).GetAwaiter();
+							if (!awaiter.IsCompleted)
 							{
 								state = 0;
 								pendingAwaiter = awaiter;
 								builder.acqnx(ref awaiter, ref this);
 								return;
 							}
-							awaiter.dykzz();
+							awaiter.GetResult();
 						}
 						else
 						{
@@ -890,16 +874,15 @@ namespace wstin
 							session.renameFromItem = directoryInfo;
 							session.renameFromPath = path;
 							string kind = ((directoryInfo.Type == ItemType.Directory) ? "Directory" : "File");
-							awaiter = TaskHelper.hcsrp(session.SendReplyAsync("350 {0} exists, ready for destination name.", kind), false);
-							awaiter = awaiter.zdpmc();
-							if (!awaiter.cxqrl)
+							awaiter = session.SendReplyAsync("350 {0} exists, ready for destination name.", kind).ConfigureAwait(false).GetAwaiter();
+							if (!awaiter.IsCompleted)
 							{
 								state = 1;
 								pendingAwaiter = awaiter;
 								builder.acqnx(ref awaiter, ref this);
 								return;
 							}
-							awaiter.dykzz();
+							awaiter.GetResult();
 							// The session switches to waiting for the destination name only after
 							// the 350 reply has been sent.
 							session.TrySetState(FtpState.WaitingForRNTO);
@@ -933,7 +916,7 @@ namespace wstin
 
 			public string argument;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 
 			/// <summary>
 			/// Second half of a rename. It is refused unless the first half stored both the source
@@ -944,26 +927,25 @@ namespace wstin
 			{
 				try
 				{
-					qwjyg awaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 					if (state == 0)
 					{
 						awaiter = pendingAwaiter;
-						pendingAwaiter = default(qwjyg);
+						pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						state = -1;
-						awaiter.dykzz();
+						awaiter.GetResult();
 					}
 					else if (state != 1 && state != 2 && (session.renameFromItem == null || session.renameFromPath == null))
 					{
-						awaiter = TaskHelper.hcsrp(session.SendResponseAsync(ExpectedRnfrReply), false);
-						awaiter = awaiter.zdpmc();
-						if (!awaiter.cxqrl)
+						awaiter = session.SendResponseAsync(ExpectedRnfrReply).ConfigureAwait(false).GetAwaiter();
+						if (!awaiter.IsCompleted)
 						{
 							state = 0;
 							pendingAwaiter = awaiter;
 							builder.acqnx(ref awaiter, ref this);
 							return;
 						}
-						awaiter.dykzz();
+						awaiter.GetResult();
 					}
 					else
 					{
@@ -972,9 +954,9 @@ namespace wstin
 							if (state == 1 || state == 2)
 							{
 								awaiter = pendingAwaiter;
-								pendingAwaiter = default(qwjyg);
+								pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 								state = -1;
-								awaiter.dykzz();
+								awaiter.GetResult();
 							}
 							else
 							{
@@ -984,29 +966,27 @@ namespace wstin
 								{
 									session.fileSystem.MoveItem(session.renameFromPath, path);
 									string kind = ((session.renameFromItem.Type == ItemType.Directory) ? "Directory" : "File");
-									awaiter = TaskHelper.hcsrp(session.SendReplyAsync("250 {0} renamed successfully.", kind), false);
-									awaiter = awaiter.zdpmc();
-									if (!awaiter.cxqrl)
+									awaiter = session.SendReplyAsync("250 {0} renamed successfully.", kind).ConfigureAwait(false).GetAwaiter();
+									if (!awaiter.IsCompleted)
 									{
 										state = 1;
 										pendingAwaiter = awaiter;
 										builder.acqnx(ref awaiter, ref this);
 										return;
 									}
-									awaiter.dykzz();
+									awaiter.GetResult();
 								}
 								else
 								{
-									awaiter = TaskHelper.hcsrp(session.SendResponseAsync("553 Target already exists."), false);
-									awaiter = awaiter.zdpmc();
-									if (!awaiter.cxqrl)
+									awaiter = session.SendResponseAsync("553 Target already exists.").ConfigureAwait(false).GetAwaiter();
+									if (!awaiter.IsCompleted)
 									{
 										state = 2;
 										pendingAwaiter = awaiter;
 										builder.acqnx(ref awaiter, ref this);
 										return;
 									}
-									awaiter.dykzz();
+									awaiter.GetResult();
 								}
 							}
 						}

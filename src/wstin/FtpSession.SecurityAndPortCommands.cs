@@ -15,7 +15,7 @@ namespace wstin
     internal async Task AuthAsync(string mechanism)
     {
       if (controlProtection == FtpProtection.Disabled) {
-        await TaskHelper.hcsrp(SendResponseAsync(AuthDisabledReply), false);
+        await SendResponseAsync(AuthDisabledReply).ConfigureAwait(false);
         return;
       }
 
@@ -23,29 +23,29 @@ namespace wstin
         // In implicit mode the channel is already secure from the start, so AUTH gets the same
         // reply as when protection is disabled.
         if (sslMode == SslMode.Implicit) {
-          await TaskHelper.hcsrp(SendResponseAsync(AuthDisabledReply), false);
+          await SendResponseAsync(AuthDisabledReply).ConfigureAwait(false);
         }
         else if (controlChannel.IsSecure) {
-          await TaskHelper.hcsrp(SendResponseAsync("534 TLS already negotiated."), false);
+          await SendResponseAsync("534 TLS already negotiated.").ConfigureAwait(false);
         }
         else if (login.IsLoggedIn) {
-          await TaskHelper.hcsrp(SendResponseAsync("503 Unable to negotiate TLS when already authenticated."), false);
+          await SendResponseAsync("503 Unable to negotiate TLS when already authenticated.").ConfigureAwait(false);
         }
         else if (certificates.Length == 0) {
           LogError("Unable to negotiate FTP over TLS (no server certificate).");
-          await TaskHelper.hcsrp(SendResponseAsync("550 Unable to negotiate secure channel."), false);
+          await SendResponseAsync("550 Unable to negotiate secure channel.").ConfigureAwait(false);
         }
         else {
           // The 234 reply must go out before the handshake starts, because the client waits for it
           // before switching.
-          await TaskHelper.hcsrp(SendResponseAsync("234 Switching to TLS."), false);
+          await SendResponseAsync("234 Switching to TLS.").ConfigureAwait(false);
           // On failure SecureControlConnectionAsync has already moved the session to EndingSession, so the command loop
           // ends after this command.
-          await TaskHelper.qkqeb(SecureControlConnectionAsync(), false);
+          await SecureControlConnectionAsync().ConfigureAwait(false);
         }
       }
       else {
-        await TaskHelper.hcsrp(SendResponseAsync("504 Authentication mechanism not supported."), false);
+        await SendResponseAsync("504 Authentication mechanism not supported.").ConfigureAwait(false);
       }
     }
 
@@ -55,31 +55,31 @@ namespace wstin
       // The offset is parsed straight into the session state; anything that isn't a number gets
       // the syntax-error reply.
       if (!long.TryParse (argument, out dataState.RestartOffset)) {
-        await TaskHelper.hcsrp(SendResponseAsync(InvalidArgumentReply), false);
+        await SendResponseAsync(InvalidArgumentReply).ConfigureAwait(false);
         return;
       }
 
-      await TaskHelper.hcsrp(SendReplyAsync("350 Restarting at {0}.", dataState.RestartOffset), false);
+      await SendReplyAsync("350 Restarting at {0}.", dataState.RestartOffset).ConfigureAwait(false);
     }
 
     // PORT / EPRT
     internal async Task PortAsync(string command, string argument, bool extended)
     {
-      await TaskHelper.hcsrp(DiscardPendingDataConnectionAsync(false), false);
+      await DiscardPendingDataConnectionAsync(false).ConfigureAwait(false);
 
-      if (await TaskHelper.qkqeb(CheckDataProtectionAsync(), false))
+      if (await CheckDataProtectionAsync().ConfigureAwait(false))
       {
         // A pending REST offset is reset here rather than applied to the new data connection.
         if (dataState.RestartOffset > 0L) {
           // restarting out of blue is not allowed
           dataState.RestartOffset = 0L;
 
-          await TaskHelper.hcsrp(SendReplyAsync(CommandAfterRestReply, command), false);
+          await SendReplyAsync(CommandAfterRestReply, command).ConfigureAwait(false);
         }
         else
         {
           if (epsvAll) {
-            await TaskHelper.hcsrp(SendResponseAsync(NotAllowedAfterEpsvAllReply), false);
+            await SendResponseAsync(NotAllowedAfterEpsvAllReply).ConfigureAwait(false);
           }
           else
           {
@@ -90,19 +90,19 @@ namespace wstin
               : FtpUtil.ParsePortAddress (argument, out address, out port);
 
             if (!parsed) {
-              await TaskHelper.hcsrp(SendResponseAsync(InvalidArgumentReply), false);
+              await SendResponseAsync(InvalidArgumentReply).ConfigureAwait(false);
             }
             else
             {
               // Unless settings.FtpAllowForeignDataConnections allows it, the data connection may
               // only go back to the same address the control connection came from.
               if (!settings.FtpAllowForeignDataConnections && !address.Equals (controlChannel.RemoteEndPoint.Address)) {
-                await TaskHelper.hcsrp(SendResponseAsync("425 Connections to other hosts not allowed."), false);
+                await SendResponseAsync("425 Connections to other hosts not allowed.").ConfigureAwait(false);
               }
               else
               {
-                if (controlChannel.IsSecure) await TaskHelper.hcsrp(controlChannel.SendSessionTicketAsync(), false);
-                await TaskHelper.hcsrp(SendReplyAsync("200 {0} OK.", command), false);
+                if (controlChannel.IsSecure) await controlChannel.SendSessionTicketAsync().ConfigureAwait(false);
+                await SendReplyAsync("200 {0} OK.", command).ConfigureAwait(false);
 
                 dataState.PendingConnection = StartDataConnection(DataConnectionMode.Active, dataState.IsProtected, new IPEndPoint (address, port));
               }
@@ -115,9 +115,9 @@ namespace wstin
     // PASV / EPSV
     internal async Task PasvAsync(string command, string argument, bool extended)
     {
-      await TaskHelper.hcsrp(DiscardPendingDataConnectionAsync(false), false);
+      await DiscardPendingDataConnectionAsync(false).ConfigureAwait(false);
 
-      if (await TaskHelper.qkqeb(CheckDataProtectionAsync(), false))
+      if (await CheckDataProtectionAsync().ConfigureAwait(false))
       {
         // A REST offset can't carry over to a new data connection setup, so it is cleared and the
         // command is refused.
@@ -125,13 +125,13 @@ namespace wstin
           // restarting out of blue is not allowed
           dataState.RestartOffset = 0L;
 
-          await TaskHelper.hcsrp(SendReplyAsync(CommandAfterRestReply, command), false);
+          await SendReplyAsync(CommandAfterRestReply, command).ConfigureAwait(false);
           return;
         }
 
         // Once EPSV ALL is in effect, only extended passive requests are accepted.
         if (epsvAll && !extended) {
-          await TaskHelper.hcsrp(SendResponseAsync(NotAllowedAfterEpsvAllReply), false);
+          await SendResponseAsync(NotAllowedAfterEpsvAllReply).ConfigureAwait(false);
           return;
         }
 
@@ -141,13 +141,13 @@ namespace wstin
           {
             case "1":
               if (controlChannel.LocalEndPoint.AddressFamily != AddressFamily.InterNetwork) {
-                await TaskHelper.hcsrp(SendResponseAsync("522 Network protocol not supported. Use (2)."), false);
+                await SendResponseAsync("522 Network protocol not supported. Use (2).").ConfigureAwait(false);
                 return;
               }
               break;
             case "2":
               if (controlChannel.LocalEndPoint.AddressFamily != AddressFamily.InterNetworkV6) {
-                await TaskHelper.hcsrp(SendResponseAsync("522 Network protocol not supported. Use (1)."), false);
+                await SendResponseAsync("522 Network protocol not supported. Use (1).").ConfigureAwait(false);
                 return;
               }
               break;
@@ -155,25 +155,25 @@ namespace wstin
               // After EPSV ALL, later PORT, EPRT and plain PASV requests are refused, but EPSV
               // still works.
               epsvAll = true;
-              await TaskHelper.hcsrp(SendResponseAsync("200 EPSV OK."), false);
+              await SendResponseAsync("200 EPSV OK.").ConfigureAwait(false);
               return;
             case "":
               break;
             default:
-              await TaskHelper.hcsrp(SendResponseAsync("522 Network protocol not supported. Use one of (1,2)."), false);
+              await SendResponseAsync("522 Network protocol not supported. Use one of (1,2).").ConfigureAwait(false);
               return;
           }
         }
         else
         {
           if (argument.Length > 0) {
-            await TaskHelper.hcsrp(SendResponseAsync(InvalidArgumentReply), false);
+            await SendResponseAsync(InvalidArgumentReply).ConfigureAwait(false);
             return;
           }
           // The 227 reply can only carry an IPv4 address, so plain PASV is refused on an IPv6
           // control connection.
           if (controlChannel.LocalEndPoint.AddressFamily == AddressFamily.InterNetworkV6) {
-            await TaskHelper.hcsrp(SendResponseAsync(PasvNotAllowedOnIpv6Reply), false);
+            await SendResponseAsync(PasvNotAllowedOnIpv6Reply).ConfigureAwait(false);
             return;
           }
         }
@@ -188,7 +188,7 @@ namespace wstin
         // before replying.
         if (port <= 0) {
           ReleasePassiveListener(false);
-          await TaskHelper.hcsrp(SendResponseAsync("550 No free port available."), false);
+          await SendResponseAsync("550 No free port available.").ConfigureAwait(false);
           return;
         }
 
@@ -196,9 +196,9 @@ namespace wstin
         // A backlog of one is enough because a single data connection is expected.
         passiveListener.Listen (1);
 
-        if (controlChannel.IsSecure) await TaskHelper.hcsrp(controlChannel.SendSessionTicketAsync(), false);
+        if (controlChannel.IsSecure) await controlChannel.SendSessionTicketAsync().ConfigureAwait(false);
         if (extended) {
-          await TaskHelper.hcsrp(SendReplyAsync("229 Entering Extended Passive Mode (|||{0}|)", port), false);
+          await SendReplyAsync("229 Entering Extended Passive Mode (|||{0}|)", port).ConfigureAwait(false);
         } else {
           IPAddress address = settings.FtpServerAddress ?? controlChannel.LocalEndPoint.Address;
 
@@ -211,7 +211,7 @@ namespace wstin
             try {
               var resolveTask = resolver (serverSession, new IPEndPoint (address, port));
               if (resolveTask != null) {
-                var endPoint = await TaskHelper.qkqeb (resolveTask, false);
+                var endPoint = await resolveTask.ConfigureAwait(false);
                 if (endPoint != null) {
                   // A non-IPv4 endpoint can't be expressed in a 227 reply, so it counts as a
                   // failure.
@@ -236,12 +236,12 @@ namespace wstin
 
             if (failed) {
               ReleasePassiveListener(false);
-              await TaskHelper.hcsrp(SendResponseAsync("550 Port resolution failure."), false);
+              await SendResponseAsync("550 Port resolution failure.").ConfigureAwait(false);
               return;
             }
           }
 
-          await TaskHelper.hcsrp(SendReplyAsync("227 Entering Passive Mode ({0},{1},{2})", address.ToString().Replace('.', ','), port >> 8, port & 0xff), false);
+          await SendReplyAsync("227 Entering Passive Mode ({0},{1},{2})", address.ToString().Replace('.', ','), port >> 8, port & 0xff).ConfigureAwait(false);
         }
 
         dataState.PendingConnection = StartDataConnection(DataConnectionMode.Passive, dataState.IsProtected, null);
@@ -255,16 +255,16 @@ namespace wstin
       // disabled, otherwise with the AUTH-expected reply.
       if (!controlChannel.IsSecure) {
         if (controlProtection == FtpProtection.Disabled) {
-          await TaskHelper.hcsrp(SendResponseAsync("502 'PBSZ' command disabled."), false);
+          await SendResponseAsync("502 'PBSZ' command disabled.").ConfigureAwait(false);
         } else {
-          await TaskHelper.hcsrp(SendResponseAsync(ExpectedAuthReply), false);
+          await SendResponseAsync(ExpectedAuthReply).ConfigureAwait(false);
         }
       }
       else if (argument == "0") {
-        await TaskHelper.hcsrp(SendResponseAsync("200 'PBSZ' OK."), false);
+        await SendResponseAsync("200 'PBSZ' OK.").ConfigureAwait(false);
       }
       else {
-        await TaskHelper.hcsrp(SendResponseAsync("501 Invalid buffer size."), false);
+        await SendResponseAsync("501 Invalid buffer size.").ConfigureAwait(false);
       }
     }
 
@@ -273,9 +273,9 @@ namespace wstin
     {
       if (!controlChannel.IsSecure) {
         if (controlProtection == FtpProtection.Disabled) {
-          await TaskHelper.hcsrp(SendResponseAsync("502 'PROT' command disabled."), false);
+          await SendResponseAsync("502 'PROT' command disabled.").ConfigureAwait(false);
         } else {
-          await TaskHelper.hcsrp(SendResponseAsync(ExpectedAuthReply), false);
+          await SendResponseAsync(ExpectedAuthReply).ConfigureAwait(false);
         }
         return;
       }
@@ -286,22 +286,22 @@ namespace wstin
       {
         case "C":
           if (dataProtection == FtpProtection.Required) {
-            await TaskHelper.hcsrp(SendReplyAsync("534 '{0} {1}' not allowed.", command, argument), false);
+            await SendReplyAsync("534 '{0} {1}' not allowed.", command, argument).ConfigureAwait(false);
           } else {
             dataState.IsProtected = false;
-            await TaskHelper.hcsrp(SendResponseAsync("200 'PROT' OK."), false);
+            await SendResponseAsync("200 'PROT' OK.").ConfigureAwait(false);
           }
           break;
         case "P":
           if (dataProtection == FtpProtection.Disabled) {
-            await TaskHelper.hcsrp(SendReplyAsync("534 '{0} {1}' not allowed.", command, argument), false);
+            await SendReplyAsync("534 '{0} {1}' not allowed.", command, argument).ConfigureAwait(false);
           } else {
             dataState.IsProtected = true;
-            await TaskHelper.hcsrp(SendResponseAsync("200 'PROT' OK."), false);
+            await SendResponseAsync("200 'PROT' OK.").ConfigureAwait(false);
           }
           break;
         default:
-          await TaskHelper.hcsrp(SendReplyAsync("504 Protection level '{0}' not supported.", argument), false);
+          await SendReplyAsync("504 Protection level '{0}' not supported.", argument).ConfigureAwait(false);
           break;
       }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
@@ -509,7 +510,7 @@ namespace wstin
 				FtpSession session = this.session;
 				try
 				{
-					qwjyg awaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 					if (state != 0)
 					{
 						session.outputMessage.Clear();
@@ -534,22 +535,22 @@ namespace wstin
 						session.outputMessage.Add(" TVFS");
 						session.outputMessage.Add(" UTF8");
 						session.outputMessage.Add("211 End.");
-						awaiter = TaskHelper.hcsrp(session.SendResponseAsync(session.outputMessage), false).zdpmc();
-						if (!awaiter.cxqrl)
+						awaiter = session.SendResponseAsync(session.outputMessage).ConfigureAwait(false).GetAwaiter();
+						if (!awaiter.IsCompleted)
 						{
 							this.state = 0;
 							this.pendingAwaiter = awaiter;
-							this.builder.acqnx<qwjyg, FtpSession.FeatStateMachine>(ref awaiter, ref this);
+							this.builder.acqnx(ref awaiter, ref this);
 							return;
 						}
 					}
 					else
 					{
 						awaiter = this.pendingAwaiter;
-						this.pendingAwaiter = default(qwjyg);
+						this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						this.state = -1;
 					}
-					awaiter.dykzz();
+					awaiter.GetResult();
 				}
 				catch (Exception ex)
 				{
@@ -573,7 +574,7 @@ namespace wstin
 
 			public FtpSession session;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 		}
 
 		private struct UnknownCommandStateMachine : iddvb
@@ -584,25 +585,25 @@ namespace wstin
 				FtpSession session = this.session;
 				try
 				{
-					qwjyg awaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 					if (state != 0)
 					{
-						awaiter = TaskHelper.hcsrp(session.SendReplyAsync("500 Command '{0}' not understood.", this.command), false).zdpmc();
-						if (!awaiter.cxqrl)
+						awaiter = session.SendReplyAsync("500 Command '{0}' not understood.", this.command).ConfigureAwait(false).GetAwaiter();
+						if (!awaiter.IsCompleted)
 						{
 							this.state = 0;
 							this.pendingAwaiter = awaiter;
-							this.builder.acqnx<qwjyg, FtpSession.UnknownCommandStateMachine>(ref awaiter, ref this);
+							this.builder.acqnx(ref awaiter, ref this);
 							return;
 						}
 					}
 					else
 					{
 						awaiter = this.pendingAwaiter;
-						this.pendingAwaiter = default(qwjyg);
+						this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						this.state = -1;
 					}
-					awaiter.dykzz();
+					awaiter.GetResult();
 				}
 				catch (Exception ex)
 				{
@@ -628,7 +629,7 @@ namespace wstin
 
 			public string command;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 		}
 
 		private struct NoopStateMachine : iddvb
@@ -639,25 +640,25 @@ namespace wstin
 				FtpSession session = this.session;
 				try
 				{
-					qwjyg awaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 					if (state != 0)
 					{
-						awaiter = TaskHelper.hcsrp(session.SendResponseAsync("200 NOOP OK."), false).zdpmc();
-						if (!awaiter.cxqrl)
+						awaiter = session.SendResponseAsync("200 NOOP OK.").ConfigureAwait(false).GetAwaiter();
+						if (!awaiter.IsCompleted)
 						{
 							this.state = 0;
 							this.pendingAwaiter = awaiter;
-							this.builder.acqnx<qwjyg, FtpSession.NoopStateMachine>(ref awaiter, ref this);
+							this.builder.acqnx(ref awaiter, ref this);
 							return;
 						}
 					}
 					else
 					{
 						awaiter = this.pendingAwaiter;
-						this.pendingAwaiter = default(qwjyg);
+						this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						this.state = -1;
 					}
-					awaiter.dykzz();
+					awaiter.GetResult();
 				}
 				catch (Exception ex)
 				{
@@ -681,7 +682,7 @@ namespace wstin
 
 			public FtpSession session;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 		}
 
 		private struct QuitStateMachine : iddvb
@@ -694,44 +695,44 @@ namespace wstin
 				{
 					if (state == 1)
 					{
-						qwjyg resumed = this.pendingAwaiter;
-						this.pendingAwaiter = default(qwjyg);
+						ConfiguredTaskAwaitable.ConfiguredTaskAwaiter resumed = this.pendingAwaiter;
+						this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						this.state = -1;
-						resumed.dykzz();
+						resumed.GetResult();
 					}
 					else
 					{
 						bool proceed = true;
 						if (state == 0)
 						{
-							fznqr<bool> resumedCheck = this.pendingCheck;
-							this.pendingCheck = default(fznqr<bool>);
+							ConfiguredTaskAwaitable<bool>.ConfiguredTaskAwaiter resumedCheck = this.pendingCheck;
+							this.pendingCheck = default(ConfiguredTaskAwaitable<bool>.ConfiguredTaskAwaiter);
 							this.state = -1;
-							proceed = resumedCheck.dczig();
+							proceed = resumedCheck.GetResult();
 						}
 						else if (session.dataState.TransferTask != null)
 						{
-							fznqr<bool> checkAwaiter = TaskHelper.qkqeb<bool>(session.CompleteTransferAsync(), false).bcmfr();
-							if (!checkAwaiter.wdcgj)
+							ConfiguredTaskAwaitable<bool>.ConfiguredTaskAwaiter checkAwaiter = session.CompleteTransferAsync().ConfigureAwait(false).GetAwaiter();
+							if (!checkAwaiter.IsCompleted)
 							{
 								this.state = 0;
 								this.pendingCheck = checkAwaiter;
-								this.builder.acqnx<fznqr<bool>, FtpSession.QuitStateMachine>(ref checkAwaiter, ref this);
+								this.builder.acqnx(ref checkAwaiter, ref this);
 								return;
 							}
-							proceed = checkAwaiter.dczig();
+							proceed = checkAwaiter.GetResult();
 						}
 						if (proceed)
 						{
-							qwjyg awaiter = TaskHelper.hcsrp(session.SendResponseAsync("221 Closing session."), false).zdpmc();
-							if (!awaiter.cxqrl)
+							ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter = session.SendResponseAsync("221 Closing session.").ConfigureAwait(false).GetAwaiter();
+							if (!awaiter.IsCompleted)
 							{
 								this.state = 1;
 								this.pendingAwaiter = awaiter;
-								this.builder.acqnx<qwjyg, FtpSession.QuitStateMachine>(ref awaiter, ref this);
+								this.builder.acqnx(ref awaiter, ref this);
 								return;
 							}
-							awaiter.dykzz();
+							awaiter.GetResult();
 						}
 					}
 				}
@@ -757,9 +758,9 @@ namespace wstin
 
 			public FtpSession session;
 
-			private fznqr<bool> pendingCheck;
+			private ConfiguredTaskAwaitable<bool>.ConfiguredTaskAwaiter pendingCheck;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 		}
 
 		private struct AborStateMachine : iddvb
@@ -770,13 +771,13 @@ namespace wstin
 				FtpSession session = this.session;
 				try
 				{
-					qwjyg closeAwaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter closeAwaiter;
 					// State 6 means the close step was pending; resuming there skips the abort
 					// loop entirely.
 					if (state == 6)
 					{
 						closeAwaiter = this.pendingAwaiter;
-						this.pendingAwaiter = default(qwjyg);
+						this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						this.state = -1;
 					}
 					else
@@ -792,10 +793,10 @@ namespace wstin
 							int step;
 							if (state >= 0 && state <= 5)
 							{
-								qwjyg resumed = this.pendingAwaiter;
-								this.pendingAwaiter = default(qwjyg);
+								ConfiguredTaskAwaitable.ConfiguredTaskAwaiter resumed = this.pendingAwaiter;
+								this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 								this.state = -1;
-								resumed.dykzz();
+								resumed.GetResult();
 								step = this.NextAbortStep(state);
 							}
 							else if (session.dataState.TransferTask != null || session.dataState.PendingConnection != null)
@@ -815,15 +816,15 @@ namespace wstin
 							}
 							while (step >= 0)
 							{
-								qwjyg awaiter = this.StartAbortStep(session, step);
-								if (!awaiter.cxqrl)
+								ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter = this.StartAbortStep(session, step);
+								if (!awaiter.IsCompleted)
 								{
 									this.state = step;
 									this.pendingAwaiter = awaiter;
-									this.builder.acqnx<qwjyg, FtpSession.AborStateMachine>(ref awaiter, ref this);
+									this.builder.acqnx(ref awaiter, ref this);
 									return;
 								}
-								awaiter.dykzz();
+								awaiter.GetResult();
 								step = this.NextAbortStep(step);
 							}
 						}
@@ -833,16 +834,16 @@ namespace wstin
 						}
 						// This close step runs whether or not the abort steps succeeded; it sits
 						// outside the inner try so it is never skipped.
-						closeAwaiter = TaskHelper.hcsrp(session.CloseDataChannelAsync(), false).zdpmc();
-						if (!closeAwaiter.cxqrl)
+						closeAwaiter = session.CloseDataChannelAsync().ConfigureAwait(false).GetAwaiter();
+						if (!closeAwaiter.IsCompleted)
 						{
 							this.state = 6;
 							this.pendingAwaiter = closeAwaiter;
-							this.builder.acqnx<qwjyg, FtpSession.AborStateMachine>(ref closeAwaiter, ref this);
+							this.builder.acqnx(ref closeAwaiter, ref this);
 							return;
 						}
 					}
-					closeAwaiter.dykzz();
+					closeAwaiter.GetResult();
 					Exception caught = this.caughtException;
 					// The exception from the abort steps is held and rethrown only after the close
 					// step finishes, so a failing abort still closes the data connection before
@@ -863,24 +864,24 @@ namespace wstin
 				this.builder.ezsuh();
 			}
 
-			private qwjyg StartAbortStep(FtpSession session, int step)
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter StartAbortStep(FtpSession session, int step)
 			{
 				switch (step)
 				{
 				case 0:
-					return TaskHelper.hcsrp(session.DiscardPendingDataConnectionAsync(false), false).zdpmc();
+					return session.DiscardPendingDataConnectionAsync(false).ConfigureAwait(false).GetAwaiter();
 				case 1:
-					return TaskHelper.hcsrp(session.AbortTransferAsync(false), false).zdpmc();
+					return session.AbortTransferAsync(false).ConfigureAwait(false).GetAwaiter();
 				case 2:
-					return TaskHelper.hcsrp(session.CloseCurrentDataConnectionAsync(false), false).zdpmc();
+					return session.CloseCurrentDataConnectionAsync(false).ConfigureAwait(false).GetAwaiter();
 				case 3:
 					// Sends the shared two-line reply built in the static constructor: 426 for the
 					// interrupted transfer, then 226 for the abort itself.
-					return TaskHelper.hcsrp(session.SendResponseAsync(FtpSession.transferAbortedResponse), false).zdpmc();
+					return session.SendResponseAsync(FtpSession.transferAbortedResponse).ConfigureAwait(false).GetAwaiter();
 				case 4:
-					return TaskHelper.hcsrp(session.SendResponseAsync("226 ABOR OK."), false).zdpmc();
+					return session.SendResponseAsync("226 ABOR OK.").ConfigureAwait(false).GetAwaiter();
 				default:
-					return TaskHelper.hcsrp(session.SendResponseAsync("226 Nothing to abort."), false).zdpmc();
+					return session.SendResponseAsync("226 Nothing to abort.").ConfigureAwait(false).GetAwaiter();
 				}
 			}
 
@@ -920,7 +921,7 @@ namespace wstin
 
 			private bool transferActive;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 		}
 
 		private struct HelpStateMachine : iddvb
@@ -931,7 +932,7 @@ namespace wstin
 				FtpSession session = this.session;
 				try
 				{
-					qwjyg awaiter;
+					ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
 					if (state != 0)
 					{
 						session.outputMessage.Clear();
@@ -973,22 +974,22 @@ namespace wstin
 								session.outputMessage.AddFormat("502 Command '{0}' not implemented.", command.Verb);
 							}
 						}
-						awaiter = TaskHelper.hcsrp(session.SendResponseAsync(session.outputMessage), false).zdpmc();
-						if (!awaiter.cxqrl)
+						awaiter = session.SendResponseAsync(session.outputMessage).ConfigureAwait(false).GetAwaiter();
+						if (!awaiter.IsCompleted)
 						{
 							this.state = 0;
 							this.pendingAwaiter = awaiter;
-							this.builder.acqnx<qwjyg, FtpSession.HelpStateMachine>(ref awaiter, ref this);
+							this.builder.acqnx(ref awaiter, ref this);
 							return;
 						}
 					}
 					else
 					{
 						awaiter = this.pendingAwaiter;
-						this.pendingAwaiter = default(qwjyg);
+						this.pendingAwaiter = default(ConfiguredTaskAwaitable.ConfiguredTaskAwaiter);
 						this.state = -1;
 					}
-					awaiter.dykzz();
+					awaiter.GetResult();
 				}
 				catch (Exception ex)
 				{
@@ -1014,7 +1015,7 @@ namespace wstin
 
 			public string argument;
 
-			private qwjyg pendingAwaiter;
+			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 		}
 	}
 }

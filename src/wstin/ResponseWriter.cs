@@ -33,7 +33,7 @@ namespace wstin
         public async Task WriteLineAsync(string line)
         {
             LogResponse(line);
-            await TaskHelper.hcsrp(SendLineAsync(line), false);
+            await SendLineAsync(line).ConfigureAwait(false);
         }
 
         private async Task SendLineAsync(string line)
@@ -45,7 +45,7 @@ namespace wstin
 
             var length = WriteLineToBuffer(line);
 
-            await TaskHelper.hcsrp(channel.SendAsync(buffer.Slice(0, length)), false);
+            await channel.SendAsync(buffer.Slice(0, length)).ConfigureAwait(false);
         }
 
         public async Task WriteResponseAsync(string code, string text)
@@ -62,7 +62,7 @@ namespace wstin
                 }
             }
 
-            await TaskHelper.hcsrp(channel.SendAsync(data), false);
+            await channel.SendAsync(data).ConfigureAwait(false);
         }
 
         public async Task WriteReplyAsync(FtpReply lines, bool isListing = false)
@@ -79,7 +79,7 @@ namespace wstin
                 if (used + maxSize > buffer.Count && used > 0)
                 {
                     // flush what has been buffered so far
-                    await TaskHelper.hcsrp(channel.SendAsync(buffer.Slice(0, used)), false);
+                    await channel.SendAsync(buffer.Slice(0, used)).ConfigureAwait(false);
                     used = 0;
                 }
 
@@ -94,7 +94,7 @@ namespace wstin
 
             if (used > 0)
             {
-                await TaskHelper.hcsrp(channel.SendAsync(buffer.Slice(0, used)), false);
+                await channel.SendAsync(buffer.Slice(0, used)).ConfigureAwait(false);
             }
         }
 

@@ -5,26 +5,10 @@ using System.Threading.Tasks;
 namespace wstin
 {
 	/// <summary>
-	/// Task helpers: awaiters for the decompiled state machines, fire-and-forget.
+	/// Task helpers: fire-and-forget.
 	/// </summary>
 	internal static class TaskHelper
 	{
-		/// <summary>
-		/// Awaiter over a task (ConfigureAwait).
-		/// </summary>
-		public static qwjyg hcsrp(Task task, bool continueOnCapturedContext)
-		{
-			return new qwjyg(task, continueOnCapturedContext);
-		}
-
-		/// <summary>
-		/// Awaiter over a task with a result (ConfigureAwait).
-		/// </summary>
-		public static fznqr<T> qkqeb<T>(Task<T> task, bool continueOnCapturedContext)
-		{
-			return new fznqr<T>(task, continueOnCapturedContext);
-		}
-
 		/// <summary>
 		/// Lets a task run on without waiting for it; its exception, if any, is observed so it
 		/// never surfaces as an unobserved task exception.
