@@ -1,5 +1,6 @@
 using System;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Rebex;
@@ -218,7 +219,7 @@ namespace wstin
 		/// starts it. The command's work runs inside the machine, and the returned task completes
 		/// when the machine finishes.
 		/// </summary>
-		[mcrvt(typeof(FeatStateMachine))]
+		[AsyncStateMachine(typeof(FeatStateMachine))]
 		internal Task FeatAsync()
 		{
 			FeatStateMachine stateMachine = default(FeatStateMachine);
@@ -230,7 +231,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(UnknownCommandStateMachine))]
+		[AsyncStateMachine(typeof(UnknownCommandStateMachine))]
 		internal Task UnknownCommandAsync(string command)
 		{
 			UnknownCommandStateMachine stateMachine = default(UnknownCommandStateMachine);
@@ -242,7 +243,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(NoopStateMachine))]
+		[AsyncStateMachine(typeof(NoopStateMachine))]
 		internal Task NoopAsync()
 		{
 			NoopStateMachine stateMachine = default(NoopStateMachine);
@@ -253,7 +254,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(QuitStateMachine))]
+		[AsyncStateMachine(typeof(QuitStateMachine))]
 		internal Task QuitAsync()
 		{
 			QuitStateMachine stateMachine = default(QuitStateMachine);
@@ -264,7 +265,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(AborStateMachine))]
+		[AsyncStateMachine(typeof(AborStateMachine))]
 		internal Task AborAsync()
 		{
 			AborStateMachine stateMachine = default(AborStateMachine);
@@ -275,7 +276,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(HelpStateMachine))]
+		[AsyncStateMachine(typeof(HelpStateMachine))]
 		internal Task HelpAsync(string argument)
 		{
 			HelpStateMachine stateMachine = default(HelpStateMachine);
@@ -287,7 +288,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(AcctStateMachine))]
+		[AsyncStateMachine(typeof(AcctStateMachine))]
 		internal Task AcctAsync(string argument)
 		{
 			AcctStateMachine stateMachine = default(AcctStateMachine);
@@ -299,7 +300,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(SystStateMachine))]
+		[AsyncStateMachine(typeof(SystStateMachine))]
 		internal Task SystAsync(string argument)
 		{
 			SystStateMachine stateMachine = default(SystStateMachine);
@@ -310,7 +311,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(OptsStateMachine))]
+		[AsyncStateMachine(typeof(OptsStateMachine))]
 		internal Task OptsAsync(string argument)
 		{
 			OptsStateMachine stateMachine = default(OptsStateMachine);
@@ -322,7 +323,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(CdupStateMachine))]
+		[AsyncStateMachine(typeof(CdupStateMachine))]
 		internal Task CdupAsync()
 		{
 			CdupStateMachine stateMachine = default(CdupStateMachine);
@@ -333,7 +334,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(CwdStateMachine))]
+		[AsyncStateMachine(typeof(CwdStateMachine))]
 		internal Task CwdAsync(string argument)
 		{
 			CwdStateMachine stateMachine = default(CwdStateMachine);
@@ -345,7 +346,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(PwdStateMachine))]
+		[AsyncStateMachine(typeof(PwdStateMachine))]
 		internal Task PwdAsync()
 		{
 			PwdStateMachine stateMachine = default(PwdStateMachine);
@@ -356,7 +357,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(MkdStateMachine))]
+		[AsyncStateMachine(typeof(MkdStateMachine))]
 		internal Task MkdAsync(string argument)
 		{
 			MkdStateMachine stateMachine = default(MkdStateMachine);
@@ -368,7 +369,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(RmdStateMachine))]
+		[AsyncStateMachine(typeof(RmdStateMachine))]
 		internal Task RmdAsync(string argument)
 		{
 			RmdStateMachine stateMachine = default(RmdStateMachine);
@@ -380,7 +381,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(RnfrStateMachine))]
+		[AsyncStateMachine(typeof(RnfrStateMachine))]
 		internal Task RnfrAsync(string argument)
 		{
 			RnfrStateMachine stateMachine = default(RnfrStateMachine);
@@ -392,7 +393,7 @@ namespace wstin
 			return stateMachine.builder.knymi;
 		}
 
-		[mcrvt(typeof(RntoStateMachine))]
+		[AsyncStateMachine(typeof(RntoStateMachine))]
 		internal Task RntoAsync(string argument)
 		{
 			RntoStateMachine stateMachine = default(RntoStateMachine);
