@@ -9,11 +9,11 @@ namespace wstin
 {
 	internal partial class FtpSession : IServerSession, IOutgoingChannel, IChannelInfo, IDisposable
 	{
-		private struct AcctStateMachine : iddvb
+		private struct AcctStateMachine : IAsyncStateMachine
 		{
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
@@ -30,7 +30,7 @@ namespace wstin
 			/// and 1 resume after a 501 reply, 2 after the account check, 3 after the 230 reply and
 			/// 4 after the 530 reply. -2 marks completion.
 			/// </summary>
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				try
 				{
@@ -52,7 +52,7 @@ namespace wstin
 						{
 							state = 0;
 							pendingAwaiter = awaiter;
-							builder.acqnx(ref awaiter, ref this);
+							builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
 						}
 						awaiter.GetResult();
@@ -66,7 +66,7 @@ namespace wstin
 						{
 							state = 1;
 							pendingAwaiter = awaiter;
-							builder.acqnx(ref awaiter, ref this);
+							builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
 						}
 						awaiter.GetResult();
@@ -113,7 +113,7 @@ namespace wstin
 									{
 										state = 2;
 										pendingCheck = checkAwaiter;
-										builder.acqnx(ref checkAwaiter, ref this);
+										builder.AwaitUnsafeOnCompleted(ref checkAwaiter, ref this);
 										return;
 									}
 								}
@@ -130,7 +130,7 @@ namespace wstin
 									{
 										state = 3;
 										pendingAwaiter = awaiter;
-										builder.acqnx(ref awaiter, ref this);
+										builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 										return;
 									}
 									awaiter.GetResult();
@@ -143,7 +143,7 @@ namespace wstin
 									{
 										state = 4;
 										pendingAwaiter = awaiter;
-										builder.acqnx(ref awaiter, ref this);
+										builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 										return;
 									}
 									awaiter.GetResult();
@@ -170,25 +170,25 @@ namespace wstin
 				catch (Exception ex)
 				{
 					state = -2;
-					builder.pnvgz(ex);
+					builder.SetException(ex);
 					return;
 				}
 				state = -2;
-				builder.ezsuh();
+				builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				builder.svdng(stateMachine);
+				builder.SetStateMachine(stateMachine);
 			}
 		}
 
-		private struct SystStateMachine : iddvb
+		private struct SystStateMachine : IAsyncStateMachine
 		{
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
@@ -198,7 +198,7 @@ namespace wstin
 			/// SYST reply. State 0 or 1 means a reply was already pending and is only finished
 			/// here.
 			/// </summary>
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				try
 				{
@@ -229,7 +229,7 @@ namespace wstin
 						{
 							state = replyState;
 							pendingAwaiter = awaiter;
-							builder.acqnx(ref awaiter, ref this);
+							builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -238,25 +238,25 @@ namespace wstin
 				catch (Exception ex)
 				{
 					state = -2;
-					builder.pnvgz(ex);
+					builder.SetException(ex);
 					return;
 				}
 				state = -2;
-				builder.ezsuh();
+				builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				builder.svdng(stateMachine);
+				builder.SetStateMachine(stateMachine);
 			}
 		}
 
-		private struct OptsStateMachine : iddvb
+		private struct OptsStateMachine : IAsyncStateMachine
 		{
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public string optionText;
 
@@ -269,7 +269,7 @@ namespace wstin
 			/// upper-cased, and text after the first space is its argument, for example "utf8 on"
 			/// becomes option "UTF8" with argument "on".
 			/// </summary>
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				try
 				{
@@ -357,7 +357,7 @@ namespace wstin
 						{
 							state = replyState;
 							pendingAwaiter = awaiter;
-							builder.acqnx(ref awaiter, ref this);
+							builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -366,25 +366,25 @@ namespace wstin
 				catch (Exception ex)
 				{
 					state = -2;
-					builder.pnvgz(ex);
+					builder.SetException(ex);
 					return;
 				}
 				state = -2;
-				builder.ezsuh();
+				builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				builder.svdng(stateMachine);
+				builder.SetStateMachine(stateMachine);
 			}
 		}
 
-		private struct CdupStateMachine : iddvb
+		private struct CdupStateMachine : IAsyncStateMachine
 		{
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
@@ -394,7 +394,7 @@ namespace wstin
 			/// Changes to the parent folder. The state starts non-zero, 0 means the reply is
 			/// pending, and nothing here checks that a parent exists.
 			/// </summary>
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				try
 				{
@@ -407,7 +407,7 @@ namespace wstin
 						{
 							state = 0;
 							pendingAwaiter = awaiter;
-							builder.acqnx(ref awaiter, ref this);
+							builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -422,25 +422,25 @@ namespace wstin
 				catch (Exception ex)
 				{
 					state = -2;
-					builder.pnvgz(ex);
+					builder.SetException(ex);
 					return;
 				}
 				state = -2;
-				builder.ezsuh();
+				builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				builder.svdng(stateMachine);
+				builder.SetStateMachine(stateMachine);
 			}
 		}
 
-		private struct CwdStateMachine : iddvb
+		private struct CwdStateMachine : IAsyncStateMachine
 		{
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
@@ -448,7 +448,7 @@ namespace wstin
 
 			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				try
 				{
@@ -482,7 +482,7 @@ namespace wstin
 						{
 							state = replyState;
 							pendingAwaiter = awaiter;
-							builder.acqnx(ref awaiter, ref this);
+							builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -491,25 +491,25 @@ namespace wstin
 				catch (Exception ex)
 				{
 					state = -2;
-					builder.pnvgz(ex);
+					builder.SetException(ex);
 					return;
 				}
 				state = -2;
-				builder.ezsuh();
+				builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				builder.svdng(stateMachine);
+				builder.SetStateMachine(stateMachine);
 			}
 		}
 
-		private struct PwdStateMachine : iddvb
+		private struct PwdStateMachine : IAsyncStateMachine
 		{
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
@@ -519,7 +519,7 @@ namespace wstin
 			/// PWD: reports the current folder inside quotes, formatted the same way as the
 			/// folder-change replies.
 			/// </summary>
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				try
 				{
@@ -531,7 +531,7 @@ namespace wstin
 						{
 							state = 0;
 							pendingAwaiter = awaiter;
-							builder.acqnx(ref awaiter, ref this);
+							builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -546,25 +546,25 @@ namespace wstin
 				catch (Exception ex)
 				{
 					state = -2;
-					builder.pnvgz(ex);
+					builder.SetException(ex);
 					return;
 				}
 				state = -2;
-				builder.ezsuh();
+				builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				builder.svdng(stateMachine);
+				builder.SetStateMachine(stateMachine);
 			}
 		}
 
-		private struct MkdStateMachine : iddvb
+		private struct MkdStateMachine : IAsyncStateMachine
 		{
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
@@ -581,7 +581,7 @@ namespace wstin
 			/// error flag is reset only on first entry, so a resumed step does not lose the
 			/// captured error.
 			/// </summary>
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				try
 				{
@@ -611,7 +611,7 @@ namespace wstin
 								{
 									state = 0;
 									pendingAwaiter = awaiter;
-									builder.acqnx(ref awaiter, ref this);
+									builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 									return;
 								}
 							}
@@ -636,7 +636,7 @@ namespace wstin
 							{
 								state = 1;
 								pendingAwaiter = awaiter;
-								builder.acqnx(ref awaiter, ref this);
+								builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 								return;
 							}
 							awaiter.GetResult();
@@ -649,25 +649,25 @@ namespace wstin
 				catch (Exception ex)
 				{
 					state = -2;
-					builder.pnvgz(ex);
+					builder.SetException(ex);
 					return;
 				}
 				state = -2;
-				builder.ezsuh();
+				builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				builder.svdng(stateMachine);
+				builder.SetStateMachine(stateMachine);
 			}
 		}
 
-		private struct RmdStateMachine : iddvb
+		private struct RmdStateMachine : IAsyncStateMachine
 		{
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
@@ -685,7 +685,7 @@ namespace wstin
 			/// Removes a folder. State 0 resumes the root refusal, 1 the success reply and 2 the
 			/// error reply. The resolved path is computed once and kept across resumes.
 			/// </summary>
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				try
 				{
@@ -711,7 +711,7 @@ namespace wstin
 							{
 								state = 0;
 								pendingAwaiter = awaiter;
-								builder.acqnx(ref awaiter, ref this);
+								builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 								return;
 							}
 							awaiter.GetResult();
@@ -732,7 +732,7 @@ namespace wstin
 									{
 										state = 1;
 										pendingAwaiter = awaiter;
-										builder.acqnx(ref awaiter, ref this);
+										builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 										return;
 									}
 								}
@@ -774,7 +774,7 @@ namespace wstin
 								{
 									state = 2;
 									pendingAwaiter = awaiter;
-									builder.acqnx(ref awaiter, ref this);
+									builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 									return;
 								}
 								awaiter.GetResult();
@@ -787,26 +787,26 @@ namespace wstin
 				{
 					state = -2;
 					resolvedPath = null;
-					builder.pnvgz(ex);
+					builder.SetException(ex);
 					return;
 				}
 				state = -2;
 				resolvedPath = null;
-				builder.ezsuh();
+				builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				builder.svdng(stateMachine);
+				builder.SetStateMachine(stateMachine);
 			}
 		}
 
-		private struct RnfrStateMachine : iddvb
+		private struct RnfrStateMachine : IAsyncStateMachine
 		{
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
@@ -819,7 +819,7 @@ namespace wstin
 			/// wait for the destination name; states 0 and 2 finish error replies without changing
 			/// state.
 			/// </summary>
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				try
 				{
@@ -850,7 +850,7 @@ namespace wstin
 							{
 								state = 2;
 								pendingAwaiter = awaiter;
-								builder.acqnx(ref awaiter, ref this);
+								builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 								return;
 							}
 							awaiter.GetResult();
@@ -862,7 +862,7 @@ namespace wstin
 							{
 								state = 0;
 								pendingAwaiter = awaiter;
-								builder.acqnx(ref awaiter, ref this);
+								builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 								return;
 							}
 							awaiter.GetResult();
@@ -879,7 +879,7 @@ namespace wstin
 							{
 								state = 1;
 								pendingAwaiter = awaiter;
-								builder.acqnx(ref awaiter, ref this);
+								builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 								return;
 							}
 							awaiter.GetResult();
@@ -892,25 +892,25 @@ namespace wstin
 				catch (Exception ex)
 				{
 					state = -2;
-					builder.pnvgz(ex);
+					builder.SetException(ex);
 					return;
 				}
 				state = -2;
-				builder.ezsuh();
+				builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				builder.svdng(stateMachine);
+				builder.SetStateMachine(stateMachine);
 			}
 		}
 
-		private struct RntoStateMachine : iddvb
+		private struct RntoStateMachine : IAsyncStateMachine
 		{
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
@@ -923,7 +923,7 @@ namespace wstin
 			/// item and its path. State 0 resumes that refusal, and 1 and 2 resume the success and
 			/// 553 replies.
 			/// </summary>
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				try
 				{
@@ -942,7 +942,7 @@ namespace wstin
 						{
 							state = 0;
 							pendingAwaiter = awaiter;
-							builder.acqnx(ref awaiter, ref this);
+							builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
 						}
 						awaiter.GetResult();
@@ -971,7 +971,7 @@ namespace wstin
 									{
 										state = 1;
 										pendingAwaiter = awaiter;
-										builder.acqnx(ref awaiter, ref this);
+										builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 										return;
 									}
 									awaiter.GetResult();
@@ -983,7 +983,7 @@ namespace wstin
 									{
 										state = 2;
 										pendingAwaiter = awaiter;
-										builder.acqnx(ref awaiter, ref this);
+										builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 										return;
 									}
 									awaiter.GetResult();
@@ -1007,17 +1007,17 @@ namespace wstin
 				catch (Exception ex)
 				{
 					state = -2;
-					builder.pnvgz(ex);
+					builder.SetException(ex);
 					return;
 				}
 				state = -2;
-				builder.ezsuh();
+				builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				builder.svdng(stateMachine);
+				builder.SetStateMachine(stateMachine);
 			}
 		}
 	}

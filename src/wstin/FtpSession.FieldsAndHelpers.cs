@@ -223,186 +223,186 @@ namespace wstin
 		internal Task FeatAsync()
 		{
 			FeatStateMachine stateMachine = default(FeatStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			// -1 marks the machine as not yet started.
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(UnknownCommandStateMachine))]
 		internal Task UnknownCommandAsync(string command)
 		{
 			UnknownCommandStateMachine stateMachine = default(UnknownCommandStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.command = command;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(NoopStateMachine))]
 		internal Task NoopAsync()
 		{
 			NoopStateMachine stateMachine = default(NoopStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(QuitStateMachine))]
 		internal Task QuitAsync()
 		{
 			QuitStateMachine stateMachine = default(QuitStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(AborStateMachine))]
 		internal Task AborAsync()
 		{
 			AborStateMachine stateMachine = default(AborStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(HelpStateMachine))]
 		internal Task HelpAsync(string argument)
 		{
 			HelpStateMachine stateMachine = default(HelpStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.argument = argument;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(AcctStateMachine))]
 		internal Task AcctAsync(string argument)
 		{
 			AcctStateMachine stateMachine = default(AcctStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.argument = argument;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(SystStateMachine))]
 		internal Task SystAsync(string argument)
 		{
 			SystStateMachine stateMachine = default(SystStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(OptsStateMachine))]
 		internal Task OptsAsync(string argument)
 		{
 			OptsStateMachine stateMachine = default(OptsStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.optionText = argument;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(CdupStateMachine))]
 		internal Task CdupAsync()
 		{
 			CdupStateMachine stateMachine = default(CdupStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(CwdStateMachine))]
 		internal Task CwdAsync(string argument)
 		{
 			CwdStateMachine stateMachine = default(CwdStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.argument = argument;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(PwdStateMachine))]
 		internal Task PwdAsync()
 		{
 			PwdStateMachine stateMachine = default(PwdStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(MkdStateMachine))]
 		internal Task MkdAsync(string argument)
 		{
 			MkdStateMachine stateMachine = default(MkdStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.argument = argument;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(RmdStateMachine))]
 		internal Task RmdAsync(string argument)
 		{
 			RmdStateMachine stateMachine = default(RmdStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.argument = argument;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(RnfrStateMachine))]
 		internal Task RnfrAsync(string argument)
 		{
 			RnfrStateMachine stateMachine = default(RnfrStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.argument = argument;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		[AsyncStateMachine(typeof(RntoStateMachine))]
 		internal Task RntoAsync(string argument)
 		{
 			RntoStateMachine stateMachine = default(RntoStateMachine);
-			stateMachine.builder = jbwfi.frtvj();
+			stateMachine.builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.session = this;
 			stateMachine.argument = argument;
 			stateMachine.state = -1;
-			stateMachine.builder.cnwrp(ref stateMachine);
-			return stateMachine.builder.knymi;
+			stateMachine.builder.Start(ref stateMachine);
+			return stateMachine.builder.Task;
 		}
 
 		private string ResolvePath(string directory, string path)

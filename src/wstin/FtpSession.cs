@@ -502,9 +502,9 @@ namespace wstin
 			this.LogFailure(message, error, true);
 		}
 
-		private struct FeatStateMachine : iddvb
+		private struct FeatStateMachine : IAsyncStateMachine
 		{
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				int state = this.state;
 				FtpSession session = this.session;
@@ -540,7 +540,7 @@ namespace wstin
 						{
 							this.state = 0;
 							this.pendingAwaiter = awaiter;
-							this.builder.acqnx(ref awaiter, ref this);
+							this.builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -555,31 +555,31 @@ namespace wstin
 				catch (Exception ex)
 				{
 					this.state = -2;
-					this.builder.pnvgz(ex);
+					this.builder.SetException(ex);
 					return;
 				}
 				this.state = -2;
-				this.builder.ezsuh();
+				this.builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				this.builder.svdng(stateMachine);
+				this.builder.SetStateMachine(stateMachine);
 			}
 
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
 			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 		}
 
-		private struct UnknownCommandStateMachine : iddvb
+		private struct UnknownCommandStateMachine : IAsyncStateMachine
 		{
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				int state = this.state;
 				FtpSession session = this.session;
@@ -593,7 +593,7 @@ namespace wstin
 						{
 							this.state = 0;
 							this.pendingAwaiter = awaiter;
-							this.builder.acqnx(ref awaiter, ref this);
+							this.builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -608,22 +608,22 @@ namespace wstin
 				catch (Exception ex)
 				{
 					this.state = -2;
-					this.builder.pnvgz(ex);
+					this.builder.SetException(ex);
 					return;
 				}
 				this.state = -2;
-				this.builder.ezsuh();
+				this.builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				this.builder.svdng(stateMachine);
+				this.builder.SetStateMachine(stateMachine);
 			}
 
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
@@ -632,9 +632,9 @@ namespace wstin
 			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 		}
 
-		private struct NoopStateMachine : iddvb
+		private struct NoopStateMachine : IAsyncStateMachine
 		{
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				int state = this.state;
 				FtpSession session = this.session;
@@ -648,7 +648,7 @@ namespace wstin
 						{
 							this.state = 0;
 							this.pendingAwaiter = awaiter;
-							this.builder.acqnx(ref awaiter, ref this);
+							this.builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -663,31 +663,31 @@ namespace wstin
 				catch (Exception ex)
 				{
 					this.state = -2;
-					this.builder.pnvgz(ex);
+					this.builder.SetException(ex);
 					return;
 				}
 				this.state = -2;
-				this.builder.ezsuh();
+				this.builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				this.builder.svdng(stateMachine);
+				this.builder.SetStateMachine(stateMachine);
 			}
 
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
 			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 		}
 
-		private struct QuitStateMachine : iddvb
+		private struct QuitStateMachine : IAsyncStateMachine
 		{
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				int state = this.state;
 				FtpSession session = this.session;
@@ -717,7 +717,7 @@ namespace wstin
 							{
 								this.state = 0;
 								this.pendingCheck = checkAwaiter;
-								this.builder.acqnx(ref checkAwaiter, ref this);
+								this.builder.AwaitUnsafeOnCompleted(ref checkAwaiter, ref this);
 								return;
 							}
 							proceed = checkAwaiter.GetResult();
@@ -729,7 +729,7 @@ namespace wstin
 							{
 								this.state = 1;
 								this.pendingAwaiter = awaiter;
-								this.builder.acqnx(ref awaiter, ref this);
+								this.builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 								return;
 							}
 							awaiter.GetResult();
@@ -739,22 +739,22 @@ namespace wstin
 				catch (Exception ex)
 				{
 					this.state = -2;
-					this.builder.pnvgz(ex);
+					this.builder.SetException(ex);
 					return;
 				}
 				this.state = -2;
-				this.builder.ezsuh();
+				this.builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				this.builder.svdng(stateMachine);
+				this.builder.SetStateMachine(stateMachine);
 			}
 
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
@@ -763,9 +763,9 @@ namespace wstin
 			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 		}
 
-		private struct AborStateMachine : iddvb
+		private struct AborStateMachine : IAsyncStateMachine
 		{
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				int state = this.state;
 				FtpSession session = this.session;
@@ -821,7 +821,7 @@ namespace wstin
 								{
 									this.state = step;
 									this.pendingAwaiter = awaiter;
-									this.builder.acqnx(ref awaiter, ref this);
+									this.builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 									return;
 								}
 								awaiter.GetResult();
@@ -839,7 +839,7 @@ namespace wstin
 						{
 							this.state = 6;
 							this.pendingAwaiter = closeAwaiter;
-							this.builder.acqnx(ref closeAwaiter, ref this);
+							this.builder.AwaitUnsafeOnCompleted(ref closeAwaiter, ref this);
 							return;
 						}
 					}
@@ -857,11 +857,11 @@ namespace wstin
 				catch (Exception ex2)
 				{
 					this.state = -2;
-					this.builder.pnvgz(ex2);
+					this.builder.SetException(ex2);
 					return;
 				}
 				this.state = -2;
-				this.builder.ezsuh();
+				this.builder.SetResult();
 			}
 
 			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter StartAbortStep(FtpSession session, int step)
@@ -906,14 +906,14 @@ namespace wstin
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				this.builder.svdng(stateMachine);
+				this.builder.SetStateMachine(stateMachine);
 			}
 
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
@@ -924,9 +924,9 @@ namespace wstin
 			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingAwaiter;
 		}
 
-		private struct HelpStateMachine : iddvb
+		private struct HelpStateMachine : IAsyncStateMachine
 		{
-			void iddvb.zmets()
+			void IAsyncStateMachine.MoveNext()
 			{
 				int state = this.state;
 				FtpSession session = this.session;
@@ -979,7 +979,7 @@ namespace wstin
 						{
 							this.state = 0;
 							this.pendingAwaiter = awaiter;
-							this.builder.acqnx(ref awaiter, ref this);
+							this.builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
 						}
 					}
@@ -994,22 +994,22 @@ namespace wstin
 				catch (Exception ex)
 				{
 					this.state = -2;
-					this.builder.pnvgz(ex);
+					this.builder.SetException(ex);
 					return;
 				}
 				this.state = -2;
-				this.builder.ezsuh();
+				this.builder.SetResult();
 			}
 
 			[DebuggerHidden]
-			void iddvb.yftsd(iddvb stateMachine)
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 			{
-				this.builder.svdng(stateMachine);
+				this.builder.SetStateMachine(stateMachine);
 			}
 
 			public int state;
 
-			public jbwfi builder;
+			public AsyncTaskMethodBuilder builder;
 
 			public FtpSession session;
 
