@@ -2,6 +2,7 @@ using System;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using Rebex;
 
 namespace wstin
 {
@@ -53,7 +54,7 @@ namespace wstin
 
 		private readonly FtpChannel channel;
 
-		private readonly System.ArraySegment<byte> buffer;
+		private readonly ArraySegment<byte> buffer;
 
 		private readonly bool hidePassword;
 
@@ -99,13 +100,13 @@ namespace wstin
 		{
 			this.channel = channel;
 			this.Encoding = encoding;
-			this.buffer = new System.ArraySegment<byte>(new byte[BufferSize]);
+			this.buffer = new ArraySegment<byte>(new byte[BufferSize]);
 			this.hidePassword = hidePassword;
 		}
 
 		private void LogCommand(string command)
 		{
-			if (LogUtil.IsEnabled(this.Log, Rebex.LogLevel.Debug))
+			if (LogUtil.IsEnabled(this.Log, LogLevel.Debug))
 			{
 				// With password hiding on, a PASS command is logged with a masked argument instead
 				// of the real password.
@@ -156,7 +157,7 @@ namespace wstin
 						FtpExtensions.LogInfo(this.Log, "Reading from control connection timed out.");
 						return ReadResult.FromStatus(ReadStatus.Aborted);
 					}
-					if (LogUtil.IsEnabled(this.Log, Rebex.LogLevel.Info))
+					if (LogUtil.IsEnabled(this.Log, LogLevel.Info))
 					{
 						SocketException socketError = FtpExtensions.FindException<SocketException>(ex);
 						// 10054 is the Windows socket code for a connection reset by the peer, and
@@ -167,7 +168,7 @@ namespace wstin
 						}
 						else
 						{
-							FtpExtensions.LogException(this.Log, Rebex.LogLevel.Info, "Reading from control connection failed: {0}", ex, true);
+							FtpExtensions.LogException(this.Log, LogLevel.Info, "Reading from control connection failed: {0}", ex, true);
 						}
 					}
 					this.IsClosed = true;

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Threading.Tasks;
+using Rebex;
 
 namespace wstin
 {
@@ -51,7 +52,7 @@ namespace wstin
         public async Task WriteResponseAsync(string code, string text)
         {
             // Lines are split out for logging only when debug logging is on.
-            var logEnabled = LogUtil.IsEnabled(channel.Logger, Rebex.LogLevel.Debug);
+            var logEnabled = LogUtil.IsEnabled(channel.Logger, LogLevel.Debug);
             var data = FtpUtil.EncodeResponse(
                 code, text, Encoding, buffer, logEnabled, out var lines);
             if (logEnabled)
