@@ -204,14 +204,14 @@ namespace wstin
 			int lineFeed = offset - 1;
 			while (true)
 			{
-				lineFeed = Array.IndexOf<byte>(data, 10, lineFeed + 1, end - lineFeed - 1);
+				lineFeed = Array.IndexOf(data, FtpUtil.LF, lineFeed + 1, end - lineFeed - 1);
 				if (lineFeed < 0)
 				{
 					return null;
 				}
 				// Only CR LF ends a line. A bare LF, including one at index 0, stays part of the
 				// line and the search goes on with the next LF.
-				if (lineFeed > 0 && data[lineFeed - 1] == 13)
+				if (lineFeed > 0 && data[lineFeed - 1] == FtpUtil.CR)
 				{
 					break;
 				}

@@ -103,8 +103,8 @@ namespace wstin
         {
             var length = Encoding.GetBytes(line, 0, line.Length, buffer.Array, offset);
             // The caller must have sized the buffer for the line plus these two bytes.
-            buffer.Array[offset+length] = 13;
-            buffer.Array[offset+length+1] = 10;
+            buffer.Array[offset+length] = FtpUtil.CR;
+            buffer.Array[offset+length+1] = FtpUtil.LF;
             return length + 2;
         }
 
