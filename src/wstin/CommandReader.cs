@@ -160,9 +160,8 @@ namespace wstin
 					if (LogUtil.IsEnabled(this.Log, LogLevel.Info))
 					{
 						SocketException socketError = FtpExtensions.FindException<SocketException>(ex);
-						// 10054 is the Windows socket code for a connection reset by the peer, and
-						// it is logged as a client-side close.
-						if (socketError != null && SocketUtil.GetErrorCode(socketError) == 10054)
+						// A connection reset by the peer is logged as a client-side close.
+						if (socketError != null && socketError.SocketErrorCode == SocketError.ConnectionReset)
 						{
 							FtpExtensions.LogInfo(this.Log, "Control connection was forcibly closed by the client.");
 						}
