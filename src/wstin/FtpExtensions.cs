@@ -664,9 +664,9 @@ namespace wstin
 			{
 				if (LogUtil.IsEnabled(logger, level))
 				{
-					// At the lowest level (0) the full exception with its stack trace is logged
-					// even when brief was asked for.
-					string details = brief && !LogUtil.IsEnabled(logger, (LogLevel)0)
+					// At the lowest level (Verbose) the full exception with its stack trace is
+					// logged even when brief was asked for.
+					string details = brief && !LogUtil.IsEnabled(logger, LogLevel.Verbose)
 						? ToShortString(GetMainException(exception))
 						: GetMainException(exception).ToString();
 					LogUtil.WriteFormat(logger, level, "Info", format, details);
@@ -685,7 +685,7 @@ namespace wstin
 			return new AreaLogWriter(logger, area, levelShift);
 		}
 
-		private class AreaLogWriter : IObjectLogWriter, ILogWriter, IObjectLog
+		private class AreaLogWriter : IObjectLogWriter
 		{
 			private readonly ILogWriter writer;
 			private readonly IObjectLog internalWriter;
