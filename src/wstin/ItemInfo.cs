@@ -27,7 +27,7 @@ namespace wstin
 			this.length = length ?? 0L;
 			this.created = created ?? DateTime.MinValue;
 			this.modified = modified ?? DateTime.MinValue;
-			this.attributes = attributes ?? (FileAttributes)0;
+			this.attributes = attributes ?? FileAttributes.None;
 		}
 
 		/// <summary>

@@ -106,7 +106,7 @@ namespace wstin
 		{
 			var builder = new StringBuilder("MLST OPTS");
 			// no requested facts - write no optional space
-			if (availableFacts != 0)
+			if (availableFacts != NamedMlsxFacts.None)
 				builder.Append(' ');
 
 			foreach (var fact in SupportedFacts)
