@@ -4,6 +4,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Rebex;
+using Rebex.Net;
+using Rebex.Net.Servers;
+using Rebex.Net.Servers.Core;
+using Rebex.Net.Servers.Ftp;
+using Rebex.Security.Certificates;
 
 namespace wstin
 {
@@ -11,23 +17,23 @@ namespace wstin
     /// Hosts a single FTP module. It screens accepted sockets, gathers the certificate chains for
     /// TLS, and keeps a map of live sessions by id that is guarded by syncRoot.
     /// </summary>
-    internal class FtpModuleHost : Rebex.Net.Servers.Core.ServerModuleHost
+    internal class FtpModuleHost : ServerModuleHost
     {
         private static int lastSessionId;
-        private readonly Rebex.Net.Servers.Core.Server server;
+        private readonly Server server;
         private readonly Type serverType;
 
-        private readonly Rebex.Net.Servers.Ftp.FtpModule ftpModule;
-        private readonly Rebex.Net.SslMode sslMode;
+        private readonly FtpModule ftpModule;
+        private readonly SslMode sslMode;
 
         private readonly object syncRoot;
-        private readonly Dictionary<int, Rebex.Net.Servers.ServerSession> sessions;
+        private readonly Dictionary<int, ServerSession> sessions;
         private bool moduleBound;
 
-        private Rebex.Net.Servers.FileServerSettings settings;
-        public Rebex.Net.Servers.FileServerSettings Settings { get => settings; private set => settings = value; }
-        public FtpModuleHost(Rebex.Net.Servers.Core.Server server, Rebex.Net.Servers.Ftp.FtpModule ftpModule,
-                    Rebex.Net.SslMode sslMode)
+        private FileServerSettings settings;
+        public FileServerSettings Settings { get => settings; private set => settings = value; }
+        public FtpModuleHost(Server server, FtpModule ftpModule,
+                    SslMode sslMode)
             : base(server)
         {
             syncRoot = new object();
@@ -35,8 +41,8 @@ namespace wstin
             this.ftpModule = ftpModule;
             this.sslMode = sslMode;
             serverType = server.GetType();
-            sessions = new Dictionary<int, Rebex.Net.Servers.ServerSession>();
-            Settings = (Rebex.Net.Servers.FileServerSettings) server.Settings;
+            sessions = new Dictionary<int, ServerSession>();
+            Settings = (FileServerSettings) server.Settings;
         }
 
         /// <summary>
@@ -49,12 +55,12 @@ namespace wstin
         {
             get
             {
-                if (sslMode == Rebex.Net.SslMode.Implicit)
+                if (sslMode == SslMode.Implicit)
                 {
                     // ftps mode
                     return true;
                 }
-                else if (sslMode == Rebex.Net.SslMode.None)
+                else if (sslMode == SslMode.None)
                 {
                     // plain-ftp mode
                     return false;
@@ -62,9 +68,9 @@ namespace wstin
                 else
                 {
                     // explicit TLS (AUTH TLS)
-                    return (Settings.FtpControlProtection == default(Rebex.Net.Servers.FtpProtection))
-                           || (Settings.FtpControlProtection == Rebex.Net.Servers.FtpProtection.Optional
-                               && Settings.FtpDataProtection == Rebex.Net.Servers.FtpProtection.Required);
+                    return (Settings.FtpControlProtection == default(FtpProtection))
+                           || (Settings.FtpControlProtection == FtpProtection.Optional
+                               && Settings.FtpDataProtection == FtpProtection.Required);
                 }
             }
         }
@@ -74,9 +80,9 @@ namespace wstin
         /// Only an FtpModule may be added, and only once per host. A second Add throws even when it
         /// is an FTP module.
         /// </summary>
-        protected internal override void Add(Rebex.Net.Servers.Core.ServerModule module)
+        protected internal override void Add(ServerModule module)
         {
-            var fmod = module as Rebex.Net.Servers.Ftp.FtpModule;
+            var fmod = module as FtpModule;
             if (fmod == null)
             {
                 throw new NotSupportedException("The "+module.Name+" module cannot be hosted as an FTP subsystem.");
@@ -101,11 +107,11 @@ namespace wstin
             try
             {
                 var remoteEndPoint = socket.RemoteEndPoint;
-                server.Log(Rebex.LogLevel.Debug, "Accepted FTP connection from {0}.", remoteEndPoint);
+                server.Log(LogLevel.Debug, "Accepted FTP connection from {0}.", remoteEndPoint);
 
                 if (!(remoteEndPoint is IPEndPoint))
                 {
-                    server.Log(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0} (no IP endpoint).", remoteEndPoint);
+                    server.Log(LogLevel.Debug, "Rejecting FTP connection from {0} (no IP endpoint).", remoteEndPoint);
                     return;
                 }
 
@@ -115,17 +121,17 @@ namespace wstin
                 {
                     // Without a message the client is dropped with no reply. With one, the client
                     // gets a 421 reply carrying that message.
-                    if (String.IsNullOrEmpty(message))
+                    if (string.IsNullOrEmpty(message))
                     {
-                        server.Log(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0}.", remoteEndPoint);
+                        server.Log(LogLevel.Debug, "Rejecting FTP connection from {0}.", remoteEndPoint);
                     }
                     else
                     {
                         // Checked first so line breaks are only replaced when the debug line will
                         // be written. Flattening them keeps the log entry on one line.
-                        if (server.IsLogEnabled(Rebex.LogLevel.Debug))
+                        if (server.IsLogEnabled(LogLevel.Debug))
                         {
-                            server.Log(Rebex.LogLevel.Debug, "Rejecting FTP connection from {0} ({1}).", remoteEndPoint,
+                            server.Log(LogLevel.Debug, "Rejecting FTP connection from {0} ({1}).", remoteEndPoint,
                                 message.Replace("\r\n", " ").Replace("\n", " "));
                         }
 
@@ -143,7 +149,7 @@ namespace wstin
                     return;
                 }
 
-                var chains = new List<Rebex.Security.Certificates.CertificateChain>();
+                var chains = new List<CertificateChain>();
                 foreach (var chain in server.Certificates)
                 {
                     chains.Add(chain);
@@ -165,7 +171,7 @@ namespace wstin
                 // No reply is sent here, and the finally closes the socket.
                 if (RequiresCertificate && chains.Count == 0)
                 {
-                    server.Log(Rebex.LogLevel.Error,
+                    server.Log(LogLevel.Error,
                         "Rejecting FTP connection from {0} " + "(no server certificate, TLS_mode={1}, control_protection={2}, data_protection={3}).",
                         remoteEndPoint, sslMode, Settings.FtpControlProtection, Settings.FtpDataProtection);
                     return;
@@ -175,7 +181,7 @@ namespace wstin
                 sessionId = Interlocked.Increment(ref lastSessionId);
 
                 var connection = new FtpSession(this, sessionId, socket, sslMode, chains.ToArray(), message);
-                var session = new Rebex.Net.Servers.ServerSession(connection);
+                var session = new ServerSession(connection);
                 session.Context = context;
                 connection.BindSession(session);
                 lock (syncRoot)
@@ -187,7 +193,7 @@ namespace wstin
 
                 try
                 {
-                    server.Log(Rebex.LogLevel.Info, serverType, sessionId,
+                    server.Log(LogLevel.Info, serverType, sessionId,
                         "Started on connection from {0}.", remoteEndPoint);
                     connection.LogWriter = server.LogWriter;
                     // Attached before Start so that a close raised while starting still removes
@@ -213,7 +219,7 @@ namespace wstin
                 {
                     sessions.Remove(sessionId);
                 }
-                server.Log(Rebex.LogLevel.Info, "Error while initializing session: {0}", error);
+                server.Log(LogLevel.Info, "Error while initializing session: {0}", error);
             }
             finally
             {
@@ -232,28 +238,28 @@ namespace wstin
                 if (!sessions.Remove(connection.Id))
                     return;
             }
-            var session = (Rebex.Net.Servers.ServerSession) connection.Session;
+            var session = (ServerSession) connection.Session;
             if (e.Value != null)
             {
                 server.LogError(session, serverType, e.Value);
             }
-            server.Log(Rebex.LogLevel.Info, serverType, connection.Id,
+            server.Log(LogLevel.Info, serverType, connection.Id,
                 "Closed connection from {0}.", session.ClientEndPoint);
             server.OnSessionEnded(session);
         }
 
-        internal bool AcceptUser(Rebex.Net.Servers.ServerSession session, string userName,
-                           out Rebex.Net.Servers.ServerUser user, out string message)
+        internal bool AcceptUser(ServerSession session, string userName,
+                           out ServerUser user, out string message)
         {
-            Rebex.Net.SshAuthenticationMethod sshMethod;
+            SshAuthenticationMethod sshMethod;
             var methods = server.GetAuthenticationMethods(session, userName,
                 out user, out sshMethod, out message);
             // True lets the login go on: either a user was resolved, or password authentication is
             // allowed for this name.
-            return ((user != null) || ((methods & Rebex.Net.Servers.AuthenticationMethods.Password) != 0));
+            return ((user != null) || ((methods & AuthenticationMethods.Password) != 0));
         }
 
-        internal Rebex.Net.Servers.ServerUser Authenticate(Rebex.Net.Servers.ServerSession session, string userName,
+        internal ServerUser Authenticate(ServerSession session, string userName,
                                                   string password, out string message)
         {
             var partial = false;
@@ -262,43 +268,43 @@ namespace wstin
             // here.
             if (user != null & partial)
             {
-                server.Log(Rebex.LogLevel.Info, serverType, session.Id,
+                server.Log(LogLevel.Info, serverType, session.Id,
                     "Partial authentication not supported for FTP.", userName);
                 user = null;
             }
             if (user != null)
             {
-                server.Log(Rebex.LogLevel.Info, serverType, session.Id,
+                server.Log(LogLevel.Info, serverType, session.Id,
                     "Authentication for '{0}' succeeded.", userName);
             }
             else
             {
-                server.Log(Rebex.LogLevel.Info, serverType, session.Id,
+                server.Log(LogLevel.Info, serverType, session.Id,
                     "Authentication for '{0}' failed.", userName);
             }
             return user;
         }
 
-        internal bool ChangePassword(Rebex.Net.Servers.ServerSession session, string userName,
+        internal bool ChangePassword(ServerSession session, string userName,
                  string oldPassword, string newPassword, out string message)
         {
             return server.ChangePassword(session, userName, oldPassword, newPassword, out message);
         }
 
-        internal IUserContext CreateUserContext(Rebex.Net.Servers.ServerSession session, Rebex.Net.Servers.ServerUser user)
+        internal IUserContext CreateUserContext(ServerSession session, ServerUser user)
         {
             return new FtpUserContext(server, ftpModule, this, session, user);
         }
 
-        internal IpocFileSystem GetFileSystem(Rebex.Net.Servers.ServerSession session,
-                           Rebex.Net.Servers.ServerUser user,
+        internal IpocFileSystem GetFileSystem(ServerSession session,
+                           ServerUser user,
                            IUserContext context)
         {
             // when configured with users, try to find the customized
             // file system for the user
 
-            var fsu = user as Rebex.Net.Servers.FileServerUser;
-            var fs = server as Rebex.Net.Servers.FileServer;
+            var fsu = user as FileServerUser;
+            var fs = server as FileServer;
             // A FileServerUser on a FileServer gets its own file system, which must exist and
             // resolve "/". Either failure ends the session with FtpSessionException. All other
             // users get a new EmptyFileSystem.
@@ -307,11 +313,11 @@ namespace wstin
                 var fse = fsu.CreateFileSystem(fs, session, context);
                 if (fse == null)
                 {
-                    throw new Rebex.Net.Servers.Ftp.FtpSessionException("File system not available.", false);
+                    throw new FtpSessionException("File system not available.", false);
                 }
                 if (fse.GetItemInfo("/") == null)
                 {
-                    throw new Rebex.Net.Servers.Ftp.FtpSessionException("Virtual root directory does not exist.", false);
+                    throw new FtpSessionException("Virtual root directory does not exist.", false);
                 }
                 return fse;
             }
@@ -319,13 +325,13 @@ namespace wstin
             return new EmptyFileSystem();
         }
 
-        internal override IEnumerable<Rebex.Net.Servers.ServerSession> GetSessions()
+        internal override IEnumerable<ServerSession> GetSessions()
         {
             lock (syncRoot)
             {
                 // Returns a copy taken under the lock, so callers can iterate or close sessions
                 // without holding it.
-                var result = new Rebex.Net.Servers.ServerSession[sessions.Count];
+                var result = new ServerSession[sessions.Count];
                 sessions.Values.CopyTo(result, 0);
                 return result;
             }
