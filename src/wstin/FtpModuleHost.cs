@@ -266,7 +266,7 @@ namespace wstin
             var user = server.CheckPassword(session, userName, password, null, IntPtr.Zero, ref partial, out message);
             // Partial success counts as failure because FTP offers no further authentication step
             // here.
-            if (user != null & partial)
+            if (user != null && partial)
             {
                 server.Log(LogLevel.Info, serverType, session.Id,
                     "Partial authentication not supported for FTP.", userName);
