@@ -34,7 +34,7 @@ namespace wstin
         private readonly bool isDataChannel;
         private readonly IPEndPoint localEndPoint;
         private readonly IPEndPoint remoteEndPoint;
-        private readonly Rebex.Net.Servers.FileServerSettings settings;
+        private readonly FileServerSettings settings;
         private readonly IChannelOwner owner;
 
         private readonly AtomicFlag state;
@@ -172,7 +172,7 @@ namespace wstin
         /// <param name="channelOwner">The owner notified about channel activity.</param>
         /// <param name="log">The log writer to use for this connection.</param>
         /// <param name="token">The connection lifecycle cancellation token.</param>
-        public FtpChannel(Socket socket, bool useTls, bool dataChannel, Rebex.Net.Servers.FileServerSettings serverSettings, TlsParameters tlsParameters, IChannelOwner channelOwner, IObjectLogWriter log, CancellationToken token)
+        public FtpChannel(Socket socket, bool useTls, bool dataChannel, FileServerSettings serverSettings, TlsParameters tlsParameters, IChannelOwner channelOwner, IObjectLogWriter log, CancellationToken token)
         {
             localEndPoint = (IPEndPoint)socket.LocalEndPoint;
             remoteEndPoint = (IPEndPoint)socket.RemoteEndPoint;
@@ -238,18 +238,18 @@ namespace wstin
         /// </summary>
         /// <param name="certificates">The certificates to select client certificate from.</param>
         /// <returns>An awaitable operation.</returns>
-        /// <exception cref="Rebex.Net.Servers.Ftp.FtpSessionException">Channel is not configured for TLS. -or- Channel was already secured. -or- No certificate was specified.</exception>
+        /// <exception cref="FtpSessionException">Channel is not configured for TLS. -or- Channel was already secured. -or- No certificate was specified.</exception>
         public async Task SecureAsync(CertificateChain[] certificates)
         {
             if (tlsSocket == null)
-                throw new Rebex.Net.Servers.Ftp.FtpSessionException("Channel was not configured for TLS.", isDataChannel);
+                throw new FtpSessionException("Channel was not configured for TLS.", isDataChannel);
 
             if (IsSecure)
-                throw new Rebex.Net.Servers.Ftp.FtpSessionException("Channel is already secured with TLS.", isDataChannel);
+                throw new FtpSessionException("Channel is already secured with TLS.", isDataChannel);
 
             // A null array throws NullReferenceException here, not FtpSessionException.
             if (certificates.Length == 0)
-                throw new Rebex.Net.Servers.Ftp.FtpSessionException("No certificate specified.", isDataChannel);
+                throw new FtpSessionException("No certificate specified.", isDataChannel);
 
             tlsSocket.Parameters.Certificates = certificates;
             // Set before the handshake starts; if negotiation throws or is cancelled, it stays
@@ -273,18 +273,18 @@ namespace wstin
         /// <summary>
         /// Shuts down the client connection.
         /// </summary>
-        /// <exception cref="Rebex.Net.Servers.Ftp.FtpSessionException">Called on data channel. -or- Channel is not configured for TLS. -or- Channel is not secured yet.</exception>
+        /// <exception cref="FtpSessionException">Called on data channel. -or- Channel is not configured for TLS. -or- Channel is not secured yet.</exception>
         public async Task SendSessionTicketAsync()
         {
             if (isDataChannel) {
-            throw new Rebex.Net.Servers.Ftp.FtpSessionException("Method call not intended for data channel.", true);
+            throw new FtpSessionException("Method call not intended for data channel.", true);
         }
 
         if (tlsSocket == null) {
-            throw new Rebex.Net.Servers.Ftp.FtpSessionException("Channel was not configured for TLS.", isDataChannel);
+            throw new FtpSessionException("Channel was not configured for TLS.", isDataChannel);
         }
         if (!IsSecure) {
-                throw new Rebex.Net.Servers.Ftp.FtpSessionException("Channel is not secured with TLS yet.", isDataChannel);
+                throw new FtpSessionException("Channel is not secured with TLS yet.", isDataChannel);
             }
 
             // Only TLS 1.3 channels do anything here; on older protocols the call passes every

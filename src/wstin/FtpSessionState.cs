@@ -22,7 +22,7 @@ namespace wstin
         public FtpSessionState()
         {
             _syncRoot = new object();
-            _state = Rebex.Net.Servers.Ftp.FtpState.Initializing;
+            _state = FtpState.Initializing;
         }
 
         /// <summary>
@@ -32,17 +32,17 @@ namespace wstin
         {
             lock (_syncRoot)
             {
-                if (_state == Rebex.Net.Servers.Ftp.FtpState.Closed)
+                if (_state == FtpState.Closed)
                 {
                     return false;
                 }
 
-                if (_state == Rebex.Net.Servers.Ftp.FtpState.Closing && newState != Rebex.Net.Servers.Ftp.FtpState.Closed)
+                if (_state == FtpState.Closing && newState != FtpState.Closed)
                 {
                     return false;
                 }
 
-                if (newState == Rebex.Net.Servers.Ftp.FtpState.Starting && _state != Rebex.Net.Servers.Ftp.FtpState.Initializing)
+                if (newState == FtpState.Starting && _state != FtpState.Initializing)
                 {
                     return false;
                 }

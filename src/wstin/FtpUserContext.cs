@@ -1,4 +1,7 @@
 using System;
+using Rebex.Net.Servers;
+using Rebex.Net.Servers.Core;
+using Rebex.Net.Servers.Ftp;
 
 namespace wstin
 {
@@ -8,14 +11,14 @@ namespace wstin
     /// </summary>
     internal class FtpUserContext : IUserContext
     {
-        private readonly Rebex.Net.Servers.Core.Server server;
-        private readonly Rebex.Net.Servers.Ftp.FtpModule module;
+        private readonly Server server;
+        private readonly FtpModule module;
         private readonly FtpModuleHost host;
-        private readonly Rebex.Net.Servers.ServerSession session;
-        private readonly Rebex.Net.Servers.ServerUser user;
+        private readonly ServerSession session;
+        private readonly ServerUser user;
 
-        public FtpUserContext(Rebex.Net.Servers.Core.Server server, Rebex.Net.Servers.Ftp.FtpModule module, FtpModuleHost host,
-                     Rebex.Net.Servers.ServerSession session, Rebex.Net.Servers.ServerUser user)
+        public FtpUserContext(Server server, FtpModule module, FtpModuleHost host,
+                     ServerSession session, ServerUser user)
         {
             if (user == null)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Rebex.Net.Servers;
 
 namespace wstin
@@ -17,7 +18,7 @@ namespace wstin
 
         public ServerUser User { get; private set; }
 
-        public Func<string, System.Threading.Tasks.Task<bool?>> CodeVerifier { get; private set; }
+        public Func<string, Task<bool?>> CodeVerifier { get; private set; }
 
         public string SuccessMessage { get; private set; }
 
@@ -57,7 +58,7 @@ namespace wstin
         /// Stores the verifier, challenge and message used for the second-factor step. The user is
         /// required here, because CompleteCode also refuses to complete without one.
         /// </summary>
-        internal void ExpectCode(ServerUser user, Func<string, System.Threading.Tasks.Task<bool?>> verifier, string successMessage, string rejectionMessage)
+        internal void ExpectCode(ServerUser user, Func<string, Task<bool?>> verifier, string successMessage, string rejectionMessage)
         {
             if (user == null)
             {
