@@ -145,7 +145,7 @@ namespace wstin
         }
 
         /// <summary>
-        /// Gets TLS session identifier used by this connection.
+        /// Gets the ID of the TLS 1.3 session ticket this connection issued.
         /// </summary>
         public int SessionTicketId
         {
@@ -271,19 +271,19 @@ namespace wstin
         }
 
         /// <summary>
-        /// Shuts down the client connection.
+        /// Sends a new session ticket to the client on a TLS 1.3 connection; older protocols get none.
         /// </summary>
         /// <exception cref="FtpSessionException">Called on data channel. -or- Channel is not configured for TLS. -or- Channel is not secured yet.</exception>
         public async Task SendSessionTicketAsync()
         {
             if (isDataChannel) {
-            throw new FtpSessionException("Method call not intended for data channel.", true);
-        }
+                throw new FtpSessionException("Method call not intended for data channel.", true);
+            }
 
-        if (tlsSocket == null) {
-            throw new FtpSessionException("Channel was not configured for TLS.", isDataChannel);
-        }
-        if (!IsSecure) {
+            if (tlsSocket == null) {
+                throw new FtpSessionException("Channel was not configured for TLS.", isDataChannel);
+            }
+            if (!IsSecure) {
                 throw new FtpSessionException("Channel is not secured with TLS yet.", isDataChannel);
             }
 
