@@ -1,13 +1,11 @@
 namespace wstin
 {
 	/// <summary>
-	/// Channel kind: control or data. Each value has two names.
+	/// Channel kind: control or data.
 	/// </summary>
 	internal enum ChannelKind
 	{
 		Control = 0,
-		ControlChannel = Control,
 		Data = 1,
-		DataChannel = Data,
 	}
 }

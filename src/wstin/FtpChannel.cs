@@ -361,7 +361,7 @@ namespace wstin
             if (state.IsSet)
                 return;
 
-            owner.OnActivity(isDataChannel ? ChannelKind.DataChannel : ChannelKind.ControlChannel);
+            owner.OnActivity(isDataChannel ? ChannelKind.Data : ChannelKind.Control);
         }
 
         /// <summary>
