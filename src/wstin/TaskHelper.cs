@@ -1,4 +1,3 @@
-using System;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -21,13 +20,13 @@ namespace wstin
 			}
 			if (task.IsCompleted)
 			{
-				Exception observed = task.Exception;
+				_ = task.Exception;
 				return;
 			}
 			task.ContinueWith(
 				completed =>
 				{
-					Exception observed = completed.Exception;
+					_ = completed.Exception;
 				},
 				CancellationToken.None,
 				TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously,
