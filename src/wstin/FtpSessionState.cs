@@ -14,10 +14,10 @@ namespace wstin
         public FtpState State => _state;
 
         /// <summary>
-        /// States with a numeric value of 100 or more count as a group. The code treats this as an
-        /// ordering of the enum values.
+        /// States from Closing on count as a group. The code treats this as an ordering of the
+        /// enum values.
         /// </summary>
-        public bool IsClosingOrClosed => (int)_state >= 100;
+        public bool IsClosingOrClosed => _state >= FtpState.Closing;
 
         public FtpSessionState()
         {
