@@ -223,7 +223,7 @@ namespace wstin
 			}
 
 			// positive non-zero number
-			if (port <= 0 || port > 65535)
+			if (port <= 0 || port > IPEndPoint.MaxPort)
 			{
 				// 0 and anything above 65535 are outside the TCP port range.
 				return false;
