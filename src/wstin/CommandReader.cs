@@ -13,8 +13,8 @@ namespace wstin
 	internal class CommandReader
 	{
 		/// <summary>
-		/// Outcome of one read: a line (Success), a line over the limit (LineTooLong), end of stream
-		/// (EndOfStream), a failed read (Error) or a canceled or timed-out read (Aborted).
+		/// Outcome of one read: a line (Success), a line over the limit (LineTooLong), end of
+		/// stream (EndOfStream), a failed read (Error) or a canceled or timed-out read (Aborted).
 		/// </summary>
 		public enum ReadStatus
 		{

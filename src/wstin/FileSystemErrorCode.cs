@@ -1,9 +1,10 @@
 namespace wstin
 {
 	/// <summary>
-	/// Error codes of VirtualFileSystemException. The session maps some to fixed replies: PathNotFound to "550 No such file or
-	/// directory.", DirectoryNotFound, NotADirectory and InvalidPath (RMD) to "550 No such directory.", DirectoryNotEmpty (RMD) to
-	/// "550 Directory is not empty.".
+	/// Error codes of VirtualFileSystemException. The session maps some to fixed replies:
+	/// PathNotFound to "550 No such file or directory.", DirectoryNotFound, NotADirectory and
+	/// InvalidPath (RMD) to "550 No such directory.", DirectoryNotEmpty (RMD) to "550 Directory is
+	/// not empty.".
 	/// </summary>
 	internal enum FileSystemErrorCode
 	{

@@ -194,8 +194,8 @@ namespace wstin
 
             if (useTls)
             {
-                // The socket is wrapped here, before any I/O, but the handshake waits for SecureAsync,
-                // so the channel can carry plain traffic first.
+                // The socket is wrapped here, before any I/O, but the handshake waits for
+                // SecureAsync, so the channel can carry plain traffic first.
                 tlsSocket = new TlsSocket(socket, true);
                 if (tlsParameters != null)
                     tlsSocket.Parameters = tlsParameters.Clone();
@@ -256,8 +256,8 @@ namespace wstin
             // true and IsSecure stays false.
             IsNegotiating = true;
 
-            // The handshake is raced against Cancellation so that cancelling the connection also abandons
-            // a negotiation that hangs.
+            // The handshake is raced against Cancellation so that cancelling the connection also
+            // abandons a negotiation that hangs.
             await BoundedWait.WithCancellation(tlsSocket.NegotiateAsync(), Cancellation).ConfigureAwait(false);
 
             IsNegotiating = false;
@@ -271,7 +271,8 @@ namespace wstin
         }
 
         /// <summary>
-        /// Sends a new session ticket to the client on a TLS 1.3 connection; older protocols get none.
+        /// Sends a new session ticket to the client on a TLS 1.3 connection; older protocols get
+        /// none.
         /// </summary>
         /// <exception cref="FtpSessionException">Called on data channel. -or- Channel is not configured for TLS. -or- Channel is not secured yet.</exception>
         public async Task SendSessionTicketAsync()

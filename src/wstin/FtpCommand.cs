@@ -66,8 +66,8 @@ namespace wstin
         /// </summary>
         public bool IsUnknown
         {
-            // Unknown words still get a definition, the shared UnknownCommand placeholder, so they can be
-            // logged and answered instead of failing.
+            // Unknown words still get a definition, the shared UnknownCommand placeholder, so they
+            // can be logged and answered instead of failing.
             get { return definition == FtpCommandTable.UnknownCommand; }
         }
 

@@ -154,8 +154,8 @@ namespace wstin
                 {
                     chains.Add(chain);
                 }
-                // Keys add their own chains, except those whose certificate thumbprint ContainsCertificate
-                // reports. Keys without a certificate or a chain are skipped.
+                // Keys add their own chains, except those whose certificate thumbprint
+                // ContainsCertificate reports. Keys without a certificate or a chain are skipped.
                 foreach (var key in server.Keys)
                 {
                     var certificate = key.Certificate;
@@ -233,8 +233,8 @@ namespace wstin
             lock (syncRoot)
             {
                 // Remove fails when the session was already dropped, for example after a failed
-                // start. Returning then keeps the close from being logged and passed to OnSessionEnded
-                // twice.
+                // start. Returning then keeps the close from being logged and passed to
+                // OnSessionEnded twice.
                 if (!sessions.Remove(connection.Id))
                     return;
             }
