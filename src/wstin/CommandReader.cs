@@ -26,7 +26,7 @@ namespace wstin
 		}
 
 		/// <summary>
-		/// Status of a read (Status) and, on success, the command line without its CRLF (Command).
+		/// Status of a read and, on success, the command line without its CRLF.
 		/// </summary>
 		public struct ReadResult
 		{
